@@ -1,0 +1,8 @@
+namespace Garneno.App.UpdateCheck.Install;
+
+public enum InstallProvenance
+{
+    Unknown,
+    Standalone,
+    WinGet,
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Garneno.App.Views;
+
+public partial class AnalyticsPanel : UserControl
+{
+    /// <summary>
+    /// Loads the XAML; compiled bindings expect an AnalyticsViewModel DataContext.
+    /// </summary>
+    public AnalyticsPanel() => InitializeComponent();
+}

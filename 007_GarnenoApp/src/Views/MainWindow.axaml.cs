@@ -1,0 +1,300 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Garneno.Agent.Analysis;
+using Garneno.App.Operations;
+using Garneno.App.Services;
+using Garneno.App.ViewModels;
+using Garneno.Core.Audit;
+using Garneno.Core.Diagnostics;
+using Garneno.Core.Models;
+using Garneno.Export;
+using Garneno.Llm.Pricing;
+using Garneno.Storage.Settings;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Garneno.App.Views;
+
+public partial class MainWindow : Window
+{
+    private static readonly ITemplate<Panel?> WrapItemsPanelTemplate =
+        new FuncTemplate<Panel?>(() => new WrapPanel());
+
+    private async void OnGenerateReportClicked(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MainWindowViewModel vm
+            || !vm.CanExportReport)
+        {
+            return;
+        }
+
+        var exporter = Program.Services.GetRequiredService<IExportService>();
+        var timeProvider = Program.Services.GetRequiredService<TimeProvider>();
+        var cards = MainWindowViewModel.SelectReportCards(vm.FindingsPanel);
+        // The preview transcript includes only user and LILA messages, prefixed with "User" or
+        // "LILA".
+        var transcriptMessages = vm.ChatPanel.Messages
+            .Where(m => m.Kind is ChatItemKind.User or ChatItemKind.Lila)
+            .Select(m => $"{(m.IsUser ? "User" : "LILA")}: {m.Content}")
+            .ToList();
+
+        var settingsStore = Program.Services.GetRequiredService<ISettingsStore>();
+        // ConfigureAwait(true) keeps the rest of this handler on the UI thread, which the later
+        // view model updates and dialogs need. The same applies to every await below.
+        var appSettings = await settingsStore.LoadAsync(CancellationToken.None).ConfigureAwait(true);
+        var masking = ReportMaskingPolicyMapper.FromSettings(appSettings);
+
+        var preview = exporter.PrepareReportPreview(cards, transcriptMessages, masking);
+
+        var aiAvailabilityService = Program.Services.GetRequiredService<IAiAvailabilityService>();
+        var aiAvailable = aiAvailabilityService.IsAvailable;
+        var chatTranscript = ChatTranscriptBuilder.Build(vm.ChatPanel.Messages);
+        var synthesisInput = new ReportSynthesisInput(
+            CurrentReportObjective(vm.SessionLoad),
+            vm.FindingsPanel.Alignment,
+            cards,
+            chatTranscript);
+
+        var fileDialogService = Program.Services.GetRequiredService<IFileDialogService>();
+        var reportBuilder = new ReportBuilderDialogViewModel(
+            settingsStore,
+            fileDialogService,
+            Program.Services.GetService<Microsoft.Extensions.Logging.ILogger<ReportBuilderDialogViewModel>>());
+        await reportBuilder.LoadFromSettingsAsync(CancellationToken.None).ConfigureAwait(true);
+
+        // The token estimate is only computed when AI is available. Otherwise the dialog receives
+        // 0.
+        var estimatedInputTokens = aiAvailable
+            ? ReportSynthesizer.EstimateInputTokens(synthesisInput)
+            : 0;
+        var dialogViewModel = new ExportDialogViewModel(preview, masking, reportBuilder, aiAvailable, estimatedInputTokens)
+        {
+            SelectedFormat = FormatDisplayMap.GetValueOrDefault(appSettings.DefaultExportFormat, "DOCX"),
+        };
+        var dialog = new ExportDialog(dialogViewModel);
+        ExportConfirmedEventArgs? confirmedArgs = null;
+        // The dialog raises GenerateRequested only when the user confirms, so confirmedArgs stays
+        // null when the dialog is closed any other way, and the export stops.
+        dialogViewModel.GenerateRequested += (_, args) => confirmedArgs = args;
+        await dialog.ShowDialog(this).ConfigureAwait(true);
+        if (confirmedArgs is null)
+        {
+            return;
+        }
+
+        // An unknown format falls back to markdown, and a missing extension falls back to ".md".
+        var formatToken = FormatTokenMap.GetValueOrDefault(confirmedArgs.Format, "markdown");
+        var extension = exporter.GetFileExtension(formatToken) ?? ".md";
+        // The suggested name uses the invariant culture, so the yyyy-MM-dd date part does not
+        // depend on the user's locale.
+        var suggestedName = string.Create(
+            CultureInfo.InvariantCulture,
+            $"garneno-report-{timeProvider.GetLocalNow():yyyy-MM-dd}{extension}");
+        var fileTypeName = formatToken switch
+        {
+            "docx" => "Word document",
+            "html" => "HTML document",
+            "csv" => "CSV file",
+            "garneno" => "Garneno bundle",
+            _ => "Markdown document",
+        };
+        IReadOnlyList<FilePickerFileType> fileTypes =
+            [new FilePickerFileType(fileTypeName) { Patterns = ["*" + extension] }];
+        var outputPath = await fileDialogService
+            .SaveFileAsync("Save Report", suggestedName, fileTypes, CancellationToken.None)
+            .ConfigureAwait(true);
+        if (outputPath is null)
+        {
+            return;
+        }
+
+        var templateKey = TemplateKeyMap.GetValueOrDefault(confirmedArgs.Template, "generic");
+        var maskingSummary = BuildMaskingSummary(confirmedArgs.MaskingOverrides);
+        // Section names are compared case-insensitively against the dialog's section labels.
+        var includeActivityLog = confirmedArgs.IncludedSections.Contains("Activity log", StringComparer.OrdinalIgnoreCase);
+        var includeChatTranscript = confirmedArgs.IncludedSections.Contains("Chat transcript", StringComparer.OrdinalIgnoreCase);
+        var includeExecutiveSummary = confirmedArgs.IncludedSections.Contains("Executive summary", StringComparer.OrdinalIgnoreCase);
+
+        var auditLog = Program.Services.GetRequiredService<IAuditLog>();
+        // When the activity log is included, the entries are copied into a new list at this point,
+        // so auditEntries.Count matches what gets exported. When it is excluded, the list is
+        // empty.
+        IReadOnlyList<AuditEntry> auditEntries = includeActivityLog ? [.. auditLog.Entries] : [];
+        string? auditTrailNote = null;
+        // The partial-listing note is added only when the in-memory view has dropped older
+        // entries, meaning SessionTrimmed is greater than 0.
+        if (includeActivityLog
+            && auditLog is IAuditCaptureDiagnostics diagnostics
+            && diagnostics.SessionTrimmed > 0)
+        {
+            auditTrailNote = string.Create(
+                CultureInfo.InvariantCulture,
+                $"Partial listing: the newest {auditEntries.Count} entries are shown; {diagnostics.SessionTrimmed} older entries were dropped from the bounded in-memory view. The complete session record is in the audit log file on the analysis machine.");
+        }
+
+        IReadOnlyList<ChatTranscriptEntry> reportTranscript = includeChatTranscript ? chatTranscript : [];
+
+        ReportSynthesisOutcome? synthesisOutcome = null;
+        if (ReportSynthesisCoordinator.ShouldSynthesize(
+                includeExecutiveSummary,
+                aiAvailabilityService.IsAvailable,
+                confirmedArgs.SynthesizeWithAi))
+        {
+            var synthesizer = Program.Services.GetRequiredService<IReportSynthesizer>();
+            var presenter = Program.Services.GetRequiredService<ILongOperationPresenter>();
+            try
+            {
+                await presenter.RunAsync<ReportSynthesisStage>(
+                        "Synthesizing report conclusions",
+                        "Executive summary + Resulting Findings",
+                        FormatSynthesisProgress,
+                        async (progress, cancellationToken) =>
+                        {
+                            synthesisOutcome = await ReportSynthesisCoordinator
+                                .SynthesizeAsync(synthesizer, synthesisInput, progress, cancellationToken)
+                                .ConfigureAwait(true);
+                        },
+                        CancellationToken.None)
+                    .ConfigureAwait(true);
+            }
+            catch (OperationCanceledException)
+            {
+                synthesisOutcome = null;
+            }
+
+            // A synthesis failure does not stop the export. It is shown as a findings warning
+            // instead.
+            if (synthesisOutcome?.FailureWarning is { } failureWarning)
+            {
+                vm.FindingsPanel.AddWarnings([(AnalysisWarning)failureWarning]);
+            }
+        }
+
+        var (executiveSummary, resultingCards) = ReportSynthesisCoordinator.Compose(
+            synthesisOutcome,
+            reportBuilder.BuildExecutiveSummary(),
+            includeExecutiveSummary);
+        var includeTimelineChart = confirmedArgs.IncludedSections.Contains("Timeline chart", StringComparer.OrdinalIgnoreCase);
+        // The chart spec is taken only when the timeline section is included. Otherwise it is
+        // null.
+        var timelineChart = includeTimelineChart ? vm.TimelinePanel.ExportChartSpec : null;
+
+        var usage = await ReportUsageAggregator
+            .FromAuditLogAsync(auditLog, CancellationToken.None)
+            .ConfigureAwait(true);
+        // Estimated costs are attached only when usage data exists and the user enabled the
+        // option. If the builder returns null, usage is left unchanged.
+        if (usage is not null && reportBuilder.IncludeEstimatedCosts)
+        {
+            var cost = ReportCostEstimateBuilder.Build(
+                Program.Services.GetService<ITokenLedger>(),
+                Program.Services.GetService<IModelPricingResolver>());
+            if (cost is not null)
+            {
+                usage = usage with { EstimatedCost = cost };
+            }
+        }
+
+        var summaryCoordinator = Program.Services.GetRequiredService<IFindingsSummaryCoordinator>();
+        var report = new SessionReport(
+            Guid.NewGuid(),
+            timeProvider.GetLocalNow(),
+            templateKey,
+            vm.CurrentSources,
+            cards,
+            Array.Empty<ReportedIssue>(),
+            maskingSummary)
+        {
+            AuditEntries = auditEntries,
+            AuditTrailNote = auditTrailNote,
+            ChatTranscript = reportTranscript,
+            Provenance = vm.SessionLoad.ActiveProvenance,
+            Title = reportBuilder.BuildTitle(),
+            ExecutiveSummary = executiveSummary,
+            Identity = reportBuilder.BuildIdentity(),
+            Engagement = reportBuilder.BuildEngagement(),
+            ResultingCards = resultingCards,
+            InitialCards = InitialFindingsSelector.SelectInitialCards(vm.FindingsPanel.FirstPassCards, cards),
+            Alignment = vm.FindingsPanel.Alignment,
+            TimelineChart = timelineChart,
+            AnalysisWarnings = [.. vm.FindingsPanel.Warnings],
+            Usage = usage,
+            Digest = summaryCoordinator.CurrentDigest,
+            SessionSummary = summaryCoordinator.Current is { } currentSummary
+                ? new ReportSessionSummary(currentSummary, summaryCoordinator.State == FindingsSummaryState.Stale)
+                : null,
+        };
+        // The file is written with only the user's masking overrides from the dialog, not with the
+        // settings-derived policy that was used for the preview.
+        var exportMasking = new ReportMaskingPolicy(confirmedArgs.MaskingOverrides, null);
+
+        try
+        {
+            // FileMode.Create overwrites an existing file at the chosen path. FileShare.None keeps
+            // other processes from opening it while the report is being written.
+            await using var stream = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None);
+            await exporter
+                .ExportAsync(formatToken, report, stream, exportMasking, CancellationToken.None)
+                .ConfigureAwait(true);
+            if (_logger != null)
+            {
+                LogReportExported(_logger, outputPath);
+            }
+            vm.FileOperationToast.ShowSuccess($"Report exported to '{outputPath}'.");
+        }
+        catch (Exception ex) when (ex is not StackOverflowException and not OutOfMemoryException)
+        {
+            if (_logger != null)
+            {
+                LogExportFailed(_logger, ex, outputPath);
+            }
+            var message = $"Could not export the report to '{outputPath}': {ex.Message}";
+            vm.FindingsPanel.AddWarnings([(AnalysisWarning)message]);
+            // With no sources open, the message is also set as the empty-state alert so it stays
+            // visible.
+            if (!vm.SourceSidebar.HasOpenSources)
+            {
+                vm.SessionLoad.EmptyStateAlert = message;
+            }
+        }
+    }
+
+    private async void OnRecoveryOfferReady(object? sender, RecoveryOfferReadyEventArgs e)
+    {
+        // The handler expects to be raised by the view model itself, and it ignores any other
+        // sender.
+        if (sender is not MainWindowViewModel vm)
+        {
+            return;
+        }
+
+        try
+        {
+            if (IsVisible)
+            {
+                await ShowRecoveryOfferAsync(vm, e.Offer).ConfigureAwait(true);
+                return;
+            }
+
+            // If the window is not yet visible, the offer is shown once the Opened event fires.
+            // The task is discarded, so this try block does not catch its exceptions.
+            Opened += (_, _) => _ = ShowRecoveryOfferAsync(vm, e.Offer);
+        }
+        catch (Exception ex) when (ex is not StackOverflowException and not OutOfMemoryException)
+        {
+            if (_logger != null)
+            {
+                LogRestoreOfferFailed(_logger, ex);
+            }
+        }
+    }
+}

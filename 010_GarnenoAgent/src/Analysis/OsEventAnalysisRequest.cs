@@ -1,0 +1,12 @@
+using Garneno.Core.EventLogs;
+
+namespace Garneno.Agent.Analysis;
+
+/// <summary>
+/// A reviewer's request to analyze one or more <c>EventLogs/</c> sources (issue 0033).
+/// </summary>
+public sealed record OsEventAnalysisRequest(
+    IReadOnlyList<EventSourceDescriptor> SelectedSources,
+    EventTimeWindow Window,
+    EventAnalysisIntent Intent,
+    bool WebSearchEnabled);

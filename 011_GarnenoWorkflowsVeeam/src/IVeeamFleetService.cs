@@ -1,0 +1,14 @@
+namespace Garneno.Workflows.Veeam;
+
+public interface IVeeamFleetService
+{
+    /// <summary>
+    /// Progress messages go through onProgress, and collected files are staged under tempDirectory.
+    /// </summary>
+    Task<IReadOnlyList<CollectedVeeamLog>> CollectAsync(
+        string vbrHostname,
+        VeeamLogCollectionOptions options,
+        string tempDirectory,
+        Action<string> onProgress,
+        CancellationToken ct = default);
+}
