@@ -4,15 +4,6 @@ using Microsoft.Extensions.Logging;
 
 namespace Garneno.App.Services;
 
-/// <summary>The composition boundary over the chat surface. Callers can hand off an
-/// investigation without knowing whether the chat UI has been constructed or activated.</summary>
-public interface IInvestigationHandoffBroker
-{
-    Task<InvestigationHandoffResult> HandoffAsync(
-        InvestigationHandoff handoff,
-        CancellationToken cancellationToken = default);
-}
-
 /// <summary>Composition-time ownership handoff target. <see cref="Attach"/> is called
 /// after the shell and its chat panel exist. Requests that arrive before that return a
 /// logged chat-not-ready result.</summary>

@@ -13,7 +13,7 @@ namespace Garneno.App.Views;
 /// with a Cancel button.
 /// CanResize="False" + ShowInTaskbar="False" — it's a modal, not a workspace.
 /// </summary>
-public class LongOperationDialog : Window
+public partial class LongOperationDialog : Window
 {
     /// <summary>
     /// Parameterless constructor. The bindings have no source until a
@@ -32,15 +32,5 @@ public class LongOperationDialog : Window
         ArgumentNullException.ThrowIfNull(viewModel);
         InitializeComponent();
         DataContext = viewModel;
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.14.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }
