@@ -14,5 +14,5 @@ public sealed record LogLine(
     string Text,
     DateTimeOffset? TimestampUtc,
     string? TimestampRaw,
-    Severity? Severity,
-    int? TemplateId);
+    Severity? Severity = null,
+    int? TemplateId = null);
