@@ -41,7 +41,7 @@ public sealed class VeeamFleetWorkflow : IGuidedWorkflow
     /// </summary>
     public IReadOnlyList<WorkflowInputDefinition> RequiredInputs { get; } = new[]
     {
-        new WorkflowInputDefinition("hostname", "VBR Server", WorkflowInputKind.Hostname, Required: true),
+        new WorkflowInputDefinition("hostname", "VBR Server", WorkflowInputKind.HostAddress, Required: true),
         new WorkflowInputDefinition("timeRange", "Time Window", WorkflowInputKind.TimeRange, Required: true),
     };
 
@@ -53,15 +53,15 @@ public sealed class VeeamFleetWorkflow : IGuidedWorkflow
     public IReadOnlyList<KnownSignature> DomainSignatures { get; } = new[]
     {
         new KnownSignature("veeam-job-failure",   @"(?i)(job|task)\s+.{0,60}\s+(failed|error|aborted)",
-            "Veeam backup job or task failure",                   SignatureSeverity.Confirmed),
+            "Veeam backup job or task failure",                   SignatureSeverity.Critical),
         new KnownSignature("veeam-transport-timeout", @"(?i)(timed? out|connection (refused|reset|failed)|transport (error|failed))",
-            "Proxy transport timeout or connection failure",      SignatureSeverity.Confirmed),
+            "Proxy transport timeout or connection failure",      SignatureSeverity.Critical),
         new KnownSignature("veeam-vss-error",     @"(?i)(vss|volume shadow|snapshot)\s+.{0,60}\s+(error|failed|timeout)",
-            "VSS snapshot creation failure on guest VM",          SignatureSeverity.Likely),
+            "VSS snapshot creation failure on guest VM",          SignatureSeverity.Warning),
         new KnownSignature("veeam-io-error",      @"(?i)(i/o error|ioexception|read error|write error|disk (full|error))",
-            "Repository or extent I/O error",                     SignatureSeverity.Confirmed),
+            "Repository or extent I/O error",                     SignatureSeverity.Critical),
         new KnownSignature("veeam-repo-access",   @"(?i)(extent|repository|store).{0,60}(access denied|unavailable|not found|disconnected)",
-            "Repository or extent access problem",                SignatureSeverity.Likely),
+            "Repository or extent access problem",                SignatureSeverity.Warning),
     };
 
     /// <summary>
