@@ -1,3 +1,5 @@
+using Garneno.Llm.ModelCatalog;
+
 namespace Garneno.Llm;
 
 /// <summary>
@@ -8,7 +10,16 @@ public enum ApiKeyValidationOutcome
     Valid,
     InvalidKey,
     Unreachable,
-    NotVerifiable
+    NotVerifiable,
+
+    /// <summary>Other name of <see cref="Valid"/>.</summary>
+    Validated = Valid,
+
+    /// <summary>Other name of <see cref="InvalidKey"/>.</summary>
+    AuthFailed = InvalidKey,
+
+    /// <summary>Other name of <see cref="InvalidKey"/>.</summary>
+    Invalid = InvalidKey,
 }
 
 /// <summary>
@@ -24,4 +35,15 @@ public sealed record ApiKeyValidationResult(ApiKeyValidationOutcome Outcome, str
     public static ApiKeyValidationResult InvalidKey(string message) => new(ApiKeyValidationOutcome.InvalidKey, message);
     public static ApiKeyValidationResult Unreachable(string message) => new(ApiKeyValidationOutcome.Unreachable, message);
     public static ApiKeyValidationResult NotVerifiable() => new(ApiKeyValidationOutcome.NotVerifiable);
+
+    /// <summary>A valid key the provider is rate-limiting right now.</summary>
+    public bool RateLimited { get; init; }
+
+    /// <summary>The models the check listed (empty unless Valid).</summary>
+    public IReadOnlyList<ModelEntry> Models { get; init; } = [];
+
+    public int ModelCount => Models.Count;
+
+    /// <summary>The failure detail (same as <see cref="ErrorMessage"/>).</summary>
+    public string Detail => ErrorMessage;
 }

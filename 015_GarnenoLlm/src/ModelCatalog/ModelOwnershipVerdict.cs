@@ -13,4 +13,10 @@ public enum ModelOwnershipVerdict
 
     /// <summary>Ownership of the wire id cannot be determined.</summary>
     Unknown = 2,
+
+    /// <summary>Short name of <see cref="OwnedByProvider"/>.</summary>
+    Owned = OwnedByProvider,
+
+    /// <summary>Short name of <see cref="ForeignToProvider"/>.</summary>
+    Foreign = ForeignToProvider,
 }

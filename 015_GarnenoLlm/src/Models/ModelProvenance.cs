@@ -11,6 +11,9 @@ public enum ModelProvenance
     Curated,
     OutOfBand,
     UserOverride,
+
+    /// <summary>Short name of <see cref="CuratedPlaceholder"/>.</summary>
+    Placeholder = CuratedPlaceholder,
 }
 
 /// <summary>Coarse thinking capability tristate.</summary>
