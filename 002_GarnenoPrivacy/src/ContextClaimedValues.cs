@@ -54,7 +54,7 @@ public sealed class ContextClaimedValues
 
     // Built up front, so reading it concurrently never mutates the dictionary.
     private static readonly Dictionary<TokenType, TokenizationPolicy> KindAlone = Enum.GetValues<TokenType>()
-        .Where(type => type != TokenType.None)
+        .Where(type => type != TokenType.Custom)
         .ToDictionary(type => type, type => ReadingPolicy(other => other == type));
 
     // What automatic recognition tokenizes by default. Held as a set so membership cannot drift
@@ -207,7 +207,7 @@ public sealed class ContextClaimedValues
     /// <summary>
     /// The policy that determines what a remembered value reads back as. Folded over this account's
     /// own type actions rather than replacing them: whatever is tokenized by default is tokenized,
-    /// everything else keeps the account's action, and <see cref="TokenType.None"/> is left out.
+    /// everything else keeps the account's action, and <see cref="TokenType.Custom"/> is left out.
     /// </summary>
     internal static TokenizationPolicy RestoreReadingPolicy(TokenizationPolicy current)
     {
@@ -216,7 +216,7 @@ public sealed class ContextClaimedValues
         foreach (var type in Enum.GetValues<TokenType>())
         {
             var action = TokenizedByDefault.Contains(type) ? TypeAction.Tokenize : current.ActionFor(type);
-            if (type != TokenType.None && action != TypeAction.None)
+            if (type != TokenType.Custom && action != TypeAction.Off)
             {
                 actions[type] = action;
             }
@@ -389,7 +389,7 @@ public sealed class ContextClaimedValues
     /// </summary>
     internal ContextClaim? Weigh(string original, string fake, TokenType type)
     {
-        if (type == TokenType.None || !IsAdmissible(original, type))
+        if (type == TokenType.Custom || !IsAdmissible(original, type))
         {
             return null;
         }
@@ -410,7 +410,7 @@ public sealed class ContextClaimedValues
         var actions = new Dictionary<TokenType, TypeAction>();
         foreach (var type in Enum.GetValues<TokenType>())
         {
-            if (type != TokenType.None && include(type))
+            if (type != TokenType.Custom && include(type))
             {
                 actions[type] = TypeAction.Tokenize;
             }

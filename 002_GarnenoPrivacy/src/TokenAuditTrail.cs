@@ -58,7 +58,7 @@ public sealed class TokenAuditTrail
     /// order.
     /// </summary>
     public IReadOnlyList<TokenAuditEntry> Snapshot()
-        => new ReadOnlySnapshot<TokenAuditEntry>(_entries.ToArray());
+        => Array.AsReadOnly(_entries.ToArray());
 
     /// <summary>
     /// JSON of the trail sorted by <see cref="TokenAuditEntry.DetectedAt"/>.

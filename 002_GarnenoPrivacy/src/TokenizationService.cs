@@ -69,7 +69,7 @@ public sealed class TokenizationService : ITokenizationService, IDisposable
         {
             cancellationToken.ThrowIfCancellationRequested();
             TypeAction typeAction = policy.ActionFor(pair.Key);
-            if (typeAction == TypeAction.Pass)
+            if (typeAction == TypeAction.Off)
             {
                 continue;
             }
@@ -100,7 +100,7 @@ public sealed class TokenizationService : ITokenizationService, IDisposable
             foreach (CustomPattern pattern in patterns)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (pattern.Action == TypeAction.Pass)
+                if (pattern.Action == TypeAction.Off)
                 {
                     continue;
                 }
@@ -201,7 +201,7 @@ public sealed class TokenizationService : ITokenizationService, IDisposable
         cancellationToken.ThrowIfCancellationRequested();
         TypeAction typeAction = policy.ActionFor(type);
         // Pass, an empty value or a type without a detector yields no claims.
-        if (typeAction == TypeAction.Pass || value.Length == 0 || !_detectors.TryGetValue(type, out IDetector? detector))
+        if (typeAction == TypeAction.Off || value.Length == 0 || !_detectors.TryGetValue(type, out IDetector? detector))
         {
             return Array.Empty<TypedValueClaim>();
         }

@@ -95,6 +95,30 @@ public sealed partial class CryptoWalletDetector : IContextGatedDetector
         }
     }
 
+    /// <summary>
+    /// True when <paramref name="address"/> decodes from base58 to a 25-byte version, hash and
+    /// checksum whose checksum is the first four bytes of the payload's double SHA-256.
+    /// </summary>
+    private static bool PassesBase58Check(string address)
+    {
+        var value = System.Numerics.BigInteger.Zero;
+        foreach (var c in address)
+        {
+            var digit = Base58Alphabet.IndexOf(c, StringComparison.Ordinal);
+            if (digit < 0) return false;
+            value = value * 58 + digit;
+        }
+
+        var body = value.ToByteArray(isUnsigned: true, isBigEndian: true);
+        // Each leading '1' stands for a leading zero byte that the number itself drops.
+        var leadingZeros = address.Length - address.TrimStart('1').Length;
+        if (leadingZeros + body.Length != 25) return false;
+        var bytes = new byte[25];
+        body.CopyTo(bytes, leadingZeros);
+        var checksum = SHA256.HashData(SHA256.HashData(bytes.AsSpan(0, 21)));
+        return checksum.AsSpan(0, 4).SequenceEqual(bytes.AsSpan(21, 4));
+    }
+
     [GeneratedRegex(@"\b[13][1-9A-HJ-NP-Za-km-z]{24,34}\b", RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture | RegexOptions.NonBacktracking)]
     private static partial Regex BtcRegex();
 

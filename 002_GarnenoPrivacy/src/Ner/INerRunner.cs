@@ -11,7 +11,8 @@ public interface INerRunner
 }
 
 /// <summary>
-/// Lifecycle of the name-recognition model download.
+/// Lifecycle of the name-recognition model download. Failed covers cancellation, integrity
+/// mismatch, exhausted retries and load errors alike; LastError tells them apart.
 /// </summary>
 public enum NerModelState
 {

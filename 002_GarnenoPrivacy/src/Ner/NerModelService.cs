@@ -7,12 +7,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Garneno.Privacy.Ner;
 
 /// <summary>
-/// Failed covers cancellation, integrity mismatch, exhausted retries and load errors alike;
-/// LastError tells them apart.
-/// </summary>
-public enum NerModelState { NotDownloaded, Downloading, Ready, Failed }
-
-/// <summary>
 /// Owns the on-disk NER BERT model and runs PERSON detection.
 /// </summary>
 public sealed partial class NerModelService : INerRunner, IDisposable
@@ -159,6 +153,9 @@ public sealed partial class NerModelService : INerRunner, IDisposable
         /// This is null when the response carried no usable Retry-After delta.
         /// </summary>
         public TimeSpan? RetryAfter { get; }
+
+        public TransientDownloadException(Exception inner, TimeSpan? retryAfter = null)
+            : base(inner.Message, inner) => RetryAfter = retryAfter;
     }
 
     /// <summary>Download a single file to localPath, retrying transient
