@@ -30,7 +30,7 @@ public static class ConfigRootSniffer
     /// <summary>Bytes examined before the sniff gives up and returns <c>null</c>. Well past any prologue.</summary>
     private const long SniffByteBudget = 512L * 1024L;
 
-    private static readonly XmlReaderSettings SniffSettings = new()
+    internal static readonly XmlReaderSettings SniffSettings = new()
     {
         Async = true,
         DtdProcessing = DtdProcessing.Prohibit,
