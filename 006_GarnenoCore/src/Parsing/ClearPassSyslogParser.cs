@@ -326,9 +326,9 @@ namespace Garneno.Core.Parsing
                 Ref: new LineRef(sourceId, lineNumber),
                 Text: ClearPassSchema.ComposeText(record),
                 TimestampUtc: eventTimeUtc,
-                RawTimeToken: rawTimeToken,
+                TimestampRaw: rawTimeToken,
                 Severity: severity,
-                ThreadId: null);
+                TemplateId: null);
         }
 
         private static (DateTimeOffset? EventTime, string RawToken) ParseTimestampTrustOrder(

@@ -246,7 +246,7 @@ internal static class NetScalerV35Decoder
 				new NetScalerPacketMeta(
 					NetScalerTraceVersion.V35,
 					direction,
-					Core: core,
+					CoreId: core,
 					Vlan: vlan));
 		}
 
@@ -264,15 +264,13 @@ internal static class NetScalerV35Decoder
 		if (streamError is not null)
 		{
 			warnings?.Add(FormattableString.Invariant(
-				$"'{fileName}' is truncated or damaged mid-file: {streamError}. The {packets:N0} packets" +
-				" before that point were loaded; everything after was unreadable."));
+				$"'{fileName}' is truncated or damaged mid-file: {streamError}. The {packets:N0} packets before that point were loaded; everything after was unreadable."));
 		}
 
 		if (skippedItems > 0)
 		{
 			warnings?.Add(FormattableString.Invariant(
-				$"'{fileName}' contained {skippedItems:N0} NSPR record(s) of a type this decoder does not" +
-				$" recognize (first: 0x{skippedItemType:X2}); they were skipped. Packet decoding was not affected."));
+				$"'{fileName}' contained {skippedItems:N0} NSPR record(s) of a type this decoder does not recognize (first: 0x{skippedItemType:X2}); they were skipped. Packet decoding was not affected."));
 		}
 
 		// Timestamp failures don't stop decoding; the packet is still yielded with its error
@@ -280,8 +278,7 @@ internal static class NetScalerV35Decoder
 		if (undecodableTimestamps > 0 && firstTimestampError is not null)
 		{
 			warnings?.Add(FormattableString.Invariant(
-				$"{undecodableTimestamps:N0} packet(s) had unrepresentable timestamps — timeline placement for those" +
-				$" packets is omitted. First seen: {firstTimestampError}"));
+				$"{undecodableTimestamps:N0} packet(s) had unrepresentable timestamps — timeline placement for those packets is omitted. First seen: {firstTimestampError}"));
 		}
 	}
 

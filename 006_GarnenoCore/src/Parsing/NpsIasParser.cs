@@ -186,7 +186,7 @@ public sealed class NpsIasParser : ILogParser
     private static LogLine ParseDatabaseRecord(Guid sourceId, long lineNumber, string[] fields)
     {
         var record = new NpsRecord(
-            ComputerName: FieldAt(fields, DbComputerNameIndex),
+            ServerName: FieldAt(fields, DbComputerNameIndex),
             PacketType: ParseIntField(fields, DbPacketTypeIndex),
             UserName: FieldAt(fields, DbUserNameIndex),
             FullyQualifiedUserName: FieldAt(fields, DbFullyQualifiedUserNameIndex),
@@ -197,7 +197,7 @@ public sealed class NpsIasParser : ILogParser
             FramedIpAddress: FieldAt(fields, DbFramedIpAddressIndex),
             ClientFriendlyName: FieldAt(fields, DbClientFriendlyNameIndex),
             ClientIpAddress: FieldAt(fields, DbClientIpAddressIndex),
-            NpPolicyName: FieldAt(fields, DbPolicyNameIndex),
+            PolicyName: FieldAt(fields, DbPolicyNameIndex),
             ProxyPolicyName: null,
             ReasonCode: ParseIntField(fields, DbReasonCodeIndex));
 
@@ -296,7 +296,7 @@ public sealed class NpsIasParser : ILogParser
         }
 
         var record = new NpsRecord(
-            ComputerName: FieldAt(fields, LegacyComputerNameIndex),
+            ServerName: FieldAt(fields, LegacyComputerNameIndex),
             PacketType: packetType,
             UserName: userName,
             FullyQualifiedUserName: fullyQualifiedUserName,
@@ -307,7 +307,7 @@ public sealed class NpsIasParser : ILogParser
             FramedIpAddress: framedIpAddress,
             ClientFriendlyName: clientFriendlyName,
             ClientIpAddress: clientIpAddress,
-            NpPolicyName: npPolicyName,
+            PolicyName: npPolicyName,
             ProxyPolicyName: proxyPolicyName,
             ReasonCode: reasonCode);
 
@@ -323,8 +323,8 @@ public sealed class NpsIasParser : ILogParser
         return new LogLine(
             Ref: new LineRef(sourceId, lineNumber),
             Text: NpsSchema.ComposeText(record),
-            Timestamp: timestamp,
-            Raw: raw,
+            TimestampUtc: timestamp,
+            TimestampRaw: raw,
             Severity: record.PacketType is { } code ? NpsSchema.MapPacketTypeSeverity(code) : null);
     }
 

@@ -52,9 +52,9 @@ public sealed class PanTsfDaemonLogParser : ILogParser
         var (timestamp, message) = TryExtractTimestamp(raw);
         return new LogLine(
             Ref: new LineRef(sourceId, lineNumber),
-            RawText: raw,
-            Timestamp: timestamp,
-            ParsedMessage: message);
+            Text: raw,
+            TimestampUtc: timestamp,
+            TimestampRaw: message);
     }
 
     /// <summary>

@@ -64,8 +64,8 @@ public sealed class PanTsfGpsvcParser : ILogParser
 
             return new LogLine(
                 Ref: new LineRef(sourceId, lineNumber),
-                Raw: raw,
-                Timestamp: timestamp,
+                Text: raw,
+                TimestampUtc: timestamp,
                 TimestampRaw: timestampRaw,
                 Severity: severity);
         }
@@ -93,8 +93,8 @@ public sealed class PanTsfGpsvcParser : ILogParser
     private static LogLine Unparsed(Guid sourceId, long lineNumber, string raw) =>
         new(
             Ref: new LineRef(sourceId, lineNumber),
-            Raw: raw,
-            Timestamp: null,
+            Text: raw,
+            TimestampUtc: null,
             TimestampRaw: null,
             Severity: null);
 

@@ -40,7 +40,7 @@ public sealed class PanwSyslogParser : ILogParser
             timestampUtc,
             timestampRaw,
             severity,
-            ThreatId: null);
+            TemplateId: null);
     }
 
     public static string? ExtractEventType(string raw)

@@ -185,10 +185,10 @@ public sealed class ProcmonCsvParser : ILogParser
         return new LogLine(
             new LineRef(sourceId, lineNumber),
             raw,
-            Timestamp: null,
-            TimestampText: null,
+            TimestampUtc: null,
+            TimestampRaw: null,
             Severity: null,
-            NewestFirstIndex: null);
+            TemplateId: null);
     }
 
     private static LogLine ParseDataLine(ColumnMap map, Guid sourceId, long lineNumber, string raw)
@@ -234,7 +234,7 @@ public sealed class ProcmonCsvParser : ILogParser
             timestamp,
             timestampText,
             MapResultSeverity(result),
-            NewestFirstIndex: null);
+            TemplateId: null);
     }
 
     private static string FieldOrEmpty(string[] fields, int index)

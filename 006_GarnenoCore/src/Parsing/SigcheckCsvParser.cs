@@ -154,7 +154,7 @@ public sealed class SigcheckCsvParser : ILogParser
     }
 
     private static LogLine Passthrough(Guid sourceId, long lineNumber, string raw) =>
-        new(LineRef: new(sourceId, lineNumber), Raw: raw);
+        new(Ref: new(sourceId, lineNumber), Text: raw, TimestampUtc: null, TimestampRaw: null);
 
     private static LogLine ParseDataLine(ColumnMap map, char delimiter, Guid sourceId, long lineNumber, string raw)
     {
@@ -175,19 +175,19 @@ public sealed class SigcheckCsvParser : ILogParser
         }
         var (timestamp, rawTimestamp) = ParseTimestamp(dateRaw);
         return new LogLine(
-            LineRef: new(sourceId, lineNumber),
-            Raw: ComposeText(path, verified, publisher, description, fileVersion, vt),
-            Timestamp: timestamp,
-            RawTimestamp: rawTimestamp,
+            Ref: new(sourceId, lineNumber),
+            Text: ComposeText(path, verified, publisher, description, fileVersion, vt),
+            TimestampUtc: timestamp,
+            TimestampRaw: rawTimestamp,
             Severity: MapSeverity(verified, vt),
-            Pid: null);
+            TemplateId: null);
     }
 
     /// <summary>
     /// Maps sigcheck <c>Verified</c> / <c>VT detection</c> to <see cref="Severity"/>.
     /// Positive <c>VT detection</c> always wins (<see cref="Severity.Error"/>).
-    /// Otherwise: <c>Signed</c> → <see cref="Severity.Information"/>, a missing
-    /// signature (any other non-empty value) → <see cref="Severity.Warning"/>,
+    /// Otherwise: <c>Signed</c> → <see cref="Severity.Info"/>, a missing
+    /// signature (any other non-empty value) → <see cref="Severity.Warn"/>,
     /// and empty / <c>n/a</c> → unset.
     /// </summary>
     public static Severity? MapSeverity(string verified, string vtDetection)
@@ -205,8 +205,8 @@ public sealed class SigcheckCsvParser : ILogParser
             return null;
         }
         return string.Equals(verified, "Signed", StringComparison.OrdinalIgnoreCase)
-            ? Severity.Information
-            : Severity.Warning;
+            ? Severity.Info
+            : Severity.Warn;
     }
 
     private static bool HasPositiveVtDetections(string vtDetection)

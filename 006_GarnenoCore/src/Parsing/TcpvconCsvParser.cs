@@ -112,7 +112,9 @@ public sealed class TcpvconCsvParser : ILogParser
 
         return new LogLine(
             new LineRef(sourceId, lineNumber),
-            builder.ToString());
+            builder.ToString(),
+            null,
+            null);
     }
 
     private static bool IsAllDigits(string value)
