@@ -5,6 +5,7 @@ using Avalonia.Controls.Documents;
 using Avalonia.Media;
 using Garneno.App.Theming;
 using Garneno.App.ViewModels;
+using Garneno.App.Viewer;
 
 namespace Garneno.App.Behaviors;
 

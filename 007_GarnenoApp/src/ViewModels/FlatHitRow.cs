@@ -1,3 +1,4 @@
+using Garneno.App.Viewer;
 using Garneno.App.Viewer.Search;
 
 namespace Garneno.App.ViewModels;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Garneno.App.Services;
+using Garneno.App.Viewer;
 using Garneno.App.Viewer.Search;
 
 namespace Garneno.App.ViewModels;

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Specialized;
+using Garneno.App.ViewModels;
 using Garneno.App.Viewer.Search;
 
 namespace Garneno.App.Viewer;

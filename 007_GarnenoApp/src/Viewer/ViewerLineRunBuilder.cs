@@ -1,4 +1,5 @@
 using System.Globalization;
+using Garneno.App.ViewModels;
 using Garneno.App.Viewer.Search;
 
 namespace Garneno.App.Viewer;

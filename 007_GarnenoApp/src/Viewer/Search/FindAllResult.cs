@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using Garneno.Core.Search;
-
 namespace Garneno.App.Viewer.Search;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Garneno.Core.Search;
-
 namespace Garneno.App.Viewer.Search;
 
 /// <summary>

@@ -11,7 +11,7 @@ public interface ISearchEngine
     /// Pre-flight check: names the exact failing condition instead of
     /// running a search at all.
     /// </summary>
-    SearchError Validate(SearchQuery query);
+    SearchError? Validate(SearchQuery query);
 
     /// <summary>
     /// Finds the next (or previous, per <paramref name="direction"/>) match

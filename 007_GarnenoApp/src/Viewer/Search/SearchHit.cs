@@ -1,0 +1,5 @@
+namespace Garneno.App.Viewer.Search;
+
+/// <summary>One match of a viewer search: the 0-based line, the column it starts at and its
+/// length in characters.</summary>
+public sealed record SearchHit(long LineNumber, int StartColumn, int Length);
