@@ -167,8 +167,8 @@ public sealed class AttachmentPreparer : IAttachmentPreparer
         using var resized = targetWidth != source.Width || targetHeight != source.Height
             ? source.Resize(
                 new SKImageInfo(targetWidth, targetHeight, source.ColorType, source.AlphaType),
-                // Mitchell-Netravali cubic resampling.
-                new SKSamplingOptions(SKCubicResampler.Mitchell))
+                // Mitchell-Netravali cubic resampling: SkiaSharp 2.88's High filter quality.
+                SKFilterQuality.High)
                 ?? throw new LlmAttachmentException(
                     AttachmentRejectionReason.ImageUndecodable, fileName,
                     string.Create(
