@@ -1,7 +1,7 @@
 using Garneno.Privacy;
 using System.Linq;
 
-namespace Garneno.Export.Masking;
+namespace Garneno.Export;
 
 // Scans the final report content with the detectors, then swaps each
 // hit for a type-tagged marker, so a report saying "[REDACTED-EMAIL]"
@@ -21,16 +21,16 @@ public sealed class ReportMasker : IReportMasker {
     /// </summary>
     private static readonly IReadOnlyDictionary<TokenType, string> Tags =
         new Dictionary<TokenType, string> {
-            [TokenType.IpAddress] = "[REDACTED-IP]",
-            [TokenType.Ipv6Address] = "[REDACTED-IPV6]",
+            [TokenType.Ipv4] = "[REDACTED-IP]",
+            [TokenType.Ipv6] = "[REDACTED-IPV6]",
             [TokenType.Fqdn] = "[REDACTED-FQDN]",
             [TokenType.Hostname] = "[REDACTED-HOST]",
-            [TokenType.EmailAddress] = "[REDACTED-EMAIL]",
-            [TokenType.PhoneNumber] = "[REDACTED-PHONE]",
+            [TokenType.Email] = "[REDACTED-EMAIL]",
+            [TokenType.Phone] = "[REDACTED-PHONE]",
             [TokenType.Ssn] = "[REDACTED-SSN]",
             [TokenType.CreditCard] = "[REDACTED-CC]",
             [TokenType.DateOfBirth] = "[REDACTED-DOB]",
-            [TokenType.PersonName] = "[REDACTED-NAME]",
+            [TokenType.PersonalName] = "[REDACTED-NAME]",
             [TokenType.MedicalId] = "[REDACTED-MED-ID]",
             [TokenType.Custom] = "[REDACTED]",
         };

@@ -1,6 +1,6 @@
 using Garneno.Privacy;
 
-namespace Garneno.Export.Masking;
+namespace Garneno.Export;
 
 // Which token types to mask in a report, plus optional custom patterns.
 public sealed record ReportMaskingPolicy(

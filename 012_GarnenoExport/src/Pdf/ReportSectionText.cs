@@ -1,6 +1,6 @@
 using Garneno.Core.Models;
 
-namespace Garneno.Export.Pdf;
+namespace Garneno.Export;
 
 /// <summary>
 /// Display-ready text helpers shared by every report generator.
