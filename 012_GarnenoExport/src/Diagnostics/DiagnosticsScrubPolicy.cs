@@ -62,7 +62,7 @@ public static class DiagnosticsScrubPolicy
                 [TokenType.ConnectionString] = TypeAction.Redact,
                 [TokenType.UrlCredentials] = TypeAction.Redact,
             },
-            TokenizationLevel.Off,
+            0,
             null,
             false);
 
