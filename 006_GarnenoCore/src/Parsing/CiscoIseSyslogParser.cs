@@ -283,7 +283,7 @@ public sealed partial class CiscoIseSyslogParser : ILogParser
             timestampOffset,
             timestampWire,
             severity,
-            PartIndex: null);
+            TemplateId: null);
     }
 
     private static CiscoIseRecord BuildRecord(

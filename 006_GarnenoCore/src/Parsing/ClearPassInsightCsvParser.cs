@@ -118,17 +118,17 @@ public sealed class ClearPassInsightCsvParser : ILogParser
         }
 
         var record = new ClearPassRecord(
-            Server: NullIfEmpty(FieldOrEmpty(fields, map.Server)),
-            RecordType: null,
-            User: NullIfEmpty(username),
-            Mac: NullIfEmpty(FieldOrEmpty(fields, map.HostMac)),
-            NadIp: NullIfEmpty(FieldOrEmpty(fields, map.NadIp)),
+            Hostname: NullIfEmpty(FieldOrEmpty(fields, map.Server)),
+            Event: null,
+            Username: NullIfEmpty(username),
+            ClientMac: NullIfEmpty(FieldOrEmpty(fields, map.HostMac)),
+            NasIp: NullIfEmpty(FieldOrEmpty(fields, map.NadIp)),
             Service: NullIfEmpty(FieldOrEmpty(fields, map.Service)),
             Ssid: NullIfEmpty(FieldOrEmpty(fields, map.Ssid)),
             Roles: NullIfEmpty(FieldOrEmpty(fields, map.Roles)),
-            Profile: NullIfEmpty(FieldOrEmpty(fields, map.EnforcementProfiles)),
-            Posture: NullIfEmpty(FieldOrEmpty(fields, map.Posture)),
-            Status: statusValue,
+            EnforcementProfiles: NullIfEmpty(FieldOrEmpty(fields, map.EnforcementProfiles)),
+            PostureStatus: NullIfEmpty(FieldOrEmpty(fields, map.Posture)),
+            RawLoginStatus: statusValue,
             ErrorCode: errorCode);
 
         var (timestampValue, timestampRaw) = ClearPassSchema.ParseTimestamp(timestamp);

@@ -35,6 +35,7 @@ public class LogFormatTests
 
         var lines = await ReadAllAsync(parser, path);
 
+        Assert.Equal(parser.FormatToken, await new FormatDetector().DetectAsync(path));
         Assert.Equal(2, lines.Count);
         Assert.Equal(DateTimeOffset.Parse(expectedUtc), lines[0].TimestampUtc);
         Assert.Equal(expectedSeverity, lines[0].Severity);
@@ -56,6 +57,48 @@ public class LogFormatTests
             lines.Add(line);
 
         Assert.Equal(new DateTimeOffset(2024, 3, 5, 7, 20, 30, TimeSpan.Zero), lines.Single().TimestampUtc);
+    }
+
+    [Fact]
+    public async Task PcapBuiltWithPacketDotNetIsDetectedAndDissected()
+    {
+        using var dir = new TempDir();
+        var tcp = new PacketDotNet.TcpPacket(49152, 443) { Synchronize = true };
+        var ip = new PacketDotNet.IPv4Packet(System.Net.IPAddress.Parse("10.0.0.1"), System.Net.IPAddress.Parse("10.0.0.2")) { PayloadPacket = tcp };
+        var frame = new PacketDotNet.EthernetPacket(
+            System.Net.NetworkInformation.PhysicalAddress.Parse("00-11-22-33-44-55"),
+            System.Net.NetworkInformation.PhysicalAddress.Parse("66-77-88-99-AA-BB"),
+            PacketDotNet.EthernetType.IPv4) { PayloadPacket = ip };
+        ip.UpdateCalculatedValues();
+        var bytes = frame.Bytes;
+        using var capture = new MemoryStream();
+        using (var w = new BinaryWriter(capture, System.Text.Encoding.ASCII, leaveOpen: true))
+        {
+            w.Write(0xA1B2C3D4u); w.Write((ushort)2); w.Write((ushort)4); w.Write(0); w.Write(0u); w.Write(65535u); w.Write(1u);
+            w.Write(1709634030u); w.Write(250000u); w.Write((uint)bytes.Length); w.Write((uint)bytes.Length); w.Write(bytes);
+        }
+        var path = Path.Combine(dir.Path, "trace.pcap");
+        await File.WriteAllBytesAsync(path, capture.ToArray());
+
+        Assert.Equal("pcap", await new FormatDetector().DetectAsync(path));
+        var warnings = new ParseWarningCollector();
+        var lines = new List<LogLine>();
+        await foreach (var line in new PcapParser().ParseAsync(path, Guid.NewGuid(), warnings))
+            lines.Add(line);
+
+        var packet = Assert.Single(lines);
+        Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1709634030).AddMilliseconds(250), packet.TimestampUtc);
+        Assert.Contains("10.0.0.1:49152 → 10.0.0.2:443 TCP [SYN]", packet.Text);
+        Assert.Empty(warnings.Warnings);
+    }
+
+    [Fact]
+    public async Task UnknownAndEmptyFilesFallBackToPlainText()
+    {
+        using var dir = new TempDir();
+        Assert.Equal("plaintext", await new FormatDetector().DetectAsync(dir.Write("empty.log", "")));
+        Assert.Equal("plaintext", await new FormatDetector().DetectAsync(dir.Write("notes.md", "just some words\nmore words\n")));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => new FormatDetector().DetectAsync(Path.Combine(dir.Path, "missing.log")));
     }
 
     internal static async Task<List<LogLine>> ReadAllAsync(ILogParser parser, string path)
