@@ -96,7 +96,7 @@ public sealed partial class LinuxEventLogSource : IEventLogSource
                 new EventSourceDescriptor(JournalId, "Linux system journal (journald)",
                     EventSourceKind.OsChannel, AccessState.NotPresent,
                     "journalctl is not available on this machine.",
-                    RequiresElevation: false, EstimatedRecordCount: null),
+                    RequiresElevation: false, ApproxRecordCount: null),
             };
         }
 
@@ -115,7 +115,7 @@ public sealed partial class LinuxEventLogSource : IEventLogSource
         {
             new EventSourceDescriptor(JournalId, "Linux system journal (journald)",
                 EventSourceKind.OsChannel, state, reason,
-                RequiresElevation: !accessible, EstimatedRecordCount: null),
+                RequiresElevation: !accessible, ApproxRecordCount: null),
         };
     }
 

@@ -17,7 +17,7 @@ public static class OsEventSubtypeMapper
     {
         ArgumentNullException.ThrowIfNull(descriptor);
 
-        if (descriptor.Kind != EventSourceDescriptorKind.EventLogChannel)
+        if (descriptor.Kind != EventSourceKind.OsChannel)
         {
             return null;
         }

@@ -214,11 +214,10 @@ public sealed partial class WindowsEventLogSource : IEventLogSource
         var typed = record.TimeCreatedUtc?.ToUniversalTime();
         return new LogLine(
             new LineRef(sourceId, lineNumber),
-            Raw: message,
-            Instant: typed,
-            Timestamp: timestamp,
-            Severity: MapLevel(record.Level),
-            LatencyMs: null);
+            Text: message,
+            TimestampUtc: typed,
+            TimestampRaw: timestamp,
+            Severity: MapLevel(record.Level));
     }
 
     /// <summary>
