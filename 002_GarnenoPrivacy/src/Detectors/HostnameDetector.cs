@@ -5,10 +5,11 @@ namespace Garneno.Privacy.Detectors;
 /// <summary>
 /// Detects single-label machine names. A DHCP record's <c>host=</c> field is taken as it stands;
 /// elsewhere a label counts only when it is shaped like a machine name: it starts with a letter,
-/// holds at least two letters and a digit, and either ends in a run of two or more digits
-/// (<c>srv01</c>) or carries a hyphenated part of two or more characters with a digit
-/// (<c>DESKTOP-7H2K9QF</c>, <c>web-03</c>). Labels of a dotted name are left to
-/// <see cref="FqdnDetector"/>.
+/// holds at least two letters and a digit, and either ends in a zero-padded number (<c>srv01</c>)
+/// or carries a hyphenated part that mixes letters and digits or is a zero-padded number
+/// (<c>DESKTOP-7H2K9QF</c>, <c>web-03</c>), and it is no longer than a NetBIOS name's 15
+/// characters. Plain numbers keep <c>Win64</c>, <c>sha256</c>, <c>KB5034441</c> or
+/// <c>CVE-2021-44228</c> readable. Labels of a dotted name are left to <see cref="FqdnDetector"/>.
 /// </summary>
 public sealed class HostnameDetector : IDetector
 {
@@ -69,13 +70,15 @@ public sealed class HostnameDetector : IDetector
         {
             for (var i = 1; i < parts.Length; i++)
             {
-                if (parts[i].Length >= 2 && parts[i].AsSpan().ContainsAnyInRange('0', '9')) return true;
+                var part = parts[i].AsSpan();
+                if (part.Length >= 2 && part.ContainsAnyInRange('0', '9') && (part.ContainsAnyExceptInRange('0', '9') || part[0] == '0'))
+                    return true;
             }
 
             return false;
         }
 
-        var trailingDigits = name.Length - name.AsSpan().TrimEnd("0123456789").Length;
-        return trailingDigits >= 2;
+        var number = name.AsSpan(name.AsSpan().TrimEnd("0123456789").Length);
+        return number.Length >= 2 && number[0] == '0';
     }
 }

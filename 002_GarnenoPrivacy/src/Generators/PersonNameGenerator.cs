@@ -6,14 +6,16 @@ namespace Garneno.Privacy.Generators;
 
 /// <summary>
 /// A fake person name from fixed stand-in lists: a single-word original gets a first name, a
-/// longer one a first name and one of the placeholder surnames (<c>Doe</c>, <c>Roe</c>, …).
+/// longer one a first name and one of the placeholder surnames (<c>Doe</c>, <c>Roe</c>, …). The
+/// first names are rare ones, because a stand-in is restored wherever it occurs in a reply and
+/// a short common name ("Pat") would also be found inside ordinary words ("Path").
 /// </summary>
 public sealed class PersonNameGenerator : IGenerator
 {
     private static readonly string[] FirstNames =
     [
-        "Alex", "Sam", "Jordan", "Taylor", "Casey", "Riley", "Morgan", "Jamie",
-        "Robin", "Quinn", "Avery", "Drew", "Kim", "Lee", "Pat", "Chris",
+        "Quinlan", "Marisol", "Evander", "Rosalind", "Thaddeus", "Ottoline", "Leopold", "Imogen",
+        "Cosima", "Barnaby", "Isolde", "Ezekiel", "Philippa", "Casimir", "Wilhelmina", "Peregrine",
     ];
 
     private static readonly string[] Surnames = ["Doe", "Roe", "Moe", "Public", "Example", "Sample", "Placeholder", "Nobody"];
