@@ -44,12 +44,12 @@ public static class AnalysisPlaybookLoader
             Key: key,
             DisplayName: displayName,
             Aliases: fields.GetList("aliases"),
-            Body: body.Trim(),
+            PromptAddendum: body.Trim(),
             KnownIssues: fields.GetList("knownIssues"),
             CorrelationHints: fields.GetList("correlationHints"),
             SeverityPriors: fields.SeverityPriors,
             SuggestedFollowUps: fields.GetList("suggestedFollowUps"),
-            SchemaVersion: version,
+            Version: version,
             CorrelatesWith: fields.CorrelatesWith,
             Extends: extends);
     }

@@ -49,9 +49,9 @@ public static class CorrelationPlanner
                 var candidate = new Candidate(
                     new CorrelationLink(
                         FromKey: playbook.Key,
-                        FromDisplayName: playbook.DisplayName,
+                        FromDisplay: playbook.DisplayName,
                         ToKey: target.Key,
-                        ToDisplayName: target.DisplayName,
+                        ToDisplay: target.DisplayName,
                         Pivots: edge.Pivots,
                         Relationship: edge.Relationship),
                     edge.Strength);

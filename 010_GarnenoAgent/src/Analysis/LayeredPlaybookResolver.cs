@@ -68,7 +68,7 @@ public sealed class LayeredPlaybookResolver : IAnalysisPlaybookResolver
 				return new LayeredPlaybookResolution(
 					Playbook: playbook,
 					Reason: string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{layer.Kind}: {resolution.Reason}"),
-					Layer: layer.Kind);
+					ResolvedBy: layer.Kind);
 			}
 		}
 

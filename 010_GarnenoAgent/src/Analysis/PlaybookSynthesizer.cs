@@ -282,8 +282,8 @@ public sealed partial class PlaybookSynthesizer : IPlaybookSynthesizer
             KnownIssues: CleanList(reply.KnownIssues),
             CorrelationHints: CleanList(reply.CorrelationHints),
             SeverityPriors: severityPriors,
-            SuggestedFollowUpQuestions: CleanList(reply.SuggestedFollowUps),
-            PlaybookVersion: SynthesizedPlaybookVersion);
+            SuggestedFollowUps: CleanList(reply.SuggestedFollowUps),
+            Version: SynthesizedPlaybookVersion);
     }
 
     /// <summary>
