@@ -5,7 +5,7 @@ namespace Garneno.App.Views;
 public partial class AnalyticsPanel : UserControl
 {
     /// <summary>
-    /// Loads the XAML; compiled bindings expect an AnalyticsViewModel DataContext.
+    /// Loads the XAML; compiled bindings expect an AnalyticsPanelViewModel DataContext.
     /// </summary>
     public AnalyticsPanel() => InitializeComponent();
 }

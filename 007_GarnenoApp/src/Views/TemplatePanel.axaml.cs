@@ -6,7 +6,7 @@ public partial class TemplatePanel : UserControl
 {
     public TemplatePanel()
     {
-        // Loads the markup; its compiled bindings expect a TemplatesViewModel DataContext.
+        // Loads the markup; its compiled bindings expect a TemplatePanelViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -13,7 +13,7 @@ public partial class TimelinePanel : UserControl
     public TimelinePanel()
     {
         // Loads the compiled markup; the x:DataType compiled bindings in it expect a
-        // TimelineViewModel as DataContext.
+        // TimelinePanelViewModel as DataContext.
         InitializeComponent();
     }
 }

@@ -1,0 +1,386 @@
+using System.Collections.Specialized;
+using System.ComponentModel;
+using Avalonia;
+using Avalonia.Styling;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Garneno.Agent.Analysis;
+using Garneno.App.Commands;
+using Garneno.App.Services;
+using Garneno.App.Services.Recovery;
+using Garneno.App.UpdateCheck;
+using Garneno.Core.Audit;
+using Garneno.Core.Diagnostics;
+using Garneno.Core.Models;
+using Garneno.Core.Network;
+using Garneno.Core.Sessions;
+using Garneno.Core.Syslog;
+using Garneno.Llm;
+using Garneno.Llm.Pricing;
+using Garneno.Projects;
+using Garneno.Storage.Memory;
+using Garneno.Storage.Settings;
+using Microsoft.Extensions.Logging;
+
+namespace Garneno.App.ViewModels;
+
+/// <summary>
+/// The main window's view model: the shell that composes the panels (findings, chat, read tab
+/// and log explorer, timeline, templates, analytics, network flows, activity, audit log, syslog),
+/// the source sidebar and status bar, the session-load coordinator (<see cref="SessionLoad"/>)
+/// and the project coordinator, and the shell commands that the menus, the shortcuts and the
+/// command palette reach through <see cref="MainWindowCommandRegistrations"/>. Requests that need
+/// a window (settings, help, dialogs) are raised as events for the main window to show.
+/// </summary>
+public sealed partial class MainWindowViewModel : ObservableObject
+{
+    private readonly ISettingsStore _settingsStore;
+    private readonly ISessionRecoveryService _recoveryService;
+    private readonly IRecentSourcesStore _recentSources;
+    private readonly TimeProvider _timeProvider;
+    private readonly ILogger<MainWindowViewModel> _logger;
+
+    public MainWindowViewModel(
+        ISettingsStore settingsStore,
+        ISessionManager sessionManager,
+        IAuditLog auditLog,
+        TimeProvider timeProvider,
+        FindingsPanelViewModel findingsPanel,
+        ChatPanelViewModel chatPanel,
+        TimelinePanelViewModel timelinePanel,
+        TemplatePanelViewModel templatePanel,
+        AnalyticsPanelViewModel analyticsPanel,
+        LogExplorerPanelViewModel logExplorerPanel,
+        PcapFlowsPanelViewModel pcapFlowsPanel,
+        AuditLogPanelViewModel auditLogPanel,
+        ActivityPanelViewModel activityPanel,
+        ZoomController zoom,
+        GarnenoCommandRegistry commandRegistry,
+        IFileDialogService fileDialogService,
+        IClipboardService clipboardService,
+        IClipboardReader clipboardReader,
+        IAiAvailabilityService aiAvailability,
+        ILlmReachabilityTracker reachabilityTracker,
+        Garneno.Storage.Credentials.ICredentialStore credentialStore,
+        ILLMProvider llmProvider,
+        IFirstPassAnalyzer firstPassAnalyzer,
+        IExhaustiveAnalyzer exhaustiveAnalyzer,
+        IExhaustiveRunConfirmer exhaustiveRunConfirmer,
+        SynthesizingPlaybookRegistry playbookRegistry,
+        ISyslogListener syslogListener,
+        ISyslogCaptureBuffer syslogCaptureBuffer,
+        ISyslogSourceTracker syslogSourceTracker,
+        ISyslogDiskSpooler syslogDiskSpooler,
+        ISyslogRingGovernor syslogRingGovernor,
+        INetworkBindingsService networkBindings,
+        IProjectManager projectManager,
+        ISessionReplaceConfirmer sessionReplaceConfirmer,
+        IProcessLauncher processLauncher,
+        ISessionRecoveryService recoveryService,
+        IRecentSourcesStore recentSources,
+        ILoggerFactory loggerFactory,
+        IMemoryBudgetProvider? memoryBudget = null,
+        ITokenLedger? tokenLedger = null,
+        IModelPricingResolver? pricingResolver = null,
+        UpdateNotificationsViewModel? updateNotifications = null)
+    {
+        _settingsStore = settingsStore;
+        _recoveryService = recoveryService;
+        _recentSources = recentSources;
+        _timeProvider = timeProvider;
+        _logger = loggerFactory.CreateLogger<MainWindowViewModel>();
+
+        FindingsPanel = findingsPanel;
+        ChatPanel = chatPanel;
+        TimelinePanel = timelinePanel;
+        TemplatePanel = templatePanel;
+        AnalyticsPanel = analyticsPanel;
+        LogExplorerPanel = logExplorerPanel;
+        PcapFlowsPanel = pcapFlowsPanel;
+        AuditLogPanel = auditLogPanel;
+        ActivityPanel = activityPanel;
+        Zoom = zoom;
+        UpdateNotifications = updateNotifications;
+        ReadPanel = new ReadPanelViewModel(logExplorerPanel, timeProvider, clipboardService);
+        AiStatus = new AiStatusViewModel(aiAvailability, reachabilityTracker, credentialStore);
+        SourceSidebar = new SourceSidebarViewModel(
+            sessionManager, logExplorerPanel.FilterBySource, loggerFactory.CreateLogger<SourceSidebarViewModel>(), timeProvider);
+        StatusBar = new StatusBarViewModel(
+            sessionManager, () => SourceSidebar.OpenSources, timeProvider, memoryBudget, tokenLedger, pricingResolver);
+
+        SessionLoad = new SessionLoadCoordinator(
+            sessionManager, settingsStore, auditLog, timeProvider, loggerFactory.CreateLogger<SessionLoadCoordinator>(),
+            findingsPanel, chatPanel, timelinePanel, templatePanel, analyticsPanel, logExplorerPanel, pcapFlowsPanel,
+            SourceSidebar, StatusBar, AiStatus, llmProvider, firstPassAnalyzer, exhaustiveAnalyzer, exhaustiveRunConfirmer,
+            playbookRegistry, clipboardReader, fileDialogService,
+            openProject: (path, ct) => Projects!.OpenProjectFromUserPathAsync(path, ct));
+        SessionLoad.PropertyChanged += OnSessionLoadPropertyChanged;
+        SessionLoad.RecoveryOfferReady += (_, e) => RecoveryOfferReady?.Invoke(this, e);
+        FindingsPanel.Findings.CollectionChanged += OnFindingsChanged;
+
+        Projects = new ProjectCoordinator(
+            fileDialogService,
+            projectManager,
+            settingsStore,
+            (paths, ct) => SessionLoad.LoadPathsAsync(paths, ct),
+            SessionLoad.CaptureProjectSnapshot,
+            sessionReplaceConfirmer,
+            SessionLoad.CloseSession,
+            processLauncher,
+            message => FindingsPanel.AddWarnings([(AnalysisWarning)message]),
+            () => SourceSidebar.HasOpenSources,
+            message => SessionLoad.EmptyStateAlert = message,
+            FileOperationToast,
+            loggerFactory.CreateLogger<ProjectCoordinator>(),
+            refuseIfLoadInFlight: () => IsLoading);
+
+        SyslogStatus = new SyslogStatusViewModel(
+            syslogListener,
+            syslogCaptureBuffer,
+            timeProvider,
+            (paths, ct) => SessionLoad.LoadPathsAsync(paths, ct),
+            loggerFactory.CreateLogger<SyslogStatusViewModel>(),
+            warningSink: message => FindingsPanel.AddWarnings([(AnalysisWarning)message]),
+            auditLog: auditLog,
+            sourceTracker: syslogSourceTracker,
+            diskSpooler: syslogDiskSpooler,
+            fileDialog: fileDialogService);
+        SyslogMonitor = new SyslogMonitorPanelViewModel(
+            SyslogStatus,
+            syslogListener,
+            networkBindings,
+            timeProvider,
+            ApplySyslogListenerEnabledAsync,
+            syslogSourceTracker,
+            syslogCaptureBuffer,
+            syslogRingGovernor);
+
+        // The one place the shell's command catalogue is built: menus, shortcuts and the palette
+        // all read this registry.
+        CommandRegistry = commandRegistry;
+        MainWindowCommandRegistrations.RegisterAll(commandRegistry, this);
+        CommandPalette = new CommandPaletteViewModel(commandRegistry);
+    }
+
+    public FindingsPanelViewModel FindingsPanel { get; }
+    public ChatPanelViewModel ChatPanel { get; }
+    public TimelinePanelViewModel TimelinePanel { get; }
+    public TemplatePanelViewModel TemplatePanel { get; }
+    public AnalyticsPanelViewModel AnalyticsPanel { get; }
+    public LogExplorerPanelViewModel LogExplorerPanel { get; }
+    public ReadPanelViewModel ReadPanel { get; }
+    public PcapFlowsPanelViewModel PcapFlowsPanel { get; }
+    public AuditLogPanelViewModel AuditLogPanel { get; }
+    public ActivityPanelViewModel ActivityPanel { get; }
+    public SyslogStatusViewModel SyslogStatus { get; }
+    public SyslogMonitorPanelViewModel SyslogMonitor { get; }
+    public SourceSidebarViewModel SourceSidebar { get; }
+    public StatusBarViewModel StatusBar { get; }
+    public AiStatusViewModel AiStatus { get; }
+    public UpdateNotificationsViewModel? UpdateNotifications { get; }
+    public FileOperationToastViewModel FileOperationToast { get; } = new();
+    public ZoomController Zoom { get; }
+    public GarnenoCommandRegistry CommandRegistry { get; }
+    public CommandPaletteViewModel CommandPalette { get; }
+
+    /// <summary>The session-load coordinator: every load entry point and the open session.</summary>
+    public SessionLoadViewModel SessionLoad { get; }
+
+    /// <summary>New, open, save and recent projects.</summary>
+    public ProjectCoordinator Projects { get; }
+
+    /// <summary>The sources of the open session.</summary>
+    public IReadOnlyList<LogSource> CurrentSources => SourceSidebar.CurrentSources;
+
+    public bool HasSession => SessionLoad.HasSession;
+
+    public bool IsLoading => SessionLoad.IsLoading;
+
+    /// <summary>A report needs a session or findings, and no load or analysis running.</summary>
+    public bool CanExportReport =>
+        (HasSession || FindingsPanel.Findings.Count > 0) && !IsLoading && !FindingsPanel.IsAnalyzing;
+
+    /// <summary>A dump or OS event-log analysis starts its own session, so it needs none open.</summary>
+    public bool CanStartNewAnalysisFlow => !HasSession && !IsLoading;
+
+    /// <summary>The selected tab of the main area (0 = Findings).</summary>
+    [ObservableProperty]
+    private int _selectedTabIndex;
+
+    /// <summary>True while the command palette overlay is open.</summary>
+    [ObservableProperty]
+    private bool _isCommandPaletteOpen;
+
+    public event EventHandler<RecoveryOfferReadyEventArgs>? RecoveryOfferReady;
+
+    public event EventHandler<HelpRequestedEventArgs>? HelpRequested;
+
+    /// <summary>Raised with the settings page to show ("AI" for the AI page, null for the first).</summary>
+    public event EventHandler<string?>? SettingsRequested;
+
+    public event EventHandler? TestRunnerRequested;
+
+    public event EventHandler? ExportReportRequested;
+
+    public event EventHandler? ExportDiagnosticsRequested;
+
+    public event EventHandler? WindowsDumpAnalysisRequested;
+
+    public event EventHandler? OsEventLogsWizardRequested;
+
+    public event EventHandler? ExitRequested;
+
+    /// <summary>Restores the saved theme, offers an abandoned session and fills the recent lists.</summary>
+    public async Task InitializeAsync()
+    {
+        var settings = await _settingsStore.LoadAsync().ConfigureAwait(true);
+        ApplyTheme(settings.Theme);
+        _recoveryService.Configure(settings.SessionRecoveryEnabled, settings.SessionRecoveryKeepCount);
+        Projects.UpdateRecentProjects(settings.RecentProjects);
+        await SyslogStatus.ApplySyslogSettingsAsync(settings, CancellationToken.None).ConfigureAwait(true);
+        var offer = await _recoveryService.DetectAbandonedSessionAsync().ConfigureAwait(true);
+        if (offer is not null)
+        {
+            RecoveryOfferReady?.Invoke(this, new RecoveryOfferReadyEventArgs(offer));
+        }
+    }
+
+    /// <summary>Loads the paths given on the command line or by the system (file activation):
+    /// a project archive opens as the project, the rest load into the session.</summary>
+    public async Task LoadStartupPathsAsync(StartupArguments startupArgs)
+    {
+        ArgumentNullException.ThrowIfNull(startupArgs);
+        var projects = startupArgs.ProjectPaths;
+        if (projects.Count > 0)
+        {
+            await Projects.OpenProjectFromUserPathAsync(projects[0]).ConfigureAwait(true);
+        }
+
+        await SessionLoad.LoadStartupPathsAsync(startupArgs, projects).ConfigureAwait(true);
+        if (startupArgs.LogFilePaths.Count > 0)
+        {
+            _recentSources.Record(startupArgs.LogFilePaths, _timeProvider.GetUtcNow());
+        }
+    }
+
+    /// <summary>Reports a drop or activation that held nothing loadable.</summary>
+    public void NotifyDropRejected(string message)
+    {
+        ArgumentNullException.ThrowIfNull(message);
+        FindingsPanel.AddWarnings([(AnalysisWarning)message]);
+        if (!SourceSidebar.HasOpenSources)
+        {
+            SessionLoad.EmptyStateAlert = message;
+        }
+    }
+
+    /// <summary>The cards a report carries: every finding card of the panel, in its order.</summary>
+    public static IReadOnlyList<FindingCard> SelectReportCards(FindingsPanelViewModel findingsPanel)
+    {
+        ArgumentNullException.ThrowIfNull(findingsPanel);
+        return [.. findingsPanel.AllFindingCards];
+    }
+
+    public IRelayCommand NewProjectCommand => Projects.NewProjectCommand;
+    public IAsyncRelayCommand OpenProjectCommand => Projects.OpenProjectCommand;
+    public IAsyncRelayCommand SaveProjectCommand => Projects.SaveProjectCommand;
+    public IAsyncRelayCommand SaveProjectAsCommand => Projects.SaveProjectAsCommand;
+    public IAsyncRelayCommand OpenFilesCommand => SessionLoad.OpenFilesCommand;
+    public IAsyncRelayCommand OpenFolderCommand => SessionLoad.OpenFolderCommand;
+    public IAsyncRelayCommand PasteLogTextCommand => SessionLoad.PasteLogTextCommand;
+    public IRelayCommand StopLoadCommand => SessionLoad.StopLoadCommand;
+    public IAsyncRelayCommand CloseSessionWithConfirmCommand => SessionLoad.CloseSessionWithConfirmCommand;
+    public IRelayCommand DismissAiOffBannerCommand => AiStatus.DismissAiOffBannerCommand;
+
+    /// <summary>Runs the update check; it cannot run when the update service was not wired.</summary>
+    [RelayCommand(CanExecute = nameof(CanCheckForUpdates))]
+    private Task CheckForUpdatesMenuAsync() => UpdateNotifications!.CheckForUpdatesCommand.ExecuteAsync(null);
+
+    private bool CanCheckForUpdates() => UpdateNotifications is not null;
+
+    [RelayCommand]
+    private void SetTheme(string? theme)
+    {
+        var value = theme ?? "system";
+        ApplyTheme(value);
+        _ = _settingsStore.UpdateAsync(s => string.Equals(s.Theme, value, StringComparison.Ordinal) ? s : s with { Theme = value });
+    }
+
+    [RelayCommand]
+    private void OpenHelp(string? topic) => HelpRequested?.Invoke(this, new HelpRequestedEventArgs(topic ?? string.Empty));
+
+    [RelayCommand]
+    private void OpenSettings() => SettingsRequested?.Invoke(this, null);
+
+    [RelayCommand]
+    private void OpenAiSettings() => SettingsRequested?.Invoke(this, "AI");
+
+    [RelayCommand]
+    private void OpenTestRunner() => TestRunnerRequested?.Invoke(this, EventArgs.Empty);
+
+    [RelayCommand]
+    private void OpenCommandPalette() => IsCommandPaletteOpen = true;
+
+    [RelayCommand]
+    private void OpenReadTab() => SelectedTabIndex = ReadTabIndex;
+
+    [RelayCommand]
+    private Task FindInFilesAsync()
+    {
+        SelectedTabIndex = ReadTabIndex;
+        return ReadPanel.FindInAllFilesAsync();
+    }
+
+    [RelayCommand]
+    private void ExportReport() => ExportReportRequested?.Invoke(this, EventArgs.Empty);
+
+    [RelayCommand]
+    private void ExportDiagnostics() => ExportDiagnosticsRequested?.Invoke(this, EventArgs.Empty);
+
+    [RelayCommand]
+    private void AnalyzeWindowsDump() => WindowsDumpAnalysisRequested?.Invoke(this, EventArgs.Empty);
+
+    [RelayCommand]
+    private void AnalyzeOsEventLogs() => OsEventLogsWizardRequested?.Invoke(this, EventArgs.Empty);
+
+    [RelayCommand]
+    private void Exit()
+    {
+        _recoveryService.MarkCleanClose();
+        ExitRequested?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Index of the Read tab in the main area's tab strip (MainWindow.axaml).</summary>
+    public const int ReadTabIndex = 1;
+
+    private async Task ApplySyslogListenerEnabledAsync(bool enabled, CancellationToken ct)
+    {
+        var settings = await _settingsStore.UpdateAsync(
+            s => s.SyslogEnabled == enabled ? s : s with { SyslogEnabled = enabled }, ct).ConfigureAwait(true);
+        await SyslogStatus.ApplySyslogSettingsAsync(settings, ct).ConfigureAwait(true);
+    }
+
+    private static void ApplyTheme(string? theme)
+    {
+        if (Application.Current is not { } app) return;
+        app.RequestedThemeVariant = theme?.ToLowerInvariant() switch
+        {
+            "dark" => ThemeVariant.Dark,
+            "light" => ThemeVariant.Light,
+            _ => ThemeVariant.Default,
+        };
+    }
+
+    private void OnSessionLoadPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(SessionLoadViewModel.HasSession) or nameof(SessionLoadViewModel.IsLoading))
+        {
+            OnPropertyChanged(e.PropertyName);
+            OnPropertyChanged(nameof(CanExportReport));
+            OnPropertyChanged(nameof(CanStartNewAnalysisFlow));
+        }
+    }
+
+    private void OnFindingsChanged(object? sender, NotifyCollectionChangedEventArgs e) =>
+        OnPropertyChanged(nameof(CanExportReport));
+}
