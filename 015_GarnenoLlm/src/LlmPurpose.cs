@@ -39,3 +39,15 @@ public enum LlmEffort
     XHigh,
     Max,
 }
+
+/// <summary>Sorts purposes into the user-facing ones that run on the main model and the background ones.</summary>
+public static class LlmPurposeClassifier
+{
+    /// <summary>
+    /// True for the purposes that run on the main model unless pinned (chat, analysis, summary,
+    /// report); the background purposes fall back to the catalog's default for them.
+    /// </summary>
+    public static bool IsPrimaryPurpose(LlmPurpose purpose) => purpose is LlmPurpose.Interactive or LlmPurpose.ChatAgent
+        or LlmPurpose.FirstPass or LlmPurpose.Analysis or LlmPurpose.AnalysisNarrative or LlmPurpose.Exhaustive
+        or LlmPurpose.FindingsSummary or LlmPurpose.ReportSynthesis;
+}
