@@ -19,11 +19,11 @@ public sealed partial class ConfigTokenizationAdapter
     /// </summary>
     private static readonly TokenType[] SecretBackstopTypes =
     [
-        TokenType.Credential,
+        TokenType.UrlCredentials,
         TokenType.ApiKey,
-        TokenType.Token,
-        TokenType.CryptoKey,
-        TokenType.RouteString
+        TokenType.Jwt,
+        TokenType.PrivateKeyBlock,
+        TokenType.ConnectionString
     ];
 
     private readonly ILogger<ConfigTokenizationAdapter> _logger;
@@ -130,11 +130,11 @@ public sealed partial class ConfigTokenizationAdapter
         if (content.Stats.TotalValuesDetected > 0)
             return content.Content;
 
-        // Only values no detector recognized reach here; Allow keeps the raw text, Redact uses a
+        // Only values no detector recognized reach here; Off keeps the raw text, Redact uses a
         // fixed marker that cannot be restored, anything else maps to an opaque token.
         return ConfigIdentityAction(session) switch
         {
-            TypeAction.Allow => value,
+            TypeAction.Off => value,
             TypeAction.Redact => ConfigIdentityRedactionMarker,
             _ => OpaqueIdentityToken(value, boundary.SessionSeed, map)
         };

@@ -1,5 +1,7 @@
 using System.Text;
 using Garneno.Config;
+using Garneno.Privacy;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Garneno.Tests.Config;
@@ -87,6 +89,15 @@ public class PanConfigTests
         Assert.Contains("<phash>[REDACTED-config-secret:phash]</phash>", xml);
         Assert.Contains("<entry name=\"web-srv\"><ip-netmask>10.0.0.5/32</ip-netmask></entry>", xml);
         Assert.Contains("secrethash", ConfigXmlWriter.ToXmlString(source.Document.Root));
+
+        // The model boundary scrubs the secret too, and tokenizes the device identity reversibly.
+        var adapter = new ConfigTokenizationAdapter(new TokenizationService(), NullLogger<ConfigTokenizationAdapter>.Instance);
+        var map = new TokenMap();
+        var egress = adapter.SerializeForBoundary(source.Document.Root, TokenizationPolicy.CreateDefault(), map);
+        Assert.DoesNotContain("secrethash", egress);
+        Assert.DoesNotContain("fw-edge-01", egress);
+        Assert.Contains("<ip-netmask>", egress);
+        Assert.Contains("fw-edge-01", adapter.RestoreForDisplay(egress, map));
     }
 
     [Fact]
