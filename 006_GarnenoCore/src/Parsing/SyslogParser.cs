@@ -52,6 +52,10 @@ public sealed class SyslogParser : ITimezoneAwareParser
     public LogLine ParseLine(Guid sourceId, long lineNumber, string raw, int yearHint) =>
         ParseLine(sourceId, lineNumber, raw, yearHint, null);
 
+    /// <summary>One line as received (the syslog listener's path): stamps without a zone read as UTC.</summary>
+    public static LogLine ParseOne(Guid sourceId, long lineNumber, string raw, int yearHint) =>
+        ParseLine(sourceId, lineNumber, raw, yearHint, null);
+
     private static LogLine ParseLine(Guid sourceId, long lineNumber, string raw, int yearHint, TimeZoneInfo? assumedZone)
     {
         ArgumentNullException.ThrowIfNull(raw);

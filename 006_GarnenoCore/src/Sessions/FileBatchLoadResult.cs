@@ -21,9 +21,3 @@ public sealed record FileLoadFailure(
     string Path,
     Exception Exception);
 
-public sealed record LineFilter(
-    IReadOnlyList<Guid>? SourceIds = null,
-    DateTimeOffset? From = null,
-    DateTimeOffset? To = null,
-    Garneno.Core.Models.Severity? MinSeverity = null,
-    int? TemplateId = null);
