@@ -173,11 +173,10 @@ public sealed partial class TimezoneService : ITimezoneService, ISourceTimezoneI
             return new SourceTimezone(
                 Inferred: TimeZoneInfo.Utc,
                 UserOverride: null,
-                FileDefault: null,
+                Declared: null,
                 Effective: TimeZoneInfo.Utc,
                 Confidence: TimezoneConfidence.High,
-                Reason: "explicit offset / Z suffix on timestamps",
-                IsCustom: false);
+                InferenceReason: "explicit offset / Z suffix on timestamps");
         }
 
         // TZ abbreviation adjacent to a timestamp time token (not random words)
@@ -189,11 +188,10 @@ public sealed partial class TimezoneService : ITimezoneService, ISourceTimezoneI
             return new SourceTimezone(
                 Inferred: abbrZone,
                 UserOverride: null,
-                FileDefault: null,
+                Declared: null,
                 Effective: abbrZone,
                 Confidence: TimezoneConfidence.High,
-                Reason: $"TZ abbreviation '{abbrFound}' adjacent to timestamp",
-                IsCustom: abbrIsFixed);
+                InferenceReason: $"TZ abbreviation '{abbrFound}' adjacent to timestamp");
         }
 
         // "UTC" or "GMT" mentioned
@@ -202,11 +200,10 @@ public sealed partial class TimezoneService : ITimezoneService, ISourceTimezoneI
             return new SourceTimezone(
                 Inferred: TimeZoneInfo.Utc,
                 UserOverride: null,
-                FileDefault: null,
+                Declared: null,
                 Effective: TimeZoneInfo.Utc,
                 Confidence: TimezoneConfidence.Medium,
-                Reason: "content mentions 'UTC' or 'GMT' near start of file",
-                IsCustom: false);
+                InferenceReason: "content mentions 'UTC' or 'GMT' near start of file");
         }
 
         // Filename hints (cloud regions)
@@ -218,22 +215,20 @@ public sealed partial class TimezoneService : ITimezoneService, ISourceTimezoneI
             return new SourceTimezone(
                 Inferred: null,
                 UserOverride: filenameZone,
-                FileDefault: null,
+                Declared: null,
                 Effective: filenameZone,
                 Confidence: TimezoneConfidence.Medium,
-                Reason: "filename contains a recognizable zone token",
-                IsCustom: false);
+                InferenceReason: "filename contains a recognizable zone token");
         }
 
         // Default / unknown
         return new SourceTimezone(
             Inferred: null,
             UserOverride: null,
-            FileDefault: null,
+            Declared: null,
             Effective: TimeZoneInfo.Utc,
             Confidence: TimezoneConfidence.None,
-            Reason: "no timezone signal; defaulted to UTC",
-            IsCustom: false);
+            InferenceReason: "no timezone signal; defaulted to UTC");
     }
 
     /// <inheritdoc />

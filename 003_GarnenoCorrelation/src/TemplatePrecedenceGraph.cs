@@ -54,14 +54,14 @@ internal sealed class TemplatePrecedenceGraph
     }
 
     /// <summary>Returns templates that are likely causes of the given effect template.</summary>
-    public IReadOnlyList<int> GetLikelyCauses(int effectTemplateId, int minCount = 2)
+    public IReadOnlyList<int> GetLikelyCauses(int effectTemplateId, int minCooccurrences = 2)
     {
         var causes = new List<int>();
         foreach (var (causeTemplateId, followers) in _precedes)
         {
-            // Only the graph's own counts are used. A cause needs at least minCount preceding
+            // Only the graph's own counts are used. A cause needs at least minCooccurrences preceding
             // occurrences, and an absent edge counts as zero.
-            if (followers.GetValueOrDefault(effectTemplateId) >= minCount)
+            if (followers.GetValueOrDefault(effectTemplateId) >= minCooccurrences)
                 causes.Add(causeTemplateId);
         }
         return causes;
