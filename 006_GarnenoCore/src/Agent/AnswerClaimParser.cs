@@ -574,7 +574,5 @@ public static class ClaimResolutionExtensions
     /// </summary>
     public static bool IsQuoteUnchecked(this ClaimResolution resolution)
         => resolution is ClaimResolution.QuoteTextUnavailable
-            or ClaimResolution.UsableLineWithoutSourceText
-            or ClaimResolution.LineTextNotAvailableFromTool
-            or ClaimResolution.RangeResolvedQuoteUnchecked;
+            or ClaimResolution.RangeLinesExist;
 }
