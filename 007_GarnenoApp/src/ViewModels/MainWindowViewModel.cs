@@ -263,6 +263,31 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    /// <summary>Acts on the user's answer to a recovery offer: true restores the session,
+    /// false archives it, null leaves it for the next start.</summary>
+    public async Task ResolveRecoveryOfferAsync(RecoveryOffer offer, bool? restore)
+    {
+        ArgumentNullException.ThrowIfNull(offer);
+        if (restore == false)
+        {
+            await _recoveryService.ArchiveAsync(offer).ConfigureAwait(true);
+            return;
+        }
+
+        if (restore != true) return;
+        var recovered = await _recoveryService.LoadAsync(offer).ConfigureAwait(true);
+        if (recovered is null)
+        {
+            NotifyDropRejected("The autosaved investigation could not be read, so it was not restored.");
+            return;
+        }
+
+        await SessionLoad.RestoreRecoveredSessionAsync(recovered).ConfigureAwait(true);
+    }
+
+    /// <summary>Records that the session ended with the window closed normally.</summary>
+    public void MarkCleanClose() => _recoveryService.MarkCleanClose();
+
     /// <summary>Reports a drop or activation that held nothing loadable.</summary>
     public void NotifyDropRejected(string message)
     {
@@ -344,11 +369,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private void AnalyzeOsEventLogs() => OsEventLogsWizardRequested?.Invoke(this, EventArgs.Empty);
 
     [RelayCommand]
-    private void Exit()
-    {
-        _recoveryService.MarkCleanClose();
-        ExitRequested?.Invoke(this, EventArgs.Empty);
-    }
+    private void Exit() => ExitRequested?.Invoke(this, EventArgs.Empty);
 
     /// <summary>Index of the Read tab in the main area's tab strip (MainWindow.axaml).</summary>
     public const int ReadTabIndex = 1;

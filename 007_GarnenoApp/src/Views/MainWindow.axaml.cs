@@ -12,6 +12,7 @@ using Avalonia.Platform.Storage;
 using Garneno.Agent.Analysis;
 using Garneno.App.Operations;
 using Garneno.App.Services;
+using Garneno.App.Services.Recovery;
 using Garneno.App.ViewModels;
 using Garneno.Core.Audit;
 using Garneno.Core.Diagnostics;
@@ -28,6 +29,117 @@ public partial class MainWindow : Window
 {
     private static readonly ITemplate<Panel?> WrapItemsPanelTemplate =
         new FuncTemplate<Panel?>(() => new WrapPanel());
+
+    /// <summary>Export format token (as settings and the exporters name it) to the name the
+    /// export dialog shows.</summary>
+    internal static readonly IReadOnlyDictionary<string, string> FormatDisplayMap =
+        new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["docx"] = "DOCX",
+            ["html"] = "HTML",
+            ["markdown"] = "Markdown",
+            ["csv"] = "CSV",
+            ["garneno"] = "Garneno bundle",
+        };
+
+    /// <summary>The export dialog's format name back to the exporter's token.</summary>
+    internal static readonly IReadOnlyDictionary<string, string> FormatTokenMap =
+        FormatDisplayMap.ToDictionary(p => p.Value, p => p.Key, StringComparer.Ordinal);
+
+    /// <summary>The export dialog's template name to the report template key.</summary>
+    internal static readonly IReadOnlyDictionary<string, string> TemplateKeyMap =
+        new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["Generic"] = "generic",
+            ["Incident postmortem"] = "incident-postmortem",
+            ["Security incident"] = "security-incident",
+            ["Compliance audit"] = "compliance-audit",
+            ["Customer deliverable"] = "customer-deliverable",
+        };
+
+    private readonly ILogger<MainWindow>? _logger;
+    private MainWindowViewModel? _subscribed;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        _logger = Program.Services?.GetService<ILogger<MainWindow>>();
+        DataContextChanged += (_, _) => OnViewModelChanged();
+        Closing += (_, _) => ViewModel?.MarkCleanClose();
+    }
+
+    private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
+
+    private void OnViewModelChanged()
+    {
+        if (_subscribed is { } old)
+        {
+            old.RecoveryOfferReady -= OnRecoveryOfferReady;
+            old.ExportReportRequested -= OnExportReportRequested;
+            old.TestRunnerRequested -= OnTestRunnerRequested;
+            old.ExitRequested -= OnExitRequested;
+        }
+
+        _subscribed = ViewModel;
+        if (_subscribed is { } vm)
+        {
+            vm.RecoveryOfferReady += OnRecoveryOfferReady;
+            vm.ExportReportRequested += OnExportReportRequested;
+            vm.TestRunnerRequested += OnTestRunnerRequested;
+            vm.ExitRequested += OnExitRequested;
+            BindRegisteredGestures(vm.CommandRegistry);
+        }
+    }
+
+    /// <summary>Binds each shell command's documented gesture to its command, so the shortcuts
+    /// and the palette share the registry. Gestures the system handles, or that a binding
+    /// already holds (the zoom keys), are left alone.</summary>
+    private void BindRegisteredGestures(Garneno.App.Commands.GarnenoCommandRegistry registry)
+    {
+        foreach (var entry in registry.Entries)
+        {
+            if (entry.Gesture is null || entry.GestureIsSystemProvided || entry.ResolveCommand() is not { } command)
+            {
+                continue;
+            }
+
+            foreach (var text in entry.AlternateGestures.Prepend(entry.Gesture))
+            {
+                var gesture = Avalonia.Input.KeyGesture.Parse(text);
+                if (KeyBindings.Any(b => gesture.Equals(b.Gesture))) continue;
+                KeyBindings.Add(new Avalonia.Input.KeyBinding
+                {
+                    Gesture = gesture,
+                    Command = command,
+                    CommandParameter = entry.CommandParameter,
+                });
+            }
+        }
+    }
+
+    private void OnExportReportRequested(object? sender, EventArgs e) => OnGenerateReportClicked(sender, new RoutedEventArgs());
+
+    private void OnTestRunnerRequested(object? sender, EventArgs e) => new TestRunnerWindow().Show(this);
+
+    private void OnExitRequested(object? sender, EventArgs e) => Close();
+
+    /// <summary>Offers the abandoned session: Restore brings it back, Discard archives it, and
+    /// closing the dialog leaves the offer for the next start.</summary>
+    private async Task ShowRecoveryOfferAsync(MainWindowViewModel vm, RecoveryOffer offer)
+    {
+        var dialogViewModel = new RestoreSessionDialogViewModel(offer);
+        await new RestoreSessionDialog(dialogViewModel).ShowDialog(this).ConfigureAwait(true);
+        await vm.ResolveRecoveryOfferAsync(offer, dialogViewModel.Result).ConfigureAwait(true);
+    }
+
+    [LoggerMessage(EventId = 1, Level = LogLevel.Information, Message = "Report exported to {Path}")]
+    private static partial void LogReportExported(ILogger logger, string path);
+
+    [LoggerMessage(EventId = 2, Level = LogLevel.Error, Message = "Report export to {Path} failed")]
+    private static partial void LogExportFailed(ILogger logger, Exception ex, string path);
+
+    [LoggerMessage(EventId = 3, Level = LogLevel.Warning, Message = "Showing the session-restore offer failed")]
+    private static partial void LogRestoreOfferFailed(ILogger logger, Exception ex);
 
     private async void OnGenerateReportClicked(object? sender, RoutedEventArgs e)
     {
