@@ -42,7 +42,7 @@ public sealed class BroadcastMulticastObservationComputer : IObservationComputer
 
         var observation = new CaptureObservation(
             Id,
-            ObservationSalience.Score(ObservationSalience.Ratio(frameShare, ReferenceGroupFrameShare), frameShare),
+            ObservationSalience.Score(ObservationSalience.Ratio(frameShare, ReferenceGroupFrameShare), frameShare, 1.0),
             body,
             new ObservationMetric[]
             {
@@ -52,7 +52,8 @@ public sealed class BroadcastMulticastObservationComputer : IObservationComputer
                 new("multicastFrames", insights.Multicast.Frames, "count"),
                 new("groupFramesPerSecond", secondsAggregate, "count")
             },
-            "Exact: the destination MAC of every frame with an Ethernet header was classified by its broadcast address and group bit, with no sampling and no bounded table involved. Frame share and byte share are reported separately: group-addressed traffic is frame-numerous and byte-light, and either number alone reads the mix differently.");
+            "Exact: the destination MAC of every frame with an Ethernet header was classified by its broadcast address and group bit, with no sampling and no bounded table involved. Frame share and byte share are reported separately: group-addressed traffic is frame-numerous and byte-light, and either number alone reads the mix differently.",
+            Array.Empty<string>());
 
         // Exactly one observation is returned whenever the capture has frames.
         return new[] { observation };

@@ -45,7 +45,7 @@ public sealed class ForeignAddressedTrafficObservationComputer : IObservationCom
         double coverage = ObservationSalience.CoverageFromOverflow(insights.UnattributedUnicastBytes, Math.Max(1L, insights.Unicast.Bytes));
         // Confidence and coverage multiply, so an inferred basis with half the unicast bytes
         // unattributed scales the score by a quarter.
-        double score = ObservationSalience.Score(
+        int score = ObservationSalience.Score(
             ObservationSalience.Ratio(foreignByteShare, ReferenceForeignByteShare),
             foreignByteShare,
             confidence * coverage);
