@@ -1,3 +1,4 @@
+using Garneno.Agent.Tools;
 using Garneno.Core.Models;
 
 namespace Garneno.Agent;

@@ -1,6 +1,3 @@
-using Garneno.MasterHandshake;
-using Garneno.Rig.DetectionKitDispatch;
-using Garneno.Rig.LayerCake;
 
 namespace Garneno.Agent.Analysis;
 

@@ -133,7 +133,7 @@ public sealed partial class SynthesizedPlaybookCache : ISynthesizedPlaybookCache
         var entry = new SynthesizedPlaybookEntry(
             SchemaVersion: EntrySchemaVersion,
             CacheKey: cacheKey,
-            PlaybookKey: playbook.DisplayName,
+            DetectorLabel: playbook.DisplayName,
             SynthesizedUtc: _clock.GetUtcNow(),
             SynthesisModelId: provenance?.ModelId ?? UnknownModelId,
             Negative: false,
@@ -188,7 +188,7 @@ public sealed partial class SynthesizedPlaybookCache : ISynthesizedPlaybookCache
         var entry = new SynthesizedPlaybookEntry(
             SchemaVersion: EntrySchemaVersion,
             CacheKey: cacheKey,
-            PlaybookKey: detectorLabel ?? string.Empty,
+            DetectorLabel: detectorLabel ?? string.Empty,
             SynthesizedUtc: _clock.GetUtcNow(),
             SynthesisModelId: modelId,
             Negative: true,
@@ -447,7 +447,7 @@ public sealed partial class SynthesizedPlaybookCache : ISynthesizedPlaybookCache
                 var document = SynthesizedPlaybookMarkdownRenderer.Render(entry);
                 if (SynthesizedPlaybookGuard.IsCleanText(document, out var badRuleId))
                 {
-                    // The artifact is named from playbook.Key, while the envelope's PlaybookKey
+                    // The artifact is named from playbook.Key, while the envelope's DetectorLabel
                     // holds the DisplayName.
                     var artifactPath = ArtifactPathFor(playbook.Key, cacheKey);
                     var artifactDir = Path.GetDirectoryName(artifactPath)!;

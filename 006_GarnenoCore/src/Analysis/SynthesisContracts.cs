@@ -1,0 +1,57 @@
+namespace Garneno.Core.Analysis;
+
+/// <summary>Why a playbook synthesis left a negative cache entry instead of a playbook.</summary>
+public enum SynthesizedNegativeClass
+{
+    Insufficient,
+    Unparseable,
+    GuardRejected,
+    CallFailed,
+    LlmSetupSpecific,
+    LlmCallNotExecuted,
+    TerminalNoCallSpecific,
+}
+
+/// <summary>
+/// The on-disk envelope of one synthesized-playbook cache entry: a positive one carries the
+/// playbook and its provenance, a negative one the wire name of its negative class.
+/// </summary>
+public sealed record SynthesizedPlaybookEntry(
+    int SchemaVersion,
+    string CacheKey,
+    string DetectorLabel,
+    DateTimeOffset SynthesizedUtc,
+    string SynthesisModelId,
+    bool Negative,
+    AnalysisPlaybook? Playbook,
+    SynthesisProvenance? Provenance,
+    string? NegativeClass,
+    int? PromptVersion,
+    int? RefreshAttemptCount,
+    DateTimeOffset? LastRefreshFailureUtc,
+    string? RefreshTargetModelId,
+    int? RefreshTargetPromptVersion);
+
+/// <summary>Bounds of one exhaustive sweep, built from the user's settings.</summary>
+public sealed record ExhaustiveAnalysisSettings(
+    bool Enabled,
+    int PreferredBatchSize,
+    decimal CostCeilingUsd,
+    int DiminishingReturnsBatches = 2,
+    int BatchMaxOutputTokens = 2048,
+    bool AllowRunWithoutCeiling = false)
+{
+    public int BatchSize => PreferredBatchSize;
+}
+
+/// <summary>Progress of an exhaustive sweep, reported after each batch and once at the end.</summary>
+public sealed record ExhaustiveAnalysisProgress(
+    int BatchesCompleted,
+    int TotalBatches,
+    int FindingsAccumulated,
+    decimal EstimatedCostUsd,
+    string StopReason,
+    long InputTokensSoFar,
+    long OutputTokensSoFar,
+    string? PricingNote = null,
+    string? FailureReason = null);
