@@ -1,17 +1,5 @@
 namespace Garneno.Core.Analysis;
 
-/// <summary>Why a playbook synthesis left a negative cache entry instead of a playbook.</summary>
-public enum SynthesizedNegativeClass
-{
-    Insufficient,
-    Unparseable,
-    GuardRejected,
-    CallFailed,
-    LlmSetupSpecific,
-    LlmCallNotExecuted,
-    TerminalNoCallSpecific,
-}
-
 /// <summary>
 /// The on-disk envelope of one synthesized-playbook cache entry: a positive one carries the
 /// playbook and its provenance, a negative one the wire name of its negative class.
@@ -31,18 +19,6 @@ public sealed record SynthesizedPlaybookEntry(
     DateTimeOffset? LastRefreshFailureUtc,
     string? RefreshTargetModelId,
     int? RefreshTargetPromptVersion);
-
-/// <summary>Bounds of one exhaustive sweep, built from the user's settings.</summary>
-public sealed record ExhaustiveAnalysisSettings(
-    bool Enabled,
-    int PreferredBatchSize,
-    decimal CostCeilingUsd,
-    int DiminishingReturnsBatches = 2,
-    int BatchMaxOutputTokens = 2048,
-    bool AllowRunWithoutCeiling = false)
-{
-    public int BatchSize => PreferredBatchSize;
-}
 
 /// <summary>Progress of an exhaustive sweep, reported after each batch and once at the end.</summary>
 public sealed record ExhaustiveAnalysisProgress(
