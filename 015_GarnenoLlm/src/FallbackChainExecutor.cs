@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Garneno.Llm.Diagnostics;
 using Microsoft.Extensions.Logging;
 
 namespace Garneno.Llm;
@@ -39,13 +40,6 @@ public sealed partial class FallbackChainExecutor : IToolAwareLLMProvider
 
     public string ResolveModelForPurpose(LlmPurpose purpose) => _inner.ResolveModelForPurpose(purpose);
 
-    /// <summary>True for a failure that another model may not have.</summary>
-    public static bool IsFailoverWorthy(Exception exception) =>
-        LlmErrorClassifier.ClassifyKind(exception) is LlmErrorKind.RateLimited or LlmErrorKind.Server
-            or LlmErrorKind.Timeout or LlmErrorKind.Transport or LlmErrorKind.ContextOverflow
-            or LlmErrorKind.RequestTooLarge
-        || exception is HttpRequestException;
-
     public Task<LlmResponse> CompleteAsync(string? systemPrompt, IReadOnlyList<ChatMessage> messages, string? model = null,
         int maxTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default)
         => _inner.CompleteAsync(systemPrompt, messages, model, maxTokens, options, cancellationToken);
@@ -58,7 +52,7 @@ public sealed partial class FallbackChainExecutor : IToolAwareLLMProvider
         {
             return await _inner.CompleteAsync(purpose, system, messages, maxTokens, options, ct).ConfigureAwait(false);
         }
-        catch (Exception first) when (IsFailoverWorthy(first) && !ct.IsCancellationRequested && ChainFor(purpose).Count > 0)
+        catch (Exception first) when (LlmFailureKinds.IsFailoverWorthy(first) && !ct.IsCancellationRequested && ChainFor(purpose).Count > 0)
         {
             var last = first;
             foreach (var model in ChainFor(purpose))
@@ -69,7 +63,7 @@ public sealed partial class FallbackChainExecutor : IToolAwareLLMProvider
                     return await _inner.CompleteAsync(system, messages, model, maxTokens ?? 4096, purposeOptions, ct)
                         .ConfigureAwait(false);
                 }
-                catch (Exception next) when (IsFailoverWorthy(next) && !ct.IsCancellationRequested)
+                catch (Exception next) when (LlmFailureKinds.IsFailoverWorthy(next) && !ct.IsCancellationRequested)
                 {
                     last = next;
                 }
@@ -178,7 +172,7 @@ public sealed partial class FallbackChainExecutor : IToolAwareLLMProvider
                 {
                     hasNext = await enumerator.MoveNextAsync().ConfigureAwait(false);
                 }
-                catch (Exception ex) when (!yielded && i < candidates.Count - 1 && IsFailoverWorthy(ex)
+                catch (Exception ex) when (!yielded && i < candidates.Count - 1 && LlmFailureKinds.IsFailoverWorthy(ex)
                                            && !cancellationToken.IsCancellationRequested)
                 {
                     break;

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Garneno.Llm.Sanitizing;
 
 namespace Garneno.Llm;
 
@@ -336,38 +337,8 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
         }
     }
 
-    /// <summary>The error message inside an error body (<c>{"error":{"message":…}}</c> and the like), else the body.</summary>
-    protected static string ErrorMessage(string body)
-    {
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            var root = doc.RootElement;
-            if (root.ValueKind == JsonValueKind.Array && root.GetArrayLength() > 0)
-            {
-                root = root[0];
-            }
-            if (root.TryGetProperty("error", out var error))
-            {
-                if (error.ValueKind == JsonValueKind.String)
-                {
-                    return error.GetString()!;
-                }
-                if (error.TryGetProperty("message", out var message))
-                {
-                    return message.GetString() ?? body;
-                }
-            }
-            if (root.TryGetProperty("message", out var top) && top.ValueKind == JsonValueKind.String)
-            {
-                return top.GetString()!;
-            }
-        }
-        catch (JsonException)
-        {
-        }
-        return body.Length > 500 ? body[..500] : body;
-    }
+    /// <summary>The message of an error body, bounded (see <see cref="ProviderErrorText"/>).</summary>
+    protected static string ErrorMessage(string body) => ProviderErrorText.Extract(body);
 
     /// <summary>Maps a failed HTTP status onto the <see cref="LlmException"/> family.</summary>
     protected virtual LlmException MapError(HttpStatusCode status, string message, HttpResponseHeaders headers) =>
