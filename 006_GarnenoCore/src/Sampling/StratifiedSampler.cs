@@ -83,7 +83,7 @@ public sealed class StratifiedSampler
         System.Collections.Generic.List<LogLine> sampled = severityLines.Concat(randomLines).ToList();
         return (
             sampled,
-            new SampleBasis(TotalLines: lines.Count, SampledLines: sampled.Count));
+            new SampleBasis(TotalLines: lines.Count, SampleLines: sampled.Count));
     }
 
     private List<LogLine> ReservoirSample(IEnumerable<LogLine> source, int k)

@@ -8,3 +8,6 @@ public sealed record GobStructType(string Name, IReadOnlyList<GobFieldDefinition
 
 /// <summary>A slice wire type (type.go sliceType).</summary>
 public sealed record GobSliceType(string Name, int ElemTypeId) : GobWireType(Name);
+
+/// <summary>An array wire type (type.go arrayType).</summary>
+public sealed record GobArrayType(string Name, int ElemTypeId) : GobWireType(Name);

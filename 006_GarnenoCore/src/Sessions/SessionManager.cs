@@ -1,0 +1,359 @@
+using System.Globalization;
+using Garneno.Core.Analysis;
+using Garneno.Core.Audit;
+using Garneno.Core.Compression;
+using Garneno.Core.EncodingDetection;
+using Garneno.Core.EventLogs;
+using Garneno.Core.Models;
+using Garneno.Core.Parsing;
+using Garneno.Core.Sampling;
+using Garneno.Core.Time;
+using Garneno.Core.Timeline;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Garneno.Core.Sessions;
+
+/// <summary>
+/// Holds the session in memory: each load detects the file's format, parses it with the registered
+/// parser (reading naive stamps in the inferred zone where the parser allows), mines the lines'
+/// templates and entities, appends the source and writes a <c>file/loaded</c> audit entry. The
+/// context (timeline, sample basis, shared entities) is rebuilt from everything loaded.
+/// </summary>
+public sealed class SessionManager : ISessionManager
+{
+    private const int ProgressEveryLines = 5000;
+    private const int TimezoneSampleLines = 50;
+    private static readonly long[] BucketSeconds = [1, 5, 10, 30, 60, 300, 600, 1800, 3600, 21600, 86400];
+    private const int TargetBuckets = 120;
+
+    private readonly IFormatDetector _formatDetector;
+    private readonly IParserRegistry _parserRegistry;
+    private readonly ITimelineBuilder _timelineBuilder;
+    private readonly IAuditLog _auditLog;
+    private readonly ISourceTimezoneInferer _timezoneInferer;
+    private readonly TimeProvider _timeProvider;
+    private readonly SemaphoreSlim _loadGate = new(1, 1);
+    private readonly object _stateGate = new();
+    private readonly List<LogSource> _sources = [];
+    private readonly List<LogLine> _lines = [];
+    private readonly TemplateMiner _templates = new();
+    private readonly EntityAccumulator _entities = new();
+    private readonly Guid _sessionId = Guid.NewGuid();
+
+    [ActivatorUtilitiesConstructor]
+    public SessionManager(IFormatDetector formatDetector, IParserRegistry parserRegistry, ITimelineBuilder timelineBuilder,
+        IAuditLog auditLog, ISourceTimezoneInferer timezoneInferer)
+        : this(formatDetector, parserRegistry, timelineBuilder, auditLog, timezoneInferer, TimeProvider.System)
+    {
+    }
+
+    public SessionManager(IFormatDetector formatDetector, IParserRegistry parserRegistry, ITimelineBuilder timelineBuilder,
+        IAuditLog auditLog, ISourceTimezoneInferer timezoneInferer, TimeProvider timeProvider)
+    {
+        ArgumentNullException.ThrowIfNull(formatDetector);
+        ArgumentNullException.ThrowIfNull(parserRegistry);
+        ArgumentNullException.ThrowIfNull(timelineBuilder);
+        ArgumentNullException.ThrowIfNull(auditLog);
+        ArgumentNullException.ThrowIfNull(timezoneInferer);
+        ArgumentNullException.ThrowIfNull(timeProvider);
+        _formatDetector = formatDetector;
+        _parserRegistry = parserRegistry;
+        _timelineBuilder = timelineBuilder;
+        _auditLog = auditLog;
+        _timezoneInferer = timezoneInferer;
+        _timeProvider = timeProvider;
+    }
+
+    public IReadOnlyList<LogSource> Sources
+    {
+        get { lock (_stateGate) return [.. _sources]; }
+    }
+
+    public IReadOnlyList<LogLine> Lines
+    {
+        get { lock (_stateGate) return [.. _lines]; }
+    }
+
+    public async Task<SessionContext> LoadFileAsync(string path, IProgress<LoadProgress>? progress = null,
+        SourceOrigin origin = SourceOrigin.Unknown, CancellationToken cancellationToken = default)
+    {
+        await LoadOneAsync(path, progress, new LoadProvenance(origin), new List<string>(), cancellationToken).ConfigureAwait(false);
+        return BuildContext();
+    }
+
+    public async Task<FileBatchLoadResult> LoadFilesAsync(IReadOnlyList<string> paths,
+        Func<string, IProgress<LoadProgress>?> progressFor, LoadProvenance? provenance, int? maxParallelism,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(paths);
+        ArgumentNullException.ThrowIfNull(progressFor);
+        var failures = new List<FileLoadFailure>();
+        var warnings = new List<string>();
+        var loaded = 0;
+        // Loads run one at a time: each appends to the same session and mines the shared templates.
+        foreach (var path in paths)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            try
+            {
+                await LoadOneAsync(path, progressFor(path), provenance ?? new LoadProvenance(SourceOrigin.Unknown), warnings,
+                    cancellationToken).ConfigureAwait(false);
+                loaded++;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
+                                           or ArgumentException or NotSupportedException or FormatException)
+            {
+                failures.Add(new FileLoadFailure(path, ex));
+                warnings.Add(ex is FileNotFoundException
+                    ? $"'{path}' was not found — skipped."
+                    : $"'{Path.GetFileName(path)}' could not be loaded: {ex.Message}");
+            }
+        }
+        return new FileBatchLoadResult(BuildContext(), failures)
+        {
+            Warnings = warnings,
+            PeakParseConcurrency = loaded > 0 ? 1 : 0,
+        };
+    }
+
+    public async Task<EventStreamLoadResult> LoadEventStreamAsync(string displayName, string tag,
+        IAsyncEnumerable<LogLine> eventStream, EventTimeWindow window, SourceOrigin origin, EventStreamTypeHint? typeHint,
+        CancellationToken ct = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(displayName);
+        ArgumentException.ThrowIfNullOrWhiteSpace(tag);
+        ArgumentNullException.ThrowIfNull(eventStream);
+        ArgumentNullException.ThrowIfNull(window);
+        await _loadGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            var lines = new List<LogLine>();
+            await foreach (var line in eventStream.WithCancellation(ct).ConfigureAwait(false))
+            {
+                lines.Add(line);
+            }
+            // The reader stamps the source id it was given; a stream with no lines gets a fresh one.
+            var sourceId = lines.Count > 0 ? lines[0].Ref.SourceId : Guid.NewGuid();
+            var source = NewSource(sourceId, $"{tag}:{displayName}", displayName, tag,
+                lines.Sum(l => (long)l.Text.Length), lines, UtcTimezone("event stream timestamps are UTC"),
+                new LoadProvenance(origin)) with
+            {
+                DetectedSubtype = typeHint?.Subtype,
+                DetectionConfidence = typeHint?.Confidence ?? 0,
+                DetectedSubtypeDescription = typeHint?.Description,
+            };
+            Append(source, lines);
+            await AuditLoadedAsync(source, ct).ConfigureAwait(false);
+            return new EventStreamLoadResult(BuildContext(), sourceId);
+        }
+        finally
+        {
+            _loadGate.Release();
+        }
+    }
+
+    public async Task<TimezoneReinterpretationResult> ReinterpretSourceTimezoneAsync(Guid sourceId, TimeZoneInfo userOverride,
+        CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(userOverride);
+        await _loadGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            LogSource? source;
+            lock (_stateGate) source = _sources.FirstOrDefault(s => s.Id == sourceId);
+            if (source is null)
+            {
+                return TimezoneReinterpretationResult.SourceNotFound;
+            }
+            if (_parserRegistry.GetParser(source.Format) is not ITimezoneAwareParser parser || !File.Exists(source.FilePath))
+            {
+                return TimezoneReinterpretationResult.NotReinterpretable;
+            }
+
+            // Only the stamps move: the text, and so each line's template, stays as mined.
+            var reparsed = new Dictionary<long, LogLine>();
+            await foreach (var line in parser.ParseAsync(source.FilePath, sourceId, userOverride, ct).ConfigureAwait(false))
+            {
+                reparsed[line.Ref.LineNumber] = line;
+            }
+            lock (_stateGate)
+            {
+                for (var i = 0; i < _lines.Count; i++)
+                {
+                    if (_lines[i].Ref.SourceId == sourceId && reparsed.TryGetValue(_lines[i].Ref.LineNumber, out var line))
+                    {
+                        _lines[i] = _lines[i] with { TimestampUtc = line.TimestampUtc };
+                    }
+                }
+                var own = _lines.Where(l => l.Ref.SourceId == sourceId).ToList();
+                var index = _sources.FindIndex(s => s.Id == sourceId);
+                _sources[index] = source with
+                {
+                    Timezone = source.Timezone with
+                    {
+                        UserOverride = userOverride,
+                        Effective = userOverride,
+                        Confidence = TimezoneConfidence.Certain,
+                        InferenceReason = "set by the user",
+                    },
+                    TimeRangeStartUtc = own.Min(l => l.TimestampUtc),
+                    TimeRangeEndUtc = own.Max(l => l.TimestampUtc),
+                };
+            }
+            return TimezoneReinterpretationResult.Applied;
+        }
+        finally
+        {
+            _loadGate.Release();
+        }
+    }
+
+    public SessionContext BuildContext()
+    {
+        lock (_stateGate)
+        {
+            var timed = _lines.Where(l => l.TimestampUtc is not null).Select(l => l.TimestampUtc!.Value).ToList();
+            var span = timed.Count > 0 ? timed.Max() - timed.Min() : TimeSpan.Zero;
+            var bucket = TimeSpan.FromSeconds(BucketSeconds.FirstOrDefault(s => span.TotalSeconds / s <= TargetBuckets, BucketSeconds[^1]));
+            var entities = _entities.Snapshot();
+            IReadOnlyList<EntityKey>? shared = _sources.Count >= 2
+                ? [.. entities.Where(e => e.PerSourceCounts.Count >= 2).Select(e => e.Key)]
+                : null;
+            return new SessionContext(
+                _sessionId,
+                [.. _sources],
+                _templates.Snapshot(),
+                entities,
+                _timelineBuilder.Build(_lines, bucket),
+                [],
+                new StratifiedSampler().Sample(_lines).Basis,
+                shared,
+                null,
+                null,
+                null);
+        }
+    }
+
+    private async Task LoadOneAsync(string path, IProgress<LoadProgress>? progress, LoadProvenance provenance,
+        List<string> warnings, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(path);
+        if (!File.Exists(path))
+        {
+            throw new FileNotFoundException("Log file not found.", path);
+        }
+
+        await _loadGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var sourceId = Guid.NewGuid();
+            var name = Path.GetFileName(path);
+            var totalBytes = new FileInfo(path).Length;
+            progress?.Report(new LoadProgress(sourceId, name, string.Empty, 0, 0, totalBytes, "Detecting"));
+            var format = await _formatDetector.DetectAsync(path, cancellationToken).ConfigureAwait(false);
+            var parser = _parserRegistry.GetParser(format) ?? _parserRegistry.GetParser(FormatDetector.PlainTextFormat)
+                ?? throw new NotSupportedException($"No parser is registered for '{format}'.");
+            progress?.Report(new LoadProgress(sourceId, name, format, 0, 0, totalBytes, "Parsing"));
+
+            var timezone = UtcTimezone("timestamps carry their zone, or none");
+            if (parser is ITimezoneAwareParser && totalBytes > 0)
+            {
+                timezone = _timezoneInferer.Infer(path, await ReadSampleAsync(path, cancellationToken).ConfigureAwait(false));
+            }
+
+            var collector = new ParseWarningCollector();
+            var stream = parser switch
+            {
+                ITimezoneAwareParser aware when timezone.Effective is { } zone && !zone.Equals(TimeZoneInfo.Utc)
+                    => aware.ParseAsync(path, sourceId, zone, cancellationToken),
+                IWarningEmittingParser emitting => emitting.ParseAsync(path, sourceId, collector, cancellationToken),
+                _ => parser.ParseAsync(path, sourceId, cancellationToken),
+            };
+            var lines = new List<LogLine>();
+            await foreach (var line in stream.ConfigureAwait(false))
+            {
+                lines.Add(line);
+                if (lines.Count % ProgressEveryLines == 0)
+                {
+                    progress?.Report(new LoadProgress(sourceId, name, format, lines.Count, 0, totalBytes, "Parsing"));
+                }
+            }
+
+            warnings.AddRange(collector.Warnings);
+            if (totalBytes == 0)
+            {
+                warnings.Add($"'{name}' is empty — nothing to load.");
+            }
+            else if (lines.Count == 0)
+            {
+                warnings.Add($"'{name}' was read as {format} but no lines were parsed from it.");
+            }
+
+            var source = NewSource(sourceId, path, name, format, totalBytes, lines, timezone, provenance);
+            Append(source, lines);
+            await AuditLoadedAsync(source, cancellationToken).ConfigureAwait(false);
+            progress?.Report(new LoadProgress(sourceId, name, format, lines.Count, totalBytes, totalBytes, "Done"));
+        }
+        finally
+        {
+            _loadGate.Release();
+        }
+    }
+
+    private LogSource NewSource(Guid id, string path, string name, string format, long bytes, List<LogLine> lines,
+        SourceTimezone timezone, LoadProvenance provenance)
+    {
+        var stamps = lines.Where(l => l.TimestampUtc is not null).Select(l => l.TimestampUtc!.Value).ToList();
+        lock (_stateGate)
+        {
+            return new LogSource(id, path, name, format, bytes, lines.Count, timezone,
+                stamps.Count > 0 ? stamps.Min() : null, stamps.Count > 0 ? stamps.Max() : null)
+            {
+                Origin = provenance.Origin,
+                RequestedPath = provenance.RequestedRoot,
+                ParentArchivePath = provenance.ParentArchiveByPath?.GetValueOrDefault(path),
+                AddedAtUtc = _timeProvider.GetUtcNow(),
+                SessionGeneration = _sources.Count,
+                DuplicateOfSourceId = _sources.FirstOrDefault(s => string.Equals(s.FilePath, path, StringComparison.Ordinal))?.Id,
+            };
+        }
+    }
+
+    private void Append(LogSource source, List<LogLine> lines)
+    {
+        lock (_stateGate)
+        {
+            foreach (var line in lines)
+            {
+                var mined = line with { TemplateId = _templates.Add(line) };
+                _entities.Add(mined, source.AddedAtUtc);
+                _lines.Add(mined);
+            }
+            _sources.Add(source);
+        }
+    }
+
+    private Task AuditLoadedAsync(LogSource source, CancellationToken ct) =>
+        _auditLog.AppendAsync(new AuditEntry(_timeProvider.GetUtcNow(), "file", "loaded", source.FilePath,
+            new Dictionary<string, string>
+            {
+                ["format"] = source.Format,
+                ["lines"] = source.LineCount.ToString(CultureInfo.InvariantCulture),
+                ["bytes"] = source.ByteLength.ToString(CultureInfo.InvariantCulture),
+                ["origin"] = source.Origin.ToString(),
+            }), ct);
+
+    private static SourceTimezone UtcTimezone(string reason) =>
+        new(null!, null!, null!, TimeZoneInfo.Utc, TimezoneConfidence.Default, reason);
+
+    private static async Task<IReadOnlyList<string>> ReadSampleAsync(string path, CancellationToken ct)
+    {
+        var sample = new List<string>(TimezoneSampleLines);
+        await foreach (var line in DecompressionHelper.ReadLinesAsync(path, EncodingDetector.DetectEncoding(path), ct).ConfigureAwait(false))
+        {
+            sample.Add(line);
+            if (sample.Count == TimezoneSampleLines) break;
+        }
+        return sample;
+    }
+}
