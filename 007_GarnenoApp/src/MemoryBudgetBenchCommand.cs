@@ -266,9 +266,9 @@ internal static class MemoryBudgetBenchCommand
             allLines,
             Array.Empty<Template>(),
             Array.Empty<Entity>(),
-            requestedTier: "auto",
-            configuredTier: "auto",
-            maxRamBytes: 500L * BytesPerMib,
+            memoryTierSetting: "auto",
+            memoryBudgetSetting: "auto",
+            flashCeilingBytes: 500L * BytesPerMib,
             CancellationToken.None).ConfigureAwait(false);
         buildSw.Stop();
 

@@ -131,11 +131,11 @@ public static partial class SelfTest
         foreach (long gib in new[] { 8, 64, 256 })
         {
             var mb = MemoryBudgetResolver.Resolve(
-                physicalBytes: gib * GiB,
+                physicalRamBytes: gib * GiB,
                 mode: MemoryBudgetMode.Auto,
-                budgetPercent: 70,
-                customGbValue: 0,
-                floorGb: 4);
+                percent: 70,
+                absoluteGib: 0,
+                reserveFloorGib: 4);
             if (mb.BudgetBytes <= 0 || mb.BudgetBytes > gib * GiB)
             {
                 throw new InvalidOperationException(

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Garneno.App.ViewModels;
 using Garneno.App.Views;
-using Garneno.Privacy.Rag;
 using Garneno.Storage.Settings;
 
 namespace Garneno.App.Services;

@@ -17,7 +17,6 @@ using Garneno.Llm.Diagnostics;
 using Garneno.Privacy;
 using Garneno.Storage.Settings;
 using Garneno.Time;
-using Garneno.Workflows.Forensics;
 using Microsoft.Extensions.Logging;
 
 namespace Garneno.App.ViewModels;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Garneno.Agent.Analysis;
-using Garneno.App.Interop;
 using Garneno.App.Services;
 using Garneno.Config;
 using Garneno.Core.Analysis;
@@ -15,8 +14,6 @@ using Garneno.Llm;
 using Garneno.Llm.Knobs;
 using Garneno.WindowsDump;
 using Microsoft.Extensions.Logging;
-using Garneno.Storage.Analytics;
-using Garneno.Storage.Presence;
 using Garneno.Storage.Settings;
 
 namespace Garneno.App.ViewModels;

@@ -3,18 +3,14 @@ using System.Diagnostics;
 using System.Globalization;
 using Garneno.Agent.Analysis;
 using Garneno.Agent.Tools;
-using Garneno.App.Models;
 using Garneno.App.Services;
-using Garneno.Config.Resolution;
 using Garneno.Core.Analysis;
 using Garneno.Core.Diagnostics;
 using Garneno.Core.Models;
 using Garneno.Export;
-using Garneno.Export.Interface;
 using Garneno.Llm;
 using Garneno.Llm.Knobs;
 using Garneno.Llm.Pricing;
-using Garneno.Storage.Knobs;
 using Garneno.Storage.Settings;
 using Microsoft.Extensions.Logging;
 

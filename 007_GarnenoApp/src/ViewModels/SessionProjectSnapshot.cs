@@ -1,4 +1,3 @@
-using Garneno.App.ViewModels.Panels;
 using Garneno.Core.Models;
 using Garneno.Projects;
 

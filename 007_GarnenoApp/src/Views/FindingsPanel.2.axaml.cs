@@ -10,7 +10,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Garneno.App.ViewModels;
-using Garneno.App.Workspaces;
 
 namespace Garneno.App.Views;
 
