@@ -32,3 +32,22 @@ namespace Garneno.Agent.Tools
         string TokenizeForBoundary(string identityValue, CancellationToken cancellationToken = default);
     }
 }
+
+namespace Garneno.Agent.Tools
+{
+    /// <summary>The chat tools by name.</summary>
+    public interface IAgentToolRegistry
+    {
+        IReadOnlyCollection<string> ToolNames { get; }
+
+        IAgentTool? Get(string name);
+
+        IEnumerable<IAgentTool> All();
+    }
+
+    /// <summary>The capability manifest that describes the assistant to itself.</summary>
+    public interface ICapabilityManifestSource
+    {
+        IReadOnlyList<CapabilityManifestSection> Sections { get; }
+    }
+}
