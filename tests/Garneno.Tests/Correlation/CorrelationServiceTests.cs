@@ -34,7 +34,7 @@ public class CorrelationServiceTests
 
         var cluster = Assert.Single(service.FindTemporalClusters(events, CorrelationConfig.Default));
         Assert.Equal(T0.AddMinutes(20), cluster.StartUtc);
-        Assert.Equal([Firewall, Server], cluster.Contributors.Keys.Order());
+        Assert.Equal(new[] { Firewall, Server }.Order(), cluster.Contributors.Keys.Order());
 
         // A-then-B twice before the symptom, B the symptom itself.
         var symptom = T0.AddMinutes(40);
