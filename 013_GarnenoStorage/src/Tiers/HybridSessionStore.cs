@@ -146,7 +146,7 @@ public sealed class HybridSessionStore : ISessionStore, IAsyncDisposable
                 new LineRef(row.SourceId, row.LineNumber),
                 text,
                 timestampUtc,
-                FormatName: null,
+                TimestampRaw: null,
                 severity,
                 row.TemplateId);
         }
