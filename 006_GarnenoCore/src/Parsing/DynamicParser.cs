@@ -102,14 +102,14 @@ public sealed class DynamicParser : ILogParser
         {
             // Catastrophic backtracking hit the match timeout — emit a raw line so the
             // overall parse keeps making forward progress (and so we don't take the worker down).
-            return new LogLine(new LineRef(sourceId, lineNumber), raw, Timestamp: null, OriginalTimestamp: null, Severity: null, Facility: null);
+            return new LogLine(new LineRef(sourceId, lineNumber), raw, TimestampUtc: null, TimestampRaw: null, Severity: null, TemplateId: null);
         }
 
         // A non-matching line keeps its raw text and line number but carries no timestamp or
         // severity.
         if (!match.Success)
         {
-            return new LogLine(new LineRef(sourceId, lineNumber), raw, Timestamp: null, OriginalTimestamp: null, Severity: null, Facility: null);
+            return new LogLine(new LineRef(sourceId, lineNumber), raw, TimestampUtc: null, TimestampRaw: null, Severity: null, TemplateId: null);
         }
 
         DateTimeOffset? timestamp = null;
@@ -139,7 +139,7 @@ public sealed class DynamicParser : ILogParser
             }
         }
 
-        return new LogLine(new LineRef(sourceId, lineNumber), raw, timestamp, originalTimestamp, severity, Facility: null);
+        return new LogLine(new LineRef(sourceId, lineNumber), raw, timestamp, originalTimestamp, severity, TemplateId: null);
     }
 
     private async IAsyncEnumerable<LogLine> ParseAsyncCore(

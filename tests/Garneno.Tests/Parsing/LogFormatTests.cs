@@ -63,22 +63,7 @@ public class LogFormatTests
     public async Task PcapBuiltWithPacketDotNetIsDetectedAndDissected()
     {
         using var dir = new TempDir();
-        var tcp = new PacketDotNet.TcpPacket(49152, 443) { Synchronize = true };
-        var ip = new PacketDotNet.IPv4Packet(System.Net.IPAddress.Parse("10.0.0.1"), System.Net.IPAddress.Parse("10.0.0.2")) { PayloadPacket = tcp };
-        var frame = new PacketDotNet.EthernetPacket(
-            System.Net.NetworkInformation.PhysicalAddress.Parse("00-11-22-33-44-55"),
-            System.Net.NetworkInformation.PhysicalAddress.Parse("66-77-88-99-AA-BB"),
-            PacketDotNet.EthernetType.IPv4) { PayloadPacket = ip };
-        ip.UpdateCalculatedValues();
-        var bytes = frame.Bytes;
-        using var capture = new MemoryStream();
-        using (var w = new BinaryWriter(capture, System.Text.Encoding.ASCII, leaveOpen: true))
-        {
-            w.Write(0xA1B2C3D4u); w.Write((ushort)2); w.Write((ushort)4); w.Write(0); w.Write(0u); w.Write(65535u); w.Write(1u);
-            w.Write(1709634030u); w.Write(250000u); w.Write((uint)bytes.Length); w.Write((uint)bytes.Length); w.Write(bytes);
-        }
-        var path = Path.Combine(dir.Path, "trace.pcap");
-        await File.WriteAllBytesAsync(path, capture.ToArray());
+        var path = WriteCapture(dir, "trace.pcap", 1);
 
         Assert.Equal("pcap", await new FormatDetector().DetectAsync(path));
         var warnings = new ParseWarningCollector();
@@ -99,6 +84,32 @@ public class LogFormatTests
         Assert.Equal("plaintext", await new FormatDetector().DetectAsync(dir.Write("empty.log", "")));
         Assert.Equal("plaintext", await new FormatDetector().DetectAsync(dir.Write("notes.md", "just some words\nmore words\n")));
         await Assert.ThrowsAsync<FileNotFoundException>(() => new FormatDetector().DetectAsync(Path.Combine(dir.Path, "missing.log")));
+    }
+
+    /// <summary>A libpcap file of <paramref name="count"/> TCP SYNs from 10.0.0.1 to 10.0.0.2:443, 250 ms apart, built with PacketDotNet.</summary>
+    internal static string WriteCapture(TempDir dir, string name, int count)
+    {
+        using var capture = new MemoryStream();
+        using (var w = new BinaryWriter(capture, System.Text.Encoding.ASCII, leaveOpen: true))
+        {
+            w.Write(0xA1B2C3D4u); w.Write((ushort)2); w.Write((ushort)4); w.Write(0); w.Write(0u); w.Write(65535u); w.Write(1u);
+            for (var i = 0; i < count; i++)
+            {
+                var tcp = new PacketDotNet.TcpPacket((ushort)(49152 + i), 443) { Synchronize = true };
+                var ip = new PacketDotNet.IPv4Packet(System.Net.IPAddress.Parse("10.0.0.1"), System.Net.IPAddress.Parse("10.0.0.2")) { PayloadPacket = tcp };
+                var frame = new PacketDotNet.EthernetPacket(
+                    System.Net.NetworkInformation.PhysicalAddress.Parse("00-11-22-33-44-55"),
+                    System.Net.NetworkInformation.PhysicalAddress.Parse("66-77-88-99-AA-BB"),
+                    PacketDotNet.EthernetType.IPv4) { PayloadPacket = ip };
+                ip.UpdateCalculatedValues();
+                var bytes = frame.Bytes;
+                w.Write(1709634030u + (uint)(i / 4)); w.Write((uint)(250000 * (i % 4) + 250000) % 1000000u);
+                w.Write((uint)bytes.Length); w.Write((uint)bytes.Length); w.Write(bytes);
+            }
+        }
+        var path = System.IO.Path.Combine(dir.Path, name);
+        File.WriteAllBytes(path, capture.ToArray());
+        return path;
     }
 
     internal static async Task<List<LogLine>> ReadAllAsync(ILogParser parser, string path)
