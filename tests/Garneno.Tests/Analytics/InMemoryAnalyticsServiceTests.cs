@@ -17,19 +17,20 @@ public class InMemoryAnalyticsServiceTests
     }
 
     /// <summary>web: 3 lines in the first hour, 1 in the second; db: 2 in the second hour.</summary>
+    private static readonly List<LogLine> Lines = new()
+    {
+        new(new LineRef(Web, 1), "GET /", T0.AddMinutes(5), null, Severity.Info, 1),
+        new(new LineRef(Web, 2), "GET /a", T0.AddMinutes(10), null, Severity.Info, 1),
+        new(new LineRef(Web, 3), "500 error", T0.AddMinutes(20), null, Severity.Error, 2),
+        new(new LineRef(Web, 4), "GET /b", T0.AddMinutes(70), null, Severity.Info, 1),
+        new(new LineRef(Db, 1), "deadlock", T0.AddMinutes(65), null, Severity.Error, 3),
+        new(new LineRef(Db, 2), "deadlock", T0.AddMinutes(80), null, Severity.Error, 3),
+    };
+
     private static async Task<InMemoryAnalyticsService> LoadedAsync()
     {
-        var lines = new List<LogLine>
-        {
-            new(new LineRef(Web, 1), "GET /", T0.AddMinutes(5), null, Severity.Info, 1),
-            new(new LineRef(Web, 2), "GET /a", T0.AddMinutes(10), null, Severity.Info, 1),
-            new(new LineRef(Web, 3), "500 error", T0.AddMinutes(20), null, Severity.Error, 2),
-            new(new LineRef(Web, 4), "GET /b", T0.AddMinutes(70), null, Severity.Info, 1),
-            new(new LineRef(Db, 1), "deadlock", T0.AddMinutes(65), null, Severity.Error, 3),
-            new(new LineRef(Db, 2), "deadlock", T0.AddMinutes(80), null, Severity.Error, 3),
-        };
         var service = new InMemoryAnalyticsService();
-        await service.LoadAsync(lines, [Source(Web, "web.log"), Source(Db, "db.log")]);
+        await service.LoadAsync(Lines, [Source(Web, "web.log"), Source(Db, "db.log")]);
         return service;
     }
 
@@ -56,6 +57,11 @@ public class InMemoryAnalyticsServiceTests
         var filtered = await service.HistogramAsync(T0, T0.AddHours(2), TimeSpan.FromHours(1),
             new AnalyticsFilter { SourceIds = new HashSet<Guid> { Db } });
         Assert.Equal([0, 2], filtered.Select(b => b.TotalCount));
+
+        // The deadlock template comes all at once at the end: it spikes harder than steady GETs.
+        var templates = new[] { 1, 3 }.Select(id => new Template(id, "t", 2, [], null, new HashSet<Guid>())).ToList();
+        var z = AnomalyDetector.ComputeZScores(Lines, templates, TimeSpan.FromMinutes(30));
+        Assert.True(z[3] > z[1]);
     }
 
     [Fact]
