@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 using Garneno.Llm;
 using Garneno.Privacy;
 using Garneno.Privacy.Llm;
@@ -43,6 +44,44 @@ public class TokenizingLlmProviderTests
         }
     }
 
+    /// <summary>A tool-calling model that looks up the address it was asked about and answers with the tool's result.</summary>
+    private sealed class ToolModel : IToolAwareLLMProvider
+    {
+        public string? ToolResultSeen { get; private set; }
+        public string ProviderName => "tool";
+        public string DefaultModel => "tool-1";
+        public bool SupportsTools => true;
+        public bool SupportsServerTools => false;
+
+        public async Task<LlmResponse> CompleteWithToolsAsync(string systemPrompt, IReadOnlyList<ChatMessage> messages,
+            IReadOnlyList<ToolDefinition> tools, Func<string, JsonElement, CancellationToken, Task<string>> toolExecutor,
+            string? model = null, int maxOutputTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default)
+        {
+            var address = messages[^1].Content.Split(' ')[^1];
+            var input = JsonSerializer.SerializeToElement(new { ip = address });
+            ToolResultSeen = await toolExecutor("whois", input, cancellationToken);
+            return new LlmResponse(ToolResultSeen, "end_turn", TokenUsage.Zero, [new ToolCall("1", "whois", input)]);
+        }
+
+        public Task<LlmResponse> CompleteAsync(string? systemPrompt, IReadOnlyList<ChatMessage> messages, string? model = null,
+            int maxTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<LlmResponse> CompleteAsync(LlmPurpose purpose, string? system, IReadOnlyList<ChatMessage> messages,
+            int? maxTokens = null, LlmRequestOptions? options = null, CancellationToken ct = default) => throw new NotSupportedException();
+        public IAsyncEnumerable<LlmDelta> CompleteWithToolsStreamingAsync(string systemPrompt, IReadOnlyList<ChatMessage> messages,
+            IReadOnlyList<ToolDefinition> tools, Func<string, JsonElement, CancellationToken, Task<string>> toolExecutor, string? model = null,
+            int maxOutputTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public IAsyncEnumerable<LlmDelta> CompleteWithToolsStreamingAsync(LlmPurpose purpose, string systemPrompt, IReadOnlyList<ChatMessage> messages,
+            IReadOnlyList<ToolDefinition> tools, Func<string, JsonElement, CancellationToken, Task<string>> toolExecutor, int? maxOutputTokensOverride = null,
+            LlmRequestOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public IAsyncEnumerable<LlmDelta> CompleteWithServerToolsStreamingAsync(LlmPurpose purpose, string systemPrompt, IReadOnlyList<ChatMessage> messages,
+            IReadOnlyList<ToolDefinition> tools, IReadOnlyList<ServerToolDefinition> serverTools, Func<string, JsonElement, CancellationToken, Task<string>> toolExecutor,
+            IOutboundQueryObserver? queryObserver = null, IOutboundQueryScrubber? queryScrubber = null, int? maxOutputTokensOverride = null,
+            LlmRequestOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<LlmResponse> CompleteWithServerToolsAsync(LlmPurpose purpose, string systemPrompt, IReadOnlyList<ChatMessage> messages,
+            IReadOnlyList<ServerToolDefinition> serverTools, IOutboundQueryObserver? queryObserver = null, int? maxOutputTokensOverride = null,
+            LlmRequestOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
+
     private sealed class Policy : ITokenizationPolicyProvider
     {
         public TokenizationPolicy GetPolicy() => TokenizationPolicy.CreateDefault();
@@ -82,5 +121,26 @@ public class TokenizingLlmProviderTests
 
         Assert.DoesNotContain("10.20.30.40", model.Received, StringComparison.Ordinal);
         Assert.Equal(Question, text);
+    }
+
+    [Fact]
+    public async Task CompleteWithToolsAsync_RunsToolsOnRealValuesAndTokenizesTheirResults()
+    {
+        var model = new ToolModel();
+        var tokens = new TokenizationService();
+        var provider = new TokenizingLlmProvider(model, tokens, new Policy(), NullLogger<TokenizingLlmProvider>.Instance);
+        string? asked = null;
+
+        var response = await provider.CompleteWithToolsAsync("system", [ChatMessage.User("who owns 10.20.30.40")], [],
+            (name, input, ct) =>
+            {
+                asked = input.GetProperty("ip").GetString();
+                return Task.FromResult("owner alice@contoso.org");
+            });
+
+        Assert.Equal("10.20.30.40", asked);
+        Assert.DoesNotContain("alice@contoso.org", model.ToolResultSeen, StringComparison.Ordinal);
+        Assert.Equal("owner alice@contoso.org", response.Content);
+        Assert.Equal("10.20.30.40", response.ToolCalls![0].Input.GetProperty("ip").GetString());
     }
 }
