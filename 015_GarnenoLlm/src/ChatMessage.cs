@@ -1,5 +1,3 @@
-using Garneno.Llm.Attachments;
-
 namespace Garneno.Llm;
 
 /// <summary>One turn of a conversation: "user" or "assistant", its text and any attachments.</summary>
