@@ -1,3 +1,5 @@
+using Garneno.Core.Models;
+
 namespace Garneno.Core.Analysis;
 
 /// <summary>
@@ -31,3 +33,20 @@ public sealed record ExhaustiveAnalysisProgress(
     long OutputTokensSoFar,
     string? PricingNote = null,
     string? FailureReason = null);
+
+/// <summary>One pass of the model over a session's digest, producing finding cards.</summary>
+public interface IFirstPassAnalyzer
+{
+    Task<FirstPassResult> AnalyzeAsync(SessionContext session, CancellationToken ct = default);
+}
+
+/// <summary>The bounded sweep that runs the first pass batch by batch over a whole session.</summary>
+public interface IExhaustiveAnalyzer
+{
+    Task RunAsync(
+        SessionContext context,
+        ExhaustiveAnalysisSettings settings,
+        IProgress<ExhaustiveAnalysisProgress> progress,
+        Func<IReadOnlyList<FindingCard>, Task> onBatchComplete,
+        CancellationToken ct);
+}

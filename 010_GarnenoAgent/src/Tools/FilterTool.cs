@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using Garneno.Core.Models;
-using Garneno.Core.Reports;
 
 namespace Garneno.Agent.Tools;
 
