@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using Garneno.Core.Analysis;
 using Garneno.Core.Audit;
 using Garneno.Core.Models;
-using Garneno.Core.Operator;
 
 namespace Garneno.Projects;
 
