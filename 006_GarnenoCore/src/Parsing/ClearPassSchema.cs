@@ -24,6 +24,7 @@ internal static class ClearPassSchema
     private static readonly string[] TimestampFormats =
     [
         "yyyy-MM-dd HH:mm:ss.FFFFFFFzzz",
+        "yyyy-MM-dd HH:mm:ss.FFFFFFFzz",
         "yyyy-MM-dd HH:mm:ss.FFFFFFF zzz",
         "yyyy-MM-dd HH:mm:ss.FFFFFFF",
         "yyyy-MM-ddTHH:mm:ss.FFFFFFFK",

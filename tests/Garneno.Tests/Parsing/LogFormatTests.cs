@@ -45,6 +45,72 @@ public class LogFormatTests
         Assert.Equal("wrapped continuation", lines[1].Text);
     }
 
+    // The formats of the parsers that came with the first commit: one file each, its detected
+    // token, and whether its first line carries a timestamp.
+    public static TheoryData<string, string, string, bool> RegisteredFormats => new()
+    {
+        { "traffic.csv", "1,2024/03/05 10:20:30,0128010,THREAT,vulnerability,2049,2024/03/05 10:20:30,10.0.0.1,10.0.0.2,rule1,high\n", "panw-syslog", true },
+        { "dmesg", "[Tue Mar  5 10:20:30 2024] usb 1-1: new high-speed USB device number 2\n", "dmesg", true },
+        { "error_log", "[Tue Mar 05 10:20:30.123456 2024] [core:error] [pid 1234] AH00124: Request exceeded the limit\n", "apache-error", true },
+        { "pod.log", "{\"log\":\"GET /healthz 200\\n\",\"stream\":\"stderr\",\"time\":\"2024-03-05T10:20:30.123456789Z\"}\n", "k8s-json", true },
+        { "PanGPS.json.log", "{\"level\":\"error\",\"time\":\"2024-03-05T10:20:30.092-07:00\",\"file\":\"x.go:1\",\"message\":\"portal unreachable\"}\n", "pan-tsf-gpsvc", true },
+        { "daemon.log", "2024-03-05 10:20:30.577 +0100 Info: daemon started\n", "pan-tsf-daemon", true },
+        { "ns.log", "<134> 10.0.0.9 03/05/2024:10:20:30 GMT ns01 0-PPE-0 : default SSLVPN LOGIN 1234 0 : Context bob@10.0.0.1\n", "netscaler-syslog", true },
+        { "cppm.log", "<143>Mar  5 10:20:30 cppm01 CEF:0|Aruba Networks|ClearPass|6.11|0-1-0|Session Logs|0|rt=Mar 05 2024 10:20:30 Auth.Username=bob Auth.Login-Status=Reject\n", "clearpass-syslog", true },
+        { "Logfile.CSV", "\"Time of Day\",\"Process Name\",\"PID\",\"Operation\",\"Path\",\"Result\",\"Detail\"\n\"10:20:30.1234567 AM\",\"svchost.exe\",\"1234\",\"RegOpenKey\",\"HKLM\\\\Software\",\"ACCESS DENIED\",\"\"\n", "procmon-csv", false },
+        { "autoruns.csv", "Time,Entry Location,Entry,Enabled,Category,Profile,Description,Signer,Company,Image Path,Version,Launch String\n20240305-102030,HKLM\\Run,Updater,enabled,Logon,System-wide,Updater,(Verified) Contoso,Contoso,c:\\updater.exe,1.0,c:\\updater.exe\n", "autoruns-csv", true },
+        { "sigcheck.csv", "Path,Verified,Date,Publisher,Description,File Version\nc:\\tool.exe,Unsigned,10:20 AM 3/5/2024,n/a,Tool,1.0\n", "sigcheck-csv", true },
+        { "psloglist.csv", "1,System,Service Control Manager,ERROR,HOST01,3/5/2024 10:20:30 AM,7000,N/A,The service failed to start\n", "psloglist-csv", true },
+        { "tcpvcon.csv", "TCP,svchost.exe,1234,ESTABLISHED,10.0.0.1:49152,10.0.0.2:443\n", "tcpvcon-csv", false },
+        { "IN2403.log", "10.0.0.9,bob,03/05/2024,10:20:30,IAS,NPS01,4,10.0.0.9,25,311 1 10.0.0.9 03/05/2024 10:20:30 1\n", "nps-ias", true },
+        { "iaslog.xml", "<Event><Timestamp data_type=\"4\">03/05/2024 10:20:30.123</Timestamp><Computer-Name data_type=\"1\">NPS01</Computer-Name><Packet-Type data_type=\"0\">3</Packet-Type></Event>\n", "nps-dts-xml", true },
+        { "ise.log", "<181>Mar  5 10:20:30 ise01 CISE_Failed_Attempts 0000012345 1 0 2024-03-05 10:20:30.123 +00:00 0000054321 5400 NOTICE Failed-Attempt: Authentication failed, UserName=bob, Calling-Station-ID=00-11-22-33-44-55,\n", "cisco-ise-syslog", true },
+        { "insight.csv", "Request Timestamp,Username,Login Status,Service,NAS IP\n2024-03-05 10:20:30+00,bob,REJECT,802.1X,10.0.0.9\n", "clearpass-insight-csv", true },
+    };
+
+    [Theory]
+    [MemberData(nameof(RegisteredFormats))]
+    public async Task RegisteredFormatIsDetectedAndParsed(string fileName, string content, string expectedFormat, bool timestamped)
+    {
+        using var dir = new TempDir();
+        var path = dir.Write(fileName, content);
+
+        var format = await new FormatDetector().DetectAsync(path);
+        var parser = new ParserRegistry().GetParser(format);
+
+        Assert.Equal(expectedFormat, format);
+        var first = (await ReadAllAsync(parser!, path))[0];
+        Assert.False(string.IsNullOrWhiteSpace(first.Text));
+        Assert.Equal(timestamped, first.TimestampUtc is not null);
+    }
+
+    [Fact]
+    public async Task GobTaskStatStreamIsDetectedByNameAndDecoded()
+    {
+        using var dir = new TempDir();
+        static byte[] Message(params byte[][] parts)
+        {
+            var body = parts.SelectMany(p => p).ToArray();
+            return [(byte)body.Length, .. body];
+        }
+        static byte[] Text(string s) => [(byte)s.Length, .. System.Text.Encoding.ASCII.GetBytes(s)];
+        // Type 65 = struct GpTaskStat { Name string; Count int }, then one value {Name: "sync", Count: 3}.
+        var definition = Message([0xFF, 0x81, 0x03, 0x01, 0x01], Text("GpTaskStat"), [0x01, 0xFF, 0x82, 0x00, 0x01, 0x02, 0x01],
+            Text("Name"), [0x01, 0x0C, 0x00, 0x01], Text("Count"), [0x01, 0x04, 0x00, 0x00, 0x00]);
+        var value = Message([0xFF, 0x82, 0x01], Text("sync"), [0x01, 0x06, 0x00]);
+        var path = Path.Combine(dir.Path, "sslvpn-task.log");
+        await File.WriteAllBytesAsync(path, [.. definition, .. value]);
+
+        Assert.Equal("pan-gp-taskstat", await new FormatDetector().DetectAsync(path));
+        var warnings = new ParseWarningCollector();
+        var lines = new List<LogLine>();
+        await foreach (var line in new PanGpTaskStatParser().ParseAsync(path, Guid.NewGuid(), warnings))
+            lines.Add(line);
+
+        Assert.Equal("GpTaskStat Name=sync Count=3", Assert.Single(lines).Text);
+        Assert.Empty(warnings.Warnings);
+    }
+
     [Fact]
     public async Task NaiveStampsMoveWithTheAssumedZone()
     {
