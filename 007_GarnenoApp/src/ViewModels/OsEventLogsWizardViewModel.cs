@@ -3,6 +3,7 @@ using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Garneno.App.Common;
+using Garneno.App.Views;
 using Garneno.Agent.Analysis;
 using Garneno.Core.Analysis;
 using Garneno.Core.Audit;

@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Garneno.App.Behaviors;
+using Garneno.App.Viewer;
 using Garneno.App.ViewModels;
 
 namespace Garneno.App.Views;
