@@ -431,8 +431,8 @@ public sealed partial class ExportService : IExportService
             }
 
             var entry = new AuditEntry(
-                Timestamp: DateTimeOffset.UtcNow,
-                Type: "export",
+                TimestampUtc: DateTimeOffset.UtcNow,
+                Category: "export",
                 Action: "report-generated",
                 Subject: formatToken,
                 Payload: payload);

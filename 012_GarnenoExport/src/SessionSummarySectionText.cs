@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Garneno.Core.Analysis;
 using Garneno.Core.Models;
 
@@ -249,4 +250,17 @@ internal static partial class SessionSummarySectionText
         FindingSeverity.Info => "info",
         _ => severity.ToString(),
     };
+
+    /// <summary>
+    /// An HTML-id-safe slug of a finding id: lower case, each run of other characters one
+    /// hyphen, no hyphen at either end; "finding" when nothing is left.
+    /// </summary>
+    private static string Sanitize(string id)
+    {
+        var slug = NonSlugRun().Replace(id.ToLowerInvariant(), "-").Trim('-');
+        return slug.Length == 0 ? "finding" : slug;
+    }
+
+    [GeneratedRegex("[^a-z0-9]+")]
+    private static partial Regex NonSlugRun();
 }
