@@ -178,7 +178,7 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
     {
         ArgumentNullException.ThrowIfNull(messages);
         var effective = options ?? LlmRequestOptions.Empty;
-        if (purpose is { } p)
+        if ((purpose ?? effective.Purpose) is { } p)
         {
             effective = effective with
             {
