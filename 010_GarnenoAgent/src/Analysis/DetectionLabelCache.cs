@@ -64,7 +64,7 @@ public sealed partial class DetectionLabelCache : IDetectionLabelCache, IDisposa
     /// detected value at all fails the shape, identities included.
     /// </summary>
     private static readonly TokenizationPolicy EveryTypeChecked = new(
-        Enum.GetValues<TokenType>().ToDictionary(type => type, _ => TypeAction.ToToken),
+        Enum.GetValues<TokenType>().ToDictionary(type => type, _ => TypeAction.Tokenize),
         EntropyThreshold: 0,
         CrossConnector: true);
 

@@ -67,7 +67,7 @@ public sealed class DumpTroubleshootingAnalyzer : IDumpTroubleshootingAnalyzer
         LlmResponse reply;
         try
         {
-            reply = await _llm.SendAsync(userTurn, _systemPrompt, _maxOutputTokens, ct).ConfigureAwait(false);
+            reply = await _llm.CompleteAsync(_systemPrompt, [ChatMessage.User(userTurn)], maxTokens: _maxOutputTokens, cancellationToken: ct).ConfigureAwait(false);
         }
         catch (LlmException ex)
         {
@@ -78,7 +78,7 @@ public sealed class DumpTroubleshootingAnalyzer : IDumpTroubleshootingAnalyzer
 
         // The card and warning lists come from the reply text plus its stop reason, which is how a
         // truncated reply is told apart from a malformed one.
-        var (cards, warnings) = ParseCards(reply.Text, reply.StopReason);
+        var (cards, warnings) = ParseCards(reply.Content, reply.StopReason);
         // The completed audit row runs only after a successful call and honours the caller's
         // token, unlike the error path.
         await EmitCompletedAsync(dump, cards.Count, reply.Usage.InputTokens, reply.Usage.OutputTokens, ct).ConfigureAwait(false);
@@ -256,10 +256,10 @@ public sealed class DumpTroubleshootingAnalyzer : IDumpTroubleshootingAnalyzer
                 : raw.Id.Trim(),
             Title: FindingTitleHygiene.Repair(raw.Title, raw.Id, raw.Markdown),
             Icon: FindingSeverityDisplay.GlyphFor(severity),
-            Markdown: raw.Markdown ?? string.Empty,
-            EvidenceRefs: Array.Empty<LineRef>(),
+            MarkdownBody: raw.Markdown ?? string.Empty,
+            Citations: Array.Empty<LineRef>(),
             SuggestedQuestions: raw.SuggestedQuestions ?? Array.Empty<string>(),
-            Chart: null,
+            InlineChart: null,
             Scope: resolvedScope,
             Severity: severity);
         return (card, null);
@@ -299,9 +299,9 @@ public sealed class DumpTroubleshootingAnalyzer : IDumpTroubleshootingAnalyzer
         // caller's token has already been cancelled.
         await _auditLog.AppendAsync(
             new AuditEntry(
-                Ts: DateTimeOffset.UtcNow,
-                Module: "first-pass",
-                Event: "error",
+                TimestampUtc: DateTimeOffset.UtcNow,
+                Category: "first-pass",
+                Action: "error",
                 Subject: BuildAuditSubject(dump),
                 Payload: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
@@ -336,9 +336,9 @@ public sealed class DumpTroubleshootingAnalyzer : IDumpTroubleshootingAnalyzer
     {
         await _auditLog.AppendAsync(
             new AuditEntry(
-                Ts: DateTimeOffset.UtcNow,
-                Module: "first-pass",
-                Event: "completed",
+                TimestampUtc: DateTimeOffset.UtcNow,
+                Category: "first-pass",
+                Action: "completed",
                 Subject: BuildAuditSubject(dump),
                 Payload: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
@@ -355,9 +355,9 @@ public sealed class DumpTroubleshootingAnalyzer : IDumpTroubleshootingAnalyzer
         // diagnostic value.
         await _auditLog.AppendAsync(
             new AuditEntry(
-                Ts: DateTimeOffset.UtcNow,
-                Module: "first-pass",
-                Event: "error",
+                TimestampUtc: DateTimeOffset.UtcNow,
+                Category: "first-pass",
+                Action: "error",
                 Subject: BuildAuditSubject(dump),
                 Payload: new Dictionary<string, string>(StringComparer.Ordinal)
                 {

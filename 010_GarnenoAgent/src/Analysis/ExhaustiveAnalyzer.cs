@@ -154,10 +154,10 @@ public sealed partial class ExhaustiveAnalyzer : IExhaustiveAnalyzer
         await _auditLog.AppendAsync(
             new AuditEntry(
                 DateTimeOffset.UtcNow,
-                ActorKind: "exhaustive-analysis",
+                Category: "exhaustive-analysis",
                 Action: "started",
                 Subject: BuildAuditSubject(context),
-                Detail: startSubject),
+                Payload: startSubject),
             ct).ConfigureAwait(false);
 
         var accumulator = new FindingAccumulator();
@@ -309,10 +309,10 @@ public sealed partial class ExhaustiveAnalyzer : IExhaustiveAnalyzer
             await _auditLog.AppendAsync(
                 new AuditEntry(
                     DateTimeOffset.UtcNow,
-                    ActorKind: "exhaustive-analysis",
+                    Category: "exhaustive-analysis",
                     Action: "completed",
                     Subject: BuildAuditSubject(context),
-                    Detail: completedSubject),
+                    Payload: completedSubject),
                 // A cancelled/crashing sweep still owes its terminal audit line.
                 CancellationToken.None).ConfigureAwait(false);
         }
@@ -395,10 +395,10 @@ public sealed partial class ExhaustiveAnalyzer : IExhaustiveAnalyzer
         await _auditLog.AppendAsync(
             new AuditEntry(
                 DateTimeOffset.UtcNow,
-                ActorKind: "exhaustive-analysis",
+                Category: "exhaustive-analysis",
                 Action: "refused",
                 Subject: BuildAuditSubject(context),
-                Detail: new Dictionary<string, string>(StringComparer.Ordinal)
+                Payload: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["pricing_model"] = wireModelId,
                     ["reason"] = "ceiling-unpriceable",

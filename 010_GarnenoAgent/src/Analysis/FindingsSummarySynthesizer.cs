@@ -186,7 +186,7 @@ public sealed class FindingsSummarySynthesizer : IFindingsSummarySynthesizer
             parsed.CoverageNote,
             _timeProvider.GetUtcNow(),
             input.TriggerPass,
-            response.Model ?? _llm.ResolveModelForPurpose(_purpose),
+            response.ModelId ?? _llm.ResolveModelForPurpose(_purpose),
             FindingsFingerprint.Compute(input.Cards, input.Digest.Blockers),
             input.Cards.Count);
 
@@ -213,7 +213,7 @@ public sealed class FindingsSummarySynthesizer : IFindingsSummarySynthesizer
             }), CancellationToken.None).ConfigureAwait(false);
 
         // Success carries the provider-reported usage, not the character-based estimate.
-        return new FindingsSummaryOutcome(summary, ErrorMessage: null, response.Usage.InputTokens, response.Usage.OutputTokens);
+        return new FindingsSummaryOutcome(summary, SkipReason: null, response.Usage.InputTokens, response.Usage.OutputTokens);
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ namespace Garneno.Agent.Analysis;
 /// representative = first member in input order; (4) <b>fan out</b> — every
 /// member gets the representative's result; only non-representative members
 /// carry the representative's path in
-/// <see cref="DetectionDedupeOutcome.FilePath"/>.
+/// <see cref="DetectionDedupeOutcome.SharedFromPath"/>.
 ///</summary>
 /// <remarks>
 /// <para><b>Correlation stamping:</b> the report is a return value, not a
@@ -252,7 +252,7 @@ public static class LogTypeDetectionDeduper
 		}
 
 		return new DetectionDedupeReport(
-			TotalSources: inputs.Count,
+			Sources: inputs.Count,
 			UniqueShapes: uniqueShapes,
 			DetectorCalls: detectorCalls,
 			LlmCalls: llmCalls,
@@ -323,11 +323,11 @@ public static class LogTypeDetectionDeduper
 				new DetectionDedupeOutcome(
 					result,
 					group.ShapeKey,
-					FilePath: isRepresentative ? null : representativePath,
-					FromCache: false,
+					SharedFromPath: isRepresentative ? null : representativePath,
+					FromPersistentCache: false,
 					Failed: failed,
 					Exception: failed ? (exception ?? group.FirstException) : null,
-					GroupSize: group.Members.Count));
+					FamilySize: group.Members.Count));
 		}
 	}
 }

@@ -240,7 +240,7 @@ public sealed class LogTypeDetector : ILogTypeDetector
         var tsfClassified = PanTsfPathClassifier.TryClassify(filePath);
         if (tsfClassified is { } tsfTuple)
         {
-            return new LogTypeResult(tsfTuple.SubtypeLabel, tsfTuple.Provenance, 0.95);
+            return new LogTypeResult(tsfTuple.Label, tsfTuple.Hint, 0.95);
         }
 
         var knobs = await ResolveKnobsAsync(ct).ConfigureAwait(false);

@@ -85,11 +85,11 @@ public sealed class ReportSynthesizer : IReportSynthesizer
         ArgumentNullException.ThrowIfNull(input);
         var userTurn = BuildUserTurn(input);
         await _auditLog.AppendAsync(new AuditEntry(
-            Timestamp: DateTimeOffset.UtcNow,
-            Event: "report-synthesis",
+            TimestampUtc: DateTimeOffset.UtcNow,
+            Category: "report-synthesis",
             Action: "started",
-            Resource: "report-synthesis",
-            Details: new Dictionary<string, string>(StringComparer.Ordinal)
+            Subject: "report-synthesis",
+            Payload: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["cards"] = input.Cards.Count.ToString(CultureInfo.InvariantCulture),
                 ["transcript_turns"] = input.Transcript.Count.ToString(CultureInfo.InvariantCulture),
@@ -136,11 +136,11 @@ public sealed class ReportSynthesizer : IReportSynthesizer
         // The completion entry is written with CancellationToken.None so a cancellation arriving
         // after the model replied does not lose the audit record.
         await _auditLog.AppendAsync(new AuditEntry(
-            Timestamp: DateTimeOffset.UtcNow,
-            Event: "report-synthesis",
+            TimestampUtc: DateTimeOffset.UtcNow,
+            Category: "report-synthesis",
             Action: "completed",
-            Resource: "report-synthesis",
-            Details: new Dictionary<string, string>(StringComparer.Ordinal)
+            Subject: "report-synthesis",
+            Payload: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["resulting_cards"] = result.ResultingCards.Count.ToString(CultureInfo.InvariantCulture),
                 ["has_summary"] = result.ExecutiveSummary is null ? "false" : "true",
@@ -369,11 +369,11 @@ public sealed class ReportSynthesizer : IReportSynthesizer
     private async Task EmitErrorAsync(string code, string exceptionType, string message)
     {
         await _auditLog.AppendAsync(new AuditEntry(
-            Timestamp: DateTimeOffset.UtcNow,
-            Event: "report-synthesis",
+            TimestampUtc: DateTimeOffset.UtcNow,
+            Category: "report-synthesis",
             Action: "error",
-            Resource: "report-synthesis",
-            Details: new Dictionary<string, string>(StringComparer.Ordinal)
+            Subject: "report-synthesis",
+            Payload: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["code"] = code,
                 ["exception_type"] = exceptionType,
