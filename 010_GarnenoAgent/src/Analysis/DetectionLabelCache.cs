@@ -65,8 +65,8 @@ public sealed partial class DetectionLabelCache : IDetectionLabelCache, IDisposa
     /// </summary>
     private static readonly TokenizationPolicy EveryTypeChecked = new(
         Enum.GetValues<TokenType>().ToDictionary(type => type, _ => TypeAction.Tokenize),
-        EntropyThreshold: 0,
-        CrossConnector: true);
+        SessionSeed: 0,
+        AssumeContextWords: true);
 
     private readonly TimeProvider _clock;
     private readonly ILogger<DetectionLabelCache> _logger;

@@ -191,7 +191,7 @@ public sealed class ChartEventTimelineTool : IAgentTool
         }
 
         var series = BuildSeries(byGroup, from, bucketSpan, bucketCount);
-        var data = new TimelineChartData(series, XLabel: "Time (UTC)", YLabel: "Events");
+        var data = new TimelineChartData(series, XAxisLabel: "Time (UTC)", YAxisLabel: "Events");
 
         // The title uses the effective bucket width, so coarsening shows in it.
         string title = explicitTitle ?? AutoTitle(severities, effectiveBucketMinutes, groupBy, windowMinutes, fromUtc is not null || toUtc is not null);

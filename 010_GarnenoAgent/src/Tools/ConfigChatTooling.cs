@@ -384,7 +384,7 @@ internal static class ConfigChatTooling
         {
             yield return new RuleView(sourceIndex, "security", rule.Name, rule.Path, rule.Uuid,
                 rule.FromZones, rule.ToZones, rule.SourceAddresses, rule.DestinationAddresses,
-                rule.Services, rule.Applications, rule.Action, rule.Disabled);
+                rule.Services, rule.Applications, rule.Action, rule.Disabled == true);
         }
         foreach (NatRule rule in rulebase.NatRules)
         {
@@ -392,7 +392,7 @@ internal static class ConfigChatTooling
             // empty. Applications stay empty and Action stays null.
             yield return new RuleView(sourceIndex, "nat", rule.Name, rule.Path, rule.Uuid,
                 rule.FromZones, rule.ToZones, rule.SourceAddresses, rule.DestinationAddresses,
-                rule.Service is null ? [] : [rule.Service], [], null, rule.Disabled);
+                rule.Service is null ? [] : [rule.Service], [], null, rule.Disabled == true);
         }
         foreach (DecryptionRule rule in rulebase.DecryptionRules)
         {
@@ -400,7 +400,7 @@ internal static class ConfigChatTooling
             // them.
             yield return new RuleView(sourceIndex, "decryption", rule.Name, rule.Path, rule.Uuid,
                 rule.FromZones, rule.ToZones, rule.SourceAddresses, rule.DestinationAddresses,
-                rule.Services, [], rule.Action, rule.Disabled);
+                rule.Services, [], rule.Action, rule.Disabled == true);
         }
     }
 

@@ -172,7 +172,7 @@ public sealed class FilterTool : IAgentTool
 
         // Byte-bound the result rows; the total match count is reported even
         // when some rows are omitted.
-        var bounded = Results.ToolResultBudget.BoundLineRows(
+        var bounded = ToolResultBudget.BoundLineRows(
             matches,
             line => line.Text,
             (line, text) => new
