@@ -64,15 +64,11 @@ public sealed class SessionManager : ISessionManager
         _timeProvider = timeProvider;
     }
 
-    public IReadOnlyList<LogSource> Sources
-    {
-        get { lock (_stateGate) return [.. _sources]; }
-    }
+    /// <summary>A snapshot taken when the last load or reinterpretation finished; readers never see a load half-applied.</summary>
+    public IReadOnlyList<LogSource> Sources { get; private set; } = [];
 
-    public IReadOnlyList<LogLine> Lines
-    {
-        get { lock (_stateGate) return [.. _lines]; }
-    }
+    /// <inheritdoc cref="Sources"/>
+    public IReadOnlyList<LogLine> Lines { get; private set; } = [];
 
     public async Task<SessionContext> LoadFileAsync(string path, IProgress<LoadProgress>? progress = null,
         SourceOrigin origin = SourceOrigin.Unknown, CancellationToken cancellationToken = default)
@@ -199,6 +195,7 @@ public sealed class SessionManager : ISessionManager
                     TimeRangeStartUtc = own.Min(l => l.TimestampUtc),
                     TimeRangeEndUtc = own.Max(l => l.TimestampUtc),
                 };
+                Publish();
             }
             return TimezoneReinterpretationResult.Applied;
         }
@@ -330,7 +327,14 @@ public sealed class SessionManager : ISessionManager
                 _lines.Add(mined);
             }
             _sources.Add(source);
+            Publish();
         }
+    }
+
+    private void Publish()
+    {
+        Lines = _lines.ToArray();
+        Sources = _sources.ToArray();
     }
 
     private Task AuditLoadedAsync(LogSource source, CancellationToken ct) =>
