@@ -25,7 +25,10 @@ public class ExportServiceTests
         return new SessionReport(Guid.NewGuid(), new DateTimeOffset(2024, 5, 1, 12, 0, 0, TimeSpan.Zero), "generic",
             [source], [Card("f1", "VPN tunnel to 203.0.113.7 flapping", "Peer **203.0.113.7** dropped 14 times."),
                 Card("f2", "Disk nearly full on log partition", "Mail admin@corp.example about `/var`.")],
-            [issue], []);
+            [issue], [])
+        {
+            TimelineChart = ChartSpec.Timeline("Events", new TimelineChartData([new TimelineSeries("all", [new TimelinePoint("2024-05-01T10:00:00Z", 4)])])),
+        };
     }
 
     private static IExportService Service()
@@ -60,6 +63,9 @@ public class ExportServiceTests
             Assert.Contains("VPN tunnel to 203.0.113.7 flapping", text);
             Assert.Contains("Disk nearly full on log partition", text);
         }
+
+        // The HTML report embeds the timeline chart the renderer draws.
+        Assert.Contains("<img src=\"data:image/png;base64,iVBORw0KGgo", Encoding.UTF8.GetString(await ExportAsync("html")));
 
         var csv = Encoding.UTF8.GetString(await ExportAsync("csv"));
         Assert.Contains("Tunnel flap", csv);
