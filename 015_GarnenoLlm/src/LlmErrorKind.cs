@@ -18,5 +18,14 @@ public enum LlmErrorKind
     Server,
     RequestTooLarge,
     ContextOverflow,
-    ContentPolicy
+    ContentPolicy,
+
+    // The names the error presenter reads for the same kinds.
+    MissingApiKey = NotConfigured,
+    Authentication = Auth,
+    InsufficientCredits = CreditsExhausted,
+    Connection = Transport,
+    ServerError = Server,
+    PayloadTooLarge = RequestTooLarge,
+    ContextWindowExceeded = ContextOverflow,
 }

@@ -47,4 +47,10 @@ public static class CostEstimator
                 + cachedInputTokens * rates.CachedInputUsdPer1M
                 + outputTokens * rates.OutputUsdPer1M) / 1_000_000m;
     }
+
+    /// <summary>USD per thousand server-side web searches.</summary>
+    public const decimal WebSearchUsdPer1000 = 10m;
+
+    /// <summary>USD for <paramref name="searches"/> web searches.</summary>
+    public static decimal EstimateWebSearchUsd(long searches) => searches * WebSearchUsdPer1000 / 1000m;
 }
