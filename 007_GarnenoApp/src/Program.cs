@@ -320,10 +320,10 @@ internal static partial class Program
         {
             // The audit append is not awaited, so the chain build does not wait for the write.
             _ = audit.AppendAsync(new Core.Audit.AuditEntry(
-                DateTimeOffset.UtcNow, Actor: "llm",
+                DateTimeOffset.UtcNow, Category: "llm",
                 Action: "foreign-model-unpinned",
-                Summary: FormattableString.Invariant($"Configured model '{primaryModel}' belongs to another provider; using {settings.LlmProviderType}'s default"),
-                Detail: new Dictionary<string, string>(StringComparer.Ordinal)
+                Subject: FormattableString.Invariant($"Configured model '{primaryModel}' belongs to another provider; using {settings.LlmProviderType}'s default"),
+                Payload: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["provider"] = settings.LlmProviderType,
                     ["model_id"] = primaryModel,
@@ -340,10 +340,10 @@ internal static partial class Program
         foreach (var (pinName, pinnedModel) in droppedForeignPins)
         {
             _ = audit.AppendAsync(new Core.Audit.AuditEntry(
-                DateTimeOffset.UtcNow, Actor: "llm",
+                DateTimeOffset.UtcNow, Category: "llm",
                 Action: "foreign-model-unpinned",
-                Summary: FormattableString.Invariant($"Job pin '{pinName}' → '{pinnedModel}' belongs to another provider; running unpinned on {settings.LlmProviderType}"),
-                Detail: new Dictionary<string, string>(StringComparer.Ordinal)
+                Subject: FormattableString.Invariant($"Job pin '{pinName}' → '{pinnedModel}' belongs to another provider; running unpinned on {settings.LlmProviderType}"),
+                Payload: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["provider"] = settings.LlmProviderType,
                     ["model_id"] = pinnedModel,

@@ -6,10 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Garneno.Core.Analysis;
 using Garneno.Core.Models;
-using Garneno.Core.Privacy;
-using Garneno.Core.Projects;
 using Garneno.Core.Sessions;
-using Garneno.Core.Workflows;
 using Garneno.Privacy;
 using Microsoft.Extensions.DependencyInjection;
 

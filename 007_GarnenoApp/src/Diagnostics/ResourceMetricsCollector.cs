@@ -357,11 +357,11 @@ internal sealed partial class ResourceMetricsCollector : IHostedService, IDispos
                 // that write.
                 _ = audit.AppendAsync(
                     new Garneno.Core.Audit.AuditEntry(
-                        At: now,
-                        Aggregate: "session",
-                        AggregateId: envelope,
-                        Action: $"memory-budget band {BandName(this.lastBudgetBand)} → {BandName(band)}",
-                        Metadata: new Dictionary<string, string>(StringComparer.Ordinal)
+                        TimestampUtc: now,
+                        Category: "session",
+                        Action: envelope,
+                        Subject: $"memory-budget band {BandName(this.lastBudgetBand)} → {BandName(band)}",
+                        Payload: new Dictionary<string, string>(StringComparer.Ordinal)
                         {
                             ["working_set_mib"] = workingSetMib.ToString(System.Globalization.CultureInfo.InvariantCulture),
                             ["budget_mib"] = budgetMib.ToString(System.Globalization.CultureInfo.InvariantCulture),

@@ -1000,11 +1000,11 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
                 // Eval #327: record the analysis scope — requested vs session-wide vs scoped vs
                 // read sources — so a user (or joint-test) can verify the discovery-scope invariant.
                 await AuditLogForGuards.AppendAsync(new AuditEntry(
-                    Timestamp: _clock.GetUtcNow(),
-                    Environment: "first-pass",
-                    Scope: "scoped",
-                    Generator: "OS event-log analysis scope",
-                    Parameters: new Dictionary<string, string>(StringComparer.Ordinal)
+                    TimestampUtc: _clock.GetUtcNow(),
+                    Category: "first-pass",
+                    Action: "scoped",
+                    Subject: "OS event-log analysis scope",
+                    Payload: new Dictionary<string, string>(StringComparer.Ordinal)
                     {
                         ["requested_sources"] = descriptors.Count.ToString(CultureInfo.InvariantCulture),
                         ["read_sources"] = read.ToString(CultureInfo.InvariantCulture),

@@ -5,7 +5,6 @@ using Garneno.Agent.Analysis;
 using Garneno.Analytics;
 using Garneno.App.Operations;
 using Garneno.Config;
-using Garneno.Core.Archives;
 using Garneno.Core.Diagnostics;
 using Garneno.Core.Models;
 using Garneno.Llm.Pricing;

@@ -420,7 +420,7 @@ internal sealed partial class UpgradeService : IUpgradeService
         {
             var entry = new AuditEntry(
                 _time.GetUtcNow(),
-                Actor: "update",
+                Category: "update",
                 Action: action,
                 Subject: string.IsNullOrEmpty(subject) ? "(no asset)" : subject,
                 Payload: payload);
