@@ -30,7 +30,7 @@ public sealed class SessionManager : ISessionManager
     private readonly IParserRegistry _parserRegistry;
     private readonly ITimelineBuilder _timelineBuilder;
     private readonly IAuditLog _auditLog;
-    private readonly ISourceTimezoneInferer _timezoneInferer;
+    private readonly ISourceTimezoneInferer? _timezoneInferer;
     private readonly TimeProvider _timeProvider;
     private readonly SemaphoreSlim _loadGate = new(1, 1);
     private readonly object _stateGate = new();
@@ -40,6 +40,15 @@ public sealed class SessionManager : ISessionManager
     private readonly EntityAccumulator _entities = new();
     private readonly Guid _sessionId = Guid.NewGuid();
 
+    /// <summary>
+    /// A manager of its own, outside the host: the registered parsers and detector, no audit trail,
+    /// and no timezone inference (naive stamps read as UTC).
+    /// </summary>
+    public SessionManager()
+        : this(new FormatDetector(), new ParserRegistry(), new TimelineBuilder(), NoOpAuditLog.Instance, null, TimeProvider.System)
+    {
+    }
+
     [ActivatorUtilitiesConstructor]
     public SessionManager(IFormatDetector formatDetector, IParserRegistry parserRegistry, ITimelineBuilder timelineBuilder,
         IAuditLog auditLog, ISourceTimezoneInferer timezoneInferer)
@@ -47,14 +56,14 @@ public sealed class SessionManager : ISessionManager
     {
     }
 
+    /// <param name="timezoneInferer">Null reads naive stamps as UTC.</param>
     public SessionManager(IFormatDetector formatDetector, IParserRegistry parserRegistry, ITimelineBuilder timelineBuilder,
-        IAuditLog auditLog, ISourceTimezoneInferer timezoneInferer, TimeProvider timeProvider)
+        IAuditLog auditLog, ISourceTimezoneInferer? timezoneInferer, TimeProvider timeProvider)
     {
         ArgumentNullException.ThrowIfNull(formatDetector);
         ArgumentNullException.ThrowIfNull(parserRegistry);
         ArgumentNullException.ThrowIfNull(timelineBuilder);
         ArgumentNullException.ThrowIfNull(auditLog);
-        ArgumentNullException.ThrowIfNull(timezoneInferer);
         ArgumentNullException.ThrowIfNull(timeProvider);
         _formatDetector = formatDetector;
         _parserRegistry = parserRegistry;
@@ -253,7 +262,7 @@ public sealed class SessionManager : ISessionManager
             progress?.Report(new LoadProgress(sourceId, name, format, 0, 0, totalBytes, "Parsing"));
 
             var timezone = UtcTimezone("timestamps carry their zone, or none");
-            if (parser is ITimezoneAwareParser && totalBytes > 0)
+            if (parser is ITimezoneAwareParser && totalBytes > 0 && _timezoneInferer is not null)
             {
                 timezone = _timezoneInferer.Infer(path, await ReadSampleAsync(path, cancellationToken).ConfigureAwait(false));
             }
