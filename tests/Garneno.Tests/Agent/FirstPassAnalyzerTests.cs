@@ -1,0 +1,72 @@
+using Garneno.Agent.Analysis;
+using Garneno.Core.Analysis;
+using Garneno.Core.Models;
+using Garneno.Llm;
+using Xunit;
+
+namespace Garneno.Tests.Agent;
+
+public class FirstPassAnalyzerTests
+{
+    /// <summary>A model that answers every call with one fixed reply, or throws.</summary>
+    private sealed class ScriptedModel(Func<LlmResponse> reply) : ILLMProvider
+    {
+        public string? SystemPrompt { get; private set; }
+        public string? UserTurn { get; private set; }
+        public string ProviderName => "scripted";
+        public string DefaultModel => "scripted-1";
+
+        public Task<LlmResponse> CompleteAsync(string? systemPrompt, IReadOnlyList<ChatMessage> messages, string? model = null,
+            int maxTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default)
+            => CompleteAsync(LlmPurpose.FirstPass, systemPrompt, messages, maxTokens, options, cancellationToken);
+
+        public Task<LlmResponse> CompleteAsync(LlmPurpose purpose, string? system, IReadOnlyList<ChatMessage> messages,
+            int? maxTokens = null, LlmRequestOptions? options = null, CancellationToken ct = default)
+        {
+            SystemPrompt = system;
+            UserTurn = messages[^1].Content;
+            return Task.FromResult(reply());
+        }
+    }
+
+    private static readonly Guid Source = Guid.NewGuid();
+
+    private static SessionContext Session() => new(
+        Guid.NewGuid(),
+        [new LogSource(Source, "/logs/fw.log", "fw.log", "syslog", 100, 10, null!, null, null)],
+        [new Template(1, "link <*> down", 7, [new LineRef(Source, 42)], Severity.Error, new HashSet<Guid> { Source })],
+        [], [], [], null, null, null, null, "VPN drops at noon");
+
+    [Fact]
+    public async Task CardsAreParsedWithTheirCitationsFromTheDigestPrompt()
+    {
+        var model = new ScriptedModel(() => new LlmResponse(
+            $$"""[{"id":"c1","title":"Link flaps","severity":"error","markdown":"Link went down 7 times.","citations":[{"sourceId":"{{Source:D}}","line":42}],"scope":"File"}]""",
+            "end_turn", new TokenUsage(100, 20)));
+
+        var result = await new FirstPassAnalyzer(model, null, 4096, null).AnalyzeAsync(Session());
+
+        var card = Assert.Single(result.Cards);
+        Assert.Equal("Link flaps", card.Title);
+        Assert.Equal(new LineRef(Source, 42), Assert.Single(card.Citations));
+        Assert.Empty(result.Warnings);
+        Assert.Contains("findings cards", model.SystemPrompt);
+        Assert.Contains($"{Source:D}#42", model.UserTurn);
+        Assert.Contains("VPN drops at noon", model.UserTurn);
+    }
+
+    [Fact]
+    public async Task TruncatedReplyKeepsCompletedCardsAndFailedCallSkips()
+    {
+        var truncated = new ScriptedModel(() => new LlmResponse(
+            """[{"id":"c1","title":"One","markdown":"done"},{"id":"c2","title":"Tw""", "max_tokens", new TokenUsage(100, 4096)));
+        var cut = await new FirstPassAnalyzer(truncated, null, 4096, null).AnalyzeAsync(Session());
+        Assert.Equal("One", Assert.Single(cut.Cards).Title);
+        Assert.Contains("truncated", cut.Warnings[0]);
+
+        var failing = new ScriptedModel(() => throw new LlmException("rate limited", 429));
+        var skipped = await new FirstPassAnalyzer(failing, null, 4096, null).AnalyzeAsync(Session());
+        Assert.Empty(skipped.Cards);
+        Assert.Equal("rate limited", skipped.SkipReason);
+    }
+}
