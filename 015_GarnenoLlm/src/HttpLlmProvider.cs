@@ -72,6 +72,19 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
         public JsonNode? AssistantMessage { get; set; }
     }
 
+    /// <summary>The stop reasons with which the provider reports a refusal under its content policy.</summary>
+    protected virtual IReadOnlySet<string> RefusalStopReasons { get; } = new HashSet<string>(StringComparer.Ordinal);
+
+    /// <summary>Throws <see cref="LlmContentPolicyException"/> for a step the provider refused.</summary>
+    private void ThrowIfRefused(Step step)
+    {
+        if (step.StopReason is { } reason && RefusalStopReasons.Contains(reason))
+        {
+            throw new LlmContentPolicyException($"{ProviderName}: the provider declined the request under its content policy ({reason}).",
+                200, reason, step.Text.Length > 0 ? step.Text.ToString() : null);
+        }
+    }
+
     /// <summary>The provider-native messages for one chat turn.</summary>
     protected abstract IEnumerable<JsonNode> ToNative(ChatMessage message);
 
@@ -223,6 +236,7 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
                 using var doc = ParseJson(body);
                 ReadReply(doc.RootElement, step, context);
             }
+            ThrowIfRefused(step);
             usage = usage.Add(step.Usage);
             allCalls.AddRange(step.ToolCalls);
             citations.AddRange(step.Citations);
@@ -255,6 +269,7 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
                     yield return delta;
                 }
             }
+            ThrowIfRefused(step);
             usage = usage.Add(step.Usage);
             var runTools = step.ToolCalls.Count > 0 && toolExecutor is not null && round + 1 < MaxToolRounds;
             if (!runTools)

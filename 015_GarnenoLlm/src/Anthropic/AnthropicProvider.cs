@@ -50,6 +50,11 @@ public sealed partial class AnthropicProvider : HttpLlmProvider
 
     public override bool SupportsServerTools => true;
 
+    protected override IReadOnlySet<string> RefusalStopReasons { get; } = new HashSet<string>(StringComparer.Ordinal) { "refusal" };
+
+    /// <summary>The beta flag a "[1m]" display id (the one-million-token context) asks for.</summary>
+    public const string LongContextBeta = "context-1m-2025-08-07";
+
     /// <summary>A client for the API with the key and version headers set.</summary>
     public static HttpClient BuildDefaultClient(string apiKey)
     {
@@ -207,7 +212,12 @@ public sealed partial class AnthropicProvider : HttpLlmProvider
         {
             body["stream"] = true;
         }
-        return new HttpRequestMessage(HttpMethod.Post, "v1/messages") { Content = JsonBody(body) };
+        var message = new HttpRequestMessage(HttpMethod.Post, "v1/messages") { Content = JsonBody(body) };
+        if (request.Model.EndsWith("[1m]", StringComparison.OrdinalIgnoreCase))
+        {
+            message.Headers.TryAddWithoutValidation("anthropic-beta", LongContextBeta);
+        }
+        return message;
     }
 
     protected override void ReadReply(JsonElement root, Step step, StreamContext context)

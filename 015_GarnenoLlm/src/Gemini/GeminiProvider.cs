@@ -27,6 +27,11 @@ public sealed class GeminiProvider : HttpLlmProvider
 
     public override bool SupportsServerTools => true;
 
+    protected override IReadOnlySet<string> RefusalStopReasons { get; } = new HashSet<string>(StringComparer.Ordinal)
+    {
+        "SAFETY", "PROHIBITED_CONTENT", "BLOCKLIST", "SPII",
+    };
+
     /// <summary>A client for the API with the key header set.</summary>
     public static HttpClient BuildDefaultClient(string apiKey)
     {

@@ -26,6 +26,8 @@ public class OpenAiCompatibleProvider : HttpLlmProvider
 
     public override string ProviderName => "openai-compatible";
 
+    protected override IReadOnlySet<string> RefusalStopReasons { get; } = new HashSet<string>(StringComparer.Ordinal) { "content_filter" };
+
     /// <summary>True for an absolute http:// or https:// address with a host.</summary>
     public static bool IsSupportedBaseUrl(string? baseUrl) =>
         Uri.TryCreate(baseUrl?.Trim(), UriKind.Absolute, out var uri)
