@@ -78,6 +78,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IProcessLauncher processLauncher,
         ISessionRecoveryService recoveryService,
         IRecentSourcesStore recentSources,
+        ReadTabNavigator readTabNavigator,
         ILoggerFactory loggerFactory,
         IMemoryBudgetProvider? memoryBudget = null,
         ITokenLedger? tokenLedger = null,
@@ -102,6 +103,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Zoom = zoom;
         UpdateNotifications = updateNotifications;
         ReadPanel = new ReadPanelViewModel(logExplorerPanel, timeProvider, clipboardService);
+        readTabNavigator.Attach(ReadPanel, () => SelectedTabIndex = ReadTabIndex);
         AiStatus = new AiStatusViewModel(aiAvailability, reachabilityTracker, credentialStore);
         SourceSidebar = new SourceSidebarViewModel(
             sessionManager, logExplorerPanel.FilterBySource, loggerFactory.CreateLogger<SourceSidebarViewModel>(), timeProvider);
