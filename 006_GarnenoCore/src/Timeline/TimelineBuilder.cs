@@ -28,9 +28,8 @@ public sealed class TimelineBuilder : ITimelineBuilder
         {
             if (line.TimestampUtc is not { } ts)
                 continue;
-            // Floor to the bucket start, also for instants before the epoch.
-            long ticks = ts.UtcTicks;
-            long start = ticks - ((ticks % bucketSize.Ticks) + bucketSize.Ticks) % bucketSize.Ticks;
+            // Floor to the bucket start (ticks count from year 1, so they are never negative).
+            long start = ts.UtcTicks - ts.UtcTicks % bucketSize.Ticks;
             if (!buckets.TryGetValue(start, out var bucket))
             {
                 bucket = (new(), new(), new());
