@@ -113,7 +113,9 @@ internal static partial class Stub
         {
             return new Reply(Playbook(lastUser).ToJsonString(), [], promptTokens);
         }
-        if (system.Contains("finding", StringComparison.OrdinalIgnoreCase) && system.Contains("JSON", StringComparison.OrdinalIgnoreCase))
+        if (system.Contains("finding", StringComparison.OrdinalIgnoreCase)
+            && (system.Contains("JSON", StringComparison.OrdinalIgnoreCase) || system.Contains("card", StringComparison.OrdinalIgnoreCase))
+            && SampleLines(lastUser).Count > 1)
         {
             return new Reply(FirstPass(lastUser).ToJsonString(), [], promptTokens);
         }
@@ -164,6 +166,7 @@ internal static partial class Stub
             {
                 ["id"] = $"stub{index + 1:D4}",
                 ["title"] = Shorten(line, 60),
+                ["severity"] = NotableRegex().IsMatch(line) ? "warning" : "info",
                 ["icon"] = NotableRegex().IsMatch(line) ? "!" : "i",
                 ["markdown"] = $"This line stands out in the log:\n\n`{Shorten(line, 300)}`",
                 ["citations"] = new JsonArray(),
