@@ -85,6 +85,21 @@ public class DumpAnalysisTests
         Assert.Contains(availability.WinGetCommand, result.SkipReason);
     }
 
+    [Fact]
+    public async Task A_debugger_that_hangs_is_killed_at_the_timeout()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var hanging = Path.Combine(Directory.CreateTempSubdirectory("hang-").FullName, "cdb");
+        File.WriteAllText(hanging, "#!/bin/sh\nsleep 30\n");
+        File.SetUnixFileMode(hanging, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var started = DateTime.UtcNow;
+        var run = await new CdbProcessRunner().RunAsync(new DebuggerRunRequest(hanging, "x.dmp", "!analyze -v", "", TimeSpan.FromMilliseconds(300)));
+
+        Assert.True(run.TimedOut);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10));
+    }
+
     [Theory]
     [InlineData("MDMP\x93\xa7\0\0", DumpKind.UserModeMinidump)]
     [InlineData("PAGEDU64", DumpKind.WindowsKernelDump)]
