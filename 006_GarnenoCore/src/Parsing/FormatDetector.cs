@@ -12,7 +12,8 @@ public interface IFormatDetector
 }
 
 /// <summary>
-/// Picks a file's format from its name and its first bytes: binary containers by their magic
+/// Picks a file's format from its name (its logical name, rotation and compression suffixes peeled)
+/// and its first bytes: binary containers by their magic
 /// (pcap/pcapng, evtx, Procmon PML, NetScaler nstrace), the GlobalProtect task log by its name, then
 /// text by the parsers' own checks on the first lines — a header check on the first line for the
 /// CSV and record formats, and a majority of the sampled lines for the line formats. Anything else
@@ -79,7 +80,7 @@ public sealed class FormatDetector : IFormatDetector
             throw new FileNotFoundException("Log file not found.", path);
         }
 
-        if (SslVpnTaskLogFileRegex.Instance.IsMatch(Path.GetFileName(path)))
+        if (SslVpnTaskLogFileRegex.Instance.IsMatch(Path.GetFileName(LogFileNameRecognizer.GetLogicalPath(path))))
         {
             return "pan-gp-taskstat";
         }
