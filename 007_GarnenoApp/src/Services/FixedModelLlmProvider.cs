@@ -10,6 +10,8 @@ namespace Garneno.App.Services;
 /// </summary>
 internal sealed partial class FixedModelLlmProvider : ILLMProvider
 {
+    private readonly ILLMProvider _inner;
+
     public FixedModelLlmProvider(ILLMProvider inner, string fixedModelId)
     {
         ArgumentNullException.ThrowIfNull(inner);
@@ -19,6 +21,9 @@ internal sealed partial class FixedModelLlmProvider : ILLMProvider
     }
 
     public string ProviderName => _inner.ProviderName;
+
+    /// <summary>The fixed model id every selection answers with.</summary>
+    public string DefaultModel { get; }
 
     public string ResolveModelForPurpose(LlmPurpose purpose)
         => DefaultModel;

@@ -1,3 +1,5 @@
+using Garneno.Llm.Orchestration;
+
 namespace Garneno.App.Services;
 
 /// <summary>Reads image content from the clipboard for the composer paste pipeline.</summary>

@@ -111,7 +111,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         RecoverySnapshot snapshot,
         CancellationToken ct,
         IReadOnlyList<RecoverySource>? citationOnlySources = null,
-        SessionRestoreOrigin origin = SessionRestoreOrigin.AppResume)
+        SessionRestoreOrigin origin = SessionRestoreOrigin.CrashRecovery)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
 

@@ -419,7 +419,7 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
     /// restart, and a check-result state already on the card is left
     /// alone — a refresh must not collapse a shown result into Idle.
     /// </summary>
-    public void ApplyPersistedUpdateState(UpdateCheckSettings updateCheck)
+    public void ApplyPersistedUpdateState(Garneno.Storage.Settings.UpdateCheckSettings updateCheck)
     {
         ArgumentNullException.ThrowIfNull(updateCheck);
 
