@@ -158,20 +158,26 @@ internal static partial class Stub
     private static JsonArray FirstPass(string prompt)
     {
         var lines = SampleLines(prompt);
-        var notable = lines.Where(l => NotableRegex().IsMatch(l)).ToList();
+        var cited = lines.Where(l => LineRefRegex().IsMatch(l)).ToList();
+        var pool = cited.Count > 0 ? cited : lines;
+        var notable = pool.Where(l => NotableRegex().IsMatch(l)).ToList();
         var cards = new JsonArray();
-        foreach (var (line, index) in (notable.Count > 0 ? notable : lines).Take(3).Select((l, i) => (l, i)))
+        foreach (var (line, index) in (notable.Count > 0 ? notable : pool).Take(3).Select((l, i) => (l, i)))
         {
             cards.Add(new JsonObject
             {
                 ["id"] = $"stub{index + 1:D4}",
-                ["title"] = Shorten(line, 60),
+                ["title"] = Shorten(LineRefRegex().Replace(line, string.Empty).TrimStart('-', ' ').Trim(), 60),
                 ["severity"] = NotableRegex().IsMatch(line) ? "warning" : "info",
                 ["icon"] = NotableRegex().IsMatch(line) ? "!" : "i",
                 ["markdown"] = $"This line stands out in the log:\n\n`{Shorten(line, 300)}`",
-                ["citations"] = new JsonArray(),
+                ["citations"] = new JsonArray(LineRefRegex().Matches(line).Take(3).Select(m => (JsonNode)new JsonObject
+                {
+                    ["sourceId"] = m.Groups[1].Value,
+                    ["line"] = long.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture),
+                }).ToArray()),
                 ["suggestedQuestions"] = new JsonArray("What happened just before this line?"),
-                ["scope"] = "SingleSource",
+                ["scope"] = "File",
             });
         }
         return cards;
@@ -416,6 +422,9 @@ internal static partial class Stub
 
     [GeneratedRegex(@"""id""\s*:\s*""([^""]+)""|\bid[=:]\s*([A-Za-z0-9_-]+)")]
     private static partial Regex IdRegex();
+
+    [GeneratedRegex(@"([0-9A-Za-z-]{8,})#(\d{1,12})\b")]
+    private static partial Regex LineRefRegex();
 
     [GeneratedRegex(@"\S+\s*")]
     private static partial Regex PieceRegex();
