@@ -82,7 +82,7 @@ public sealed class SessionManager : ISessionManager
     public async Task<SessionContext> LoadFileAsync(string path, IProgress<LoadProgress>? progress = null,
         SourceOrigin origin = SourceOrigin.Unknown, CancellationToken cancellationToken = default)
     {
-        await LoadOneAsync(path, progress, new LoadProvenance(origin), new List<string>(), cancellationToken).ConfigureAwait(false);
+        await LoadOneAsync(path, progress, new LoadProvenance(origin), cancellationToken).ConfigureAwait(false);
         return BuildContext();
     }
 
@@ -92,32 +92,55 @@ public sealed class SessionManager : ISessionManager
     {
         ArgumentNullException.ThrowIfNull(paths);
         ArgumentNullException.ThrowIfNull(progressFor);
+        // Files are detected and parsed side by side; they join the session in the order given,
+        // one at a time, because each appends to the same lines and mines the shared templates.
+        var parsed = new Task<ParsedFile>[paths.Count];
+        using var slots = new SemaphoreSlim(Math.Max(1, maxParallelism ?? 1));
+        var running = 0;
+        var peak = 0;
+        for (var i = 0; i < paths.Count; i++)
+        {
+            var path = paths[i];
+            parsed[i] = Task.Run(async () =>
+            {
+                await slots.WaitAsync(cancellationToken).ConfigureAwait(false);
+                var now = Interlocked.Increment(ref running);
+                InterlockedMax(ref peak, now);
+                try
+                {
+                    return await ParseFileAsync(path, progressFor(path), cancellationToken).ConfigureAwait(false);
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref running);
+                    slots.Release();
+                }
+            }, cancellationToken);
+        }
+
         var failures = new List<FileLoadFailure>();
         var warnings = new List<string>();
-        var loaded = 0;
-        // Loads run one at a time: each appends to the same session and mines the shared templates.
-        foreach (var path in paths)
+        for (var i = 0; i < paths.Count; i++)
         {
-            cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                await LoadOneAsync(path, progressFor(path), provenance ?? new LoadProvenance(SourceOrigin.Unknown), warnings,
-                    cancellationToken).ConfigureAwait(false);
-                loaded++;
+                var file = await parsed[i].ConfigureAwait(false);
+                await CommitAsync(file, provenance ?? new LoadProvenance(SourceOrigin.Unknown), cancellationToken).ConfigureAwait(false);
+                warnings.AddRange(file.Warnings);
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
-                                           or ArgumentException or NotSupportedException or FormatException)
+            catch (Exception ex) when (ex is not (OperationCanceledException or OutOfMemoryException))
             {
-                failures.Add(new FileLoadFailure(path, ex));
+                // A file that cannot be read or decoded is reported; the rest of the batch still loads.
+                failures.Add(new FileLoadFailure(paths[i], ex));
                 warnings.Add(ex is FileNotFoundException
-                    ? $"'{path}' was not found — skipped."
-                    : $"'{Path.GetFileName(path)}' could not be loaded: {ex.Message}");
+                    ? $"'{paths[i]}' was not found — skipped."
+                    : $"'{Path.GetFileName(paths[i])}' could not be loaded: {ex.Message}");
             }
         }
         return new FileBatchLoadResult(BuildContext(), failures)
         {
             Warnings = warnings,
-            PeakParseConcurrency = loaded > 0 ? 1 : 0,
+            PeakParseConcurrency = peak,
         };
     }
 
@@ -240,8 +263,18 @@ public sealed class SessionManager : ISessionManager
         }
     }
 
+    /// <summary>One file detected and parsed, not yet part of the session.</summary>
+    private sealed record ParsedFile(Guid SourceId, string Path, string Name, string Format, long Bytes,
+        List<LogLine> Lines, SourceTimezone Timezone, List<string> Warnings, IProgress<LoadProgress>? Progress);
+
     private async Task LoadOneAsync(string path, IProgress<LoadProgress>? progress, LoadProvenance provenance,
-        List<string> warnings, CancellationToken cancellationToken)
+        CancellationToken cancellationToken)
+    {
+        var file = await ParseFileAsync(path, progress, cancellationToken).ConfigureAwait(false);
+        await CommitAsync(file, provenance, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task<ParsedFile> ParseFileAsync(string path, IProgress<LoadProgress>? progress, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         if (!File.Exists(path))
@@ -249,60 +282,72 @@ public sealed class SessionManager : ISessionManager
             throw new FileNotFoundException("Log file not found.", path);
         }
 
+        var sourceId = Guid.NewGuid();
+        var name = Path.GetFileName(path);
+        var totalBytes = new FileInfo(path).Length;
+        progress?.Report(new LoadProgress(sourceId, name, string.Empty, 0, 0, totalBytes, "Detecting"));
+        var format = await _formatDetector.DetectAsync(path, cancellationToken).ConfigureAwait(false);
+        var parser = _parserRegistry.GetParser(format) ?? _parserRegistry.GetParser(FormatDetector.PlainTextFormat)
+            ?? throw new NotSupportedException($"No parser is registered for '{format}'.");
+        progress?.Report(new LoadProgress(sourceId, name, format, 0, 0, totalBytes, "Parsing"));
+
+        var timezone = UtcTimezone("timestamps carry their zone, or none");
+        if (parser is ITimezoneAwareParser && totalBytes > 0 && _timezoneInferer is not null)
+        {
+            timezone = _timezoneInferer.Infer(path, await ReadSampleAsync(path, cancellationToken).ConfigureAwait(false));
+        }
+
+        var collector = new ParseWarningCollector();
+        var stream = parser switch
+        {
+            ITimezoneAwareParser aware when timezone.Effective is { } zone && !zone.Equals(TimeZoneInfo.Utc)
+                => aware.ParseAsync(path, sourceId, zone, cancellationToken),
+            IWarningEmittingParser emitting => emitting.ParseAsync(path, sourceId, collector, cancellationToken),
+            _ => parser.ParseAsync(path, sourceId, cancellationToken),
+        };
+        var lines = new List<LogLine>();
+        await foreach (var line in stream.ConfigureAwait(false))
+        {
+            lines.Add(line);
+            if (lines.Count % ProgressEveryLines == 0)
+            {
+                progress?.Report(new LoadProgress(sourceId, name, format, lines.Count, 0, totalBytes, "Parsing"));
+            }
+        }
+
+        var warnings = new List<string>(collector.Warnings);
+        if (totalBytes == 0)
+        {
+            warnings.Add($"'{name}' is empty — nothing to load.");
+        }
+        else if (lines.Count == 0)
+        {
+            warnings.Add($"'{name}' was read as {format} but no lines were parsed from it.");
+        }
+        return new ParsedFile(sourceId, path, name, format, totalBytes, lines, timezone, warnings, progress);
+    }
+
+    private async Task CommitAsync(ParsedFile file, LoadProvenance provenance, CancellationToken cancellationToken)
+    {
         await _loadGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var sourceId = Guid.NewGuid();
-            var name = Path.GetFileName(path);
-            var totalBytes = new FileInfo(path).Length;
-            progress?.Report(new LoadProgress(sourceId, name, string.Empty, 0, 0, totalBytes, "Detecting"));
-            var format = await _formatDetector.DetectAsync(path, cancellationToken).ConfigureAwait(false);
-            var parser = _parserRegistry.GetParser(format) ?? _parserRegistry.GetParser(FormatDetector.PlainTextFormat)
-                ?? throw new NotSupportedException($"No parser is registered for '{format}'.");
-            progress?.Report(new LoadProgress(sourceId, name, format, 0, 0, totalBytes, "Parsing"));
-
-            var timezone = UtcTimezone("timestamps carry their zone, or none");
-            if (parser is ITimezoneAwareParser && totalBytes > 0 && _timezoneInferer is not null)
-            {
-                timezone = _timezoneInferer.Infer(path, await ReadSampleAsync(path, cancellationToken).ConfigureAwait(false));
-            }
-
-            var collector = new ParseWarningCollector();
-            var stream = parser switch
-            {
-                ITimezoneAwareParser aware when timezone.Effective is { } zone && !zone.Equals(TimeZoneInfo.Utc)
-                    => aware.ParseAsync(path, sourceId, zone, cancellationToken),
-                IWarningEmittingParser emitting => emitting.ParseAsync(path, sourceId, collector, cancellationToken),
-                _ => parser.ParseAsync(path, sourceId, cancellationToken),
-            };
-            var lines = new List<LogLine>();
-            await foreach (var line in stream.ConfigureAwait(false))
-            {
-                lines.Add(line);
-                if (lines.Count % ProgressEveryLines == 0)
-                {
-                    progress?.Report(new LoadProgress(sourceId, name, format, lines.Count, 0, totalBytes, "Parsing"));
-                }
-            }
-
-            warnings.AddRange(collector.Warnings);
-            if (totalBytes == 0)
-            {
-                warnings.Add($"'{name}' is empty — nothing to load.");
-            }
-            else if (lines.Count == 0)
-            {
-                warnings.Add($"'{name}' was read as {format} but no lines were parsed from it.");
-            }
-
-            var source = NewSource(sourceId, path, name, format, totalBytes, lines, timezone, provenance);
-            Append(source, lines);
+            var source = NewSource(file.SourceId, file.Path, file.Name, file.Format, file.Bytes, file.Lines, file.Timezone, provenance);
+            Append(source, file.Lines);
             await AuditLoadedAsync(source, cancellationToken).ConfigureAwait(false);
-            progress?.Report(new LoadProgress(sourceId, name, format, lines.Count, totalBytes, totalBytes, "Done"));
+            file.Progress?.Report(new LoadProgress(file.SourceId, file.Name, file.Format, file.Lines.Count, file.Bytes, file.Bytes, "Done"));
         }
         finally
         {
             _loadGate.Release();
+        }
+    }
+
+    private static void InterlockedMax(ref int target, int value)
+    {
+        int seen;
+        while ((seen = Volatile.Read(ref target)) < value && Interlocked.CompareExchange(ref target, value, seen) != seen)
+        {
         }
     }
 

@@ -51,7 +51,7 @@ public class SessionManagerTests
         var missing = Path.Combine(dir.Path, "gone.log");
         var manager = NewManager(NoOpAuditLog.Instance);
 
-        var batch = await manager.LoadFilesAsync([missing, empty, good], _ => null, null, null);
+        var batch = await manager.LoadFilesAsync([missing, empty, good], _ => null, null, 2);
 
         var failure = Assert.Single(batch.Failures);
         Assert.Equal(missing, failure.Path);
@@ -61,6 +61,7 @@ public class SessionManagerTests
         Assert.Equal(["plaintext", "nginx-error"], manager.Sources.Select(s => s.Format));
         Assert.Equal(0, manager.Sources[0].LineCount);
         Assert.Equal(1, manager.Sources[1].LineCount);
+        Assert.InRange(batch.PeakParseConcurrency, 1, 2);
     }
 
     [Fact]
