@@ -140,7 +140,7 @@ internal static partial class Stub
     private static JsonObject Playbook(string prompt)
     {
         var lines = SampleLines(prompt);
-        var label = Slug(Match(prompt, @"(?:label|type|Detector label)\s*[:=]\s*(\S+)") ?? FirstWord(lines.FirstOrDefault() ?? "log"));
+        var label = Slug(Match(prompt, @"(?i)label\s*[:=]\s*(\S+)") ?? FirstWord(lines.FirstOrDefault() ?? "log"));
         return new JsonObject
         {
             ["insufficient"] = lines.Count == 0,
