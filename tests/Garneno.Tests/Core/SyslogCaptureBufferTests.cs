@@ -7,7 +7,7 @@ namespace Garneno.Tests.Core;
 
 public class SyslogCaptureBufferTests
 {
-    private sealed class FakeListener : ISyslogListener
+    internal sealed class FakeListener : ISyslogListener
     {
         public bool IsListening => true;
 
@@ -42,5 +42,37 @@ public class SyslogCaptureBufferTests
         // A byte cap below two lines leaves only the newest one.
         buffer.UpdateCaps(buffer.MaxLines, buffer.BufferedBytes / 3 + 1);
         Assert.Equal("line 5", Assert.Single(buffer.Snapshot()).Line.Text);
+    }
+}
+
+public class SyslogDiskSpoolerTests
+{
+    [Fact]
+    public async Task SpoolsReceivedLinesToSegmentsUpToTheCap()
+    {
+        var dir = Directory.CreateTempSubdirectory("garneno-spool-").FullName;
+        try
+        {
+            var listener = new SyslogCaptureBufferTests.FakeListener();
+            await using var spooler = new SyslogDiskSpooler(listener, Microsoft.Extensions.Logging.Abstractions.NullLogger<SyslogDiskSpooler>.Instance);
+            var capHit = 0;
+            spooler.SessionCapReached += (_, _) => capHit++;
+            spooler.BeginSession(dir, capBytes: 20);
+            listener.Send("host: one", 1);
+            listener.Send("host: two", 2);
+            listener.Send("host: three", 3);
+            await spooler.FlushAsync();
+
+            var segment = Assert.Single(spooler.SnapshotSegments());
+            Assert.Equal("host: one\nhost: two\n", await File.ReadAllTextAsync(segment.Path));
+            Assert.True(spooler.CapReached);
+            Assert.Equal(1, spooler.DroppedLineCount);
+            await spooler.EndSessionAsync();
+            Assert.Equal(1, capHit);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
     }
 }
