@@ -112,6 +112,21 @@ public class LogFormatTests
     }
 
     [Fact]
+    public async Task ClassicSyslogTakesItsYearFromTheFile()
+    {
+        using var dir = new TempDir();
+        var path = dir.Write("messages", "<34>Mar  5 10:20:30 web01 su[42]: 'su root' failed for bob on /dev/pts/8\n");
+        File.SetLastWriteTimeUtc(path, new DateTime(2024, 6, 1, 0, 0, 0, DateTimeKind.Utc));
+
+        Assert.Equal("syslog", await new FormatDetector().DetectAsync(path));
+        var line = Assert.Single(await ReadAllAsync(new SyslogParser(), path));
+
+        Assert.Equal(new DateTimeOffset(2024, 3, 5, 10, 20, 30, TimeSpan.Zero), line.TimestampUtc);
+        Assert.Equal(Severity.Critical, line.Severity);
+        Assert.Equal("web01 su[42]: 'su root' failed for bob on /dev/pts/8", line.Text);
+    }
+
+    [Fact]
     public async Task NaiveStampsMoveWithTheAssumedZone()
     {
         using var dir = new TempDir();
