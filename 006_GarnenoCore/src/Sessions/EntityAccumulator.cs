@@ -1,12 +1,13 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Garneno.Core.Entities;
 using Garneno.Core.Models;
 
 namespace Garneno.Core.Sessions;
 
 /// <summary>
 /// Collects the entities lines name — IPv4 addresses (<c>ipv4</c>), MAC addresses (<c>mac</c>),
-/// host names with at least two dots (<c>fqdn</c>) and <c>user=</c>/<c>username:</c> values
+/// host names with at least two dots whose last label is no file extension (<c>fqdn</c>) and <c>user=</c>/<c>username:</c> values
 /// (<c>user</c>) — with first and last sighting and per-source counts.
 /// </summary>
 internal sealed partial class EntityAccumulator
@@ -34,7 +35,10 @@ internal sealed partial class EntityAccumulator
         }
         foreach (Match m in FqdnRegex().Matches(line.Text))
         {
-            Record("fqdn", m.Value.ToLowerInvariant(), line, fallbackTime);
+            // A name ending in a file or module extension (Svc.Backup.log, ntdll.dll) is a file, not a host.
+            var last = m.ValueSpan[(m.ValueSpan.LastIndexOf('.') + 1)..];
+            if (!FileExtensionLabels.IsFileTypeExtension(last) && !FileExtensionLabels.IsModuleExtension(last))
+                Record("fqdn", m.Value.ToLowerInvariant(), line, fallbackTime);
         }
         foreach (Match m in UserRegex().Matches(line.Text))
         {

@@ -19,7 +19,7 @@ public class SessionManagerTests
         using var dir = new LogFormatTests.TempDir();
         var veeam = dir.Write("Svc.VeeamBackup.log",
             "[05.03.2024 10:20:30] <01> Info     [Job] Job Nightly started for 10.0.0.5\n" +
-            "[05.03.2024 10:21:30] <01> Error    [Job] Job Nightly failed for 10.0.0.5\n");
+            "[05.03.2024 10:21:30] <01> Error    [Job] Job Nightly failed for 10.0.0.5, see Job.Nightly.log on vbr01.corp.example\n");
         var syslog = dir.Write("messages",
             "<11>1 2024-03-05T10:22:30Z web01 sshd 42 - - Failed password for root from 10.0.0.5\n" +
             "<14>1 2024-03-05T10:23:30Z web01 sshd 43 - - Accepted password for bob from 10.0.0.6\n");
@@ -38,6 +38,9 @@ public class SessionManagerTests
         Assert.NotEmpty(context.Timeline);
         // 10.0.0.5 is named by both sources, so it is a shared entity.
         Assert.Contains(new EntityKey("ipv4", "10.0.0.5"), context.SharedEntities!);
+        // A host name is an entity; a file name of the same shape is not.
+        Assert.Contains(context.Entities, e => e.Key == new EntityKey("fqdn", "vbr01.corp.example"));
+        Assert.DoesNotContain(context.Entities, e => e.Value == "job.nightly.log");
         Assert.Equal(["Detecting", "Parsing", "Done"], phases);
         Assert.Equal(2, audit.Entries.Count(e => e.Category == "file" && e.Action == "loaded"));
     }
