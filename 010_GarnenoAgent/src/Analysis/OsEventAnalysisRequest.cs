@@ -6,7 +6,7 @@ namespace Garneno.Agent.Analysis;
 /// A reviewer's request to analyze one or more <c>EventLogs/</c> sources (issue 0033).
 /// </summary>
 public sealed record OsEventAnalysisRequest(
-    IReadOnlyList<EventSourceDescriptor> SelectedSources,
+    IReadOnlyList<EventSourceDescriptor> Sources,
     EventTimeWindow Window,
     EventAnalysisIntent Intent,
     bool WebSearchEnabled);
