@@ -221,6 +221,7 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
         Func<string, JsonElement, CancellationToken, Task<string>>? toolExecutor, StreamContext context,
         CancellationToken cancellationToken)
     {
+        using var budget = CallBudget(cancellationToken);
         var messages = request.Messages.ToList();
         var usage = TokenUsage.Zero;
         var allCalls = new List<ToolCall>();
@@ -231,8 +232,9 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
             var step = new Step();
             using (var http = BuildRequest(request with { Messages = messages }, stream: false))
             {
-                using var response = await SendAsync(http, HttpCompletionOption.ResponseContentRead, cancellationToken).ConfigureAwait(false);
-                var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+                using var response = await SendAsync(http, HttpCompletionOption.ResponseContentRead, request.MaxTokens,
+                    budget.Token, cancellationToken).ConfigureAwait(false);
+                var body = await response.Content.ReadAsStringAsync(budget.Token).ConfigureAwait(false);
                 using var doc = ParseJson(body);
                 ReadReply(doc.RootElement, step, context);
             }
@@ -254,6 +256,7 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
         Func<string, JsonElement, CancellationToken, Task<string>>? toolExecutor, StreamContext context,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
+        using var budget = CallBudget(cancellationToken);
         var messages = request.Messages.ToList();
         var usage = TokenUsage.Zero;
         for (var round = 0; ; round++)
@@ -261,9 +264,10 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
             var step = new Step();
             using (var http = BuildRequest(request with { Messages = messages }, stream: true))
             {
-                using var response = await SendAsync(http, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
-                await using var body = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-                await foreach (var delta in ReadStreamAsync(ReadEventsAsync(body, cancellationToken), step, context, cancellationToken)
+                using var response = await SendAsync(http, HttpCompletionOption.ResponseHeadersRead, request.MaxTokens,
+                    budget.Token, cancellationToken).ConfigureAwait(false);
+                await using var body = await response.Content.ReadAsStreamAsync(budget.Token).ConfigureAwait(false);
+                await foreach (var delta in ReadStreamAsync(ReadEventsAsync(body, budget.Token), step, context, budget.Token)
                                    .ConfigureAwait(false))
                 {
                     yield return delta;
@@ -325,17 +329,34 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
 
     // ----- HTTP -----
 
-    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption completion,
-        CancellationToken cancellationToken)
+    /// <summary>The whole call's deadline (<see cref="LlmDeadline.AbsoluteCallBudgetSeconds"/>), tool rounds included.</summary>
+    private static CancellationTokenSource CallBudget(CancellationToken cancellationToken)
     {
+        var budget = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        budget.CancelAfter(TimeSpan.FromSeconds(LlmDeadline.AbsoluteCallBudgetSeconds));
+        return budget;
+    }
+
+    /// <summary>
+    /// One attempt, bounded by <see cref="LlmDeadline.ComputeAttemptTimeout"/> for the requested
+    /// output (for a stream: until its headers arrive). A deadline that passes without the caller
+    /// cancelling is an <see cref="LlmTimeoutException"/>; a refused request maps through <see cref="MapError"/>.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption completion, int maxTokens,
+        CancellationToken callToken, CancellationToken cancellationToken)
+    {
+        var attemptTimeout = LlmDeadline.ComputeAttemptTimeout(maxTokens);
+        using var attempt = CancellationTokenSource.CreateLinkedTokenSource(callToken);
+        attempt.CancelAfter(attemptTimeout);
         HttpResponseMessage response;
         try
         {
-            response = await Http.SendAsync(request, completion, cancellationToken).ConfigureAwait(false);
+            response = await Http.SendAsync(request, completion, attempt.Token).ConfigureAwait(false);
         }
-        catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
         {
-            throw new LlmTimeoutException($"{ProviderName}: the request timed out.", (int)Http.Timeout.TotalSeconds, ex);
+            var seconds = callToken.IsCancellationRequested ? LlmDeadline.AbsoluteCallBudgetSeconds : (int)attemptTimeout.TotalSeconds;
+            throw new LlmTimeoutException(LlmDeadline.TimeoutMessage(ProviderName, seconds), seconds, ex);
         }
         catch (HttpRequestException ex)
         {
@@ -347,7 +368,7 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
         }
         using (response)
         {
-            var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            var body = await response.Content.ReadAsStringAsync(callToken).ConfigureAwait(false);
             throw MapError(response.StatusCode, ErrorMessage(body), response.Headers);
         }
     }
@@ -533,7 +554,7 @@ public abstract class HttpLlmProvider : IToolAwareLLMProvider
         return sb.ToString();
     }
 
-    /// <summary>An HTTP client with a generous timeout for long completions.</summary>
+    /// <summary>An HTTP client whose own timeout is the whole-call budget; the per-attempt deadlines are shorter.</summary>
     protected static HttpClient NewClient(Uri? baseAddress) =>
-        new() { BaseAddress = baseAddress, Timeout = TimeSpan.FromMinutes(10) };
+        new() { BaseAddress = baseAddress, Timeout = TimeSpan.FromSeconds(LlmDeadline.AbsoluteCallBudgetSeconds) };
 }
