@@ -290,9 +290,10 @@ internal static partial class Program
             "garneno-for-veeam",
             SemVer.StripBuildMetadata(AppVersionInfo.Display.TrimStart('v')),
             PlatformRid.Detect(),
-            "https://updates.vendor.example");
+            builder.Configuration["UpdateCheck:EndpointBase"] ?? "https://updates.vendor.example");
         // The version given here is the displayed version with any leading 'v' and any SemVer '+'
-        // build metadata removed.
+        // build metadata removed. The feed address is the setting UpdateCheck:EndpointBase
+        // of the host's configuration (e.g. the environment variable UpdateCheck__EndpointBase) when set.
         builder.Services.AddGarnenoUpdateCheck(updateConfig);
         builder.Services.AddSingleton<IInstallerSignatureVerifier>(_ => new WindowsAuthenticodeVerifier());
         builder.Services.AddSingleton<IInstallerLauncher>(_ => new InnoSetupInstallerLauncher());
