@@ -104,4 +104,24 @@ public sealed class CatalogAndChainTests
 
         Assert.Equal("small", text);
     }
+
+    [Fact]
+    public async Task Rebuild_after_a_configuration_change_reroutes_the_held_provider()
+    {
+        using var server = new LocalLlmServer((_, _, _) =>
+            new(200, """{"choices":[{"message":{"content":"ok"},"finish_reason":"stop"}],"usage":{"prompt_tokens":1,"completion_tokens":1}}"""));
+        var key = "";
+        var held = new ReresolvingLlmProvider(
+            () => LlmProviderFactory.Create(key.Length == 0 ? "Anthropic" : "OpenAiCompatible", key, "llama3", server.BaseUrl),
+            new LlmConfigurationEpoch());
+
+        Assert.Equal("no-api-key", held.ProviderName);
+        await Assert.ThrowsAsync<LlmNotConfiguredException>(() => held.CompleteAsync(LlmPurpose.Triage, null, [ChatMessage.User("hi")]));
+
+        key = "restored";
+        await held.InvalidateAndRebuildAsync();
+
+        Assert.Equal("openai-compatible", held.ProviderName);
+        Assert.Equal("ok", (await held.CompleteAsync(LlmPurpose.Triage, null, [ChatMessage.User("hi")])).Content);
+    }
 }
