@@ -58,7 +58,8 @@ public sealed class FormatDetector : IFormatDetector
         ("cisco-ios", CiscoIosParser.IsRecordMatch),
         ("panw-syslog", IsPanwRecord),
         ("k8s-json", line => KubernetesJsonParser.ParseOne(Guid.Empty, 0, line) is not null),
-        ("pan-tsf-gpsvc", line => line.StartsWith("{\"level\"", StringComparison.Ordinal)),
+        ("pan-tsf-gpsvc", line => line.StartsWith('{') && line.Contains("\"level\":", StringComparison.Ordinal)
+                                  && line.Contains("\"time\":", StringComparison.Ordinal)),
         ("web-access", WebAccessParser.IsRecordMatch),
         ("nginx-error", NginxErrorParser.IsRecordMatch),
         ("apache-error", line => ApacheErrorParser.ParseOne(Guid.Empty, 0, line) is not null),
