@@ -32,7 +32,7 @@ public class AuditLogTests
                 Assert.Equal(4, lines.Length);
                 using var last = JsonDocument.Parse(lines[^1]);
                 Assert.Equal("call 2", last.RootElement.GetProperty("sub").GetString());
-                Assert.Equal("2", last.RootElement.GetProperty("payload").GetProperty("n").GetString());
+                Assert.Equal("2", last.RootElement.GetProperty("p").GetProperty("n").GetString());
                 Assert.Contains("call 2", log.RenderMarkdown());
             }
         }
