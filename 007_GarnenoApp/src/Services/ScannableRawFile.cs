@@ -48,7 +48,7 @@ public sealed class ScannableRawFile : IScannableFile
         var reader = new RawFileLineReader(index, 10000);
         try
         {
-            await index.BuildAsync(progress: null, cancellationToken: ct).ConfigureAwait(false);
+            await index.BuildAsync(progress: null, ct: ct).ConfigureAwait(false);
         }
         catch
         {

@@ -11,7 +11,7 @@ public static class ViewerLineRunBuilder
     public const int MaxRunsPerLine = 200;
 
     /// <summary>Builds runs for <paramref name="displayText"/> from hits within the line's absolute range.</summary>
-    public static ViewerLineRuns Build(string displayText, IReadOnlyList<SearchHit>? hits, SearchHit? currentHit)
+    public static ViewerLineRuns Build(string displayText, IReadOnlyList<SearchHit>? hits, SearchHit? currentHit = null)
     {
         ArgumentNullException.ThrowIfNull(displayText);
         if (hits is null || hits.Count == 0 || displayText.Length == 0)

@@ -2,4 +2,4 @@ namespace Garneno.App.Viewer.Search;
 
 /// <summary>One match of a viewer search: the 0-based line, the column it starts at and its
 /// length in characters.</summary>
-public sealed record SearchHit(long LineNumber, int StartColumn, int Length);
+public readonly record struct SearchHit(long LineNumber, int StartColumn, int Length);
