@@ -110,7 +110,7 @@ internal static class UpgradePlanner
         }
 
         // A self-install explains that WinGet is asked first.
-        string windowsFallback = provenance == InstallProvenance.SelfInstall
+        string windowsFallback = provenance == InstallProvenance.Standalone
             ? " " + editionName + " asks WinGet whether it manages this install first; " +
               "if it does, you get the “winget upgrade --id " + winGetId + "” command " +
               "instead of a self-install."

@@ -168,9 +168,9 @@ internal sealed partial class UpgradeService : IUpgradeService
                 cancelled ? UpgradeStatus.Cancelled : UpgradeStatus.Failed,
                 cancelled ? "Upgrade cancelled" : "Upgrade failed",
                 detail,
-                verification: null,
-                sha256: string.Empty,
-                fileName: plan.AssetFileName);
+                Verification: null,
+                Sha256: string.Empty,
+                AssetFileName: plan.AssetFileName);
 
             // The catch path audits with no token because the attempt's token may be the very
             // thing that was cancelled.
