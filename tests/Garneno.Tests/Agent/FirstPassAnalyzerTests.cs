@@ -56,13 +56,18 @@ public class FirstPassAnalyzerTests
     }
 
     [Fact]
-    public async Task TruncatedReplyKeepsCompletedCardsAndFailedCallSkips()
+    public async Task TruncatedOrProseReplyWarnsAndFailedCallSkips()
     {
         var truncated = new ScriptedModel(() => new LlmResponse(
             """[{"id":"c1","title":"One","markdown":"done"},{"id":"c2","title":"Tw""", "max_tokens", new TokenUsage(100, 4096)));
         var cut = await new FirstPassAnalyzer(truncated, null, 4096, null).AnalyzeAsync(Session());
         Assert.Equal("One", Assert.Single(cut.Cards).Title);
         Assert.Contains("truncated", cut.Warnings[0]);
+
+        var prose = new ScriptedModel(() => new LlmResponse("I could not find anything.", "end_turn", new TokenUsage(100, 9)));
+        var none = await new FirstPassAnalyzer(prose, null, 4096, null).AnalyzeAsync(Session());
+        Assert.Empty(none.Cards);
+        Assert.Equal("LLM reply did not contain a JSON array.", Assert.Single(none.Warnings));
 
         var failing = new ScriptedModel(() => throw new LlmException("rate limited", 429));
         var skipped = await new FirstPassAnalyzer(failing, null, 4096, null).AnalyzeAsync(Session());
