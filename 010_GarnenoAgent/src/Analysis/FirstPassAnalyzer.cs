@@ -107,7 +107,7 @@ public sealed class FirstPassAnalyzer : IFirstPassAnalyzer
         {
             _logger.LogWarning(ex, "First pass failed: {Message}", ex.Message);
             await AuditAsync(session, "error", 0, new() { ["message"] = ex.Message }, CancellationToken.None).ConfigureAwait(false);
-            return new FirstPassResult([], [$"AI analysis did not run: {ex.Message}"], 0, 0, ex.Message);
+            return new FirstPassResult([], [$"LLM request failed: {ex.Message}"], 0, 0, ex.Message);
         }
 
         var (cards, warnings) = ParseCards(reply.Content, reply.StopReason);

@@ -73,5 +73,6 @@ public class FirstPassAnalyzerTests
         var skipped = await new FirstPassAnalyzer(failing, null, 4096, null).AnalyzeAsync(Session());
         Assert.Empty(skipped.Cards);
         Assert.Equal("rate limited", skipped.SkipReason);
+        Assert.StartsWith("LLM request failed", Assert.Single(skipped.Warnings));
     }
 }
