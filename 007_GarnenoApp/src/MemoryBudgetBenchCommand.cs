@@ -118,7 +118,7 @@ internal static class MemoryBudgetBenchCommand
                                        descriptor,
                                        window,
                                        Guid.NewGuid(),
-                                       cancellationToken: windowCts.Token)
+                                       ct: windowCts.Token)
                                        .ConfigureAwait(false))
                     {
                         rows.Add(line);
@@ -208,7 +208,7 @@ internal static class MemoryBudgetBenchCommand
                                    descriptor,
                                    window,
                                    sessionId,
-                                   cancellationToken: flashCts.Token)
+                                   ct: flashCts.Token)
                                    .ConfigureAwait(false))
                 {
                     // Store contract: whole-session ordinal LineRefs, not page-relative.
@@ -229,13 +229,14 @@ internal static class MemoryBudgetBenchCommand
                 raw,
                 ordinal,
                 new SourceTimezone(
-                    TimeZoneInfo: TimeZoneInfo.Utc,
-                    WindowsTimeZone: null,
-                    GuessedTimeZone: null,
-                    EffectiveTimeZone: TimeZoneInfo.Utc,
+                    Declared: TimeZoneInfo.Utc,
+                    Inferred: null,
+                    UserOverride: null,
+                    Effective: TimeZoneInfo.Utc,
                     Confidence: TimezoneConfidence.High,
-                    Reason: "membench: OS event stream with intrinsic UTC timestamps",
-                    WasOverridden: false)));
+                    InferenceReason: "membench: OS event stream with intrinsic UTC timestamps"),
+                null,
+                null));
         }
         if (allLines.Count == 0)
         {
