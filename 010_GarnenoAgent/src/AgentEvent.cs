@@ -35,3 +35,6 @@ public sealed record AgentCitations(IReadOnlyList<WebSearchCitation> Citations) 
 /// block (<c>&lt;think&gt;</c> / <c>&lt;thinking&gt;</c> / <c>&lt;reasoning&gt;</c>).
 /// Consumers treat this as a per-turn marker; others can ignore it.
 public sealed record AgentReasoningBoundary : AgentEvent;
+
+/// <summary>The LLM call of the turn failed; the kind decides what the chat tells the user.</summary>
+public sealed record AgentError(LlmErrorKind Kind, string Message, string? Provider = null, TimeSpan? RetryAfter = null) : AgentEvent;

@@ -109,8 +109,31 @@ public sealed class ChatAgent : IChatAgent
         await AuditAsync("started", history.Count, null, cancellationToken).ConfigureAwait(false);
         TokenUsage? usage = null;
         string reason = "end_turn";
-        await foreach (var delta in stream.WithCancellation(cancellationToken).ConfigureAwait(false))
+        await using var deltas = stream.GetAsyncEnumerator(cancellationToken);
+        while (true)
         {
+            LlmException? failure = null;
+            try
+            {
+                if (!await deltas.MoveNextAsync().ConfigureAwait(false)) break;
+            }
+            catch (LlmException ex)
+            {
+                failure = ex;
+            }
+
+            if (failure is not null)
+            {
+                _logger.LogWarning(failure, "Chat turn failed: {Message}", failure.Message);
+                foreach (var evt in DrainToolEvents(pendingCalls, context)) yield return evt;
+                await AuditAsync("error", history.Count, usage, CancellationToken.None).ConfigureAwait(false);
+                yield return new AgentError(LlmErrorClassifier.ClassifyKind(failure), failure.Message, _llm.ProviderName,
+                    LlmErrorClassifier.FindRetryAfter(failure));
+                yield return new AgentDone("error", usage);
+                yield break;
+            }
+
+            var delta = deltas.Current;
             foreach (var evt in DrainToolEvents(pendingCalls, context)) yield return evt;
 
             if (delta.ServerToolQuery is { } query)

@@ -63,6 +63,34 @@ public class ChatAgentTests
         public IReadOnlyList<CapabilityManifestSection> Sections => [];
     }
 
+    private sealed class RateLimitedModel : ILLMProvider
+    {
+        public string ProviderName => "scripted";
+        public string DefaultModel => "scripted-1";
+
+        public Task<LlmResponse> CompleteAsync(string? systemPrompt, IReadOnlyList<ChatMessage> messages, string? model = null,
+            int maxTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public Task<LlmResponse> CompleteAsync(LlmPurpose purpose, string? system, IReadOnlyList<ChatMessage> messages,
+            int? maxTokens = null, LlmRequestOptions? options = null, CancellationToken ct = default)
+            => throw new LlmRateLimitedException("slow down", 429, TimeSpan.FromSeconds(30));
+    }
+
+    [Fact]
+    public async Task AFailedCallEndsTheTurnWithAnErrorEvent()
+    {
+        var events = new List<AgentEvent>();
+        await foreach (var e in new ChatAgent(new RateLimitedModel(), null, null, 4096, null, new Settings())
+            .RespondAsync("You are LILA.", [ChatMessage.User("hello")]))
+        {
+            events.Add(e);
+        }
+
+        var error = Assert.IsType<AgentError>(events[^2]);
+        Assert.Equal((LlmErrorKind.RateLimited, TimeSpan.FromSeconds(30)), (error.Kind, error.RetryAfter));
+        Assert.Equal("error", Assert.IsType<AgentDone>(events[^1]).Reason);
+    }
+
     [Fact]
     public async Task OneSearchToolCallThenTheStreamedAnswer()
     {
