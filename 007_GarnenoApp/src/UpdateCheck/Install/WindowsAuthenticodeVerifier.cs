@@ -50,7 +50,10 @@ internal sealed partial class WindowsAuthenticodeVerifier : IInstallerSignatureV
         string signer;
         try
         {
+            // The Authenticode signer certificate is read from the file itself; no loader replaces this call.
+#pragma warning disable SYSLIB0057
             signer = X509Certificate.CreateFromSignedFile(filePath).Subject;
+#pragma warning restore SYSLIB0057
         }
         catch (System.Security.Cryptography.CryptographicException ex)
         {
