@@ -48,7 +48,7 @@ public sealed partial class DiagnosticsExportDialogViewModel : ObservableObject
     public string ResidualExposureSummary { get; }
 
     /// <summary>The durable tier that will be used at export - maps the UI's verbose toggle onto the enum.</summary>
-    public DiagnosticsBundleTier SelectedTier => IsVerboseTier ? DiagnosticsBundleTier.VerboseTierIIb : DiagnosticsBundleTier.SafeTierI;
+    public DiagnosticsBundleTier SelectedTier => IsVerboseTier ? DiagnosticsBundleTier.Verbose : DiagnosticsBundleTier.Support;
 
     public event System.EventHandler<DiagnosticsExportConfirmedEventArgs>? ExportConfirmed;
 

@@ -386,7 +386,7 @@ public sealed partial class DiagnosticsSnapshotGatherer
                             SynthesizedUtc: entry.SynthesizedUtc,
                             SynthesisModelId: entry.SynthesisModelId,
                             Negative: entry.Negative,
-                            SizeBytes: size));
+                            FileSizeBytes: size));
                         // After a successful parse the loop skips the degraded row below. Without
                         // this continue, every parsed file would be listed twice.
                         continue;
@@ -409,7 +409,7 @@ public sealed partial class DiagnosticsSnapshotGatherer
                     SynthesizedUtc: null,
                     SynthesisModelId: string.Empty,
                     Negative: false,
-                    SizeBytes: size));
+                    FileSizeBytes: size));
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
