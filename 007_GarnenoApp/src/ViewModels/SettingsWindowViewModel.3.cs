@@ -111,35 +111,35 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
 
     // Action per privacy-pipeline pattern type.
     [ObservableProperty]
-    private TypeAction _ipv4Action = TypeAction.Hash;
+    private TypeAction _ipv4Action = TypeAction.Tokenize;
 
     /// <summary>
-    /// Like IPv4 above, every pattern type starts as Hash.
+    /// Like IPv4 above, every pattern type starts as Tokenize.
     /// </summary>
     [ObservableProperty]
-    private TypeAction _ipv6Action = TypeAction.Hash;
+    private TypeAction _ipv6Action = TypeAction.Tokenize;
 
     [ObservableProperty]
-    private TypeAction _fqdnAction = TypeAction.Hash;
+    private TypeAction _fqdnAction = TypeAction.Tokenize;
 
     [ObservableProperty]
-    private TypeAction _apiKeyAction = TypeAction.Hash;
+    private TypeAction _apiKeyAction = TypeAction.Tokenize;
 
     [ObservableProperty]
-    private TypeAction _jwtAction = TypeAction.Hash;
+    private TypeAction _jwtAction = TypeAction.Tokenize;
 
     [ObservableProperty]
-    private TypeAction _connectionStringAction = TypeAction.Hash;
+    private TypeAction _connectionStringAction = TypeAction.Tokenize;
 
     [ObservableProperty]
-    private TypeAction _privateKeyBlockAction = TypeAction.Hash;
+    private TypeAction _privateKeyBlockAction = TypeAction.Tokenize;
 
     [ObservableProperty]
-    private TypeAction _macAddressAction = TypeAction.Hash;
+    private TypeAction _macAddressAction = TypeAction.Tokenize;
 
     [ObservableProperty]
-    private TypeAction _urlCredentialsAction = TypeAction.Hash;
+    private TypeAction _urlCredentialsAction = TypeAction.Tokenize;
 
     [ObservableProperty]
-    private TypeAction _ibanAction = TypeAction.Hash;
+    private TypeAction _ibanAction = TypeAction.Tokenize;
 }

@@ -434,7 +434,7 @@ public sealed partial class ProviderConfigViewModel : ObservableObject
         }
         var presence = ModelSelectionGuard.EnsureSavedIdPresent(Models, previousModelId);
         // An empty list leaves SelectedModelId as it was; there is no first entry to fall back to.
-        if (presence == ModelSavedPresence.None && Models.Count > 0)
+        if (presence == SavedModelPresence.NoSavedId && Models.Count > 0)
         {
             SelectedModelId = Models[0].Id;
         }
