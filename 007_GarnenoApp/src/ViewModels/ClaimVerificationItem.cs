@@ -59,13 +59,16 @@ public sealed partial class ClaimVerificationItem
         _ => "?",
     };
 
-    /// <summary>True when a resolved claim's every check ran and passed (<see cref="ClaimResolution.MatchedQuote"/> or a bare <see cref="ClaimResolution.BareLineExists"/> / redacted-range) — the green verdict.</summary>
+    /// <summary>True when a resolved claim's every check ran and passed (<see cref="ClaimResolution.QuoteMatched"/> or a bare <see cref="ClaimResolution.LineExists"/> / redacted-range) — the green verdict.</summary>
     public bool IsVerified => Claim.Verdict == ClaimVerdict.Verified && !Claim.Resolution.IsQuoteUnchecked();
 
     /// <summary>True when the line matched but a failed precondition left its quote / caveat / ties uncompared — an honest grey verdict, a caveat <see cref="IsVerified"/> deliberately withholds.</summary>
     public bool IsQuoteUnchecked => Claim.Resolution.IsQuoteUnchecked();
 
     public bool IsMismatch => Claim.Verdict == ClaimVerdict.Mismatch;
+
+    /// <summary>True when the citation names a span of lines rather than one line.</summary>
+    public bool IsRangeCitation => Claim.Citation.EndLineNumber is not null;
 
     public bool IsUnresolved => Claim.Verdict == ClaimVerdict.Unresolved;
 
@@ -74,18 +77,18 @@ public sealed partial class ClaimVerificationItem
     /// </summary>
     public string VerdictText => Claim.Resolution switch
     {
-        ClaimResolution.MatchedQuote => "quote matches this line",
-        ClaimResolution.BareLineExists => "line exists — no quote to check",
-        ClaimResolution.TrustedRange => "lines exist — range contents not checked",
-        ClaimResolution.QuoteOutsidePreconditions => "line exists — quote NOT checked (line text unavailable in this session)",
-        ClaimResolution.QuoteTooFewTokens => "line exists — quote NOT checked (too short to prove anything)",
-        ClaimResolution.ExcerptNotTied => IsRangeCitation
+        ClaimResolution.QuoteMatched => "quote matches this line",
+        ClaimResolution.LineExists => "line exists — no quote to check",
+        ClaimResolution.RangeLinesExist => "lines exist — range contents not checked",
+        ClaimResolution.QuoteTextUnavailable => "line exists — quote NOT checked (line text unavailable in this session)",
+        ClaimResolution.QuoteTooShort => "line exists — quote NOT checked (too short to prove anything)",
+        ClaimResolution.QuoteUnattributed => IsRangeCitation
             ? "lines exist — excerpt NOT checked (a range cannot tie it to one line)"
             : "line exists — excerpt NOT checked (could not be tied to this one line)",
-        ClaimResolution.RedactedLineUnverified => "line exists — quote NOT checked (it contains redacted text, which cannot be compared)",
-        ClaimResolution.QuoteMismatch => "quoted text is NOT in this line",
-        ClaimResolution.UnresolvedNoSourceMatch => "no such source is loaded",
-        ClaimResolution.UnresolvedNoSourceName => "no source named, and more than one is loaded",
+        ClaimResolution.QuoteRedacted => "line exists — quote NOT checked (it contains redacted text, which cannot be compared)",
+        ClaimResolution.QuoteMismatched => "quoted text is NOT in this line",
+        ClaimResolution.UnknownSource => "no such source is loaded",
+        ClaimResolution.AmbiguousSource => "no source named, and more than one is loaded",
         ClaimResolution.LineOutOfRange => IsRangeCitation ? "this source has no such line span" : "no such line in this source",
         _ => "unverified",
     };

@@ -7,6 +7,7 @@ using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Drawing.Geometries;
 using LiveChartsCore.SkiaSharpView.Painting;
 using Garneno.Core.Models;
+using ChartKind = Garneno.Core.Models.ChartKind;
 using SkiaSharp;
 
 namespace Garneno.App.ViewModels;
@@ -128,8 +129,8 @@ public sealed class InlineChartViewModel
             series.Add(new StackedColumnSeries<double>
             {
                 Values = categories.Select(cat =>
-                    data.Segments.FirstOrDefault(s => string.Equals(s.Category, cat, StringComparison.Ordinal)
-                                                      && string.Equals(s.SubCategory, sub, StringComparison.Ordinal))?.Value ?? 0).ToArray(),
+                    (double)(data.Segments.FirstOrDefault(s => string.Equals(s.Category, cat, StringComparison.Ordinal)
+                                                      && string.Equals(s.SubCategory, sub, StringComparison.Ordinal))?.Value ?? 0)).ToArray(),
                 Name = sub,
                 Fill = new SolidColorPaint(Palette[i % Palette.Length])
             });
