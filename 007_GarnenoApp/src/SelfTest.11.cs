@@ -9,9 +9,13 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Garneno.App.Features.LogAnalysis;
 using Garneno.App.SelfTesting;
 using Garneno.Privacy;
+using Garneno.Storage.Credentials;
+using Garneno.Storage.Settings;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using NordeRix.Argus;
 
 namespace Garneno.App;
 
@@ -53,17 +57,13 @@ public static partial class SelfTest
                 // listed here falls to the policy's default action.
                 var actions = new Dictionary<TokenType, TypeAction>
                 {
-                    [TokenType.Ipv4Address] = TypeAction.Tokenize,
-                    [TokenType.Ipv6Address] = TypeAction.Tokenize,
+                    [TokenType.Ipv4] = TypeAction.Tokenize,
+                    [TokenType.Ipv6] = TypeAction.Tokenize,
                     [TokenType.Hostname] = TypeAction.Tokenize,
                     [TokenType.Email] = TypeAction.Tokenize,
                     [TokenType.Username] = TypeAction.Tokenize,
                     [TokenType.MacAddress] = TypeAction.Tokenize,
-                    [TokenType.Url] = TypeAction.Tokenize,
-                    [TokenType.FilePath] = TypeAction.Tokenize,
-                    [TokenType.SerialNumber] = TypeAction.Tokenize,
-                    [TokenType.Guid] = TypeAction.Tokenize,
-                    [TokenType.Domain] = TypeAction.Keep,
+                    [TokenType.Fqdn] = TypeAction.Off,
                 };
                 // A fresh random seed is drawn per run, so tokens are not stable across runs. Two
                 // runs' scrubbed outputs cannot be joined on token values.
@@ -117,53 +117,53 @@ public static partial class SelfTest
             // Phase numbers are labels only, and phases run in the order listed here, not by
             // number. Reordering changes what state later phases see, and the summary order
             // follows this list.
-            results.Add(await RunPhaseAsync("Phase 1: Production composition graph", Log, () => TestProductionCompositionAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 2: Settings load/save roundtrip", Log, () => TestSettingsRoundtripAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 3: Credential store (file-fallback)", Log, () => TestCredentialStoreAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 4: Plain-text parser", Log, () => TestPlainTextParserAsync(syslogSample)).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 5: Syslog parser (RFC 3164 / 5424)", Log, () => TestSyslogParserAsync(syslogSample)).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 6: SessionManager full pipeline", Log, () => TestSessionManagerPipelineAsync(syslogSample)).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 7: Drain miner template extraction", Log, () => TestDrainMinerAsync(syslogSample)).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 8: Timezone service inference", Log, () => TestTimezoneInferenceAsync(syslogSample)).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 9: Tokenization roundtrip", Log, () => TestTokenizationRoundtripAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 10: Tokenization reserved ranges", Log, () => TestTokenizationReservedRangesAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 11: Anthropic provider connectivity", Log, () => TestAnthropicConnectivityAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 38: Prompt-cache liveness (real LLM, two-call)", Log, () => TestPromptCacheLivenessAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 18: FirstPass findings end-to-end (real LLM)", Log, () => TestFirstPassFindingsAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 31: Exhaustive analysis engine end-to-end (real LLM)", Log, () => TestExhaustiveAnalysisAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 32: Type-driven playbook routing (real LLM)", Log, () => TestPlaybookRoutingAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 24: OS Event Logs knob harness", Log, () => TestOsEventLogKnobsAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 25: OS event-log discovery progress + per-channel timeout (#572)", Log, () => TestOsEventLogDiscoveryProgressAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 26: OS event logs discover + read liveness (#577)", Log, () => TestOsEventLogLivenessAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 27: Windows dump discovery + analyze liveness (#527)", Log, () => TestWindowsDumpLivenessAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 28: File-load liveness through production pipeline (#601)", Log, () => TestFileLoadLivenessAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 29: Project .lila round-trip liveness", Log, () => TestProjectRoundTripAsync(runFolder)).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 12: GlobalProtect PanGPS.log parser", Log, () => TestGlobalProtectParserAsync(panGpsSample)).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 13: Version stamp consistency", Log, () => TestVersionStampAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 14: Audit log connectivity", Log, () => TestAuditLogAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 16: Argus update-check round-trip", Log, () => TestArgusUpdateCheckAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 17: DuckDB indexed-tier round-trip", Log, () => TestDuckDbRoundTripAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 40: Bundled native libraries load", Log, () => TestNativeLibrariesAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 15: ViewModel construction smoke", Log, () => TestViewModelConstructionAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 20: Per-edition settings folder isolation", Log, () => TestEditionSettingsIsolationAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 21: Per-edition credential prefix isolation", Log, () => TestEditionCredentialPrefixAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 22: Per-edition Argus appcast endpoint", Log, () => TestEditionAppcastEndpointAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 23: Windows Dump Analysis smoke", Log, () => TestWindowsDumpSmokeAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 33: Memory budget", Log, () => TestMemoryBudgetAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 34: Diagnostics audit liveness (#783)", Log, () => TestDiagnosticsAuditAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 39: Syslog capture spine (listener→buffer→tracker→spool)", Log, () => TestSyslogCaptureSpineAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 35: LLM key-lifecycle validation gate (#799)", Log, () => TestLlmKeyLifecycleAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 36: LLM mid-session epoch swap (#799)", Log, () => TestLlmEpochSwapAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 37: Route-to-completion billing proof (#799)", Log, () => TestRouteToCompletionBillingAsync()).ConfigureAwait(false));
-            results.Add(await RunPhaseAsync("Phase 99: Argus /v1/health beacon", Log, () => TestArgusHealthBeaconAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 1: Production composition graph", () => RunProductionServiceResolutionCheckAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 2: Settings load/save roundtrip", () => TestSettingsRoundtripAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 3: Credential store (file-fallback)", () => TestCredentialStoreAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 4: Plain-text parser", () => TestPlainTextParserAsync(syslogSample)).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 5: Syslog parser (RFC 3164 / 5424)", () => TestSyslogParserAsync(syslogSample)).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 6: SessionManager full pipeline", () => TestSessionManagerPipelineAsync(syslogSample)).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 7: Drain miner template extraction", () => TestDrainMinerAsync(syslogSample)).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 8: Timezone service inference", () => TestTimezoneInferenceAsync(syslogSample)).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 9: Tokenization roundtrip", () => CheckTokenizationRoundtripAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 10: Tokenization reserved ranges", () => CheckFakeRangesAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 11: Anthropic provider connectivity", () => CheckAnthropicLiveAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 38: Prompt-cache liveness (real LLM, two-call)", () => CheckCacheLivenessAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 18: FirstPass findings end-to-end (real LLM)", () => RunLiveFirstPass()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 31: Exhaustive analysis engine end-to-end (real LLM)", () => RunLiveExhaustiveSweep()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 32: Type-driven playbook routing (real LLM)", () => RunWlcPlaybookEndToEndAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 24: OS Event Logs knob harness", () => RunEventAnalysisScopeAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 25: OS event-log discovery progress + per-channel timeout (#572)", () => RunEventLogDiscoveryWatchdogAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 26: OS event logs discover + read liveness (#577)", () => RunChannelDiscoveryProbeAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 27: Windows dump discovery + analyze liveness (#527)", () => RunDumpDiscoveryProbeAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 28: File-load liveness through production pipeline (#601)", () => TestProductionHostParsesAndMines()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 29: Project .lila round-trip liveness", () => TestProjectRoundTripAsync(syslogSample)).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 12: GlobalProtect PanGPS.log parser", () => TestGlobalProtectParserAsync(panGpsSample)).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 13: Version stamp consistency", () => TestStampedVersion()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 14: Audit log connectivity", () => TestSessionManagerAuditSingletonPin()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 16: Argus update-check round-trip", () => CheckArgusUpdateCheckAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 17: DuckDB indexed-tier round-trip", () => TestDuckDbRoundTripAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 40: Bundled native libraries load", () => TestNativeLibrariesAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 15: ViewModel construction smoke", () => TestViewModelConstructionAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 20: Per-edition settings folder isolation", () => TestEditionSettingsIsolationAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 21: Per-edition credential prefix isolation", () => TestEditionCredentialPrefixAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 22: Per-edition Argus appcast endpoint", () => CheckRemoteUpdateFeedAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 23: Windows Dump Analysis smoke", () => CheckDumpDiscoveryContractAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 33: Memory budget", () => CheckMemoryBudgetSubsystemAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 34: Diagnostics audit liveness (#783)", () => RunProductionCompositionCheckAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 39: Syslog capture spine (listener→buffer→tracker→spool)", () => RunSyslogCaptureOnceAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 35: LLM key-lifecycle validation gate (#799)", () => RunHeadlessAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 36: LLM mid-session epoch swap (#799)", () => TestLlmEpochSwapAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 37: Route-to-completion billing proof (#799)", () => RunAnthropicLiveSmokeAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 99: Argus /v1/health beacon", () => TestArgusHealthBeaconAsync()).ConfigureAwait(false));
 
             // The unit-test phase reports its detailed counts through this callback. The value is
             // null if the phase never ran or never invoked the callback, and then no unit-test
             // block is written.
-            UnitTestRunResult? unitTestResult = null;
+            UnitTestResult? unitTestResult = null;
             if (runFolder != null)
             {
-                results.Add(await RunPhaseAsync("Phase 30: xUnit test battery", Log,
+                results.Add(await RunCheckAsync(Log, "Phase 30: xUnit test battery",
                     () => RunUnitTestPhaseAsync(runFolder, Log, result => unitTestResult = result)).ConfigureAwait(false));
             }
             else
@@ -267,5 +267,77 @@ public static partial class SelfTest
         // This line is reached only when every candidate is null or empty. If the last entry is
         // null, or the list is empty, the relative path is returned, so the result is never null.
         return candidates.Length > 0 ? (candidates[^1] ?? relative) : relative;
+    }
+
+    /// <summary>
+    /// The production service graph the program's headless commands build (not started, so no
+    /// hosted service runs); each phase disposes its own.
+    /// </summary>
+    private static IHost BuildProductionHostForSelfTest() =>
+        Host.CreateApplicationBuilder().ConfigureGarnenoServices().Build();
+
+    /// <summary>Every view-model in the production graph constructs without throwing.</summary>
+    private static async Task<string> TestViewModelConstructionAsync()
+    {
+        await Task.CompletedTask.ConfigureAwait(false);
+        using var host = BuildProductionHostForSelfTest();
+        var types = typeof(SelfTest).Assembly.GetTypes().Where(IsViewModelType).OrderBy(TypeName, StringComparer.Ordinal).ToList();
+        var failures = new List<(string TypeName, string Method, string ExceptionType, string Message)>();
+        foreach (var type in types)
+        {
+            try
+            {
+                _ = host.Services.GetService(type) ?? ActivatorUtilities.CreateInstance(host.Services, type);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                var inner = ex is System.Reflection.TargetInvocationException { InnerException: { } cause } ? cause : ex;
+                failures.Add((TypeName(type), ".ctor", inner.GetType().Name, inner.Message));
+            }
+        }
+        if (failures.Count > 0)
+            throw new InvalidOperationException(string.Create(CultureInfo.InvariantCulture,
+                $"{failures.Count}/{types.Count} view-models failed: {string.Join("; ", failures.Take(3).Select(FormatThrow))}"));
+        return string.Create(CultureInfo.InvariantCulture, $"{types.Count} view-models constructed");
+    }
+
+    /// <summary>The production settings file lives in this edition's own data folder.</summary>
+    private static async Task<string> TestEditionSettingsIsolationAsync()
+    {
+        await Task.CompletedTask.ConfigureAwait(false);
+        using var host = BuildProductionHostForSelfTest();
+        var settingsPath = Path.GetFullPath(host.Services.GetRequiredService<ISettingsStore>().FilePath);
+        var editionRoot = Path.GetFullPath(GarnenoDataRoots.ProductionDefaults().RoamingRoot) + Path.DirectorySeparatorChar;
+        if (!settingsPath.StartsWith(editionRoot, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException($"Settings file '{settingsPath}' is outside the edition folder '{editionRoot}'.");
+        return "settings under " + editionRoot;
+    }
+
+    /// <summary>A secret the production store writes is invisible to the default-prefix store.</summary>
+    private static async Task<string> TestEditionCredentialPrefixAsync()
+    {
+        await Task.CompletedTask.ConfigureAwait(false);
+        using var host = BuildProductionHostForSelfTest();
+        var edition = host.Services.GetRequiredService<ICredentialStore>();
+        var name = "selftest-" + Guid.NewGuid().ToString("N");
+        try
+        {
+            edition.SetSecret(name, "edition-only");
+            if (CredentialStoreFactory.Create().GetSecret(name) is not null)
+                throw new InvalidOperationException($"{edition.BackendName}: a secret of this edition is visible under the default prefix.");
+        }
+        finally
+        {
+            edition.DeleteSecret(name);
+        }
+        return edition.BackendName + ": edition prefix isolates secrets";
+    }
+
+    /// <summary>GET /v1/health on the configured update feed; a feed out of reach skips outside CI.</summary>
+    private static async Task<string> TestArgusHealthBeaconAsync()
+    {
+        using var host = BuildProductionHostForSelfTest();
+        var detail = await BeaconCheck.RunSelfTestPhaseAsync(host.Services.GetRequiredService<UpdateCheckConfig>(), IsCI).ConfigureAwait(false);
+        return detail.StartsWith("Skipped: ", StringComparison.Ordinal) ? SkipResult(detail["Skipped: ".Length..]) : detail;
     }
 }
