@@ -4,6 +4,7 @@ using System.IO.Compression;
 using IOFile = System.IO.File;
 using Garneno.App.Services;
 using Garneno.App.ViewModels;
+using Garneno.Core.ArchiveSafety;
 using Garneno.Core.Compression;
 using Garneno.Core.IO;
 using Garneno.Core.Parsing;
