@@ -53,8 +53,10 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         IEnumerable<IModelCatalogProvider> catalogProviders,
         ILogger<SettingsWindowViewModel> logger,
         IDefaultSearchProviderResolver? searchProviderResolver = null,
-        ILlmReachabilityTracker? reachability = null)
+        ILlmReachabilityTracker? reachability = null,
+        ZoomController? zoom = null)
     {
+        Zoom = zoom;
         _settingsStore = settingsStore;
         _credentials = credentials;
         _auditLog = auditLog;
@@ -92,6 +94,9 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     private ILogger _log => _logger;
 
     private ICredentialStore _apiKeyStore => _credentials;
+
+    /// <summary>The window zoom the General page adjusts; null when none is registered.</summary>
+    public ZoomController? Zoom { get; }
 
     /// <summary>The per-provider cards of the LLM providers page.</summary>
     public LlmSettingsViewModel LlmSettings { get; }

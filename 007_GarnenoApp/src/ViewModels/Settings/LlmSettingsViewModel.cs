@@ -30,6 +30,12 @@ public sealed partial class LlmSettingsViewModel : ObservableObject
 
     public ObservableCollection<ProviderConfigViewModel> Providers { get; }
 
+    public IEnumerable<ProviderConfigViewModel> PrimaryProviders => Providers.Where(p => !p.Descriptor.IsAdvanced);
+
+    public IEnumerable<ProviderConfigViewModel> AdvancedProviders => Providers.Where(p => p.Descriptor.IsAdvanced);
+
+    public bool HasConfiguredProvider => Providers.Any(p => p.HasApiKey);
+
     /// <summary>Seeds each card's key, the active card's base URL and model, and the status dots.</summary>
     public void HydrateFrom(AppSettings settings)
     {
@@ -45,6 +51,8 @@ public sealed partial class LlmSettingsViewModel : ObservableObject
 
             card.InitializeStatusFromKey(isActive);
         }
+
+        OnPropertyChanged(nameof(HasConfiguredProvider));
     }
 
     /// <summary>Writes each card's key to the credential store; a cleared key is deleted.</summary>
