@@ -152,8 +152,8 @@ public static partial class SelfTest
             results.Add(await RunCheckAsync(Log, "Phase 33: Memory budget", () => CheckMemoryBudgetSubsystemAsync()).ConfigureAwait(false));
             results.Add(await RunCheckAsync(Log, "Phase 34: Diagnostics audit liveness (#783)", () => RunProductionCompositionCheckAsync()).ConfigureAwait(false));
             results.Add(await RunCheckAsync(Log, "Phase 39: Syslog capture spine (listener→buffer→tracker→spool)", () => RunSyslogCaptureOnceAsync()).ConfigureAwait(false));
-            results.Add(await RunCheckAsync(Log, "Phase 35: LLM key-lifecycle validation gate (#799)", () => RunHeadlessAsync()).ConfigureAwait(false));
-            results.Add(await RunCheckAsync(Log, "Phase 36: LLM mid-session epoch swap (#799)", () => TestLlmEpochSwapAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 35: LLM key-lifecycle validation gate (#799)", () => TestLlmKeyLifecycleAsync()).ConfigureAwait(false));
+            results.Add(await RunCheckAsync(Log, "Phase 36: LLM mid-session epoch swap (#799)", () => RunHeadlessAsync()).ConfigureAwait(false));
             results.Add(await RunCheckAsync(Log, "Phase 37: Route-to-completion billing proof (#799)", () => RunAnthropicLiveSmokeAsync()).ConfigureAwait(false));
             results.Add(await RunCheckAsync(Log, "Phase 99: Argus /v1/health beacon", () => TestArgusHealthBeaconAsync()).ConfigureAwait(false));
 
@@ -339,5 +339,28 @@ public static partial class SelfTest
         using var host = BuildProductionHostForSelfTest();
         var detail = await BeaconCheck.RunSelfTestPhaseAsync(host.Services.GetRequiredService<UpdateCheckConfig>(), IsCI).ConfigureAwait(false);
         return detail.StartsWith("Skipped: ", StringComparison.Ordinal) ? SkipResult(detail["Skipped: ".Length..]) : detail;
+    }
+
+    /// <summary>
+    /// The key-validation gate refuses a made-up Anthropic key and accepts the harness key;
+    /// without <c>ANTHROPIC_API_KEY</c>, or with the provider out of reach, the phase skips.
+    /// </summary>
+    private static async Task<string> TestLlmKeyLifecycleAsync()
+    {
+        var apiKey = Environment.GetEnvironmentVariable("ANTHROPIC_API_KEY");
+        if (string.IsNullOrEmpty(apiKey))
+            return SkipResult("ANTHROPIC_API_KEY not set");
+        using var host = BuildProductionHostForSelfTest();
+        var validator = host.Services.GetRequiredService<Garneno.Llm.IApiKeyValidator>();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(IsCI ? 30 : 60));
+        var madeUp = await validator.ValidateAsync("Anthropic", "sk-ant-selftest-" + Guid.NewGuid().ToString("N"), null, cts.Token).ConfigureAwait(false);
+        if (madeUp.Outcome == Garneno.Llm.ApiKeyValidationOutcome.Unreachable)
+            return SkipResult("provider unreachable: " + madeUp.ErrorMessage);
+        if (madeUp.Outcome != Garneno.Llm.ApiKeyValidationOutcome.InvalidKey)
+            throw new InvalidOperationException($"A made-up key passed the validation gate as {madeUp.Outcome}.");
+        var real = await validator.ValidateAsync("Anthropic", apiKey, null, cts.Token).ConfigureAwait(false);
+        if (real.Outcome != Garneno.Llm.ApiKeyValidationOutcome.Valid)
+            throw new InvalidOperationException($"The harness key was refused as {real.Outcome}: {real.ErrorMessage}");
+        return "made-up key refused, harness key accepted";
     }
 }

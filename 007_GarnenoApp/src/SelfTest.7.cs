@@ -121,7 +121,7 @@ public static partial class SelfTest
                         }
 
                         // The datagram must be in the in-memory ring...
-                        IReadOnlyList<SyslogCapturedLine> ringLines = buffer.Snapshot();
+                        IReadOnlyList<SyslogLineEventArgs> ringLines = buffer.Snapshot();
                         if (ringLines.Count == 0 || !ringLines[0].Line.Text.Contains(marker, StringComparison.Ordinal))
                         {
                             throw new InvalidOperationException("The capture ring holds no line containing the sent marker — the listener→buffer path is broken.");
