@@ -147,13 +147,13 @@ internal static class LoadBenchCommand
     /// so neither cause is lost.
     /// </remarks>
     internal static async Task<LoadBenchSessionOutcome> RunOnUiSessionAsync(
-        Func<ILoadBenchUiSession> startSession, Func<Task<LoadBenchRunTimings>> load)
+        Func<ILoadBenchUiSession> startSession, Func<Task<LoadBenchTimings>> load)
     {
         ArgumentNullException.ThrowIfNull(startSession);
         ArgumentNullException.ThrowIfNull(load);
 
         var session = startSession();
-        LoadBenchRunTimings timings;
+        LoadBenchTimings timings;
         try
         {
             timings = await session.DispatchAsync(load).ConfigureAwait(false);
@@ -250,7 +250,7 @@ internal static class LoadBenchCommand
     /// so the bench measures the shipped load machinery, and stamps the panels-visible, first-card and
     /// completion times against one <see cref="TimeProvider"/> clock.
     /// </summary>
-    private static async Task<LoadBenchRunTimings> RunLoadOnUiThreadAsync(
+    private static async Task<LoadBenchTimings> RunLoadOnUiThreadAsync(
         LoadBenchHostHandles handles,
         IReadOnlyList<string> paths,
         string objective)
@@ -298,7 +298,7 @@ internal static class LoadBenchCommand
         var tComplete = clock.GetElapsedTime(start).TotalMilliseconds;
 
         // Either nullable time stays null when that event never fired during the load.
-        return new LoadBenchRunTimings(tPanels, tFirstCard, tComplete, shell.SessionLoad.ObjectiveFirstHitCompleteMs);
+        return new LoadBenchTimings(tPanels, tFirstCard, tComplete, shell.SessionLoad.ObjectiveFirstHitCompleteMs);
     }
 
     private static LoadBenchEvidence BuildEvidence(
@@ -425,7 +425,7 @@ internal static class LoadBenchCommand
         return count;
     }
 
-    private static LoadBenchReport BuildReport(LoadBenchOptions options, BenchCorpus? corpus, int fileCount, LoadBenchHostHandles handles, IReadOnlyList<PhaseRecord>? harvested, LoadBenchRunTimings timings, IReadOnlyList<LoadBenchAssertResult> asserts, AppSettings benchSettings)
+    private static LoadBenchReport BuildReport(LoadBenchOptions options, BenchCorpus? corpus, int fileCount, LoadBenchHostHandles handles, IReadOnlyList<PhaseRecord>? harvested, LoadBenchTimings timings, IReadOnlyList<LoadBenchAssertResult> asserts, AppSettings benchSettings)
     {
         var callCounts = new Dictionary<string, int>(StringComparer.Ordinal);
         var inFlightByPurpose = new Dictionary<string, int>(StringComparer.Ordinal);

@@ -6,7 +6,7 @@ namespace Garneno.App.Bench;
 // One query session's raw outcome: the run-indexed timings, and any fault raised during the
 // teardown, recorded on its own so the coordinator can log it against the run.
 internal sealed record LoadBenchSessionOutcome(
-    LoadBenchRunTimings Timings,
+    LoadBenchTimings Timings,
     Exception TeardownFault);
 
 // The timings a load-bench coordinator observes per completed run, in milliseconds.
