@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Garneno.Agent.Analysis;
 using Garneno.App.Services;
 using Garneno.App.ViewModels.Settings;
 using Garneno.Core.Audit;
@@ -36,6 +37,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     private readonly ModelCacheStore _modelCatalogCache;
     private readonly IDefaultSearchProviderResolver? _searchProviderResolver;
     private readonly ILogger _logger;
+    private readonly IDetectionLabelCache? _detectionCache;
     private AppSettings? _loadedSettings;
     private Dictionary<string, KnobOverrides> _workingKnobOverrides = new(StringComparer.Ordinal);
     private bool _isLoadingSettings;
@@ -54,9 +56,11 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         ILogger<SettingsWindowViewModel> logger,
         IDefaultSearchProviderResolver? searchProviderResolver = null,
         ILlmReachabilityTracker? reachability = null,
-        ZoomController? zoom = null)
+        ZoomController? zoom = null,
+        IDetectionLabelCache? detectionCache = null)
     {
         Zoom = zoom;
+        _detectionCache = detectionCache;
         _settingsStore = settingsStore;
         _credentials = credentials;
         _auditLog = auditLog;
@@ -149,6 +153,15 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
 
     public bool IsModelFreeForm => ModelOwnership.IsFreeFormProvider(SelectedProviderType);
 
+    public string ModelHelpText => IsModelFreeForm
+        ? $"{SelectedProviderType} serves whatever models its endpoint lists; the id is sent as typed."
+        : string.Empty;
+
+    /// <summary>The active provider card's key status, shown under the provider picker.</summary>
+    public string ActiveKeyLifecycleText => ActiveProviderConfig?.StatusMessage ?? string.Empty;
+
+    public bool HasActiveKeyLifecycleText => ActiveKeyLifecycleText.Length > 0;
+
     public string ModelFieldHint => IsModelFreeForm
         ? "Type the model id the endpoint serves."
         : "Pick a model, or refresh the list from the provider.";
@@ -157,6 +170,9 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(ActiveProviderConfig))]
     [NotifyPropertyChangedFor(nameof(IsModelFreeForm))]
     [NotifyPropertyChangedFor(nameof(ModelFieldHint))]
+    [NotifyPropertyChangedFor(nameof(ModelHelpText))]
+    [NotifyPropertyChangedFor(nameof(ActiveKeyLifecycleText))]
+    [NotifyPropertyChangedFor(nameof(HasActiveKeyLifecycleText))]
     [NotifyPropertyChangedFor(nameof(CurrentKnobScopeLabel))]
     private string _selectedProviderType = "Anthropic";
 
@@ -388,6 +404,40 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
 
     private void OnEndpointModelsListed(object? sender, EndpointModelsListedEventArgs e)
         => _ = RefreshModelsCoreAsync(false, CancellationToken.None);
+
+    /// <summary>
+    /// Deletes the provider's key from the credential store at once (not at Save) and clears
+    /// its card; a provider that needs a key then runs without AI until one is added.
+    /// </summary>
+    [RelayCommand]
+    private void RemoveApiKey(ProviderConfigViewModel? card)
+    {
+        if (card is null)
+        {
+            return;
+        }
+
+        _credentials.DeleteSecret(card.Descriptor.CredentialKey);
+        card.ApiKey = string.Empty;
+        card.InitializeStatusFromKey(ReferenceEquals(card, ActiveProviderConfig));
+        OnPropertyChanged(nameof(ActiveKeyLifecycleText));
+        OnPropertyChanged(nameof(HasActiveKeyLifecycleText));
+        LogApiKeyRemoved(_logger, card.Descriptor.ProviderType);
+    }
+
+    /// <summary>Forgets every remembered log-type classification on this machine.</summary>
+    [RelayCommand]
+    private async Task ClearDetectionCacheAsync(CancellationToken ct)
+    {
+        if (_detectionCache is null)
+        {
+            DetectionCacheStatus = "No detection cache on this machine.";
+            return;
+        }
+
+        var removed = await _detectionCache.ClearAsync(ct).ConfigureAwait(true);
+        DetectionCacheStatus = string.Create(CultureInfo.InvariantCulture, $"Cleared {removed} remembered classification(s).");
+    }
 
     [RelayCommand]
     private Task TestConnectionCommandAsync(CancellationToken ct) => TestConnectionAsync(ct);
