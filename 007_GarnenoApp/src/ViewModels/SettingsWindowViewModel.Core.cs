@@ -4,7 +4,9 @@ using System.Reflection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Garneno.Agent.Analysis;
+using Garneno.App.Diagnostics;
 using Garneno.App.Services;
+using Garneno.Core.Diagnostics;
 using Garneno.App.ViewModels.Settings;
 using Garneno.Core.Audit;
 using Garneno.Export;
@@ -38,6 +40,8 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     private readonly IDefaultSearchProviderResolver? _searchProviderResolver;
     private readonly ILogger _logger;
     private readonly IDetectionLabelCache? _detectionCache;
+    private readonly ITempDebugLogController? _tempDebugLog;
+    private readonly IInstanceIdentity? _instanceIdentity;
     private AppSettings? _loadedSettings;
     private Dictionary<string, KnobOverrides> _workingKnobOverrides = new(StringComparer.Ordinal);
     private bool _isLoadingSettings;
@@ -57,8 +61,12 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         IDefaultSearchProviderResolver? searchProviderResolver = null,
         ILlmReachabilityTracker? reachability = null,
         ZoomController? zoom = null,
-        IDetectionLabelCache? detectionCache = null)
+        IDetectionLabelCache? detectionCache = null,
+        ITempDebugLogController? tempDebugLog = null,
+        IInstanceIdentity? instanceIdentity = null)
     {
+        _tempDebugLog = tempDebugLog;
+        _instanceIdentity = instanceIdentity;
         Zoom = zoom;
         _detectionCache = detectionCache;
         _settingsStore = settingsStore;
@@ -191,6 +199,15 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     [ObservableProperty] private string _huggingFaceApiKey = string.Empty;
     [ObservableProperty] private string _browserDefaultSearchProviderText = "the browser's default search engine";
     [ObservableProperty] private string _settingsFilePath = string.Empty;
+    [ObservableProperty] private string _auditsFolderPath = string.Empty;
+    [ObservableProperty] private string _tempDebugLogFolderPath = string.Empty;
+    [ObservableProperty] private string _sessionIdentityText = string.Empty;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(AuditSessionFileName), nameof(HasAuditSessionFile))]
+    private string _auditSessionFilePath = string.Empty;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ActiveDebugLogFileName), nameof(HasActiveDebugLogFile))]
+    private string _activeDebugLogFilePath = string.Empty;
     [ObservableProperty] private TypeAction _cryptoWalletAction = TypeAction.Tokenize;
     [ObservableProperty] private TypeAction _windowsSidAction = TypeAction.Tokenize;
     [ObservableProperty] private TypeAction _usernameAction = TypeAction.Tokenize;
@@ -260,7 +277,32 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     private static int MemoryBudgetModeIndexFromString(string? mode)
         => Math.Max(0, Array.FindIndex(MemoryBudgetModeTokens, t => string.Equals(t, mode, StringComparison.OrdinalIgnoreCase)));
 
-    private void RefreshInstanceFileProperties() => SettingsFilePath = _settingsStore.FilePath;
+    /// <summary>
+    /// The files this running instance writes, for the Diagnostics page: the audit session file
+    /// and its folder, the temp debug log and its folder, and the instance stamp naming them.
+    /// </summary>
+    private void RefreshInstanceFileProperties()
+    {
+        SettingsFilePath = _settingsStore.FilePath;
+        AuditSessionFilePath = _auditLog.CurrentSessionFilePath ?? string.Empty;
+        AuditsFolderPath = Path.GetDirectoryName(AuditSessionFilePath) is { Length: > 0 } auditDir
+            ? auditDir
+            : Path.Combine(GarnenoDataRoots.ProductionDefaults().LocalRoot, "audits");
+        ActiveDebugLogFilePath = _tempDebugLog?.CurrentLogFilePath ?? string.Empty;
+        TempDebugLogFolderPath = (_tempDebugLog as TempFileDebugLoggerProvider)?.LogDirectory
+            ?? Path.GetDirectoryName(ActiveDebugLogFilePath) ?? string.Empty;
+        SessionIdentityText = _instanceIdentity is null
+            ? string.Empty
+            : string.Create(CultureInfo.InvariantCulture, $"This window: started {_instanceIdentity.StartedUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss}, PID {_instanceIdentity.ProcessId} ({_instanceIdentity.Stamp})");
+    }
+
+    public string AuditSessionFileName => Path.GetFileName(AuditSessionFilePath);
+
+    public bool HasAuditSessionFile => AuditSessionFilePath.Length > 0;
+
+    public string ActiveDebugLogFileName => Path.GetFileName(ActiveDebugLogFilePath);
+
+    public bool HasActiveDebugLogFile => ActiveDebugLogFilePath.Length > 0;
 
     private async Task RefreshBrowserDefaultSearchProviderAsync(CancellationToken ct)
     {
