@@ -21,14 +21,14 @@ public sealed partial class MaskingRowItem : ObservableObject
         {
             [TokenType.Ipv4] = "IP addresses (v4)",
             [TokenType.Ipv6] = "IP addresses (v6)",
-            [TokenType.FqdnDomain] = "Domain names (FQDN)",
+            [TokenType.Fqdn] = "Domain names (FQDN)",
             [TokenType.Hostname] = "Hostnames",
             [TokenType.Email] = "Email addresses",
-            [TokenType.PhoneNumber] = "Phone numbers",
+            [TokenType.Phone] = "Phone numbers",
             [TokenType.Ssn] = "Social security numbers",
             [TokenType.CreditCard] = "Credit card numbers",
             [TokenType.DateOfBirth] = "Dates of birth",
-            [TokenType.PersonName] = "Personal names",
+            [TokenType.PersonalName] = "Personal names",
             [TokenType.MedicalId] = "Medical identifiers",
             [TokenType.Custom] = "Custom patterns"
         };
