@@ -78,6 +78,10 @@ public partial class MainWindow : Window
             old.ExportReportRequested -= OnExportReportRequested;
             old.TestRunnerRequested -= OnTestRunnerRequested;
             old.ExitRequested -= OnExitRequested;
+            old.SettingsRequested -= OnSettingsRequested;
+            old.ExportDiagnosticsRequested -= OnExportDiagnosticsRequested;
+            old.WindowsDumpAnalysisRequested -= OnWindowsDumpAnalysisRequested;
+            old.OsEventLogsWizardRequested -= OnOsEventLogsWizardRequested;
         }
 
         _subscribed = ViewModel;
@@ -87,6 +91,10 @@ public partial class MainWindow : Window
             vm.ExportReportRequested += OnExportReportRequested;
             vm.TestRunnerRequested += OnTestRunnerRequested;
             vm.ExitRequested += OnExitRequested;
+            vm.SettingsRequested += OnSettingsRequested;
+            vm.ExportDiagnosticsRequested += OnExportDiagnosticsRequested;
+            vm.WindowsDumpAnalysisRequested += OnWindowsDumpAnalysisRequested;
+            vm.OsEventLogsWizardRequested += OnOsEventLogsWizardRequested;
             BindRegisteredGestures(vm.CommandRegistry);
         }
     }
@@ -122,6 +130,29 @@ public partial class MainWindow : Window
     private void OnTestRunnerRequested(object? sender, EventArgs e) => new TestRunnerWindow().Show(this);
 
     private void OnExitRequested(object? sender, EventArgs e) => Close();
+
+    /// <summary>Opens the Settings window on the named page (null: the page it remembers).</summary>
+    private async void OnSettingsRequested(object? sender, string? page)
+    {
+        if (Program.Services?.GetService<SettingsWindowViewModel>() is not { } settings) return;
+        await settings.LoadAsync().ConfigureAwait(true);
+        await new SettingsWindow(settings, page).ShowDialog(this).ConfigureAwait(true);
+    }
+
+    private async void OnExportDiagnosticsRequested(object? sender, EventArgs e) =>
+        await Garneno.App.Services.Diagnostics.DiagnosticsExportFlow.RunAsync(this).ConfigureAwait(true);
+
+    private async void OnWindowsDumpAnalysisRequested(object? sender, EventArgs e)
+    {
+        if (Program.Services?.GetService<DumpAnalysisDialogViewModel>() is not { } dumps) return;
+        await new DumpAnalysisDialog(dumps).ShowDialog(this).ConfigureAwait(true);
+    }
+
+    private async void OnOsEventLogsWizardRequested(object? sender, EventArgs e)
+    {
+        if (Program.Services?.GetService<OsEventLogsWizardViewModel>() is not { } wizard) return;
+        await new OsEventLogsWizard(wizard).ShowDialog(this).ConfigureAwait(true);
+    }
 
     /// <summary>Offers the abandoned session: Restore brings it back, Discard archives it, and
     /// closing the dialog leaves the offer for the next start.</summary>
