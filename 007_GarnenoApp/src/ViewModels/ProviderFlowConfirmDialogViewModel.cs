@@ -12,14 +12,14 @@ public sealed partial class ProviderFlowConfirmDialogViewModel : ObservableObjec
 {
     public ProviderFlowConfirmDialogViewModel(
         string title,
-        string headline,
+        string question,
         string bodyText,
-        string confirmButtonText)
+        string primaryLabel)
     {
         Title = title;
-        Headline = headline;
+        Headline = question;
         BodyText = bodyText;
-        ConfirmButtonText = confirmButtonText;
+        ConfirmButtonText = primaryLabel;
     }
 
     public string Title { get; }

@@ -42,6 +42,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     private readonly IDetectionLabelCache? _detectionCache;
     private readonly ITempDebugLogController? _tempDebugLog;
     private readonly IInstanceIdentity? _instanceIdentity;
+    private readonly IProviderFlowConfirmer? _flowConfirmer;
     private AppSettings? _loadedSettings;
     private Dictionary<string, KnobOverrides> _workingKnobOverrides = new(StringComparer.Ordinal);
     private bool _isLoadingSettings;
@@ -63,8 +64,10 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         ZoomController? zoom = null,
         IDetectionLabelCache? detectionCache = null,
         ITempDebugLogController? tempDebugLog = null,
-        IInstanceIdentity? instanceIdentity = null)
+        IInstanceIdentity? instanceIdentity = null,
+        IProviderFlowConfirmer? flowConfirmer = null)
     {
+        _flowConfirmer = flowConfirmer;
         _tempDebugLog = tempDebugLog;
         _instanceIdentity = instanceIdentity;
         Zoom = zoom;
@@ -367,19 +370,32 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
             return;
         }
 
-        var carried = CarriedModelForSwitch(oldValue, newValue, SelectedModel);
-        if (carried is not null)
-        {
-            SelectedModel = carried;
-        }
-
-        ProviderSwitchFlowForTesting = RunProviderSwitchFlowAsync();
+        ProviderSwitchFlowForTesting = RunProviderSwitchFlowAsync(oldValue, newValue);
     }
 
-    private async Task RunProviderSwitchFlowAsync()
+    /// <summary>
+    /// A model the new provider cannot serve is confirmed first: declining puts the previous
+    /// provider back; accepting clears the model so one of the new provider's is picked.
+    /// </summary>
+    private async Task RunProviderSwitchFlowAsync(string oldProviderType, string newProviderType)
     {
         try
         {
+            var previousModel = SelectedModel;
+            var carried = CarriedModelForSwitch(oldProviderType, newProviderType, previousModel);
+            if (carried is { Length: 0 }
+                && _flowConfirmer is not null
+                && !await _flowConfirmer.ConfirmProviderSwitchAsync(oldProviderType, newProviderType, previousModel).ConfigureAwait(true))
+            {
+                SelectedProviderType = oldProviderType;
+                return;
+            }
+
+            if (carried is not null)
+            {
+                SelectedModel = carried;
+            }
+
             await RepopulateForProviderAsync(_loadedSettings ?? AppSettings.CreateDefault()).ConfigureAwait(true);
             RebindKnobs();
         }
@@ -452,9 +468,11 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     /// its card; a provider that needs a key then runs without AI until one is added.
     /// </summary>
     [RelayCommand]
-    private void RemoveApiKey(ProviderConfigViewModel? card)
+    private async Task RemoveApiKeyAsync(ProviderConfigViewModel? card, CancellationToken ct)
     {
-        if (card is null)
+        if (card is null
+            || (_flowConfirmer is not null
+                && !await _flowConfirmer.ConfirmRemoveKeyAsync(card.DisplayName, ct).ConfigureAwait(true)))
         {
             return;
         }
