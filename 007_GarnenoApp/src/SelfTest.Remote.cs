@@ -20,8 +20,12 @@ public static partial class SelfTest
     private static async Task<string> CheckRemoteUpdateFeedAsync()
     {
         const string appcastEdition = "garneno-for-veeam";
+        // The feed address is the one the production graph configured (its literal unless the
+        // UpdateCheck:EndpointBase setting points elsewhere).
+        using var host = BuildProductionHostForSelfTest();
+        var endpoint = host.Services.GetRequiredService<NordeRix.Argus.UpdateCheckConfig>().EndpointBase.TrimEnd('/');
         var url = string.Create(CultureInfo.InvariantCulture,
-            $"https://updates.vendor.example/v1/appcast/{appcastEdition}");
+            $"{endpoint}/v1/appcast/{appcastEdition}");
         // CI gets 15 seconds and local runs 8; the HttpClient timeout surfaces as
         // TaskCanceledException, which the catch below handles.
         using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(IsCI ? 15 : 8) };
