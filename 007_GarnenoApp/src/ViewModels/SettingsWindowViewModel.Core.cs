@@ -499,9 +499,6 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         DetectionCacheStatus = string.Create(CultureInfo.InvariantCulture, $"Cleared {removed} remembered classification(s).");
     }
 
-    [RelayCommand]
-    private Task TestConnectionCommandAsync(CancellationToken ct) => TestConnectionAsync(ct);
-
     /// <summary>
     /// Verifies the edited keys, writes the keys and the settings, records the audit rows and
     /// asks the window to close. Nothing is written when a key check stops the save.
