@@ -73,6 +73,26 @@ public class ChatToolsTests
     }
 
     [Fact]
+    public async Task CaptureToolsReadTheComputedInsights()
+    {
+        using var dir = new Garneno.Tests.Parsing.LogFormatTests.TempDir();
+        var path = Garneno.Tests.Parsing.LogFormatTests.WriteCapture(dir, "syns.pcap", 300);
+        var analysis = await Garneno.Core.Parsing.PcapFlowAggregator.AggregateWithInsightsAsync(path);
+        var insights = new Garneno.Core.Insights.SourceCaptureInsights(Guid.NewGuid(), "syns.pcap", analysis.Insights,
+            Garneno.Core.Insights.CaptureIssueDetectorRegistry.Default.Evaluate(analysis.Insights),
+            Garneno.Core.Insights.ObservationComputerRegistry.Default.Compute(analysis.Insights));
+        var context = new AgentContextAdapter(
+            new SessionContext(Guid.NewGuid(), [], [], [], [], [], null, null, null, [insights], null), []);
+
+        var observations = await Run(new GetInterestingObservationsTool(), context, """{"source":"syns"}""");
+        var found = observations.GetProperty("sources")[0].GetProperty("observations");
+        Assert.Contains(found.EnumerateArray(), o => o.GetProperty("key").GetString() == "tcp-flag-balance");
+
+        var capture = await Run(new GetCaptureInsightsTool(), context, "{}");
+        Assert.Equal("syns.pcap", capture.GetProperty("sources")[0].GetProperty("source").GetString());
+    }
+
+    [Fact]
     public async Task ConfigAndCaptureToolsSayWhatIsMissing()
     {
         var context = Context();
