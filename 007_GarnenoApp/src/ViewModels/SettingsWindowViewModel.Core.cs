@@ -43,6 +43,8 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     private readonly ITempDebugLogController? _tempDebugLog;
     private readonly IInstanceIdentity? _instanceIdentity;
     private readonly IProviderFlowConfirmer? _flowConfirmer;
+    private readonly ILlmProviderRefresher? _llmRefresher;
+    private readonly IAiAvailabilityService? _aiAvailability;
     private AppSettings? _loadedSettings;
     private Dictionary<string, KnobOverrides> _workingKnobOverrides = new(StringComparer.Ordinal);
     private bool _isLoadingSettings;
@@ -65,8 +67,12 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         IDetectionLabelCache? detectionCache = null,
         ITempDebugLogController? tempDebugLog = null,
         IInstanceIdentity? instanceIdentity = null,
-        IProviderFlowConfirmer? flowConfirmer = null)
+        IProviderFlowConfirmer? flowConfirmer = null,
+        ILlmProviderRefresher? llmRefresher = null,
+        IAiAvailabilityService? aiAvailability = null)
     {
+        _llmRefresher = llmRefresher;
+        _aiAvailability = aiAvailability;
         _flowConfirmer = flowConfirmer;
         _tempDebugLog = tempDebugLog;
         _instanceIdentity = instanceIdentity;
@@ -482,7 +488,34 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         card.InitializeStatusFromKey(ReferenceEquals(card, ActiveProviderConfig));
         OnPropertyChanged(nameof(ActiveKeyLifecycleText));
         OnPropertyChanged(nameof(HasActiveKeyLifecycleText));
+        await RebuildLlmChainAsync().ConfigureAwait(true);
         LogApiKeyRemoved(_logger, card.Descriptor.ProviderType);
+    }
+
+    /// <summary>
+    /// Rebuilds the live provider chain from the stored settings and keys, so the next AI call
+    /// uses them without a restart, then refreshes the AI availability in the background.
+    /// A failed rebuild is logged and the previous chain stays.
+    /// </summary>
+    private async Task RebuildLlmChainAsync()
+    {
+        if (_llmRefresher is not null)
+        {
+            try
+            {
+                await _llmRefresher.InvalidateAndRebuildAsync().ConfigureAwait(true);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                LogLlmRebuildFailed(_logger, ex);
+            }
+        }
+
+        _aiAvailability?.RefreshAsync().ContinueWith(
+            t => LogAvailabilityRefreshFailed(_logger, t.Exception!.GetBaseException()),
+            CancellationToken.None,
+            TaskContinuationOptions.OnlyOnFaulted,
+            TaskScheduler.Default);
     }
 
     /// <summary>Forgets every remembered log-type classification on this machine.</summary>
@@ -639,6 +672,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         await _settingsStore.SaveAsync(after, ct).ConfigureAwait(true);
         _loadedSettings = after;
         await AppendSettingsAuditAsync(before, after, ct).ConfigureAwait(true);
+        await RebuildLlmChainAsync().ConfigureAwait(true);
         SettingsSaved?.Invoke(this, after);
         CloseRequested?.Invoke(this, EventArgs.Empty);
     }
