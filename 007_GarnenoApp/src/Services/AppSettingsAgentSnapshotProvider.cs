@@ -51,15 +51,15 @@ internal sealed class AppSettingsAgentSnapshotProvider : IAgentSettingsSnapshotP
         // Only agent limits and sampling fields are copied. Other settings are never passed
         // through to the agent layer.
         return new AgentSettingsSnapshot(
-            maxOutputTokens: settings.MaxOutputTokens,
-            extendedThinkingEnabled: settings.ExtendedThinkingEnabled,
-            osEventMaxOutputTokens: settings.OsEventMaxOutputTokens,
-            osEventMinFindings: settings.OsEventMinFindings,
-            osEventMaxWebSearches: settings.OsEventMaxWebSearches,
-            chatWebSearchEnabled: settings.ChatWebSearchEnabled,
-            chatMaxWebSearches: settings.ChatMaxWebSearches,
-            logTypeInitialSampleCount: settings.LogTypeInitialSampleCount,
-            logTypeExtendedSampleCount: settings.LogTypeExtendedSampleCount,
-            logTypeConfidenceThreshold: settings.LogTypeConfidenceThreshold);
+            MaxOutputTokens: settings.MaxOutputTokens,
+            ExtendedThinkingEnabled: settings.ExtendedThinkingEnabled,
+            OsEventMaxOutputTokens: settings.OsEventMaxOutputTokens,
+            OsEventMinFindings: settings.OsEventMinFindings,
+            OsEventMaxWebSearches: settings.OsEventMaxWebSearches,
+            ChatWebSearchEnabled: settings.ChatWebSearchEnabled,
+            ChatMaxWebSearches: settings.ChatMaxWebSearches,
+            LogTypeInitialSampleCount: settings.LogTypeInitialSampleCount,
+            LogTypeExtendedSampleCount: settings.LogTypeExtendedSampleCount,
+            LogTypeConfidenceThreshold: settings.LogTypeConfidenceThreshold);
     }
 }

@@ -52,7 +52,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
                 playbookPrompt,
                 maxOutputTokens: policy.MaxOutputTokensPerBatch,
                 auditLog: _auditLog,
-                guidance: _activePlaybookGuidance,
+                guidanceAddendum: _activePlaybookGuidance,
                 logger: _logger,
                 purpose: LlmPurpose.ExhaustiveAnalysisBatch);
             settings.PurposeModelOverrides.TryGetValue(nameof(LlmPurpose.ExhaustiveAnalysisBatch), out var playbookModel);
