@@ -298,7 +298,7 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
         try
         {
             UpdateCheckOutcome outcome = await _updateCheckService
-                .CheckAsync(force: true)
+                .CheckNowAsync()
                 .ConfigureAwait(true);
             // The enabled flag is read after the await, so a disable applied during the check
             // turns a Skipped result into Disabled rather than Failed.
@@ -306,12 +306,12 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
             StatusMessage = BuildOutcomeStatusMessage(
                 outcome,
                 AppVersionInfo.Display,
-                UpdateCheckService.CurrentVersion,
+                _updateCheckService.CurrentVersion,
                 AreUpdateChecksEnabled);
             // StatusMessage is the screen-reader / toast announcement for
             // the result, so for a failure it reads the same specific
             // reason the state line shows when one is known.
-            if (outcome == UpdateCheckOutcome.CheckFailed
+            if (outcome == UpdateCheckOutcome.NoData
                 && !string.IsNullOrWhiteSpace(CheckFailureReason))
             {
                 // A specific failure reason replaces the generic "Couldn't reach the update
@@ -324,7 +324,7 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
                     ? "Update check was skipped — press Check again."
                     : CheckFailureReason;
             }
-            // This is reached for every outcome, including Skipped and CheckFailed. When the
+            // This is reached for every outcome, including Skipped and NoData. When the
             // service throws, the last-checked time stays unchanged.
             MarkCheckedNow();
         }
@@ -373,7 +373,7 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
                 => $"v{latestVersion} is available.",
             UpdateCheckOutcome.UpToDate
                 => $"Garneno for Veeam v{currentVersion} is up to date.",
-            UpdateCheckOutcome.CheckFailed
+            UpdateCheckOutcome.NoData
                 => "Couldn't reach the update server.",
             UpdateCheckOutcome.Skipped => updateChecksEnabled
                 ? "Update check was skipped (rate-limited); try again shortly."
@@ -603,4 +603,7 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
 
     [LoggerMessage(EventId = 4, Level = LogLevel.Warning, Message = "Failed to read DismissedUpdateVersion during UpdateAvailable handling; surfacing toast anyway.")]
     private partial void LogReadDismissedVersionFailed(Exception ex);
+
+    [LoggerMessage(EventId = 5, Level = LogLevel.Warning, Message = "The update check threw; the card shows the failure.")]
+    private partial void LogCheckServiceThrew(Exception ex);
 }
