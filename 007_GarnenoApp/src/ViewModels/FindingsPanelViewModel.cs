@@ -18,6 +18,9 @@ namespace Garneno.App.ViewModels;
 /// </summary>
 public sealed partial class FindingsPanelViewModel : ObservableObject
 {
+    /// <summary>How long an inline "Copied" confirmation stays before it clears.</summary>
+    internal static readonly TimeSpan CopyAllFeedbackDuration = TimeSpan.FromSeconds(2);
+
     private readonly IClipboardService _clipboard;
     private readonly List<FindingCard> _firstPassCards = [];
     private IReadOnlyList<LogSource> _sources = [];

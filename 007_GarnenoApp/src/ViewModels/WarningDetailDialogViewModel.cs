@@ -106,9 +106,9 @@ public sealed partial class WarningDetailDialogViewModel : ObservableObject {
             list.Add(new WarningDetailRow(
                 string.Create(CultureInfo.InvariantCulture, $"{g.Key} ({n})"),
                 string.Empty,
-                isGroup: true));
+                isHeader: true));
             foreach (WarningDetailFileRow r in g) {
-                list.Add(new WarningDetailRow(r.RelativePath, r.ReasonText, isGroup: false, r.ExtractedPath, r.SizeBytes));
+                list.Add(new WarningDetailRow(r.RelativePath, r.ReasonText, isHeader: false, r.ExtractedPath, r.SizeBytes));
             }
         }
         return list;
@@ -140,10 +140,10 @@ public sealed partial class WarningDetailDialogViewModel : ObservableObject {
         // No session is passed, so the file opens on its own using the row's display name and
         // size.
         return new OpenLogFileRequest(
-            FilePath: extracted,
+            AbsolutePath: extracted,
             DisplayName: row.File,
-            Session: null,
-            Size: row.SizeBytes);
+            SourceId: null,
+            ByteLength: row.SizeBytes);
     }
 
     public event EventHandler? CloseRequested;
