@@ -137,10 +137,10 @@ public sealed partial class FindingsSummaryStripViewModel : ObservableObject
     /// <summary>The header's single transient status chip — visible only in <c>Stale</c> and <c>Failed</c>.</summary>
     public bool HasStatusChip => IsStale || IsFailed;
 
-    /// <summary>The card itself — present in every state except the cold-start <c>Idle</c> (nothing to show yet).
+    /// <summary>The card itself — present in every state except the cold-start <c>None</c> (nothing to show yet).
     /// The disclosure chevron lives on the card, so the user keeps a way back from a collapsed state even in
     /// <c>Failed</c> or <c>Stale</c>.</summary>
-    public bool IsNarrativeCardVisible => State != FindingsSummaryState.Idle;
+    public bool IsNarrativeCardVisible => State != FindingsSummaryState.None;
 
     /// <summary>Whether a coordinator-computed summary is on hand. Distinct from <see cref="IsAiUnavailable"/>
     /// (no provider/key connected) — a failed first-ever generation also lacks a summary.</summary>
@@ -388,7 +388,7 @@ public sealed partial class FindingsSummaryStripViewModel : ObservableObject
                 return "An analysis pass is running — Refresh unlocks when it completes.";
             }
 
-            if (State is FindingsSummaryState.Idle)
+            if (State is FindingsSummaryState.None)
             {
                 return "No summary to refresh yet — one generates when an analysis pass completes.";
             }
