@@ -122,16 +122,8 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     /// <summary>The per-provider cards of the LLM providers page.</summary>
     public LlmSettingsViewModel LlmSettings { get; }
 
-    /// <summary>
-    /// The Updates page's card. Typed by what this view model calls on it until
-    /// UpdateNotificationsViewModel compiles; then it takes that type and the interface goes.
-    /// </summary>
-    public IPersistedUpdateState? UpdateNotifications { get; set; }
-
-    public interface IPersistedUpdateState
-    {
-        void ApplyPersistedUpdateState(UpdateCheckSettings updateCheck);
-    }
+    /// <summary>The Updates page's card; the shell hands in its own.</summary>
+    public UpdateNotificationsViewModel? UpdateNotifications { get; set; }
 
     public string AppVersion { get; } =
         typeof(SettingsWindowViewModel).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
