@@ -149,6 +149,9 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
 
     public IReadOnlyList<MaskingAction> MaskingActions { get; } = Enum.GetValues<MaskingAction>();
 
+    /// <summary>The fixed web-search allow-list of the OS event analysis, shown read-only.</summary>
+    public IReadOnlyList<string> AllowedWebSearchDomains => OsEventAnalyzer.AllowedWebSearchDomains;
+
     public ObservableCollection<ModelEntry> Models { get; } = [];
 
     public ObservableCollection<PurposePickerItem> PurposePickers { get; } = [];
