@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Text.RegularExpressions.Generated;
 using Garneno.Core.Models;
+using static Garneno.Core.Parsing.TextLogReader;
 
 namespace Garneno.Core.Parsing;
 
@@ -79,6 +80,4 @@ public sealed class CiscoIosParser : ITimezoneAwareParser
 
     private static readonly Regex[] Patterns =
         [CiscoSyslogRegex.Instance, CiscoYearPrefixedSyslogRegex.Instance, CiscoFacilityMessageRegex.Instance];
-
-    private static int Int(string digits) => int.Parse(digits, CultureInfo.InvariantCulture);
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions.Generated;
 using Garneno.Core.Models;
+using static Garneno.Core.Parsing.TextLogReader;
 
 namespace Garneno.Core.Parsing;
 
@@ -45,6 +46,4 @@ public sealed class NginxErrorParser : ITimezoneAwareParser
     }
 
     internal static bool IsRecordMatch(string line) => NginxErrorLogRegex.Instance.IsMatch(line);
-
-    private static int Int(string digits) => int.Parse(digits, CultureInfo.InvariantCulture);
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions.Generated;
 using Garneno.Core.Models;
+using static Garneno.Core.Parsing.TextLogReader;
 
 namespace Garneno.Core.Parsing;
 
@@ -49,6 +50,4 @@ public sealed class PlainTextParser : ILogParser
         return new LogLine(new LineRef(sourceId, lineNumber), rawLine, timestamp, timestampRaw,
             level.Success ? TextLogReader.MapLevelWord(level.Value) : null);
     }
-
-    private static int Int(string digits) => int.Parse(digits, CultureInfo.InvariantCulture);
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions.Generated;
 using Garneno.Core.Models;
+using static Garneno.Core.Parsing.TextLogReader;
 
 namespace Garneno.Core.Parsing;
 
@@ -113,6 +114,4 @@ public sealed class SyslogParser : ITimezoneAwareParser
         7 => Severity.Debug,
         _ => Severity.Info
     };
-
-    private static int Int(string digits) => int.Parse(digits, CultureInfo.InvariantCulture);
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using Garneno.Core.Compression;
 using Garneno.Core.EncodingDetection;
@@ -33,6 +34,9 @@ internal static class TextLogReader
     /// <summary>A line no pattern matched: its text alone, or null when it is blank.</summary>
     internal static LogLine? Unmatched(Guid sourceId, long lineNumber, string raw) =>
         string.IsNullOrWhiteSpace(raw) ? null : new LogLine(new LineRef(sourceId, lineNumber), raw, null, null);
+
+    /// <summary>A run of regex-matched digits as an int.</summary>
+    internal static int Int(string digits) => int.Parse(digits, CultureInfo.InvariantCulture);
 
     internal static int MonthNumber(string abbreviation) =>
         Array.IndexOf(MonthNames, abbreviation) + 1;
