@@ -8,25 +8,6 @@ namespace Garneno.Tests.Agent;
 
 public class DetectionAndReportTests
 {
-    /// <summary>Answers every call with one reply and keeps the last user turn.</summary>
-    private sealed class OneReply(string reply) : ILLMProvider
-    {
-        public string? LastTurn { get; private set; }
-        public string ProviderName => "scripted";
-        public string DefaultModel => "scripted-1";
-
-        public Task<LlmResponse> CompleteAsync(string? systemPrompt, IReadOnlyList<ChatMessage> messages, string? model = null,
-            int maxTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default)
-            => CompleteAsync(LlmPurpose.Analysis, systemPrompt, messages, maxTokens, options, cancellationToken);
-
-        public Task<LlmResponse> CompleteAsync(LlmPurpose purpose, string? system, IReadOnlyList<ChatMessage> messages,
-            int? maxTokens = null, LlmRequestOptions? options = null, CancellationToken ct = default)
-        {
-            LastTurn = messages[^1].Content;
-            return Task.FromResult(new LlmResponse(reply, "end_turn", new TokenUsage(40, 20)));
-        }
-    }
-
     [Fact]
     public async Task VeeamLogIsLabelledFromItsSample()
     {
@@ -38,7 +19,7 @@ public class DetectionAndReportTests
         ]);
         try
         {
-            var model = new OneReply("""{"logType":"veeam job log","description":"Veeam Backup & Replication job session log","confidence":0.94}""");
+            var model = ScriptedLlm.Replying("""{"logType":"veeam job log","description":"Veeam Backup & Replication job session log","confidence":0.94}""");
             var result = await new LogTypeDetector(model).DetectAsync(path, "veeam");
 
             Assert.Equal(("veeam job log", 0.94), (result.LogType, result.Confidence));
@@ -54,7 +35,7 @@ public class DetectionAndReportTests
     [Fact]
     public async Task ReportSynthesisParsesTheSummaryAndResultingFindings()
     {
-        var model = new OneReply(
+        var model = ScriptedLlm.Replying(
             """{"executiveSummary":"Backups failed on one proxy.","resultingFindings":[{"id":"r1","title":"Proxy VSS failures","severity":"error","markdown":"VSS snapshots fail on proxy 2."}]}""");
         var card = new FindingCard("c1", "VSS errors", "⚠", "body", [], [], null, CardScope.File, FindingSeverity.Warning);
 

@@ -8,27 +8,6 @@ namespace Garneno.Tests.Agent;
 
 public class FirstPassAnalyzerTests
 {
-    /// <summary>A model that answers every call with one fixed reply, or throws.</summary>
-    private sealed class ScriptedModel(Func<LlmResponse> reply) : ILLMProvider
-    {
-        public string? SystemPrompt { get; private set; }
-        public string? UserTurn { get; private set; }
-        public string ProviderName => "scripted";
-        public string DefaultModel => "scripted-1";
-
-        public Task<LlmResponse> CompleteAsync(string? systemPrompt, IReadOnlyList<ChatMessage> messages, string? model = null,
-            int maxTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default)
-            => CompleteAsync(LlmPurpose.FirstPass, systemPrompt, messages, maxTokens, options, cancellationToken);
-
-        public Task<LlmResponse> CompleteAsync(LlmPurpose purpose, string? system, IReadOnlyList<ChatMessage> messages,
-            int? maxTokens = null, LlmRequestOptions? options = null, CancellationToken ct = default)
-        {
-            SystemPrompt = system;
-            UserTurn = messages[^1].Content;
-            return Task.FromResult(reply());
-        }
-    }
-
     private static readonly Guid Source = Guid.NewGuid();
 
     private static SessionContext Session() => new(
@@ -40,7 +19,7 @@ public class FirstPassAnalyzerTests
     [Fact]
     public async Task CardsAreParsedWithTheirCitationsFromTheDigestPrompt()
     {
-        var model = new ScriptedModel(() => new LlmResponse(
+        var model = new ScriptedLlm(() => new LlmResponse(
             $$"""[{"id":"c1","title":"Link flaps","severity":"error","markdown":"Link went down 7 times.","citations":[{"sourceId":"{{Source:D}}","line":42}],"scope":"File"}]""",
             "end_turn", new TokenUsage(100, 20)));
 
@@ -51,25 +30,25 @@ public class FirstPassAnalyzerTests
         Assert.Equal(new LineRef(Source, 42), Assert.Single(card.Citations));
         Assert.Empty(result.Warnings);
         Assert.Contains("findings cards", model.SystemPrompt);
-        Assert.Contains($"{Source:D}#42", model.UserTurn);
-        Assert.Contains("VPN drops at noon", model.UserTurn);
+        Assert.Contains($"{Source:D}#42", model.LastTurn);
+        Assert.Contains("VPN drops at noon", model.LastTurn);
     }
 
     [Fact]
     public async Task TruncatedOrProseReplyWarnsAndFailedCallSkips()
     {
-        var truncated = new ScriptedModel(() => new LlmResponse(
+        var truncated = new ScriptedLlm(() => new LlmResponse(
             """[{"id":"c1","title":"One","markdown":"done"},{"id":"c2","title":"Tw""", "max_tokens", new TokenUsage(100, 4096)));
         var cut = await new FirstPassAnalyzer(truncated, null, 4096, null).AnalyzeAsync(Session());
         Assert.Equal("One", Assert.Single(cut.Cards).Title);
         Assert.Contains("truncated", cut.Warnings[0]);
 
-        var prose = new ScriptedModel(() => new LlmResponse("I could not find anything.", "end_turn", new TokenUsage(100, 9)));
+        var prose = new ScriptedLlm(() => new LlmResponse("I could not find anything.", "end_turn", new TokenUsage(100, 9)));
         var none = await new FirstPassAnalyzer(prose, null, 4096, null).AnalyzeAsync(Session());
         Assert.Empty(none.Cards);
         Assert.Equal("LLM reply did not contain a JSON array.", Assert.Single(none.Warnings));
 
-        var failing = new ScriptedModel(() => throw new LlmException("rate limited", 429));
+        var failing = new ScriptedLlm(() => throw new LlmException("rate limited", 429));
         var skipped = await new FirstPassAnalyzer(failing, null, 4096, null).AnalyzeAsync(Session());
         Assert.Empty(skipped.Cards);
         Assert.Equal("rate limited", skipped.SkipReason);

@@ -9,30 +9,10 @@ namespace Garneno.Tests.Agent;
 
 public class OsEventAnalyzerTests
 {
-    /// <summary>Answers each call with the next scripted reply and keeps the user turns.</summary>
-    private sealed class QueueModel(params string[] replies) : ILLMProvider
-    {
-        private readonly Queue<string> _replies = new(replies);
-        public List<string> Turns { get; } = [];
-        public string ProviderName => "scripted";
-        public string DefaultModel => "scripted-1";
-
-        public Task<LlmResponse> CompleteAsync(string? systemPrompt, IReadOnlyList<ChatMessage> messages, string? model = null,
-            int maxTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default)
-            => CompleteAsync(LlmPurpose.Analysis, systemPrompt, messages, maxTokens, options, cancellationToken);
-
-        public Task<LlmResponse> CompleteAsync(LlmPurpose purpose, string? system, IReadOnlyList<ChatMessage> messages,
-            int? maxTokens = null, LlmRequestOptions? options = null, CancellationToken ct = default)
-        {
-            Turns.Add(messages[^1].Content);
-            return Task.FromResult(new LlmResponse(_replies.Dequeue(), "end_turn", new TokenUsage(10, 5)));
-        }
-    }
-
     [Fact]
     public async Task TooFewFindingsWidenTheSearchAndTheAlignmentIsKept()
     {
-        var model = new QueueModel(
+        var model = ScriptedLlm.Replying(
             """{"alignment":{"icon":"⚠","headline":"Partly explained","statement":"Disk errors precede the freeze."},"cards":[{"id":"a","title":"Disk errors","markdown":"x"}]}""",
             """{"cards":[{"id":"b","title":"Driver reset","markdown":"y"}]}""");
         var session = new SessionContext(Guid.NewGuid(), [], [], [], [], [], null, null, null, null, null);

@@ -7,33 +7,14 @@ namespace Garneno.Tests.Agent;
 
 public class PlaybookSynthesisTests
 {
-    private sealed class SynthModel : ILLMProvider
-    {
-        public int Calls { get; private set; }
-        public string ProviderName => "scripted";
-        public string DefaultModel => "scripted-1";
-
-        public Task<LlmResponse> CompleteAsync(string? systemPrompt, IReadOnlyList<ChatMessage> messages, string? model = null,
-            int maxTokens = 4096, LlmRequestOptions? options = null, CancellationToken cancellationToken = default)
-            => CompleteAsync(LlmPurpose.PlaybookSynthesis, systemPrompt, messages, maxTokens, options, cancellationToken);
-
-        public Task<LlmResponse> CompleteAsync(LlmPurpose purpose, string? system, IReadOnlyList<ChatMessage> messages,
-            int? maxTokens = null, LlmRequestOptions? options = null, CancellationToken ct = default)
-        {
-            Calls++;
-            return Task.FromResult(new LlmResponse(
-                """{"insufficient":false,"displayName":"Acme badge reader","aliases":["acme door log"],"promptAddendum":"Look for denied badge swipes and door-held alarms.","knownIssues":["Door held open"],"correlationHints":[],"severityPriors":[{"pattern":"DENIED","severity":"warning"}],"suggestedFollowUps":[]}""",
-                "end_turn", new TokenUsage(200, 80)));
-        }
-    }
-
     [Fact]
     public async Task UnknownTypeIsSynthesizedOnceThenResolvesFromTheCache()
     {
         var root = Directory.CreateTempSubdirectory("garneno-synth-").FullName;
         try
         {
-            var model = new SynthModel();
+            var model = ScriptedLlm.Replying(
+                """{"insufficient":false,"displayName":"Acme badge reader","aliases":["acme door log"],"promptAddendum":"Look for denied badge swipes and door-held alarms.","knownIssues":["Door held open"],"correlationHints":[],"severityPriors":[{"pattern":"DENIED","severity":"warning"}],"suggestedFollowUps":[]}""");
             using var cache = new SynthesizedPlaybookCache(root, TimeProvider.System, NullLogger<SynthesizedPlaybookCache>.Instance);
             var registry = new SynthesizingPlaybookRegistry(new EmbeddedAnalysisPlaybookRegistry(), cache,
                 new PlaybookSynthesizer(model, NullLogger<PlaybookSynthesizer>.Instance));
@@ -46,7 +27,7 @@ public class PlaybookSynthesisTests
 
             Assert.Equal(SynthesisDisposition.Succeeded, first.Disposition);
             Assert.Equal("Acme badge reader", second.Playbook?.DisplayName);
-            Assert.Equal(1, model.Calls);
+            Assert.Single(model.Turns);
             var resolved = registry.Resolve("Acme Badge Reader", 0.95);
             Assert.Equal(Garneno.Core.Analysis.PlaybookLayerKind.Synthesized, resolved.ResolvedBy);
         }
