@@ -22,3 +22,6 @@ public interface ISearchProviderProbe
     Task<ChromiumKeywordRow?> ReadChromiumKeywordAsync(string webDataPath, string syncGuid, CancellationToken cancellationToken);
     Task<string?> RunCaptureAsync(string fileName, IReadOnlyList<string> arguments, CancellationToken cancellationToken);
 }
+
+/// <summary>One row of a Chromium profile's <c>keywords</c> table (its "Web Data" database).</summary>
+public sealed record ChromiumKeywordRow(string ShortName, string Keyword, string Url);
