@@ -9,6 +9,7 @@ using Garneno.App.Commands;
 using Garneno.App.Services;
 using Garneno.App.Services.Recovery;
 using Garneno.App.UpdateCheck;
+using Garneno.Core.Analysis;
 using Garneno.Core.Audit;
 using Garneno.Core.Diagnostics;
 using Garneno.Core.Models;

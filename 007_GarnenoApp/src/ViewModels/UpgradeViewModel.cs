@@ -94,6 +94,9 @@ public sealed partial class UpgradeViewModel : ObservableObject
         }
     }
 
+    /// <summary>The palette's "Upgrade Now" entry runs the offered upgrade.</summary>
+    public IAsyncRelayCommand UpgradeNowCommand => StartCommand;
+
     [RelayCommand(CanExecute = nameof(IsInProgress))]
     private void Cancel() => _cts?.Cancel();
 

@@ -19,6 +19,7 @@ using Garneno.Core.Diagnostics;
 using Garneno.Core.Models;
 using Garneno.Export;
 using Garneno.Llm.Pricing;
+using Garneno.Privacy;
 using Garneno.Storage.Settings;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -67,6 +68,10 @@ public partial class MainWindow : Window
         DataContextChanged += (_, _) => OnViewModelChanged();
         Closing += (_, _) => ViewModel?.MarkCleanClose();
     }
+
+    /// <summary>Closes the window for an upgrade the user has already approved (the shutdown
+    /// chores in App.axaml.cs run as on any close).</summary>
+    public void CloseForUpgrade() => Close();
 
     private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
 
@@ -171,6 +176,19 @@ public partial class MainWindow : Window
 
     [LoggerMessage(EventId = 3, Level = LogLevel.Warning, Message = "Showing the session-restore offer failed")]
     private static partial void LogRestoreOfferFailed(ILogger logger, Exception ex);
+
+    /// <summary>The objective the report's synthesis is written against (empty when none is set).</summary>
+    private static string CurrentReportObjective(SessionLoadViewModel sessionLoad) =>
+        sessionLoad.PendingObjective?.Trim() ?? string.Empty;
+
+    /// <summary>The report's masking note: the data types the export masks.</summary>
+    private static IReadOnlyList<string> BuildMaskingSummary(IReadOnlyDictionary<TokenType, bool> maskingOverrides) =>
+        [.. maskingOverrides.Where(p => p.Value).Select(p => p.Key.ToString())];
+
+    /// <summary>The synthesis has one stage and no measurable progress: an indeterminate bar.</summary>
+    private static LongOperationProgressView FormatSynthesisProgress(OperationProgress<ReportSynthesisStage> progress) =>
+        new(0, "Writing the executive summary and resulting findings…", progress.CurrentItem, string.Empty,
+            progress.Elapsed.ToString(@"m\:ss", CultureInfo.InvariantCulture));
 
     private async void OnGenerateReportClicked(object? sender, RoutedEventArgs e)
     {
@@ -302,8 +320,10 @@ public partial class MainWindow : Window
                         FormatSynthesisProgress,
                         async (progress, cancellationToken) =>
                         {
+                            progress.Report(new OperationProgress<ReportSynthesisStage>(
+                                ReportSynthesisStage.Synthesizing, string.Empty, 0, 0, 0, 0, 0, TimeSpan.Zero, null));
                             synthesisOutcome = await ReportSynthesisCoordinator
-                                .SynthesizeAsync(synthesizer, synthesisInput, progress, cancellationToken)
+                                .RunAsync(synthesizer, synthesisInput, cancellationToken)
                                 .ConfigureAwait(true);
                         },
                         CancellationToken.None)
