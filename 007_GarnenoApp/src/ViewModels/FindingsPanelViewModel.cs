@@ -25,13 +25,18 @@ public sealed partial class FindingsPanelViewModel : ObservableObject
     private readonly List<FindingCard> _firstPassCards = [];
     private IReadOnlyList<LogSource> _sources = [];
 
+    private readonly Garneno.Core.Audit.IAuditLog _auditLog;
+
     public FindingsPanelViewModel(
         IClipboardService clipboard,
+        Garneno.Core.Audit.IAuditLog auditLog,
         IFindingsSummaryCoordinator summaryCoordinator,
         IAiAvailabilityService aiAvailability)
     {
         _clipboard = clipboard;
-        SummaryStrip = new FindingsSummaryStripViewModel(
+        _auditLog = auditLog;
+        // Without a summary coordinator (the self-test's bare panel) there is no summary strip.
+        SummaryStrip = summaryCoordinator is null || aiAvailability is null ? null : new FindingsSummaryStripViewModel(
             summaryCoordinator,
             aiAvailability,
             focusFinding: FocusFinding,
@@ -249,8 +254,17 @@ public sealed partial class FindingsPanelViewModel : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(badge);
         CitationJumpRequested?.Invoke(this, new CitationJumpRequestedEventArgs(badge.SourceName, badge.LineNumber));
-        return Task.CompletedTask;
+        return _auditLog.AppendAsync(new Garneno.Core.Audit.AuditEntry(
+            DateTimeOffset.UtcNow, "finding", "jumped", $"{badge.SourceName}:{badge.LineNumber}",
+            new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["source"] = badge.SourceName,
+                ["line"] = badge.LineNumber.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            }), default);
     }
+
+    /// <summary>The audit log the panel writes to (the self-test checks it is the app's one).</summary>
+    internal Garneno.Core.Audit.IAuditLog AuditLogForGuards => _auditLog;
 
     /// <summary>Brings the session summary into view.</summary>
     public void FocusSummary() => SummaryFocusRequested?.Invoke(this, EventArgs.Empty);
