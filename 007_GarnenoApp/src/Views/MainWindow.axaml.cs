@@ -140,6 +140,15 @@ public partial class MainWindow : Window
     private async void OnSettingsRequested(object? sender, string? page)
     {
         if (Program.Services?.GetService<SettingsWindowViewModel>() is not { } settings) return;
+        settings.UpdateNotifications = ViewModel?.UpdateNotifications;
+        // A save applies the syslog listener's settings live.
+        settings.SettingsSaved += async (_, saved) =>
+        {
+            if (ViewModel is { } vm)
+            {
+                await vm.SyslogStatus.ApplySyslogSettingsAsync(saved, CancellationToken.None).ConfigureAwait(true);
+            }
+        };
         await settings.LoadAsync().ConfigureAwait(true);
         await new SettingsWindow(settings, page).ShowDialog(this).ConfigureAwait(true);
     }
