@@ -104,13 +104,14 @@ internal static class DropPathResolver
             }
         }
 
-        var result = new DropResolveResult(resolved, recognizedFolders, emptyFolders, anyLimitHit);
         // The filter runs after the loop so that project paths are also dropped when they were
         // resolved as files by an item later in the drop.
-        result.FolderProjectPaths = folderProjectPaths
-            .Where(p => !seen.Contains(p))
-            .ToList();
-        return result;
+        return new DropResolveResult(resolved, recognizedFolders, emptyFolders, anyLimitHit)
+        {
+            FolderProjectPaths = folderProjectPaths
+                .Where(p => !seen.Contains(p))
+                .ToList(),
+        };
     }
 
     private static void AddUnique(List<string> resolved, HashSet<string> seen, string path)

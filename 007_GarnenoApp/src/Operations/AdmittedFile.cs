@@ -35,7 +35,7 @@ public sealed record AdmittedFile(string RelativePath, AdmissionReason Reason, l
         // Only the prose reason crosses into the row. The slug stays in logs.
         return new ViewModels.WarningDetailFileRow(
             RelativePath: RelativePath,
-            Reason: ReasonText,
+            ReasonText: ReasonText,
             SizeBytes: SizeBytes);
     }
 }

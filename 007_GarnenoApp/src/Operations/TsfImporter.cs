@@ -123,7 +123,7 @@ public sealed partial class TsfImporter(
 
     /// <summary>Stage weighting for the overall progress percentage.</summary>
     public static readonly StageWeightTable<TsfImportStage> DefaultStageWeights = new(
-        order: [TsfImportStage.Verifying, TsfImportStage.Extracting, TsfImportStage.Indexing],
+        orderedStages: [TsfImportStage.Verifying, TsfImportStage.Extracting, TsfImportStage.Indexing],
         weights: new Dictionary<TsfImportStage, double>
         {
             [TsfImportStage.Verifying] = 1.0,
@@ -1513,6 +1513,129 @@ public sealed partial class TsfImporter(
         // appended as each level is walked.
         kept.Sort(static (a, b) => string.CompareOrdinal(a.RelativePath, b.RelativePath));
         return new NestedExpansionOutcome(kept, skipped, expanded);
+    }
+
+    /// <summary>
+    /// Expands one nested archive in place: its file is moved aside, a folder takes its name, any
+    /// gzip layers are peeled into a staging file, and the archive is extracted into the folder
+    /// within what is left of the import's budget. A refusal or failure rolls the member back and
+    /// comes back as a refusal row.
+    /// </summary>
+    private async Task<NestedExpansionAttempt> TryExpandNestedArchiveAsync(
+        TsfIndexEntry entry,
+        ContainerSniffResult sniff,
+        TsfExtractOptions caps,
+        NestedExpansionLedger ledger,
+        IProgress<OperationProgress<TsfImportStage>>? progress,
+        long startTimestamp,
+        CancellationToken ct)
+    {
+        var format = DescribeContainer(sniff);
+        var expanded = new ExpandedNestedArchive(entry.RelativePath, format, 0, entry.SizeBytes);
+        var archiveFile = entry.ExtractedPath;
+        var stagedFile = archiveFile + string.Create(CultureInfo.InvariantCulture, $".{Guid.NewGuid():N}.nested");
+        string? innerFile = null;
+        // A batch caller's meter keeps counting nested bytes; the ledger is charged the difference.
+        var meter = caps.WriteMeter ?? new ArchiveWriteMeter();
+        var bytesBefore = meter.BytesWritten;
+
+        SkippedFile Row(SkipReason reason, string? survivor, string detail) =>
+            new(entry.RelativePath, reason, entry.SizeBytes, survivor) { FormatName = format, Detail = detail };
+
+        try
+        {
+            await MoveFileWithRetryAsync(archiveFile, stagedFile, ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            var row = Row(ClassifyMoveAsideFailure(ex), archiveFile, DescribeMoveAsideFailure(ex));
+            if (row.Reason == SkipReason.NestedArchiveInsufficientDisk)
+            {
+                LogNestedArchiveOutOfSpaceMovingAside(ex, entry.RelativePath, row.ReasonSlug, ex.GetType().Name);
+            }
+            else
+            {
+                LogNestedArchiveNotMovedAside(ex, entry.RelativePath, row.ReasonSlug, ex.GetType().Name);
+            }
+
+            return new NestedExpansionAttempt(expanded, [], [], row);
+        }
+
+        try
+        {
+            NestedArchiveStepHookForTests.Value?.Invoke(NestedArchiveStep.CreateFolder, stagedFile);
+            Directory.CreateDirectory(archiveFile);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            var survivor = await RollBackNestedExpansionAsync(archiveFile, stagedFile, innerFile: null, movedAside: true).ConfigureAwait(false);
+            var row = Row(ClassifyFolderCreateFailure(ex), survivor, ex.Message);
+            LogNestedArchiveFolderNotCreated(ex, entry.RelativePath, row.ReasonSlug, ex.GetType().Name);
+            return new NestedExpansionAttempt(expanded, [], [], row);
+        }
+
+        try
+        {
+            var source = stagedFile;
+            if (sniff.GzipLayers > 0)
+            {
+                innerFile = stagedFile + ".inner";
+                await GunzipLayersToFileAsync(stagedFile, sniff.GzipLayers, innerFile, caps, ledger.RemainingBytes, meter, ct).ConfigureAwait(false);
+                source = innerFile;
+            }
+
+            // The nested extraction gets only what is left of the import's entries and bytes.
+            var nestedCaps = caps with
+            {
+                EntryBudget = ledger.RemainingEntries,
+                ByteBudget = ledger.RemainingBytes,
+                WriteMeter = meter,
+            };
+            var extraction = (sniff.Format == SniffedArchiveFormat.Zip
+                ? await ExtractNestedZipAsync(source, archiveFile, nestedCaps, entry.RelativePath, progress, startTimestamp, ct).ConfigureAwait(false)
+                : await ExtractNestedTarAsync(source, archiveFile, nestedCaps, entry.RelativePath, progress, startTimestamp, ct).ConfigureAwait(false))
+                ?? throw new InvalidDataException($"'{entry.RelativePath}' yielded no extraction.");
+
+            if (innerFile is not null)
+            {
+                TryDeleteStagingFile(innerFile);
+            }
+
+            TryDeleteStagingFile(stagedFile);
+            if (extraction.SuppressedDropCount > 0)
+            {
+                LogNestedDropRowsCapped(entry.RelativePath, extraction.SuppressedDropCount);
+            }
+
+            ledger.Charge(extraction.FilesWritten, meter.BytesWritten - bytesBefore);
+            LogNestedArchiveExpanded(entry.RelativePath, format, extraction.FilesWritten);
+            // Members are named by their path through the outer archive, e.g. "logs.zip/app.log".
+            var prefix = entry.RelativePath + "/";
+            return new NestedExpansionAttempt(
+                expanded with { FileCount = extraction.FilesWritten },
+                [.. extraction.Children.Select(c => c with { RelativePath = prefix + c.RelativePath })],
+                [.. extraction.Drops.Select(d => d with { RelativePath = prefix + d.RelativePath })],
+                Refusal: null);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            var survivor = await RollBackNestedExpansionAsync(archiveFile, stagedFile, innerFile, movedAside: true).ConfigureAwait(false);
+            var row = Row(ClassifyNestedExpansionFailure(ex), survivor, ex.Message);
+            switch (ex)
+            {
+                case ArchiveGuardException:
+                    LogNestedArchiveRefused(entry.RelativePath, row.ReasonSlug, ex.Message);
+                    break;
+                case IOException io when ArchiveDiskGuard.IsOutOfSpace(io):
+                    LogNestedArchiveOutOfSpace(ex, entry.RelativePath, row.ReasonSlug, ex.GetType().Name);
+                    break;
+                default:
+                    LogNestedArchiveFailed(ex, entry.RelativePath, row.ReasonSlug, ex.GetType().Name);
+                    break;
+            }
+
+            return new NestedExpansionAttempt(expanded, [], [], row);
+        }
     }
 
     /// <summary>Builds and logs the skip row for a nested archive that is not expanded.</summary>
