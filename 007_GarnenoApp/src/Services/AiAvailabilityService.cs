@@ -279,7 +279,7 @@ public sealed partial class AiAvailabilityService : IAiAvailabilityService
             // key, it is Valid only if the loaded stamp matches both the provider and the
             // fingerprint.
             _baseline = fingerprint is null
-                ? (keyRequired ? KeyState.NotConfigured : KeyState.NotRequired)
+                ? (keyRequired ? KeyState.NoKey : KeyState.NotRequired)
                 : (_stamp?.Matches(provider, fingerprint) == true ? KeyState.Valid : KeyState.Unvalidated);
             keyChanged = oldKey != ComputeEffectiveLocked(now);
         }
@@ -318,7 +318,7 @@ public sealed partial class AiAvailabilityService : IAiAvailabilityService
                     stampKey = true;
                 }
             }
-            else if (_baseline != KeyState.NotConfigured)
+            else if (_baseline != KeyState.NoKey)
             {
                 // A failure with no FailureKind is not recorded. Any earlier degradation keeps its
                 // original timestamp.
@@ -450,7 +450,7 @@ public sealed partial class AiAvailabilityService : IAiAvailabilityService
             return new KeyLifecycleState(KeyState.Validating);
         }
 
-        if (_baseline != KeyState.NotConfigured
+        if (_baseline != KeyState.NoKey
             && _degradedReason is { } reason
             && !DegradationDecayedLocked(now))
         {
@@ -469,7 +469,7 @@ public sealed partial class AiAvailabilityService : IAiAvailabilityService
             null => false,
             DegradedReason.RateLimited when _rateLimitResetUtc is { } resetAt => now >= resetAt,
             DegradedReason.RateLimited => now - _degradedAtUtc > LlmReachabilityTracker.UnreachableStickyWindow,
-            DegradedReason.ModelNotFound or DegradedReason.KeywordViolation =>
+            DegradedReason.Unreachable or DegradedReason.ServerError =>
                 now - _degradedAtUtc > LlmReachabilityTracker.UnreachableStickyWindow,
             _ => false,
         };

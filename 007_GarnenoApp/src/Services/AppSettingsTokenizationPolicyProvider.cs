@@ -37,24 +37,17 @@ public sealed class AppSettingsTokenizationPolicyProvider : ITokenizationPolicyP
             [TokenType.Ipv6] = ParseAction(s.Ipv6Action, TypeAction.Tokenize),
             [TokenType.Fqdn] = ParseAction(s.FqdnAction, TypeAction.Tokenize),
             [TokenType.Email] = TypeAction.Tokenize,
-            [TokenType.FilePath] = TypeAction.Tokenize,
-            [TokenType.Guid] = TypeAction.Tokenize,
-            [TokenType.BearerToken] = TypeAction.Tokenize,
-            [TokenType.Generic] = TypeAction.Tokenize,
-            [TokenType.AnthropicApiKey] = TypeAction.Tokenize,
-            [TokenType.GitHubPat] = TypeAction.Tokenize,
-            [TokenType.OpenAiApiKey] = TypeAction.Tokenize,
             // Strict secret types — operator may explicitly Off/Redact in settings.
             [TokenType.ApiKey] = ParseAction(s.ApiKeyAction, TypeAction.Redact),
-            [TokenType.JwtToken] = ParseAction(s.JwtAction, TypeAction.Redact),
+            [TokenType.Jwt] = ParseAction(s.JwtAction, TypeAction.Redact),
             [TokenType.ConnectionString] = ParseAction(s.ConnectionStringAction, TypeAction.Redact),
             [TokenType.PrivateKeyBlock] = ParseAction(s.PrivateKeyBlockAction, TypeAction.Redact),
             [TokenType.MacAddress] = ParseAction(s.MacAddressAction, TypeAction.Tokenize),
-            [TokenType.UrlWithCredentials] = ParseAction(s.UrlCredentialsAction, TypeAction.Redact),
+            [TokenType.UrlCredentials] = ParseAction(s.UrlCredentialsAction, TypeAction.Redact),
             [TokenType.Iban] = ParseAction(s.IbanAction, TypeAction.Tokenize),
             [TokenType.CryptoWallet] = ParseAction(s.CryptoWalletAction, TypeAction.Tokenize),
             [TokenType.WindowsSid] = ParseAction(s.WindowsSidAction, TypeAction.Tokenize),
-            [TokenType.ContextualUsername] = ParseAction(s.UsernameAction, TypeAction.Tokenize),
+            [TokenType.Username] = ParseAction(s.UsernameAction, TypeAction.Tokenize),
         };
         return new TokenizationPolicy(actions, _sessionSeed);
     }

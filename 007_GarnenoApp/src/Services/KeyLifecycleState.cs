@@ -6,7 +6,7 @@ namespace Garneno.App.Services;
 /// Pairs a key's state with an optional reason; Reason may be null and is not checked against State
 /// here.
 /// </summary>
-public readonly record struct KeyLifecycleState(KeyState State, DegradedReason? Reason)
+public readonly record struct KeyLifecycleState(KeyState State, DegradedReason? Reason = null)
 {
     /// <summary>
     /// Only the Degraded state counts, whatever Reason holds.

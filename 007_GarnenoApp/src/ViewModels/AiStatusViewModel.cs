@@ -174,12 +174,12 @@ public sealed partial class AiStatusViewModel : ObservableObject
         get
         {
             KeyLifecycleState state = KeyLifecycle;
-            // Degraded shows the chip only for the three listed reasons; any other degraded reason
+            // Degraded shows the chip only for the listed reasons; any other degraded reason
             // leaves only the notice text.
-            return state.State is KeyState.ValidationFailed or KeyState.Stale
+            return state.State is KeyState.Unvalidated
                 || (state.State == KeyState.Degraded
-                    && state.Reason is DegradedReason.Unreachable or DegradedReason.Throttled
-                        or DegradedReason.UnexpectedResponse);
+                    && state.Reason is DegradedReason.AuthRejected or DegradedReason.Unreachable or DegradedReason.RateLimited
+                        or DegradedReason.ServerError);
         }
     }
 

@@ -319,7 +319,7 @@ public sealed partial class PendingAttachmentItem : ObservableObject
     /// Invariant culture keeps the decimal point a dot whatever the UI locale. A zero or negative
     /// count falls through to the plain B form.
     /// </summary>
-    private static string FormatBytes(int bytes)
+    private static string FormatBytes(long bytes)
     {
         if (bytes >= 1024 * 1024)
         {
