@@ -210,10 +210,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private int _selectedTabIndex;
 
-    /// <summary>True while the command palette overlay is open.</summary>
-    [ObservableProperty]
-    private bool _isCommandPaletteOpen;
-
     public event EventHandler<RecoveryOfferReadyEventArgs>? RecoveryOfferReady;
 
     public event EventHandler<HelpRequestedEventArgs>? HelpRequested;
@@ -347,7 +343,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private void OpenTestRunner() => TestRunnerRequested?.Invoke(this, EventArgs.Empty);
 
     [RelayCommand]
-    private void OpenCommandPalette() => IsCommandPaletteOpen = true;
+    private void OpenCommandPalette() => CommandPalette.Open();
 
     [RelayCommand]
     private void OpenReadTab() => SelectedTabIndex = ReadTabIndex;

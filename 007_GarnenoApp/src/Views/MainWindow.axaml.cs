@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
+using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Garneno.Agent.Analysis;
 using Garneno.App.Operations;
@@ -64,6 +65,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // Tunnelling, so the palette sees its arrow and Enter keys before the search box does.
+        CommandPaletteSearch.AddHandler(KeyDownEvent, OnCommandPaletteKeyDown, RoutingStrategies.Tunnel);
         _logger = Program.Services?.GetService<ILogger<MainWindow>>();
         DataContextChanged += (_, _) => OnViewModelChanged();
         Closing += (_, _) => ViewModel?.MarkCleanClose();
@@ -87,6 +90,7 @@ public partial class MainWindow : Window
             old.ExportDiagnosticsRequested -= OnExportDiagnosticsRequested;
             old.WindowsDumpAnalysisRequested -= OnWindowsDumpAnalysisRequested;
             old.OsEventLogsWizardRequested -= OnOsEventLogsWizardRequested;
+            old.CommandPalette.PropertyChanged -= OnCommandPalettePropertyChanged;
         }
 
         _subscribed = ViewModel;
@@ -100,6 +104,7 @@ public partial class MainWindow : Window
             vm.ExportDiagnosticsRequested += OnExportDiagnosticsRequested;
             vm.WindowsDumpAnalysisRequested += OnWindowsDumpAnalysisRequested;
             vm.OsEventLogsWizardRequested += OnOsEventLogsWizardRequested;
+            vm.CommandPalette.PropertyChanged += OnCommandPalettePropertyChanged;
             BindRegisteredGestures(vm.CommandRegistry);
         }
     }
@@ -127,6 +132,35 @@ public partial class MainWindow : Window
                     CommandParameter = entry.CommandParameter,
                 });
             }
+        }
+    }
+
+    /// <summary>Palette keys: arrows move the selection, Enter runs it, Escape closes.</summary>
+    private void OnCommandPaletteKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (ViewModel?.CommandPalette is not { } palette) return;
+        switch (e.Key)
+        {
+            case Key.Down: palette.MoveSelection(1); break;
+            case Key.Up: palette.MoveSelection(-1); break;
+            case Key.Enter: palette.ExecuteSelected(); break;
+            case Key.Escape: palette.Close(); break;
+            default: return;
+        }
+
+        e.Handled = true;
+    }
+
+    private void OnCommandPaletteRowDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (ViewModel?.CommandPalette is { SelectedRow: { } row } palette) palette.ExecuteRow(row);
+    }
+
+    private void OnCommandPalettePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(CommandPaletteViewModel.IsOpen) && ViewModel?.CommandPalette.IsOpen == true)
+        {
+            CommandPaletteSearch.Focus();
         }
     }
 
