@@ -63,7 +63,7 @@ public sealed class ScannableRawFile : IScannableFile
 
     public void Dispose() => _reader.Dispose();
 
-    private sealed class IndexLineTextSource : ILineTextSource
+    internal sealed class IndexLineTextSource : ILineTextSource
     {
         private readonly RawFileLineIndex _index;
         private readonly RawFileLineReader _reader;

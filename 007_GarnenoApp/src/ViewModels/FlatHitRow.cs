@@ -48,10 +48,10 @@ public sealed class FlatHitRow
     /// <summary>The row's content: a file path, or the matched line's text.</summary>
     public string Text => _line?.LineText ?? _text;
 
-    /// <summary>The line number of a hit row; empty for headers and notes.</summary>
+    /// <summary>The 1-based line number of a hit row (its ordinal is 0-based); empty for headers and notes.</summary>
     public string LineNumberDisplay => _line is null
         ? string.Empty
-        : _line.LineNumber.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+        : (_line.LineNumber + 1).ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Line number of a hit row; -1 for non-hit rows.</summary>
     public long Ordinal => _line?.LineNumber ?? -1;

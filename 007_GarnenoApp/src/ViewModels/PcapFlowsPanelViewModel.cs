@@ -73,10 +73,10 @@ public sealed partial class PcapFlowsPanelViewModel : ObservableObject
                 DestIp: dstIp,
                 DestPort: dstPort,
                 PacketCount: f.PacketCount,
-                BytesFormatted: FormatBytes(f.ByteCount),
-                FirstSeenFormatted: FormatTimestamp(f.FirstSeen),
-                DurationFormatted: FormatDuration(f.Duration),
-                MetaTag: f.NetScalerMeta ?? string.Empty));
+                BytesDisplay: FormatBytes(f.ByteCount),
+                FirstSeenDisplay: FormatTimestamp(f.FirstSeen),
+                DurationDisplay: FormatDuration(f.Duration),
+                NetScalerDisplay: f.NetScalerMeta ?? string.Empty));
         }
         // Must run before ApplyFilters so a stale protocol choice is reset first. Resetting it
         // fires OnProtocolFilterChanged, which filters once already.

@@ -310,7 +310,7 @@ public sealed partial class ReadPanelViewModel : ObservableObject, IDisposable
         }
         // A path that is not in Files gets a stand-alone item with no SourceId, a length of 0 and
         // readable status. It is opened directly, so SelectedFile keeps its current value.
-        OpenReader(new ReadFileItem(displayName, absolutePath, null, 0, isBinary: false, binarySkipReason: null));
+        OpenReader(new ReadFileItem(displayName, absolutePath, null, 0, IsBinary: false, SkipReason: null));
     }
 
     /// <summary>Switches the panel back to the raw-line reader. The three modes are mutually

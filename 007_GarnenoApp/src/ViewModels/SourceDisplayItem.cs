@@ -315,7 +315,7 @@ public sealed partial class SourceDisplayItem : ObservableObject
             ? string.Create(
                 CultureInfo.InvariantCulture,
                 $"Type detection skipped — {skipReason}. " +
-                "Read succeeded; analysis continues without subtype classification.")
+                $"Read succeeded; analysis continues without subtype classification.")
             : "Log type detection skipped.",
         StageOutcome.Failed => TypeSkipReason is { Length: > 0 } failReason
             ? string.Create(
@@ -340,7 +340,7 @@ public sealed partial class SourceDisplayItem : ObservableObject
             ? string.Create(
                 CultureInfo.InvariantCulture,
                 $"AI assessment skipped — {skipReason}. " +
-                "Read and parse succeeded; the session is fully usable without AI-flagged findings.")
+                $"Read and parse succeeded; the session is fully usable without AI-flagged findings.")
             : "AI assessment skipped.",
         StageOutcome.Failed => AiSkipReason is { Length: > 0 } failReason
             ? string.Create(
