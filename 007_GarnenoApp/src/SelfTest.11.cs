@@ -281,13 +281,17 @@ public static partial class SelfTest
     {
         await Task.CompletedTask.ConfigureAwait(false);
         using var host = BuildProductionHostForSelfTest();
-        var types = typeof(SelfTest).Assembly.GetTypes().Where(IsViewModelType).OrderBy(TypeName, StringComparer.Ordinal).ToList();
+        // The view-models the production graph registers (row and dialog models built from data
+        // are made by their owners, not by the container).
+        var registered = host.Services.GetRequiredService<IServiceProviderIsService>();
+        var types = typeof(SelfTest).Assembly.GetTypes().Where(t => IsViewModelType(t) && registered.IsService(t))
+            .OrderBy(TypeName, StringComparer.Ordinal).ToList();
         var failures = new List<(string TypeName, string Method, string ExceptionType, string Message)>();
         foreach (var type in types)
         {
             try
             {
-                _ = host.Services.GetService(type) ?? ActivatorUtilities.CreateInstance(host.Services, type);
+                _ = host.Services.GetRequiredService(type);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

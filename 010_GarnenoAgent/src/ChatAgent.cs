@@ -77,7 +77,8 @@ public sealed class ChatAgent : IChatAgent
         var snapshot = await _settings.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
         var options = (_knobs is null
                 ? new LlmRequestOptions()
-                : await _knobs.GetOptionsForAsync(_llm.ProviderName, _llm.ResolveModelForPurpose(LlmPurpose.ChatAgent), cancellationToken).ConfigureAwait(false))
+                : await _knobs.GetOptionsForAsync(_llm.ProviderName, _llm.ResolveModelForPurpose(LlmPurpose.ChatAgent), cancellationToken).ConfigureAwait(false)
+                  ?? LlmRequestOptions.Empty)
             with { Purpose = LlmPurpose.ChatAgent };
         var maxTokens = snapshot.MaxOutputTokens > 0 ? snapshot.MaxOutputTokens : _maxOutputTokens;
 

@@ -94,7 +94,8 @@ public sealed class FirstPassAnalyzer : IFirstPassAnalyzer
         var userTurn = BuildUserTurn(session, _guidance);
         var options = _knobs is null
             ? new LlmRequestOptions(Purpose: _purpose)
-            : (await _knobs.GetOptionsForAsync(_llm.ProviderName, _llm.ResolveModelForPurpose(_purpose), ct).ConfigureAwait(false))
+            : (await _knobs.GetOptionsForAsync(_llm.ProviderName, _llm.ResolveModelForPurpose(_purpose), ct).ConfigureAwait(false)
+               ?? LlmRequestOptions.Empty)
                 with { Purpose = _purpose };
 
         LlmResponse reply;
