@@ -19,7 +19,7 @@ public sealed class AvaloniaImageRedactionEditor : IImageRedactionEditor
         _topLevelAccessor = topLevelAccessor;
     }
 
-    public async Task<IReadOnlyList<RedactionRectangle>> EditAsync(
+    public async Task<IReadOnlyList<RedactionRectangle>?> EditAsync(
         RedactionEditRequest request,
         CancellationToken cancellationToken = default)
     {

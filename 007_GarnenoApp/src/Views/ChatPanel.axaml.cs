@@ -220,7 +220,7 @@ public partial class ChatPanel : UserControl
         }
 
         // If an image (or too many) got pasted, ViewModel already handled it.
-        if (outcome != ComposerPasteOutcome.NothingPasted)
+        if (outcome != ComposerPasteOutcome.PasteTextIntoComposer)
         {
             return;
         }
@@ -399,7 +399,7 @@ public partial class ChatPanel : UserControl
 
         // Set before awaiting the dialog, which outlives the event's routing.
         e.Handled = true;
-        // The empty box list together with IsReviewOnly means the dialog only shows the image.
+        // The empty box list together with IsReadOnly means the dialog only shows the image.
         var request = new RedactionEditRequest(
             attachment.FileName,
             attachment.Bytes,
@@ -408,7 +408,7 @@ public partial class ChatPanel : UserControl
             attachment.OriginalPixelWidth,
             attachment.OriginalPixelHeight,
             [],
-            IsReviewOnly: true);
+            IsReadOnly: true);
 
         try
         {
