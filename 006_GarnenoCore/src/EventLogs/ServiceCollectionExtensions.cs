@@ -8,7 +8,7 @@ public static class ServiceCollectionExtensions
 {
     /// <summary>
     /// Registers the OS event-log surface of this machine: the Windows Event Log on Windows, the
-    /// systemd journal elsewhere; plus the privilege check and the installed-app log discovery.
+    /// systemd journal elsewhere, with exported .evtx files read beside either; plus the privilege check and the installed-app log discovery.
     /// </summary>
     public static IServiceCollection AddOsEventLogSources(this IServiceCollection services)
     {
@@ -19,10 +19,10 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton<IWindowsEventLogApi>(_ => OperatingSystem.IsWindows()
             ? new WindowsEventLogApi()
             : new UnsupportedWindowsEventLogApi());
-        services.TryAddSingleton<IEventLogSource>(sp => OperatingSystem.IsWindows()
+        services.TryAddSingleton<IEventLogSource>(sp => new ExportedEvtxEventLogSource(OperatingSystem.IsWindows()
             ? new WindowsEventLogSource(sp.GetRequiredService<IWindowsEventLogApi>(), null,
                 sp.GetService<ILogger<WindowsEventLogSource>>(), sp.GetService<TimeProvider>())
-            : new LinuxEventLogSource(sp.GetRequiredService<IProcessRunner>(), sp.GetService<ILogger<LinuxEventLogSource>>()));
+            : new LinuxEventLogSource(sp.GetRequiredService<IProcessRunner>(), sp.GetService<ILogger<LinuxEventLogSource>>())));
         return services;
     }
 }

@@ -385,7 +385,7 @@ internal sealed partial class ResourceMetricsCollector : IHostedService, IDispos
         if (this.metricsRingCapacity > 0)
         {
             var record = new ResourceTickRecord(
-                At: now,
+                TimestampUtc: now,
                 WorkingSetBytes: p.WorkingSet64,
                 PrivateBytes: p.PrivateMemorySize64,
                 GcHeapBytes: gcHeapBytes,
@@ -402,21 +402,21 @@ internal sealed partial class ResourceMetricsCollector : IHostedService, IDispos
                 BudgetBytes: budget?.BudgetBytes ?? 0L,
                 BudgetUtilPct: budgetUtilPct,
                 DiagnosticsBufferBytes: bufferBytes,
-                AvailableMemoryBytes: this.memoryProbe?.GetAvailablePhysicalBytes() ?? 0L);
+                AvailablePhysicalBytes: this.memoryProbe?.GetAvailablePhysicalBytes() ?? 0L);
 
             // Retain the reading in the ring BEFORE the structured log line is written;
             // the oldest entries are dropped once the capacity is exceeded.
             using (ringLock.EnterScope())
             {
                 this.tickRing.Enqueue(record);
-                Interlocked.Add(ref this.ringApproxBytes, ResourceTickRecord.RetainedApproxBytes);
+                Interlocked.Add(ref this.ringApproxBytes, ResourceTickRecord.ApproximateBytesPerRecord);
                 // This is a loop rather than a single Dequeue so the count always ends at or below
                 // capacity. The byte counter moves in fixed steps, one per enqueue or dequeue, so
-                // it always equals Count × RetainedApproxBytes.
+                // it always equals Count × ApproximateBytesPerRecord.
                 while (this.tickRing.Count > this.metricsRingCapacity)
                 {
                     this.tickRing.Dequeue();
-                    Interlocked.Add(ref this.ringApproxBytes, -ResourceTickRecord.RetainedApproxBytes);
+                    Interlocked.Add(ref this.ringApproxBytes, -ResourceTickRecord.ApproximateBytesPerRecord);
                 }
             }
         }

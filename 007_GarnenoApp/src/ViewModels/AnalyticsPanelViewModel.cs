@@ -533,11 +533,11 @@ public sealed partial class AnalyticsPanelViewModel : ObservableObject
     private async System.Threading.Tasks.Task RebuildCardsAsync(System.Threading.CancellationToken cancellationToken)
     {
         // Severity asks for up to 16 rankings while the other cards ask for 10.
-        var severity = await _analyticsService.TopByAsync(RankingField.Severity, limit: 16, filter: null, cancellationToken).ConfigureAwait(true);
+        var severity = await _analyticsService.TopByAsync(RankingField.Severity, n: 16, filter: null, cancellationToken).ConfigureAwait(true);
         SeverityRows = BuildSeverityRows(severity);
 
-        TopSources = await _analyticsService.TopByAsync(RankingField.Source, limit: 10, filter: null, cancellationToken).ConfigureAwait(true);
-        TopTemplates = await _analyticsService.TopByAsync(RankingField.Template, limit: 10, filter: null, cancellationToken).ConfigureAwait(true);
+        TopSources = await _analyticsService.TopByAsync(RankingField.Source, n: 10, filter: null, cancellationToken).ConfigureAwait(true);
+        TopTemplates = await _analyticsService.TopByAsync(RankingField.Template, n: 10, filter: null, cancellationToken).ConfigureAwait(true);
 
         // Filter by the user's currently-selected kind so the chip strip is the single
         // authority for what the entity panel shows. Default is FQDN; switching kinds
@@ -561,13 +561,13 @@ public sealed partial class AnalyticsPanelViewModel : ObservableObject
         // still shows the selected string as is.
         var field = SelectedEntityKind switch
         {
-            "IPv4" => RankingField.EntityIpv4,
-            "IPv6" => RankingField.EntityIpv6,
-            "Email" => RankingField.EntityEmail,
-            _ => RankingField.EntityFqdn,
+            "IPv4" => RankingField.Ipv4,
+            "IPv6" => RankingField.Ipv6,
+            "Email" => RankingField.Email,
+            _ => RankingField.Fqdn,
         };
         TopEntities = await _analyticsService
-            .TopByAsync(field, limit: 10, filter: null, cancellationToken).ConfigureAwait(true);
+            .TopByAsync(field, n: 10, filter: null, cancellationToken).ConfigureAwait(true);
         // An empty ranking still gets a label, so the card reads as "none extracted" rather than
         // blank.
         TopEntitiesLabel = TopEntities.Count == 0
@@ -729,6 +729,15 @@ public sealed partial class AnalyticsPanelViewModel : ObservableObject
                 SeverityColorHexFor(r.Key))));
         return rows;
     }
+
+    /// <summary>A severity bucket's swatch color, matching the log grid's severity brushes.</summary>
+    private static string SeverityColorHexFor(string severity) => severity.ToUpperInvariant() switch
+    {
+        "ERROR" or "CRITICAL" => "#C2185B",
+        "WARNING" => "#B45309",
+        "TRACE" or "DEBUG" => "#BDBDBD",
+        _ => "#6B6B76",
+    };
 
     private static string FormatBucket(System.TimeSpan bucket)
     {

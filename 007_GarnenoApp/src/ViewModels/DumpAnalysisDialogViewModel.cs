@@ -727,11 +727,11 @@ public sealed partial class DumpAnalysisDialogViewModel : ObservableObject
         return new FindingCard(
             Id: $"windows-dump-{result.Dump.LastWriteUtc.ToUnixTimeSeconds()}",
             Title: title,
-            SeverityGlyph: FindingSeverityDisplay.GlyphFor(isHang ? FindingSeverity.Warn : FindingSeverity.Error),
-            Body: body.ToString(),
-            Refs: [],
-            BuiltInActions: [],
-            Chart: null,
+            Icon: FindingSeverityDisplay.GlyphFor(isHang ? FindingSeverity.Warn : FindingSeverity.Error),
+            MarkdownBody: body.ToString(),
+            Citations: [],
+            SuggestedQuestions: [],
+            InlineChart: null,
             Scope: CardScope.File,
             Severity: isHang ? FindingSeverity.Warn : FindingSeverity.Error);
     }
@@ -769,11 +769,11 @@ public sealed partial class DumpAnalysisDialogViewModel : ObservableObject
         return new FindingCard(
             Id: $"windows-dump-{result.Dump.LastWriteUtc.ToUnixTimeSeconds()}",
             Title: string.Create(CultureInfo.InvariantCulture, $"Windows crash: {bugCheck}"),
-            SeverityGlyph: FindingSeverityDisplay.GlyphFor(FindingSeverity.Error),
-            Body: body.ToString(),
-            Refs: [],
-            BuiltInActions: [],
-            Chart: null,
+            Icon: FindingSeverityDisplay.GlyphFor(FindingSeverity.Error),
+            MarkdownBody: body.ToString(),
+            Citations: [],
+            SuggestedQuestions: [],
+            InlineChart: null,
             Scope: CardScope.File,
             Severity: FindingSeverity.Error);
     }

@@ -582,7 +582,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
             return;
         }
 
-        CloseRequested?.Invoke(this, new OsEventLogsWizardClosedEventArgs(Completed: false));
+        CloseRequested?.Invoke(this, new OsEventLogsWizardClosedEventArgs(completed: false));
     }
 
     [RelayCommand]
@@ -953,8 +953,8 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
                             {
                                 warnings.Add(string.Create(CultureInfo.InvariantCulture,
                                     $"{descriptor.DisplayName}: no events fall inside the selected time " +
-                                    "window — go back to the WHEN step and widen the window to cover " +
-                                    "the file's time range."));
+                                    $"window — go back to the WHEN step and widen the window to cover " +
+                                    $"the file's time range."));
                             }
                         }
                     }
@@ -985,7 +985,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
                     StatusMessage = "No event logs could be read.";
                     ResultCards = Array.Empty<FindingCard>();
                     Completed = true;
-                    CloseRequested?.Invoke(this, new OsEventLogsWizardClosedEventArgs(Completed: true));
+                    CloseRequested?.Invoke(this, new OsEventLogsWizardClosedEventArgs(completed: true));
                     return;
                 }
 
@@ -1052,7 +1052,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
                 LogAnalysisComplete(_logger, analysisResult.Cards.Count, read, WebSearchEnabled);
                 StatusMessage = string.Create(CultureInfo.InvariantCulture, $"Done — {analysisResult.Cards.Count} finding(s).");
                 // Close the wizard overlay; the parent picks up Completed + ResultCards.
-                CloseRequested?.Invoke(this, new OsEventLogsWizardClosedEventArgs(Completed: true));
+                CloseRequested?.Invoke(this, new OsEventLogsWizardClosedEventArgs(completed: true));
             }
             catch (OperationCanceledException)
             {

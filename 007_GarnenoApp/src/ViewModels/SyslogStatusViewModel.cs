@@ -255,8 +255,8 @@ public sealed partial class SyslogStatusViewModel : ObservableObject, IDisposabl
                 await _syslogListener.StartAsync(
                         requested.UdpPort,
                         requested.TcpPort,
-                        captureSession: Guid.NewGuid(),
-                        captureYear: _timeProvider.GetUtcNow().Year,
+                        sourceId: Guid.NewGuid(),
+                        yearHint: _timeProvider.GetUtcNow().Year,
                         CancellationToken.None)
                     .ConfigureAwait(true);
                 // Recorded even if the start bound nothing, so a repeated apply with the same

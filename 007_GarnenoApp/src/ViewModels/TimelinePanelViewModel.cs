@@ -150,7 +150,7 @@ public sealed partial class TimelinePanelViewModel : ObservableObject
 
     private void OnToggleDisplayMode() =>
         DisplayMode = DisplayMode == TimelineDisplayMode.Stacked
-            ? TimelineDisplayMode.SideBySide
+            ? TimelineDisplayMode.Overlaid
             : TimelineDisplayMode.Stacked;
 
     /// <summary>
@@ -193,7 +193,7 @@ public sealed partial class TimelinePanelViewModel : ObservableObject
                 .ToArray();
 
             ISeries series;
-            if (DisplayMode == TimelineDisplayMode.SideBySide)
+            if (DisplayMode == TimelineDisplayMode.Overlaid)
             {
                 series = new ColumnSeries<DateTimePoint>
                 {
@@ -368,7 +368,7 @@ public sealed partial class TimelinePanelViewModel : ObservableObject
                 string.Create(CultureInfo.InvariantCulture,
                     $"Cross-source spike ({contributorsView.Count} {plural})"),
                 FormatRange(cluster.StartUtc, cluster.EndUtc),
-                cluster.AnomalyScore,
+                cluster.ContributorEventCounts.Values.Sum(),
                 "Correlated anomaly — multiple sources spiked together in this window.",
                 contributorsView));
         }
