@@ -192,7 +192,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         PendingAttachments.Clear();
         AttachmentNotice = null;
         Messages.Add(attachments.Count > 0 ? ChatMessageItem.User(text, attachments) : ChatMessageItem.User(text));
-        _history.Add(ChatMessage.User(text, attachments.Count > 0 ? attachments : null));
+        AddUserTurn(ChatMessage.User(text, attachments.Count > 0 ? attachments : null));
         await RunTurnAsync(CancellationToken.None).ConfigureAwait(true);
     }
 
@@ -209,9 +209,19 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         Messages.Add(ChatMessageItem.HandoffContext(handoff));
         var ask = string.IsNullOrWhiteSpace(handoff.Prompt) ? handoff.ComposeCardSummary() : handoff.Prompt;
         Messages.Add(ChatMessageItem.User(ask));
-        _history.Add(ChatMessage.User(handoff.ComposeModelContext() + "\n\n" + ask));
+        AddUserTurn(ChatMessage.User(handoff.ComposeModelContext() + "\n\n" + ask));
         await RunTurnAsync(cancellationToken).ConfigureAwait(true);
         return new InvestigationHandoffResult(InvestigationHandoffDisposition.Submitted);
+    }
+
+    /// <summary>
+    /// Appends a user turn. A user turn that a failed reply left unanswered is replaced, so the
+    /// history keeps alternating user and assistant turns as the providers require.
+    /// </summary>
+    private void AddUserTurn(ChatMessage turn)
+    {
+        if (_history.Count > 0 && _history[^1].Role == ChatMessage.UserRole) _history.RemoveAt(_history.Count - 1);
+        _history.Add(turn);
     }
 
     /// <summary>Streams one agent turn over <see cref="_history"/> into the transcript.</summary>
@@ -352,9 +362,8 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         switch (result.Status)
         {
             case Garneno.Llm.Orchestration.ClipboardImageStatus.Image when result.Bytes is { } bytes:
-                return TryAddImage(result.FileName ?? "pasted-image.png", result.MediaType ?? "image/png", bytes)
-                    ? ComposerPasteOutcome.ImageAttached
-                    : ComposerPasteOutcome.ImageRefused;
+                AttachmentNotice = TryAddImage(result.FileName ?? "pasted-image.png", result.MediaType ?? "image/png", bytes);
+                return AttachmentNotice is null ? ComposerPasteOutcome.ImageAttached : ComposerPasteOutcome.ImageRefused;
             case Garneno.Llm.Orchestration.ClipboardImageStatus.Unsupported:
                 AttachmentNotice = $"That image format can't be attached ({result.Detail}). Save it as PNG or JPEG and attach the file.";
                 return ComposerPasteOutcome.ImageRefused;
@@ -398,7 +407,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
                     ".webp" => "image/webp",
                     _ => "image/png",
                 };
-                TryAddImage(file.Name, mediaType, file.Bytes);
+                if (TryAddImage(file.Name, mediaType, file.Bytes) is { } refusal) notices.Add(refusal);
             }
             else if (TextExtensions.Contains(extension) && file.Bytes.Length <= MaxTextAttachmentBytes)
             {
@@ -415,8 +424,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
             }
         }
 
-        if (AttachmentNotice is { Length: > 0 } earlier && notices.Count > 0) notices.Insert(0, earlier);
-        if (notices.Count > 0) AttachmentNotice = string.Join(Environment.NewLine, notices);
+        AttachmentNotice = notices.Count > 0 ? string.Join(Environment.NewLine, notices) : null;
         OfferSources(offered);
         return Task.CompletedTask;
     }
@@ -443,18 +451,18 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         LoadAsSourceRequested?.Invoke(this, new LoadAsSourceRequestedEventArgs(paths));
     }
 
-    private bool TryAddImage(string fileName, string mediaType, byte[] bytes)
+    /// <summary>Prepares and queues an image; returns why it was refused, or null once queued.</summary>
+    private string? TryAddImage(string fileName, string mediaType, byte[] bytes)
     {
         try
         {
             var prepared = _preparer.PrepareImage(bytes, fileName, mediaType, [], ImageResolutionTier.Standard);
             PendingAttachments.Add(new PendingAttachmentItem(prepared, RemovePending, _redactionEditor is null ? null : RedactPendingAsync, bytes, mediaType, _pricing, _modelId));
-            return true;
+            return null;
         }
         catch (LlmAttachmentException ex)
         {
-            AttachmentNotice = $"{fileName} can't be attached — {ex.Message}";
-            return false;
+            return $"{fileName} can't be attached — {ex.Message}";
         }
     }
 
