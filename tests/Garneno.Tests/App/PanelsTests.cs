@@ -1,0 +1,81 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Garneno.App.ViewModels;
+using Garneno.Core.Models;
+using Garneno.Core.Network;
+using Garneno.Core.Syslog;
+using Garneno.Export;
+using Garneno.Privacy;
+using Garneno.Storage.Settings;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Garneno.Tests.App;
+
+public class PanelsTests
+{
+    [Fact]
+    public async Task GeneratingFromTheExportDialogWritesTheReportInTheChosenFormat()
+    {
+        var exporter = new ServiceCollection().AddLogging().AddGarnenoExport()
+            .BuildServiceProvider().GetRequiredService<IExportService>();
+        var card = new FindingCard("f1", "Disk nearly full on the log partition", "⚠", "Mail admin@corp.example about `/var`.",
+            [], [], null, CardScope.File, FindingSeverity.Warning);
+        var masking = new ReportMaskingPolicy(new Dictionary<TokenType, bool> { [TokenType.Email] = true });
+        var dialog = new ExportDialogViewModel(exporter.PrepareReportPreview([card], [], masking), masking, null, false, 0)
+        {
+            SelectedFormat = "HTML",
+        };
+        ExportConfirmedEventArgs? confirmed = null;
+        var closed = false;
+        dialog.GenerateRequested += (_, args) => confirmed = args;
+        dialog.CloseRequested += (_, _) => closed = true;
+        dialog.Sections.Single(s => s.Title == "Activity log").IsIncluded = false;
+
+        dialog.GenerateCommand.Execute(null);
+
+        Assert.True(closed);
+        Assert.NotNull(confirmed);
+        Assert.Equal(("HTML", "Generic"), (confirmed.Format, confirmed.Template));
+        Assert.DoesNotContain("Activity log", confirmed.IncludedSections);
+        Assert.True(confirmed.MaskingOverrides[TokenType.Email]);
+        var report = new SessionReport(Guid.NewGuid(), DateTimeOffset.UtcNow, "generic", [], [card], [], []);
+        using var stream = new MemoryStream();
+        await exporter.ExportAsync(confirmed.Format.ToLowerInvariant(), report, stream, new ReportMaskingPolicy(confirmed.MaskingOverrides));
+        var html = Encoding.UTF8.GetString(stream.ToArray());
+        Assert.Contains("<html", html, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("Disk nearly full on the log partition", html);
+        Assert.DoesNotContain("admin@corp.example", html);
+    }
+
+    [Fact]
+    public async Task TheSyslogMonitorShowsAUdpLineTheListenerReceives()
+    {
+        await using var listener = new SyslogListener(NullLogger<SyslogListener>.Instance);
+        var buffer = new SyslogCaptureBuffer(listener, TimeProvider.System, 1000, 1 << 20);
+        using var status = new SyslogStatusViewModel(listener, buffer, TimeProvider.System, (_, _) => Task.CompletedTask);
+        var panel = new SyslogMonitorPanelViewModel(status, listener,
+            new NetworkBindingsService(new SystemNetworkInterfaceSource(), TimeProvider.System), TimeProvider.System,
+            (_, _) => Task.CompletedTask);
+        int port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+
+        await status.ApplySyslogSettingsAsync(AppSettings.CreateDefault() with { SyslogEnabled = true, SyslogUdpPort = port, SyslogTcpPort = 0 }, CancellationToken.None);
+        Assert.True(status.SyslogListening);
+        using (var udp = new UdpClient())
+            await udp.SendAsync(Encoding.UTF8.GetBytes("<11>Jan  5 10:00:00 fw1 sshd[42]: auth failed for root"), new IPEndPoint(IPAddress.Loopback, port));
+        for (var i = 0; i < 100 && panel.TailRows.Count == 0; i++)
+        {
+            await Task.Delay(50);
+            panel.DrainPending();
+        }
+
+        var row = Assert.Single(panel.TailRows);
+        Assert.Contains("auth failed for root", row.Text);
+        Assert.Equal("127.0.0.1", row.Address);
+        Assert.Equal(1, buffer.Count);
+    }
+}
