@@ -154,7 +154,7 @@ public sealed partial class ChatMessageItem : ObservableObject
         ChatItemKind.ErrorCard or
         ChatItemKind.HandoffContext;
 
-    /// <summary>Injected by <see cref="ChatViewModel"/>; kept off the constructors so the
+    /// <summary>Injected by <see cref="ChatPanelViewModel"/>; kept off the constructors so the
     /// many call sites that build bubbles stay untouched.</summary>
     internal IClipboardService? ClipboardService { get; set; }
 

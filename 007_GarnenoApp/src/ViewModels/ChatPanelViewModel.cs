@@ -97,7 +97,12 @@ public sealed partial class ChatPanelViewModel : ObservableObject
             OnPropertyChanged(nameof(PendingAttachmentSummary));
             SendCommand.NotifyCanExecuteChanged();
         };
-        Messages.CollectionChanged += (_, _) => MessageAddedCallback?.Invoke();
+        Messages.CollectionChanged += (_, e) =>
+        {
+            // Every bubble's copy button writes through the app clipboard.
+            foreach (ChatMessageItem item in e.NewItems ?? Array.Empty<ChatMessageItem>()) item.ClipboardService = _clipboard;
+            MessageAddedCallback?.Invoke();
+        };
     }
 
     /// <summary>The conversation, oldest first.</summary>
@@ -247,7 +252,6 @@ public sealed partial class ChatPanelViewModel : ObservableObject
                         if (reply is null)
                         {
                             reply = ChatMessageItem.Lila(string.Empty);
-                            reply.ClipboardService = _clipboard;
                             Messages.Add(reply);
                         }
 
@@ -269,10 +273,8 @@ public sealed partial class ChatPanelViewModel : ObservableObject
                         reply = null;
                         break;
                     case AgentError error:
-                        var card = ChatMessageItem.Error(LlmErrorPresenter.Present(error), RetryAsync,
-                            () => OpenAiSettingsRequested?.Invoke(this, EventArgs.Empty));
-                        card.ClipboardService = _clipboard;
-                        Messages.Add(card);
+                        Messages.Add(ChatMessageItem.Error(LlmErrorPresenter.Present(error), RetryAsync,
+                            () => OpenAiSettingsRequested?.Invoke(this, EventArgs.Empty)));
                         break;
                 }
             }
