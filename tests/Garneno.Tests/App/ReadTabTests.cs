@@ -1,4 +1,6 @@
+using Garneno.App.Services;
 using Garneno.App.ViewModels;
+using Garneno.App.Viewer.Search;
 using Xunit;
 
 namespace Garneno.Tests.App;
@@ -51,6 +53,48 @@ public class ReadTabTests
         finally
         {
             panel.Dispose();
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task AMissingFileALineBeyondTheEndAndAVanishedSearchTargetAreReportedNotHidden()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "garneno-read-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        var present = Path.Combine(root, "present.log");
+        var gone = Path.Combine(root, "gone.log");
+        await File.WriteAllTextAsync(present, "one\ntwo\n");
+        try
+        {
+            using var missing = new RawFileReaderViewModel(gone, "gone.log");
+            await missing.InitializeAsync(CancellationToken.None);
+            Assert.Equal(ViewerIndexState.Failed, missing.IndexState);
+            Assert.True(missing.CurrentFileMissing);
+            Assert.True(missing.StatusIsError);
+
+            using var reader = new RawFileReaderViewModel(present, "present.log");
+            await reader.InitializeAsync(CancellationToken.None);
+            var jumps = 0;
+            reader.JumpToLineRequested += (_, _) => jumps++;
+            reader.GoToLineText = "3";
+            reader.GoToLineCommand.Execute(null);
+            Assert.Equal((0, true), (jumps, reader.StatusIsError));
+            reader.GoToLineText = "2";
+            reader.GoToLineCommand.Execute(null);
+            Assert.Equal((1, false), (jumps, reader.StatusIsError));
+
+            using var findInFiles = new FindInFilesViewModel(new MultiFileSearchCoordinator(
+                static (t, ct) => ScannableRawFile.OpenAsync(t.AbsolutePath, ct)));
+            await findInFiles.RunAsync(
+                new SearchQuery("two", SearchMode.Normal, false, false, true),
+                [new FileSearchTarget(gone, "gone.log", null, 0, null), new FileSearchTarget(present, "present.log", null, 0, null)]);
+            Assert.Equal(1, findInFiles.TotalHits);
+            Assert.Contains("gone.log: could not be opened", findInFiles.Notice);
+            Assert.Contains(findInFiles.Rows, r => r.Kind == FlatHitRowKind.NotSearched);
+        }
+        finally
+        {
             Directory.Delete(root, recursive: true);
         }
     }
