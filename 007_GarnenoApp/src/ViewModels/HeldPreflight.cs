@@ -23,4 +23,8 @@ public sealed record HeldPreflight(
     IReadOnlyList<SourceDisplayItem> HeldRows,
     IReadOnlyList<PcapFlow> PcapFlows,
     IReadOnlyList<SourceCaptureInsights> CaptureInsights,
-    int PcapSourceCount);
+    int PcapSourceCount)
+{
+    /// <summary>The warnings the capture-flow aggregate raised (empty until it has run).</summary>
+    public IReadOnlyList<AnalysisWarning> CaptureWarnings { get; init; } = [];
+}

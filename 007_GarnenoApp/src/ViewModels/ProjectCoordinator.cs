@@ -555,7 +555,7 @@ public sealed partial class ProjectCoordinator : ObservableObject
     private async Task SaveProjectAsAsync(CancellationToken ct)
     {
         // The picker — no file is written yet. The host handles
-        // SaveProjectAsRequested, decides what to write and calls
+        // ProjectSaveAsRequested, decides what to write and calls
         // CompleteProjectSaveAsAsync.
         var defaultName = (_currentProject?.Name ?? "Untitled Project") + ".lila";
         var types = new[]
@@ -574,7 +574,7 @@ public sealed partial class ProjectCoordinator : ObservableObject
 
         // This method writes nothing itself. Without a handler for the event, the picked path is
         // dropped.
-        SaveProjectAsRequested?.Invoke(this, new ProjectSaveAsRequestedEventArgs(picked));
+        ProjectSaveAsRequested?.Invoke(this, new ProjectSaveAsRequestedEventArgs(picked));
     }
 
     /// <summary>

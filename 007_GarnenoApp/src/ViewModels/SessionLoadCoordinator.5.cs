@@ -278,7 +278,7 @@ SessionLoadCoordinator : ObservableObject
         string stagedPath;
         try
         {
-            stagedPath = await StagePastedTextAsync(text, ct).ConfigureAwait(true);
+            stagedPath = await WritePastedTextToTempFileAsync(text, ct).ConfigureAwait(true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -48,7 +48,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         EventStreamLoadResult loaded = await _sessionManager.LoadEventStreamAsync(
             displayName,
             "windows-dump",
-            SynthesizeDumpLines(dump, ct),
+            EnumerateDumpLinesAsync(dump, ct),
             window,
             SourceOrigin.WindowsDump,
             null,
@@ -64,7 +64,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
 
         var explorerInputs = _logExplorerPanel.SnapshotRowComputeInputs();
         (TemplatePanelViewModel.ComputedTemplates templates, LogLineRow[] rows) = await Task.Run(
-            () => ComputeTemplatesAndRows(context, explorerInputs), ct).ConfigureAwait(true);
+            () => ComputeTemplateAndExplorerRows(context, explorerInputs), ct).ConfigureAwait(true);
 
         // The panel awaits above can let another session load start; if the generation moved on,
         // binding these results would overwrite the newer session's panels.
@@ -174,13 +174,14 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
                     0,
                     0,
                     new SourceTimezone(
-                        FileLocalTimeZone: null,
-                        MessageContentTimeZone: null,
-                        DeclaredTimeZone: null,
-                        DefaultFallbackTimeZone: TimeZoneInfo.Utc,
+                        Declared: null!,
+                        Inferred: null!,
+                        UserOverride: null!,
+                        Effective: TimeZoneInfo.Utc,
                         Confidence: TimezoneConfidence.Default,
-                        AnomalyNote: null,
-                        UserDefined: false)));
+                        InferenceReason: "source file missing; UTC fallback"),
+                    TimeRangeStartUtc: null,
+                    TimeRangeEndUtc: null));
             }
         }
 

@@ -141,9 +141,8 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             {
                 // The exhaustive engine is non-null here: either passed in, built for the
                 // playbook, or the field value.
-                result = await RunExhaustiveAsync(
-                        analyzer, exhaustiveEngineToUse!, context, settings, ct,
-                        allowExhaustiveRunWithoutCeiling)
+                result = await RunExhaustiveSweepAsync(
+                        context, settings, allowExhaustiveRunWithoutCeiling, exhaustiveEngineToUse!, ct)
                     .ConfigureAwait(true);
             }
             else if (chunked)
@@ -267,9 +266,9 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
 
             _findingsPanel.UpdateExhaustive(
                 subPurpose: null,
-                planned: p.Planned,
-                processed: p.Processed,
-                failed: p.Failed,
+                planned: p.TotalGroups,
+                processed: p.GroupsCompleted,
+                failed: 0,
                 cost: 0m,
                 priceBasis: "free",
                 elapsed: _timeProvider.GetElapsedTime(passStartTimestamp));
@@ -280,13 +279,13 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         // new batches into the evidence-table group. Cards carry Sources (absolute
         // path + SecurityScope), so resolved evidence deep-link regardless of
         // whether they arrive through the chunked relay (#293).
-        static Task NoOpIntermediateHandoff(int chunkIndex, IReadOnlyList<FindingCard> cards) => Task.CompletedTask;
         var firstPassResult = await ChunkedFirstPassRunner.RunAsync(
                 analyzer,
                 groups,
                 settings.LlmLoadParallelism,
                 progress,
-                onIntermediateChunkHandoffAsync: NoOpIntermediateHandoff,
+                onGroupComplete: (planIndex, cards) => OnChunkedFirstPassGroupCompleted(
+                    gen, planIndex, cards, objectiveHitGroupCount, passStartTimestamp, context),
                 ct: ct)
             .ConfigureAwait(true);
 

@@ -40,7 +40,12 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         ExhaustiveAnalysisProgress? latest = null;
         // Only the last progress report is kept, because the token totals and stop reason are read
         // once the run ends.
-        var progress = new SyncProgress<ExhaustiveAnalysisProgress>(p => latest = p);
+        var generation = Volatile.Read(ref _sessionGeneration);
+        var progress = new SyncProgress<ExhaustiveAnalysisProgress>(p =>
+        {
+            latest = p;
+            PostExhaustiveProgress(generation, p);
+        });
 
         try
         {
@@ -48,13 +53,9 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
                 context,
                 exhaustiveSettings,
                 progress,
-                batch =>
-                {
-                    // Findings from each batch are collected as they arrive, so a later batch
-                    // failure still leaves the earlier findings in place.
-                    accumulated.AddRange(batch);
-                    return Task.CompletedTask;
-                },
+                // Findings from each batch are collected (and shown) as they arrive, so a later
+                // batch failure still leaves the earlier findings in place.
+                batch => OnExhaustiveBatchCompleted(generation, accumulated, batch, context),
                 ct).ConfigureAwait(true);
         }
         catch (ExhaustiveCeilingUnpriceableException ex)

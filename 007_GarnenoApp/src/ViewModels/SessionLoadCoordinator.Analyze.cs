@@ -244,12 +244,11 @@ public sealed partial class SessionLoadCoordinator
             {
                 try
                 {
-                    var result = await RunAnalysisAsync(
+                    var result = await RunFirstPassAsync(
                             batchAnalyzer,
-                            engine,
                             context,
+                            engine,
                             settings,
-                            System.Array.Empty<AnalysisWarning>(),
                             ct,
                             null,
                             runWithoutCeiling)

@@ -42,14 +42,14 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         var objectiveCommitted = false;
         try
         {
-            var (analyzer, activePlaybookDisplayName) = await RunEnrichmentAsync(held, scope, sw, ct).ConfigureAwait(true);
+            var (analyzer, activePlaybookDisplayName) = await SelectAnalyzerAsync(held, scope, ct, sw).ConfigureAwait(true);
 
             if (pendingPcap is not null)
             {
                 // Warnings from the capture aggregate go to the panel even when no insights were
                 // produced.
                 var (flows, insights, captureWarningsFromAggregate) =
-                    await ConsumePcapAggregationAsync(pendingPcap).ConfigureAwait(true);
+                    await AwaitPcapAggregationAsync(pendingPcap).ConfigureAwait(true);
                 if (captureWarningsFromAggregate.Count > 0)
                 {
                     _findingsPanel.AddWarnings(captureWarningsFromAggregate);
@@ -91,14 +91,14 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             // followed by a failure record for a run that was never committed.
             objectiveCommitted = true;
 
-            var r = await RunAnalysisAsync(
+            var r = await RunFirstPassAsync(
                 analyzer,
-                exhaustiveEngine: null,
                 context,
+                exhaustiveEngine: null,
                 settings,
-                held.PipelineWarnings,
                 ct,
-                scope).ConfigureAwait(true);
+                scope,
+                prependWarnings: held.PipelineWarnings).ConfigureAwait(true);
             // Re-checked after the analysis await: a newer load may have bumped the generation,
             // and only the generation captured in held may paint panels or record outcomes.
             if (System.Threading.Volatile.Read(ref _sessionGeneration) != held.Generation)
