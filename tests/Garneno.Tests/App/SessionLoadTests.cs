@@ -1,0 +1,106 @@
+using Garneno.Agent;
+using Garneno.Agent.Analysis;
+using Garneno.Core.Analysis;
+using Garneno.Analytics;
+using Garneno.App;
+using Garneno.App.Bench;
+using Garneno.App.Services;
+using Garneno.App.ViewModels;
+using Garneno.Core.Audit;
+using Garneno.Core.Sessions;
+using Garneno.Llm;
+using Garneno.Storage.Settings;
+using Garneno.Tests.Agent;
+using Garneno.Workflows.Veeam;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Garneno.Tests.App;
+
+public class SessionLoadTests
+{
+    private const string VeeamLines =
+        "[05.03.2024 10:20:30] <01> Info [JobSession] Job 'Nightly' started\n" +
+        "[05.03.2024 10:21:02] <07> Warning [JobSession] Retrying task for vm-web01\n" +
+        "[05.03.2024 10:25:41] <07> Error [Agent] Failed to connect to repository\n";
+
+    /// <summary>The coordinator over the services the program gives it (AI off: no key).</summary>
+    private static async Task<(SessionLoadCoordinator Coordinator, ISessionManager Session, SourceSidebarViewModel Sidebar, FindingsPanelViewModel Findings)> CreateAsync()
+    {
+        var dir = Directory.CreateTempSubdirectory("garneno-load-");
+        var settings = new JsonFileSettingsStore(Path.Combine(dir.FullName, "settings.json"));
+        var credentials = new BenchInMemoryCredentialStore();
+        var reachability = new LlmReachabilityTracker(TimeProvider.System, NullLogger<LlmReachabilityTracker>.Instance);
+        var availability = new AiAvailabilityService(settings, credentials, reachability,
+            new JsonFileKeyValidationStampStore(Path.Combine(dir.FullName, "stamp.json"), NullLogger<JsonFileKeyValidationStampStore>.Instance),
+            TimeProvider.System, NullLogger<AiAvailabilityService>.Instance);
+        await availability.RefreshAsync();
+        var llm = ScriptedLlm.Replying();
+        IAuditLog audit = new NoOpAuditLog();
+        var session = new SessionManager();
+        var fileDialogs = new AvaloniaFileDialogService();
+        var explorer = new LogExplorerPanelViewModel(fileDialogs);
+        var sidebar = new SourceSidebarViewModel(session, explorer.FilterBySource);
+        var findings = new FindingsPanelViewModel(new AvaloniaClipboardService(() => null, NullLogger<AvaloniaClipboardService>.Instance), audit, null!, availability);
+        var firstPass = new FirstPassAnalyzer(llm, null, 4096, audit);
+        var coordinator = new SessionLoadCoordinator(
+            session, settings, audit, TimeProvider.System, NullLogger<SessionLoadCoordinator>.Instance,
+            findings,
+            new ChatPanelViewModel(new ChatAgent(llm, null, null, 4096, null, new AppSettingsAgentSnapshotProvider(settings)), availability, NullLogger<ChatPanelViewModel>.Instance),
+            new TimelinePanelViewModel(), new TemplatePanelViewModel(), new AnalyticsPanelViewModel(new InMemoryAnalyticsService()),
+            explorer, new PcapFlowsPanelViewModel(), sidebar,
+            new StatusBarViewModel(session, () => sidebar.OpenSources, TimeProvider.System),
+            new AiStatusViewModel(availability, reachability, credentials),
+            llm, firstPass, null!,
+            null!,
+            new SynthesizingPlaybookRegistry(new EmbeddedAnalysisPlaybookRegistry(),
+                new SynthesizedPlaybookCache(dir.FullName, TimeProvider.System, NullLogger<SynthesizedPlaybookCache>.Instance),
+                new PlaybookSynthesizer(llm, NullLogger<PlaybookSynthesizer>.Instance)),
+            EmptyClipboardReader.Instance, fileDialogs);
+        return (coordinator, session, sidebar, findings);
+    }
+
+    [Fact]
+    public async Task APathGivenOnTheCommandLineLoadsIntoTheSessionAndItsAnalysisWaitsForTheUser()
+    {
+        var (coordinator, session, sidebar, findings) = await CreateAsync();
+        var dir = Directory.CreateTempSubdirectory("garneno-startup-");
+        var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
+        await File.WriteAllTextAsync(log, VeeamLines);
+        var missing = Path.Combine(dir.FullName, "gone.log");
+
+        await coordinator.LoadStartupPathsAsync(StartupArguments.Parse([log, missing]), []);
+
+        var source = Assert.Single(session.Sources);
+        Assert.Equal((log, "veeam"), (source.FilePath, source.Format));
+        Assert.Equal(3, session.Lines.Count);
+        Assert.Equal(log, Assert.Single(sidebar.OpenSources).FilePath);
+        Assert.True(coordinator.HasSession);
+        Assert.False(coordinator.IsLoading);
+        Assert.True(findings.IsAnalyzeHeld);
+        Assert.Contains(findings.Warnings, w => w.Display.Contains($"doesn't exist: {missing}", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task TheVeeamOfflinePickFolderLoadsTheFoldersLogsOrSaysItHeldNone()
+    {
+        var (coordinator, session, _, findings) = await CreateAsync();
+        var folder = Directory.CreateTempSubdirectory("garneno-veeam-");
+        await File.WriteAllTextAsync(Path.Combine(folder.FullName, "Svc.VeeamBackup.log"), VeeamLines);
+        Directory.CreateDirectory(Path.Combine(folder.FullName, "Agent"));
+        await File.WriteAllTextAsync(Path.Combine(folder.FullName, "Agent", "Agent.Nightly.log"), VeeamLines);
+        await File.WriteAllTextAsync(Path.Combine(folder.FullName, "notes.pdf"), "not a log");
+
+        await coordinator.LoadVeeamOfflineFolderAsync(folder.FullName, new VeeamFleetWorkflow());
+
+        Assert.Equal(["Agent.Nightly.log", "Svc.VeeamBackup.log"], session.Sources.Select(s => Path.GetFileName(s.FilePath)).Order());
+        Assert.All(session.Sources, s => Assert.Equal("veeam", s.Format));
+        Assert.True(findings.IsAnalyzeHeld);
+
+        var (emptyCoordinator, emptySession, _, _) = await CreateAsync();
+        var empty = Directory.CreateTempSubdirectory("garneno-veeam-empty-");
+        await emptyCoordinator.LoadVeeamOfflineFolderAsync(empty.FullName, new VeeamFleetWorkflow());
+        Assert.Empty(emptySession.Sources);
+        Assert.StartsWith($"No log files found in {empty.Name}.", emptyCoordinator.EmptyStateAlert);
+    }
+}
