@@ -35,6 +35,9 @@ public interface ISessionManager
         CancellationToken ct = default);
 
     SessionContext BuildContext();
+
+    /// <summary>Empties the session (Close Session): no sources, lines, templates or entities, and a new session id.</summary>
+    void Clear();
 }
 
 /// <summary>The outcome of a timezone reinterpretation; worse outcomes order below <see cref="Applied"/>.</summary>

@@ -36,9 +36,9 @@ public sealed class SessionManager : ISessionManager
     private readonly object _stateGate = new();
     private readonly List<LogSource> _sources = [];
     private readonly List<LogLine> _lines = [];
-    private readonly TemplateMiner _templates = new();
-    private readonly EntityAccumulator _entities = new();
-    private readonly Guid _sessionId = Guid.NewGuid();
+    private TemplateMiner _templates = new();
+    private EntityAccumulator _entities = new();
+    private Guid _sessionId = Guid.NewGuid();
 
     /// <summary>
     /// A manager of its own, outside the host: the registered parsers and detector, no audit trail,
@@ -382,6 +382,27 @@ public sealed class SessionManager : ISessionManager
             }
             _sources.Add(source);
             Publish();
+        }
+    }
+
+    public void Clear()
+    {
+        _loadGate.Wait();
+        try
+        {
+            lock (_stateGate)
+            {
+                _sources.Clear();
+                _lines.Clear();
+                _templates = new TemplateMiner();
+                _entities = new EntityAccumulator();
+                _sessionId = Guid.NewGuid();
+                Publish();
+            }
+        }
+        finally
+        {
+            _loadGate.Release();
         }
     }
 

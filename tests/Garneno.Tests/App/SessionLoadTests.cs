@@ -103,4 +103,26 @@ public class SessionLoadTests
         Assert.Empty(emptySession.Sources);
         Assert.StartsWith($"No log files found in {empty.Name}.", emptyCoordinator.EmptyStateAlert);
     }
+    [Fact]
+    public async Task ClosingTheSessionEmptiesItSoTheNextLoadStartsFresh()
+    {
+        var (coordinator, session, sidebar, findings) = await CreateAsync();
+        var dir = Directory.CreateTempSubdirectory("garneno-close-");
+        var first = Path.Combine(dir.FullName, "Svc.First.log");
+        var second = Path.Combine(dir.FullName, "Svc.Second.log");
+        await File.WriteAllTextAsync(first, VeeamLines);
+        await File.WriteAllTextAsync(second, VeeamLines);
+        await coordinator.LoadPathsAsync([first]);
+
+        coordinator.CloseSession();
+
+        Assert.False(coordinator.HasSession);
+        Assert.Empty(session.Sources);
+        Assert.Empty(sidebar.OpenSources);
+        Assert.False(findings.IsAnalyzeHeld);
+
+        await coordinator.LoadPathsAsync([second]);
+        Assert.Equal(second, Assert.Single(session.Sources).FilePath);
+        Assert.Equal(3, session.Lines.Count);
+    }
 }
