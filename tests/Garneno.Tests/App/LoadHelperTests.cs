@@ -1,0 +1,115 @@
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Text;
+using Garneno.App;
+using Garneno.App.Operations;
+using Garneno.App.ViewModels;
+using Garneno.Core.IO;
+using Garneno.Workflows.GlobalProtect;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Garneno.Tests.App;
+
+public class LoadHelperTests
+{
+    private sealed class FixedSpace(long freeBytes) : IDriveSpaceProbe
+    {
+        public DriveSpaceInfo GetSpace(string path) => new("/", freeBytes, 100L * 1024 * 1024 * 1024);
+    }
+
+    private static TsfImporter Importer(long freeBytes) =>
+        new(new TsfExtractor(), TimeProvider.System, NullLogger<TsfImporter>.Instance, new FixedSpace(freeBytes));
+
+    /// <summary>A TSF-shaped .tgz: two logs, a zip of logs inside it, a path escaping the folder.</summary>
+    private static string Tsf(string folder)
+    {
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            using var writer = new StreamWriter(archive.CreateEntry("inner/nested.log").Open());
+            writer.Write("2024-05-01 10:00:02 nested ok\n");
+        }
+
+        var path = Path.Combine(folder, "techsupport.tgz");
+        using var file = File.Create(path);
+        using var gzip = new GZipStream(file, CompressionLevel.Fastest);
+        using var tar = new TarWriter(gzip, TarEntryFormat.Pax);
+        void Add(string name, Stream data) =>
+            tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = data });
+        Add("./tmp/cli/logs/globalprotect.log", new MemoryStream(Encoding.UTF8.GetBytes("2024-05-01 10:00:00 tunnel established\n")));
+        Add("./var/log/pan/system.log", new MemoryStream(Encoding.UTF8.GetBytes("2024-05-01 10:00:01 system ok\n")));
+        zip.Position = 0;
+        Add("./var/log/bundle.zip", zip);
+        Add("../escape.log", new MemoryStream(Encoding.UTF8.GetBytes("outside\n")));
+        return path;
+    }
+
+    [Fact]
+    public async Task A_tsf_lands_its_logs_and_those_of_the_archive_inside_it()
+    {
+        var folder = Directory.CreateTempSubdirectory("tsf-import-").FullName;
+        var result = await Importer(long.MaxValue / 2).ImportAsync(Tsf(folder));
+        try
+        {
+            Assert.Equal(["globalprotect.log", "nested.log", "system.log"], result.LogFilePaths.Select(Path.GetFileName).Order());
+            Assert.All(result.LogFilePaths, p => Assert.True(File.Exists(p) && p.StartsWith(result.TempDirectory, StringComparison.Ordinal)));
+            Assert.Equal("var/log/bundle.zip", Assert.Single(result.NestedArchives).RelativePath);
+            Assert.Contains(result.SkippedFiles, s => s.Reason == SkipReason.UnsafePath);
+        }
+        finally
+        {
+            Directory.Delete(result.TempDirectory, recursive: true);
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task The_disk_guard_refuses_an_archive_that_does_not_fit_and_the_import_leaves_it_unexpanded()
+    {
+        var folder = Directory.CreateTempSubdirectory("tsf-import-").FullName;
+        var result = await Importer(freeBytes: 0).ImportAsync(Tsf(folder), TsfExtractOptions.DiskAwareDefault);
+        try
+        {
+            var refused = Assert.Single(result.SkippedFiles, s => s.IsUnexpandedArchive);
+            Assert.Equal(SkipReason.NestedArchiveInsufficientDisk, refused.Reason);
+            Assert.True(File.Exists(refused.ExtractedPath), "the refused archive is put back");
+            Assert.Empty(result.NestedArchives);
+            Assert.DoesNotContain(result.LogFilePaths, p => p.EndsWith("nested.log", StringComparison.Ordinal));
+
+            // A zip opened directly is refused whole, and its temp folder removed.
+            var zip = Path.Combine(folder, "bundle.zip");
+            File.Copy(refused.ExtractedPath!, zip);
+            var error = await Assert.ThrowsAsync<Garneno.Core.ArchiveSafety.ArchiveGuardException>(
+                () => Importer(freeBytes: 0).ImportAsync(zip, TsfExtractOptions.DiskAwareDefault));
+            Assert.Equal(Garneno.Core.ArchiveSafety.ArchiveGuardKind.InsufficientDiskSpace, error.Kind);
+            Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "garneno-tsf-bundle-*"));
+        }
+        finally
+        {
+            Directory.Delete(result.TempDirectory, recursive: true);
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void Dropped_files_pass_through_once_and_dropped_folders_expand()
+    {
+        var folders = new Dictionary<string, FolderEnumerationResult>
+        {
+            ["/logs"] = new(["/logs/a.log", "/x/B.log"], LimitHit: true) { ProjectPaths = ["/logs/case.lila", "/x/b.lila"] },
+            ["/empty"] = new([], LimitHit: false),
+            ["/same"] = new(["/x/b.log"], LimitHit: false),
+        };
+
+        var result = DropPathResolver.Resolve(
+            [("/x/b.log", false), ("/logs", true), ("/empty", true), ("/same", true), ("/x/b.lila", false)],
+            path => folders[path]);
+
+        Assert.Equal(["/x/b.log", "/logs/a.log", "/x/b.lila"], result.FilePaths);
+        Assert.Equal(3, result.FolderCount);
+        Assert.Equal(2, result.UnreadableCount);
+        Assert.True(result.LimitHit);
+        Assert.Equal(["/logs/case.lila"], result.FolderProjectPaths);
+    }
+}
