@@ -103,6 +103,7 @@ public class SessionLoadTests
         Assert.Empty(emptySession.Sources);
         Assert.StartsWith($"No log files found in {empty.Name}.", emptyCoordinator.EmptyStateAlert);
     }
+
     [Fact]
     public async Task ClosingTheSessionEmptiesItSoTheNextLoadStartsFresh()
     {
