@@ -192,9 +192,9 @@ internal sealed partial class BenchFakeLlmProvider : ILLMProvider
     private static string BuildCannedReply(LlmPurpose purpose, string userContent) =>
         purpose switch
         {
-            LlmPurpose.LogTypeDetection => BuildDetectionReply(userContent),
+            LlmPurpose.LogTypeDetection or LlmPurpose.Classify => BuildDetectionReply(userContent),
             LlmPurpose.PlaybookSynthesis => BuildSynthesisReply(userContent),
-            LlmPurpose.FirstPassDraft => BuildFirstPassReply(),
+            LlmPurpose.FirstPassDraft or LlmPurpose.FirstPass => BuildFirstPassReply(),
             LlmPurpose.TaglineGeneration => TaglineReply,
             _ => throw new InvalidOperationException(
                 $"BenchFakeLlmProvider: unexpected purpose '{purpose}'. The load pipeline "
