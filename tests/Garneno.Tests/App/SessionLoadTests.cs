@@ -25,17 +25,18 @@ public class SessionLoadTests
         "[05.03.2024 10:25:41] <07> Error [Agent] Failed to connect to repository\n";
 
     /// <summary>The coordinator over the services the program gives it (AI off: no key).</summary>
-    private static async Task<(SessionLoadCoordinator Coordinator, ISessionManager Session, SourceSidebarViewModel Sidebar, FindingsPanelViewModel Findings)> CreateAsync()
+    private static async Task<(SessionLoadCoordinator Coordinator, ISessionManager Session, SourceSidebarViewModel Sidebar, FindingsPanelViewModel Findings)> CreateAsync(
+        ScriptedLlm? model = null)
     {
         var dir = Directory.CreateTempSubdirectory("garneno-load-");
         var settings = new JsonFileSettingsStore(Path.Combine(dir.FullName, "settings.json"));
-        var credentials = new BenchInMemoryCredentialStore();
+        var credentials = model is null ? new BenchInMemoryCredentialStore() : BenchInMemoryCredentialStore.CreateSeeded();
         var reachability = new LlmReachabilityTracker(TimeProvider.System, NullLogger<LlmReachabilityTracker>.Instance);
         var availability = new AiAvailabilityService(settings, credentials, reachability,
             new JsonFileKeyValidationStampStore(Path.Combine(dir.FullName, "stamp.json"), NullLogger<JsonFileKeyValidationStampStore>.Instance),
             TimeProvider.System, NullLogger<AiAvailabilityService>.Instance);
         await availability.RefreshAsync();
-        var llm = ScriptedLlm.Replying();
+        var llm = model ?? ScriptedLlm.Replying();
         IAuditLog audit = new NoOpAuditLog();
         var session = new SessionManager();
         var fileDialogs = new AvaloniaFileDialogService();
@@ -125,5 +126,29 @@ public class SessionLoadTests
         await coordinator.LoadPathsAsync([second]);
         Assert.Equal(second, Assert.Single(session.Sources).FilePath);
         Assert.Equal(3, session.Lines.Count);
+    }
+
+    [Fact]
+    public async Task AnalyzeLoadedLogsSendsTheHeldSessionToTheModelAndShowsItsFindings()
+    {
+        var model = ScriptedLlm.Replying(
+            """{"logType":"veeam","description":"Veeam Backup & Replication job log","confidence":0.95}""",
+            """[{"id":"repo-down","title":"Backup repository unreachable","markdown":"The agent failed to connect to the repository at 10:25.","severity":"Error"}]""");
+        var (coordinator, _, sidebar, findings) = await CreateAsync(model);
+        var dir = Directory.CreateTempSubdirectory("garneno-analyze-");
+        var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
+        await File.WriteAllTextAsync(log, VeeamLines);
+        await coordinator.LoadPathsAsync([log]);
+        Assert.True(findings.IsAnalyzeHeld);
+        Assert.Empty(model.Turns);
+
+        await findings.AnalyzeHeldCommand.ExecuteAsync(null);
+
+        var card = Assert.Single(findings.AllFindingCards);
+        Assert.Equal("Backup repository unreachable", card.Title);
+        Assert.Contains(model.Turns, t => t.Contains("Failed to connect to repository", StringComparison.Ordinal));
+        Assert.False(findings.IsAnalyzeHeld);
+        Assert.False(coordinator.IsLoading);
+        Assert.Equal("veeam", Assert.Single(sidebar.OpenSources).DetectedSubtype);
     }
 }
