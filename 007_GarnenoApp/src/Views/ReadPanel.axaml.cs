@@ -32,14 +32,24 @@ public partial class ReadPanel : UserControl
          ExplorerView.FocusSearchBox();
    }
 
-   /// <summary>In file mode, Ctrl+G moves focus to the reader's
+   /// <summary>Ctrl+F opens the find bar; in file mode, Ctrl+G moves focus to the reader's
    /// go-to-line box.</summary>
    private void OnPanelKeyDown(object? sender, KeyEventArgs e)
    {
+      if (e.Handled || DataContext is not ReadPanelViewModel vm)
+         return;
+
+      // Ctrl+F (the View-scoped "Find in Panel") opens the find bar of whichever mode is shown.
+      if (e.Key == Key.F && e.KeyModifiers == KeyModifiers.Control)
+      {
+         OpenSearch();
+         e.Handled = true;
+         return;
+      }
+
       // Handled events are left alone so a child that already used Ctrl+G keeps it. The shortcut
       // applies only in file mode with a reader present, because ReaderView is bound to Reader.
-      if (e.Handled || DataContext is not ReadPanelViewModel vm
-                    || !vm.IsFileMode || vm.Reader is null)
+      if (!vm.IsFileMode || vm.Reader is null)
          return;
 
       if (e.Key == Key.G && e.KeyModifiers == KeyModifiers.Control)
