@@ -1,11 +1,16 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Garneno.App.Diagnostics;
+using Garneno.App.Services.Diagnostics;
 using Garneno.App.ViewModels;
+using Garneno.Core.Audit;
 using Garneno.Core.Models;
 using Garneno.Core.Network;
 using Garneno.Core.Syslog;
 using Garneno.Export;
+using Garneno.Export.Diagnostics;
 using Garneno.Privacy;
 using Garneno.Storage.Settings;
 using Microsoft.Extensions.DependencyInjection;
@@ -77,5 +82,26 @@ public class PanelsTests
         Assert.Contains("auth failed for root", row.Text);
         Assert.Equal("127.0.0.1", row.Address);
         Assert.Equal(1, buffer.Count);
+    }
+
+    [Fact]
+    public async Task TheDiagnosticsExportWritesItsScrubbedBundleAndTheTokenMapSidecar()
+    {
+        var dir = Directory.CreateTempSubdirectory("garneno-diag-").FullName;
+        using var audit = new AuditLog(null, Path.Combine(dir, "audits"), null, null, null, null, null);
+        await audit.AppendAsync(new AuditEntry(DateTimeOffset.UtcNow, "config", "import", "fw.xml"));
+        var gatherer = new DiagnosticsSnapshotGatherer(audit, new JsonFileSettingsStore(Path.Combine(dir, "settings.json")),
+            new DiagnosticsPathsConfig(null, "crash-*.log", "crash.log", Path.Combine(dir, "playbooks"), Path.Combine(dir, "audits")));
+        var service = new DiagnosticsExportService(gatherer, new DiagnosticsBundleBuilder(new TokenizationService(), []));
+        string bundlePath = Path.Combine(dir, "bundle.zip"), sidecarPath = Path.Combine(dir, "bundle.tokenmap.json");
+
+        var outcome = await service.ExportAsync(DiagnosticsBundleTier.Support, false, bundlePath, sidecarPath);
+
+        Assert.True(outcome.BundleBytes > 0);
+        using var archive = ZipFile.OpenRead(bundlePath);
+        Assert.Contains(archive.Entries, e => e.FullName == "banner.txt");
+        Assert.Contains("fw.xml", new StreamReader(archive.GetEntry("audit.jsonl")!.Open()).ReadToEnd());
+        Assert.DoesNotContain(Environment.UserName, new StreamReader(archive.GetEntry("banner.txt")!.Open()).ReadToEnd());
+        Assert.True(File.Exists(sidecarPath));
     }
 }
