@@ -4,13 +4,16 @@ using Garneno.Core.Analysis;
 using Garneno.Analytics;
 using Garneno.App;
 using Garneno.App.Bench;
+using Garneno.App.Operations;
 using Garneno.App.Services;
 using Garneno.App.ViewModels;
 using Garneno.Core.Audit;
+using Garneno.Core.IO;
 using Garneno.Core.Sessions;
 using Garneno.Llm;
 using Garneno.Storage.Settings;
 using Garneno.Tests.Agent;
+using Garneno.Workflows.GlobalProtect;
 using Garneno.Workflows.Veeam;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -57,7 +60,8 @@ public class SessionLoadTests
             new SynthesizingPlaybookRegistry(new EmbeddedAnalysisPlaybookRegistry(),
                 new SynthesizedPlaybookCache(dir.FullName, TimeProvider.System, NullLogger<SynthesizedPlaybookCache>.Instance),
                 new PlaybookSynthesizer(llm, NullLogger<PlaybookSynthesizer>.Instance)),
-            EmptyClipboardReader.Instance, fileDialogs);
+            EmptyClipboardReader.Instance, fileDialogs,
+            tsfImporter: new TsfImporter(new TsfExtractor(), TimeProvider.System, NullLogger<TsfImporter>.Instance, new DriveSpaceProbe()));
         return (coordinator, session, sidebar, findings);
     }
 
@@ -150,5 +154,28 @@ public class SessionLoadTests
         Assert.False(findings.IsAnalyzeHeld);
         Assert.False(coordinator.IsLoading);
         Assert.Equal("veeam", Assert.Single(sidebar.OpenSources).DetectedSubtype);
+    }
+
+    [Fact]
+    public async Task AnOpenedZipIsExtractedAndItsLogsLoadAsSourcesOfTheArchive()
+    {
+        var (coordinator, session, _, findings) = await CreateAsync();
+        var dir = Directory.CreateTempSubdirectory("garneno-zip-");
+        var zip = Path.Combine(dir.FullName, "veeam-support.zip");
+        using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            foreach (var name in new[] { "Backup/Svc.VeeamBackup.log", "Backup/Agent.Nightly.log" })
+            {
+                using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+                writer.Write(VeeamLines);
+            }
+        }
+
+        await coordinator.LoadPathsAsync([zip]);
+
+        Assert.Equal(["Agent.Nightly.log", "Svc.VeeamBackup.log"], session.Sources.Select(s => Path.GetFileName(s.FilePath)).Order());
+        Assert.All(session.Sources, s => Assert.Equal(("veeam", zip), (s.Format, s.ParentArchivePath)));
+        Assert.Equal(6, session.Lines.Count);
+        Assert.True(findings.IsAnalyzeHeld);
     }
 }
