@@ -8,9 +8,12 @@ using Garneno.App.Operations;
 using Garneno.App.Services;
 using Garneno.App.ViewModels;
 using Garneno.Core.Audit;
+using Garneno.Core.Diagnostics;
+using Garneno.Core.Models;
 using Garneno.Core.IO;
 using Garneno.Core.Sessions;
 using Garneno.Llm;
+using Garneno.Projects;
 using Garneno.Storage.Settings;
 using Garneno.Tests.Agent;
 using Garneno.Workflows.GlobalProtect;
@@ -177,5 +180,55 @@ public class SessionLoadTests
         Assert.All(session.Sources, s => Assert.Equal(("veeam", zip), (s.Format, s.ParentArchivePath)));
         Assert.Equal(6, session.Lines.Count);
         Assert.True(findings.IsAnalyzeHeld);
+    }
+
+    /// <summary>The window's project coordinator over <paramref name="coordinator"/>, joined as MainWindowViewModel joins it.</summary>
+    private static ProjectCoordinator Projects(SessionLoadCoordinator coordinator, FindingsPanelViewModel findings, SourceSidebarViewModel sidebar)
+    {
+        var dir = Directory.CreateTempSubdirectory("garneno-projects-");
+        return new ProjectCoordinator(
+            new AvaloniaFileDialogService(),
+            new ProjectManager(TimeProvider.System, new InstanceIdentity(TimeProvider.System, Environment.ProcessId)),
+            new JsonFileSettingsStore(Path.Combine(dir.FullName, "settings.json")),
+            (paths, ct) => coordinator.LoadPathsAsync(paths, ct),
+            coordinator.CaptureProjectSnapshot,
+            new AvaloniaSessionReplaceConfirmer(),
+            coordinator.CloseSession,
+            new ProcessLauncher(),
+            message => findings.AddWarnings([(AnalysisWarning)message]),
+            () => sidebar.HasOpenSources,
+            message => coordinator.EmptyStateAlert = message,
+            new FileOperationToastViewModel(),
+            NullLogger<ProjectCoordinator>.Instance,
+            coordinator.CaptureProjectSessionState,
+            coordinator.RestoreProjectSessionAsync,
+            () => coordinator.IsLoading);
+    }
+
+    [Fact]
+    public async Task ASavedProjectReopensWithItsLogsAndFindingsWithoutReRunningTheAnalysis()
+    {
+        var (coordinator, session, sidebar, findings) = await CreateAsync();
+        var dir = Directory.CreateTempSubdirectory("garneno-project-");
+        var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
+        await File.WriteAllTextAsync(log, VeeamLines);
+        await coordinator.LoadPathsAsync([log]);
+        var card = new FindingCard("repo-down", "Backup repository unreachable", "⛔", "The agent failed to connect.",
+            [], [], null, CardScope.File, FindingSeverity.Error);
+        findings.AppendFindings([card], session.Sources);
+        var project = Path.Combine(dir.FullName, "case.lila");
+
+        await Projects(coordinator, findings, sidebar).CompleteProjectSaveAsAsync(project, embedLogs: true);
+        File.Delete(log);
+
+        var (reopened, reopenedSession, reopenedSidebar, reopenedFindings) = await CreateAsync();
+        var outcome = await Projects(reopened, reopenedFindings, reopenedSidebar).OpenProjectFromUserPathAsync(project);
+
+        Assert.Equal(ProjectOpenOutcome.Opened, outcome);
+        var source = Assert.Single(reopenedSession.Sources);
+        Assert.Equal(("Svc.VeeamBackup.log", 3), (Path.GetFileName(source.FilePath), reopenedSession.Lines.Count));
+        Assert.Equal("Backup repository unreachable", Assert.Single(reopenedFindings.AllFindingCards).Title);
+        Assert.False(reopenedFindings.IsAnalyzeHeld);
+        Assert.True(reopened.HasSession);
     }
 }
