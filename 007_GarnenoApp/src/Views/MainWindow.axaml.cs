@@ -160,7 +160,8 @@ public partial class MainWindow : Window
     {
         if (e.PropertyName == nameof(CommandPaletteViewModel.IsOpen) && ViewModel?.CommandPalette.IsOpen == true)
         {
-            CommandPaletteSearch.Focus();
+            // Focused once the overlay is laid out: a control that is not yet visible takes no focus.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => CommandPaletteSearch.Focus(), Avalonia.Threading.DispatcherPriority.Loaded);
         }
     }
 

@@ -148,9 +148,12 @@ public sealed class SessionRecoveryService : ISessionRecoveryService
 
     public void MarkCleanClose()
     {
+        // A session that never saved a snapshot has no folder, and nothing to mark.
+        var sentinel = Path.Combine(CurrentFolder, SentinelFile);
+        if (!File.Exists(sentinel)) return;
         try
         {
-            File.Delete(Path.Combine(CurrentFolder, SentinelFile));
+            File.Delete(sentinel);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
