@@ -29,6 +29,9 @@ public sealed partial class RawFileReaderViewModel : ObservableObject, IDisposab
     private LineSearchEngine? _engine;
     private IReadOnlyList<long> _selection = [];
     private long _currentOrdinal = -1;
+    // A reveal asked for before the index reached its line waits here; the lock keeps a reveal
+    // from another thread from slipping between the build's end and its check of this field.
+    private readonly Lock _revealLock = new();
     private long? _pendingReveal;
     private bool _disposed;
 
@@ -185,11 +188,16 @@ public sealed partial class RawFileReaderViewModel : ObservableObject, IDisposab
             }
             PublishLineCount(index.Count);
             _engine = new LineSearchEngine(new ScannableRawFile.IndexLineTextSource(index, _reader));
-            IndexState = ViewerIndexState.Ready;
-            OnPropertyChanged(nameof(SessionStatsText));
-            if (_pendingReveal is { } pending)
+            long? pending;
+            using (_revealLock.EnterScope())
             {
-                RevealOrdinal(pending);
+                IndexState = ViewerIndexState.Ready;
+                pending = _pendingReveal;
+            }
+            OnPropertyChanged(nameof(SessionStatsText));
+            if (pending is { } ordinal)
+            {
+                RevealOrdinal(ordinal);
             }
         }
         catch (OperationCanceledException)
@@ -213,13 +221,16 @@ public sealed partial class RawFileReaderViewModel : ObservableObject, IDisposab
         {
             return;
         }
-        if (_index is null || ordinal >= _index.Count)
+        using (_revealLock.EnterScope())
         {
-            if (IndexState == ViewerIndexState.Indexing)
+            if (_index is null || ordinal >= _index.Count)
             {
-                _pendingReveal = ordinal;
+                if (IndexState == ViewerIndexState.Indexing)
+                {
+                    _pendingReveal = ordinal;
+                }
+                return;
             }
-            return;
         }
         _pendingReveal = null;
         _currentOrdinal = ordinal;
