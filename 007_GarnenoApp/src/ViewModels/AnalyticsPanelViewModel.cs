@@ -731,13 +731,16 @@ public sealed partial class AnalyticsPanelViewModel : ObservableObject
     }
 
     /// <summary>A severity bucket's swatch color, matching the log grid's severity brushes.</summary>
-    private static string SeverityColorHexFor(string severity) => severity.ToUpperInvariant() switch
-    {
-        "ERROR" or "CRITICAL" => "#C2185B",
-        "WARNING" => "#B45309",
-        "TRACE" or "DEBUG" => "#BDBDBD",
-        _ => "#6B6B76",
-    };
+    private static string SeverityColorHexFor(string severity) =>
+        System.Enum.TryParse<Garneno.Core.Models.Severity>(severity, ignoreCase: true, out var parsed)
+            ? parsed switch
+            {
+                Garneno.Core.Models.Severity.Error or Garneno.Core.Models.Severity.Critical => "#C2185B",
+                Garneno.Core.Models.Severity.Warn => "#B45309",
+                Garneno.Core.Models.Severity.Trace or Garneno.Core.Models.Severity.Debug => "#BDBDBD",
+                _ => "#6B6B76",
+            }
+            : "#9E9E9E";
 
     private static string FormatBucket(System.TimeSpan bucket)
     {
