@@ -27,6 +27,9 @@ public sealed class ChatAgent : IChatAgent
     private readonly ILogger _logger;
     private readonly IAgentSettingsSnapshotProvider _settings;
     private readonly IAuditLog _auditLog;
+
+    /// <summary>The audit log tool calls are written to (the self-test checks it is the app's one).</summary>
+    private IAuditLog AuditLogForGuards => _auditLog;
     private readonly TimeProvider _time;
     private readonly IOutboundQueryObserver? _queryObserver;
     private readonly IOutboundQueryScrubber? _queryScrubber;
