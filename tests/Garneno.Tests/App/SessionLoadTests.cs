@@ -87,6 +87,15 @@ public class SessionLoadTests
         Assert.False(coordinator.IsLoading);
         Assert.True(findings.IsAnalyzeHeld);
         Assert.Contains(findings.Warnings, w => w.Display.Contains($"doesn't exist: {missing}", StringComparison.Ordinal));
+
+        // A project on the command line is opened by the window; the coordinator loads nothing and says nothing.
+        var (projectOnly, projectSession, _, projectFindings) = await CreateAsync();
+        var lila = Path.Combine(dir.FullName, "case.lila");
+        await File.WriteAllTextAsync(lila, "PK");
+        await projectOnly.LoadStartupPathsAsync(StartupArguments.Parse([lila]), [lila]);
+        Assert.Empty(projectSession.Sources);
+        Assert.Empty(projectFindings.Warnings);
+        Assert.Null(projectOnly.EmptyStateAlert);
     }
 
     [Fact]
