@@ -1,4 +1,5 @@
 using System.Text;
+using Garneno.Core.EventLogs;
 using Garneno.Core.Models;
 using Garneno.Core.Parsing;
 using Garneno.Core.Parsing.Evtx;
@@ -31,6 +32,21 @@ public class EvtxTests
         var probe = await EvtxChannelProbe.ProbeAsync(path);
         Assert.Equal("Security", probe!.DominantChannel);
         Assert.Equal(["Microsoft-Windows-Security-Auditing"], probe.Providers);
+
+        // The OS event logs wizard reads a picked export through the event-log source, inside its window only.
+        var source = new ExportedEvtxEventLogSource(new LinuxEventLogSource(new ProcessRunner()));
+        var descriptor = ExportedEvtxEventLogSource.CreateDescriptor(path);
+        Assert.True(source.Owns(descriptor));
+        async Task<int> CountAsync(EventTimeWindow window)
+        {
+            var count = 0;
+            await foreach (var _ in source.ReadAsync(descriptor, window, Guid.NewGuid()))
+                count++;
+            return count;
+        }
+
+        Assert.Equal(1, await CountAsync(EventTimeWindow.Custom(written.AddHours(-1), written.AddHours(1))));
+        Assert.Equal(0, await CountAsync(EventTimeWindow.Custom(written.AddHours(1), written.AddHours(2))));
     }
 
     /// <summary>One 64 KiB chunk holding one record: Event/System(Provider, EventID, Level, Channel)/EventData(Data).</summary>
