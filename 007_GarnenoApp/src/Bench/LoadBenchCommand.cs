@@ -256,6 +256,9 @@ internal static class LoadBenchCommand
         string objective)
     {
         var shell = handles.Host.Services.GetRequiredService<MainWindowViewModel>();
+        // The desktop start's own initialization (App.axaml.cs) runs before the window loads
+        // anything; the bench does the same.
+        await shell.InitializeAsync().ConfigureAwait(true);
         var clock = TimeProvider.System;
         // All three times are offsets from this one timestamp, so they are comparable with each
         // other but not with the objective-hit time the view model reports itself.
@@ -373,10 +376,10 @@ internal static class LoadBenchCommand
             TransportCreateCalls: handles.TransportFactory.CreateCalls,
             ExpectedDetectionCalls: expectedDetectionCalls,
             ExpectedFirstPassGroups: firstPassPersistsSuggestion,
-            ExpectedUniqueShapes: fakeMode && synthetic && !options.Warm ? options.SynthShapes : null,
-            ExpectedPersistentHits: fakeMode && synthetic ? options.SynthShapes : null,
+            ExpectedSynthesisCalls: fakeMode && synthetic && !options.Warm ? options.SynthShapes : null,
+            ExpectedUniqueShapes: fakeMode && synthetic ? options.SynthShapes : null,
             ExpectedDetectionCacheHits: expectedObjCalls,
-            ExpectedSynthesisCalls: expectedSynthCalls,
+            ExpectedPersistentHits: expectedSynthCalls,
             FakeMode: fakeMode,
             ExpectedMinPriorPersistedLabels: minWarmHits,
             PriorPersistedDetectionLabels: priorDetectionLabels,
