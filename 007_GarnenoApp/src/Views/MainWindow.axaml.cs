@@ -84,6 +84,7 @@ public partial class MainWindow : Window
         {
             old.RecoveryOfferReady -= OnRecoveryOfferReady;
             old.ExportReportRequested -= OnExportReportRequested;
+            old.HelpRequested -= OnHelpRequested;
             old.TestRunnerRequested -= OnTestRunnerRequested;
             old.ExitRequested -= OnExitRequested;
             old.SettingsRequested -= OnSettingsRequested;
@@ -98,6 +99,7 @@ public partial class MainWindow : Window
         {
             vm.RecoveryOfferReady += OnRecoveryOfferReady;
             vm.ExportReportRequested += OnExportReportRequested;
+            vm.HelpRequested += OnHelpRequested;
             vm.TestRunnerRequested += OnTestRunnerRequested;
             vm.ExitRequested += OnExitRequested;
             vm.SettingsRequested += OnSettingsRequested;
@@ -166,6 +168,9 @@ public partial class MainWindow : Window
     }
 
     private void OnExportReportRequested(object? sender, EventArgs e) => OnGenerateReportClicked(sender, new RoutedEventArgs());
+
+    private void OnHelpRequested(object? sender, HelpRequestedEventArgs e) =>
+        new HelpWindow(new HelpWindowViewModel(), e.Topic).Show(this);
 
     private void OnTestRunnerRequested(object? sender, EventArgs e) => new TestRunnerWindow().Show(this);
 
