@@ -15,6 +15,7 @@ namespace Garneno.Tests.App;
 /// root) resolves the main window's view model, the window opens with its panels on a headless
 /// Avalonia platform, and a path given at startup is loaded into the session and its sidebar.
 /// </summary>
+[Collection(nameof(MainWindowStartTests))]
 public sealed class MainWindowStartTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("garneno-shell-").FullName;
@@ -56,7 +57,14 @@ public sealed class MainWindowStartTests : IDisposable
             Assert.True(vm.HasSession);
             Assert.Contains(vm.SourceSidebar.OpenSources, s => s.FilePath == log);
             window.Close();
+            // The render and layout work the close queued runs while this session's platform is up.
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             return true;
         }, CancellationToken.None);
     }
 }
+
+/// <summary>The Avalonia platform is process-wide: the window test runs alone, not beside the
+/// tests that touch the dispatcher from other threads.</summary>
+[CollectionDefinition(nameof(MainWindowStartTests), DisableParallelization = true)]
+public sealed class MainWindowStartTestsCollection;
