@@ -110,6 +110,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             sessionManager, logExplorerPanel.FilterBySource, loggerFactory.CreateLogger<SourceSidebarViewModel>(), timeProvider);
         StatusBar = new StatusBarViewModel(
             sessionManager, () => SourceSidebar.OpenSources, timeProvider, memoryBudget, tokenLedger, pricingResolver);
+        // The Read tab lists the sidebar's open sources; its "Open Files…" runs the shell's picker.
+        SourceSidebar.OpenSources.CollectionChanged += (_, _) => ReadPanel.RebuildFiles(SourceSidebar.OpenSources);
+        ReadPanel.OpenFilesRequested += (_, _) => OpenFilesCommand.Execute(null);
 
         SessionLoad = new SessionLoadCoordinator(
             sessionManager, settingsStore, auditLog, timeProvider, loggerFactory.CreateLogger<SessionLoadCoordinator>(),
@@ -372,6 +375,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>Index of the Read tab in the main area's tab strip (MainWindow.axaml).</summary>
     public const int ReadTabIndex = 1;
+
+    partial void OnSelectedTabIndexChanged(int value)
+    {
+        if (value == ReadTabIndex)
+        {
+            ReadPanel.LandForReading();
+        }
+    }
 
     private async Task ApplySyslogListenerEnabledAsync(bool enabled, CancellationToken ct)
     {

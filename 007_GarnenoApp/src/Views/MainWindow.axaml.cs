@@ -78,6 +78,12 @@ public partial class MainWindow : Window
 
     private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
 
+    // The Read tab's ⧉ opens its file in a window of its own (the DI launcher is the Read tab's
+    // navigator, which would route the request back to the tab).
+    private readonly PopOutViewerLauncher _popOutViewer = new();
+
+    private void OnReadPopOutRequested(object? sender, PopOutRequestedEventArgs e) => _popOutViewer.Open(e.Request);
+
     private void OnViewModelChanged()
     {
         if (_subscribed is { } old)
@@ -92,6 +98,7 @@ public partial class MainWindow : Window
             old.WindowsDumpAnalysisRequested -= OnWindowsDumpAnalysisRequested;
             old.OsEventLogsWizardRequested -= OnOsEventLogsWizardRequested;
             old.CommandPalette.PropertyChanged -= OnCommandPalettePropertyChanged;
+            old.ReadPanel.PopOutRequested -= OnReadPopOutRequested;
         }
 
         _subscribed = ViewModel;
@@ -107,6 +114,7 @@ public partial class MainWindow : Window
             vm.WindowsDumpAnalysisRequested += OnWindowsDumpAnalysisRequested;
             vm.OsEventLogsWizardRequested += OnOsEventLogsWizardRequested;
             vm.CommandPalette.PropertyChanged += OnCommandPalettePropertyChanged;
+            vm.ReadPanel.PopOutRequested += OnReadPopOutRequested;
             BindRegisteredGestures(vm.CommandRegistry);
         }
     }

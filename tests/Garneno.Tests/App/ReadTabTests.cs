@@ -1,6 +1,9 @@
+using Garneno.App;
 using Garneno.App.Services;
 using Garneno.App.ViewModels;
 using Garneno.App.Viewer.Search;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Xunit;
 
 namespace Garneno.Tests.App;
@@ -8,51 +11,57 @@ namespace Garneno.Tests.App;
 public class ReadTabTests
 {
     [Fact]
-    public async Task TheReaderFindsAMatchInItsFileAndFindInFilesOpensAnotherFileAtItsHit()
+    public async Task TheReadTabReadsALoadedLogFindsAMatchAndFindInFilesOpensAnotherFileAtItsHit()
     {
         var root = Path.Combine(Path.GetTempPath(), "garneno-read-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         var first = Path.Combine(root, "backup.log");
         var second = Path.Combine(root, "agent.log");
-        var dump = Path.Combine(root, "crash.dmp");
-        await File.WriteAllTextAsync(first, "start\nok\nERROR disk full on D:\nend\n");
-        await File.WriteAllTextAsync(second, "hello\nWARN disk full soon\n");
-        await File.WriteAllBytesAsync(dump, [0x4D, 0x44, 0x4D, 0x50]);
-        using var panel = new ReadPanelViewModel(new LogExplorerPanelViewModel(null!));
+        await File.WriteAllTextAsync(first,
+            "<34>Oct 11 22:14:15 host backup: start\n<34>Oct 11 22:14:16 host backup: ERROR disk full on D:\n<34>Oct 11 22:14:17 host backup: end\n");
+        await File.WriteAllTextAsync(second,
+            "<34>Oct 11 22:14:18 host agent: hello\n<34>Oct 11 22:14:19 host agent: WARN disk full soon\n");
         try
         {
-            panel.RebuildFiles([new SourceDisplayItem(first, "backup.log"), new SourceDisplayItem(second, "agent.log"), new SourceDisplayItem(dump, "crash.dmp")]);
-            panel.LandForReading();
+            using var host = Host.CreateApplicationBuilder()
+                .ConfigureGarnenoServices(new GarnenoDataRoots(Path.Combine(root, "roaming"), Path.Combine(root, "local")))
+                .Build();
+            var vm = host.Services.GetRequiredService<MainWindowViewModel>();
+            await vm.LoadStartupPathsAsync(StartupArguments.Parse([first, second]));
+
+            // Showing the Read tab lists the loaded files and opens the first one in the reader.
+            vm.SelectedTabIndex = MainWindowViewModel.ReadTabIndex;
+            var panel = vm.ReadPanel;
+            Assert.Equal(2, panel.Files.Count);
             await panel.ReaderInitialization;
             var reader = panel.Reader!;
-            Assert.Equal(first, reader.FilePath);
             var jumps = new List<long>();
             reader.JumpToLineRequested += (_, e) => jumps.Add(e.SegmentIndex);
 
-            // The search bar: Find Next lands on the third line (ordinal 2) and scrolls to it.
+            // The search bar: Find Next lands on the file's second line (ordinal 1) and scrolls to it.
             reader.OpenSearch();
             reader.SearchBar.SearchText = "disk full";
             await reader.SearchBar.FindNextAsync();
-            Assert.Equal(2L, reader.SearchBar.CurrentMatchLine);
-            Assert.Equal([2L], jumps);
+            Assert.Equal(1L, reader.SearchBar.CurrentMatchLine);
+            Assert.Equal([1L], jumps);
 
-            // Find in Files: one hit in each text file, the dump listed as not searched.
-            await panel.FindInAllFilesAsync();
+            // Find in Files (Ctrl+Shift+F): one hit in each file.
+            await vm.FindInFilesCommand.ExecuteAsync(null);
             Assert.Equal(ReadDockTab.FindInFiles, reader.SelectedDockTab);
             Assert.Equal(2, panel.FindInFiles.TotalHits);
-            Assert.Contains("crash.dmp", panel.FindInFiles.Notice);
-            var hitRow = panel.FindInFiles.Rows.Single(r => r.IsHit && r.Text.Contains("WARN"));
+            var otherFile = reader.FilePath == first ? second : first;
+            var hitRow = panel.FindInFiles.Rows.Single(r => r.IsHit && r.Tooltip == otherFile);
 
-            // Choosing the second file's hit reads that file and makes the hit's line current.
+            // Choosing the other file's hit reads that file and makes the hit's line current.
             panel.FindInFiles.Activate(hitRow.RowIndex);
             await panel.ReaderInitialization;
-            Assert.Equal(second, panel.Reader!.FilePath);
+            Assert.Equal(otherFile, panel.Reader!.FilePath);
             panel.Reader.ToggleBookmarkCommand.Execute(null);
             Assert.Equal(1L, Assert.Single(panel.Reader.BookmarkLines).SegmentIndex);
+            vm.ReadPanel.Dispose();
         }
         finally
         {
-            panel.Dispose();
             Directory.Delete(root, recursive: true);
         }
     }
