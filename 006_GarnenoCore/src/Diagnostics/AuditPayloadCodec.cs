@@ -32,7 +32,7 @@ public static class AuditPayloadCodec
         var payload = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["trigger"] = record.Trigger,
-            ["detector"] = record.DetectorLabel,
+            ["detector"] = record.DetectorLabel ?? string.Empty,
             ["confidence"] = record.DetectionConfidence.ToString("R", CultureInfo.InvariantCulture),
             ["outcome"] = record.Outcome.ToString(),
             ["reason"] = record.Reason,

@@ -1,5 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
 using Garneno.App.Services;
 using Garneno.App.ViewModels;
+using Garneno.App.Views;
 using Garneno.Core.Audit;
 using Garneno.Core.Diagnostics;
 using Garneno.Llm;
@@ -27,5 +31,25 @@ public class LlmActivityRecorderTests
         var row = new ActivityRowViewModel(Assert.Single(audit.Entries, e => e.Category == "llm"));
         Assert.Equal(("call", "scripted", "ChatAgent", "scripted-1", 40L, 20L), (row.Action, row.Provider, row.Purpose, row.Model, row.InputTokens, row.OutputTokens));
         Assert.Equal((1L, 40L, 20L), (ledger.Totals.Calls, ledger.Totals.InputTokens, ledger.Totals.OutputTokens));
+
+        // The Activity tab shows the call's model, tokens and status in its row and footer.
+        using var session = HeadlessUnitTestSession.StartNew(typeof(MainWindowStartTests));
+        var shown = await session.Dispatch(() =>
+        {
+            var window = new Window { Width = 1400, Height = 600 };
+            window.Content = new ActivityPanel
+            {
+                DataContext = new ActivityPanelViewModel(audit,
+                    new AvaloniaClipboardService(() => window, NullLogger<AvaloniaClipboardService>.Instance)),
+            };
+            window.Show();
+            window.UpdateLayout();
+            var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+            window.Close();
+            return texts;
+        }, CancellationToken.None);
+        Assert.Contains("scripted-1", shown);
+        Assert.Contains(row.StatusDisplay, shown);
+        Assert.Contains("↑ 40", shown);
     }
 }
