@@ -33,7 +33,7 @@ public class LlmActivityRecorderTests
         Assert.Equal((1L, 40L, 20L), (ledger.Totals.Calls, ledger.Totals.InputTokens, ledger.Totals.OutputTokens));
 
         // The Activity tab shows the call's model, tokens and status in its row and footer.
-        using var session = HeadlessUnitTestSession.StartNew(typeof(MainWindowStartTests));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MainWindowStartTests).Assembly);
         var shown = await session.Dispatch(() =>
         {
             var window = new Window { Width = 1400, Height = 600 };

@@ -8,6 +8,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
 
+// Avalonia allows one application per process: every headless test shares this session.
+[assembly: AvaloniaTestApplication(typeof(Garneno.Tests.App.MainWindowStartTests))]
+
 namespace Garneno.Tests.App;
 
 /// <summary>
@@ -36,7 +39,7 @@ public sealed class MainWindowStartTests : IDisposable
         using var host = Host.CreateApplicationBuilder()
             .ConfigureGarnenoServices(new GarnenoDataRoots(Path.Combine(_root, "roaming"), Path.Combine(_root, "local")))
             .Build();
-        using var session = HeadlessUnitTestSession.StartNew(typeof(MainWindowStartTests));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MainWindowStartTests).Assembly);
 
         await session.Dispatch(async () =>
         {
