@@ -236,6 +236,9 @@ internal static partial class Program
         // A hosted service that fails to start throws here, before any window exists, and reaches
         // the UnhandledException handler registered above.
         hostStart.GetAwaiter().GetResult();
+        // Sweeps temp material (extracted archives, pasted logs, old spool segments) left by earlier
+        // runs, in the background; it logs its own failures.
+        _ = host.Services.GetRequiredService<Garneno.App.Operations.TempMaterialSweeper>().SweepAsync();
 
         // Hand off to Avalonia. Blocks until the user closes the last window.
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
