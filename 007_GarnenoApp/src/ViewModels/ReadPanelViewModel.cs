@@ -478,6 +478,13 @@ public sealed partial class ReadPanelViewModel : ObservableObject, IDisposable
         // ReadFile has just opened or kept the reader for this path. RevealOrdinal then runs on
         // that reader right away, while its index build may still be running.
         Reader?.RevealOrdinal(e.Ordinal);
+        // A reader opened for another file keeps the Find in Files list in view, so the next hit
+        // is still one click (or F4) away.
+        if (Reader is { } reader)
+        {
+            reader.SearchBar.IsResultsOpen = true;
+            reader.SelectedDockTab = ReadDockTab.FindInFiles;
+        }
     }
 
     private void OpenReader(ReadFileItem item)

@@ -56,6 +56,7 @@ public class ReadTabTests
             panel.FindInFiles.Activate(hitRow.RowIndex);
             await panel.ReaderInitialization;
             Assert.Equal(otherFile, panel.Reader!.FilePath);
+            Assert.Equal(ReadDockTab.FindInFiles, panel.Reader.SelectedDockTab);
             panel.Reader.ToggleBookmarkCommand.Execute(null);
             Assert.Equal(1L, Assert.Single(panel.Reader.BookmarkLines).SegmentIndex);
             vm.ReadPanel.Dispose();
