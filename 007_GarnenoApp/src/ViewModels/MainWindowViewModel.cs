@@ -123,6 +123,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SessionLoad.PropertyChanged += OnSessionLoadPropertyChanged;
         SessionLoad.RecoveryOfferReady += (_, e) => RecoveryOfferReady?.Invoke(this, e);
         FindingsPanel.Findings.CollectionChanged += OnFindingsChanged;
+        FindingsPanel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(FindingsPanelViewModel.IsAnalyzing)) OnPropertyChanged(nameof(CanExportReport));
+        };
 
         Projects = new ProjectCoordinator(
             fileDialogService,

@@ -61,6 +61,7 @@ public partial class MainWindow : Window
 
     private readonly ILogger<MainWindow>? _logger;
     private MainWindowViewModel? _subscribed;
+    private bool _closeConfirmed;
 
     public MainWindow()
     {
@@ -69,12 +70,46 @@ public partial class MainWindow : Window
         CommandPaletteSearch.AddHandler(KeyDownEvent, OnCommandPaletteKeyDown, RoutingStrategies.Tunnel);
         _logger = Program.Services?.GetService<ILogger<MainWindow>>();
         DataContextChanged += (_, _) => OnViewModelChanged();
-        Closing += (_, _) => ViewModel?.MarkCleanClose();
+        Closing += OnWindowClosing;
     }
 
     /// <summary>Closes the window for an upgrade the user has already approved (the shutdown
     /// chores in App.axaml.cs run as on any close).</summary>
-    public void CloseForUpgrade() => Close();
+    public void CloseForUpgrade()
+    {
+        _closeConfirmed = true;
+        Close();
+    }
+
+    /// <summary>With an active session (sources, findings or chat) and "Confirm before closing"
+    /// on, the close waits for the close-confirm dialog; "Don't ask again" turns the setting off.</summary>
+    private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
+    {
+        if (ViewModel is not { } vm) return;
+        if (_closeConfirmed
+            || !(vm.HasSession || vm.FindingsPanel.Findings.Count > 0 || vm.ChatPanel.Messages.Count > 0)
+            || Program.Services?.GetService<ISettingsStore>() is not { } settingsStore)
+        {
+            vm.MarkCleanClose();
+            return;
+        }
+
+        e.Cancel = true;
+        var settings = await settingsStore.LoadAsync(CancellationToken.None).ConfigureAwait(true);
+        if (settings.ConfirmOnExit)
+        {
+            var dialogVm = new CloseConfirmDialogViewModel(vm.CurrentSources.Count, vm.FindingsPanel.Findings.Count, vm.ChatPanel.Messages.Count);
+            await new CloseConfirmDialog(dialogVm).ShowDialog(this).ConfigureAwait(true);
+            if (dialogVm.Result != true) return;
+            if (dialogVm.DontAskAgain)
+            {
+                await settingsStore.UpdateAsync(s => s with { ConfirmOnExit = false }, CancellationToken.None).ConfigureAwait(true);
+            }
+        }
+
+        _closeConfirmed = true;
+        Close();
+    }
 
     private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
 
