@@ -7,11 +7,13 @@ using CommunityToolkit.Mvvm.Input;
 using Garneno.Agent.Analysis;
 using Garneno.App.Commands;
 using Garneno.App.Services;
+using Garneno.App.Operations;
 using Garneno.App.Services.Recovery;
 using Garneno.App.UpdateCheck;
 using Garneno.Core.Analysis;
 using Garneno.Core.Audit;
 using Garneno.Core.Diagnostics;
+using Garneno.Core.Investigation;
 using Garneno.Core.Models;
 using Garneno.Core.Network;
 using Garneno.Core.Sessions;
@@ -36,6 +38,7 @@ namespace Garneno.App.ViewModels;
 public sealed partial class MainWindowViewModel : ObservableObject
 {
     private readonly ISettingsStore _settingsStore;
+    private readonly IAiAvailabilityService _aiAvailability;
     private readonly ISessionRecoveryService _recoveryService;
     private readonly IRecentSourcesStore _recentSources;
     private readonly TimeProvider _timeProvider;
@@ -80,6 +83,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ISessionRecoveryService recoveryService,
         IRecentSourcesStore recentSources,
         ReadTabNavigator readTabNavigator,
+        ITsfImporter tsfImporter,
+        IArchiveImportConfirmer archiveImportConfirmer,
+        ILargeLoadConfirmer largeLoadConfirmer,
+        IFindingsSummaryCoordinator findingsSummary,
+        IInvestigationHandoffBroker handoffBroker,
         ILoggerFactory loggerFactory,
         IMemoryBudgetProvider? memoryBudget = null,
         ITokenLedger? tokenLedger = null,
@@ -87,6 +95,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         UpdateNotificationsViewModel? updateNotifications = null)
     {
         _settingsStore = settingsStore;
+        _aiAvailability = aiAvailability;
         _recoveryService = recoveryService;
         _recentSources = recentSources;
         _timeProvider = timeProvider;
@@ -119,10 +128,21 @@ public sealed partial class MainWindowViewModel : ObservableObject
             findingsPanel, chatPanel, timelinePanel, templatePanel, analyticsPanel, logExplorerPanel, pcapFlowsPanel,
             SourceSidebar, StatusBar, AiStatus, llmProvider, firstPassAnalyzer, exhaustiveAnalyzer, exhaustiveRunConfirmer,
             playbookRegistry, clipboardReader, fileDialogService,
-            openProject: (path, ct) => Projects!.OpenProjectFromUserPathAsync(path, ct));
+            openProject: (path, ct) => Projects!.OpenProjectFromUserPathAsync(path, ct),
+            recoveryService: recoveryService,
+            sessionReplaceConfirmer: sessionReplaceConfirmer,
+            tsfImporter: tsfImporter,
+            archiveImportConfirmer: archiveImportConfirmer,
+            largeLoadConfirmer: largeLoadConfirmer)
+        {
+            FindingsSummaryForGuards = findingsSummary,
+        };
         SessionLoad.PropertyChanged += OnSessionLoadPropertyChanged;
         SessionLoad.RecoveryOfferReady += (_, e) => RecoveryOfferReady?.Invoke(this, e);
         FindingsPanel.Findings.CollectionChanged += OnFindingsChanged;
+        // "Ask LILA" on a finding hands the finding and its cited lines to the chat tab.
+        (handoffBroker as InvestigationHandoffBroker)?.Attach(chatPanel, () => SelectedTabIndex = ChatTabIndex);
+        FindingsPanel.AskLilaHandler = card => _ = handoffBroker.HandoffAsync(BuildFindingHandoff(card, sessionManager));
         FindingsPanel.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(FindingsPanelViewModel.IsAnalyzing)) OnPropertyChanged(nameof(CanExportReport));
@@ -142,6 +162,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             message => SessionLoad.EmptyStateAlert = message,
             FileOperationToast,
             loggerFactory.CreateLogger<ProjectCoordinator>(),
+            captureSessionState: SessionLoad.CaptureProjectSessionState,
+            restoreSessionState: SessionLoad.RestoreProjectSessionAsync,
             refuseIfLoadInFlight: () => IsLoading);
 
         SyslogStatus = new SyslogStatusViewModel(
@@ -241,6 +263,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         var settings = await _settingsStore.LoadAsync().ConfigureAwait(true);
         ApplyTheme(settings.Theme);
+        // The AI state (banner, chat, analysis) starts from the stored provider and key.
+        await _aiAvailability.RefreshAsync().ConfigureAwait(true);
         _recoveryService.Configure(settings.SessionRecoveryEnabled, settings.SessionRecoveryKeepCount);
         Projects.UpdateRecentProjects(settings.RecentProjects);
         await SyslogStatus.ApplySyslogSettingsAsync(settings, CancellationToken.None).ConfigureAwait(true);
@@ -379,6 +403,24 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>Index of the Read tab in the main area's tab strip (MainWindow.axaml).</summary>
     public const int ReadTabIndex = 1;
+
+    /// <summary>Index of the Chat tab in the main area's tab strip (MainWindow.axaml).</summary>
+    public const int ChatTabIndex = 2;
+
+    /// <summary>A finding as the chat receives it: its title, its cited lines with their text, and
+    /// the question to answer about it.</summary>
+    private static InvestigationHandoff BuildFindingHandoff(FindingCardViewModel card, ISessionManager sessionManager)
+    {
+        var cited = card.Card.Citations.ToHashSet();
+        var texts = sessionManager.Lines.Where(l => cited.Contains(l.Ref)).ToDictionary(l => l.Ref, l => l.Text);
+        var names = sessionManager.Sources.ToDictionary(s => s.Id, s => s.DisplayName);
+        var evidence = card.Card.Citations
+            .Select(c => new InvestigationEvidenceLine(names.GetValueOrDefault(c.SourceId, string.Empty), c.LineNumber, texts.GetValueOrDefault(c, string.Empty)))
+            .ToList();
+        return InvestigationHandoff.Create(
+            InvestigationOriginKind.Finding, card.Card.Id, card.Title, card.Card.Scope.ToString(), evidence,
+            "first pass", [.. names.Values], null, null, "Explain this finding and what to check next.");
+    }
 
     partial void OnSelectedTabIndexChanged(int value)
     {

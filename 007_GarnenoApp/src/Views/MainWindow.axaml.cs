@@ -126,6 +126,7 @@ public partial class MainWindow : Window
             old.RecoveryOfferReady -= OnRecoveryOfferReady;
             old.ExportReportRequested -= OnExportReportRequested;
             old.HelpRequested -= OnHelpRequested;
+            old.Projects.ProjectSaveAsRequested -= OnProjectSaveAsRequested;
             old.TestRunnerRequested -= OnTestRunnerRequested;
             old.ExitRequested -= OnExitRequested;
             old.SettingsRequested -= OnSettingsRequested;
@@ -142,6 +143,7 @@ public partial class MainWindow : Window
             vm.RecoveryOfferReady += OnRecoveryOfferReady;
             vm.ExportReportRequested += OnExportReportRequested;
             vm.HelpRequested += OnHelpRequested;
+            vm.Projects.ProjectSaveAsRequested += OnProjectSaveAsRequested;
             vm.TestRunnerRequested += OnTestRunnerRequested;
             vm.ExitRequested += OnExitRequested;
             vm.SettingsRequested += OnSettingsRequested;
@@ -211,6 +213,18 @@ public partial class MainWindow : Window
     }
 
     private void OnExportReportRequested(object? sender, EventArgs e) => OnGenerateReportClicked(sender, new RoutedEventArgs());
+
+    /// <summary>Save As, once the path is picked: asks whether to embed the logs, then writes.</summary>
+    private async void OnProjectSaveAsRequested(object? sender, ProjectSaveAsRequestedEventArgs e)
+    {
+        if (ViewModel is not { } vm) return;
+        var dialogViewModel = new SaveProjectAsDialogViewModel();
+        await new SaveProjectAsDialog(dialogViewModel).ShowDialog(this).ConfigureAwait(true);
+        if (dialogViewModel.Confirmed)
+        {
+            await vm.Projects.CompleteProjectSaveAsAsync(e.Path, dialogViewModel.EmbedLogs).ConfigureAwait(true);
+        }
+    }
 
     private void OnHelpRequested(object? sender, HelpRequestedEventArgs e) =>
         new HelpWindow(new HelpWindowViewModel(), e.Topic).Show(this);
