@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Garneno.Tests.App;
 
+[Collection(nameof(MainWindowStartTests))]
 public class LlmActivityRecorderTests
 {
     [Fact]
