@@ -23,6 +23,7 @@ using Garneno.Llm.Pricing;
 using Garneno.Projects;
 using Garneno.Storage.Memory;
 using Garneno.Storage.Settings;
+using Garneno.Workflows;
 using Microsoft.Extensions.Logging;
 
 namespace Garneno.App.ViewModels;
@@ -88,6 +89,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ILargeLoadConfirmer largeLoadConfirmer,
         IFindingsSummaryCoordinator findingsSummary,
         IInvestigationHandoffBroker handoffBroker,
+        IEnumerable<IGuidedWorkflow> workflows,
         ILoggerFactory loggerFactory,
         IMemoryBudgetProvider? memoryBudget = null,
         ITokenLedger? tokenLedger = null,
@@ -187,6 +189,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             syslogCaptureBuffer,
             syslogRingGovernor);
 
+        Workflows = [.. workflows.Select(w => new WorkflowButtonViewModel(
+            w, workflow => WorkflowLaunchRequested?.Invoke(this, new WorkflowLaunchEventArgs(workflow)), () => !IsLoading))];
+
         // The one place the shell's command catalogue is built: menus, shortcuts and the palette
         // all read this registry.
         CommandRegistry = commandRegistry;
@@ -257,6 +262,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public event EventHandler? OsEventLogsWizardRequested;
 
     public event EventHandler? ExitRequested;
+
+    /// <summary>Raised when a guided workflow is started (Analyze → Start Guided Workflow).</summary>
+    public event EventHandler<WorkflowLaunchEventArgs>? WorkflowLaunchRequested;
+
+    /// <summary>One start button per registered guided workflow; a workflow starts only while no load runs.</summary>
+    public IReadOnlyList<WorkflowButtonViewModel> Workflows { get; }
 
     /// <summary>Restores the saved theme, offers an abandoned session and fills the recent lists.</summary>
     public async Task InitializeAsync()
@@ -455,6 +466,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             OnPropertyChanged(e.PropertyName);
             OnPropertyChanged(nameof(CanExportReport));
             OnPropertyChanged(nameof(CanStartNewAnalysisFlow));
+            foreach (var workflow in Workflows) workflow.NotifyCanLaunchChanged();
         }
     }
 

@@ -126,6 +126,7 @@ public partial class MainWindow : Window
             old.RecoveryOfferReady -= OnRecoveryOfferReady;
             old.ExportReportRequested -= OnExportReportRequested;
             old.HelpRequested -= OnHelpRequested;
+            old.WorkflowLaunchRequested -= OnWorkflowLaunchRequested;
             old.Projects.ProjectSaveAsRequested -= OnProjectSaveAsRequested;
             old.TestRunnerRequested -= OnTestRunnerRequested;
             old.ExitRequested -= OnExitRequested;
@@ -143,6 +144,7 @@ public partial class MainWindow : Window
             vm.RecoveryOfferReady += OnRecoveryOfferReady;
             vm.ExportReportRequested += OnExportReportRequested;
             vm.HelpRequested += OnHelpRequested;
+            vm.WorkflowLaunchRequested += OnWorkflowLaunchRequested;
             vm.Projects.ProjectSaveAsRequested += OnProjectSaveAsRequested;
             vm.TestRunnerRequested += OnTestRunnerRequested;
             vm.ExitRequested += OnExitRequested;
@@ -223,6 +225,37 @@ public partial class MainWindow : Window
         if (dialogViewModel.Confirmed)
         {
             await vm.Projects.CompleteProjectSaveAsAsync(e.Path, dialogViewModel.EmbedLogs).ConfigureAwait(true);
+        }
+    }
+
+    /// <summary>Starts a guided workflow: Advanced Veeam Mode collects (or picks a folder of) Veeam
+    /// logs in its dialog; the others load the archives picked for them. The logs load as the
+    /// workflow's session.</summary>
+    private async void OnWorkflowLaunchRequested(object? sender, WorkflowLaunchEventArgs e)
+    {
+        if (ViewModel is not { } vm || Program.Services is not { } services) return;
+        if (e.Workflow.Id == "veeam-fleet")
+        {
+            var collection = services.GetRequiredService<VeeamCollectionDialogViewModel>();
+            await new VeeamCollectionDialog(collection).ShowDialog(this).ConfigureAwait(true);
+            if (collection.OfflineFolderPath is { } folder)
+            {
+                await vm.SessionLoad.LoadVeeamOfflineFolderAsync(folder, e.Workflow).ConfigureAwait(true);
+            }
+            else if (collection.Result is { Count: > 0 } collected)
+            {
+                await vm.SessionLoad.LoadPathsAsync([.. collected.Select(c => c.LocalPath)], null, false,
+                    SourceOrigin.Workflow, workflow: e.Workflow).ConfigureAwait(true);
+            }
+
+            return;
+        }
+
+        var archives = await services.GetRequiredService<IFileDialogService>()
+            .PickTsfArchivesAsync(e.Workflow.DisplayName).ConfigureAwait(true);
+        if (archives.Count > 0)
+        {
+            await vm.SessionLoad.LoadPathsAsync(archives, null, false, SourceOrigin.Workflow, workflow: e.Workflow).ConfigureAwait(true);
         }
     }
 
