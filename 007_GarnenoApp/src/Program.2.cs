@@ -418,6 +418,7 @@ internal static partial class Program
         builder.Services.AddSingleton<IConfigMemoryAccounting>(sp => sp.GetRequiredService<ConfigSessionStore>());
         builder.Services.AddSingleton<IConfigImporter, ConfigImporter>();
         builder.Services.AddSingleton<IConfigLoadService, ConfigLoadService>();
+        builder.Services.AddSingleton<IConfigChatAccessor, ConfigStoreChatAccessor>();
         // The spool's active directory is read through a delegate when the sweeper asks for it,
         // not captured at construction.
         builder.Services.AddSingleton<TempMaterialSweeper>(sp =>

@@ -5,6 +5,7 @@ using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Garneno.Agent.Analysis;
+using Garneno.Agent.Tools;
 using Garneno.App.Commands;
 using Garneno.App.Services;
 using Garneno.App.Operations;
@@ -90,6 +91,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IFindingsSummaryCoordinator findingsSummary,
         IInvestigationHandoffBroker handoffBroker,
         IEnumerable<IGuidedWorkflow> workflows,
+        IConfigLoadService configLoadService,
+        IConfigChatAccessor configChat,
         ILoggerFactory loggerFactory,
         IMemoryBudgetProvider? memoryBudget = null,
         ITokenLedger? tokenLedger = null,
@@ -135,7 +138,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             sessionReplaceConfirmer: sessionReplaceConfirmer,
             tsfImporter: tsfImporter,
             archiveImportConfirmer: archiveImportConfirmer,
-            largeLoadConfirmer: largeLoadConfirmer)
+            largeLoadConfirmer: largeLoadConfirmer,
+            configLoadService: configLoadService,
+            configChat: configChat)
         {
             FindingsSummaryForGuards = findingsSummary,
         };

@@ -97,7 +97,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             MarkLlmSpend();
 
         _findingsPanel.AppendFindings(cards, context.Sources);
-        var adapter = new AgentContextAdapter(context, _sessionManager.Lines);
+        var adapter = new AgentContextAdapter(context, _sessionManager.Lines, _configChat);
         // Chat receives every finding now in the panel, both the existing ones and the dump cards
         // appended above, not just the dump's cards.
         _chatPanel.SetContext(context, adapter, [.. _findingsPanel.Findings.Select(vm => vm.Card)], settings.LlmModel);

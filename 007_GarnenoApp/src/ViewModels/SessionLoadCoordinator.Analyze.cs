@@ -261,7 +261,7 @@ public sealed partial class SessionLoadCoordinator
 
                     _findingsPanel.SetActivePlaybook(_activePlaybookGuidance?.DisplayName, null);
                     RecordObjectiveRunOutcome(result);
-                    var chat = new AgentContextAdapter(context, _sessionManager.Lines);
+                    var chat = new AgentContextAdapter(context, _sessionManager.Lines, _configChat);
                     _chatPanel.SetContext(
                         context,
                         chat,

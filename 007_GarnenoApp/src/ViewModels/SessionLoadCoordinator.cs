@@ -116,7 +116,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             RecordObjectiveRunOutcome(r);
 
             LogFirstPass(sw.ElapsedMilliseconds, r.Cards.Count, r.InputTokens, r.OutputTokens);
-            var agentContext = new AgentContextAdapter(context, _sessionManager.Lines);
+            var agentContext = new AgentContextAdapter(context, _sessionManager.Lines, _configChat);
             _chatPanel.SetContext(context, agentContext, r.Cards, settings.LlmModel);
 
             // Capture panels are filled even on a cancelled run, before the cancellation check

@@ -17,7 +17,8 @@ public sealed class AgentContextAdapter : IAgentContext
     private readonly List<ChartSpec> _chartQueue = [];
     private readonly List<ArtifactSpec> _artifactQueue = [];
 
-    public AgentContextAdapter(SessionContext context, IReadOnlyList<LogLine> lines)
+    /// <param name="config">The session's loaded firewall configs; null when the host has none.</param>
+    public AgentContextAdapter(SessionContext context, IReadOnlyList<LogLine> lines, IConfigChatAccessor? config = null)
     {
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(lines);
@@ -31,6 +32,7 @@ public sealed class AgentContextAdapter : IAgentContext
         Timeline = context.Timeline;
         // A null insights list becomes empty, so tools never have to null-check CaptureInsights.
         CaptureInsights = context.CaptureInsights ?? Array.Empty<SourceCaptureInsights>();
+        Config = config ?? NullConfigChatAccessor.Instance;
     }
 
     public IReadOnlyList<LogSource> Sources { get; }
@@ -39,6 +41,8 @@ public sealed class AgentContextAdapter : IAgentContext
     public IReadOnlyList<Entity> Entities { get; }
     public IReadOnlyList<TimelineBucket> Timeline { get; }
     public IReadOnlyList<SourceCaptureInsights> CaptureInsights { get; }
+
+    public IConfigChatAccessor Config { get; }
 
     public void QueueChart(ChartSpec spec)
     {

@@ -1,11 +1,17 @@
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Text;
+using System.Text.Json;
+using Garneno.Agent.Tools;
+using Garneno.Config;
+using Garneno.Core.Analysis;
 using Garneno.App;
 using Garneno.App.Operations;
 using Garneno.App.ViewModels;
 using Garneno.Core.IO;
 using Garneno.Workflows.GlobalProtect;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -111,5 +117,41 @@ public class LoadHelperTests
         Assert.Equal(2, result.UnreadableCount);
         Assert.True(result.LimitHit);
         Assert.Equal(["/logs/case.lila"], result.FolderProjectPaths);
+    }
+
+    [Fact]
+    public async Task ThePanOsConfigInASupportFileJoinsTheConfigStoreAndTheChatsConfigToolsAnswerFromIt()
+    {
+        var root = Directory.CreateTempSubdirectory("garneno-tsfcfg-");
+        var tsf = Path.Combine(root.FullName, "techsupport.zip");
+        using (var zip = ZipFile.Open(tsf, ZipArchiveMode.Create))
+        {
+            await using (var log = new StreamWriter(zip.CreateEntry("var/log/pan/system.log").Open()))
+                await log.WriteAsync("<34>Oct 11 22:14:15 fw-edge-01 mgmt: commit job 12 succeeded\n<34>Oct 11 22:14:16 fw-edge-01 mgmt: ha peer up\n");
+            await using (var cfg = new StreamWriter(zip.CreateEntry("opt/pancfg/mgmt/saved-configs/running-config.xml").Open()))
+                await cfg.WriteAsync("""
+                    <config version="11.2.0"><devices><entry name="localhost.localdomain"><vsys><entry name="vsys1">
+                    <rulebase><security><rules><entry name="allow-web"><from><member>untrust</member></from><to><member>trust</member></to><action>allow</action></entry></rules></security></rulebase>
+                    </entry></vsys></entry></devices></config>
+                    """);
+        }
+
+        using var host = Host.CreateApplicationBuilder()
+            .ConfigureGarnenoServices(new GarnenoDataRoots(Path.Combine(root.FullName, "roaming"), Path.Combine(root.FullName, "local")))
+            .Build();
+        var vm = host.Services.GetRequiredService<MainWindowViewModel>();
+        await vm.LoadStartupPathsAsync(StartupArguments.Parse([tsf]));
+
+        var config = Assert.Single(host.Services.GetRequiredService<IConfigSessionStore>().Sources);
+        Assert.Equal("running-config.xml", config.DisplayName);
+        Assert.Equal(config.Id, Assert.Single(vm.SourceSidebar.ConfigSources).SourceId);
+        Assert.NotEmpty(vm.SourceSidebar.OpenSources);
+
+        // The chat's find_rule tool reads the same store: the rule comes back, not "no config loaded".
+        var chat = new AgentContextAdapter(new SessionContext(Guid.NewGuid(), [], [], [], [], [], null, null, null, null, null), [], host.Services.GetRequiredService<IConfigChatAccessor>());
+        var answer = JsonSerializer.Serialize(await new FindRuleTool().InvokeAsync(chat, JsonDocument.Parse("""{"query":"untrust"}""").RootElement));
+        Assert.DoesNotContain("no_config_loaded", answer);
+        Assert.Contains("\"count\":1", answer);
+        Assert.Contains("\"action\":\"allow\"", answer);
     }
 }
