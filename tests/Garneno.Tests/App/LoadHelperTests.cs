@@ -153,5 +153,10 @@ public class LoadHelperTests
         Assert.DoesNotContain("no_config_loaded", answer);
         Assert.Contains("\"count\":1", answer);
         Assert.Contains("\"action\":\"allow\"", answer);
+
+        // Closing the session closes its configs too.
+        vm.SessionLoad.CloseSession();
+        Assert.Empty(host.Services.GetRequiredService<IConfigSessionStore>().Sources);
+        Assert.Empty(vm.SourceSidebar.ConfigSources);
     }
 }
