@@ -22,6 +22,17 @@ public partial class SyslogMonitorPanel : UserControl
     }
 
     /// <summary>
+    /// In the main window the panel enters the visual tree before its DataContext binding resolves,
+    /// so the view model is attached when it arrives as well.
+    /// </summary>
+    protected override void OnDataContextChanged(System.EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (VisualRoot is not null && DataContext is ViewModels.SyslogMonitorPanelViewModel vm)
+            _ = vm.AttachAsync();
+    }
+
+    /// <summary>
     /// Detach pairs with AttachAsync and is skipped when DataContext is not the syslog view model.
     /// </summary>
     private void OnDetached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)

@@ -1,10 +1,13 @@
 using System.IO.Compression;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Garneno.App.Diagnostics;
 using Garneno.App.Services.Diagnostics;
 using Garneno.App.ViewModels;
+using Garneno.App.Views;
 using Garneno.Core.Audit;
 using Garneno.Core.Models;
 using Garneno.Core.Network;
@@ -19,6 +22,7 @@ using Xunit;
 
 namespace Garneno.Tests.App;
 
+[Collection(nameof(MainWindowStartTests))]
 public class PanelsTests
 {
     [Fact]
@@ -61,27 +65,36 @@ public class PanelsTests
         await using var listener = new SyslogListener(NullLogger<SyslogListener>.Instance);
         var buffer = new SyslogCaptureBuffer(listener, TimeProvider.System, 1000, 1 << 20);
         using var status = new SyslogStatusViewModel(listener, buffer, TimeProvider.System, (_, _) => Task.CompletedTask);
-        var panel = new SyslogMonitorPanelViewModel(status, listener,
+        var monitor = new SyslogMonitorPanelViewModel(status, listener,
             new NetworkBindingsService(new SystemNetworkInterfaceSource(), TimeProvider.System), TimeProvider.System,
             (_, _) => Task.CompletedTask);
         int port;
         using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(PanelsTests).Assembly);
 
-        await status.ApplySyslogSettingsAsync(AppSettings.CreateDefault() with { SyslogEnabled = true, SyslogUdpPort = port, SyslogTcpPort = 0 }, CancellationToken.None);
-        Assert.True(status.SyslogListening);
-        using (var udp = new UdpClient())
-            await udp.SendAsync(Encoding.UTF8.GetBytes("<11>Jan  5 10:00:00 fw1 sshd[42]: auth failed for root"), new IPEndPoint(IPAddress.Loopback, port));
-        for (var i = 0; i < 100 && panel.TailRows.Count == 0; i++)
+        await session.Dispatch(async () =>
         {
-            await Task.Delay(50);
-            panel.DrainPending();
-        }
+            // As in the main window, the panel is in the visual tree before its view model arrives.
+            var panel = new SyslogMonitorPanel();
+            var window = new Window { Content = panel };
+            window.Show();
+            panel.DataContext = monitor;
 
-        var row = Assert.Single(panel.TailRows);
-        Assert.Contains("auth failed for root", row.Text);
-        Assert.Equal("127.0.0.1", row.Address);
-        Assert.Equal(1, buffer.Count);
+            await status.ApplySyslogSettingsAsync(AppSettings.CreateDefault() with { SyslogEnabled = true, SyslogUdpPort = port, SyslogTcpPort = 0 }, CancellationToken.None);
+            Assert.True(status.SyslogListening);
+            using (var udp = new UdpClient())
+                await udp.SendAsync(Encoding.UTF8.GetBytes("<11>Jan  5 10:00:00 fw1 sshd[42]: auth failed for root"), new IPEndPoint(IPAddress.Loopback, port));
+            for (var i = 0; i < 100 && monitor.TailRows.Count == 0; i++)
+                await Task.Delay(50);
+
+            var row = Assert.Single(monitor.TailRows);
+            Assert.Contains("auth failed for root", row.Text);
+            Assert.Equal("127.0.0.1", row.Address);
+            Assert.Equal(1, buffer.Count);
+            window.Close();
+            return true;
+        }, CancellationToken.None);
     }
 
     [Fact]
