@@ -66,9 +66,10 @@ public static partial class SelfTest
         // Build metadata is dropped so a stamped "1.2.3+abc" can still equal an appcast "1.2.3";
         // the later comparison is ordinal, so any other difference counts as a mismatch.
         var stampedCore = SemVer.StripBuildMetadata(stamped);
+        // The feed the production graph configured (UpdateCheck:EndpointBase, else its literal).
         var feedUrl = string.Create(
             System.Globalization.CultureInfo.InvariantCulture,
-            $"https://updates.example/v1/appcast/{edition}");
+            $"{host.Services.GetRequiredService<UpdateCheckConfig>().EndpointBase.TrimEnd('/')}/v1/appcast/{edition}");
 
         // Bounded probe (8s dev / 15s CI). If unreachable, skip the latest cross-check.
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(IsCI ? 15 : 8) };
