@@ -58,7 +58,8 @@ public sealed class MainWindowStartTests : IDisposable
             await vm.LoadStartupPathsAsync(StartupArguments.Parse([log]));
 
             Assert.True(vm.HasSession);
-            Assert.Contains(vm.SourceSidebar.OpenSources, s => s.FilePath == log);
+            await vm.SourceSidebar.FilterRecomputeInFlight;
+            Assert.Contains(window.FindControl<ListBox>("SourceList")!.Items.Cast<SourceDisplayItem>(), s => s.FilePath == log);
             window.Close();
             // The render and layout work the close queued runs while this session's platform is up.
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
