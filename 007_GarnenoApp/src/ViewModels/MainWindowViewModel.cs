@@ -41,6 +41,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 {
     private readonly ISettingsStore _settingsStore;
     private readonly IAiAvailabilityService _aiAvailability;
+    private readonly ReadTabNavigator _readTabNavigator;
     private readonly ISessionRecoveryService _recoveryService;
     private readonly IRecentSourcesStore _recentSources;
     private readonly TimeProvider _timeProvider;
@@ -119,6 +120,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         UpdateNotifications = updateNotifications;
         ReadPanel = new ReadPanelViewModel(logExplorerPanel, timeProvider, clipboardService);
         readTabNavigator.Attach(ReadPanel, () => SelectedTabIndex = ReadTabIndex);
+        _readTabNavigator = readTabNavigator;
         AiStatus = new AiStatusViewModel(aiAvailability, reachabilityTracker, credentialStore);
         SourceSidebar = new SourceSidebarViewModel(
             sessionManager, logExplorerPanel.FilterBySource, loggerFactory.CreateLogger<SourceSidebarViewModel>(), timeProvider);
@@ -394,6 +396,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     [RelayCommand]
     private void OpenReadTab() => SelectedTabIndex = ReadTabIndex;
+
+    /// <summary>"Read this file" on a sidebar source: the file opens in the Read tab.</summary>
+    [RelayCommand]
+    private void ReadSource(SourceDisplayItem? source)
+    {
+        if (source is { CanOpenLogFile: true }) _readTabNavigator.Open(source.ToOpenLogFileRequest());
+    }
 
     [RelayCommand]
     private Task FindInFilesAsync()

@@ -259,6 +259,20 @@ public partial class MainWindow : Window
         }
     }
 
+    private void OnReadSourceClick(object? sender, RoutedEventArgs e) =>
+        ViewModel?.ReadSourceCommand.Execute(SourceList.SelectedItem as SourceDisplayItem);
+
+    /// <summary>"Assign Timezone…" on the selected sidebar source: the picked zone reinterprets its timestamps
+    /// (and, when asked, those of every other source whose timezone is not confirmed yet).</summary>
+    private async void OnAssignTimezoneClick(object? sender, RoutedEventArgs e)
+    {
+        if (SourceList.SelectedItem is not SourceDisplayItem source || ViewModel is not { } vm) return;
+        var dialog = new TimezoneDialog(source.DisplayName);
+        if (await dialog.ShowDialog<TimezoneOption?>(this).ConfigureAwait(true) is not { } choice) return;
+        var targets = vm.SourceSidebar.ResolveTimezoneConfirmTargets(source.SourceId, dialog.ApplyToAll);
+        await vm.SourceSidebar.ConfirmSourcesTimezoneAsync(targets, choice.Zone).ConfigureAwait(true);
+    }
+
     private void OnHelpRequested(object? sender, HelpRequestedEventArgs e) =>
         new HelpWindow(new HelpWindowViewModel(), e.Topic).Show(this);
 
