@@ -118,6 +118,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ActivityPanel = activityPanel;
         Zoom = zoom;
         UpdateNotifications = updateNotifications;
+        if (updateNotifications is not null)
+        {
+            updateNotifications.OpenUpdateSettingsRequested += (_, _) => SettingsRequested?.Invoke(this, "Updates");
+        }
         ReadPanel = new ReadPanelViewModel(logExplorerPanel, timeProvider, clipboardService);
         readTabNavigator.Attach(ReadPanel, () => SelectedTabIndex = ReadTabIndex);
         _readTabNavigator = readTabNavigator;
