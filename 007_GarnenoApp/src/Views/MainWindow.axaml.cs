@@ -68,6 +68,9 @@ public partial class MainWindow : Window
         InitializeComponent();
         // Tunnelling, so the palette sees its arrow and Enter keys before the search box does.
         CommandPaletteSearch.AddHandler(KeyDownEvent, OnCommandPaletteKeyDown, RoutingStrategies.Tunnel);
+        // Files and folders dropped on the window load into the session.
+        AddHandler(DragDrop.DragOverEvent, OnWindowDragOver);
+        AddHandler(DragDrop.DropEvent, OnWindowDrop);
         _logger = Program.Services?.GetService<ILogger<MainWindow>>();
         DataContextChanged += (_, _) => OnViewModelChanged();
         Closing += OnWindowClosing;
@@ -271,6 +274,29 @@ public partial class MainWindow : Window
         if (await dialog.ShowDialog<TimezoneOption?>(this).ConfigureAwait(true) is not { } choice) return;
         var targets = vm.SourceSidebar.ResolveTimezoneConfirmTargets(source.SourceId, dialog.ApplyToAll);
         await vm.SourceSidebar.ConfirmSourcesTimezoneAsync(targets, choice.Zone).ConfigureAwait(true);
+    }
+
+    private void OnWindowDragOver(object? sender, DragEventArgs e)
+    {
+        // The chat's composer takes its own drops (attachments); the window takes the rest.
+        if (e.Handled) return;
+        e.DragEffects = e.Data.Contains(DataFormats.Files) ? DragDropEffects.Copy : DragDropEffects.None;
+    }
+
+    private async void OnWindowDrop(object? sender, DragEventArgs e)
+    {
+        if (e.Handled || ViewModel is not { } vm || e.Data.GetFiles() is not { } items) return;
+        e.Handled = true;
+        var dropped = DropPathResolver.Resolve([.. items]);
+        if (dropped.FilePaths.Count == 0)
+        {
+            vm.NotifyDropRejected(dropped.FolderCount > 0
+                ? "The dropped folder(s) held no readable log files."
+                : "Nothing that was dropped is a readable file on this machine.");
+            return;
+        }
+
+        await vm.SessionLoad.LoadPathsAsync(dropped.FilePaths, null, dropped.LimitHit, SourceOrigin.DragDrop).ConfigureAwait(true);
     }
 
     private void OnHelpRequested(object? sender, HelpRequestedEventArgs e) =>
