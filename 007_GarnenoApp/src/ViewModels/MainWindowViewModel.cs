@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using Avalonia;
@@ -289,6 +290,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         await _aiAvailability.RefreshAsync().ConfigureAwait(true);
         _recoveryService.Configure(settings.SessionRecoveryEnabled, settings.SessionRecoveryKeepCount);
         Projects.UpdateRecentProjects(settings.RecentProjects);
+        RefreshRecentSources();
         await SyslogStatus.ApplySyslogSettingsAsync(settings, CancellationToken.None).ConfigureAwait(true);
         var offer = await _recoveryService.DetectAbandonedSessionAsync().ConfigureAwait(true);
         if (offer is not null)
@@ -313,6 +315,23 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             _recentSources.Record(startupArgs.LogFilePaths, _timeProvider.GetUtcNow());
         }
+    }
+
+    /// <summary>The sets of logs opened before, newest first (File → Open Recent Source).</summary>
+    public ObservableCollection<RecentSourceSet> RecentSources { get; } = [];
+
+    public bool HasRecentSources => RecentSources.Count > 0;
+
+    /// <summary>Opens a set of logs from the recent list again.</summary>
+    [RelayCommand]
+    private Task OpenRecentSourceAsync(RecentSourceSet? set) =>
+        set is null ? Task.CompletedTask : SessionLoad.LoadPathsAsync(set.Paths, CancellationToken.None);
+
+    private void RefreshRecentSources()
+    {
+        RecentSources.Clear();
+        foreach (var set in _recentSources.Load()) RecentSources.Add(set);
+        OnPropertyChanged(nameof(HasRecentSources));
     }
 
     /// <summary>Acts on the user's answer to a recovery offer: true restores the session,
@@ -485,6 +504,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
             OnPropertyChanged(nameof(CanExportReport));
             OnPropertyChanged(nameof(CanStartNewAnalysisFlow));
             foreach (var workflow in Workflows) workflow.NotifyCanLaunchChanged();
+            // A finished load is remembered for Open Recent Source.
+            if (e.PropertyName == nameof(SessionLoadViewModel.IsLoading) && !IsLoading && HasSession)
+            {
+                var paths = CurrentSources.Select(s => s.FilePath).Where(File.Exists).Distinct(StringComparer.Ordinal).ToList();
+                _recentSources.Record(paths, _timeProvider.GetUtcNow());
+                RefreshRecentSources();
+            }
         }
     }
 
