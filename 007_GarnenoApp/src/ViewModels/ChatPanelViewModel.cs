@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Garneno.Agent;
 using Garneno.App.Services;
+using Garneno.App.Services.Recovery;
 using Garneno.Core.Analysis;
 using Garneno.Core.Investigation;
 using Garneno.Core.Models;
@@ -50,6 +51,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
     private readonly ISettingsStore? _settingsStore;
     private readonly IModelPricingResolver? _pricing;
     private readonly IAttachmentPreparer _preparer;
+    private readonly ISessionRecoveryService? _recovery;
     private readonly ILogger<ChatPanelViewModel> _logger;
     private readonly List<ChatMessage> _history = [];
     private readonly List<ChartSpec> _charts = [];
@@ -73,7 +75,8 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         IFileDialogService? fileDialog = null,
         ISettingsStore? settingsStore = null,
         IModelPricingResolver? pricing = null,
-        IAttachmentPreparer? preparer = null)
+        IAttachmentPreparer? preparer = null,
+        ISessionRecoveryService? recovery = null)
     {
         _agent = agent;
         _aiAvailability = aiAvailability;
@@ -86,6 +89,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         _logger = logger;
         _pricing = pricing;
         _preparer = preparer ?? new AttachmentPreparer();
+        _recovery = recovery;
         _aiAvailability.AvailabilityChanged += (_, _) =>
         {
             OnPropertyChanged(nameof(NeedsApiKey));
@@ -198,6 +202,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         AttachmentNotice = null;
         Messages.Add(attachments.Count > 0 ? ChatMessageItem.User(text, attachments) : ChatMessageItem.User(text));
         AddUserTurn(ChatMessage.User(text, attachments.Count > 0 ? attachments : null));
+        await JournalAsync(ChatMessage.UserRole, text).ConfigureAwait(true);
         await RunTurnAsync(CancellationToken.None).ConfigureAwait(true);
     }
 
@@ -215,6 +220,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         var ask = string.IsNullOrWhiteSpace(handoff.Prompt) ? handoff.ComposeCardSummary() : handoff.Prompt;
         Messages.Add(ChatMessageItem.User(ask));
         AddUserTurn(ChatMessage.User(handoff.ComposeModelContext() + "\n\n" + ask));
+        await JournalAsync(ChatMessage.UserRole, ask).ConfigureAwait(true);
         await RunTurnAsync(cancellationToken).ConfigureAwait(true);
         return new InvestigationHandoffResult(InvestigationHandoffDisposition.Submitted);
     }
@@ -289,6 +295,43 @@ public sealed partial class ChatPanelViewModel : ObservableObject
             if (replyText.Length > 0) _history.Add(ChatMessage.Assistant(replyText.ToString()));
             IsBusy = false;
         }
+
+        if (replyText.Length > 0) await JournalAsync(ChatMessage.AssistantRole, replyText.ToString()).ConfigureAwait(true);
+    }
+
+    /// <summary>Keeps a turn in the session-recovery journal, so a crashed session brings its chat back.</summary>
+    private async Task JournalAsync(string role, string content)
+    {
+        if (_recovery is null) return;
+        try
+        {
+            await _recovery.AppendTurnAsync(new RecoveryChatTurn(DateTimeOffset.UtcNow, role, content)).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            LogJournalFailed(ex);
+        }
+    }
+
+    /// <summary>Puts a recovered session's chat turns back into the conversation, oldest first.</summary>
+    public void RestoreTurns(IReadOnlyList<RecoveryChatTurn> turns)
+    {
+        foreach (var turn in turns)
+        {
+            if (turn.Role == ChatMessage.UserRole) AddUserTurn(ChatMessage.User(turn.Content));
+            else _history.Add(ChatMessage.Assistant(turn.Content));
+        }
+
+        Messages.AddRange([.. turns.Select(t => t.Role == ChatMessage.UserRole ? ChatMessageItem.User(t.Content) : ChatMessageItem.Lila(t.Content))]);
+        foreach (var item in Messages) item.ClipboardService = _clipboard;
+    }
+
+    /// <summary>Empties the conversation when the session closes, so a new session starts without the old turns.</summary>
+    public void ClearConversation()
+    {
+        Messages.Clear();
+        _history.Clear();
+        _charts.Clear();
     }
 
     /// <summary>Asks the failed question again: the last user turn is still the history's tail.</summary>
@@ -555,4 +598,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
 
     [LoggerMessage(EventId = 1, Level = LogLevel.Warning, Message = "Chat artifact '{Title}' could not be built")]
     private partial void LogArtifactFailed(Exception ex, string title);
+
+    [LoggerMessage(EventId = 2, Level = LogLevel.Warning, Message = "A chat turn could not be kept in the recovery journal")]
+    private partial void LogJournalFailed(Exception ex);
 }

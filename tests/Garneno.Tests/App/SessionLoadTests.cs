@@ -6,6 +6,7 @@ using Garneno.App;
 using Garneno.App.Bench;
 using Garneno.App.Operations;
 using Garneno.App.Services;
+using Garneno.App.Services.Recovery;
 using Garneno.App.ViewModels;
 using Garneno.Core.Audit;
 using Garneno.Core.Diagnostics;
@@ -31,8 +32,8 @@ public class SessionLoadTests
         "[05.03.2024 10:25:41] <07> Error [Agent] Failed to connect to repository\n";
 
     /// <summary>The coordinator over the services the program gives it (AI off: no key).</summary>
-    private static async Task<(SessionLoadCoordinator Coordinator, ISessionManager Session, SourceSidebarViewModel Sidebar, FindingsPanelViewModel Findings)> CreateAsync(
-        ScriptedLlm? model = null)
+    private static async Task<(SessionLoadCoordinator Coordinator, ISessionManager Session, SourceSidebarViewModel Sidebar, FindingsPanelViewModel Findings, ChatPanelViewModel Chat)> CreateAsync(
+        ScriptedLlm? model = null, ISessionRecoveryService? recovery = null)
     {
         var dir = Directory.CreateTempSubdirectory("garneno-load-");
         var settings = new JsonFileSettingsStore(Path.Combine(dir.FullName, "settings.json"));
@@ -50,10 +51,12 @@ public class SessionLoadTests
         var sidebar = new SourceSidebarViewModel(session, explorer.FilterBySource);
         var findings = new FindingsPanelViewModel(new AvaloniaClipboardService(() => null, NullLogger<AvaloniaClipboardService>.Instance), audit, null!, availability);
         var firstPass = new FirstPassAnalyzer(llm, null, 4096, audit);
+        var chat = new ChatPanelViewModel(new ChatAgent(llm, null, null, 4096, null, new AppSettingsAgentSnapshotProvider(settings)), availability,
+            NullLogger<ChatPanelViewModel>.Instance, recovery: recovery);
         var coordinator = new SessionLoadCoordinator(
             session, settings, audit, TimeProvider.System, NullLogger<SessionLoadCoordinator>.Instance,
             findings,
-            new ChatPanelViewModel(new ChatAgent(llm, null, null, 4096, null, new AppSettingsAgentSnapshotProvider(settings)), availability, NullLogger<ChatPanelViewModel>.Instance),
+            chat,
             new TimelinePanelViewModel(), new TemplatePanelViewModel(), new AnalyticsPanelViewModel(new InMemoryAnalyticsService()),
             explorer, new PcapFlowsPanelViewModel(), sidebar,
             new StatusBarViewModel(session, () => sidebar.OpenSources, TimeProvider.System),
@@ -64,14 +67,15 @@ public class SessionLoadTests
                 new SynthesizedPlaybookCache(dir.FullName, TimeProvider.System, NullLogger<SynthesizedPlaybookCache>.Instance),
                 new PlaybookSynthesizer(llm, NullLogger<PlaybookSynthesizer>.Instance)),
             EmptyClipboardReader.Instance, fileDialogs,
+            recoveryService: recovery,
             tsfImporter: new TsfImporter(new TsfExtractor(), TimeProvider.System, NullLogger<TsfImporter>.Instance, new DriveSpaceProbe()));
-        return (coordinator, session, sidebar, findings);
+        return (coordinator, session, sidebar, findings, chat);
     }
 
     [Fact]
     public async Task APathGivenOnTheCommandLineLoadsIntoTheSessionAndItsAnalysisWaitsForTheUser()
     {
-        var (coordinator, session, sidebar, findings) = await CreateAsync();
+        var (coordinator, session, sidebar, findings, _) = await CreateAsync();
         var dir = Directory.CreateTempSubdirectory("garneno-startup-");
         var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
         await File.WriteAllTextAsync(log, VeeamLines);
@@ -89,7 +93,7 @@ public class SessionLoadTests
         Assert.Contains(findings.Warnings, w => w.Display.Contains($"doesn't exist: {missing}", StringComparison.Ordinal));
 
         // A project on the command line is opened by the window; the coordinator loads nothing and says nothing.
-        var (projectOnly, projectSession, _, projectFindings) = await CreateAsync();
+        var (projectOnly, projectSession, _, projectFindings, _) = await CreateAsync();
         var lila = Path.Combine(dir.FullName, "case.lila");
         await File.WriteAllTextAsync(lila, "PK");
         await projectOnly.LoadStartupPathsAsync(StartupArguments.Parse([lila]), [lila]);
@@ -101,7 +105,7 @@ public class SessionLoadTests
     [Fact]
     public async Task TheVeeamOfflinePickFolderLoadsTheFoldersLogsOrSaysItHeldNone()
     {
-        var (coordinator, session, _, findings) = await CreateAsync();
+        var (coordinator, session, _, findings, _) = await CreateAsync();
         var folder = Directory.CreateTempSubdirectory("garneno-veeam-");
         await File.WriteAllTextAsync(Path.Combine(folder.FullName, "Svc.VeeamBackup.log"), VeeamLines);
         Directory.CreateDirectory(Path.Combine(folder.FullName, "Agent"));
@@ -114,7 +118,7 @@ public class SessionLoadTests
         Assert.All(session.Sources, s => Assert.Equal("veeam", s.Format));
         Assert.True(findings.IsAnalyzeHeld);
 
-        var (emptyCoordinator, emptySession, _, _) = await CreateAsync();
+        var (emptyCoordinator, emptySession, _, _, _) = await CreateAsync();
         var empty = Directory.CreateTempSubdirectory("garneno-veeam-empty-");
         await emptyCoordinator.LoadVeeamOfflineFolderAsync(empty.FullName, new VeeamFleetWorkflow());
         Assert.Empty(emptySession.Sources);
@@ -124,7 +128,7 @@ public class SessionLoadTests
     [Fact]
     public async Task ClosingTheSessionEmptiesItSoTheNextLoadStartsFresh()
     {
-        var (coordinator, session, sidebar, findings) = await CreateAsync();
+        var (coordinator, session, sidebar, findings, _) = await CreateAsync();
         var dir = Directory.CreateTempSubdirectory("garneno-close-");
         var first = Path.Combine(dir.FullName, "Svc.First.log");
         var second = Path.Combine(dir.FullName, "Svc.Second.log");
@@ -150,7 +154,7 @@ public class SessionLoadTests
         var model = ScriptedLlm.Replying(
             """{"logType":"veeam","description":"Veeam Backup & Replication job log","confidence":0.95}""",
             """[{"id":"repo-down","title":"Backup repository unreachable","markdown":"The agent failed to connect to the repository at 10:25.","severity":"Error"}]""");
-        var (coordinator, _, sidebar, findings) = await CreateAsync(model);
+        var (coordinator, _, sidebar, findings, _) = await CreateAsync(model);
         var dir = Directory.CreateTempSubdirectory("garneno-analyze-");
         var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
         await File.WriteAllTextAsync(log, VeeamLines);
@@ -171,7 +175,7 @@ public class SessionLoadTests
     [Fact]
     public async Task AnOpenedZipIsExtractedAndItsLogsLoadAsSourcesOfTheArchive()
     {
-        var (coordinator, session, _, findings) = await CreateAsync();
+        var (coordinator, session, _, findings, _) = await CreateAsync();
         var dir = Directory.CreateTempSubdirectory("garneno-zip-");
         var zip = Path.Combine(dir.FullName, "veeam-support.zip");
         using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
@@ -217,7 +221,7 @@ public class SessionLoadTests
     [Fact]
     public async Task ASavedProjectReopensWithItsLogsAndFindingsWithoutReRunningTheAnalysis()
     {
-        var (coordinator, session, sidebar, findings) = await CreateAsync();
+        var (coordinator, session, sidebar, findings, _) = await CreateAsync();
         var dir = Directory.CreateTempSubdirectory("garneno-project-");
         var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
         await File.WriteAllTextAsync(log, VeeamLines);
@@ -230,7 +234,7 @@ public class SessionLoadTests
         await Projects(coordinator, findings, sidebar).CompleteProjectSaveAsAsync(project, embedLogs: true);
         File.Delete(log);
 
-        var (reopened, reopenedSession, reopenedSidebar, reopenedFindings) = await CreateAsync();
+        var (reopened, reopenedSession, reopenedSidebar, reopenedFindings, _) = await CreateAsync();
         var outcome = await Projects(reopened, reopenedFindings, reopenedSidebar).OpenProjectFromUserPathAsync(project);
 
         Assert.Equal(ProjectOpenOutcome.Opened, outcome);
@@ -239,5 +243,32 @@ public class SessionLoadTests
         Assert.Equal("Backup repository unreachable", Assert.Single(reopenedFindings.AllFindingCards).Title);
         Assert.False(reopenedFindings.IsAnalyzeHeld);
         Assert.True(reopened.HasSession);
+    }
+
+    [Fact]
+    public async Task AChatTurnAndItsReplyAreJournaledAndComeBackWhenTheCrashedSessionIsRestored()
+    {
+        var dir = Directory.CreateTempSubdirectory("garneno-recovery-");
+        var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
+        await File.WriteAllTextAsync(log, VeeamLines);
+        var crashed = new SessionRecoveryService(TimeProvider.System, new InstanceIdentity(TimeProvider.System, 5001), dir.FullName, null);
+        var (_, _, _, _, chat) = await CreateAsync(ScriptedLlm.Replying("The repository was unreachable."), crashed);
+        await crashed.SnapshotAsync(new RecoverySnapshot(RecoverySnapshot.CurrentVersion, DateTimeOffset.UtcNow, string.Empty,
+            [new RecoverySource(Guid.NewGuid(), "Svc.VeeamBackup.log", log, "veeam")], [],
+            new AnalysisProvenance("generic", "Generic", null, [], null, null)), force: false);
+        chat.InputText = "Why did the job fail?";
+        await chat.SendCommand.ExecuteAsync(null);
+
+        // The next start finds the crashed session and the user restores it.
+        var next = new SessionRecoveryService(
+            TimeProvider.System, new InstanceIdentity(TimeProvider.System, 5002), dir.FullName, null, isProcessAlive: _ => false);
+        var recovered = await next.LoadAsync((await next.DetectAbandonedSessionAsync())!);
+        var (restorer, session, _, _, restoredChat) = await CreateAsync(recovery: next);
+        await restorer.RestoreRecoveredSessionAsync(recovered!);
+
+        Assert.Equal(log, Assert.Single(session.Sources).FilePath);
+        Assert.Equal(["Why did the job fail?", "The repository was unreachable."], restoredChat.Messages.Select(m => m.Content));
+        restorer.CloseSession();
+        Assert.Empty(restoredChat.Messages);
     }
 }
