@@ -613,6 +613,19 @@ public sealed partial class DumpAnalysisDialogViewModel : ObservableObject
     [RelayCommand]
     private void Close() => CloseRequested?.Invoke(this, EventArgs.Empty);
 
+    /// <summary>Analyzes the dump file at <paramref name="path"/> for a session load; an unreadable file gives a skipped result.</summary>
+    internal async Task<DumpAnalysisResult> AnalyzeFileAsync(string path, CancellationToken ct)
+    {
+        var dump = await DumpFileProbe.ProbeAsync(path, ct).ConfigureAwait(true);
+        return dump == null
+            ? new DumpAnalysisResult { SkipReason = $"Couldn't read '{DumpListItem.FileNameOf(path)}' as a crash dump — check that the file exists and is accessible." }
+            : await _analyzer.AnalyzeAsync(dump, await ResolveSymbolStoreOptionsAsync(ct).ConfigureAwait(true), ct).ConfigureAwait(true);
+    }
+
+    /// <summary>The finding cards the dialog shows for <paramref name="result"/>, with the resolved search provider.</summary>
+    internal async Task<IReadOnlyList<FindingCard>> BuildCardsAsync(DumpAnalysisResult result, CancellationToken ct) =>
+        BuildCards(result, await ResolveSearchProviderAsync(ct).ConfigureAwait(true));
+
     private static IReadOnlyList<FindingCard> BuildCards(DumpAnalysisResult result, ResolvedSearchProvider searchProvider)
     {
         if (!IsUserModeResult(result))

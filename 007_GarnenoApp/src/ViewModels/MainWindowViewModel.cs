@@ -99,7 +99,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IMemoryBudgetProvider? memoryBudget = null,
         ITokenLedger? tokenLedger = null,
         IModelPricingResolver? pricingResolver = null,
-        UpdateNotificationsViewModel? updateNotifications = null)
+        UpdateNotificationsViewModel? updateNotifications = null,
+        DumpAnalysisDialogViewModel? dumpAnalyzer = null)
     {
         _settingsStore = settingsStore;
         _aiAvailability = aiAvailability;
@@ -147,7 +148,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             archiveImportConfirmer: archiveImportConfirmer,
             largeLoadConfirmer: largeLoadConfirmer,
             configLoadService: configLoadService,
-            configChat: configChat)
+            configChat: configChat,
+            dumpAnalyzer: dumpAnalyzer)
         {
             FindingsSummaryForGuards = findingsSummary,
         };

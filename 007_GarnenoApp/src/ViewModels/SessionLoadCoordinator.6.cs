@@ -107,6 +107,28 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         LogDumpSessionPopulated(context.Sources.Count, cards.Count);
     }
 
+    /// <summary>
+    /// Analyzes each crash dump of a load (and the analysis handed in) and adds it to the session with
+    /// its finding cards; a dump the analyzer skips becomes a warning.
+    /// </summary>
+    private async Task PopulateDumpsAsync(IReadOnlyList<string> dumpPaths, DumpAnalysisResult? given, CancellationToken ct)
+    {
+        if (_dumpAnalyzer is not { } analyzer)
+            return;
+
+        var results = given is null ? new List<DumpAnalysisResult>() : [given];
+        foreach (string path in dumpPaths)
+            results.Add(await analyzer.AnalyzeFileAsync(path, ct).ConfigureAwait(true));
+
+        foreach (DumpAnalysisResult result in results)
+        {
+            if (result.SkipReason is { } skip)
+                _findingsPanel.AddWarnings([(AnalysisWarning)skip]);
+            else
+                await PopulateDumpSessionAsync(result, await analyzer.BuildCardsAsync(result, ct).ConfigureAwait(true), ct).ConfigureAwait(true);
+        }
+    }
+
     private async Task RestoreSnapshotAsync(
         RecoverySnapshot snapshot,
         CancellationToken ct,

@@ -17,6 +17,8 @@ using Garneno.Llm;
 using Garneno.Projects;
 using Garneno.Storage.Settings;
 using Garneno.Tests.Agent;
+using Garneno.Tests.WindowsDump;
+using Garneno.WindowsDump;
 using Garneno.Workflows.GlobalProtect;
 using Garneno.Workflows.Veeam;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -33,7 +35,7 @@ public class SessionLoadTests
 
     /// <summary>The coordinator over the services the program gives it (AI off: no key).</summary>
     private static async Task<(SessionLoadCoordinator Coordinator, ISessionManager Session, SourceSidebarViewModel Sidebar, FindingsPanelViewModel Findings, ChatPanelViewModel Chat)> CreateAsync(
-        ScriptedLlm? model = null, ISessionRecoveryService? recovery = null)
+        ScriptedLlm? model = null, ISessionRecoveryService? recovery = null, DumpAnalysisDialogViewModel? dumps = null)
     {
         var dir = Directory.CreateTempSubdirectory("garneno-load-");
         var settings = new JsonFileSettingsStore(Path.Combine(dir.FullName, "settings.json"));
@@ -68,7 +70,8 @@ public class SessionLoadTests
                 new PlaybookSynthesizer(llm, NullLogger<PlaybookSynthesizer>.Instance)),
             EmptyClipboardReader.Instance, fileDialogs,
             recoveryService: recovery,
-            tsfImporter: new TsfImporter(new TsfExtractor(), TimeProvider.System, NullLogger<TsfImporter>.Instance, new DriveSpaceProbe()));
+            tsfImporter: new TsfImporter(new TsfExtractor(), TimeProvider.System, NullLogger<TsfImporter>.Instance, new DriveSpaceProbe()),
+            dumpAnalyzer: dumps);
         return (coordinator, session, sidebar, findings, chat);
     }
 
@@ -100,6 +103,29 @@ public class SessionLoadTests
         Assert.Empty(projectSession.Sources);
         Assert.Empty(projectFindings.Warnings);
         Assert.Null(projectOnly.EmptyStateAlert);
+    }
+
+    [Fact]
+    public async Task ACrashDumpGivenAsALoadPathIsAnalyzedIntoASessionSourceWithItsFindingCard()
+    {
+        var locator = new WindowsDebuggerLocator([DumpAnalysisTests.Stubs()]);
+        var dumps = new DumpAnalysisDialogViewModel(new WindowsDumpDiscoveryService([]), locator,
+            new DumpAnalyzer(locator, new CdbProcessRunner(), new TempSymbolStoreFactory(NullLoggerFactory.Instance)),
+            new AvaloniaClipboardService(() => null, NullLogger<AvaloniaClipboardService>.Instance), NullLogger<DumpAnalysisDialogViewModel>.Instance);
+        var (coordinator, session, sidebar, findings, _) = await CreateAsync(dumps: dumps);
+        var dump = Path.Combine(Directory.CreateTempSubdirectory("garneno-dump-").FullName, "app.exe.1234.dmp");
+        await File.WriteAllBytesAsync(dump, DumpAnalysisTests.Minidump(0xC0000005, 0x7ff01234));
+
+        await coordinator.LoadPathsAsync([dump]);
+
+        var source = Assert.Single(session.Sources);
+        Assert.Equal("Windows dump: app.exe.1234.dmp", source.DisplayName);
+        Assert.Contains(session.Lines, l => l.Text.Contains("faulty+0x1234", StringComparison.Ordinal));
+        Assert.Single(sidebar.OpenSources);
+        var card = Assert.Single(findings.Findings).Card;
+        Assert.StartsWith("windows-dump-", card.Id, StringComparison.Ordinal);
+        Assert.Contains("app.exe.1234.dmp", card.MarkdownBody, StringComparison.Ordinal);
+        Assert.True(coordinator.HasSession);
     }
 
     [Fact]

@@ -8,7 +8,7 @@ namespace Garneno.Tests.WindowsDump;
 /// <summary>Discovery, the debugger runner and the analyzer, run end to end on the stand-in cdb in stubs/.</summary>
 public class DumpAnalysisTests
 {
-    private static string Stubs()
+    internal static string Stubs()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir!.FullName, "stubs")))
@@ -20,7 +20,7 @@ public class DumpAnalysisTests
     }
 
     /// <summary>A user-mode minidump: header, stream directory, exception stream and a two-module list.</summary>
-    private static byte[] Minidump(uint code, ulong address)
+    internal static byte[] Minidump(uint code, ulong address)
     {
         const int directory = 32, exception = 56, modules = exception + 168, names = modules + 4 + 2 * 108;
         var app = Encoding.Unicode.GetBytes(@"C:\app\app.exe");
