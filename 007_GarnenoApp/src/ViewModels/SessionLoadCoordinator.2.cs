@@ -219,7 +219,8 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         int FailedArchiveCount = 0,
         IReadOnlyList<ConfigLoadRequest>? ConfigRequests = null,
         IReadOnlyList<ArchiveSkippedFiles>? SkippedByArchive = null,
-        IReadOnlyDictionary<string, string>? MemberParentArchives = null);
+        IReadOnlyDictionary<string, string>? MemberParentArchives = null,
+        IReadOnlyList<string>? DumpPaths = null);
 
     /// <summary>Internal so tests can pin the coordinator's grouping behavior in
     /// isolation; production callers reach it through <see cref="ExpandedArchives"/>.</summary>
