@@ -541,7 +541,9 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
             return;
         }
 
-        var before = _loadedSettings ?? await _settingsStore.LoadAsync(ct).ConfigureAwait(true);
+        // Built on the settings as stored now, so a value written meanwhile outside the window
+        // (the zoom buttons' UiZoom) is not undone by the copy loaded when the window opened.
+        var before = await _settingsStore.LoadAsync(ct).ConfigureAwait(true);
         var providerName = ProviderTypeToProviderName(SelectedProviderType);
         var headers = new Dictionary<string, IReadOnlyList<CustomHeader>>(before.CustomHeadersByProvider, StringComparer.Ordinal)
         {

@@ -416,7 +416,7 @@ public sealed partial class AnthropicProvider : HttpLlmProvider
 /// <summary>The Anthropic model listing, which also validates an Anthropic key.</summary>
 public sealed class AnthropicModelCatalog : IModelCatalogProvider
 {
-    public string ProviderId => "Anthropic";
+    public string ProviderId => "anthropic";
 
     public bool IsEndpointScoped => false;
 

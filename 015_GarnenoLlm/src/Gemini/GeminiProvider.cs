@@ -282,7 +282,7 @@ public sealed class GeminiProvider : HttpLlmProvider
 /// <summary>The Gemini model listing, which also validates a Gemini key.</summary>
 public sealed class GeminiModelCatalog : IModelCatalogProvider
 {
-    public string ProviderId => "Gemini";
+    public string ProviderId => "gemini";
 
     public bool IsEndpointScoped => false;
 

@@ -30,7 +30,7 @@ public sealed partial class ApiKeyValidator : IApiKeyValidator
         string? baseUrl,
         CancellationToken cancellationToken = default)
     {
-        var adapter = _adapters.FirstOrDefault(a => string.Equals(a.ProviderId, providerType, StringComparison.OrdinalIgnoreCase));
+        var adapter = _adapters.FirstOrDefault(a => string.Equals(a.ProviderId, ModelOwnership.ProviderKey(providerType), StringComparison.Ordinal));
         if (adapter is null)
         {
             return ApiKeyValidationResult.NotVerifiable();

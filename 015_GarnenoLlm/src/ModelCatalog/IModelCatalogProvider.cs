@@ -6,7 +6,7 @@ namespace Garneno.Llm.ModelCatalog;
 /// </summary>
 public interface IModelCatalogProvider
 {
-    /// <summary>The provider type this adapter lists ("Anthropic", "Gemini", "OpenAiCompatible").</summary>
+    /// <summary>The provider name this adapter lists ("anthropic", "gemini", "openai-compatible"), the catalog key of its provider type.</summary>
     string ProviderId { get; }
 
     /// <summary>True when the list depends on a user-configured endpoint (base URL) rather than the provider.</summary>

@@ -39,7 +39,7 @@ public sealed class ModelRegistry : IModelRegistry
     [
         "Anthropic",
         "Gemini",
-        "OpenAiCompatible",
+        "openai-compatible",
         "HuggingFace"
     ];
 
@@ -194,8 +194,7 @@ public sealed class ModelRegistry : IModelRegistry
 
     /// <summary>
     /// Keys are trimmed and lower-cased, so "Anthropic" and " anthropic " share one partition.
-    /// "OpenAiCompatible" from the cache keys maps to "openai-compatible", presumably the catalog's
-    /// spelling.
+    /// The provider type "OpenAiCompatible" maps to "openai-compatible", the catalog's spelling.
     /// </summary>
     internal static string NormalizeProviderKey(string providerId)
     {

@@ -300,7 +300,7 @@ public sealed class HuggingFaceProvider : OpenAiCompatibleProvider
 /// <summary>The model listing of a user-configured OpenAI-compatible endpoint.</summary>
 public sealed class OpenAiCompatibleModelCatalog : IModelCatalogProvider
 {
-    public string ProviderId => "OpenAiCompatible";
+    public string ProviderId => "openai-compatible";
 
     public bool IsEndpointScoped => true;
 
