@@ -10,19 +10,23 @@ namespace Garneno.App.ViewModels;
 /// <summary>
 /// The first-run setup prompt (shown once, through <see cref="FirstRunGate"/>, when the configured
 /// provider needs an API key and none is stored): the key is stored in the provider's credential
-/// slot and the model chain is rebuilt, or the prompt is dismissed and the app runs without AI.
+/// slot, the model chain is rebuilt and the AI state refreshed, or the prompt is dismissed and the
+/// app runs without AI.
 /// </summary>
 public sealed partial class FirstRunWizardViewModel : ObservableObject
 {
     private readonly ISettingsStore _settingsStore;
     private readonly ICredentialStore _credentials;
     private readonly ILlmProviderRefresher? _refresher;
+    private readonly IAiAvailabilityService? _aiAvailability;
 
-    public FirstRunWizardViewModel(ISettingsStore settingsStore, ICredentialStore credentials, ILlmProviderRefresher? refresher = null)
+    public FirstRunWizardViewModel(ISettingsStore settingsStore, ICredentialStore credentials, ILlmProviderRefresher? refresher = null,
+        IAiAvailabilityService? aiAvailability = null)
     {
         _settingsStore = settingsStore;
         _credentials = credentials;
         _refresher = refresher;
+        _aiAvailability = aiAvailability;
     }
 
     /// <summary>The configured provider (a blank setting is Anthropic, as the gate reads it).</summary>
@@ -50,6 +54,12 @@ public sealed partial class FirstRunWizardViewModel : ObservableObject
         if (_refresher is not null)
         {
             await _refresher.InvalidateAndRebuildAsync().ConfigureAwait(true);
+        }
+
+        // The AI state (banner, status, key validation) follows the new key at once, as after a Settings save.
+        if (_aiAvailability is not null)
+        {
+            await _aiAvailability.RefreshAsync().ConfigureAwait(true);
         }
 
         Closed?.Invoke(this, new FirstRunWizardClosedEventArgs(saved: true));

@@ -311,11 +311,12 @@ public partial class MainWindow : Window
     {
         if (Program.Services?.GetService<SettingsWindowViewModel>() is not { } settings) return;
         settings.UpdateNotifications = ViewModel?.UpdateNotifications;
-        // A save applies the syslog listener's settings live.
+        // A save applies the theme (as View → Theme does) and the syslog listener's settings live.
         settings.SettingsSaved += async (_, saved) =>
         {
             if (ViewModel is { } vm)
             {
+                vm.SetThemeCommand.Execute(saved.Theme);
                 await vm.SyslogStatus.ApplySyslogSettingsAsync(saved, CancellationToken.None).ConfigureAwait(true);
             }
         };
