@@ -453,7 +453,8 @@ internal static class MainWindowCommandRegistrations
             Title = "Save Investigation Objective",
             Category = "Session",
             Description = "Commit the objective editor's draft.",
-            Scope = GarnenoCommandScope.View
+            Scope = GarnenoCommandScope.View,
+            CommandResolver = () => vm.SessionLoad.ApplyObjectiveCommand
         });
         registry.Register(new GarnenoCommandEntry
         {
@@ -461,7 +462,8 @@ internal static class MainWindowCommandRegistrations
             Title = "Cancel Objective Edit",
             Category = "Session",
             Description = "Discard the objective editor's draft and keep the current objective.",
-            Scope = GarnenoCommandScope.View
+            Scope = GarnenoCommandScope.View,
+            CommandResolver = () => vm.SessionLoad.CancelObjectiveEditCommand
         });
         // This entry resolves through vm.SessionLoad, not vm.FindingsPanel. A different command is
         // registered as findings.retryAiAssessment.

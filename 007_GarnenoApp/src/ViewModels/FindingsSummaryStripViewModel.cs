@@ -21,7 +21,7 @@ namespace Garneno.App.ViewModels;
 /// the chevron header button is enabled whenever the card itself is visible (any non-idle state).
 ///
 /// Refresh is the user's deliberate re-roll over the current findings: it is offered only when AI is connected,
-/// no analysis pass is in flight and a fresh or stale summary exists.
+/// no analysis pass is in flight and the summary is stale or failed.
 /// </remarks>
 public sealed partial class FindingsSummaryStripViewModel : ObservableObject
 {
@@ -356,11 +356,11 @@ public sealed partial class FindingsSummaryStripViewModel : ObservableObject
         : "Expand LILA's read.";
 
     /// <summary>Enables the card's <c>Refresh</c> command — the user's deliberate, on-demand re-roll over the
-    /// already-in-hand findings: only over a fresh or stale summary, with AI connected and no analysis pass in
+    /// already-in-hand findings: only over a stale or failed summary, with AI connected and no analysis pass in
     /// flight.</summary>
     public bool CanRefreshSummary =>
-        State is FindingsSummaryState.Fresh
-            or FindingsSummaryState.Stale
+        State is FindingsSummaryState.Stale
+            or FindingsSummaryState.Failed
         && _aiAvailability.IsAvailable
         && _passInFlight?.Invoke() != true;
 

@@ -153,6 +153,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             FindingsSummaryForGuards = findingsSummary,
         };
+        // The session summary is written from this session's findings and waits while a pass runs.
+        if (findingsSummary is FindingsSummaryCoordinator summaryCoordinator)
+        {
+            summaryCoordinator.InputProvider = SessionLoad.CaptureFindingsSummaryInput;
+            summaryCoordinator.PassInFlightProvider = () => FindingsPanel.IsAnalyzing || FindingsPanel.IsExhaustiveRunning;
+        }
         SessionLoad.PropertyChanged += OnSessionLoadPropertyChanged;
         SessionLoad.RecoveryOfferReady += (_, e) => RecoveryOfferReady?.Invoke(this, e);
         FindingsPanel.Findings.CollectionChanged += OnFindingsChanged;

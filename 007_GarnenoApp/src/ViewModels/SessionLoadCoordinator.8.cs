@@ -186,6 +186,9 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             // keeps its stage.
             if (OpenSources.Contains(row))
             {
+                // The AI stage the hold marked skipped runs now, as in an immediate analysis.
+                row.AiOutcome = StageOutcome.Pending;
+                row.AiSkipReason = null;
                 row.Stage = LoadStage.Detecting;
             }
         }

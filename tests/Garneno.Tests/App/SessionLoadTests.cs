@@ -21,6 +21,8 @@ using Garneno.Tests.WindowsDump;
 using Garneno.WindowsDump;
 using Garneno.Workflows.GlobalProtect;
 using Garneno.Workflows.Veeam;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -187,6 +189,8 @@ public class SessionLoadTests
         await coordinator.LoadPathsAsync([log]);
         Assert.True(findings.IsAnalyzeHeld);
         Assert.Empty(model.Turns);
+        var row = Assert.Single(sidebar.OpenSources);
+        Assert.True(row.IsAiStageSkipped);
 
         await findings.AnalyzeHeldCommand.ExecuteAsync(null);
 
@@ -195,7 +199,88 @@ public class SessionLoadTests
         Assert.Contains(model.Turns, t => t.Contains("Failed to connect to repository", StringComparison.Ordinal));
         Assert.False(findings.IsAnalyzeHeld);
         Assert.False(coordinator.IsLoading);
-        Assert.Equal("veeam", Assert.Single(sidebar.OpenSources).DetectedSubtype);
+        Assert.Equal("veeam", row.DetectedSubtype);
+        Assert.True(row.IsAiStageComplete);
+        Assert.Equal("First-pass AI assessment complete.", row.AiTooltip);
+    }
+
+    [Fact]
+    public async Task AnObjectiveSavedInTheEditorShowsOnItsChipAndReachesTheRerunFirstPassAndClearEmptiesIt()
+    {
+        var model = ScriptedLlm.Replying(
+            """{"logType":"veeam","description":"Veeam Backup & Replication job log","confidence":0.95}""",
+            "[]", "[]");
+        var (coordinator, _, _, findings, _) = await CreateAsync(model);
+        var dir = Directory.CreateTempSubdirectory("garneno-objective-");
+        var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
+        await File.WriteAllTextAsync(log, VeeamLines);
+        await coordinator.LoadPathsAsync([log]);
+        await findings.AnalyzeHeldCommand.ExecuteAsync(null);
+        Assert.Equal(ObjectiveChipState.Unset, coordinator.ObjectiveChip);
+
+        coordinator.ToggleObjectiveEditorCommand.Execute(null);
+        coordinator.ObjectiveDraft = "  why did the nightly job miss the repository  ";
+        Assert.Equal(ObjectiveChipState.PendingOnly, coordinator.ObjectiveChip);
+        coordinator.ApplyObjectiveCommand.Execute(null);
+        Assert.Equal("why did the nightly job miss the repository", coordinator.PendingObjective);
+        Assert.Equal((ObjectiveChipState.Applied, false), (coordinator.ObjectiveChip, coordinator.IsObjectiveEditorOpen));
+        Assert.Contains("why did the nightly job miss the repository", coordinator.ObjectiveChipText, StringComparison.Ordinal);
+
+        // Re-run First Pass sends the objective to the model.
+        var turns = model.Turns.Count;
+        await coordinator.RetryAiAssessmentCommand.ExecuteAsync(null);
+        Assert.Contains(model.Turns.Skip(turns), t => t.Contains("why did the nightly job miss the repository", StringComparison.Ordinal));
+
+        // An edit not saved shows on the chip and Cancel puts the applied objective back.
+        coordinator.ObjectiveDraft = "something else";
+        Assert.Equal(ObjectiveChipState.AppliedEdited, coordinator.ObjectiveChip);
+        coordinator.CancelObjectiveEditCommand.Execute(null);
+        Assert.Equal(ObjectiveChipState.Applied, coordinator.ObjectiveChip);
+
+        // Clear empties it: an empty objective applied is the skipped state.
+        coordinator.ClearObjectiveCommand.Execute(null);
+        Assert.Null(coordinator.PendingObjective);
+        Assert.Equal((ObjectiveChipState.AppliedSkipped, ""), (coordinator.ObjectiveChip, coordinator.ObjectiveDraft ?? ""));
+    }
+
+    [Fact]
+    public async Task AfterAnalyzeLoadedLogsTheModelWritesTheSessionSummaryFromTheFindings()
+    {
+        var port = HeadlessCommandTests.FreePort();
+        using var llm = await HeadlessCommandTests.StartLlmStubAsync(port);
+        var root = Directory.CreateTempSubdirectory("garneno-summary-").FullName;
+        try
+        {
+            var roaming = Directory.CreateDirectory(Path.Combine(root, "roaming")).FullName;
+            await File.WriteAllTextAsync(Path.Combine(roaming, "settings.json"),
+                $$"""{"LlmProviderType":"OpenAiCompatible","LlmBaseUrl":"http://127.0.0.1:{{port}}/v1/","LlmModel":"stub-model"}""");
+            using var host = Host.CreateApplicationBuilder()
+                .ConfigureGarnenoServices(new GarnenoDataRoots(roaming, Path.Combine(root, "local")))
+                .Build();
+            await host.Services.GetRequiredService<IAiAvailabilityService>().RefreshAsync();
+            var vm = host.Services.GetRequiredService<MainWindowViewModel>();
+            var log = Path.Combine(root, "Svc.VeeamBackup.log");
+            await File.WriteAllTextAsync(log, VeeamLines);
+            await vm.LoadStartupPathsAsync(StartupArguments.Parse([log]));
+
+            await vm.FindingsPanel.AnalyzeHeldCommand.ExecuteAsync(null);
+
+            var strip = vm.FindingsPanel.SummaryStrip!;
+            for (var i = 0; i < 300 && strip.State is FindingsSummaryState.None or FindingsSummaryState.Generating; i++)
+                await Task.Delay(50);
+            Assert.Equal(FindingsSummaryState.Fresh, strip.State);
+            // The stand-in writes the narrative from the prompt, which holds this session's findings.
+            var cards = vm.FindingsPanel.AllFindingCards.Count;
+            Assert.True(cards > 0);
+            Assert.StartsWith($"{cards} findings", strip.DigestText, StringComparison.Ordinal);
+            Assert.Contains($"Severity breakdown: {cards}", strip.NarrativeText, StringComparison.Ordinal);
+            Assert.True(strip.CopyNarrativeCommand.CanExecute(null));
+            Assert.False(strip.RefreshSummaryCommand.CanExecute(null));
+        }
+        finally
+        {
+            llm.Kill();
+        }
     }
 
     [Fact]
