@@ -239,8 +239,8 @@ public class SessionLoadTests
 
         // Clear empties it: an empty objective applied is the skipped state.
         coordinator.ClearObjectiveCommand.Execute(null);
-        Assert.Null(coordinator.PendingObjective);
-        Assert.Equal((ObjectiveChipState.AppliedSkipped, ""), (coordinator.ObjectiveChip, coordinator.ObjectiveDraft ?? ""));
+        Assert.Equal((null, null), (coordinator.PendingObjective, coordinator.ObjectiveDraft));
+        Assert.Equal(ObjectiveChipState.AppliedSkipped, coordinator.ObjectiveChip);
     }
 
     [Fact]
