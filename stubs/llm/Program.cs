@@ -113,6 +113,10 @@ internal static partial class Stub
         {
             return new Reply(Playbook(lastUser).ToJsonString(), [], promptTokens);
         }
+        if (system.Contains("operating-system event logs", StringComparison.OrdinalIgnoreCase))
+        {
+            return new Reply(OsEvents(lastUser).ToJsonString(), [], promptTokens);
+        }
         if (system.Contains("finding", StringComparison.OrdinalIgnoreCase)
             && (system.Contains("JSON", StringComparison.OrdinalIgnoreCase) || system.Contains("card", StringComparison.OrdinalIgnoreCase))
             && SampleLines(lastUser).Count > 1)
@@ -181,6 +185,30 @@ internal static partial class Stub
             });
         }
         return cards;
+    }
+
+    /// <summary>The OS event-log analysis: cards on the digest's event lines (those citing sourceId#line),
+    /// and, for a described issue, how many of those lines share its words.</summary>
+    private static JsonObject OsEvents(string prompt)
+    {
+        var events = SampleLines(prompt).Where(l => LineRefRegex().IsMatch(l)).ToList();
+        var reply = new JsonObject { ["cards"] = events.Count > 0 ? FirstPass(string.Join('\n', events)) : new JsonArray() };
+        if (Match(prompt, @"USER-DESCRIBED ISSUE[^\n]*?: ""(.*)""") is { } issue)
+        {
+            var terms = Words(issue).Where(w => w.Length > 3).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var matching = events.Where(l => Words(LineRefRegex().Replace(l, string.Empty)).Any(terms.Contains)).ToList();
+            reply["alignment"] = new JsonObject
+            {
+                ["icon"] = matching.Count > 0 ? "✅" : events.Count > 0 ? "⚠" : "❓",
+                ["headline"] = matching.Count > 0
+                    ? $"{matching.Count} of {events.Count} event patterns mention the issue"
+                    : events.Count > 0 ? "No event pattern mentions the issue" : "No events to test the issue against",
+                ["statement"] = matching.Count > 0
+                    ? $"The events share words with \"{Shorten(issue, 80)}\", e.g. {Shorten(LineRefRegex().Replace(matching[0], string.Empty), 160)}"
+                    : $"None of the {events.Count} event patterns in the window shares a word with \"{Shorten(issue, 80)}\".",
+            };
+        }
+        return reply;
     }
 
     private static string Summary(string prompt)

@@ -939,23 +939,20 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
                         // requested with 2 failures gives read = 3 and two warnings.
                         read++;
 
-                        // An exported .evtx whose events all fall outside the window ingests as
-                        // zero-event success (no error) — but then no analysis can ever produce
-                        // findings, and the fallback message would blame "permissions" for what is
-                        // really an out-of-window range. Say exactly what happened instead.
-                        if (descriptor.Kind == EventSourceKind.ExportedFile)
+                        // A source (an exported .evtx, a journal) whose events all fall outside the
+                        // window ingests as zero-event success (no error) — but then no analysis can
+                        // ever produce findings, and the fallback message would blame "permissions"
+                        // for what is really an out-of-window range. Say exactly what happened instead.
+                        LogSource? sourceRecord = loaded.Context.Sources
+                            .FirstOrDefault(s => s.Id == loaded.SourceId);
+                        // A source whose events all fall outside the window loads with LineCount
+                        // 0 and no error, so it is called out here by name.
+                        if (sourceRecord is { LineCount: 0 })
                         {
-                            LogSource? sourceRecord = loaded.Context.Sources
-                                .FirstOrDefault(s => s.Id == loaded.SourceId);
-                            // A file whose events all fall outside the window loads with LineCount
-                            // 0 and no error, so it is called out here by name.
-                            if (sourceRecord is { LineCount: 0 })
-                            {
-                                warnings.Add(string.Create(CultureInfo.InvariantCulture,
-                                    $"{descriptor.DisplayName}: no events fall inside the selected time " +
-                                    $"window — go back to the WHEN step and widen the window to cover " +
-                                    $"the file's time range."));
-                            }
+                            warnings.Add(string.Create(CultureInfo.InvariantCulture,
+                                $"{descriptor.DisplayName}: no events fall inside the selected time " +
+                                $"window — go back to the WHEN step and widen the window to cover " +
+                                $"the events' time range."));
                         }
                     }
                     catch (OperationCanceledException)

@@ -54,7 +54,48 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             null,
             ct).ConfigureAwait(true);
         SessionContext context = loaded.Context;
+        if (await ShowEventStreamSessionAsync(context, cards, settings, generation, "dump-merge", ct).ConfigureAwait(true))
+            LogDumpSessionPopulated(context.Sources.Count, cards.Count);
+    }
 
+    /// <summary>
+    /// The OS event-log wizard's result: its sources, already loaded into the session, join the
+    /// sidebar and panels, its cards the findings, its warnings and skip reason the findings strip.
+    /// </summary>
+    public async Task PopulateOsEventSessionAsync(
+        SessionContext? context,
+        IReadOnlyList<FindingCard> cards,
+        IReadOnlyList<string> warnings,
+        string? skipReason,
+        CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(cards);
+        ArgumentNullException.ThrowIfNull(warnings);
+        int generation = Volatile.Read(ref _sessionGeneration);
+        if (context is not null)
+        {
+            AppSettings settings = await _settingsStore.LoadAsync(ct).ConfigureAwait(true);
+            await ShowEventStreamSessionAsync(context, cards, settings, generation, "os-event-merge", ct).ConfigureAwait(true);
+        }
+
+        _findingsPanel.AddWarnings(warnings.Select(w => (AnalysisWarning)w));
+        _findingsPanel.SkipReason = skipReason;
+        HasSession = _sourceSidebar.HasOpenSources;
+    }
+
+    /// <summary>
+    /// Shows a session that an event stream joined: sidebar, timeline, templates, explorer and
+    /// analytics, then appends <paramref name="cards"/> to the findings and hands the chat the context.
+    /// False when a newer load replaced the session meanwhile.
+    /// </summary>
+    private async Task<bool> ShowEventStreamSessionAsync(
+        SessionContext context,
+        IReadOnlyList<FindingCard> cards,
+        AppSettings settings,
+        int generation,
+        string trigger,
+        CancellationToken ct)
+    {
         _statusBar.ConfiguredModel = settings.LlmModel;
         _aiStatus.UpdateProviderType(settings.LlmProviderType);
         _statusBar.MemoryBudget = settings.MemoryBudget;
@@ -69,7 +110,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         // The panel awaits above can let another session load start; if the generation moved on,
         // binding these results would overwrite the newer session's panels.
         if (Volatile.Read(ref _sessionGeneration) != generation)
-            return;
+            return false;
 
         _templatePanel.BindComputedTemplates(templates);
         _logExplorerPanel.BindComputedRows(rows, context.Sources);
@@ -85,7 +126,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         // The analytics load yields again, so the generation is rechecked before findings and chat
         // are touched.
         if (Volatile.Read(ref _sessionGeneration) != generation)
-            return;
+            return false;
 
         foreach (SourceDisplayItem item in OpenSources)
         {
@@ -103,8 +144,8 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         _chatPanel.SetContext(context, adapter, [.. _findingsPanel.Findings.Select(vm => vm.Card)], settings.LlmModel);
 
         NotifyRecoverySnapshot(true);
-        RequestFindingsSummary(FindingsSummaryTrigger.AppendThreshold, "dump-merge", ct);
-        LogDumpSessionPopulated(context.Sources.Count, cards.Count);
+        RequestFindingsSummary(FindingsSummaryTrigger.AppendThreshold, trigger, ct);
+        return true;
     }
 
     /// <summary>

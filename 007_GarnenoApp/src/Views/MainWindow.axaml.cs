@@ -334,8 +334,13 @@ public partial class MainWindow : Window
 
     private async void OnOsEventLogsWizardRequested(object? sender, EventArgs e)
     {
-        if (Program.Services?.GetService<OsEventLogsWizardViewModel>() is not { } wizard) return;
+        if (Program.Services?.GetService<OsEventLogsWizardViewModel>() is not { } wizard || ViewModel is not { } vm) return;
         await new OsEventLogsWizard(wizard).ShowDialog(this).ConfigureAwait(true);
+        if (wizard.Completed)
+        {
+            await vm.SessionLoad.PopulateOsEventSessionAsync(wizard.ResultContext, wizard.ResultCards, wizard.Warnings,
+                wizard.AiSkipReason).ConfigureAwait(true);
+        }
     }
 
     /// <summary>Offers the abandoned session: Restore brings it back, Discard archives it, and

@@ -10,6 +10,7 @@ using Garneno.App.Services.Recovery;
 using Garneno.App.ViewModels;
 using Garneno.Core.Audit;
 using Garneno.Core.Diagnostics;
+using Garneno.Core.EventLogs;
 using Garneno.Core.Models;
 using Garneno.Core.IO;
 using Garneno.Core.Sessions;
@@ -126,6 +127,62 @@ public class SessionLoadTests
         Assert.StartsWith("windows-dump-", card.Id, StringComparison.Ordinal);
         Assert.Contains("app.exe.1234.dmp", card.MarkdownBody, StringComparison.Ordinal);
         Assert.True(coordinator.HasSession);
+    }
+
+    /// <summary>Runs the journalctl stand-in (stubs/journalctl) over an entries file in place of journalctl.</summary>
+    private sealed class JournalStandIn(string entries) : IProcessRunner
+    {
+        private readonly ProcessRunner _runner = new();
+        private readonly string _script = Path.Combine(DumpAnalysisTests.Stubs(), "journalctl", "journalctl");
+
+        public Task<ProcessResult> RunAsync(string fileName, IReadOnlyList<string> arguments, CancellationToken ct) =>
+            _runner.RunAsync("/usr/bin/env", [$"JOURNALCTL_ENTRIES={entries}", _script, .. arguments], ct);
+
+        public IAsyncEnumerable<string> StreamLinesAsync(string fileName, IReadOnlyList<string> arguments, CancellationToken ct) =>
+            _runner.StreamLinesAsync("/usr/bin/env", [$"JOURNALCTL_ENTRIES={entries}", _script, .. arguments], ct);
+    }
+
+    [Fact]
+    public async Task TheOsEventLogWizardsResultJoinsTheSessionWithItsCardsAndWarnings()
+    {
+        if (!OperatingSystem.IsLinux())
+            return;
+        var model = ScriptedLlm.Replying("""{"cards":[{"id":"ssh","title":"SSH logins fail","severity":"error","markdown":"x"}]}""");
+        var entries = Path.Combine(Directory.CreateTempSubdirectory("garneno-journal-").FullName, "journal.log");
+        var now = DateTimeOffset.UtcNow;
+        await File.WriteAllLinesAsync(entries, Enumerable.Range(1, 12).Select(i =>
+            $"{now.AddMinutes(-40 + i):yyyy-MM-ddTHH:mm:ssZ} {(i % 2 == 0 ? "sshd.service 3 auth failed for user" : "cron.service 6 job done number")}{i}"));
+
+        // The wizard's three steps and Finish, then its result handed to the session as the window does.
+        async Task<(ISessionManager, SourceSidebarViewModel, FindingsPanelViewModel, SessionLoadCoordinator)> RunAsync(bool emptyWindow)
+        {
+            var (coordinator, session, sidebar, findings, _) = await CreateAsync(model);
+            var wizard = new OsEventLogsWizardViewModel(new LinuxEventLogSource(new JournalStandIn(entries)),
+                new InstalledAppLogDiscovery([]), new PrivilegeService(), new OsEventAnalyzer(model, null, 4096, null, minFindings: 1),
+                session, TimeProvider.System, NullLogger<OsEventLogsWizardViewModel>.Instance)
+            {
+                UseCustomRange = emptyWindow,
+                CustomStartDate = now.AddDays(-3), CustomStartTime = TimeSpan.Zero,
+                CustomEndDate = now.AddDays(-2), CustomEndTime = TimeSpan.Zero,
+            };
+            await wizard.NextCommand.ExecuteAsync(null);
+            await wizard.NextCommand.ExecuteAsync(null);
+            Assert.Single(wizard.OsChannelRows).IsSelected = true;
+            await wizard.FinishCommand.ExecuteAsync(null);
+            Assert.True(wizard.Completed);
+            await coordinator.PopulateOsEventSessionAsync(wizard.ResultContext, wizard.ResultCards, wizard.Warnings, wizard.AiSkipReason);
+            return (session, sidebar, findings, coordinator);
+        }
+
+        var (session, sidebar, findings, coordinator) = await RunAsync(emptyWindow: false);
+        var source = Assert.Single(session.Sources);
+        Assert.Equal((12, source.Id), (source.LineCount, Assert.Single(sidebar.OpenSources).SourceId));
+        Assert.Contains($"×6 [Error] <*> unit=sshd.service <*> auth failed for <*> ({source.Id:D}#2", model.LastTurn);
+        Assert.Equal("SSH logins fail", Assert.Single(findings.Findings).Card.Title);
+        Assert.True(coordinator.HasSession);
+
+        var (_, _, emptyFindings, _) = await RunAsync(emptyWindow: true);
+        Assert.Contains(emptyFindings.Warnings, w => w.Display.Contains("no events fall inside the selected time window", StringComparison.Ordinal));
     }
 
     [Fact]
