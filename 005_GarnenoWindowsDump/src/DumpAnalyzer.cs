@@ -47,15 +47,23 @@ public sealed partial class DumpAnalyzer(
             };
         }
 
-        var result = Parse(dump, run.StandardOutput);
-        var warnings = result.Warnings.ToList();
+        // A run that failed (an unreadable or truncated dump) leaves no analysis to read.
         if (run.ExitCode != 0)
         {
-            warnings.Add(string.Create(CultureInfo.InvariantCulture, $"The debugger exited with code {run.ExitCode}: {run.StandardError.Trim()}"));
+            return new DumpAnalysisResult
+            {
+                Dump = dump,
+                RawAnalyzeText = run.StandardOutput,
+                SkipReason = string.Create(CultureInfo.InvariantCulture,
+                    $"The debugger could not analyze '{Path.GetFileName(dump.FilePath)}' (exit code {run.ExitCode}): {LastLine(run.StandardError)}"),
+            };
         }
 
-        return result with { Warnings = warnings };
+        return Parse(dump, run.StandardOutput);
     }
+
+    private static string LastLine(string text) =>
+        text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? "no message";
 
     /// <summary>Reads the <c>KEY: value</c> fields, the "Probably caused by" line and the stack of an analysis transcript.</summary>
     internal static DumpAnalysisResult Parse(DumpFileInfo dump, string transcript)

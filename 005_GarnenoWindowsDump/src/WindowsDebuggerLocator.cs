@@ -2,7 +2,8 @@ namespace Garneno.WindowsDump;
 
 /// <summary>
 /// Finds the console debugger (cdb) in the Debugging Tools folders of the Windows SDK and then on
-/// PATH. Dump analysis is offered on Windows only; the install hints are always given.
+/// PATH. Dump analysis is offered on Windows, and elsewhere where a debugger (such as a stand-in)
+/// is found; the install hints are always given.
 /// </summary>
 public sealed class WindowsDebuggerLocator : IDebuggerLocator
 {
@@ -29,7 +30,7 @@ public sealed class WindowsDebuggerLocator : IDebuggerLocator
             .Select(folder => Path.Combine(folder, executable))
             .FirstOrDefault(File.Exists);
         return Task.FromResult(new DebuggerAvailability(
-            OperatingSystem.IsWindows(), location is not null, location, WinGetCommand, DownloadUrl));
+            OperatingSystem.IsWindows() || location is not null, location is not null, location, WinGetCommand, DownloadUrl));
     }
 
     private static List<string> DefaultProbeFolders()

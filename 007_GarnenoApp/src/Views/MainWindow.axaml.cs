@@ -328,8 +328,13 @@ public partial class MainWindow : Window
 
     private async void OnWindowsDumpAnalysisRequested(object? sender, EventArgs e)
     {
-        if (Program.Services?.GetService<DumpAnalysisDialogViewModel>() is not { } dumps) return;
+        if (Program.Services?.GetService<DumpAnalysisDialogViewModel>() is not { } dumps || ViewModel is not { } vm) return;
         await new DumpAnalysisDialog(dumps).ShowDialog(this).ConfigureAwait(true);
+        // The dialog's analysis joins the session: the dump becomes a source with its finding cards.
+        if (dumps.Completed && dumps.LastResult is { } analysis)
+        {
+            await vm.SessionLoad.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: analysis).ConfigureAwait(true);
+        }
     }
 
     private async void OnOsEventLogsWizardRequested(object? sender, EventArgs e)

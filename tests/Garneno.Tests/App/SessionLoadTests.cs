@@ -129,6 +129,42 @@ public class SessionLoadTests
         Assert.True(coordinator.HasSession);
     }
 
+    [Fact]
+    public async Task ADumpAnalyzedInTheDialogJoinsTheSessionAndATruncatedOneIsSkippedNotAFinding()
+    {
+        var locator = new WindowsDebuggerLocator([DumpAnalysisTests.Stubs()]);
+        DumpAnalysisDialogViewModel Dialog() => new(new WindowsDumpDiscoveryService([]), locator,
+            new DumpAnalyzer(locator, new CdbProcessRunner(), new TempSymbolStoreFactory(NullLoggerFactory.Instance)),
+            new AvaloniaClipboardService(() => null, NullLogger<AvaloniaClipboardService>.Instance), NullLogger<DumpAnalysisDialogViewModel>.Instance);
+        var (coordinator, session, sidebar, findings, _) = await CreateAsync(dumps: Dialog());
+        var dir = Directory.CreateTempSubdirectory("garneno-dialog-dump-").FullName;
+        var dump = Path.Combine(dir, "app.exe.1234.dmp");
+        var bytes = DumpAnalysisTests.Minidump(0xC0000005, 0x7ff01234);
+        await File.WriteAllBytesAsync(dump, bytes);
+        var truncated = Path.Combine(dir, "cut.dmp");
+        await File.WriteAllBytesAsync(truncated, bytes[..40]);
+
+        // Browse… a dump, Analyze, then the window hands the dialog's analysis to the session.
+        var dialog = Dialog();
+        await dialog.InitializeAsync();
+        Assert.False(dialog.IsUnsupportedPlatform || dialog.IsDebuggerMissing);
+        await dialog.AddBrowsedDumpAsync(dump);
+        await dialog.AnalyzeCommand.ExecuteAsync(null);
+        Assert.Equal(("0xc0000005 — Access violation", "faulty.dll"), (dialog.ResultBugCheck, dialog.ResultFaultingModule));
+        await coordinator.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: dialog.LastResult);
+
+        Assert.Equal("Windows dump: app.exe.1234.dmp", Assert.Single(session.Sources).DisplayName);
+        Assert.Single(sidebar.OpenSources);
+        Assert.Equal("App crash: Access violation", Assert.Single(findings.Findings).Card.Title);
+
+        // A dump the debugger fails on is the analyzer's skip, with no card.
+        await dialog.AddBrowsedDumpAsync(truncated);
+        await dialog.AnalyzeCommand.ExecuteAsync(null);
+        Assert.False(dialog.Completed);
+        Assert.Empty(dialog.ResultCards);
+        Assert.Contains("truncated", dialog.SkipReason, StringComparison.Ordinal);
+    }
+
     /// <summary>Runs the journalctl stand-in (stubs/journalctl) over an entries file in place of journalctl.</summary>
     private sealed class JournalStandIn(string entries) : IProcessRunner
     {
