@@ -329,14 +329,24 @@ public partial class MainWindow : Window
 
     private async void OnWindowsDumpAnalysisRequested(object? sender, EventArgs e)
     {
-        if (Program.Services?.GetService<DumpAnalysisDialogViewModel>() is not { } dumps) return;
+        if (Program.Services?.GetService<DumpAnalysisDialogViewModel>() is not { } dumps || ViewModel is not { } vm) return;
         await new DumpAnalysisDialog(dumps).ShowDialog(this).ConfigureAwait(true);
+        // The dialog's analysis joins the session: the dump becomes a source with its finding cards.
+        if (dumps.Completed && dumps.LastResult is { } analysis)
+        {
+            await vm.SessionLoad.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: analysis).ConfigureAwait(true);
+        }
     }
 
     private async void OnOsEventLogsWizardRequested(object? sender, EventArgs e)
     {
-        if (Program.Services?.GetService<OsEventLogsWizardViewModel>() is not { } wizard) return;
+        if (Program.Services?.GetService<OsEventLogsWizardViewModel>() is not { } wizard || ViewModel is not { } vm) return;
         await new OsEventLogsWizard(wizard).ShowDialog(this).ConfigureAwait(true);
+        if (wizard.Completed)
+        {
+            await vm.SessionLoad.PopulateOsEventSessionAsync(wizard.ResultContext, wizard.ResultCards, wizard.Warnings,
+                wizard.AiSkipReason).ConfigureAwait(true);
+        }
     }
 
     /// <summary>Offers the abandoned session: Restore brings it back, Discard archives it, and
