@@ -16,7 +16,8 @@ namespace Garneno.App.ViewModels;
 /// The log explorer: every parsed line of the session as rows, shown raw (file order), filtered
 /// (lines matching the filter text or regex), tabular, or interleaved (all sources merged by
 /// time); filters by source and by workflow preset, jumps to a UTC time, exports the shown rows
-/// as CSV, and hands a row to "Tell me more about this event" (<see cref="ExplainRequested"/>).
+/// as CSV, and hands a row to "Tell me more about this event" (<see cref="ExplainRequested"/>) or to
+/// "Investigate in chat" (<see cref="InvestigateHandler"/>).
 /// Rows are built off the UI thread by the session-load coordinator
 /// (<see cref="SnapshotRowComputeInputs"/>, <see cref="ComputeRows"/>) and bound here.
 /// </summary>
@@ -32,10 +33,11 @@ public sealed partial class LogExplorerPanelViewModel : ObservableObject
     {
         _fileDialogService = fileDialogService;
         ExplainCommand = new RelayCommand<LogLineRow>(RequestExplain);
+        InvestigateCommand = new RelayCommand<LogLineRow>(RequestInvestigate);
     }
 
     /// <summary>What the off-thread row build needs from the panel.</summary>
-    public sealed record ExplorerRowComputeInputs(ICommand ExplainCommand);
+    public sealed record ExplorerRowComputeInputs(ICommand ExplainCommand, ICommand InvestigateCommand);
 
     /// <summary>The rows the current mode and filters show.</summary>
     public ObservableCollection<LogLineRow> Rows { get; } = [];
@@ -45,6 +47,11 @@ public sealed partial class LogExplorerPanelViewModel : ObservableObject
     public ObservableCollection<LogSource> Sources { get; } = [];
 
     public ICommand ExplainCommand { get; }
+
+    public ICommand InvestigateCommand { get; }
+
+    /// <summary>Hands a row, with the rows around it, to the chat ("Investigate in chat").</summary>
+    public Action<EventExplainContext>? InvestigateHandler { get; set; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsRawMode), nameof(IsFilteredMode), nameof(IsTabularMode), nameof(IsInterleavedMode))]
@@ -82,7 +89,7 @@ public sealed partial class LogExplorerPanelViewModel : ObservableObject
 
     public event EventHandler<ScrollToRowRequestedEventArgs>? ScrollToRowRequested;
 
-    public ExplorerRowComputeInputs SnapshotRowComputeInputs() => new(ExplainCommand);
+    public ExplorerRowComputeInputs SnapshotRowComputeInputs() => new(ExplainCommand, InvestigateCommand);
 
     /// <summary>Builds one row per line, in the lines' order, named after its source.</summary>
     public static LogLineRow[] ComputeRows(
@@ -98,7 +105,10 @@ public sealed partial class LogExplorerPanelViewModel : ObservableObject
         {
             var line = lines[i];
             var (name, accent) = index.GetValueOrDefault(line.Ref.SourceId, (string.Empty, 0));
-            rows[i] = new LogLineRow(line, name) { SourceAccentIndex = accent, ExplainCommand = inputs.ExplainCommand };
+            rows[i] = new LogLineRow(line, name)
+            {
+                SourceAccentIndex = accent, ExplainCommand = inputs.ExplainCommand, InvestigateCommand = inputs.InvestigateCommand,
+            };
         }
 
         return rows;
@@ -198,12 +208,23 @@ public sealed partial class LogExplorerPanelViewModel : ObservableObject
 
     private void RequestExplain(LogLineRow? row)
     {
-        if (row is null) return;
+        if (CaptureContext(row) is { } context) ExplainRequested?.Invoke(this, new ExplainRequestedEventArgs(context));
+    }
+
+    private void RequestInvestigate(LogLineRow? row)
+    {
+        if (CaptureContext(row) is { } context) InvestigateHandler?.Invoke(context);
+    }
+
+    /// <summary>The row with up to <see cref="ExplainContextRows"/> shown rows on each side.</summary>
+    private EventExplainContext? CaptureContext(LogLineRow? row)
+    {
+        if (row is null) return null;
         var index = Rows.IndexOf(row);
-        if (index < 0) return;
+        if (index < 0) return null;
         var preceding = Rows.Skip(Math.Max(0, index - ExplainContextRows)).Take(Math.Min(index, ExplainContextRows)).ToList();
         var following = Rows.Skip(index + 1).Take(ExplainContextRows).ToList();
-        ExplainRequested?.Invoke(this, new ExplainRequestedEventArgs(new EventExplainContext(row, preceding, following)));
+        return new EventExplainContext(row, preceding, following);
     }
 
     private void Refresh()

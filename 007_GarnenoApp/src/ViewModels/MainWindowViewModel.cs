@@ -15,6 +15,7 @@ using Garneno.App.UpdateCheck;
 using Garneno.Core.Analysis;
 using Garneno.Core.Audit;
 using Garneno.Core.Diagnostics;
+using Garneno.Core.Insights;
 using Garneno.Core.Investigation;
 using Garneno.Core.Models;
 using Garneno.Core.Network;
@@ -159,6 +160,19 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // "Ask LILA" on a finding hands the finding and its cited lines to the chat tab.
         (handoffBroker as InvestigationHandoffBroker)?.Attach(chatPanel, () => SelectedTabIndex = ChatTabIndex);
         FindingsPanel.AskLilaHandler = card => _ = handoffBroker.HandoffAsync(BuildFindingHandoff(card, sessionManager));
+        // So do "Investigate in chat" on an explorer row (with the rows around it) and "Ask LILA" on a capture observation.
+        LogExplorerPanel.InvestigateHandler = context => _ = handoffBroker.HandoffAsync(BuildLineHandoff(context, sessionManager));
+        PcapFlowsPanel.ObservationHandoffRequested += (_, e) => _ = handoffBroker.HandoffAsync(CaptureObservationHandoff.Create(
+            e.Observation, e.SourceName, [.. sessionManager.Sources.Select(s => s.DisplayName)], null, null));
+        // The config chosen in the sidebar shows its tree in the Config tab.
+        ConfigTree = new ConfigTreeViewModel(auditLog, timeProvider);
+        SourceSidebar.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(SourceSidebarViewModel.SelectedConfigSource)) return;
+            var config = configLoadService.Store.Sources.FirstOrDefault(c => c.Id == SourceSidebar.SelectedConfigSource?.SourceId);
+            if (config is null) ConfigTree.Clear();
+            else if (config.Id != ConfigTree.CurrentSourceId) ConfigTree.ShowSource(config);
+        };
         FindingsPanel.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(FindingsPanelViewModel.IsAnalyzing)) OnPropertyChanged(nameof(CanExportReport));
@@ -221,6 +235,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public LogExplorerPanelViewModel LogExplorerPanel { get; }
     public ReadPanelViewModel ReadPanel { get; }
     public PcapFlowsPanelViewModel PcapFlowsPanel { get; }
+    public ConfigTreeViewModel ConfigTree { get; }
     public AuditLogPanelViewModel AuditLogPanel { get; }
     public ActivityPanelViewModel ActivityPanel { get; }
     public SyslogStatusViewModel SyslogStatus { get; }
@@ -470,6 +485,21 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return InvestigationHandoff.Create(
             InvestigationOriginKind.Finding, card.Card.Id, card.Title, card.Card.Scope.ToString(), evidence,
             "first pass", [.. names.Values], null, null, "Explain this finding and what to check next.");
+    }
+
+    /// <summary>An explorer row as the chat receives it: the line and the shown rows around it, in order.</summary>
+    private static InvestigationHandoff BuildLineHandoff(EventExplainContext context, ISessionManager sessionManager)
+    {
+        var line = context.Target;
+        var evidence = context.Preceding.Append(line).Concat(context.Following)
+            .Select(r => new InvestigationEvidenceLine(r.SourceName, r.LineNumber, r.Text))
+            .ToList();
+        return InvestigationHandoff.Create(
+            InvestigationOriginKind.LogLine,
+            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"line:{line.SourceName}:{line.LineNumber}"),
+            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Line {line.LineNumber} of {line.SourceName}"),
+            line.LevelDisplay, evidence, "log explorer", [.. sessionManager.Sources.Select(s => s.DisplayName)], null, null,
+            "Explain this line in the light of the lines around it, and what to check next.");
     }
 
     partial void OnSelectedTabIndexChanged(int value)

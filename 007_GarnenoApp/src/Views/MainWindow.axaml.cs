@@ -262,6 +262,9 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>A config chosen in the sidebar is read in the Config tab.</summary>
+    private void OnConfigSourceTapped(object? sender, TappedEventArgs e) => MainTabs.SelectedItem = ConfigTab;
+
     private void OnReadSourceClick(object? sender, RoutedEventArgs e) =>
         ViewModel?.ReadSourceCommand.Execute(SourceList.SelectedItem as SourceDisplayItem);
 

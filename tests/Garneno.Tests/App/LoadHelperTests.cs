@@ -120,7 +120,7 @@ public class LoadHelperTests
     }
 
     [Fact]
-    public async Task ThePanOsConfigInASupportFileJoinsTheConfigStoreAndTheChatsConfigToolsAnswerFromIt()
+    public async Task ThePanOsConfigInASupportFileJoinsTheConfigStoreShowsItsTreeAndTheChatsConfigToolsAnswerFromIt()
     {
         var root = Directory.CreateTempSubdirectory("garneno-tsfcfg-");
         var tsf = Path.Combine(root.FullName, "techsupport.zip");
@@ -132,7 +132,8 @@ public class LoadHelperTests
                 await cfg.WriteAsync("""
                     <config version="11.2.0"><devices><entry name="localhost.localdomain"><vsys><entry name="vsys1">
                     <rulebase><security><rules><entry name="allow-web"><from><member>untrust</member></from><to><member>trust</member></to><action>allow</action></entry></rules></security></rulebase>
-                    </entry></vsys></entry></devices></config>
+                    </entry></vsys></entry></devices>
+                    <mgt-config><users><entry name="admin"><phash>$1$secrethash$abc</phash></entry></users></mgt-config></config>
                     """);
         }
 
@@ -147,6 +148,21 @@ public class LoadHelperTests
         Assert.Equal(config.Id, Assert.Single(vm.SourceSidebar.ConfigSources).SourceId);
         Assert.NotEmpty(vm.SourceSidebar.OpenSources);
 
+        // The sidebar's config shows its tree: a search expands to the rule, a secret stays masked until revealed.
+        var tree = vm.ConfigTree;
+        Assert.Equal((config.Id, "running-config.xml"), (tree.CurrentSourceId, tree.HeaderTitle));
+        tree.SearchDebounce = TimeSpan.Zero;
+        tree.SearchText = "phash";
+        await tree.SearchInFlight;
+        var secret = tree.SelectedNode!;
+        Assert.Equal("••••••••", secret.DisplayValue);
+        secret.RevealSecretCommand.Execute(null);
+        Assert.Equal("$1$secrethash$abc", secret.DisplayValue);
+        tree.SearchText = "allow-web";
+        await tree.SearchInFlight;
+        Assert.Equal(1, tree.MatchCount);
+        Assert.Contains(tree.Roots[0].Children, n => n.IsExpanded && n.Label == "devices");
+
         // The chat's find_rule tool reads the same store: the rule comes back, not "no config loaded".
         var chat = new AgentContextAdapter(new SessionContext(Guid.NewGuid(), [], [], [], [], [], null, null, null, null, null), [], host.Services.GetRequiredService<IConfigChatAccessor>());
         var answer = JsonSerializer.Serialize(await new FindRuleTool().InvokeAsync(chat, JsonDocument.Parse("""{"query":"untrust"}""").RootElement));
@@ -158,5 +174,6 @@ public class LoadHelperTests
         vm.SessionLoad.CloseSession();
         Assert.Empty(host.Services.GetRequiredService<IConfigSessionStore>().Sources);
         Assert.Empty(vm.SourceSidebar.ConfigSources);
+        Assert.False(tree.HasSource);
     }
 }

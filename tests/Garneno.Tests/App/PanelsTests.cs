@@ -4,11 +4,14 @@ using Avalonia.Headless;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Garneno.App;
+using Garneno.App.Bench;
 using Garneno.App.Diagnostics;
 using Garneno.App.Services.Diagnostics;
 using Garneno.App.ViewModels;
 using Garneno.App.Views;
 using Garneno.Core.Audit;
+using Garneno.Core.Investigation;
 using Garneno.Core.Models;
 using Garneno.Core.Network;
 using Garneno.Core.Syslog;
@@ -16,6 +19,7 @@ using Garneno.Export;
 using Garneno.Export.Diagnostics;
 using Garneno.Privacy;
 using Garneno.Storage.Settings;
+using Garneno.Tests.Parsing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -116,5 +120,34 @@ public class PanelsTests
         Assert.Contains("fw.xml", new StreamReader(archive.GetEntry("audit.jsonl")!.Open()).ReadToEnd());
         Assert.DoesNotContain(Environment.UserName, new StreamReader(archive.GetEntry("banner.txt")!.Open()).ReadToEnd());
         Assert.True(File.Exists(sidecarPath));
+    }
+
+    [Fact]
+    public async Task AnOpenedCaptureListsItsFlowsAndObservationsAndAskLilaHandsAnObservationToTheChat()
+    {
+        using var dir = new LogFormatTests.TempDir();
+        var pcap = LogFormatTests.WriteCapture(dir, "syns.pcap", 300);
+        using var bench = LoadBenchHost.Build(new GarnenoDataRoots(Path.Combine(dir.Path, "roaming"), Path.Combine(dir.Path, "local")));
+        var vm = bench.Host.Services.GetRequiredService<MainWindowViewModel>();
+        await vm.InitializeAsync();
+
+        await vm.LoadStartupPathsAsync(StartupArguments.Parse([pcap]));
+
+        var flows = vm.PcapFlowsPanel;
+        Assert.Equal(300, flows.Flows.Count);
+        flows.SourcePortFilter = "49152";
+        Assert.Equal("10.0.0.2", Assert.Single(flows.Flows).DestIp);
+        flows.ResetFiltersCommand.Execute(null);
+        Assert.Equal(300, flows.Flows.Count);
+
+        // Ask LILA on an observation opens the chat with the observation handed over.
+        var balance = Assert.Single(flows.Observations, o => o.Key == "tcp-flag-balance");
+        flows.AskLilaAboutObservationCommand.Execute(balance);
+        Assert.Equal(MainWindowViewModel.ChatTabIndex, vm.SelectedTabIndex);
+        var handed = Assert.Single(vm.ChatPanel.Messages, m => m.IsHandoffContext);
+        Assert.Equal((InvestigationOriginKind.Observation, "observation:syns.pcap:tcp-flag-balance"), (handed.HandoffOriginKind, handed.HandoffOriginId));
+        Assert.Contains("(300 of 300 SYNs) saw no SYN-ACK", handed.Content);
+        for (var i = 0; i < 100 && !vm.ChatPanel.IsIdle; i++)
+            await Task.Delay(50);
     }
 }
