@@ -498,7 +498,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             InvestigationOriginKind.LogLine,
             string.Create(System.Globalization.CultureInfo.InvariantCulture, $"line:{line.SourceName}:{line.LineNumber}"),
             string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Line {line.LineNumber} of {line.SourceName}"),
-            line.LevelDisplay, evidence, "log explorer", [.. sessionManager.Sources.Select(s => s.DisplayName)], null, null,
+            line.Severity?.ToString() ?? string.Empty, evidence, "log explorer", [.. sessionManager.Sources.Select(s => s.DisplayName)], null, null,
             "Explain this line in the light of the lines around it, and what to check next.");
     }
 
