@@ -37,8 +37,15 @@ public sealed class VeeamFleetService : IVeeamFleetService
         _logShareRoot = logShareRoot;
     }
 
-    /// <summary>The administrative share of a Windows host's Veeam log folder, e.g. \\vbr01\C$\ProgramData\Veeam\Backup.</summary>
-    internal static string DefaultLogShareRoot(string host) => $@"\\{host}\C$\{VeeamLogPaths.VeeamDataRoot}";
+    /// <summary>The administrative share of a Windows host's Veeam log folder, e.g. \\vbr01\C$\ProgramData\Veeam\Backup;
+    /// this machine's own folder is read in place (there are no administrative shares off Windows).</summary>
+    internal static string DefaultLogShareRoot(string host) => IsThisMachine(host)
+        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Veeam", "Backup")
+        : $@"\\{host}\C$\{VeeamLogPaths.VeeamDataRoot}";
+
+    private static bool IsThisMachine(string host) =>
+        host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+        || (System.Net.IPAddress.TryParse(host, out var address) && System.Net.IPAddress.IsLoopback(address));
 
     public async Task<IReadOnlyList<CollectedVeeamLog>> CollectAsync(
         string vbrHostname,

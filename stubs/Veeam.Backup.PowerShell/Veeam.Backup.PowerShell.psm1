@@ -1,11 +1,18 @@
 # Stand-in for the Veeam Backup & Replication PowerShell module (not the real product module).
-# Connect-VBRServer remembers the server name; the Get-* cmdlets describe that server (this
-# machine) as the only managed server, one VMware proxy and one repository running on it.
+# Connect-VBRServer accepts only a name of this machine (localhost, its host name or a loopback
+# address) and remembers it; the Get-* cmdlets describe that server as the only managed server,
+# one VMware proxy and one repository running on it.
 
 $script:Server = $null
 
 function Connect-VBRServer {
     param([Parameter(Mandatory)][string]$Server)
+    $address = $null
+    $isThisMachine = $Server -in @('localhost', [Environment]::MachineName, [System.Net.Dns]::GetHostName()) -or
+        ([System.Net.IPAddress]::TryParse($Server, [ref]$address) -and [System.Net.IPAddress]::IsLoopback($address))
+    if (-not $isThisMachine) {
+        throw "Failed to connect to Veeam Backup & Replication server '$Server': the stand-in serves this machine only."
+    }
     $script:Server = $Server
 }
 

@@ -240,6 +240,7 @@ public partial class MainWindow : Window
         if (e.Workflow.Id == "veeam-fleet")
         {
             var collection = services.GetRequiredService<VeeamCollectionDialogViewModel>();
+            collection.ApplyDefaults(await services.GetRequiredService<ISettingsStore>().LoadAsync(CancellationToken.None).ConfigureAwait(true));
             await new VeeamCollectionDialog(collection).ShowDialog(this).ConfigureAwait(true);
             if (collection.OfflineFolderPath is { } folder)
             {

@@ -1,10 +1,19 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
+using Garneno.App.ViewModels;
+using Garneno.App.Views;
+using Garneno.Storage.Settings;
+using Garneno.Tests.App;
 using Garneno.Workflows.Veeam;
 using Garneno.Workflows.Veeam.Adapters;
 using Xunit;
 
 namespace Garneno.Tests.WorkflowsVeeam;
 
-/// <summary>Runs through real in-process PowerShell with the stand-in module in stubs/.</summary>
+/// <summary>Runs through real in-process PowerShell with the stand-in module in stubs/ (PSModulePath is
+/// process-wide, and the dialog needs the Avalonia session: one collection with the window tests).</summary>
+[Collection(nameof(MainWindowStartTests))]
 public class VeeamFleetServiceTests
 {
     private static readonly string StubModules = FindStubs();
@@ -49,14 +58,14 @@ public class VeeamFleetServiceTests
         await using var runspace = new PsRunspaceFactory().CreateLocal();
         await runspace.OpenAsync();
         await runspace.InvokeAsync("Import-Module", new Dictionary<string, object?> { ["Name"] = VeeamFleetService.ModuleName });
-        await runspace.InvokeAsync("Connect-VBRServer", new Dictionary<string, object?> { ["Server"] = "vbr01" });
+        await runspace.InvokeAsync("Connect-VBRServer", new Dictionary<string, object?> { ["Server"] = "localhost" });
 
         var server = Assert.Single(await adapter.GetServersAsync(runspace));
-        Assert.Equal(("vbr01", "Windows"), (server.Name, server.Type));
+        Assert.Equal(("localhost", "Windows"), (server.Name, server.Type));
         var proxy = Assert.Single(await adapter.GetProxiesAsync(runspace));
-        Assert.Equal("vbr01", proxy.HostName);
+        Assert.Equal("localhost", proxy.HostName);
         var repository = Assert.Single(await adapter.GetRepositoriesAsync(runspace));
-        Assert.Equal(("Default Backup Repository", "vbr01"), (repository.Name, repository.HostName));
+        Assert.Equal(("Default Backup Repository", "localhost"), (repository.Name, repository.HostName));
         Assert.NotNull(repository.Path);
     }
 
@@ -76,7 +85,7 @@ public class VeeamFleetServiceTests
         var service = new VeeamFleetService(new PsRunspaceFactory(), new NoCredentials(), new FileSystemRemoteFileAccess(), new SshProcessRunner(), _ => share);
         var messages = new List<string>();
         var options = new VeeamLogCollectionOptions(now.AddHours(-8), now.AddMinutes(1), true, true, true, false);
-        var logs = await service.CollectAsync("vbr01", options, session, messages.Add);
+        var logs = await service.CollectAsync("localhost", options, session, messages.Add);
 
         Assert.Equal(
             ["Proxy:Svc.VeeamTransport.log", "Repository:Svc.VeeamTransport.log", "Server:Svc.VeeamBS.log"],
@@ -92,7 +101,49 @@ public class VeeamFleetServiceTests
         var service = new VeeamFleetService(new PsRunspaceFactory(), new NoCredentials());
         var options = new VeeamLogCollectionOptions(DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow, true, false, false, false);
         var ex = await Assert.ThrowsAsync<VeeamModuleNotFoundException>(
-            () => service.CollectAsync("vbr01", options, Path.GetTempPath(), _ => { }));
+            () => service.CollectAsync("localhost", options, Path.GetTempPath(), _ => { }));
         Assert.Contains("Pick Folder", ex.Message);
+    }
+
+    [Fact]
+    public async Task Connect_and_collect_in_the_dialog_collects_the_logs_of_the_hosts_the_module_reports()
+    {
+        WithModulePath(StubModules);
+        var share = Directory.CreateTempSubdirectory("veeam-share-").CreateSubdirectory("localhost").FullName;
+        File.WriteAllText(Path.Combine(share, "Svc.VeeamBS.log"), "server");
+        File.WriteAllText(Path.Combine(share, "Svc.VeeamTransport.log"), "transport");
+        var service = new VeeamFleetService(new PsRunspaceFactory(), new NoCredentials(), new FileSystemRemoteFileAccess(),
+            new SshProcessRunner(), host => Path.Combine(Path.GetDirectoryName(share)!, host));
+        var vm = new VeeamCollectionDialogViewModel(service, TimeProvider.System);
+        vm.ApplyDefaults(AppSettings.CreateDefault() with { VeeamDefaultWindowIndex = 0, VeeamDefaultIncludeProxy = false });
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(VeeamFleetServiceTests).Assembly);
+
+        await session.Dispatch(async () =>
+        {
+            var dialog = new VeeamCollectionDialog(vm);
+            dialog.Show();
+            var controls = dialog.GetVisualDescendants().ToList();
+            Assert.Equal("Last 1 hour", controls.OfType<ComboBox>().Single().SelectedItem);
+            Assert.False(controls.OfType<CheckBox>().Single(c => Equals(c.Content, "Proxy Logs")).IsChecked);
+            var collect = controls.OfType<Button>().Single(b => Equals(b.Content, "Connect & Collect"));
+            Assert.False(collect.IsEffectivelyEnabled);
+
+            var server = controls.OfType<TextBox>().Single(t => t.Watermark == "vbr-server.corp.local");
+            server.Text = "vbr-server.corp.local";
+            Assert.True(collect.IsEffectivelyEnabled);
+            collect.Command!.Execute(null);
+            await vm.CollectCommand.ExecutionTask!;
+            Assert.Contains(controls.OfType<TextBlock>(), t => t.Text?.StartsWith("Error: Failed to connect", StringComparison.Ordinal) == true);
+
+            server.Text = "localhost";
+            collect.Command!.Execute(null);
+            await vm.CollectCommand.ExecutionTask!;
+            Assert.False(dialog.IsVisible);
+            return true;
+        }, CancellationToken.None);
+
+        Assert.Equal(["Repository:Svc.VeeamTransport.log", "Server:Svc.VeeamBS.log"],
+            vm.Result!.Select(l => l.Role + ":" + Path.GetFileName(l.LocalPath)).Order());
+        Assert.All(vm.Result!, l => Assert.True(l.HostName == "localhost" && File.Exists(l.LocalPath)));
     }
 }
