@@ -139,7 +139,8 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
 
     public IReadOnlyList<string> WebSearchProviders { get; } = WebSearchDisplayByToken.Values.ToList();
 
-    public IReadOnlyList<string> VeeamTimeWindowOptions { get; } = ["Last 24 hours", "Last 3 days", "Last 7 days", "Last 30 days"];
+    /// <summary>The collection dialog's time windows, in its order: the setting stores the dialog's index.</summary>
+    public IReadOnlyList<string> VeeamTimeWindowOptions { get; } = ["Last 1 hour", "Last 8 hours", "Last 24 hours", "Last 7 days"];
 
     public IReadOnlyList<string> DiagnosticsProfiles { get; } = DiagnosticsProfileTokens;
 
