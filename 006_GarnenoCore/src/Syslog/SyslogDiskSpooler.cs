@@ -485,7 +485,7 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
 
         // Exact raw copy of the line the syslog receive path already captured;
         // no timestamp rewriting, no header normalization.
-        _ = session.Channel.Writer.TryWrite(e.Line.Text);
+        _ = session.Channel.Writer.TryWrite(e.Raw);
     }
 
     private async Task RunWriterAsync(SpoolSession session)

@@ -7,7 +7,7 @@ namespace Garneno.Core.Syslog;
 /// Payload raised by <see cref="ISyslogListener.LineReceived"/> for every line that arrives on the
 /// wire, carrying the sender's address so the caller can track source IPs.
 /// </summary>
-public sealed class SyslogLineEventArgs(LogLine line, IPAddress? remoteAddress, SyslogTransport transport)
+public sealed class SyslogLineEventArgs(LogLine line, IPAddress? remoteAddress, SyslogTransport transport, string? raw = null)
     : EventArgs
 {
     /// <summary>The parsed log line.</summary>
@@ -21,4 +21,8 @@ public sealed class SyslogLineEventArgs(LogLine line, IPAddress? remoteAddress, 
 
     /// <summary>Which transport carried the line.</summary>
     public SyslogTransport Transport { get; } = transport;
+
+    /// <summary>The line as received (priority, stamp and host included); the parsed text when
+    /// the raiser held no other.</summary>
+    public string Raw { get; } = raw ?? line.Text;
 }

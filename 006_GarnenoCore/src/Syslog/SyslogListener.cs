@@ -219,7 +219,7 @@ public sealed partial class SyslogListener(ILogger<SyslogListener> logger) : ISy
                 LogLine line = SyslogParser.ParseOne(sourceId, lineNumber, raw, yearHint);
 
                 // A datagram off the wire arrives from a real peer, so its endpoint is always present.
-                Emit(line, result.RemoteEndPoint.Address, SyslogTransport.Udp);
+                Emit(line, raw, result.RemoteEndPoint.Address, SyslogTransport.Udp);
             }
         }
     }
@@ -300,14 +300,14 @@ public sealed partial class SyslogListener(ILogger<SyslogListener> logger) : ISy
             {
                 long lineNumber = Interlocked.Increment(ref _lineCounter);
                 LogLine line = SyslogParser.ParseOne(sourceId, lineNumber, rawLine, yearHint);
-                Emit(line, remoteAddress, SyslogTransport.Tcp);
+                Emit(line, rawLine, remoteAddress, SyslogTransport.Tcp);
             }
         }
     }
 
-    /// <summary>Invokes <see cref="LineReceived"/> with the parsed line and its sender.</summary>
-    private void Emit(LogLine line, IPAddress? remoteAddress, SyslogTransport transport)
+    /// <summary>Invokes <see cref="LineReceived"/> with the parsed line, the line as received and its sender.</summary>
+    private void Emit(LogLine line, string raw, IPAddress? remoteAddress, SyslogTransport transport)
     {
-        LineReceived?.Invoke(this, new SyslogLineEventArgs(line, remoteAddress, transport));
+        LineReceived?.Invoke(this, new SyslogLineEventArgs(line, remoteAddress, transport, raw));
     }
 }

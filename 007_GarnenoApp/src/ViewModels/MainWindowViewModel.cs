@@ -79,6 +79,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ISyslogCaptureBuffer syslogCaptureBuffer,
         ISyslogSourceTracker syslogSourceTracker,
         ISyslogDiskSpooler syslogDiskSpooler,
+        SyslogSpoolOptions syslogSpoolOptions,
         ISyslogRingGovernor syslogRingGovernor,
         INetworkBindingsService networkBindings,
         IProjectManager projectManager,
@@ -192,6 +193,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             auditLog: auditLog,
             sourceTracker: syslogSourceTracker,
             diskSpooler: syslogDiskSpooler,
+            spoolRoot: syslogSpoolOptions.RootDirectory,
             fileDialog: fileDialogService);
         SyslogMonitor = new SyslogMonitorPanelViewModel(
             SyslogStatus,

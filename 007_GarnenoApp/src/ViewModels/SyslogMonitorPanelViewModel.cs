@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Garneno.App.Services;
+using Garneno.Core.Models;
 using Garneno.Core.Network;
 using Garneno.Core.Syslog;
 
@@ -83,6 +84,15 @@ public sealed partial class SyslogMonitorPanelViewModel : ObservableObject
     /// traffic appears.
     /// </summary>
     private bool _anyRateNonZero;
+    /// <summary>
+    /// Set by the first attach, which shows what the capture buffer already holds.
+    /// </summary>
+    private bool _tailSeeded;
+    /// <summary>
+    /// The lines the first attach took from the capture buffer, so the next drain skips those that
+    /// also reached the pending queue; that drain clears it.
+    /// </summary>
+    private HashSet<LineRef>? _seededRefs;
 
     /// <summary>
     /// Creates the panel. <paramref name="applyListenerEnabledAsync"/> is the
@@ -286,6 +296,14 @@ public sealed partial class SyslogMonitorPanelViewModel : ObservableObject
     public string PausedBacklogText =>
         string.Create(CultureInfo.InvariantCulture, $"{PendingBacklogCount:N0} newer line(s) — paused");
 
+    /// <summary>
+    /// The warning bar about a firewall blocking the listener's ports. Nothing in this version can
+    /// tell that one does, so the message stays empty and the bar hidden.
+    /// </summary>
+    public string FirewallMessage => string.Empty;
+
+    public bool ShowFirewallBanner => FirewallMessage.Length > 0;
+
     /// <summary>Whether the Status surface currently exposes a spooler.</summary>
     public bool HasSpoolSurface => Status.SpoolerForGuards != null;
 
@@ -311,6 +329,23 @@ public sealed partial class SyslogMonitorPanelViewModel : ObservableObject
         Interlocked.Exchange(ref _droppedAtCap, 0);
         TailDroppedCount = 0;
         PendingBacklogCount = 0;
+
+        // The listener runs from the program's start, so the first attach shows the newest lines
+        // the capture buffer already holds. The ring keeps no arrival time: such a row shows the
+        // line's own stamp, or now.
+        if (!_tailSeeded && CaptureBufferForGuards is { } capture)
+        {
+            _tailSeeded = true;
+            IReadOnlyList<SyslogLineEventArgs> held = capture.Snapshot();
+            _seededRefs = [];
+            DateTimeOffset now = _timeProvider.GetUtcNow();
+            for (int i = Math.Max(0, held.Count - TailRowCap); i < held.Count; i++)
+            {
+                PendingTailLine line = ToPending(held[i], held[i].Line.TimestampUtc ?? now);
+                _seededRefs.Add(line.Ref);
+                TailRows.Add(new SyslogTailRow(line.ReceivedAtUtc, line.Address, line.Transport, line.Text));
+            }
+        }
 
         // The timer is created and its handler subscribed only once, so reattaching restarts the
         // same timer without a second Tick subscription.
@@ -492,6 +527,11 @@ public sealed partial class SyslogMonitorPanelViewModel : ObservableObject
         {
             Interlocked.Decrement(ref _pendingCount);
 
+            if (_seededRefs?.Contains(line.Ref) == true)
+            {
+                continue;
+            }
+
             if (filterAtDrain.Length > 0
                 && !line.Text.Contains(filterAtDrain, StringComparison.OrdinalIgnoreCase)
                 && !line.Address.Contains(filterAtDrain, StringComparison.OrdinalIgnoreCase))
@@ -532,6 +572,7 @@ public sealed partial class SyslogMonitorPanelViewModel : ObservableObject
             }
         }
 
+        _seededRefs = null;
         // The queue was emptied above, so no backlog remains for the paused notice.
         PendingBacklogCount = 0;
     }
@@ -698,11 +739,7 @@ public sealed partial class SyslogMonitorPanelViewModel : ObservableObject
     {
         // The timestamp is taken on receipt, so rows show arrival time even when they reach the
         // tail after a pause.
-        _pending.Enqueue(new PendingTailLine(
-            _timeProvider.GetUtcNow(),
-            e.RemoteAddress?.ToString() ?? "unknown",
-            e.Transport == SyslogTransport.Tcp ? "TCP" : "UDP",
-            e.Line.Text));
+        _pending.Enqueue(ToPending(e, _timeProvider.GetUtcNow()));
 
         // The new line is always enqueued first and the oldest one is dequeued, so a flood keeps
         // the newest PendingCap lines. For example, with 10000 queued, the 10001st arrival raises
@@ -725,5 +762,12 @@ public sealed partial class SyslogMonitorPanelViewModel : ObservableObject
         }
     }
 
-    private readonly record struct PendingTailLine(DateTimeOffset ReceivedAtUtc, string Address, string Transport, string Text);
+    private static PendingTailLine ToPending(SyslogLineEventArgs e, DateTimeOffset receivedAtUtc) => new(
+        receivedAtUtc,
+        e.RemoteAddress?.ToString() ?? "unknown",
+        e.Transport == SyslogTransport.Tcp ? "TCP" : "UDP",
+        e.Line.Text,
+        e.Line.Ref);
+
+    private readonly record struct PendingTailLine(DateTimeOffset ReceivedAtUtc, string Address, string Transport, string Text, LineRef Ref);
 }

@@ -567,7 +567,7 @@ public sealed partial class SyslogStatusViewModel : ObservableObject, IDisposabl
             var lines = new string[snapshot.Count];
             for (var i = 0; i < snapshot.Count; i++)
             {
-                lines[i] = snapshot[i].Line.Text;
+                lines[i] = snapshot[i].Raw;
             }
 
             await File.WriteAllLinesAsync(materializedPath, lines, ct).ConfigureAwait(true);

@@ -60,14 +60,14 @@ public class PanelsTests
     }
 
     [Fact]
-    public async Task TheSyslogMonitorShowsAUdpLineTheListenerReceives()
+    public async Task TheSyslogMonitorShowsTheLinesReceivedBeforeAndAfterItFirstOpens()
     {
         await using var listener = new SyslogListener(NullLogger<SyslogListener>.Instance);
         var buffer = new SyslogCaptureBuffer(listener, TimeProvider.System, 1000, 1 << 20);
         using var status = new SyslogStatusViewModel(listener, buffer, TimeProvider.System, (_, _) => Task.CompletedTask);
         var monitor = new SyslogMonitorPanelViewModel(status, listener,
             new NetworkBindingsService(new SystemNetworkInterfaceSource(), TimeProvider.System), TimeProvider.System,
-            (_, _) => Task.CompletedTask);
+            (_, _) => Task.CompletedTask, captureBuffer: buffer);
         int port;
         using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
@@ -75,23 +75,26 @@ public class PanelsTests
 
         await session.Dispatch(async () =>
         {
+            // The listener runs from the program's start, before the Syslog tab is first opened.
+            await status.ApplySyslogSettingsAsync(AppSettings.CreateDefault() with { SyslogEnabled = true, SyslogUdpPort = port, SyslogTcpPort = 0 }, CancellationToken.None);
+            Assert.True(status.SyslogListening);
+            using var udp = new UdpClient();
+            await udp.SendAsync(Encoding.UTF8.GetBytes("<11>Jan  5 10:00:00 fw1 sshd[42]: auth failed for root"), new IPEndPoint(IPAddress.Loopback, port));
+            for (var i = 0; i < 100 && buffer.Count == 0; i++)
+                await Task.Delay(50);
+
             // As in the main window, the panel is in the visual tree before its view model arrives.
             var panel = new SyslogMonitorPanel();
             var window = new Window { Content = panel };
             window.Show();
             panel.DataContext = monitor;
-
-            await status.ApplySyslogSettingsAsync(AppSettings.CreateDefault() with { SyslogEnabled = true, SyslogUdpPort = port, SyslogTcpPort = 0 }, CancellationToken.None);
-            Assert.True(status.SyslogListening);
-            using (var udp = new UdpClient())
-                await udp.SendAsync(Encoding.UTF8.GetBytes("<11>Jan  5 10:00:00 fw1 sshd[42]: auth failed for root"), new IPEndPoint(IPAddress.Loopback, port));
-            for (var i = 0; i < 100 && monitor.TailRows.Count == 0; i++)
+            await udp.SendAsync(Encoding.UTF8.GetBytes("<14>Jan  5 10:00:01 fw1 app: session opened"), new IPEndPoint(IPAddress.Loopback, port));
+            for (var i = 0; i < 100 && monitor.TailRows.Count < 2; i++)
                 await Task.Delay(50);
 
-            var row = Assert.Single(monitor.TailRows);
-            Assert.Contains("auth failed for root", row.Text);
-            Assert.Equal("127.0.0.1", row.Address);
-            Assert.Equal(1, buffer.Count);
+            Assert.Equal(["fw1 sshd[42]: auth failed for root", "fw1 app: session opened"], monitor.TailRows.Select(r => r.Text));
+            Assert.Equal("127.0.0.1", monitor.TailRows[0].Address);
+            Assert.Equal(2, buffer.Count);
             window.Close();
             return true;
         }, CancellationToken.None);
