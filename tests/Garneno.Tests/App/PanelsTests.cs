@@ -147,10 +147,11 @@ public class PanelsTests
         var balance = Assert.Single(flows.Observations, o => o.Key == "tcp-flag-balance");
         flows.AskLilaAboutObservationCommand.Execute(balance);
         Assert.Equal(MainWindowViewModel.ChatTabIndex, vm.SelectedTabIndex);
-        var handed = Assert.Single(vm.ChatPanel.Messages, m => m.IsHandoffContext);
+        // The hand-off's turn runs on; read the transcript once its reply is in.
+        for (var i = 0; i < 100 && !(vm.ChatPanel.IsIdle && vm.ChatPanel.Messages.ToArray().Any(m => m.IsLila || m.IsErrorCard)); i++)
+            await Task.Delay(50);
+        var handed = Assert.Single(vm.ChatPanel.Messages.ToArray(), m => m.IsHandoffContext);
         Assert.Equal((InvestigationOriginKind.Observation, "observation:syns.pcap:tcp-flag-balance"), (handed.HandoffOriginKind, handed.HandoffOriginId));
         Assert.Contains("(300 of 300 SYNs) saw no SYN-ACK", handed.Content);
-        for (var i = 0; i < 100 && !vm.ChatPanel.IsIdle; i++)
-            await Task.Delay(50);
     }
 }
