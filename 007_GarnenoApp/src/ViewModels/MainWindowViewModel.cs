@@ -100,7 +100,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ITokenLedger? tokenLedger = null,
         IModelPricingResolver? pricingResolver = null,
         UpdateNotificationsViewModel? updateNotifications = null,
-        DumpAnalysisDialogViewModel? dumpAnalyzer = null)
+        DumpAnalysisDialogViewModel? dumpAnalyzer = null,
+        IDetectionLabelCache? detectionLabelCache = null)
     {
         _settingsStore = settingsStore;
         _aiAvailability = aiAvailability;
@@ -149,7 +150,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             largeLoadConfirmer: largeLoadConfirmer,
             configLoadService: configLoadService,
             configChat: configChat,
-            dumpAnalyzer: dumpAnalyzer)
+            dumpAnalyzer: dumpAnalyzer,
+            detectionLabelCache: detectionLabelCache)
         {
             FindingsSummaryForGuards = findingsSummary,
         };
@@ -336,8 +338,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(HasRecentSources));
     }
 
-    /// <summary>Acts on the user's answer to a recovery offer: true restores the session,
-    /// false archives it, null leaves it for the next start.</summary>
+    /// <summary>Acts on the user's answer to a recovery offer: true restores the session and
+    /// archives it, false only archives it, null leaves it for the next start.</summary>
     public async Task ResolveRecoveryOfferAsync(RecoveryOffer offer, bool? restore)
     {
         ArgumentNullException.ThrowIfNull(offer);
@@ -356,6 +358,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         await SessionLoad.RestoreRecoveredSessionAsync(recovered).ConfigureAwait(true);
+        await _recoveryService.ArchiveAsync(offer).ConfigureAwait(true);
     }
 
     /// <summary>Records that the session ended with the window closed normally.</summary>

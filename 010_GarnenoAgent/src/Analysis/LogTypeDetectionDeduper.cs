@@ -164,6 +164,17 @@ public static class LogTypeDetectionDeduper
 			// order.
 			int slot = group.Members[0];
 			var representative = inputs[slot];
+			// A shape labelled by an earlier run is served from the persistent cache: no detector
+			// call, and every member counts as a cache hit.
+			if (!group.Deterministic && group.ShapeKey is { } shapeKey && persistentCache is not null
+				&& await persistentCache.GetAsync(shapeKey, innerCt).ConfigureAwait(false) is { } known)
+			{
+				FanOut(group, new LogTypeResult(known.Label, string.Empty, known.Confidence), onSourceCompleted, inputs, false, fromPersistentCache: true);
+				Interlocked.Increment(ref persistentHits);
+				Interlocked.Add(ref cacheHits, group.Members.Count);
+				return;
+			}
+
 			// every detector entry counts exactly once, under
 			// exactly one mode.
 			Interlocked.Increment(ref detectorCalls);
@@ -309,7 +320,8 @@ public static class LogTypeDetectionDeduper
 		Action<int, DetectionDedupeOutcome> onSourceCompleted,
 		IReadOnlyList<DetectionDedupeInput> inputs,
 		bool failed,
-		Exception? exception = null)
+		Exception? exception = null,
+		bool fromPersistentCache = false)
 	{
 		string representativePath = inputs[group.Members[0]].FilePath;
 		for (int Index = 0; Index < group.Members.Count; Index++)
@@ -324,7 +336,7 @@ public static class LogTypeDetectionDeduper
 					result,
 					group.ShapeKey,
 					SharedFromPath: isRepresentative ? null : representativePath,
-					FromPersistentCache: false,
+					FromPersistentCache: fromPersistentCache,
 					Failed: failed,
 					Exception: failed ? (exception ?? group.FirstException) : null,
 					FamilySize: group.Members.Count));

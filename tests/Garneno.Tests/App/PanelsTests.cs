@@ -108,10 +108,19 @@ public class PanelsTests
         var service = new DiagnosticsExportService(gatherer, new DiagnosticsBundleBuilder(new TokenizationService(), []));
         string bundlePath = Path.Combine(dir, "bundle.zip"), sidecarPath = Path.Combine(dir, "bundle.tokenmap.json");
 
-        var outcome = await service.ExportAsync(DiagnosticsBundleTier.Support, false, bundlePath, sidecarPath);
+        var finding = new FindingCardViewModel(new FindingCard("f1", "Repository offline", "⛔", "Host 10.20.30.40 refused the agent.",
+            [], [], null, CardScope.File, FindingSeverity.Error), []);
+
+        var outcome = await service.ExportAsync(DiagnosticsBundleTier.Verbose, bundlePath, sidecarPath,
+            true, [ChatMessageItem.User("Why is 10.20.30.40 down?")], true, [finding]);
 
         Assert.True(outcome.BundleBytes > 0);
         using var archive = ZipFile.OpenRead(bundlePath);
+        string chat = new StreamReader(archive.GetEntry("chat-transcript.txt")!.Open()).ReadToEnd(),
+            findings = new StreamReader(archive.GetEntry("findings.txt")!.Open()).ReadToEnd();
+        Assert.Contains("user] Why is ", chat);
+        Assert.Contains("Repository offline", findings);
+        Assert.DoesNotContain("10.20.30.40", chat + findings);
         Assert.Contains(archive.Entries, e => e.FullName == "banner.txt");
         Assert.Contains("fw.xml", new StreamReader(archive.GetEntry("audit.jsonl")!.Open()).ReadToEnd());
         Assert.DoesNotContain(Environment.UserName, new StreamReader(archive.GetEntry("banner.txt")!.Open()).ReadToEnd());

@@ -245,9 +245,9 @@ public class SessionLoadTests
     }
 
     [Fact]
-    public async Task ASavedProjectReopensWithItsLogsAndFindingsWithoutReRunningTheAnalysis()
+    public async Task ASavedProjectReopensWithItsLogsFindingsAndChatWithoutReRunningTheAnalysis()
     {
-        var (coordinator, session, sidebar, findings, _) = await CreateAsync();
+        var (coordinator, session, sidebar, findings, chat) = await CreateAsync(ScriptedLlm.Replying("The repository was unreachable."));
         var dir = Directory.CreateTempSubdirectory("garneno-project-");
         var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
         await File.WriteAllTextAsync(log, VeeamLines);
@@ -255,12 +255,14 @@ public class SessionLoadTests
         var card = new FindingCard("repo-down", "Backup repository unreachable", "⛔", "The agent failed to connect.",
             [], [], null, CardScope.File, FindingSeverity.Error);
         findings.AppendFindings([card], session.Sources);
+        chat.InputText = "Why did the job fail?";
+        await chat.SendCommand.ExecuteAsync(null);
         var project = Path.Combine(dir.FullName, "case.lila");
 
         await Projects(coordinator, findings, sidebar).CompleteProjectSaveAsAsync(project, embedLogs: true);
         File.Delete(log);
 
-        var (reopened, reopenedSession, reopenedSidebar, reopenedFindings, _) = await CreateAsync();
+        var (reopened, reopenedSession, reopenedSidebar, reopenedFindings, reopenedChat) = await CreateAsync();
         var outcome = await Projects(reopened, reopenedFindings, reopenedSidebar).OpenProjectFromUserPathAsync(project);
 
         Assert.Equal(ProjectOpenOutcome.Opened, outcome);
@@ -268,6 +270,7 @@ public class SessionLoadTests
         Assert.Equal(("Svc.VeeamBackup.log", 3), (Path.GetFileName(source.FilePath), reopenedSession.Lines.Count));
         Assert.Equal("Backup repository unreachable", Assert.Single(reopenedFindings.AllFindingCards).Title);
         Assert.False(reopenedFindings.IsAnalyzeHeld);
+        Assert.Equal(["Why did the job fail?", "The repository was unreachable."], reopenedChat.Messages.Select(m => m.Content));
         Assert.True(reopened.HasSession);
     }
 

@@ -1,7 +1,11 @@
+using Garneno.App;
 using Garneno.App.Services.Recovery;
+using Garneno.App.ViewModels;
 using Garneno.Core.Analysis;
 using Garneno.Core.Diagnostics;
 using Garneno.Core.Models;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Xunit;
 
 namespace Garneno.Tests.App;
@@ -50,7 +54,15 @@ public class SessionRecoveryTests
             Assert.Equal("why does the backup fail", recovered!.Snapshot.Objective);
             Assert.Equal("hello", Assert.Single(recovered.ChatTurns).Content);
 
-            await next.ArchiveAsync(offer);
+            // Restore in the window archives the session too, so the next start offers nothing.
+            var builder = Host.CreateApplicationBuilder()
+                .ConfigureGarnenoServices(new GarnenoDataRoots(Path.Combine(root, "roaming"), Path.Combine(root, "local")));
+            builder.Services.AddSingleton<ISessionRecoveryService>(next);
+            using var host = builder.Build();
+            var shell = host.Services.GetRequiredService<MainWindowViewModel>();
+            await shell.ResolveRecoveryOfferAsync(offer, restore: true);
+            Assert.Equal(present, Assert.Single(shell.SourceSidebar.OpenSources).FilePath);
+            Assert.Equal("hello", Assert.Single(shell.ChatPanel.Messages).Content);
             Assert.Null(await next.DetectAbandonedSessionAsync());
         }
         finally

@@ -33,10 +33,11 @@ public static class DiagnosticsExportFlow
         string message;
         try
         {
+            var session = parent.DataContext as MainWindowViewModel;
             var outcome = await services.GetRequiredService<DiagnosticsExportService>().ExportAsync(
-                confirmed.Tier, loadInFlight: false, bundlePath, sidecarPath,
-                includeChatTranscript: confirmed.IncludeChatTranscript,
-                includeFindings: confirmed.IncludeFindings).ConfigureAwait(true);
+                confirmed.Tier, bundlePath, sidecarPath,
+                confirmed.IncludeChatTranscript, session?.ChatPanel.Messages ?? [],
+                confirmed.IncludeFindings, session?.FindingsPanel.Findings ?? []).ConfigureAwait(true);
             message = string.Create(CultureInfo.InvariantCulture,
                 $"Diagnostics bundle saved to '{outcome.BundlePath}' ({outcome.BundleBytes:N0} bytes, {outcome.Result.SectionNames.Count} sections).")
                 + (outcome.SidecarPath.Length > 0 ? $" Token map: '{outcome.SidecarPath}' — keep it private." : string.Empty);

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Text.Json;
+using Garneno.App.ViewModels;
 using Garneno.Export.Diagnostics;
 
 namespace Garneno.App.Services.Diagnostics;
@@ -17,6 +19,26 @@ public sealed class DiagnosticsExportService(
         string? sidecarPath = null,
         CancellationToken cancellationToken = default)
         => ExportAsync(DiagnosticsBundleTier.Support, loadInFlight: false, bundlePath, sidecarPath, cancellationToken: cancellationToken);
+
+    /// <summary>
+    /// Exports with the session's chat transcript and findings when their flags are set; the
+    /// builder scrubs them as it scrubs every other section.
+    /// </summary>
+    public Task<DiagnosticsExportOutcome> ExportAsync(
+        DiagnosticsBundleTier tier,
+        string bundlePath,
+        string? sidecarPath,
+        bool includeChatTranscript,
+        IEnumerable<ChatMessageItem> chat,
+        bool includeFindings,
+        IEnumerable<FindingCardViewModel> findings,
+        CancellationToken cancellationToken = default)
+        => ExportAsync(tier, loadInFlight: false, bundlePath, sidecarPath,
+            includeChatTranscript,
+            includeChatTranscript ? [.. ChatTranscriptBuilder.Build(chat).Select(t => string.Create(CultureInfo.InvariantCulture, $"[{t.TimestampUtc:O} {t.Role}] {t.Content}"))] : null,
+            includeFindings,
+            includeFindings ? [.. findings.Select(f => new DiagnosticsFindingText(f.Title, string.Join(", ", f.Citations.Select(c => $"{c.SourceName}:{c.LineNumber}")), f.Detail))] : null,
+            cancellationToken);
 
     public async Task<DiagnosticsExportOutcome> ExportAsync(
         DiagnosticsBundleTier tier,
