@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
@@ -40,6 +41,8 @@ public class App : Application
             var viewModel = Program.Services.GetRequiredService<MainWindowViewModel>();
             var window = new MainWindow { DataContext = viewModel };
             desktop.MainWindow = window;
+            // The program ends with its main window, whatever other windows (pop-out viewers) are open.
+            desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
 
             // Fire-and-forget. Startup loads wait only for Opened, not for InitializeAsync, so the
             // two can run at the same time.
@@ -107,6 +110,13 @@ public class App : Application
             if (appHost is not null)
             {
                 desktop.ShutdownRequested += (_, _) => StopHostOnShutdown(appHost);
+                // A stop of the host (SIGTERM at logout) closes the main window as an approved close
+                // does, so the chores above run and the process ends.
+                appHost.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() =>
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    {
+                        if (window.IsVisible) window.CloseForUpgrade();
+                    }));
             }
         }
 

@@ -9,8 +9,8 @@ namespace Garneno.App;
 internal sealed record GarnenoDataRoots(string RoamingRoot, string LocalRoot)
 {
     public static GarnenoDataRoots ProductionDefaults() => new(
-        System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "GarnenoForVeeam"),
-        System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "GarnenoForVeeam"));
+        System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create), "GarnenoForVeeam"),
+        System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.Create), "GarnenoForVeeam"));
 }
 
 internal static class EditionMigration

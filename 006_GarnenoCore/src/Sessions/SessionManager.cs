@@ -120,15 +120,23 @@ public sealed class SessionManager : ISessionManager
 
         var failures = new List<FileLoadFailure>();
         var warnings = new List<string>();
+        var committed = new HashSet<Guid>();
         for (var i = 0; i < paths.Count; i++)
         {
             try
             {
                 var file = await parsed[i].ConfigureAwait(false);
+                committed.Add(file.SourceId);
                 await CommitAsync(file, provenance ?? new LoadProvenance(SourceOrigin.Unknown), cancellationToken).ConfigureAwait(false);
                 warnings.AddRange(file.Warnings);
             }
-            catch (Exception ex) when (ex is not (OperationCanceledException or OutOfMemoryException))
+            catch (OperationCanceledException)
+            {
+                // A stopped batch leaves the session as it was before it: none of its files stay.
+                Remove(committed);
+                throw;
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 // A file that cannot be read or decoded is reported; the rest of the batch still loads.
                 failures.Add(new FileLoadFailure(paths[i], ex));
@@ -382,6 +390,37 @@ public sealed class SessionManager : ISessionManager
             }
             _sources.Add(source);
             Publish();
+        }
+    }
+
+    /// <summary>Takes sources and their lines out again; the templates and entities are mined anew from what stays.</summary>
+    private void Remove(IReadOnlySet<Guid> sourceIds)
+    {
+        _loadGate.Wait();
+        try
+        {
+            lock (_stateGate)
+            {
+                if (_sources.RemoveAll(s => sourceIds.Contains(s.Id)) == 0)
+                {
+                    return;
+                }
+                _lines.RemoveAll(l => sourceIds.Contains(l.Ref.SourceId));
+                _lines.TrimExcess();
+                _templates = new TemplateMiner();
+                _entities = new EntityAccumulator();
+                var addedAt = _sources.ToDictionary(s => s.Id, s => s.AddedAtUtc);
+                for (var i = 0; i < _lines.Count; i++)
+                {
+                    _lines[i] = _lines[i] with { TemplateId = _templates.Add(_lines[i]) };
+                    _entities.Add(_lines[i], addedAt.GetValueOrDefault(_lines[i].Ref.SourceId));
+                }
+                Publish();
+            }
+        }
+        finally
+        {
+            _loadGate.Release();
         }
     }
 

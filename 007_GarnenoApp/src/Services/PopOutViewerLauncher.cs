@@ -10,8 +10,8 @@ namespace Garneno.App.Services;
 /// the file's absolute path: opening a path that already has a window focuses that
 /// window instead of creating a second one over the same file. A closed window
 /// removes itself from the registry, so the next open of that path gets a fresh
-/// window. Launched windows take no owner, so closing the main window leaves them
-/// running.
+/// window. Launched windows take no owner; the program ends with its main window
+/// (App.axaml.cs), which closes them.
 /// </summary>
 public sealed class PopOutViewerLauncher : IRawLogViewerLauncher
 {

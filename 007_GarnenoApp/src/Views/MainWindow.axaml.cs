@@ -76,8 +76,8 @@ public partial class MainWindow : Window
         Closing += OnWindowClosing;
     }
 
-    /// <summary>Closes the window for an upgrade the user has already approved (the shutdown
-    /// chores in App.axaml.cs run as on any close).</summary>
+    /// <summary>Closes the window without asking, for an upgrade the user has already approved or a
+    /// stop of the host (the shutdown chores in App.axaml.cs run as on any close).</summary>
     public void CloseForUpgrade()
     {
         _closeConfirmed = true;

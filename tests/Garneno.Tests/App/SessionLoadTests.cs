@@ -199,6 +199,27 @@ public class SessionLoadTests
     }
 
     [Fact]
+    public async Task AStoppedLoadLeavesTheSessionAsTheSidebarShowsIt()
+    {
+        var (coordinator, session, sidebar, _, _) = await CreateAsync();
+        var dir = Directory.CreateTempSubdirectory("garneno-stop-");
+        var small = Enumerable.Range(0, 4).Select(i => Path.Combine(dir.FullName, $"job{i}.log")).ToList();
+        foreach (var path in small) await File.WriteAllTextAsync(path, VeeamLines);
+        var big = Path.Combine(dir.FullName, "big.log");
+        await File.WriteAllLinesAsync(big, Enumerable.Range(0, 400_000).Select(i => $"2024-03-05T10:{i % 60:00}:00Z web01 app[{i}]: request {i} served"));
+
+        // The small files join the session while the big one still parses; then the user stops.
+        var load = coordinator.LoadPathsAsync([.. small, big]);
+        while (session.Sources.Count < small.Count) await Task.Delay(10);
+        coordinator.StopLoadCommand.Execute(null);
+        await load;
+
+        Assert.Equal(sidebar.OpenSources.Count, session.Sources.Count);
+        Assert.Empty(session.Lines);
+        Assert.False(coordinator.IsLoading);
+    }
+
+    [Fact]
     public async Task AnOpenedZipIsExtractedAndItsLogsLoadAsSourcesOfTheArchive()
     {
         var (coordinator, session, _, findings, _) = await CreateAsync();
