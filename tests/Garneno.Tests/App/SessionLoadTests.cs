@@ -377,6 +377,27 @@ public class SessionLoadTests
     }
 
     [Fact]
+    public async Task AStoppedLoadLeavesTheSessionAsTheSidebarShowsIt()
+    {
+        var (coordinator, session, sidebar, _, _) = await CreateAsync();
+        var dir = Directory.CreateTempSubdirectory("garneno-stop-");
+        var small = Enumerable.Range(0, 4).Select(i => Path.Combine(dir.FullName, $"job{i}.log")).ToList();
+        foreach (var path in small) await File.WriteAllTextAsync(path, VeeamLines);
+        var big = Path.Combine(dir.FullName, "big.log");
+        await File.WriteAllLinesAsync(big, Enumerable.Range(0, 400_000).Select(i => $"2024-03-05T10:{i % 60:00}:00Z web01 app[{i}]: request {i} served"));
+
+        // The small files join the session while the big one still parses; then the user stops.
+        var load = coordinator.LoadPathsAsync([.. small, big]);
+        while (session.Sources.Count < small.Count) await Task.Delay(10);
+        coordinator.StopLoadCommand.Execute(null);
+        await load;
+
+        Assert.Equal(sidebar.OpenSources.Count, session.Sources.Count);
+        Assert.Empty(session.Lines);
+        Assert.False(coordinator.IsLoading);
+    }
+
+    [Fact]
     public async Task AnOpenedZipIsExtractedAndItsLogsLoadAsSourcesOfTheArchive()
     {
         var (coordinator, session, _, findings, _) = await CreateAsync();
@@ -423,9 +444,9 @@ public class SessionLoadTests
     }
 
     [Fact]
-    public async Task ASavedProjectReopensWithItsLogsAndFindingsWithoutReRunningTheAnalysis()
+    public async Task ASavedProjectReopensWithItsLogsFindingsAndChatWithoutReRunningTheAnalysis()
     {
-        var (coordinator, session, sidebar, findings, _) = await CreateAsync();
+        var (coordinator, session, sidebar, findings, chat) = await CreateAsync(ScriptedLlm.Replying("The repository was unreachable."));
         var dir = Directory.CreateTempSubdirectory("garneno-project-");
         var log = Path.Combine(dir.FullName, "Svc.VeeamBackup.log");
         await File.WriteAllTextAsync(log, VeeamLines);
@@ -433,12 +454,14 @@ public class SessionLoadTests
         var card = new FindingCard("repo-down", "Backup repository unreachable", "⛔", "The agent failed to connect.",
             [], [], null, CardScope.File, FindingSeverity.Error);
         findings.AppendFindings([card], session.Sources);
+        chat.InputText = "Why did the job fail?";
+        await chat.SendCommand.ExecuteAsync(null);
         var project = Path.Combine(dir.FullName, "case.lila");
 
         await Projects(coordinator, findings, sidebar).CompleteProjectSaveAsAsync(project, embedLogs: true);
         File.Delete(log);
 
-        var (reopened, reopenedSession, reopenedSidebar, reopenedFindings, _) = await CreateAsync();
+        var (reopened, reopenedSession, reopenedSidebar, reopenedFindings, reopenedChat) = await CreateAsync();
         var outcome = await Projects(reopened, reopenedFindings, reopenedSidebar).OpenProjectFromUserPathAsync(project);
 
         Assert.Equal(ProjectOpenOutcome.Opened, outcome);
@@ -446,6 +469,7 @@ public class SessionLoadTests
         Assert.Equal(("Svc.VeeamBackup.log", 3), (Path.GetFileName(source.FilePath), reopenedSession.Lines.Count));
         Assert.Equal("Backup repository unreachable", Assert.Single(reopenedFindings.AllFindingCards).Title);
         Assert.False(reopenedFindings.IsAnalyzeHeld);
+        Assert.Equal(["Why did the job fail?", "The repository was unreachable."], reopenedChat.Messages.Select(m => m.Content));
         Assert.True(reopened.HasSession);
     }
 
