@@ -193,7 +193,13 @@ internal static partial class Program
         builder.Services.AddSingleton<IFormatDetector, FormatDetector>();
         builder.Services.AddSingleton<IParserRegistry>(_ => new ParserRegistry());
         builder.Services.AddSingleton<ITimelineBuilder, TimelineBuilder>();
-        builder.Services.AddSingleton<ISessionManager, SessionManager>();
+        // The session's cross-source clusters come from the correlation service (Core cannot reference it).
+        builder.Services.AddSingleton<ISessionManager>(sp => new SessionManager(sp.GetRequiredService<IFormatDetector>(),
+            sp.GetRequiredService<IParserRegistry>(), sp.GetRequiredService<ITimelineBuilder>(),
+            sp.GetRequiredService<Core.Audit.IAuditLog>(), sp.GetRequiredService<ISourceTimezoneInferer>())
+        {
+            CrossSourceClusterFinder = sp.GetRequiredService<ICorrelationService>().FindCrossSourceClusters,
+        });
 
         // Model catalog adapters — one registration per provider.
         builder.Services.AddSingleton<IModelCatalogProvider, AnthropicModelCatalog>();

@@ -17,7 +17,7 @@ namespace Garneno.Core.Sessions;
 /// Holds the session in memory: each load detects the file's format, parses it with the registered
 /// parser (reading naive stamps in the inferred zone where the parser allows), mines the lines'
 /// templates and entities, appends the source and writes a <c>file/loaded</c> audit entry. The
-/// context (timeline, sample basis, shared entities) is rebuilt from everything loaded.
+/// context (timeline, cross-source clusters, sample basis, shared entities) is rebuilt from everything loaded.
 /// </summary>
 public sealed class SessionManager : ISessionManager
 {
@@ -72,6 +72,12 @@ public sealed class SessionManager : ISessionManager
         _timezoneInferer = timezoneInferer;
         _timeProvider = timeProvider;
     }
+
+    /// <summary>
+    /// Finds the windows in which several sources were anomalous together, over the session's lines
+    /// and sources; the host hands in the correlation service's. Without one a context has no clusters.
+    /// </summary>
+    public Func<IReadOnlyList<LogLine>, IReadOnlyList<LogSource>, IReadOnlyList<CrossSourceClusterContext>>? CrossSourceClusterFinder { get; init; }
 
     /// <summary>A snapshot taken when the last load or reinterpretation finished; readers never see a load half-applied.</summary>
     public IReadOnlyList<LogSource> Sources { get; private set; } = [];
@@ -254,7 +260,7 @@ public sealed class SessionManager : ISessionManager
                 _templates.Snapshot(),
                 entities,
                 _timelineBuilder.Build(_lines, bucket),
-                [],
+                CrossSourceClusterFinder?.Invoke(_lines, _sources) ?? [],
                 new StratifiedSampler().Sample(_lines).Basis,
                 shared,
                 null,
