@@ -3,10 +3,10 @@ using Avalonia.Controls;
 namespace Garneno.App.Views;
 
 /// <summary>
-/// Per-source timeline. Renders the loaded session's tracks either in one combined
-/// chart (with a checkbox per track and a display-mode toggle) or split across two
-/// charts, plus a list of incident cards under the charts. The layout and all
-/// bindings live in the markup.
+/// Per-source timeline. The view choice shows the loaded session's tracks in one combined
+/// chart (Swimlanes: a checkbox per track and a display-mode toggle), the severity histogram
+/// over the per-source heatmap (Volume &amp; heatmap), or the incident cards (Incidents). The
+/// layout and all bindings live in the markup.
 /// </summary>
 public partial class TimelinePanel : UserControl
 {
