@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         var dialog = new TimezoneDialog(source.DisplayName);
         if (await dialog.ShowDialog<TimezoneOption?>(this).ConfigureAwait(true) is not { } choice) return;
         var targets = vm.SourceSidebar.ResolveTimezoneConfirmTargets(source.SourceId, dialog.ApplyToAll);
-        await vm.SourceSidebar.ConfirmSourcesTimezoneAsync(targets, choice.Zone).ConfigureAwait(true);
+        await vm.SessionLoad.ConfirmSourcesTimezoneAsync(targets, choice.Zone).ConfigureAwait(true);
     }
 
     private void OnWindowDragOver(object? sender, DragEventArgs e)

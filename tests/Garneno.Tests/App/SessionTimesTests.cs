@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using Garneno.App;
 using Garneno.App.ViewModels;
+using LiveChartsCore.Defaults;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
@@ -63,5 +64,26 @@ public sealed class SessionTimesTests : IDisposable
         var incident = Assert.Single(vm.TimelinePanel.Incidents, c => c.Title.StartsWith("Cross-source spike", StringComparison.Ordinal));
         Assert.Equal("05-01 10:20 → 10:21 UTC", incident.TimeRangeDisplay);
         Assert.Equal(["access.log", "postgres.log"], incident.Contributors.Select(c => c.SourceName).Order());
+    }
+
+    [Fact]
+    public async Task AfterAssignTimezoneTheReadTabsTableAndTheTimelineShowTheShiftedTimes()
+    {
+        var log = Path.Combine(_root, "Job.log");
+        await File.WriteAllTextAsync(log,
+            "[05.03.2024 10:20:30] <01> Info     [Job] started\n[05.03.2024 10:21:30] <01> Info     [Job] finished\n");
+        var vm = _host.Services.GetRequiredService<MainWindowViewModel>();
+        await vm.LoadStartupPathsAsync(StartupArguments.Parse([log]));
+        var table = vm.ReadPanel.LogExplorer;
+        var before = table.Rows[0].TimestampDisplay;
+        var plus3 = TimeZoneInfo.CreateCustomTimeZone("plus3", TimeSpan.FromHours(3), "plus3", "plus3");
+
+        var targets = vm.SourceSidebar.ResolveTimezoneConfirmTargets(vm.SourceSidebar.OpenSources[0].SourceId, false);
+        await vm.SessionLoad.ConfirmSourcesTimezoneAsync(targets, plus3);
+
+        Assert.Equal("2024-03-05 07:20:30.000", table.Rows[0].TimestampDisplay);
+        Assert.NotEqual(before, table.Rows[0].TimestampDisplay);
+        var firstBucket = vm.TimelinePanel.Series[0].Values!.Cast<DateTimePoint>().First().DateTime;
+        Assert.Equal(new DateTime(2024, 3, 5, 7, 20, 30), firstBucket);
     }
 }
