@@ -154,12 +154,16 @@ public class PanelsTests
 
         // Ask LILA on an observation opens the chat with the observation handed over.
         var balance = Assert.Single(flows.Observations, o => o.Key == "tcp-flag-balance");
+        // The hand-off's turn runs on other threads; read the transcript once the turn has ended.
+        var turnEnded = new TaskCompletionSource();
+        vm.ChatPanel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(ChatPanelViewModel.IsBusy) && !vm.ChatPanel.IsBusy) turnEnded.TrySetResult();
+        };
         flows.AskLilaAboutObservationCommand.Execute(balance);
         Assert.Equal(MainWindowViewModel.ChatTabIndex, vm.SelectedTabIndex);
-        // The hand-off's turn runs on; read the transcript once its reply is in.
-        for (var i = 0; i < 100 && !(vm.ChatPanel.IsIdle && vm.ChatPanel.Messages.ToArray().Any(m => m.IsLila || m.IsErrorCard)); i++)
-            await Task.Delay(50);
-        var handed = Assert.Single(vm.ChatPanel.Messages.ToArray(), m => m.IsHandoffContext);
+        await turnEnded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var handed = Assert.Single(vm.ChatPanel.Messages, m => m.IsHandoffContext);
         Assert.Equal((InvestigationOriginKind.Observation, "observation:syns.pcap:tcp-flag-balance"), (handed.HandoffOriginKind, handed.HandoffOriginId));
         Assert.Contains("(300 of 300 SYNs) saw no SYN-ACK", handed.Content);
     }
