@@ -57,6 +57,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(CanGoBack))]
     [NotifyPropertyChangedFor(nameof(StepTitle))]
     [NotifyCanExecuteChangedFor(nameof(BackCommand))]
+    [NotifyCanExecuteChangedFor(nameof(NextCommand))]
     private WizardStep _currentStep = WizardStep.When;
 
     // ── WHEN step ─────────────────────────────────────────────────────────────

@@ -205,6 +205,12 @@ public class SessionLoadTests
             };
             await wizard.NextCommand.ExecuteAsync(null);
             await wizard.NextCommand.ExecuteAsync(null);
+            // Back from "Which logs?" enables Next again (its button listens for CanExecuteChanged).
+            var nextEnabled = false;
+            wizard.NextCommand.CanExecuteChanged += (_, _) => nextEnabled = wizard.NextCommand.CanExecute(null);
+            wizard.BackCommand.Execute(null);
+            Assert.True(nextEnabled);
+            await wizard.NextCommand.ExecuteAsync(null);
             Assert.Single(wizard.OsChannelRows).IsSelected = true;
             await wizard.FinishCommand.ExecuteAsync(null);
             Assert.True(wizard.Completed);
