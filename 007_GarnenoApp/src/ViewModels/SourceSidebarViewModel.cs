@@ -749,6 +749,18 @@ public sealed partial class SourceSidebarViewModel : ObservableObject
                 {
                     // The line text is unchanged, so the existing preview carries over.
                     TimestampPreview = OpenSources[i].TimestampPreview,
+                    // The load's stages and the type it detected (written on the row, not on the
+                    // source) carry over too: a timezone change redoes neither.
+                    ReadOutcome = OpenSources[i].ReadOutcome,
+                    TypeOutcome = OpenSources[i].TypeOutcome,
+                    AiOutcome = OpenSources[i].AiOutcome,
+                    ReadSkipReason = OpenSources[i].ReadSkipReason,
+                    TypeSkipReason = OpenSources[i].TypeSkipReason,
+                    AiSkipReason = OpenSources[i].AiSkipReason,
+                    DetectedSubtype = OpenSources[i].DetectedSubtype,
+                    DetectionConfidence = OpenSources[i].DetectionConfidence,
+                    DetectedSubtypeDescription = OpenSources[i].DetectedSubtypeDescription,
+                    Stage = OpenSources[i].Stage,
                 };
                 break;
             }

@@ -79,10 +79,17 @@ public sealed class SessionTimesTests : IDisposable
         var plus3 = TimeZoneInfo.CreateCustomTimeZone("plus3", TimeSpan.FromHours(3), "plus3", "plus3");
 
         var targets = vm.SourceSidebar.ResolveTimezoneConfirmTargets(vm.SourceSidebar.OpenSources[0].SourceId, false);
+        // The subtype as type detection writes it onto the row (the source holds none).
+        (vm.SourceSidebar.OpenSources[0].DetectedSubtype, vm.SourceSidebar.OpenSources[0].DetectionConfidence) = ("veeam-job", 0.8);
         await vm.SessionLoad.ConfirmSourcesTimezoneAsync(targets, plus3);
 
         Assert.Equal("2024-03-05 07:20:30.000", table.Rows[0].TimestampDisplay);
         Assert.NotEqual(before, table.Rows[0].TimestampDisplay);
+        // The rebuilt row keeps the load's done stages and subtype, so no worker shows as running.
+        var row = vm.SourceSidebar.OpenSources[0];
+        Assert.Equal((LoadStage.Done, true, "veeam-job (80 %)"), (row.Stage, row.IsTypeStageComplete, row.SubtypeStatus));
+        vm.StatusBar.RefreshPerfSnapshot();
+        Assert.False(vm.StatusBar.HasActiveWorkers);
         var firstBucket = vm.TimelinePanel.Series[0].Values!.Cast<DateTimePoint>().First().DateTime;
         Assert.Equal(new DateTime(2024, 3, 5, 7, 20, 30), firstBucket);
     }
