@@ -60,18 +60,21 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
 
     /// <summary>
     /// The OS event-log wizard's result: its sources, already loaded into the session, join the
-    /// sidebar and panels, its cards the findings, its warnings and skip reason the findings strip.
+    /// sidebar and panels, its cards the findings, its warnings and skip reason the findings strip,
+    /// its issue alignment the findings panel (read by the session summary and the report).
     /// </summary>
     public async Task PopulateOsEventSessionAsync(
         SessionContext? context,
         IReadOnlyList<FindingCard> cards,
         IReadOnlyList<string> warnings,
         string? skipReason,
+        IssueAlignment? alignment,
         CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(cards);
         ArgumentNullException.ThrowIfNull(warnings);
         int generation = Volatile.Read(ref _sessionGeneration);
+        _findingsPanel.Alignment = alignment;
         if (context is not null)
         {
             AppSettings settings = await _settingsStore.LoadAsync(ct).ConfigureAwait(true);

@@ -349,7 +349,7 @@ public partial class MainWindow : Window
         if (wizard.Completed)
         {
             await vm.SessionLoad.PopulateOsEventSessionAsync(wizard.ResultContext, wizard.ResultCards, wizard.Warnings,
-                wizard.AiSkipReason).ConfigureAwait(true);
+                wizard.AiSkipReason, wizard.ResultAlignment).ConfigureAwait(true);
         }
     }
 

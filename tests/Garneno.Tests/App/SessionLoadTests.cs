@@ -185,7 +185,7 @@ public class SessionLoadTests
     {
         if (!OperatingSystem.IsLinux())
             return;
-        var model = ScriptedLlm.Replying("""{"cards":[{"id":"ssh","title":"SSH logins fail","severity":"error","markdown":"x"}]}""");
+        var model = ScriptedLlm.Replying("""{"cards":[{"id":"ssh","title":"SSH logins fail","severity":"error","markdown":"x"}],"alignment":{"icon":"✔","headline":"Explains the failed logins","statement":"sshd refuses the user"}}""");
         var entries = Path.Combine(Directory.CreateTempSubdirectory("garneno-journal-").FullName, "journal.log");
         var now = DateTimeOffset.UtcNow;
         await File.WriteAllLinesAsync(entries, Enumerable.Range(1, 12).Select(i =>
@@ -200,6 +200,7 @@ public class SessionLoadTests
                 session, TimeProvider.System, NullLogger<OsEventLogsWizardViewModel>.Instance)
             {
                 UseCustomRange = emptyWindow,
+                IsDescribedIssue = true, IssueDescription = "ssh logins fail",
                 CustomStartDate = now.AddDays(-3), CustomStartTime = TimeSpan.Zero,
                 CustomEndDate = now.AddDays(-2), CustomEndTime = TimeSpan.Zero,
             };
@@ -208,7 +209,7 @@ public class SessionLoadTests
             Assert.Single(wizard.OsChannelRows).IsSelected = true;
             await wizard.FinishCommand.ExecuteAsync(null);
             Assert.True(wizard.Completed);
-            await coordinator.PopulateOsEventSessionAsync(wizard.ResultContext, wizard.ResultCards, wizard.Warnings, wizard.AiSkipReason);
+            await coordinator.PopulateOsEventSessionAsync(wizard.ResultContext, wizard.ResultCards, wizard.Warnings, wizard.AiSkipReason, wizard.ResultAlignment);
             return (session, sidebar, findings, coordinator);
         }
 
@@ -218,6 +219,12 @@ public class SessionLoadTests
         Assert.Contains($"×6 [Error] <*> unit=sshd.service <*> auth failed for <*> ({source.Id:D}#2", model.LastTurn);
         Assert.Equal("SSH logins fail", Assert.Single(findings.Findings).Card.Title);
         Assert.True(coordinator.HasSession);
+
+        // The session summary is asked with the issue alignment of the wizard's analysis.
+        var input = coordinator.CaptureFindingsSummaryInput();
+        await new FindingsSummarySynthesizer(model).SynthesizeAsync(new FindingsSummaryInput(
+            SessionDigestCalculator.Compute(input.Cards, input.Sources), input.Sources, input.Cards, input.Alignment, input.Objective, "os-event-merge"), default);
+        Assert.Contains("# ISSUE-ALIGNMENT VERDICT\n\nHeadline: Explains the failed logins", model.LastTurn);
 
         var (_, _, emptyFindings, _) = await RunAsync(emptyWindow: true);
         Assert.Contains(emptyFindings.Warnings, w => w.Display.Contains("no events fall inside the selected time window", StringComparison.Ordinal));
