@@ -173,6 +173,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         LogExplorerPanel.InvestigateHandler = context => _ = handoffBroker.HandoffAsync(BuildLineHandoff(context, sessionManager));
         PcapFlowsPanel.ObservationHandoffRequested += (_, e) => _ = handoffBroker.HandoffAsync(CaptureObservationHandoff.Create(
             e.Observation, e.SourceName, [.. sessionManager.Sources.Select(s => s.DisplayName)], null, null));
+        // So does "Ask LILA" on the session summary, with LILA's read.
+        if (FindingsPanel.SummaryStrip is { } summaryStrip)
+            summaryStrip.HandoffRequested += (_, e) => _ = handoffBroker.HandoffAsync(BuildSummaryHandoff(e, sessionManager));
         // The config chosen in the sidebar shows its tree in the Config tab.
         ConfigTree = new ConfigTreeViewModel(auditLog, timeProvider);
         SourceSidebar.PropertyChanged += (_, e) =>
@@ -496,6 +499,23 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return InvestigationHandoff.Create(
             InvestigationOriginKind.Finding, card.Card.Id, card.Title, card.Card.Scope.ToString(), evidence,
             "first pass", [.. names.Values], null, null, "Explain this finding and what to check next.");
+    }
+
+    /// <summary>The session summary as the chat receives it: the digest line, the caveat, the
+    /// narrative, the coverage note and the highlights.</summary>
+    private static InvestigationHandoff BuildSummaryHandoff(FindingsSummaryHandoffRequestedEventArgs e, ISessionManager sessionManager)
+    {
+        var summary = e.Summary;
+        var evidence = new[] { e.DigestLine, e.Caveat }.Concat(summary.NarrativeParagraphs).Append(summary.CoverageNote)
+            .Concat(summary.Highlights.Select(h => h.What + (h.WhyInteresting.Length == 0 ? string.Empty : " — " + h.WhyInteresting)))
+            .Where(t => !string.IsNullOrWhiteSpace(t))
+            .Select(t => new InvestigationEvidenceLine("summary", 0, t!))
+            .ToList();
+        return InvestigationHandoff.Create(
+            InvestigationOriginKind.SessionSummary,
+            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"summary:{summary.GeneratedAtUtc:yyyy-MM-ddTHH:mm:ssZ}"),
+            "Session summary", string.Empty, evidence, "LILA's session summary", [.. sessionManager.Sources.Select(s => s.DisplayName)], null, null,
+            "Talk me through this summary and what to check next.");
     }
 
     /// <summary>An explorer row as the chat receives it: the line and the shown rows around it, in order.</summary>
