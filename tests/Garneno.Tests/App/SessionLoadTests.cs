@@ -376,6 +376,30 @@ public class SessionLoadTests
             Assert.Contains($"Severity breakdown: {cards}", strip.NarrativeText, StringComparison.Ordinal);
             Assert.True(strip.CopyNarrativeCommand.CanExecute(null));
             Assert.False(strip.RefreshSummaryCommand.CanExecute(null));
+
+            // With the model gone, the summary a completed pass asks for fails: the card's chip says so over the old narrative.
+            var summary = host.Services.GetRequiredService<IFindingsSummaryCoordinator>();
+            var written = summary.Current;
+            llm.Kill();
+            await llm.WaitForExitAsync();
+            await summary.RequestGenerationAsync(FindingsSummaryTrigger.PassCompleted, "first-pass", default);
+            Assert.True(strip.HasStatusChip && strip.IsFailed);
+            Assert.StartsWith("Summary generation failed", strip.FailureText, StringComparison.Ordinal);
+
+            // Once the model is back, Refresh writes a new summary.
+            using var back = await HeadlessCommandTests.StartLlmStubAsync(port);
+            try
+            {
+                Assert.True(strip.RefreshSummaryCommand.CanExecute(null));
+                await strip.RefreshSummaryCommand.ExecuteAsync(null);
+                Assert.Equal(FindingsSummaryState.Fresh, strip.State);
+                Assert.False(strip.HasStatusChip);
+                Assert.NotSame(written, summary.Current);
+            }
+            finally
+            {
+                back.Kill();
+            }
         }
         finally
         {
