@@ -185,7 +185,7 @@ public class SessionLoadTests
     {
         if (!OperatingSystem.IsLinux())
             return;
-        var model = ScriptedLlm.Replying("""{"cards":[{"id":"ssh","title":"SSH logins fail","severity":"error","markdown":"x"}]}""");
+        var model = ScriptedLlm.Replying("""{"cards":[{"id":"ssh","title":"SSH logins fail","severity":"error","markdown":"x"}],"alignment":{"icon":"✔","headline":"Explains the failed logins","statement":"sshd refuses the user"}}""");
         var entries = Path.Combine(Directory.CreateTempSubdirectory("garneno-journal-").FullName, "journal.log");
         var now = DateTimeOffset.UtcNow;
         await File.WriteAllLinesAsync(entries, Enumerable.Range(1, 12).Select(i =>
@@ -200,6 +200,7 @@ public class SessionLoadTests
                 session, TimeProvider.System, NullLogger<OsEventLogsWizardViewModel>.Instance)
             {
                 UseCustomRange = emptyWindow,
+                IsDescribedIssue = true, IssueDescription = "ssh logins fail",
                 CustomStartDate = now.AddDays(-3), CustomStartTime = TimeSpan.Zero,
                 CustomEndDate = now.AddDays(-2), CustomEndTime = TimeSpan.Zero,
             };
@@ -214,7 +215,7 @@ public class SessionLoadTests
             Assert.Single(wizard.OsChannelRows).IsSelected = true;
             await wizard.FinishCommand.ExecuteAsync(null);
             Assert.True(wizard.Completed);
-            await coordinator.PopulateOsEventSessionAsync(wizard.ResultContext, wizard.ResultCards, wizard.Warnings, wizard.AiSkipReason);
+            await coordinator.PopulateOsEventSessionAsync(wizard.ResultContext, wizard.ResultCards, wizard.Warnings, wizard.AiSkipReason, wizard.ResultAlignment);
             return (session, sidebar, findings, coordinator);
         }
 
@@ -224,6 +225,12 @@ public class SessionLoadTests
         Assert.Contains($"×6 [Error] <*> unit=sshd.service <*> auth failed for <*> ({source.Id:D}#2", model.LastTurn);
         Assert.Equal("SSH logins fail", Assert.Single(findings.Findings).Card.Title);
         Assert.True(coordinator.HasSession);
+
+        // The session summary is asked with the issue alignment of the wizard's analysis.
+        var input = coordinator.CaptureFindingsSummaryInput();
+        await new FindingsSummarySynthesizer(model).SynthesizeAsync(new FindingsSummaryInput(
+            SessionDigestCalculator.Compute(input.Cards, input.Sources), input.Sources, input.Cards, input.Alignment, input.Objective, "os-event-merge"), default);
+        Assert.Contains("# ISSUE-ALIGNMENT VERDICT\n\nHeadline: Explains the failed logins", model.LastTurn);
 
         var (_, _, emptyFindings, _) = await RunAsync(emptyWindow: true);
         Assert.Contains(emptyFindings.Warnings, w => w.Display.Contains("no events fall inside the selected time window", StringComparison.Ordinal));
@@ -375,6 +382,30 @@ public class SessionLoadTests
             Assert.Contains($"Severity breakdown: {cards}", strip.NarrativeText, StringComparison.Ordinal);
             Assert.True(strip.CopyNarrativeCommand.CanExecute(null));
             Assert.False(strip.RefreshSummaryCommand.CanExecute(null));
+
+            // With the model gone, the summary a completed pass asks for fails: the card's chip says so over the old narrative.
+            var summary = host.Services.GetRequiredService<IFindingsSummaryCoordinator>();
+            var written = summary.Current;
+            llm.Kill();
+            await llm.WaitForExitAsync();
+            await summary.RequestGenerationAsync(FindingsSummaryTrigger.PassCompleted, "first-pass", default);
+            Assert.True(strip.HasStatusChip && strip.IsFailed);
+            Assert.StartsWith("Summary generation failed", strip.FailureText, StringComparison.Ordinal);
+
+            // Once the model is back, Refresh writes a new summary.
+            using var back = await HeadlessCommandTests.StartLlmStubAsync(port);
+            try
+            {
+                Assert.True(strip.RefreshSummaryCommand.CanExecute(null));
+                await strip.RefreshSummaryCommand.ExecuteAsync(null);
+                Assert.Equal(FindingsSummaryState.Fresh, strip.State);
+                Assert.False(strip.HasStatusChip);
+                Assert.NotSame(written, summary.Current);
+            }
+            finally
+            {
+                back.Kill();
+            }
         }
         finally
         {
