@@ -48,7 +48,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         EventStreamLoadResult loaded = await _sessionManager.LoadEventStreamAsync(
             displayName,
             "windows-dump",
-            EnumerateDumpLinesAsync(dump, ct),
+            EnumerateDumpLinesAsync(dump, Guid.NewGuid(), ct),
             window,
             SourceOrigin.WindowsDump,
             null,

@@ -226,6 +226,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
 
     private static async IAsyncEnumerable<LogLine> EnumerateDumpLinesAsync(
         DumpAnalysisResult dump,
+        Guid sourceId,
         [EnumeratorCancellation] CancellationToken ct)
     {
         var lines = new List<string>(2)
@@ -281,9 +282,9 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         foreach (var line in lines)
         {
             ct.ThrowIfCancellationRequested();
-            // Dump lines have no source file or position, so each one gets an empty source id and
-            // offset zero.
-            yield return new LogLine(new LineRef(Guid.Empty, 0L), line, null, null, null, null);
+            // Dump lines have no source file or position: each one carries the dump source's own id
+            // and offset zero.
+            yield return new LogLine(new LineRef(sourceId, 0L), line, null, null, null, null);
         }
 
         // This only satisfies the async iterator signature. All the lines are built up front,

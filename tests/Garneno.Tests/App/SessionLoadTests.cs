@@ -109,7 +109,7 @@ public class SessionLoadTests
     }
 
     [Fact]
-    public async Task ACrashDumpGivenAsALoadPathIsAnalyzedIntoASessionSourceWithItsFindingCard()
+    public async Task CrashDumpsGivenAsLoadPathsAreAnalyzedIntoSessionSourcesOfTheirOwnWithTheirFindingCards()
     {
         var locator = new WindowsDebuggerLocator([DumpAnalysisTests.Stubs()]);
         var dumps = new DumpAnalysisDialogViewModel(new WindowsDumpDiscoveryService([]), locator,
@@ -129,6 +129,25 @@ public class SessionLoadTests
         Assert.StartsWith("windows-dump-", card.Id, StringComparison.Ordinal);
         Assert.Contains("app.exe.1234.dmp", card.MarkdownBody, StringComparison.Ordinal);
         Assert.True(coordinator.HasSession);
+
+        // A second, different dump in the same session is a source of its own with its own card,
+        // and a log loaded after the two still joins.
+        var second = Path.Combine(Path.GetDirectoryName(dump)!, "app.exe.5678.dmp");
+        await File.WriteAllBytesAsync(second, DumpAnalysisTests.Minidump(0xC0000409, 0x7ff05678));
+        await coordinator.LoadPathsAsync([second]);
+
+        Assert.Equal(["Windows dump: app.exe.1234.dmp", "Windows dump: app.exe.5678.dmp"], session.Sources.Select(s => s.DisplayName));
+        Assert.DoesNotContain(session.Sources, s => s.Id == Guid.Empty);
+        var secondId = session.Sources[1].Id;
+        Assert.NotEqual(source.Id, secondId);
+        Assert.Contains(session.Lines, l => l.Ref.SourceId == secondId && l.Text.Contains("faulty+0x5678", StringComparison.Ordinal));
+        Assert.Equal(2, sidebar.OpenSources.Count);
+        Assert.Contains(findings.Findings, f => f.Card.MarkdownBody.Contains("app.exe.5678.dmp", StringComparison.Ordinal));
+        var log = Path.Combine(Path.GetDirectoryName(dump)!, "Svc.VeeamBackup.log");
+        await File.WriteAllTextAsync(log, VeeamLines);
+        await coordinator.LoadPathsAsync([log]);
+        Assert.Equal((3, log), (session.Sources.Count, session.Sources[2].FilePath));
+        Assert.Equal(3, sidebar.OpenSources.Count);
     }
 
     [Fact]
