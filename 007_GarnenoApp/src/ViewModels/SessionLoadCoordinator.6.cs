@@ -149,10 +149,12 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
     }
 
     /// <summary>
-    /// Analyzes each crash dump of a load (and the analysis handed in) and adds it to the session with
-    /// its finding cards; a dump the analyzer skips becomes a warning.
+    /// Analyzes each crash dump of a load (and the analysis handed in, with the cards the dialog
+    /// showed for it when given) and adds it to the session with its finding cards; a dump the
+    /// analyzer skips becomes a warning.
     /// </summary>
-    private async Task PopulateDumpsAsync(IReadOnlyList<string> dumpPaths, DumpAnalysisResult? given, CancellationToken ct)
+    private async Task PopulateDumpsAsync(IReadOnlyList<string> dumpPaths, DumpAnalysisResult? given,
+        IReadOnlyList<FindingCard>? givenCards, CancellationToken ct)
     {
         if (_dumpAnalyzer is not { } analyzer)
             return;
@@ -166,7 +168,9 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             if (result.SkipReason is { } skip)
                 _findingsPanel.AddWarnings([(AnalysisWarning)skip]);
             else
-                await PopulateDumpSessionAsync(result, await analyzer.BuildCardsAsync(result, ct).ConfigureAwait(true), ct).ConfigureAwait(true);
+                await PopulateDumpSessionAsync(result, ReferenceEquals(result, given) && givenCards is not null
+                    ? givenCards
+                    : await analyzer.BuildCardsAsync(result, ct).ConfigureAwait(true), ct).ConfigureAwait(true);
         }
     }
 

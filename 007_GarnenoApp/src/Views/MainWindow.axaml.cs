@@ -335,10 +335,12 @@ public partial class MainWindow : Window
     {
         if (Program.Services?.GetService<DumpAnalysisDialogViewModel>() is not { } dumps || ViewModel is not { } vm) return;
         await new DumpAnalysisDialog(dumps).ShowDialog(this).ConfigureAwait(true);
-        // The dialog's analysis joins the session: the dump becomes a source with its finding cards.
+        // The dialog's analysis joins the session: the dump becomes a source with the cards the dialog
+        // showed (its AI troubleshooting cards and the bug-check card).
         if (dumps.Completed && dumps.LastResult is { } analysis)
         {
-            await vm.SessionLoad.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: analysis).ConfigureAwait(true);
+            await vm.SessionLoad.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: analysis,
+                dumpCards: dumps.ResultCards).ConfigureAwait(true);
         }
     }
 

@@ -154,9 +154,10 @@ public class SessionLoadTests
     public async Task ADumpAnalyzedInTheDialogJoinsTheSessionAndATruncatedOneIsSkippedNotAFinding()
     {
         var locator = new WindowsDebuggerLocator([DumpAnalysisTests.Stubs()]);
-        DumpAnalysisDialogViewModel Dialog() => new(new WindowsDumpDiscoveryService([]), locator,
+        DumpAnalysisDialogViewModel Dialog(IDumpTroubleshootingAnalyzer? ai = null) => new(new WindowsDumpDiscoveryService([]), locator,
             new DumpAnalyzer(locator, new CdbProcessRunner(), new TempSymbolStoreFactory(NullLoggerFactory.Instance)),
-            new AvaloniaClipboardService(() => null, NullLogger<AvaloniaClipboardService>.Instance), NullLogger<DumpAnalysisDialogViewModel>.Instance);
+            new AvaloniaClipboardService(() => null, NullLogger<AvaloniaClipboardService>.Instance), NullLogger<DumpAnalysisDialogViewModel>.Instance,
+            troubleshooter: ai);
         var (coordinator, session, sidebar, findings, _) = await CreateAsync(dumps: Dialog());
         var dir = Directory.CreateTempSubdirectory("garneno-dialog-dump-").FullName;
         var dump = Path.Combine(dir, "app.exe.1234.dmp");
@@ -165,18 +166,23 @@ public class SessionLoadTests
         var truncated = Path.Combine(dir, "cut.dmp");
         await File.WriteAllBytesAsync(truncated, bytes[..40]);
 
-        // Browse… a dump, Analyze, then the window hands the dialog's analysis to the session.
-        var dialog = Dialog();
+        // Browse… a dump, Analyze (with the AI's troubleshooting card), then the window hands the
+        // dialog's analysis and cards to the session.
+        var dialog = Dialog(new DumpTroubleshootingAnalyzer(ScriptedLlm.Replying(
+            """[{"id":"dump-ai","title":"faulty.dll reads freed memory","severity":"error","markdown":"Update faulty.dll."}]""")));
         await dialog.InitializeAsync();
         Assert.False(dialog.IsUnsupportedPlatform || dialog.IsDebuggerMissing);
         await dialog.AddBrowsedDumpAsync(dump);
         await dialog.AnalyzeCommand.ExecuteAsync(null);
         Assert.Equal(("0xc0000005 — Access violation", "faulty.dll"), (dialog.ResultBugCheck, dialog.ResultFaultingModule));
-        await coordinator.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: dialog.LastResult);
+        Assert.Equal(1, dialog.TroubleshootingInsightCount);
+        await coordinator.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: dialog.LastResult,
+            dumpCards: dialog.ResultCards);
 
         Assert.Equal("Windows dump: app.exe.1234.dmp", Assert.Single(session.Sources).DisplayName);
         Assert.Single(sidebar.OpenSources);
-        Assert.Equal("App crash: Access violation", Assert.Single(findings.Findings).Card.Title);
+        Assert.Equal(["App crash: Access violation", "faulty.dll reads freed memory"],
+            findings.Findings.Select(f => f.Card.Title).Order(StringComparer.Ordinal));
 
         // A dump the debugger fails on is the analyzer's skip, with no card.
         await dialog.AddBrowsedDumpAsync(truncated);
