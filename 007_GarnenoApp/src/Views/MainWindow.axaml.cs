@@ -111,7 +111,9 @@ public partial class MainWindow : Window
         }
 
         _closeConfirmed = true;
-        Close();
+        // Posted: after the dialog this runs inside its close, while the lifetime still counts it
+        // among the open windows, and a shutdown that sees an open window cancels itself.
+        Avalonia.Threading.Dispatcher.UIThread.Post(Close);
     }
 
     private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
