@@ -48,7 +48,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         EventStreamLoadResult loaded = await _sessionManager.LoadEventStreamAsync(
             displayName,
             "windows-dump",
-            EnumerateDumpLinesAsync(dump, ct),
+            EnumerateDumpLinesAsync(dump, Guid.NewGuid(), ct),
             window,
             SourceOrigin.WindowsDump,
             null,
@@ -152,10 +152,12 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
     }
 
     /// <summary>
-    /// Analyzes each crash dump of a load (and the analysis handed in) and adds it to the session with
-    /// its finding cards; a dump the analyzer skips becomes a warning.
+    /// Analyzes each crash dump of a load (and the analysis handed in, with the cards the dialog
+    /// showed for it when given) and adds it to the session with its finding cards; a dump the
+    /// analyzer skips becomes a warning.
     /// </summary>
-    private async Task PopulateDumpsAsync(IReadOnlyList<string> dumpPaths, DumpAnalysisResult? given, CancellationToken ct)
+    private async Task PopulateDumpsAsync(IReadOnlyList<string> dumpPaths, DumpAnalysisResult? given,
+        IReadOnlyList<FindingCard>? givenCards, CancellationToken ct)
     {
         if (_dumpAnalyzer is not { } analyzer)
             return;
@@ -169,7 +171,9 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             if (result.SkipReason is { } skip)
                 _findingsPanel.AddWarnings([(AnalysisWarning)skip]);
             else
-                await PopulateDumpSessionAsync(result, await analyzer.BuildCardsAsync(result, ct).ConfigureAwait(true), ct).ConfigureAwait(true);
+                await PopulateDumpSessionAsync(result, ReferenceEquals(result, given) && givenCards is not null
+                    ? givenCards
+                    : await analyzer.BuildCardsAsync(result, ct).ConfigureAwait(true), ct).ConfigureAwait(true);
         }
     }
 

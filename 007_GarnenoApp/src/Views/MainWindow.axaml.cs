@@ -111,7 +111,9 @@ public partial class MainWindow : Window
         }
 
         _closeConfirmed = true;
-        Close();
+        // Posted: after the dialog this runs inside its close, while the lifetime still counts it
+        // among the open windows, and a shutdown that sees an open window cancels itself.
+        Avalonia.Threading.Dispatcher.UIThread.Post(Close);
     }
 
     private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
@@ -335,10 +337,12 @@ public partial class MainWindow : Window
     {
         if (Program.Services?.GetService<DumpAnalysisDialogViewModel>() is not { } dumps || ViewModel is not { } vm) return;
         await new DumpAnalysisDialog(dumps).ShowDialog(this).ConfigureAwait(true);
-        // The dialog's analysis joins the session: the dump becomes a source with its finding cards.
+        // The dialog's analysis joins the session: the dump becomes a source with the cards the dialog
+        // showed (its AI troubleshooting cards and the bug-check card).
         if (dumps.Completed && dumps.LastResult is { } analysis)
         {
-            await vm.SessionLoad.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: analysis).ConfigureAwait(true);
+            await vm.SessionLoad.LoadPathsAsync([], null, false, SourceOrigin.WindowsDump, dumpAnalysis: analysis,
+                dumpCards: dumps.ResultCards).ConfigureAwait(true);
         }
     }
 
