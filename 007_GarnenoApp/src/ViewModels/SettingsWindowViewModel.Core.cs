@@ -431,8 +431,8 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     private Task RefreshModelsAsync(CancellationToken ct) => RefreshModelsCoreAsync(true, ct);
 
     /// <summary>
-    /// Shows the cached list for the active provider; with <paramref name="live"/>, asks the
-    /// provider card to enumerate the models first.
+    /// Shows the cached list for the active provider; with <paramref name="live"/> (the AI page's
+    /// ↻), first has the provider card list the models as its own ↻ does, keyless endpoints too.
     /// </summary>
     private async Task RefreshModelsCoreAsync(bool live, CancellationToken ct)
     {
@@ -444,7 +444,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
             {
                 try
                 {
-                    await card.RefreshSilentlyAsync(ct).ConfigureAwait(true);
+                    await card.TestConnectionAsync(ct).ConfigureAwait(true);
                     ModelRefreshStatus = string.Empty;
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
