@@ -115,11 +115,14 @@ public class PanelsTests
         var service = new DiagnosticsExportService(gatherer, new DiagnosticsBundleBuilder(new TokenizationService(), []));
         string bundlePath = Path.Combine(dir, "bundle.zip"), sidecarPath = Path.Combine(dir, "bundle.tokenmap.json");
 
+        // The finding's time is that of its first cited line, not its citations.
+        var cited = new LineRef(Guid.NewGuid(), 7);
+        var at = new DateTimeOffset(2024, 3, 5, 10, 0, 0, TimeSpan.Zero);
         var finding = new FindingCardViewModel(new FindingCard("f1", "Repository offline", "⛔", "Host 10.20.30.40 refused the agent.",
-            [], [], null, CardScope.File, FindingSeverity.Error), []);
+            [cited], [], null, CardScope.File, FindingSeverity.Error), []);
 
         var outcome = await service.ExportAsync(DiagnosticsBundleTier.Verbose, bundlePath, sidecarPath,
-            true, [ChatMessageItem.User("Why is 10.20.30.40 down?")], true, [finding]);
+            true, [ChatMessageItem.User("Why is 10.20.30.40 down?")], true, [finding], [new LogLine(cited, "agent refused", at, null)]);
 
         Assert.True(outcome.BundleBytes > 0);
         using var archive = ZipFile.OpenRead(bundlePath);
@@ -127,6 +130,7 @@ public class PanelsTests
             findings = new StreamReader(archive.GetEntry("findings.txt")!.Open()).ReadToEnd();
         Assert.Contains("user] Why is ", chat);
         Assert.Contains("Repository offline", findings);
+        Assert.Contains($"when: {at:O}\n", findings);
         Assert.DoesNotContain("10.20.30.40", chat + findings);
         Assert.Contains(archive.Entries, e => e.FullName == "banner.txt");
         Assert.Contains("fw.xml", new StreamReader(archive.GetEntry("audit.jsonl")!.Open()).ReadToEnd());

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Garneno.App.ViewModels;
 using Garneno.App.Views;
+using Garneno.Core.Sessions;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Garneno.App.Services.Diagnostics;
@@ -37,7 +38,7 @@ public static class DiagnosticsExportFlow
             var outcome = await services.GetRequiredService<DiagnosticsExportService>().ExportAsync(
                 confirmed.Tier, bundlePath, sidecarPath,
                 confirmed.IncludeChatTranscript, session?.ChatPanel.Messages ?? [],
-                confirmed.IncludeFindings, session?.FindingsPanel.Findings ?? []).ConfigureAwait(true);
+                confirmed.IncludeFindings, session?.FindingsPanel.Findings ?? [], services.GetRequiredService<ISessionManager>().Lines).ConfigureAwait(true);
             message = string.Create(CultureInfo.InvariantCulture,
                 $"Diagnostics bundle saved to '{outcome.BundlePath}' ({outcome.BundleBytes:N0} bytes, {outcome.Result.SectionNames.Count} sections).")
                 + (outcome.SidecarPath.Length > 0 ? $" Token map: '{outcome.SidecarPath}' — keep it private." : string.Empty);

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using Garneno.App.ViewModels;
+using Garneno.Core.Models;
 using Garneno.Export.Diagnostics;
 
 namespace Garneno.App.Services.Diagnostics;
@@ -22,7 +23,8 @@ public sealed class DiagnosticsExportService(
 
     /// <summary>
     /// Exports with the session's chat transcript and findings when their flags are set; the
-    /// builder scrubs them as it scrubs every other section.
+    /// builder scrubs them as it scrubs every other section. A finding's time is that of its first
+    /// cited line among the session's <paramref name="lines"/>, else empty.
     /// </summary>
     public Task<DiagnosticsExportOutcome> ExportAsync(
         DiagnosticsBundleTier tier,
@@ -32,13 +34,24 @@ public sealed class DiagnosticsExportService(
         IEnumerable<ChatMessageItem> chat,
         bool includeFindings,
         IEnumerable<FindingCardViewModel> findings,
+        IEnumerable<LogLine> lines,
         CancellationToken cancellationToken = default)
         => ExportAsync(tier, loadInFlight: false, bundlePath, sidecarPath,
             includeChatTranscript,
             includeChatTranscript ? [.. ChatTranscriptBuilder.Build(chat).Select(t => string.Create(CultureInfo.InvariantCulture, $"[{t.TimestampUtc:O} {t.Role}] {t.Content}"))] : null,
             includeFindings,
-            includeFindings ? [.. findings.Select(f => new DiagnosticsFindingText(f.Title, string.Join(", ", f.Citations.Select(c => $"{c.SourceName}:{c.LineNumber}")), f.Detail))] : null,
+            includeFindings ? FindingTexts([.. findings], lines) : null,
             cancellationToken);
+
+    private static List<DiagnosticsFindingText> FindingTexts(IReadOnlyList<FindingCardViewModel> findings, IEnumerable<LogLine> lines)
+    {
+        var firsts = findings.Select(f => f.Card.Citations.FirstOrDefault()).OfType<LineRef>().ToHashSet();
+        var times = lines.Where(l => l.TimestampUtc is not null && firsts.Contains(l.Ref)).DistinctBy(l => l.Ref).ToDictionary(l => l.Ref, l => l.TimestampUtc!.Value);
+
+        return [.. findings.Select(f => new DiagnosticsFindingText(f.Title,
+            f.Card.Citations.FirstOrDefault() is { } first && times.TryGetValue(first, out var when) ? string.Create(CultureInfo.InvariantCulture, $"{when:O}") : string.Empty,
+            f.Detail))];
+    }
 
     public async Task<DiagnosticsExportOutcome> ExportAsync(
         DiagnosticsBundleTier tier,
