@@ -1,6 +1,7 @@
 using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
+using Garneno.App.Diagnostics;
 using Garneno.App.ViewModels;
 using Garneno.App.Views;
 using Garneno.Core.Sessions;
@@ -30,7 +31,10 @@ public static class DiagnosticsExportFlow
             [new FilePickerFileType("Zip archive") { Patterns = ["*.zip"] }]).ConfigureAwait(true);
         if (bundlePath is null) return;
 
-        var sidecarPath = confirmed.WriteTokenMapSidecar ? Path.ChangeExtension(bundlePath, ".tokenmap.json") : null;
+        // The token map reverses the scrubbing: it goes to the private audits folder, never beside the bundle.
+        var sidecarPath = confirmed.WriteTokenMapSidecar
+            ? Path.Combine(services.GetRequiredService<DiagnosticsPathsConfig>().AuditDirectory, Path.ChangeExtension(Path.GetFileName(bundlePath), ".tokenmap.json"))
+            : null;
         string message;
         try
         {

@@ -9,7 +9,7 @@ namespace Garneno.App.Services.Diagnostics;
 /// <summary>
 /// Writes a diagnostics bundle: gathers the session's diagnostics at the chosen tier, has the
 /// export part build the scrubbed zip, and, when asked, writes the token-map sidecar (each
-/// stand-in with the value it replaced) beside it.
+/// stand-in with the value it replaced) where the caller names (the flow: the audits folder).
 /// </summary>
 public sealed class DiagnosticsExportService(
     DiagnosticsSnapshotGatherer gatherer,
