@@ -39,7 +39,7 @@ public sealed partial class ChatMessageItem : ObservableObject
     public ChatItemKind Kind { get; }
 
     /// <summary>When the bubble appeared, rendered in the user's local time.</summary>
-    public DateTimeOffset Timestamp { get; }
+    public DateTimeOffset Timestamp { get; private init; }
 
     /// <summary>
     /// Short local clock time shown beneath the bubble - "9:41 PM". This is a *chat
@@ -238,6 +238,10 @@ public sealed partial class ChatMessageItem : ObservableObject
 
         return item;
     }
+
+    /// <summary>A saved turn brought back with its own time: the user's or LILA's.</summary>
+    public static ChatMessageItem Restored(bool isUser, string content, DateTimeOffset timestamp) =>
+        new(isUser ? ChatItemKind.User : ChatItemKind.Lila, content) { Timestamp = timestamp };
 
     /// <summary>
     /// Notices share the Lila kind and differ only in this flag, so checks on Kind alone cannot

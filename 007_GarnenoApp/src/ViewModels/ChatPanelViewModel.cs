@@ -300,12 +300,14 @@ public sealed partial class ChatPanelViewModel : ObservableObject
     }
 
     /// <summary>Keeps a turn in the session-recovery journal, so a crashed session brings its chat back.</summary>
-    private async Task JournalAsync(string role, string content)
+    private Task JournalAsync(string role, string content) => JournalAsync(new RecoveryChatTurn(DateTimeOffset.UtcNow, role, content));
+
+    private async Task JournalAsync(params IReadOnlyList<RecoveryChatTurn> turns)
     {
         if (_recovery is null) return;
         try
         {
-            await _recovery.AppendTurnAsync(new RecoveryChatTurn(DateTimeOffset.UtcNow, role, content)).ConfigureAwait(true);
+            foreach (var turn in turns) await _recovery.AppendTurnAsync(turn).ConfigureAwait(true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -313,8 +315,11 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         }
     }
 
-    /// <summary>Puts a recovered session's chat turns back into the conversation, oldest first.</summary>
-    public void RestoreTurns(IReadOnlyList<RecoveryChatTurn> turns)
+    /// <summary>
+    /// Puts a recovered session's chat turns back into the conversation, oldest first, each with its
+    /// own time, and journals them into this session's recovery journal.
+    /// </summary>
+    public Task RestoreTurnsAsync(IReadOnlyList<RecoveryChatTurn> turns)
     {
         foreach (var turn in turns)
         {
@@ -322,8 +327,9 @@ public sealed partial class ChatPanelViewModel : ObservableObject
             else _history.Add(ChatMessage.Assistant(turn.Content));
         }
 
-        Messages.AddRange([.. turns.Select(t => t.Role == ChatMessage.UserRole ? ChatMessageItem.User(t.Content) : ChatMessageItem.Lila(t.Content))]);
+        Messages.AddRange([.. turns.Select(t => ChatMessageItem.Restored(t.Role == ChatMessage.UserRole, t.Content, t.TimestampUtc))]);
         foreach (var item in Messages) item.ClipboardService = _clipboard;
+        return JournalAsync([.. turns]);
     }
 
     /// <summary>Empties the conversation when the session closes, so a new session starts without the old turns.</summary>

@@ -292,6 +292,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
             ArmPreflight(held);
         }
 
-        NotifyRecoverySnapshot(true);
+        // Awaited, so the restored chat turns journaled next land in this session's opened journal.
+        await NotifyRecoverySnapshot(true).ConfigureAwait(true);
     }
 }

@@ -35,7 +35,8 @@ public class SessionRecoveryTests
             // The crashed instance saved a snapshot and one chat turn, then never closed cleanly.
             var crashed = new SessionRecoveryService(TimeProvider.System, new InstanceIdentity(TimeProvider.System, 4001), root, null);
             await crashed.SnapshotAsync(Snapshot(present, Path.Combine(root, "gone.log")), force: false);
-            await crashed.AppendTurnAsync(new RecoveryChatTurn(DateTimeOffset.UtcNow, "user", "hello"));
+            var said = new DateTimeOffset(2024, 3, 5, 9, 41, 0, TimeSpan.Zero);
+            await crashed.AppendTurnAsync(new RecoveryChatTurn(said, "user", "hello"));
 
             // A closed session of another instance is never offered.
             var closed = new SessionRecoveryService(TimeProvider.System, new InstanceIdentity(TimeProvider.System, 4002), root, null);
@@ -62,8 +63,16 @@ public class SessionRecoveryTests
             var shell = host.Services.GetRequiredService<MainWindowViewModel>();
             await shell.ResolveRecoveryOfferAsync(offer, restore: true);
             Assert.Equal(present, Assert.Single(shell.SourceSidebar.OpenSources).FilePath);
-            Assert.Equal("hello", Assert.Single(shell.ChatPanel.Messages).Content);
+            var restored = Assert.Single(shell.ChatPanel.Messages);
+            Assert.Equal(("hello", said), (restored.Content, restored.Timestamp));
             Assert.Null(await next.DetectAbandonedSessionAsync());
+
+            // The restored session crashes too: the next start offers it with its chat turn and time.
+            var third = new SessionRecoveryService(
+                TimeProvider.System, new InstanceIdentity(TimeProvider.System, 4004), root, null, isProcessAlive: _ => false);
+            var again = await third.DetectAbandonedSessionAsync();
+            Assert.Equal(1, again!.ChatTurnCount);
+            Assert.Equal(said, Assert.Single((await third.LoadAsync(again))!.ChatTurns).TimestampUtc);
         }
         finally
         {
