@@ -1,8 +1,10 @@
 using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
+using Garneno.App.Diagnostics;
 using Garneno.App.ViewModels;
 using Garneno.App.Views;
+using Garneno.Core.Sessions;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Garneno.App.Services.Diagnostics;
@@ -29,7 +31,10 @@ public static class DiagnosticsExportFlow
             [new FilePickerFileType("Zip archive") { Patterns = ["*.zip"] }]).ConfigureAwait(true);
         if (bundlePath is null) return;
 
-        var sidecarPath = confirmed.WriteTokenMapSidecar ? Path.ChangeExtension(bundlePath, ".tokenmap.json") : null;
+        // The token map reverses the scrubbing: it goes to the private audits folder, never beside the bundle.
+        var sidecarPath = confirmed.WriteTokenMapSidecar
+            ? Path.Combine(services.GetRequiredService<DiagnosticsPathsConfig>().AuditDirectory, Path.ChangeExtension(Path.GetFileName(bundlePath), ".tokenmap.json"))
+            : null;
         string message;
         try
         {
@@ -37,7 +42,7 @@ public static class DiagnosticsExportFlow
             var outcome = await services.GetRequiredService<DiagnosticsExportService>().ExportAsync(
                 confirmed.Tier, bundlePath, sidecarPath,
                 confirmed.IncludeChatTranscript, session?.ChatPanel.Messages ?? [],
-                confirmed.IncludeFindings, session?.FindingsPanel.Findings ?? []).ConfigureAwait(true);
+                confirmed.IncludeFindings, session?.FindingsPanel.Findings ?? [], services.GetRequiredService<ISessionManager>().Lines).ConfigureAwait(true);
             message = string.Create(CultureInfo.InvariantCulture,
                 $"Diagnostics bundle saved to '{outcome.BundlePath}' ({outcome.BundleBytes:N0} bytes, {outcome.Result.SectionNames.Count} sections).")
                 + (outcome.SidecarPath.Length > 0 ? $" Token map: '{outcome.SidecarPath}' — keep it private." : string.Empty);
