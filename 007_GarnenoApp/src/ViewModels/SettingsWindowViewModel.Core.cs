@@ -415,15 +415,21 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(PickerSelectedModel));
     }
 
+    /// <summary>
+    /// SelectedModel is read before Models is cleared and put back after: the free-form box
+    /// empties its text, and so SelectedModel, when its selected item goes.
+    /// </summary>
     private void ApplyModels(IReadOnlyList<ModelEntry> models)
     {
+        var selectedModel = SelectedModel;
         Models.Clear();
         foreach (var model in models)
         {
             Models.Add(model);
         }
 
-        ModelSelectionGuard.EnsureSavedIdPresent(Models, SelectedModel);
+        ModelSelectionGuard.EnsureSavedIdPresent(Models, selectedModel);
+        SelectedModel = selectedModel;
         OnPropertyChanged(nameof(PickerSelectedModel));
     }
 
