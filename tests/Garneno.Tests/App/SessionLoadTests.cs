@@ -130,8 +130,8 @@ public class SessionLoadTests
         Assert.Contains("app.exe.1234.dmp", card.MarkdownBody, StringComparison.Ordinal);
         Assert.True(coordinator.HasSession);
 
-        // A second, different dump in the same session is a source of its own with its own card,
-        // and a log loaded after the two still joins.
+        // A second, different dump in the same session is a source of its own with its own card
+        // beside the first's, and a log loaded after the two still joins.
         var second = Path.Combine(Path.GetDirectoryName(dump)!, "app.exe.5678.dmp");
         await File.WriteAllBytesAsync(second, DumpAnalysisTests.Minidump(0xC0000409, 0x7ff05678));
         await coordinator.LoadPathsAsync([second]);
@@ -143,6 +143,7 @@ public class SessionLoadTests
         Assert.Contains(session.Lines, l => l.Ref.SourceId == secondId && l.Text.Contains("faulty+0x5678", StringComparison.Ordinal));
         Assert.Equal(2, sidebar.OpenSources.Count);
         Assert.Contains(findings.Findings, f => f.Card.MarkdownBody.Contains("app.exe.5678.dmp", StringComparison.Ordinal));
+        Assert.Contains(findings.Findings, f => f.Card.MarkdownBody.Contains("app.exe.1234.dmp", StringComparison.Ordinal));
         var log = Path.Combine(Path.GetDirectoryName(dump)!, "Svc.VeeamBackup.log");
         await File.WriteAllTextAsync(log, VeeamLines);
         await coordinator.LoadPathsAsync([log]);
