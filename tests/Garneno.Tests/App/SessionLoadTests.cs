@@ -149,6 +149,13 @@ public class SessionLoadTests
         await coordinator.LoadPathsAsync([log]);
         Assert.Equal((3, log), (session.Sources.Count, session.Sources[2].FilePath));
         Assert.Equal(3, sidebar.OpenSources.Count);
+
+        // A dump joining the held log keeps Analyze Loaded Logs.
+        var third = Path.Combine(Path.GetDirectoryName(dump)!, "app.exe.9012.dmp");
+        await File.WriteAllBytesAsync(third, DumpAnalysisTests.Minidump(0xC000001D, 0x7ff09012));
+        await coordinator.LoadPathsAsync([third]);
+        Assert.True(findings.IsAnalyzeHeld);
+        Assert.Contains(findings.Findings, f => f.Card.MarkdownBody.Contains("app.exe.9012.dmp", StringComparison.Ordinal));
     }
 
     [Fact]
