@@ -351,11 +351,11 @@ internal sealed class KnownValueScanner
         // the escape is real: inside a JSON string that opens and continues validly; see Apply.
         switch (previous)
         {
-            case 'b' or 'f' or 'n' or 'r' or 't':
+            case 'b' or 'f' or 'n' or 'r' or 't' when EndsOddBackslashRun(text, index - 2):
                 // The backslash of a two-character escape sits at index - 2, so the escape is real
                 // only when an odd run of backslashes ends there. With text `\\nKöln` the run is
                 // two long, the `n` is literal, and `Köln` is not allowed to start.
-                return EndsOddBackslashRun(text, index - 2) && (json ??= new JsonStringReader(text)).IsEscapeAt(index - 2);
+                return (json ??= new JsonStringReader(text)).IsEscapeAt(index - 2);
             case var _ when index >= 6
                 && text[index - 5] == 'u'
                 && EndsOddBackslashRun(text, index - 6)

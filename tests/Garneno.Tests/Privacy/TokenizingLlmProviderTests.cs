@@ -124,6 +124,23 @@ public class TokenizingLlmProviderTests
     }
 
     [Fact]
+    public async Task CompleteAsync_ReplacesARememberedValueAfterALowercaseUnicodeEscape()
+    {
+        const string Wallet = "0x52908400098527886E0F7030069857D2E4169EE7";
+        var model = new EchoModel();
+        var tokens = new TokenizationService();
+        var claimed = new ContextClaimedValues(tokens, new Policy());
+        claimed.Seed([$"wallet {Wallet}"], [Wallet]);
+        var provider = new TokenizingLlmProvider(model, tokens, new Policy(), NullLogger<TokenizingLlmProvider>.Instance, claimed);
+
+        // The escaped plus ends in a lowercase b right before the value.
+        var response = await provider.CompleteAsync(LlmPurpose.ChatAgent, "system", [ChatMessage.User($"{{\"to\":\"\\u002b{Wallet}\"}}")]);
+
+        Assert.DoesNotContain(Wallet, model.Received, StringComparison.Ordinal);
+        Assert.Contains(Wallet, response.Content, StringComparison.Ordinal);
+    }
+
+    [Fact]
     public async Task CompleteWithToolsAsync_RunsToolsOnRealValuesAndTokenizesTheirResults()
     {
         var model = new ToolModel();
