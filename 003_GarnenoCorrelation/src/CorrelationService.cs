@@ -340,10 +340,11 @@ public sealed class CorrelationService : ICorrelationService
             {
                 // Keep the higher-scoring cluster and extend its end to the current cluster's end
                 var stronger = current.AnomalyScore > last.AnomalyScore ? current : last;
-                // The merged cluster keeps the stronger cluster's start, contributors and score,
-                // and takes the later cluster's end.
+                // The merged cluster keeps the stronger cluster's contributors and score, takes
+                // the earlier cluster's start and the later cluster's end.
                 var newLast = stronger with
                 {
+                    StartUtc = last.StartUtc,
                     EndUtc = current.EndUtc,
                 };
                 merged[^1] = newLast;

@@ -53,4 +53,26 @@ public class CorrelationServiceTests
         Assert.All(candidates, c => Assert.True(c.TimestampUtc < symptom.AddSeconds(-60)));
     }
 
+    [Fact]
+    public void Adjacent_bursts_merge_into_one_cluster_spanning_both()
+    {
+        var service = new CorrelationService();
+        var events = new List<UnifiedEvent>();
+        for (var minute = 0; minute < 60; minute++)
+        {
+            events.Add(Event(Firewall, 99, T0.AddMinutes(minute)));
+            events.Add(Event(Server, 98, T0.AddMinutes(minute).AddSeconds(1)));
+        }
+
+        // Minute 20 bursts on both sources, minute 21 bursts harder.
+        for (var i = 0; i < 35; i++)
+        {
+            var at = T0.AddMinutes(i < 15 ? 20 : 21).AddSeconds(i % 15);
+            events.Add(Event(Firewall, LinkDown, at));
+            events.Add(Event(Server, Timeout, at.AddSeconds(30)));
+        }
+
+        var cluster = Assert.Single(service.FindTemporalClusters(events, CorrelationConfig.Default));
+        Assert.Equal((T0.AddMinutes(20), T0.AddMinutes(22)), (cluster.StartUtc, cluster.EndUtc));
+    }
 }
