@@ -199,7 +199,7 @@ public sealed class ClaimVerifier
             new[] { "…", "..." },
             StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (pieces.Length <= 1)
-            return actual.Contains(quote, StringComparison.Ordinal);
+            return actual.Contains(pieces.Length == 1 ? pieces[0] : quote, StringComparison.Ordinal);
 
         var position = 0;
         foreach (var piece in pieces)
