@@ -89,13 +89,24 @@ public sealed class KubernetesJsonParser : ILogParser
                 return null;
             }
 
-            // GetString throws when the property is not a JSON string or null, so a numeric "log"
-            // or "time" escapes as an exception.
+            // GetString throws when the property is not a JSON string or null, so a row whose
+            // "log", "time" or "stream" holds any other kind is dropped.
+            if (logProp.ValueKind is not (JsonValueKind.String or JsonValueKind.Null) ||
+                timeProp.ValueKind is not (JsonValueKind.String or JsonValueKind.Null))
+            {
+                return null;
+            }
+
             var logRaw = logProp.GetString() ?? string.Empty;
             var timeRaw = timeProp.GetString() ?? string.Empty;
             string? stream = null;
             if (root.TryGetProperty("stream", out var streamProp))
             {
+                if (streamProp.ValueKind is not (JsonValueKind.String or JsonValueKind.Null))
+                {
+                    return null;
+                }
+
                 stream = streamProp.GetString();
             }
 

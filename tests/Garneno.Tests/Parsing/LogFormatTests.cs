@@ -85,6 +85,16 @@ public class LogFormatTests
     }
 
     [Fact]
+    public async Task PodRowWithANumericTimeIsDroppedAlone()
+    {
+        using var dir = new TempDir();
+        var lines = await ReadAllAsync(new KubernetesJsonParser(), dir.Write("pod.log",
+            "{\"log\":\"started\\n\",\"time\":1709634030}\n{\"log\":\"ready\\n\",\"time\":\"2024-03-05T10:20:30Z\"}\n"));
+
+        Assert.Equal("ready", Assert.Single(lines).Text);
+    }
+
+    [Fact]
     public async Task GobTaskStatStreamIsDetectedByNameAndDecoded()
     {
         using var dir = new TempDir();
