@@ -29,7 +29,8 @@ public sealed class PanTsfGpsvcParser : ILogParser
     /// <summary>
     /// Parses a single JSON Lines body into a <see cref="LogLine"/>. Falls back to an
     /// <c>Unparsed</c> envelope (with the original <paramref name="raw"/> text) when
-    /// the body does not start with <c>{</c> or is not valid JSON.
+    /// the body does not start with <c>{</c>, is not valid JSON, or holds a time or level that is
+    /// not a string.
     /// </summary>
     public static LogLine ParseOne(Guid sourceId, long lineNumber, string raw)
     {
@@ -69,7 +70,7 @@ public sealed class PanTsfGpsvcParser : ILogParser
                 TimestampRaw: timestampRaw,
                 Severity: severity);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return Unparsed(sourceId, lineNumber, raw);
         }

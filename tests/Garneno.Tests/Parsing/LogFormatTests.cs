@@ -137,6 +137,18 @@ public class LogFormatTests
     }
 
     [Fact]
+    public async Task GpsvcRowWithANumericLevelIsKeptUnparsed()
+    {
+        using var dir = new TempDir();
+        var lines = await ReadAllAsync(new PanTsfGpsvcParser(), dir.Write("PanGPS.json.log",
+            "{\"level\":30,\"time\":\"2024-03-05T10:20:30Z\"}\n{\"level\":\"info\",\"time\":\"2024-03-05T10:20:31Z\"}\n"));
+
+        Assert.Equal(2, lines.Count);
+        Assert.Null(lines[0].Severity);
+        Assert.Equal(Severity.Info, lines[1].Severity);
+    }
+
+    [Fact]
     public async Task NaiveStampsMoveWithTheAssumedZone()
     {
         using var dir = new TempDir();
