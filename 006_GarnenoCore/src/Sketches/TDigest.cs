@@ -62,13 +62,19 @@ public sealed class TDigest
             if (count >= target)
             {
                 // Interpolate within this centroid
-                if (i < _centroids.Count - 1)
+                var mid = cumulative + _centroids[i].Count / 2.0;
+                if (i < _centroids.Count - 1 && target >= mid)
                 {
-                    // The fraction is the share of this centroid that lies below the target, and
-                    // the result moves linearly toward the next mean; a zero-count centroid here
-                    // would divide by zero.
-                    var frac = (target - cumulative) / _centroids[i].Count;
+                    // Each mean sits at the middle of its centroid's range; the result moves
+                    // linearly from this mean toward the next one across the gap between midpoints.
+                    var frac = (target - mid) / ((_centroids[i].Count + _centroids[i + 1].Count) / 2.0);
                     return _centroids[i].Mean + frac * (_centroids[i + 1].Mean - _centroids[i].Mean);
+                }
+                if (i > 0 && target < mid)
+                {
+                    var prevMid = cumulative - _centroids[i - 1].Count / 2.0;
+                    var frac = (target - prevMid) / ((_centroids[i - 1].Count + _centroids[i].Count) / 2.0);
+                    return _centroids[i - 1].Mean + frac * (_centroids[i].Mean - _centroids[i - 1].Mean);
                 }
                 return _centroids[i].Mean;
             }
