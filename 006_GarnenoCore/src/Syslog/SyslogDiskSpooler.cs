@@ -388,11 +388,12 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
     /// </remarks>
     public async ValueTask DisposeAsync() => await EndSessionAsync().ConfigureAwait(false);
 
-    private static void CompleteDroppedMarkers(SpoolSession session)
+    private static void CompleteDroppedMarkers(SpoolSession session, long itemsRead = long.MaxValue)
     {
-        while (session.DroppedMarkers.TryDequeue(out SpoolFlushMarker? marker))
+        while (session.DroppedMarkers.TryPeek(out var dropped) && dropped.ReleaseAt <= itemsRead
+               && session.DroppedMarkers.TryDequeue(out dropped))
         {
-            marker.Complete();
+            dropped.Marker.Complete();
         }
     }
 
@@ -453,9 +454,9 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
             }
             else if (item is SpoolFlushMarker marker)
             {
-                // A dropped marker cannot be completed here, because lines queued ahead of it may
-                // not be written yet. The writer releases it after its next item.
-                session.DroppedMarkers.Enqueue(marker);
+                // A dropped marker cannot be completed here, because the full channel still holds
+                // the lines queued ahead of it. The writer releases it once it has read them all.
+                session.DroppedMarkers.Enqueue((marker, session.ItemsRead + _channelCapacity));
             }
         });
     }
@@ -514,6 +515,7 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
                 if (pendingWait is null
                     && reader.TryRead(out object? receivedItem))
                 {
+                    session.IncrementItemsRead();
                     // A marker is read only after every line queued before it. Flushing here
                     // therefore makes all of those earlier lines durable before its FlushAsync
                     // caller resumes.
@@ -595,21 +597,19 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
                         }
                     }
 
-                    // Markers dropped by the full channel have no queue position, so they are
-                    // released after the next item is handled. The segment is flushed first, so
-                    // each waiter still sees every line written up to this point.
-                    if (!session.DroppedMarkers.IsEmpty)
+                    // Markers dropped by the full channel have no queue position, so each is
+                    // released once the writer has read as many items as the channel held when it
+                    // was dropped. The segment is flushed first, so every line queued before a
+                    // waiter's FlushAsync call is written when it resumes.
+                    if (session.DroppedMarkers.TryPeek(out var dropped) && dropped.ReleaseAt <= session.ItemsRead)
                     {
-                        // Release any FlushAsync waiter whose marker was dropped
-                        // by the full channel, after flushing the lines handled
-                        // so far.
                         if (stream is not null)
                         {
                             await stream.FlushAsync().ConfigureAwait(false);
                         }
 
                         dirtySinceFlush = false;
-                        CompleteDroppedMarkers(session);
+                        CompleteDroppedMarkers(session, session.ItemsRead);
                     }
 
                     continue;
@@ -776,6 +776,7 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
         private bool _acceptingLines;
         private long _bytesWritten;
         private long _droppedLineCount;
+        private long _itemsRead;
         private int _segmentCount;
         private int _nextSegmentIndex;
         private int _capReachedFlag;
@@ -787,7 +788,7 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
             Directory = directory;
             CapBytes = capBytes;
             WriterTask = Task.CompletedTask;
-            DroppedMarkers = new ConcurrentQueue<SpoolFlushMarker>();
+            DroppedMarkers = new ConcurrentQueue<(SpoolFlushMarker Marker, long ReleaseAt)>();
         }
 
         public string Directory { get; }
@@ -805,7 +806,7 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
         /// them once it has caught up, so
         /// <see cref="SyslogDiskSpooler.FlushAsync"/> is never left pending.
         /// </summary>
-        public ConcurrentQueue<SpoolFlushMarker> DroppedMarkers { get; }
+        public ConcurrentQueue<(SpoolFlushMarker Marker, long ReleaseAt)> DroppedMarkers { get; }
 
         public bool AcceptingLines
         {
@@ -816,6 +817,9 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
         public long BytesWritten => Interlocked.Read(ref _bytesWritten);
 
         public long DroppedLineCount => Interlocked.Read(ref _droppedLineCount);
+
+        /// <summary>Items, lines and markers alike, the writer has taken from the channel.</summary>
+        public long ItemsRead => Interlocked.Read(ref _itemsRead);
 
         public bool CapReached => Volatile.Read(ref _capReachedFlag) == 1;
 
@@ -830,6 +834,8 @@ public sealed partial class SyslogDiskSpooler : ISyslogDiskSpooler, IAsyncDispos
         public void AddBytesWritten(long count) => Interlocked.Add(ref _bytesWritten, count);
 
         public void IncrementDropped() => Interlocked.Increment(ref _droppedLineCount);
+
+        public void IncrementItemsRead() => Interlocked.Increment(ref _itemsRead);
 
         /// <summary>True on the first call; reports the cap exactly once.</summary>
         public bool TryLatchCap() => Interlocked.Exchange(ref _capReachedFlag, 1) == 0;

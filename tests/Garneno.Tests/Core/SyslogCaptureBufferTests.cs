@@ -75,4 +75,46 @@ public class SyslogDiskSpoolerTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public async Task FlushWithAFullChannelWaitsForEveryQueuedLine()
+    {
+        var dir = Directory.CreateTempSubdirectory("garneno-spool-").FullName;
+        try
+        {
+            var listener = new SyslogCaptureBufferTests.FakeListener();
+            var segment = new FlushedCopyStream();
+            using var opening = new ManualResetEventSlim();
+            using var open = new ManualResetEventSlim();
+            await using var spooler = new SyslogDiskSpooler(listener, Microsoft.Extensions.Logging.Abstractions.NullLogger<SyslogDiskSpooler>.Instance,
+                channelCapacity: 2, segmentStreamFactory: _ => { opening.Set(); open.Wait(); return segment; }, idleFlushInterval: TimeSpan.FromMinutes(5));
+            spooler.BeginSession(dir, capBytes: 0);
+            listener.Send("one", 1);
+            opening.Wait();
+            // The writer holds "one" while its segment opens; the next two lines fill the channel.
+            listener.Send("two", 2);
+            listener.Send("three", 3);
+            var flush = spooler.FlushAsync();
+            open.Set();
+            await flush;
+
+            Assert.Equal("one\ntwo\nthree\n", segment.Flushed);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// <summary>A segment that keeps a copy of what it held at its last flush.</summary>
+    private sealed class FlushedCopyStream : MemoryStream
+    {
+        public string Flushed { get; private set; } = "";
+
+        public override Task FlushAsync(CancellationToken cancellationToken)
+        {
+            Flushed = System.Text.Encoding.UTF8.GetString(ToArray());
+            return Task.CompletedTask;
+        }
+    }
 }
