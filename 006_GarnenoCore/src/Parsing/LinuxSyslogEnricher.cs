@@ -204,10 +204,11 @@ public static partial class LinuxSyslogEnricher
     private static partial Regex SystemdLogindSessionRegex();
 
     /// <summary>
-    /// Both groups stop at the first ")", so a command that itself contains ")" is cut short there.
+    /// The user stops at the first ")"; the command runs to the last ")", so a subshell in it is
+    /// kept whole.
     /// </summary>
     [GeneratedRegex(
-@"^\((?<user>[^)]+)\) CMD \((?<command>[^)]+)\)",
+@"^\((?<user>[^)]+)\) CMD \((?<command>.+)\)",
         RegexOptions.ExplicitCapture | RegexOptions.NonBacktracking | RegexOptions.CultureInvariant)]
     private static partial Regex CronCommandRegex();
 }

@@ -124,7 +124,7 @@ namespace System.Text.RegularExpressions.Generated
     internal sealed class CronCommandRegex : Regex
     {
         // Cached, thread-safe singleton instance
-        internal static readonly Regex Instance = new Regex("^\\((?<user>[^)]+)\\) CMD \\((?<command>[^)]+)\\)", RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
+        internal static readonly Regex Instance = new Regex("^\\((?<user>[^)]+)\\) CMD \\((?<command>.+)\\)", RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
     }
     [GeneratedCode("System.Text.RegularExpressions.Generator", "10.0.15.2326")]
     internal sealed class NewnslogFileNameRegex : Regex
