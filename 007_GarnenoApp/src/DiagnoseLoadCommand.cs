@@ -80,9 +80,9 @@ internal static class DiagnoseLoadCommand
             long lastDetectMs = 0, lastParseStartMs = 0, lastDoneMs = 0, lastLinesParsed = 0;
             string detectedFormat = "?";
             var seenPhases = new HashSet<string>(StringComparer.Ordinal);
-            // Progress posts callbacks to the captured synchronization context, or the thread pool
-            // if there is none, so reports can arrive after the await resumes.
-            var progress = new Progress<LoadProgress>(p =>
+            // Reports are handled synchronously on the reporting thread, one at a time, so every
+            // report has been applied before the await resumes.
+            var progress = new SyncProgress<LoadProgress>(p =>
             {
                 // First occurrence of each phase = moment that stage began.
                 var isFirstSeen = seenPhases.Add(p.Phase);
@@ -200,5 +200,18 @@ internal static class DiagnoseLoadCommand
         // load attempt decides pass or fail.
         try { return new FileInfo(path).Length; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { return 0; }
+    }
+
+    private sealed class SyncProgress<T> : IProgress<T>
+    {
+        private readonly object _gate = new();
+        private readonly Action<T> _handler;
+
+        public SyncProgress(Action<T> handler) => _handler = handler;
+
+        public void Report(T value)
+        {
+            lock (_gate) _handler(value);
+        }
     }
 }
