@@ -75,7 +75,7 @@ public sealed partial class ConfigLoadService : IConfigLoadService
 				// failure.
 				throw;
 			}
-			catch (Exception ex) when (ex is PanConfigParseException or FileNotFoundException or IOException)
+			catch (Exception ex)
 			{
 				LogImportFailed(displayName, ex.GetType().Name, ex.Message);
 				failures.Add(new ConfigLoadFailure(request.Path, displayName, ex.Message));
