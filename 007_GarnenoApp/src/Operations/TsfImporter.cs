@@ -400,15 +400,15 @@ public sealed partial class TsfImporter(
             throw ArchiveDiskGuard.CreateByteBudgetError(byteBudget);
         }
 
+        if (entryCount > caps.MaxEntryCount)
+        {
+            throw ArchiveDiskGuard.CreateEntryCountError(entryCount, caps.MaxEntryCount);
+        }
+
         var recheckSpace = true;
         long reserveBytes = 0;
         if (diskAware)
         {
-            if (entryCount > caps.MaxEntryCount)
-            {
-                throw ArchiveDiskGuard.CreateEntryCountError(entryCount, caps.MaxEntryCount);
-            }
-
             var space = TryProbeSpace(destinationDirectory);
             // A failed initial probe turns off the later re-checks too, so a volume that cannot be
             // probed does not fail the import.
