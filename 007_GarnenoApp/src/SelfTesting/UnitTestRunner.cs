@@ -128,6 +128,7 @@ public static class UnitTestRunner
             // Kill can throw if the process already exited between the cancel and this call. That
             // race is ignored so the log still gets written.
             try { process.Kill(entireProcessTree: true); } catch { /* ignore */ }
+            process.WaitForExit();
             // Both flags can be true together. The log note prefers "timeout", while the returned
             // Error prefers "cancelled by caller".
             var timedOut = timeoutCts.IsCancellationRequested;
