@@ -42,11 +42,10 @@ internal sealed class AvaloniaArchiveImportConfirmer : IArchiveImportConfirmer
         }
 
         var vm = new ArchiveImportConfirmDialogViewModel(archivePaths);
-        var dialog = new ArchiveImportConfirmDialog(vm);
 
-        // The dialog sets vm.Result and vm.DontAskAgain; both are read only after ShowDialog has
-        // completed.
-        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => dialog.ShowDialog(owner)).ConfigureAwait(true);
+        // The dialog is created and shown on the UI thread. It sets vm.Result and vm.DontAskAgain;
+        // both are read only after ShowDialog has completed.
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => new ArchiveImportConfirmDialog(vm).ShowDialog(owner)).ConfigureAwait(true);
 
         var confirmed = vm.Result == true;
         // Only an accepted dialog with the box ticked is persisted; cancelling never stores the
