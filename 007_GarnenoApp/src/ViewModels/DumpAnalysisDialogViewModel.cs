@@ -326,35 +326,41 @@ public sealed partial class DumpAnalysisDialogViewModel : ObservableObject
         LastResult = null;
         SkipReason = null;
 
-        DumpAnalysisResult result;
         try
         {
-            // A broken settings store falls back to the default symbol store rather than failing
-            // the analysis.
-            var symbols = await ResolveSymbolStoreOptionsAsync(ct).ConfigureAwait(true);
-            result = await _analyzer.AnalyzeAsync(selected.Dump, symbols, ct).ConfigureAwait(true);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            LogAnalyzeFailed(_logger, ex);
-            // A thrown analysis becomes a skipped result, so the user sees the reason instead of
-            // an error, and troubleshooting is not run.
-            result = new DumpAnalysisResult { SkipReason = $"LILA couldn't read this dump — might be locked, corrupt, or moved since it was listed. Try opening it as a remote connection from WinDbg instead. ({ex.GetType().Name}: {ex.Message})" };
-        }
+            DumpAnalysisResult result;
+            try
+            {
+                // A broken settings store falls back to the default symbol store rather than failing
+                // the analysis.
+                var symbols = await ResolveSymbolStoreOptionsAsync(ct).ConfigureAwait(true);
+                result = await _analyzer.AnalyzeAsync(selected.Dump, symbols, ct).ConfigureAwait(true);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                LogAnalyzeFailed(_logger, ex);
+                // A thrown analysis becomes a skipped result, so the user sees the reason instead of
+                // an error, and troubleshooting is not run.
+                result = new DumpAnalysisResult { SkipReason = $"LILA couldn't read this dump — might be locked, corrupt, or moved since it was listed. Try opening it as a remote connection from WinDbg instead. ({ex.GetType().Name}: {ex.Message})" };
+            }
 
-        // Only a real analysis result gets the AI troubleshooting pass; a skip has nothing to
-        // re-examine.
-        FirstPassResult? troubleshooting = result.SkipReason == null
-            ? await TroubleshootAsync(result, ct).ConfigureAwait(true)
-            : null;
+            // Only a real analysis result gets the AI troubleshooting pass; a skip has nothing to
+            // re-examine.
+            FirstPassResult? troubleshooting = result.SkipReason == null
+                ? await TroubleshootAsync(result, ct).ConfigureAwait(true)
+                : null;
 
-        // A cancelled analysis leaves the previous screen as it was and applies nothing, but
-        // IsAnalyzing is still cleared so Analyze can run again.
-        if (!ct.IsCancellationRequested)
-        {
-            ApplyResult(result, troubleshooting);
+            // A cancelled analysis leaves the previous screen as it was and applies nothing, but
+            // IsAnalyzing is still cleared so Analyze can run again.
+            if (!ct.IsCancellationRequested)
+            {
+                ApplyResult(result, troubleshooting);
+            }
         }
-        IsAnalyzing = false;
+        finally
+        {
+            IsAnalyzing = false;
+        }
     }
 
     private async Task<FirstPassResult?> TroubleshootAsync(DumpAnalysisResult result, CancellationToken ct)

@@ -198,6 +198,13 @@ public class SessionLoadTests
         Assert.False(dialog.Completed);
         Assert.Empty(dialog.ResultCards);
         Assert.Contains("truncated", dialog.SkipReason, StringComparison.Ordinal);
+
+        // An analysis cancelled during the AI pass leaves Analyze available again.
+        var cancelled = Dialog(new DumpTroubleshootingAnalyzer(new ScriptedLlm(() => throw new OperationCanceledException())));
+        await cancelled.InitializeAsync();
+        await cancelled.AddBrowsedDumpAsync(dump);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled.AnalyzeCommand.ExecuteAsync(null));
+        Assert.True(cancelled.AnalyzeCommand.CanExecute(null));
     }
 
     /// <summary>Runs the journalctl stand-in (stubs/journalctl) over an entries file in place of journalctl.</summary>
