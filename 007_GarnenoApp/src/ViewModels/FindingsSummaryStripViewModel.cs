@@ -714,8 +714,8 @@ public sealed partial class FindingsSummaryStripViewModel : ObservableObject
     private static string SeverityLabel(Garneno.Core.Models.FindingSeverity severity) => severity switch
     {
         Garneno.Core.Models.FindingSeverity.Critical => "critical",
-        Garneno.Core.Models.FindingSeverity.Error => "warning",
-        Garneno.Core.Models.FindingSeverity.Warning => "notice",
+        Garneno.Core.Models.FindingSeverity.Error => "error",
+        Garneno.Core.Models.FindingSeverity.Warning => "warning",
         Garneno.Core.Models.FindingSeverity.Informational => "info",
         _ => severity.ToString(),
     };

@@ -419,6 +419,7 @@ public class SessionLoadTests
             var cards = vm.FindingsPanel.AllFindingCards.Count;
             Assert.True(cards > 0);
             Assert.StartsWith($"{cards} findings", strip.DigestText, StringComparison.Ordinal);
+            Assert.Contains($" · {cards} warning · ", strip.DigestText, StringComparison.Ordinal);
             Assert.Contains($"Severity breakdown: {cards}", strip.NarrativeText, StringComparison.Ordinal);
             Assert.True(strip.CopyNarrativeCommand.CanExecute(null));
             Assert.False(strip.RefreshSummaryCommand.CanExecute(null));
