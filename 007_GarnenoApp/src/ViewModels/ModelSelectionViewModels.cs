@@ -164,7 +164,7 @@ public sealed partial class PurposePickerItem : ObservableObject
     /// True when the selected model supports an extended-thinking budget.
     /// </summary>
     public bool ThinkingSupported =>
-        AvailableModels.FirstOrDefault(m => string.Equals(m.Id, SelectedModelId, StringComparison.Ordinal))
+        AvailableModels.FirstOrDefault(m => string.Equals(m.Id, EffectiveModelId, StringComparison.Ordinal))
             ?.SupportsExtendedThinking ?? false;
 
     /// <summary>
@@ -246,6 +246,7 @@ public sealed partial class PurposePickerItem : ObservableObject
         // EffectiveModelId reads MainModelId whenever the sentinel is selected, so it changes here
         // even though the selection does not.
         OnPropertyChanged(nameof(EffectiveModelId));
+        OnPropertyChanged(nameof(ThinkingSupported));
     }
 
     private static ModelEntry BuildSameAsMainEntry(string mainModelDisplayName) => new()
