@@ -55,6 +55,7 @@ public sealed partial class NerDownloadDialogViewModel : ObservableObject
     /// <summary>Last error text. Empty when the download is in flight
     /// or has succeeded; populated when the download failed.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     private string _errorText = string.Empty;
 
     public bool CanDownload =>
