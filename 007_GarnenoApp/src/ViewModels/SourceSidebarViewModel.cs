@@ -164,6 +164,13 @@ public sealed partial class SourceSidebarViewModel : ObservableObject
                 }
             }
 
+            // A row replaced by a new instance for the same source keeps the selection.
+            if (selected != null && selected.SourceId != Guid.Empty && !FilteredOpenSources.Contains(selected))
+            {
+                Guid selectedId = selected.SourceId;
+                selected = FilteredOpenSources.FirstOrDefault(s => s.SourceId == selectedId) ?? selected;
+            }
+
             // Restoring the selection inside the guarded block keeps the list selection while
             // leaving the active source filter unchanged.
             if (selected != null && FilteredOpenSources.Contains(selected))
@@ -481,7 +488,7 @@ public sealed partial class SourceSidebarViewModel : ObservableObject
                 OpenSources[surrogateIndex] = item;
                 addedSourceIds.Add(src.Id);
             }
-            else if (!OpenSources.Any(s => string.Equals(s.DisplayName, src.DisplayName, StringComparison.Ordinal)))
+            else if (!OpenSources.Any(s => s.SourceId == src.Id))
             {
                 OpenSources.Add(item);
                 addedSourceIds.Add(src.Id);

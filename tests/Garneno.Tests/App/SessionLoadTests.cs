@@ -455,6 +455,21 @@ public class SessionLoadTests
     }
 
     [Fact]
+    public async Task TwoLogsOfTheSameFileNameInDifferentFoldersEachGetASidebarRow()
+    {
+        var (coordinator, session, sidebar, _, _) = await CreateAsync();
+        var dir = Directory.CreateTempSubdirectory("garneno-same-name-").FullName;
+        var logs = new[] { "a", "b" }.Select(d => Path.Combine(Directory.CreateDirectory(Path.Combine(dir, d)).FullName, "Svc.VeeamBackup.log")).ToList();
+        await File.WriteAllTextAsync(logs[0], VeeamLines);
+        await File.WriteAllTextAsync(logs[1], VeeamLines.Replace("Nightly", "Weekly", StringComparison.Ordinal));
+
+        await coordinator.LoadPathsAsync(logs);
+
+        Assert.Equal(2, session.Sources.Count);
+        Assert.Equal(logs, sidebar.OpenSources.Select(s => s.FilePath).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
     public async Task AStoppedLoadLeavesTheSessionAsTheSidebarShowsIt()
     {
         var (coordinator, session, sidebar, _, _) = await CreateAsync();

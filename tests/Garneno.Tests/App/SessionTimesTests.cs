@@ -78,6 +78,7 @@ public sealed class SessionTimesTests : IDisposable
         var before = table.Rows[0].TimestampDisplay;
         var plus3 = TimeZoneInfo.CreateCustomTimeZone("plus3", TimeSpan.FromHours(3), "plus3", "plus3");
 
+        vm.SourceSidebar.SelectedSource = vm.SourceSidebar.OpenSources[0];
         var targets = vm.SourceSidebar.ResolveTimezoneConfirmTargets(vm.SourceSidebar.OpenSources[0].SourceId, false);
         // The subtype as type detection writes it onto the row (the source holds none).
         (vm.SourceSidebar.OpenSources[0].DetectedSubtype, vm.SourceSidebar.OpenSources[0].DetectionConfidence) = ("veeam-job", 0.8);
@@ -88,6 +89,8 @@ public sealed class SessionTimesTests : IDisposable
         // The rebuilt row keeps the load's done stages and subtype, so no worker shows as running.
         var row = vm.SourceSidebar.OpenSources[0];
         Assert.Equal((LoadStage.Done, true, "veeam-job (80 %)"), (row.Stage, row.IsTypeStageComplete, row.SubtypeStatus));
+        // The selected row, rebuilt for its new times, stays selected.
+        Assert.Same(row, vm.SourceSidebar.SelectedSource);
         vm.StatusBar.RefreshPerfSnapshot();
         Assert.False(vm.StatusBar.HasActiveWorkers);
         var firstBucket = vm.TimelinePanel.Series[0].Values!.Cast<DateTimePoint>().First().DateTime;
