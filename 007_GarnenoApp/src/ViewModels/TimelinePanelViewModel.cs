@@ -437,8 +437,8 @@ public sealed partial class TimelinePanelViewModel : ObservableObject
         }
 
         var span = _buckets[^1].EndUtc - _buckets[0].StartUtc;
-        // Past two days the time alone is ambiguous, so the date is included.
-        return span.TotalDays > 2 ? "MM/dd HH:mm" : "HH:mm";
+        // Past one day the time alone is ambiguous, so the date is included.
+        return span.TotalDays > 1 ? "MM/dd HH:mm" : "HH:mm";
     }
 
     private bool IsWithinAnyCluster(DateTimeOffset time)

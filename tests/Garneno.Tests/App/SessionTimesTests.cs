@@ -96,4 +96,21 @@ public sealed class SessionTimesTests : IDisposable
         var firstBucket = vm.TimelinePanel.Series[0].Values!.Cast<DateTimePoint>().First().DateTime;
         Assert.Equal(new DateTime(2024, 3, 5, 7, 20, 30), firstBucket);
     }
+
+    [Fact]
+    public async Task ATimelineOverADayAndAHalfKeepsEachHourOnABarOfItsOwn()
+    {
+        var log = Path.Combine(_root, "Job.log");
+        var t0 = new DateTime(2024, 3, 5, 0, 0, 0);
+        await File.WriteAllLinesAsync(log, Enumerable.Range(0, 36).Select(h =>
+            string.Create(CultureInfo.InvariantCulture, $"[{t0.AddHours(h):dd.MM.yyyy HH:mm:ss}] <01> Info     [Job] tick {h}")));
+        var vm = _host.Services.GetRequiredService<MainWindowViewModel>();
+
+        await vm.LoadStartupPathsAsync(StartupArguments.Parse([log]));
+
+        var bars = System.Text.Json.JsonSerializer.Deserialize<Garneno.Core.Models.StackedBarChartData>(
+            vm.TimelinePanel.ExportChartSpec!.DataPayload)!.Segments.Select(s => s.Category).ToList();
+        Assert.True(bars.Count > 24);
+        Assert.Equal(bars.Count, bars.Distinct().Count());
+    }
 }
