@@ -198,15 +198,14 @@ public partial class MainWindow : Window
             this.GetMenuMenuItemViewModel();
     }
 
-    private void OnSourceRowDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
+    private async void OnSourceRowDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
     {
         // Double-click a source row to edit its timezone
         if (sender is Border border && border.DataContext is SessionSourceViewModel vm)
         {
-            // Both calls are started without being awaited, so the dialog can open before the
-            // selection task has finished.
-            _ = ViewModel.SelectSourceViewAsync(vm);
-            _ = ShowTimezoneWindowAsync();
+            // The selection is awaited first, so the dialog opens on the double-tapped row.
+            await ViewModel.SelectSourceViewAsync(vm);
+            await ShowTimezoneWindowAsync();
         }
     }
 
