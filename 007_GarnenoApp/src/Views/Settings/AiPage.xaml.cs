@@ -95,7 +95,7 @@ public partial class AiPage : UserControl
         // the tiers that window can actually hold a reply in. The clamp keeps a previously chosen
         // tier from exceeding what the window allows.
         if (OutputBudgetBox.IsVisible != large) OutputBudgetBox.IsVisible = large;
-        foreach (var item in SensitivityBox.Items)
+        foreach (var item in OutputBudgetBox.Items)
         {
             if (item is not LabelledEnum le || le.Value is not sbyte ceiling) continue;
             var fits = large && Garneno.Llm.ContextWindow.FitsOutputBudget(
