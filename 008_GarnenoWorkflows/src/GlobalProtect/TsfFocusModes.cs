@@ -32,8 +32,8 @@ public static class TsfFocusModes
         ["**/traffic.log", "**/url.log", "**/threat.log", "**/system.log", "**/show_log_system.txt"],
         [
             new FilterPreset("tf-denied", "Denied flows", @"(?i)(deny|denied|block(ed)?|drop(ped)?|reset|refuse)"),
-            new FilterPreset("tf-teardowns", "Session teardowns", @"(?i)(teardown|session.{0,20}(end|close|timeout|aged)|rst|fin)"),
-            new FilterPreset("tf-nat", "NAT events", @"(?i)(nat(\s|-)?(translation|pool|overload)?|port\s+address\s+translation|pat)"),
+            new FilterPreset("tf-teardowns", "Session teardowns", @"(?i)(teardown|session.{0,20}(end|close|timeout|aged)|\brst\b|\bfin\b)"),
+            new FilterPreset("tf-nat", "NAT events", @"(?i)\b(nat(\s|-)?(translation|pool|overload)?|port\s+address\s+translation|pat)\b"),
             new FilterPreset("tf-latency", "Latency / throughput", @"(?i)(latency|throughput|bandwidth|slow|high\s+utilization|congestion)")
         ],
         null);

@@ -50,6 +50,18 @@ public class GlobalProtectWorkflowTests
     }
 
     [Fact]
+    public void Traffic_presets_do_not_match_inside_other_words()
+    {
+        var presets = TsfFocusModes.TrafficFlow.FilterPresets.ToDictionary(p => p.Id, p => p.Pattern);
+        const string line = "allow first packet to destination 10.0.0.5 path /patch";
+
+        Assert.DoesNotMatch(presets["tf-teardowns"], line);
+        Assert.DoesNotMatch(presets["tf-nat"], line);
+        Assert.Matches(presets["tf-teardowns"], "reason tcp-fin");
+        Assert.Matches(presets["tf-nat"], "NAT pool exhausted");
+    }
+
+    [Fact]
     public async Task Extractor_drops_oversize_and_unsafe_entries_and_refuses_an_archive_over_the_total_cap()
     {
         var folder = Directory.CreateTempSubdirectory("tsf-").FullName;
