@@ -243,9 +243,9 @@ public static class LogTypeDetectionDeduper
 				if (!string.IsNullOrEmpty(reason))
 				{
 					failedShapes++;
-					// A second skip fails every member but still hands them the result, with no
-					// exception unless one was kept from the first attempt.
-					FanOut(group, result, onSourceCompleted, inputs, false);
+					// A second skip fails every member but still hands them the result, with the
+					// exception kept from the first attempt or one built from the skip reason.
+					FanOut(group, result, onSourceCompleted, inputs, true, group.FirstException ?? new InvalidOperationException(reason));
 				}
 				else
 				{

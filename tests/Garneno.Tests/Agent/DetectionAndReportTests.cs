@@ -33,6 +33,26 @@ public class DetectionAndReportTests
     }
 
     [Fact]
+    public async Task ADetectionSkippedOnItsRetryFailsTheSource()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"garneno-{Guid.NewGuid():N}.log");
+        await File.WriteAllLinesAsync(path, ["10:00:01 service started"]);
+        try
+        {
+            var detector = new LogTypeDetector(new ScriptedLlm(() => throw new LlmException("down")));
+            DetectionDedupeOutcome? outcome = null;
+            var report = await LogTypeDetectionDeduper.RunAsync([new DetectionDedupeInput(path, "text")], detector, null, 1, (_, o) => outcome = o);
+
+            Assert.Equal(1, report.FailedShapes);
+            Assert.True(outcome?.Failed);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public async Task ReportSynthesisParsesTheSummaryAndResultingFindings()
     {
         var model = ScriptedLlm.Replying(
