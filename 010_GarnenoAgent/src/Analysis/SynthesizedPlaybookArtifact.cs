@@ -225,6 +225,8 @@ internal static partial class SynthesizedPlaybookGuard
 
     // The IPv4 match must not be glued to a word character or a dot on
     // either side, so a quartet inside a longer dotted token is skipped.
+    // A trailing dot not followed by a word character ends a sentence and
+    // still counts as a boundary.
     private static bool HasTokenBoundaries(string field, Match m)
     {
         if (m.Index > 0 && IsWordOrDot(field[m.Index - 1]))
@@ -233,7 +235,12 @@ internal static partial class SynthesizedPlaybookGuard
         }
 
         var end = m.Index + m.Length;
-        return end >= field.Length || !IsWordOrDot(field[end]);
+        if (end < field.Length && field[end] == '.')
+        {
+            return end + 1 >= field.Length || !IsWord(field[end + 1]);
+        }
+
+        return end >= field.Length || !IsWord(field[end]);
     }
 
     // A host candidate must not be glued to a word character on either side.

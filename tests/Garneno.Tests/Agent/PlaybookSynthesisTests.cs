@@ -38,6 +38,19 @@ public class PlaybookSynthesisTests
     }
 
     [Fact]
+    public async Task AReplyNamingARealAddressAtTheEndOfASentenceIsRejected()
+    {
+        var model = ScriptedLlm.Replying(
+            """{"insufficient":false,"displayName":"Acme badge reader","promptAddendum":"Denied swipes are reported to 8.8.8.8."}""");
+        var synthesizer = new PlaybookSynthesizer(model, NullLogger<PlaybookSynthesizer>.Instance);
+
+        var attempt = await synthesizer.SynthesizeAsync(
+            new PlaybookSynthesisRequest("acme badge reader", "door controller events", [], []), CancellationToken.None);
+
+        Assert.Equal(SynthesisDisposition.GuardRejected, attempt.Verdict);
+    }
+
+    [Fact]
     public void SourcesRouteToTheDominantPlaybookWithItsCorrelationPlan()
     {
         var routing = PlaybookRouting.Resolve(new EmbeddedAnalysisPlaybookRegistry(),
