@@ -73,12 +73,12 @@ public sealed class AnalyzeTimeWindowTool : IAgentTool
             if (arguments.TryGetProperty("from_utc", out var fromEl) &&
                 fromEl.ValueKind == JsonValueKind.String &&
                 DateTimeOffset.TryParse(fromEl.GetString(), CultureInfo.InvariantCulture,
-                    DateTimeStyles.RoundtripKind, out var f))
+                    DateTimeStyles.AssumeUniversal, out var f))
                 from = f.ToUniversalTime();
             if (arguments.TryGetProperty("to_utc", out var toEl) &&
                 toEl.ValueKind == JsonValueKind.String &&
                 DateTimeOffset.TryParse(toEl.GetString(), CultureInfo.InvariantCulture,
-                    DateTimeStyles.RoundtripKind, out var t))
+                    DateTimeStyles.AssumeUniversal, out var t))
                 to = t.ToUniversalTime();
             if (arguments.TryGetProperty("top_templates", out var trEl) &&
                 trEl.ValueKind == JsonValueKind.Number)

@@ -55,11 +55,11 @@ public sealed class ConvertTimeTool : IAgentTool
                 && tsElem.ValueKind == JsonValueKind.String
                 && DateTimeOffset.TryParse(tsElem.GetString(),
                     CultureInfo.InvariantCulture,
-                    DateTimeStyles.RoundtripKind, out DateTimeOffset parsed))
+                    DateTimeStyles.AssumeUniversal, out DateTimeOffset parsed))
             {
-                // RoundtripKind keeps any offset in the string, and a string with no offset is
-                // read as local time. Either way the value is then normalised to UTC. For example,
-                // 10:00+02:00 becomes 08:00Z.
+                // Any offset in the string is kept, and a string with no offset is read as UTC.
+                // Either way the value is then normalised to UTC. For example, 10:00+02:00 becomes
+                // 08:00Z.
                 utc = parsed.ToUniversalTime();
             }
             if (arguments.TryGetProperty("source_id", out JsonElement srcElem)

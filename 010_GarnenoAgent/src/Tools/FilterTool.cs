@@ -102,7 +102,7 @@ public sealed class FilterTool : IAgentTool
 
             if (arguments.TryGetProperty("from_utc", out var from)
                 && from.ValueKind == JsonValueKind.String
-                && DateTimeOffset.TryParse(from.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var f))
+                && DateTimeOffset.TryParse(from.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var f))
             {
                 // An offset-bearing input like "2024-01-01T02:00+02:00" normalizes to 00:00 UTC
                 // before comparison.
@@ -111,7 +111,7 @@ public sealed class FilterTool : IAgentTool
 
             if (arguments.TryGetProperty("to_utc", out var to)
                 && to.ValueKind == JsonValueKind.String
-                && DateTimeOffset.TryParse(to.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var t))
+                && DateTimeOffset.TryParse(to.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var t))
             {
                 toUtc = t.ToUniversalTime();
             }

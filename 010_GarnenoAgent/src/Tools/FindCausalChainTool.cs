@@ -82,7 +82,7 @@ public sealed class FindCausalChainTool : IAgentTool
             if (arguments.TryGetProperty("symptom_utc", out var s) &&
                 s.ValueKind == JsonValueKind.String &&
                 DateTimeOffset.TryParse(s.GetString(), CultureInfo.InvariantCulture,
-                    DateTimeStyles.RoundtripKind, out var sym))
+                    DateTimeStyles.AssumeUniversal, out var sym))
             {
                 symptom = sym.ToUniversalTime();
             }
