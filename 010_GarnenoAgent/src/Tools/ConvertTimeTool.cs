@@ -95,7 +95,7 @@ public sealed class ConvertTimeTool : IAgentTool
                 source_name = s.DisplayName,
                 tz = s.Timezone.Effective.Id,
                 local_at = local.ToString("o", CultureInfo.InvariantCulture),
-                offset = local.Offset.ToString(@"hh\:mm", CultureInfo.InvariantCulture),
+                offset = (local.Offset < TimeSpan.Zero ? "-" : "") + local.Offset.ToString(@"hh\:mm", CultureInfo.InvariantCulture),
             };
         }).ToArray();
 

@@ -93,6 +93,18 @@ public class ChatToolsTests
     }
 
     [Fact]
+    public async Task ConvertTimeKeepsTheSignOfANegativeOffset()
+    {
+        var west = TimeZoneInfo.CreateCustomTimeZone("UTC-05", TimeSpan.FromHours(-5), "UTC-05", "UTC-05");
+        var source = Source(Firewall, "fw.log") with { Timezone = new SourceTimezone(null!, null!, null!, west, TimezoneConfidence.High, "test") };
+        var context = new AgentContextAdapter(new SessionContext(Guid.NewGuid(), [source], [], [], [], [], null, null, null, null, null), []);
+
+        var result = await Run(new ConvertTimeTool(), context, """{"timestamp_utc":"2026-12-01T12:00:00Z"}""");
+
+        Assert.Equal("-05:00", result.GetProperty("conversions")[0].GetProperty("offset").GetString());
+    }
+
+    [Fact]
     public async Task ConfigAndCaptureToolsSayWhatIsMissing()
     {
         var context = Context();
