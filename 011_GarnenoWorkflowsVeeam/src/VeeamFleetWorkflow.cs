@@ -52,11 +52,11 @@ public sealed class VeeamFleetWorkflow : IGuidedWorkflow
     /// </summary>
     public IReadOnlyList<KnownSignature> DomainSignatures { get; } = new[]
     {
-        new KnownSignature("veeam-job-failure",   @"(?i)(job|task)\s+.{0,60}\s+(failed|error|aborted)",
+        new KnownSignature("veeam-job-failure",   @"(?i)(job|task)\s+(?:.{0,60}\s+)?(failed|error|aborted)",
             "Veeam backup job or task failure",                   SignatureSeverity.Critical),
         new KnownSignature("veeam-transport-timeout", @"(?i)(timed? out|connection (refused|reset|failed)|transport (error|failed))",
             "Proxy transport timeout or connection failure",      SignatureSeverity.Critical),
-        new KnownSignature("veeam-vss-error",     @"(?i)(vss|volume shadow|snapshot)\s+.{0,60}\s+(error|failed|timeout)",
+        new KnownSignature("veeam-vss-error",     @"(?i)(vss|volume shadow|snapshot)\s+(?:.{0,60}\s+)?(error|failed|timeout)",
             "VSS snapshot creation failure on guest VM",          SignatureSeverity.Warning),
         new KnownSignature("veeam-io-error",      @"(?i)(i/o error|ioexception|read error|write error|disk (full|error))",
             "Repository or extent I/O error",                     SignatureSeverity.Critical),
