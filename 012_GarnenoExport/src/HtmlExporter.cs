@@ -554,7 +554,7 @@ public sealed class HtmlExporter(IChartRenderer? chartRenderer = null) : IExport
                 ? "(unknown)"
                 : char.ToUpperInvariant(turn.Role[0]) + turn.Role[1..];
             // Anything not from the user renders as LILA.
-            var cssClass = turn.Kind == ChatTranscriptKind.UserMessage || turn.Role.Equals("user", StringComparison.OrdinalIgnoreCase)
+            var cssClass = turn.Kind == ChatTranscriptKind.UserMessage || string.Equals(turn.Role, "user", StringComparison.OrdinalIgnoreCase)
                 ? "user"
                 : "lila";
 
