@@ -32,15 +32,21 @@ public sealed class DocxExporter : IExporter
         using (var document = WordprocessingDocument.Create(buffer, WordprocessingDocumentType.Document))
         {
             var body = new Body();
-            var inCode = false;
+            // Backtick count of the open fence; 0 outside a fenced block.
+            var fence = 0;
             foreach (var rawLine in MarkdownExporter.Render(report).Split('\n'))
             {
                 var line = rawLine.TrimEnd('\r');
-                if (line.StartsWith("```", StringComparison.Ordinal))
+                // A fence is closed only by a line of nothing but at least as many backticks, so
+                // an excerpt line starting with ``` stays inside a longer fence.
+                var run = line.Length - line.TrimStart('`').Length;
+                if (run >= 3 && (fence == 0 || (run >= fence && line.TrimEnd().Length == run)))
                 {
-                    inCode = !inCode;
+                    fence = fence == 0 ? run : 0;
                     continue;
                 }
+
+                var inCode = fence > 0;
 
                 // The Markdown's HTML anchors and rules carry nothing a Word reader sees.
                 if (!inCode && (line.StartsWith("<a id=", StringComparison.Ordinal) || line == "---"))

@@ -122,11 +122,12 @@ public sealed class MarkdownExporter : IExporter
                 sb.AppendLine();
                 sb.AppendLine("**Raw excerpt:**");
                 sb.AppendLine();
-                sb.AppendLine("```");
-                // The excerpt is placed verbatim inside a fence. An excerpt that itself contains
-                // ``` would end the block early.
+                var fence = FenceFor(issue.RawExcerpt);
+                sb.AppendLine(fence);
+                // The excerpt is placed verbatim inside a fence that is longer than any run of
+                // backticks in the excerpt, so the excerpt cannot end the block early.
                 sb.AppendLine(issue.RawExcerpt);
-                sb.AppendLine("```");
+                sb.AppendLine(fence);
                 sb.AppendLine();
                 sb.AppendLine($"**Interpretation:** {issue.Interpretation}");
                 sb.AppendLine();
@@ -459,4 +460,17 @@ public sealed class MarkdownExporter : IExporter
         => string.IsNullOrEmpty(role) ? "(unknown)" : char.ToUpperInvariant(role[0]) + role[1..];
 
     private static string EscapePipe(string s) => s.Replace("|", "\\|", StringComparison.Ordinal);
+
+    private static string FenceFor(string? text)
+    {
+        var longest = 0;
+        var run = 0;
+        foreach (var c in text ?? string.Empty)
+        {
+            run = c == '`' ? run + 1 : 0;
+            longest = Math.Max(longest, run);
+        }
+
+        return new string('`', Math.Max(3, longest + 1));
+    }
 }
