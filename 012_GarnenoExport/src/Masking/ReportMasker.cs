@@ -94,8 +94,8 @@ public sealed class ReportMasker : IReportMasker {
                     TokenType.Custom, m.Value, m.Index, m.Length, 1.0f, false));
             }
         } catch (ArgumentException) {
-            // One malformed user pattern must not abort an entire export.
-        } catch (System.Text.RegularExpressions.RegexMatchTimeoutException) {
+            // One malformed user pattern must not abort an entire export. A match timeout is not
+            // caught, so the export fails rather than going out partly masked.
         }
     }
 
