@@ -105,6 +105,7 @@ public sealed class HybridSessionStore : ISessionStore, IAsyncDisposable
             // the two checks leaves rows with offsets but no accessor, and such rows read as empty
             // text.
             if (!File.Exists(src.FilePath)) continue;
+            if (new FileInfo(src.FilePath).Length == 0) continue;
             // A capacity of 0 maps the whole current file. CreateFromFile throws for an empty
             // file, since a zero-length file cannot be mapped.
             var mmFile = System.IO.MemoryMappedFiles.MemoryMappedFile.CreateFromFile(

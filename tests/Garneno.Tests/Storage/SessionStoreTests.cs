@@ -72,4 +72,20 @@ public sealed class SessionStoreTests : IDisposable
         Assert.Equal(TierMode.Hybrid, SessionStoreFactory.SelectAutoTier(GiB, 5_000_000));
         Assert.Equal(TierMode.Indexed, SessionStoreFactory.SelectAutoTier(6 * GiB, 50_000_000));
     }
+
+    [Fact]
+    public async Task HybridStoreLoadsASessionThatIncludesAnEmptyFile()
+    {
+        var empty = Path.GetTempFileName();
+        try
+        {
+            var emptySource = _source with { Id = Guid.NewGuid(), FilePath = empty, ByteLength = 0, LineCount = 0 };
+            await using var store = await HybridSessionStore.CreateAsync(Guid.NewGuid(), [_source, emptySource], _lines, [], []);
+            Assert.Equal([_lines[1].Ref], await store.SearchAsync("error", regex: false, CancellationToken.None));
+        }
+        finally
+        {
+            File.Delete(empty);
+        }
+    }
 }
