@@ -76,25 +76,45 @@ public sealed class HybridSessionStore : ISessionStore, IAsyncDisposable
         // the schema step.
         var dbPath = Path.Combine(Path.GetTempPath(), $"garneno-{sessionId:N}.db");
         var db = new SqliteConnection($"Data Source={dbPath}");
-        await db.OpenAsync(ct).ConfigureAwait(false);
-        await ApplySchemaAsync(db, ct).ConfigureAwait(false);
-
-        // Build per-source line index: (byteOffset, byteLength) for each line, in source order.
-        var offsetMaps = new Dictionary<Guid, (long offset, int length)[]>();
-        foreach (var src in sources)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            offsetMaps[src.Id] = File.Exists(src.FilePath)
-                ? BuildLineIndex(src.FilePath)
-                : Array.Empty<(long, int)>();
-        }
+            await db.OpenAsync(ct).ConfigureAwait(false);
+            await ApplySchemaAsync(db, ct).ConfigureAwait(false);
 
-        await InsertLinesAsync(db, lines, offsetMaps, ct).ConfigureAwait(false);
-        // Sources, templates and entities are inserted outside any transaction, one autocommit per
-        // row.
-        await InsertSourcesAsync(db, sources, ct).ConfigureAwait(false);
-        await InsertTemplatesAsync(db, templates, ct).ConfigureAwait(false);
-        await InsertEntitiesAsync(db, entities, ct).ConfigureAwait(false);
+            // Build per-source line index: (byteOffset, byteLength) for each line, in source order.
+            var offsetMaps = new Dictionary<Guid, (long offset, int length)[]>();
+            foreach (var src in sources)
+            {
+                ct.ThrowIfCancellationRequested();
+                offsetMaps[src.Id] = File.Exists(src.FilePath)
+                    ? BuildLineIndex(src.FilePath)
+                    : Array.Empty<(long, int)>();
+            }
+
+            await InsertLinesAsync(db, lines, offsetMaps, ct).ConfigureAwait(false);
+            // Sources, templates and entities are inserted outside any transaction, one autocommit per
+            // row.
+            await InsertSourcesAsync(db, sources, ct).ConfigureAwait(false);
+            await InsertTemplatesAsync(db, templates, ct).ConfigureAwait(false);
+            await InsertEntitiesAsync(db, entities, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Release the connection, keep it out of the pool and remove the partially built file
+            // so the session id can be reused.
+            SqliteConnection.ClearPool(db);
+            await db.DisposeAsync().ConfigureAwait(false);
+            try
+            {
+                File.Delete(dbPath);
+            }
+            catch (IOException)
+            {
+                // Temp cleanup may fail if the file is locked.
+            }
+
+            throw;
+        }
 
         // Memory-map source files for zero-copy line retrieval.
         var mmFiles = new Dictionary<Guid, System.IO.MemoryMappedFiles.MemoryMappedFile>();

@@ -146,78 +146,97 @@ public sealed class IndexedSessionStore : ISessionStore, IAsyncDisposable
         // The file name is derived from the session id, so two stores opened with the same id at
         // once would point at the same file.
         var db = new DuckDBConnection($"DataSource={dbPath}");
-        await db.OpenAsync(ct).ConfigureAwait(false);
-
-        // Apply the caller's memory cap BEFORE we create any tables or run any bulk insert, so the appender
-        // and the per-row INSERTs are themselves bounded.
-        if (duckDbMemoryLimit is not null)
+        try
         {
-            await using var memCmd = db.CreateCommand();
-            // The limit is embedded in a SQL string literal rather than bound as a parameter, so
-            // single quotes are doubled to keep it inside the literal: a'b becomes 'a''b'.
-            memCmd.CommandText = $"SET memory_limit='{duckDbMemoryLimit.Replace("'", "''", StringComparison.Ordinal)}';";
-            await memCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
-        }
+            await db.OpenAsync(ct).ConfigureAwait(false);
 
-        // Tables must exist before the appender below is created against "lines".
-        await ApplySchemaAsync(db, ct).ConfigureAwait(false);
-
-        // Bulk-insert lines through a DuckDB appender: it avoids the per-row command cost of a naive
-        // `INSERT INTO ...`.
-        ct.ThrowIfCancellationRequested();
-        // Disposing the appender at the end of this block closes it and writes its buffered rows,
-        // so the lines are in the table before the other inserts and before any query runs.
-        using (var appender = db.CreateAppender("lines"))
-        {
-            foreach (var line in lines)
+            // Apply the caller's memory cap BEFORE we create any tables or run any bulk insert, so the appender
+            // and the per-row INSERTs are themselves bounded.
+            if (duckDbMemoryLimit is not null)
             {
-                ct.ThrowIfCancellationRequested();
-                // Values must be appended in the exact column order of the lines table: source_id,
-                // line_number, text, timestamp_utc, severity, template_id. A skipped or reordered
-                // value shifts every later column.
-                var row = appender.CreateRow()
-                    .AppendValue(line.Ref.SourceId.ToString("N"))
-                    .AppendValue(line.Ref.LineNumber)
-                    .AppendValue(line.Text);
-
-                // Each nullable column still needs an explicit null append to keep the row's
-                // column positions aligned.
-                if (line.TimestampUtc is null)
-                {
-                    row.AppendNullValue();
-                }
-                else
-                {
-                    // Timestamps are stored as Unix milliseconds, so sub-millisecond precision is
-                    // dropped on the way in.
-                    row.AppendValue(line.TimestampUtc.Value.ToUnixTimeMilliseconds());
-                }
-
-                if (line.Severity is null)
-                {
-                    row.AppendNullValue();
-                }
-                else
-                {
-                    row.AppendValue((int)line.Severity.Value);
-                }
-
-                if (line.TemplateId is null)
-                {
-                    row.AppendNullValue();
-                }
-                else
-                {
-                    row.AppendValue(line.TemplateId.Value);
-                }
-
-                row.EndRow();
+                await using var memCmd = db.CreateCommand();
+                // The limit is embedded in a SQL string literal rather than bound as a parameter, so
+                // single quotes are doubled to keep it inside the literal: a'b becomes 'a''b'.
+                memCmd.CommandText = $"SET memory_limit='{duckDbMemoryLimit.Replace("'", "''", StringComparison.Ordinal)}';";
+                await memCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             }
-        }
 
-        await InsertSourcesAsync(db, sources, ct).ConfigureAwait(false);
-        await InsertTemplatesAsync(db, templates, ct).ConfigureAwait(false);
-        await InsertEntitiesAsync(db, entities, ct).ConfigureAwait(false);
+            // Tables must exist before the appender below is created against "lines".
+            await ApplySchemaAsync(db, ct).ConfigureAwait(false);
+
+            // Bulk-insert lines through a DuckDB appender: it avoids the per-row command cost of a naive
+            // `INSERT INTO ...`.
+            ct.ThrowIfCancellationRequested();
+            // Disposing the appender at the end of this block closes it and writes its buffered rows,
+            // so the lines are in the table before the other inserts and before any query runs.
+            using (var appender = db.CreateAppender("lines"))
+            {
+                foreach (var line in lines)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    // Values must be appended in the exact column order of the lines table: source_id,
+                    // line_number, text, timestamp_utc, severity, template_id. A skipped or reordered
+                    // value shifts every later column.
+                    var row = appender.CreateRow()
+                        .AppendValue(line.Ref.SourceId.ToString("N"))
+                        .AppendValue(line.Ref.LineNumber)
+                        .AppendValue(line.Text);
+
+                    // Each nullable column still needs an explicit null append to keep the row's
+                    // column positions aligned.
+                    if (line.TimestampUtc is null)
+                    {
+                        row.AppendNullValue();
+                    }
+                    else
+                    {
+                        // Timestamps are stored as Unix milliseconds, so sub-millisecond precision is
+                        // dropped on the way in.
+                        row.AppendValue(line.TimestampUtc.Value.ToUnixTimeMilliseconds());
+                    }
+
+                    if (line.Severity is null)
+                    {
+                        row.AppendNullValue();
+                    }
+                    else
+                    {
+                        row.AppendValue((int)line.Severity.Value);
+                    }
+
+                    if (line.TemplateId is null)
+                    {
+                        row.AppendNullValue();
+                    }
+                    else
+                    {
+                        row.AppendValue(line.TemplateId.Value);
+                    }
+
+                    row.EndRow();
+                }
+            }
+
+            await InsertSourcesAsync(db, sources, ct).ConfigureAwait(false);
+            await InsertTemplatesAsync(db, templates, ct).ConfigureAwait(false);
+            await InsertEntitiesAsync(db, entities, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Release the connection and remove the partially built file so the session id can be reused.
+            await db.DisposeAsync().ConfigureAwait(false);
+            try
+            {
+                File.Delete(dbPath);
+                File.Delete(dbPath + ".wal");
+            }
+            catch (IOException)
+            {
+                // Best-effort cleanup; nothing to do.
+            }
+
+            throw;
+        }
 
         // ----- Build the sketches in memory so the UX layer can surface estimates cheaply. -----
         // Entity sketches: HLL over the entity values and CMS frequency per entity type, with one-pass
