@@ -38,18 +38,15 @@ public sealed partial class InMemoryAnalyticsService : IAnalyticsService, IDispo
     /// <summary>
     /// The third argument is a 200 ms match timeout; longer matches throw
     /// RegexMatchTimeoutException and do not return a partial result.
+    /// String literals (plain, E'' and dollar-quoted) and quoted identifiers are matched
+    /// alongside comments, so a comment marker inside quotes is kept as text rather than treated
+    /// as the start of a comment.
     /// </summary>
     [GeneratedRegex(
-        @"--[^\r\n]*",
+        @"[Ee]'(?:[^'\\]|\\[\s\S]|'')*'|'(?:[^']|'')*'|""(?:[^""]|"""")*""|\$(?<tag>\w*)\$[\s\S]*?\$\k<tag>\$|--[^\r\n]*|/\*[\s\S]*?\*/",
         RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant,
         200)]
-    private static partial Regex LineCommentRegex();
-
-    [GeneratedRegex(
-        @"/\*[\s\S]*?\*/",
-        RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant,
-        200)]
-    private static partial Regex BlockCommentRegex();
+    private static partial Regex LiteralOrCommentRegex();
 
     public Task LoadAsync(
         IReadOnlyList<LogLine> lines,
@@ -366,8 +363,10 @@ public sealed partial class InMemoryAnalyticsService : IAnalyticsService, IDispo
     {
         // Strip out line + block comments before the dangerous-keyword scan so a stray
         // "-- DROP TABLE x" inside a SELECT body doesn't trip the read-only guard.
-        var noLine = LineCommentRegex().Replace(sql, string.Empty);
-        return BlockCommentRegex().Replace(noLine, string.Empty);
+        // Quoted text is left in place so comment markers inside literals are not stripped.
+        return LiteralOrCommentRegex().Replace(
+            sql,
+            m => m.Value[0] is '\'' or '"' or '$' or 'E' or 'e' ? m.Value : string.Empty);
     }
 
     // Lifetime ---------------------------------------------------------

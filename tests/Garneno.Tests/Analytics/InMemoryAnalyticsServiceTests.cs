@@ -71,6 +71,7 @@ public class InMemoryAnalyticsServiceTests
 
         await Assert.ThrowsAnyAsync<DbException>(() => service.RawSqlAsync("SELEC count(*) FROM lines"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.RawSqlAsync("SELECT 1; DROP TABLE lines"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.RawSqlAsync("SELECT '--'; DROP TABLE lines"));
         Assert.Single((await service.RawSqlAsync("SELECT 1 -- DROP TABLE lines")).Rows);
     }
 }
