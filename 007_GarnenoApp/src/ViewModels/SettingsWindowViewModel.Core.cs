@@ -22,7 +22,7 @@ namespace Garneno.App.ViewModels;
 
 /// <summary>
 /// The Settings view model's constructor, fields and derived properties: the pieces the
-/// numbered parts of this class read but none of them declares.
+/// other parts of this class read but none of them declares.
 /// </summary>
 public sealed partial class SettingsWindowViewModel : ObservableObject
 {
