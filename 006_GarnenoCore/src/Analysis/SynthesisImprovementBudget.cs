@@ -12,7 +12,7 @@ namespace Garneno.Core.Analysis;
 /// spawns a fresh child session per synthesis-config combination), and
 /// pass B previously inherited A1's entire proposal load and returned
 /// capacity 0 — a vacuous pass-B review against the combination that
-/// actually runs (PASSB-EXIT-IMPROVEMENT-INERT, this leaf). Capacity
+/// actually runs. Capacity
 /// is a DERIVED property of a query result, not a field of anything
 /// (data-shape-litmus): caps live with the process that owns them
 /// (derived-caps-live-with-owner). One instance per pass invocation,

@@ -1,12 +1,11 @@
 namespace Garneno.Core.Analysis;
 
 /// <summary>
-/// The failure-memory scope of one synthesis pass's qualify callback
-/// (NEG-EXIT-3): a pass filters its teacher-rejection reads to proposals
+/// The failure-memory scope of one synthesis pass's qualify callback:
+/// a pass filters its teacher-rejection reads to proposals
 /// recorded against THIS prompt version and execution target, so prior
 /// observations of a different prompt text or a different adapter
-/// neither stamp newly emitted proposals nor weaken this pass's gate
-/// (D-8, D-10, plan §4.9).
+/// neither stamp newly emitted proposals nor weaken this pass's gate.
 /// </summary>
 /// <param name="PromptVersion">
 /// <see cref="SynthesisPromptBuilder.PromptVersion"/> — ALWAYS the full
@@ -16,10 +15,10 @@ namespace Garneno.Core.Analysis;
 /// </param>
 /// <param name="ResolvedModelId">
 /// <see cref="SynthesisStyleOverrides.ResolvedModelId"/>, trimmed (null
-/// when unset) — three consumers share this shape: March C1's synthesis
-/// pass, Lane C' F8 ticket 1's pass B, and the F8-BINDING
+/// when unset) — three consumers share this shape: the synthesis
+/// pass, its pass B, and the
 /// adaptive-teaching overlay (filters the teach-signal read to this
 /// pass's adapter starters). LaneDiagnosticEvent.ResolvedModelId is the
-/// N-3-pinned slot name reserved for this same contract.
+/// slot name reserved for this same contract.
 /// </param>
 public sealed record SynthesisNegativeContext(int PromptVersion, string ResolvedModelId);

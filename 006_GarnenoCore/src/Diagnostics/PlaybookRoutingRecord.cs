@@ -4,7 +4,7 @@ namespace Garneno.Core.Diagnostics;
 
 /// <summary>
 /// One row of the playbook-routing diagnostic report — explains how a single route
-/// attempt mapped onto a playbook. Phase 9.5.17.
+/// attempt mapped onto a playbook.
 /// </summary>
 /// <param name="Trigger">
 /// How the routing attempt was initiated. Typical values: <c>"open"</c>,
@@ -17,7 +17,7 @@ namespace Garneno.Core.Diagnostics;
 /// Human-readable detector label (e.g. "IIS W3C", "Chromium browser history").
 /// </param>
 /// <param name="DetectionConfidence">
-/// In [0, 1]. The detection threshold the router consulted (Phase 9.5.15b).
+/// In [0, 1]. The detection threshold the router consulted.
 /// </param>
 /// <param name="Outcome">Routing decision point.</param>
 /// <param name="Reason">Human-readable explanation.</param>

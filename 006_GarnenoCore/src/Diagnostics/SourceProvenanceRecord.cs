@@ -4,7 +4,7 @@ namespace Garneno.Core.Diagnostics;
 
 /// <summary>
 /// One row of the source-provenance diagnostic report — describes a single
-/// <see cref="SourceItem"/> as Garneno knows about it. Phase 9.5.17.
+/// <see cref="SourceItem"/> as Garneno knows about it.
 /// </summary>
 /// <param name="SourceId">Stable id of the source within the active session.</param>
 /// <param name="DisplayName">Display name.</param>

@@ -5,7 +5,7 @@ namespace Garneno.Core.Investigation;
 
 /// <summary>
 /// The console escalation BOTH surfaces hand off (Invariant INV-8): the in-app InvestigationPanel
-/// (4qt.4, attached to a card) and the `garneno investigate` CLI verb (4qt.2). A bounded evidence
+/// (attached to a card) and the `garneno investigate` CLI verb. A bounded evidence
 /// excerpt from the originating artifact plus explicit user-authored correlation instructions —
 /// nothing else reaches a model.
 /// </summary>
@@ -23,7 +23,7 @@ namespace Garneno.Core.Investigation;
 /// <param name="WindowStartUtc">Optional HEAVY correlation window start.</param>
 /// <param name="WindowEndUtc">Optional HEAVY correlation window end.</param>
 /// <param name="Prompt">
-/// The user's own correlation instructions (4qt.2: the `-- &lt;prompt&gt;` verb argument; for the
+/// The user's own correlation instructions (the `-- &lt;prompt&gt;` verb argument; for the
 /// in-app flow the user message typed in InvestigationPanel). The model sees this, framed.
 /// </param>
 public sealed record InvestigationHandoff(
@@ -149,7 +149,7 @@ public sealed record InvestigationHandoff(
     }
 
     /// <summary>
-    /// The model-bound correlation-context block (4qt.4) — the INV-8 contract: this bounded,
+    /// The model-bound correlation-context block — the INV-8 contract: this bounded,
     /// framed text is the ONLY artifact-derived content that reaches a model, and only on an
     /// explicit user send.
     /// </summary>

@@ -13,8 +13,8 @@ using Garneno.Core.Models;
 namespace Garneno.Core.Parsing;
 
 /// <summary>
-/// Format-specific parser for Sysinternals Autoruns CSV exports (audit-autostarts.md §2.1,
-/// EL4 / Story 3.2). It reads an <c>autorunsc.exe -accepteula -a * -c -s</c> export: <b>a
+/// Format-specific parser for Sysinternals Autoruns CSV exports (audit-autostarts.md §2.1).
+/// It reads an <c>autorunsc.exe -accepteula -a * -c -s</c> export: <b>a
 /// header row followed by data rows</b>, <b>comma</b> delimited with <b>tab auto-detected
 /// defensively</b> (<c>autorunsc -t</c>), decoded with the detected encoding.
 /// <para>
@@ -43,7 +43,7 @@ public sealed class AutorunsCsvParser : ILogParser
         "yyyy-MM-dd HH:mm:ss",
     ];
 
-    /// <summary>Stable pipeline name (audit-autostarts.md §2.1 / the EL4 dispatcher).</summary>
+    /// <summary>Stable pipeline name (audit-autostarts.md §2.1 / the dispatcher).</summary>
     public string FormatToken => "autoruns-csv";
 
     /// <inheritdoc />

@@ -30,7 +30,7 @@ public sealed partial class NetScalerTraceParser : IWarningEmittingParser
     }
 
     /// <summary>Dissection failures are tallied per family throughout the run and
-    /// reported once as a summary after the last packet (#964) — see
+    /// reported once as a summary after the last packet — see
     /// <see cref="PcapParser.AddDissectionFailureWarnings"/>.</summary>
     public IAsyncEnumerable<LogLine> ParseAsync(
         string path, Guid sourceId, ParseWarningCollector warnings,
@@ -251,7 +251,7 @@ public sealed partial class NetScalerTraceParser : IWarningEmittingParser
 
     /// <summary>Reads just the file's signature record and fails loudly when it is
     /// missing, so <see cref="NetScalerTraceParser"/> never silently yields an
-    /// empty file (#992).</summary>
+    /// empty file.</summary>
     /// <param name="path">The capture file.</param>
     /// <param name="cancellationToken">Stops the read between chunks.</param>
     /// <returns>The detected <see cref="NetScalerTraceVersion"/> paired with its

@@ -8,11 +8,11 @@ using Garneno.Core.Models;
 namespace Garneno.Core.Parsing;
 
 /// <summary>
-/// Lossless parser for ProcMon CSV event dumps (ADR-016 / D7).
+/// Lossless parser for ProcMon CSV event dumps (ADR-016).
 /// </summary>
 /// <remarks>
 /// <para><b>CSV is a second-class export format — no binary .pml decoding
-/// is attempted here (D7 / ADR-016 §2).</b> ProcMon CSVs split a single event
+/// is attempted here (ADR-016 §2).</b> ProcMon CSVs split a single event
 /// across parallel columns (Time of Day / Process Name / PID / Operation /
 /// Path / Result / Detail) that need no decoding. The proprietary <c>.pml</c>
 /// binary container (compressed, per-struct paged, version-sensitive) is
@@ -89,8 +89,8 @@ public sealed class ProcmonCsvParser : ILogParser
     }
 
     /// <summary>
-    /// Maps a ProcMon "Result" string to a Garneno Severity (issue #49 item 3
-    /// — do NOT mirror the export's warning highlighting; re-derive from the
+    /// Maps a ProcMon "Result" string to a Garneno Severity
+    /// (do NOT mirror the export's warning highlighting; re-derive from the
     /// semantic event data). Errors → Error, benign-but-notable / lock /
     /// delete / full-disk conditions → Warn, routine probes / end-of-stream /
     /// buffer-sizing / reparse → Debug, SUCCESS → Info, anything else → null.
@@ -138,7 +138,7 @@ public sealed class ProcmonCsvParser : ILogParser
     {
         // Detect the encoding once per Parse invocation and pass the result
         // through to ReadLinesAsync rather than letting the latter re-derive
-        // it (#138).
+        // it.
         var encoding = EncodingDetector.DetectEncoding(path);
 
         long lineNumber = 0;
@@ -210,12 +210,12 @@ public sealed class ProcmonCsvParser : ILogParser
             ? FieldOrEmpty(fields, map.DateAndTime)
             : FieldOrEmpty(fields, map.TimeOfDay);
 
-        // Issue #56 shape autonomy: a row must carry at least one Process
+        // Shape autonomy: a row must carry at least one Process
         // Monitor column (Process Name / Operation / Result) to be treated as
         // a structured Procmon event. A row that does not (e.g. a row whose
         // every recognised column is empty, or a row from a dump shape this
         // parser does not recognise) passes through RAW so its payload stays
-        // verbatim-loadable — per the umbrella issue's "never smash structured
+        // verbatim-loadable — per the "never smash structured
         // logs into one format" and "must not crash; either parse correctly
         // or load as raw/plain rather than crash, and never produce a quietly
         // wrong parse" acceptance criteria.
@@ -358,7 +358,7 @@ public sealed class ProcmonCsvParser : ILogParser
         "d.M.yyyy HH:mm:ss",
     };
 
-    /// <summary>ProcMon "Result" values that indicate a definite error (issue #49 D7).</summary>
+    /// <summary>ProcMon "Result" values that indicate a definite error.</summary>
     private static readonly HashSet<string> ErrorResults = new(StringComparer.OrdinalIgnoreCase)
     {
         "ACCESS DENIED",
@@ -367,7 +367,7 @@ public sealed class ProcmonCsvParser : ILogParser
         "INVALID OWNER",
     };
 
-    /// <summary>ProcMon "Result" values that are notable / likely problematic but not errors (issue #49 D7).</summary>
+    /// <summary>ProcMon "Result" values that are notable / likely problematic but not errors.</summary>
     private static readonly HashSet<string> WarnResults = new(StringComparer.OrdinalIgnoreCase)
     {
         "SHARING VIOLATION",
@@ -385,7 +385,7 @@ public sealed class ProcmonCsvParser : ILogParser
         "QUOTA EXCEEDED",
     };
 
-    /// <summary>ProcMon "Result" values that are routine noise — loaded as Debug (issue #49 D7).</summary>
+    /// <summary>ProcMon "Result" values that are routine noise — loaded as Debug.</summary>
     private static readonly HashSet<string> RoutineResults = new(StringComparer.OrdinalIgnoreCase)
     {
         "NAME NOT FOUND",
