@@ -41,7 +41,7 @@ internal static partial class Program
     /// <summary>The built host, exposed for the UI MVVM bootstrap and tests to resolve services from.</summary>
     public static IHost? AppHost { get; private set; }
 
-    /// <summary>Root <see cref="IServiceProvider"/> for DI scopes (analysis services per tab, etc.). Set next to <see cref="AppHost"/>; see issue #64.</summary>
+    /// <summary>Root <see cref="IServiceProvider"/> for DI scopes (analysis services per tab, etc.). Set next to <see cref="AppHost"/>.</summary>
     public static IServiceProvider? Services { get; private set; } = null;
 
     /// <summary>Optional folder for persistent file logging; null = no file log.</summary>
@@ -59,14 +59,14 @@ internal static partial class Program
     /// <summary>Parsed startup arguments for the GUI run.</summary>
     public static StartupArguments StartupArgs { get; private set; } = null!;
 
-    /// <summary>Bounded ring-buffer logger provider (#237). Null when capture is disabled or the policy has no positive line cap.</summary>
+    /// <summary>Bounded ring-buffer logger provider. Null when capture is disabled or the policy has no positive line cap.</summary>
     internal static RingBufferLoggerProvider? DebugLogRing { get; private set; }
 
-    /// <summary>The whole-session temp debug log provider (#250); the crash writer references
+    /// <summary>The whole-session temp debug log provider; the crash writer references
     /// its active log file.</summary>
     internal static TempFileDebugLoggerProvider? TempDebugLog { get; private set; }
 
-    /// <summary>Per-instance stamp + identity (issue #332), built once from
+    /// <summary>Per-instance stamp + identity, built once from
     /// <see cref="TimeProvider.System"/> and <see cref="Environment.ProcessId"/>; the crash log,
     /// audit segments and recovery state are stamped from it.</summary>
     internal static Core.Diagnostics.IInstanceIdentity Identity => IdentityLazy.Value;
@@ -98,7 +98,7 @@ internal static partial class Program
         LogFolder = ParseLogFolder(args);
         ScrubSensitive = ParseScrubSensitive(args);
 
-        // One-shot edition-move migration (issue #46) — before ANY storage class is
+        // One-shot edition-move migration — before ANY storage class is
         // constructed below.
         EditionMigration.MigrateIfNeeded();
 
@@ -147,7 +147,7 @@ internal static partial class Program
             return;
         }
 
-        // Headless: Windows event-log diagnostics (#508).
+        // Headless: Windows event-log diagnostics.
         if (Array.Exists(args, a => string.Equals(a, "--diagnose-eventlogs", StringComparison.OrdinalIgnoreCase)))
         {
             Environment.Exit(DiagnoseEventLogsCommand.RunAsync(
@@ -157,7 +157,7 @@ internal static partial class Program
             return;
         }
 
-        // Headless: load diagnostics for the files following the flag (#514).
+        // Headless: load diagnostics for the files following the flag.
         var loadIdx = Array.FindIndex(args, a => string.Equals(a, "--diagnose-load", StringComparison.OrdinalIgnoreCase));
         if (loadIdx >= 0)
         {
@@ -183,7 +183,7 @@ internal static partial class Program
             return;
         }
 
-        // Headless load benchmark (#529); exits before any Avalonia/host startup.
+        // Headless load benchmark; exits before any Avalonia/host startup.
         if (Array.Exists(args, a => string.Equals(a, "--loadbench", StringComparison.OrdinalIgnoreCase)))
         {
             // Unlike the commands above, it builds no host here and receives only the raw
@@ -218,7 +218,7 @@ internal static partial class Program
         var host = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(args)
             .ConfigureGarnenoServices()
             .Build();
-        // Populate the public root IServiceProvider and the static AppHost accessor in lockstep (issue #64).
+        // Populate the public root IServiceProvider and the static AppHost accessor in lockstep.
         Services = host.Services;
         AppHost = host;
         // Resolving a logger creates the logger factory with every registered provider, including
@@ -294,7 +294,7 @@ internal static partial class Program
         // Runs inside the ReresolvingLlmProvider factory, so every rebuild loads settings fresh
         // and blocks on the load.
         var settings = sp.GetRequiredService<ISettingsStore>().LoadAsync(default).GetAwaiter().GetResult();
-        // Resolve the credential by the provider's key slot (GitHub #245).
+        // Resolve the credential by the provider's key slot.
         var apiKeyForProvider = LlmKeySlots.ForProvider(settings.LlmProviderType);
         // A missing secret becomes an empty key, and the transport is still built with it.
         var primaryApiKey = credentialStore.GetSecret(apiKeyForProvider) ?? string.Empty;
@@ -460,7 +460,7 @@ internal static partial class Program
               .Append("Z [CRIT] ").Append(kind);
             if (detail is not null) sb.Append(" (").Append(detail).Append(')');
             sb.AppendLine();
-            // Stamped banner lines (issue #189) — best-effort: a banner provider that
+            // Stamped banner lines — best-effort: a banner provider that
             // throws must not cost the exception text below.
             try
             {
@@ -492,7 +492,7 @@ internal static partial class Program
                 // Raw ring lines are never appended. A scrub failure leaves only this marker.
                 sb.Append("  ").AppendLine("[REDACTED-scrub-error]");
             }
-            // Session temp log reference (#250): where the active whole-session log sits.
+            // Session temp log reference: where the active whole-session log sits.
             try
             {
                 var temp = TempDebugLog;

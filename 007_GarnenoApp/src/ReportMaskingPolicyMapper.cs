@@ -5,7 +5,7 @@ using Garneno.Storage.Settings;
 namespace Garneno.App;
 
 /// <summary>
-/// Sprint 4B mapper — converts application <see cref="AppSettings"/> report-mask choices into
+/// Mapper — converts application <see cref="AppSettings"/> report-mask choices into
 /// a <see cref="ReportMaskingPolicy"/> for safe export. The export package stays independent
 /// of the app shell; only this composition root sees both sides.
 ///

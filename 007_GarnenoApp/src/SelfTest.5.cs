@@ -20,7 +20,7 @@ public static partial class SelfTest
 {
     static async Task<string> TestProductionHostParsesAndMines()
     {
-        // #601, three debugs deep. PRs #597/#598's assertions ran on an ad-hoc
+        // Earlier assertions ran on an ad-hoc
         // ServiceProvider — production never resolved, so their pass was vacuous.
         // This throws if DryRun can't construct the graph a user gets.
         var messages = FindSamplesSubdir("linux-messages") is { } linuxDir ? Path.Combine(linuxDir, "messages") : string.Empty;
@@ -32,7 +32,7 @@ public static partial class SelfTest
         if (string.IsNullOrEmpty(nginx) || !File.Exists(nginx))
             return SkipResult($"Sample not found: {nginx}");
 
-        // #603 — the load assertions run on the REAL composed host and report
+        // The load assertions run on the REAL composed host and report
         // what a user loads, not DI-world casts.
         using var host = BuildProductionHostForSelfTest();
         // The manager is resolved from the same host as the audit log below, so both come from one
@@ -52,7 +52,7 @@ public static partial class SelfTest
         if (ctx.Templates.Count == 0)
             throw new InvalidOperationException($"Production load of '{Path.GetFileName(messages)}' produced 0 templates from {messagesLines} lines — Drain mining is not running on the real graph.");
 
-        // Second file, the other half of #601.
+        // Second file, the other half of the check.
         var m1 = sessions.Lines.Count;
         // The template count is captured before the second load; nginx lines must add new
         // templates on top of the syslog ones, not merely keep the count.
@@ -86,8 +86,8 @@ public static partial class SelfTest
 
     static async Task<string> TestStampedVersion()
     {
-        // Proves the build actually plumbed APP_VERSION → InformationalVersion → SemVerMetadata
-        // (debug #545). An unstamped build carries "?.?.?" and would render "Garneno ?.?.?".
+        // Proves the build actually plumbed APP_VERSION → InformationalVersion → SemVerMetadata.
+        // An unstamped build carries "?.?.?" and would render "Garneno ?.?.?".
         await Task.CompletedTask.ConfigureAwait(false);
         // "?.?.?" marks an unstamped build and is rejected before parsing, since it has no '+' to
         // split on.
@@ -101,7 +101,7 @@ public static partial class SelfTest
         // gives prefix "1.6.1" and metadata "202401311530.abc1234".
         var prefix = info[..plus];
         var metadata = info[(plus + 1)..];
-        // Build metadata format (PR #268): "<yyyyMMddHHmm UTC>.<short_git_hash>". Both tokens
+        // Build metadata format: "<yyyyMMddHHmm UTC>.<short_git_hash>". Both tokens
         // must be present; the timestamp must be a 12-digit number and the SHA must be a
         // 7+ char hex string. If either is missing, SetBuildTimestamp or SourceLink didn't
         // run on the publish target that produced this binary.
@@ -123,9 +123,9 @@ public static partial class SelfTest
             throw new InvalidOperationException($"Build metadata SHA '{sha}' is not a 7+ char hex string — SourceLink stamping missing.");
         // CI sets GARNENO_EXPECTED_VERSION from the release tag and asserts the
         // stamped prefix matches. Without this gate the codesign-after-publish
-        // pipeline bug (debug #558 / #243) shipped a v1.6.1 binary with the v1.6.0
+        // pipeline bug shipped a v1.6.1 binary with the v1.6.0
         // annotated ProductVersion for ~24h — self-test stayed green because the
-        // other parts were still well-formed. (#560)
+        // other parts were still well-formed.
         var expected = Environment.GetEnvironmentVariable("GARNENO_EXPECTED_VERSION");
         // The equality gate runs only when GARNENO_EXPECTED_VERSION is set and non-blank; local
         // runs skip it and still pass on a well-formed stamp. The comparison is ordinal against
@@ -141,12 +141,12 @@ public static partial class SelfTest
 
     static async Task<string> TestSessionManagerAuditSingletonPin()
     {
-        // #439: the container resolved SessionManager to the 4-arg ctor (defaulting
+        // The container resolved SessionManager to the 4-arg ctor (defaulting
         // _auditLog to NoOpAuditLog) while the workflow executors constructed their own
         // SessionManager with an InMemoryAuditLog. WF-01 would read .Count == 0 even after
         // the executor logged "file.loaded". This pin resolves the manager via DI and
         // asserts the stored audit log is the container's IAuditLog singleton — a regression
-        // back to the .NET 8-compatible ctor trips it (debug #438 review LOW #5).
+        // back to the .NET 8-compatible ctor trips it.
         await Task.CompletedTask.ConfigureAwait(false);
         using var host = BuildProductionHostForSelfTest();
         var mgr = host.Services.GetRequiredService<ISessionManager>();
@@ -157,7 +157,7 @@ public static partial class SelfTest
 
         // Binding flags spelling out (Instance|NonPublic) is what makes this match the actual
         // private field. The earlier `| BindingFlags.Public` was a no-op and the pin would
-        // pass even if the field were renamed (debug #447 LOW).
+        // pass even if the field were renamed.
         var field = typeof(SessionManager).GetField("_auditLog", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                     ?? throw new InvalidOperationException("SessionManager._auditLog field not found via reflection. If the field was renamed, update Phase 14 AND the matching reflection-key test (SelfTest_Phase14_AuditLogTests) so they stay in lockstep.");
         var stored = field.GetValue(sm);

@@ -12,7 +12,7 @@ namespace Garneno.App;
 public static partial class SelfTest
 {
     /// <summary>
-    /// Headless smoke check for the rebuild paths (#786). Proves, in
+    /// Headless smoke check for the rebuild paths. Proves, in
     /// order: (1) the shell's rebuild refresher and facade are one
     /// ReresolvingLlmProvider singleton — asserted at the type and
     /// instance level; (2) a key added to the ACTIVE provider's
@@ -150,15 +150,15 @@ public static partial class SelfTest
                 $"it routes to '{facade.ProviderName}'.");
 
         // Tool-aware decorator survival — a gate on the Anthropic
-        // chain (#752/#753 class, pinned on the held facade).
+        // chain (pinned on the held facade).
         if (string.Equals(keyedChain, "anthropic", StringComparison.Ordinal) &&
             (facade as IToolAwareLLMProvider)?.SupportsTools != true)
             throw new InvalidOperationException(
                 "The recovered Anthropic chain lost tool-aware routing — the " +
                 "#752/#753 decorator-cliff class.");
 
-        // (5) per-provider key slots (#787) and the provider switch
-        // (#796): switching the persisted provider to the OTHER branch
+        // (5) per-provider key slots and the provider
+        // switch: switching the persisted provider to the OTHER branch
         // with an empty key slot must re-route the held facade to the
         // no-key stub. The swap restores the prior provider type when
         // disposed.

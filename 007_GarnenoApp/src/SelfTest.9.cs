@@ -22,7 +22,7 @@ public static partial class SelfTest
     /// <para>Skip contract: <c>ANTHROPIC_API_KEY</c> unset → <c>SKIP</c>. An active provider other
     /// than Anthropic → <c>SKIP</c>. Enumeration or completion timeouts and other transient
     /// <see cref="LlmException"/>s → <c>SKIP</c>. An authentication failure on enumeration, or
-    /// exhausted credits on a completion, fails the phase (#787, #792/#799).</para>
+    /// exhausted credits on a completion, fails the phase.</para>
     /// </summary>
     public static async Task<string> RunAnthropicLiveSmokeAsync()
     {
@@ -43,7 +43,7 @@ public static partial class SelfTest
         // The harness key is seeded into THIS container's credential store for the phase only.
         using var keySeed = new ScopedAnthropicKeySeed(host.Services.GetRequiredService<ICredentialStore>(), key);
 
-        // #780's billing leg: every purpose-routed completion the smoke bills must land in the
+        // The billing leg: every purpose-routed completion the smoke bills must land in the
         // SAME session ledger the UI reads. The fresh container's ledger starts empty, so its
         // totals are exactly what this phase billed.
         var ledger = host.Services.GetRequiredService<Garneno.Core.Diagnostics.ITokenLedger>();
@@ -92,7 +92,7 @@ public static partial class SelfTest
         registry.IngestEnumeration("Anthropic", enumerated);
 
         // The provider is resolved off THIS host's container, so routing reads the same registry
-        // the enumeration just populated and bills into the same ledger (#793).
+        // the enumeration just populated and bills into the same ledger.
         var provider = host.Services.GetRequiredService<ILLMProvider>();
 
         // The default chat route must resolve to a row in the merged registry.
@@ -152,7 +152,7 @@ public static partial class SelfTest
         }
 
         // Reconcile the ledger against what the smoke itself observed: the session totals AND the
-        // per-purpose buckets must equal the calls and tokens the provider reported (#780/#799).
+        // per-purpose buckets must equal the calls and tokens the provider reported.
         var totals = ledger.Totals;
         var buckets = ledger.SnapshotBuckets();
         // Exactly one call per curated purpose with no errors. With three purposes, the ledger
@@ -182,7 +182,7 @@ public static partial class SelfTest
             var bucket = forPurpose[0];
             if (bucket.Errors != 0 || bucket.OutputTokens <= 0)
                 throw new InvalidOperationException(string.Create(CultureInfo.InvariantCulture, $"The {purposeName} bucket must hold a clean billed call; got errors={bucket.Errors}, out={bucket.OutputTokens}."));
-            // #784: every purpose's bucket must carry the server-reported wire id, never a
+            // Every purpose's bucket must carry the server-reported wire id, never a
             // display id or "(unknown)".
             if (string.IsNullOrEmpty(bucket.ResolvedModel)
                 || string.Equals(bucket.ResolvedModel, "(unknown)", StringComparison.Ordinal)

@@ -4,8 +4,8 @@ using System.Text.RegularExpressions;
 namespace Garneno.App.Bench;
 
 /// <summary>
-/// Evaluates <see cref="LoadBenchEvidence"/> into named PASS/FAIL asserts
-/// (Wave XL Phase 5). Every assert is evaluated unconditionally and reported — a
+/// Evaluates <see cref="LoadBenchEvidence"/> into named PASS/FAIL asserts.
+/// Every assert is evaluated unconditionally and reported — a
 /// missing root node is a <b>failure</b>, never a silent green, and the
 /// tokenizer invariant is asserted on the raw values (IPs, URLs, etc.) and on the
 /// RFC fiction-range tokens that prove the graph really carried the decorator.
@@ -60,7 +60,7 @@ internal static partial class LoadBenchAssertEngine
             results.Add(new LoadBenchAssertResult($"phase-present:{expected}", present, detail));
         }
 
-        // Warm-root gate (#1065.b): --warm-expect-primed demands a LIVE cache at
+        // Warm-root gate: --warm-expect-primed demands a LIVE cache at
         // the root (the bench host's cache wiring must be real, the populate
         // run's persist path must have worked) and --warm-expect-page demands
         // the observable preflight-all → enqueue → phase-entry edge.
@@ -207,7 +207,7 @@ internal static partial class LoadBenchAssertEngine
             }
         }
 
-        // #1074 dedupe accounting (cold runs): the type-detection stage summary
+        // Dedupe accounting (cold runs): the type-detection stage summary
         // counters must agree with the corpus and with the fake's own tally —
         // every unique shape one LLM call, every duplicate a memory hit, the
         // persistent cache empty.

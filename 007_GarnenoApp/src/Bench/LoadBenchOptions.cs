@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Garneno.App.Bench;
 
 /// <summary>
-/// The load bench's deterministic defaults and CLI parsing (v1.53.x Phase 7). Every size is explicit so a
+/// The load bench's deterministic defaults and CLI parsing. Every size is explicit so a
 /// number is reproducible from the printed config; every field has a working default, so
 /// <c>--loadbench</c> alone is a complete run. <c>--flag value</c> pairs only (no inline <c>--flag=value</c>
 /// form; an unrecognized flag is a hard <see cref="FormatException"/>, because a typo'd flag

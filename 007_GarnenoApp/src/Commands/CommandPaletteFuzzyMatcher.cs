@@ -3,7 +3,7 @@ using System;
 namespace Garneno.App.Commands;
 
 /// <summary>
-/// Subsequence fuzzy match for the command palette (1519.17.13, P27): every query character
+/// Subsequence fuzzy match for the command palette: every query character
 /// must appear in the candidate, in order, case-insensitively. Higher score = better match:
 /// early first match, contiguous runs, and word-start hits (after a separator such as the
 /// <c>:</c> in "View: Restart the app") score higher. Internal — UI-layer matching only,

@@ -5,8 +5,8 @@ using System.Windows.Input;
 namespace Garneno.App.Commands;
 
 /// <summary>
-/// One registered, user-invocable command (1519.17.12, P26) and the single source of
-/// truth the command palette (P27) and the keybindings/shortcuts preference share
+/// One registered, user-invocable command and the single source of
+/// truth the command palette and the keybindings/shortcuts preference share
 /// (<see cref="Id"/> is the key) — display label, palette grouping, search aliases,
 /// invocation target, availability and gesture are declared here once, never parallel
 /// tables.
@@ -33,7 +33,7 @@ public sealed class GarnenoCommandEntry
     public string? Description { get; init; }
 
     /// <summary>
-    /// 1262.19: LATE-BOUND description — re-evaluated on EVERY palette open, for commands
+    /// LATE-BOUND description — re-evaluated on EVERY palette open, for commands
     /// whose Description mirrors mutable app state. Wins over the static <see cref="Description"/> when
     /// it returns a value. Null = the static Description applies.
     /// </summary>
@@ -75,7 +75,7 @@ public sealed class GarnenoCommandEntry
     public Func<bool>? GatingPredicate { get; init; }
 
     /// <summary>
-    /// 140.13: human-readable reason (plain English, no jargon) why the command is
+    /// Human-readable reason (plain English, no jargon) why the command is
     /// unavailable, shown as a note + tooltip when the entry is greyed.
     /// </summary>
     public string? DisabledReason { get; init; }
@@ -84,7 +84,7 @@ public sealed class GarnenoCommandEntry
     public IReadOnlyList<string> AlternateGestures { get; init; } = [];
 
     /// <summary>
-    /// 1262.18: PALETTE-ONLY discoverability aliases — searched/scored as part of the
+    /// PALETTE-ONLY discoverability aliases — searched/scored as part of the
     /// row's match corpus. Empty = matches on Title/Category/Description only.
     /// </summary>
     public IReadOnlyList<string> SearchAliases { get; init; } = [];

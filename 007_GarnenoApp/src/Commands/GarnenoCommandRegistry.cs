@@ -7,7 +7,7 @@ using System.Threading;
 namespace Garneno.App.Commands;
 
 /// <summary>
-/// The command palette's source (1519.17.12, P26): host-surface commands and MDI
+/// The command palette's source: host-surface commands and MDI
 /// per-open-view commands as one read surface. Ids are the single source of truth.
 /// </summary>
 public sealed partial class GarnenoCommandRegistry
@@ -65,7 +65,7 @@ public sealed partial class GarnenoCommandRegistry
         // registered and reports unavailable unless gated.
         if (entry.Scope == GarnenoCommandScope.Main && entry.CommandResolver is null)
         {
-            // #807: a declared command must RESOLVE to its real invocation target — a live
+            // A declared command must RESOLVE to its real invocation target — a live
             // surface whose resolver is null is the enabled-and-dead breach the inventory exists to prevent.
             throw new ArgumentException(
                 $"Shell-scoped command '{entry.Id}' must declare a CommandResolver — a palette entry that cannot resolve its command is the #807 enabled-and-dead class.",
@@ -84,7 +84,7 @@ public sealed partial class GarnenoCommandRegistry
         }
     }
 
-    /// <summary>1507.17.13: lookup by id.</summary>
+    /// <summary>Lookup by id.</summary>
     public bool TryGet(string id, [NotNullWhen(true)] out GarnenoCommandEntry? entry)
     {
         ArgumentNullException.ThrowIfNull(id);

@@ -8,7 +8,7 @@ namespace Garneno.App.Common;
 /// <summary>
 /// An <see cref="ObservableCollection{T}"/> with a bulk replace: one clear + one batch add with
 /// a SINGLE <c>Reset</c> notification, instead of the base type's per-item <c>Add</c>. Used by
-/// the Changelog / Resources popups (1700.9 D14) so a re-open refreshes in ONE UI notification
+/// the Changelog / Resources popups so a re-open refreshes in ONE UI notification
 /// rather than N.
 /// </summary>
 public sealed class BulkObservableCollection<T> : ObservableCollection<T>

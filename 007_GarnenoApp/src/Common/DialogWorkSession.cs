@@ -6,7 +6,7 @@ using Avalonia.Controls;
 namespace Garneno.App.Common;
 
 /// <summary>
-/// #2652.1: the dialogs' shared cancellation lifecycle — one <see cref="CancellationTokenSource"/> linked to the
+/// The dialogs' shared cancellation lifecycle — one <see cref="CancellationTokenSource"/> linked to the
 /// host window's <c>Closed</c> event, replacing the identical CancellationTokenSource field plus
 /// <c>Closed += ... .Cancel()</c> each dialog once carried. Create one per dialog instance in
 /// the constructor and dispose it in the dialog's <c>OnClosedCore</c>: while the host lives, work cancels on
@@ -31,7 +31,7 @@ public sealed class DialogWorkSession : IDisposable
     public CancellationToken Token { get; }
 
     /// <summary>
-    /// #2652.7: the cancellation-plumbing chokepoint. Returns a per-work-unit CTS linked to this session's
+    /// The cancellation-plumbing chokepoint. Returns a per-work-unit CTS linked to this session's
     /// window-close token and the caller's token (which may be
     /// <see cref="CancellationToken.None"/>), so each dialog's work-cancel CTS is ONE call. Caller owns the
     /// returned source's lifetime (dispose per work unit); when
@@ -50,7 +50,7 @@ public sealed class DialogWorkSession : IDisposable
 
     private void OnWindowClosed(object? sender, EventArgs e)
     {
-        // #2652.7: detach first so a closed host is not kept strongly referenced through this handler.
+        // Detach first so a closed host is not kept strongly referenced through this handler.
         if (sender is Window host)
         {
             host.Closed -= OnWindowClosed;

@@ -1,7 +1,7 @@
 namespace Garneno.App.Common;
 
 /// <summary>
-/// #2279 P3.D1 registry #1662.2: masking for secret previews — no healthy
+/// Masking for secret previews — no healthy
 /// secret path buffers the full secret into a widget value. Rules: previewable secrets
 /// (≥ 16 chars after trim) render as a structure-preserving prefix + fixed ellipsis + last-4
 /// suffix — the prefix keeps the head before the last key separator within the first 12 chars,

@@ -11,7 +11,7 @@ namespace Garneno.App.Converters;
 
 /// <summary>
 /// Converts a <see cref="ReadOnlyMemory{T}"/> of image bytes (or a <see cref="ChatAttachment"/>
-/// whose kind is Image) into an Avalonia <see cref="Bitmap"/> for the §578.36.7.9 chat-invocation
+/// whose kind is Image) into an Avalonia <see cref="Bitmap"/> for the chat-invocation
 /// dialog's per-attachment <c>Image</c> control. Returns null when the value isn't an image — so the
 /// same template can handle non-image attachments without the inline preview pane showing a broken
 /// image. Transient decode failures (corrupt bytes) return null as well; the dialog still displays

@@ -19,7 +19,7 @@ public sealed class ConfidenceTierToBrushConverter : IValueConverter
 
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        // 781.22, 595.32.2: themed lookups, not Brushes.X fallbacks.
+        // Themed lookups, not Brushes.X fallbacks.
         return (value as string) switch
         {
             "high" => ThemeBrushes.Get("GarnenoSuccessForegroundBrush"),

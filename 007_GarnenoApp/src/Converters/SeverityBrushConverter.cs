@@ -13,7 +13,7 @@ namespace Garneno.App.Converters;
 
 /// <summary>
 /// Maps a <see cref="Severity"/> to a Garneno-native theme brush for the Log Grid
-/// / log-detail severity dot. 1519.17.10 (P24): a FLAT, universal mapping — the same
+/// / log-detail severity dot. A FLAT, universal mapping — the same
 /// hue for the same content regardless of source, no per-source treatment — drawn
 /// from the themed semantic tokens (Error / Warn / a muted Trace-grey / neutral)
 /// rather than a hardcoded colourful brush.

@@ -11,8 +11,8 @@ using Garneno.App.Theming;
 namespace Garneno.App.Converters;
 
 /// <summary>
-/// 815.4.2.13: Maps a stable per-source accent index to a SEMANTIC theme-palette brush key
-/// (SourceAccentN), read live through Garneno's own dynamic context resources (1519.17 moved this
+/// Maps a stable per-source accent index to a SEMANTIC theme-palette brush key
+/// (SourceAccentN), read live through Garneno's own dynamic context resources (this moved
 /// off a third-party theme binding). Semantic keys (not
 /// hardcoded colors) keep every theme legible.
 /// </summary>

@@ -7,7 +7,7 @@ using Avalonia.Data.Converters;
 namespace Garneno.App.Converters;
 
 /// <summary>
-/// #2652.6: ordinal string equality as an Avalonia converter, parameterised by the comparand (<c>{Binding
+/// Ordinal string equality as an Avalonia converter, parameterised by the comparand (<c>{Binding
 /// Value, Converter={x:Static StringEqualsConverter.Instance}, ConverterParameter=Foo}</c> is <c>Value ==
 /// "Foo"</c>); in <c>TwoWay</c> it writes the parameter back when the bound flag is true — exactly the
 /// semantics <c>RadioButton.IsChecked</c> binds. Comparison is Ordinal, not OrdinalIgnoreCase.

@@ -1,8 +1,8 @@
 namespace Garneno.App.Diagnostics;
 
 /// <summary>
-/// M8c (ADR-0172) — the <see cref="IDiagnosticsBufferAccounting"/>
-/// implementation that closes the M8 Delta-2 ANALYTICS-INGEST-BUFFER-ACCOUNTING
+/// The <see cref="IDiagnosticsBufferAccounting"/> (ADR-0172)
+/// implementation that closes the analytics-ingest buffer-accounting
 /// deferral: the registry the observability surface consults to honour the
 /// global FR-08 memory budget. Providers register their own live byte totals
 /// (the audit mirror's, the log ring's, and each tracked live collection);
@@ -20,7 +20,7 @@ public sealed class DiagnosticsBufferAccounting : IDiagnosticsBufferAccounting
     private readonly Dictionary<string, Func<long>> _providers =
         new(StringComparer.Ordinal);
 
-    // M8c hardening (ADR-0172 §D1 — closes the missing FaultedReads surfacing): a provider
+    // Hardening (ADR-0172 §D1 — closes the missing FaultedReads surfacing): a provider
     // whose byte reader throws must not blank the whole RAM gauge AND must be countable, so
     // ReadSafely(..) below catches, increments this, and contributes 0. A throw is the only
     // thing that should ever land here in the field (a provider's own field read is the

@@ -1,7 +1,7 @@
 namespace Garneno.App.Diagnostics;
 
 /// <summary>
-/// IA-12/ADR-0169 (status corrected for M8c/ADR-0172 — this bounded-capture resolution is IMPLEMENTED,
+/// IA-12/ADR-0169 (status corrected for ADR-0172 — this bounded-capture resolution is IMPLEMENTED,
 /// not a deferral) — the RESOLVED, single-Log-Tailer bounded-capture profile, per the IA-12/ADR-0169 contract.
 /// The impact matrix binds the caps and window to the ONE LogTailerService every log consumer reads
 /// (no per-panel window); this record is that resolution. <see cref="Resolve"/> sizes the audit
@@ -37,7 +37,7 @@ internal sealed record DiagnosticsCapturePolicy(
             MetricsRingCapacity: StandardMetricsRingCapacity);
 
     /// <summary>
-    /// ADR-0172 §D1+§D3 (M8c): resolve the capture budget from the knobs plus the PUBLISHED global
+    /// ADR-0172 §D1+§D3: resolve the capture budget from the knobs plus the PUBLISHED global
     /// memory budget. A missing or unknown profile is Auto, which picks the tier from the budget:
     /// unknown (≤ 0) = Standard, below 4 GiB = Small, at least 32 GiB = Large, else Standard.
     /// The tier scales the Standard audit entries, log lines, log bytes and metrics ring by a

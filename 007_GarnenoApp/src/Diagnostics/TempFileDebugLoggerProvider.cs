@@ -10,17 +10,17 @@ namespace Garneno.App.Diagnostics;
 /// <summary>Writes DEBUG+ log entries to a temporary file, only when enabled.</summary>
 internal sealed class TempFileDebugLoggerProvider : ILoggerProvider, IDisposable, ITempDebugLogController, IFlushableLoggerProvider
 {
-    // #643 + 588.30.7.6.1: asymmetric single-file roll-over. While disabled, the provider is inert: no file is
+    // Asymmetric single-file roll-over. While disabled, the provider is inert: no file is
     // created or touched. While enabled, all log entries (DEBUG+) are appended to ONE file at a time,
     // keeping the 10 most-recent log files on disk.
-    // #860.2: the LogDirectory is injectable so the loader can route per-instance logs to a
+    // The LogDirectory is injectable so the loader can route per-instance logs to a
     // GUID-namespaced subfolder; tests target a temp folder. The production no-arg call site
     // falls back to the canonical default.
     public const int RetainedFileCount = 10;
     public const string FileNamePrefix = "garneno-debug-";
     public const string FileSearchPattern = FileNamePrefix + "*.log";
 
-    // #1260 P2: the filename session-token source.
+    // The filename session-token source.
     private readonly IInstanceIdentity? _instanceIdentity;
     /// <summary>
     /// Guards the writer and current path; the active flag is also set and cleared only under this
@@ -102,10 +102,10 @@ internal sealed class TempFileDebugLoggerProvider : ILoggerProvider, IDisposable
     }
 
     /// <summary>
-    /// 591.18.3.2.3: Re-activating logging (e.g. after Report-a-Bug disabled it) with an instance
+    /// Re-activating logging (e.g. after Report-a-Bug disabled it) with an instance
     /// identity reuses the session's stamp, so it appends to the session's log file; two distinct
     /// startup sessions still get distinct tokens. Idempotent when already active.
-    /// 588.30.7.6.1 / #643: The file is created on the first actual write (lazy), so enabling
+    /// The file is created on the first actual write (lazy), so enabling
     /// while disabled never touches the disk until a log entry arrives.
     /// </summary>
     private void Enable()
@@ -131,7 +131,7 @@ internal sealed class TempFileDebugLoggerProvider : ILoggerProvider, IDisposable
             _active = true;
         }
 
-        // 588.30.7.6.1: prune old log files after claiming the logger active so older files from
+        // Prune old log files after claiming the logger active so older files from
         // previous sessions don't just sit in the folder. The current file isn't created yet — it
         // gets created on the first write.
         PruneOldLogs();
@@ -159,7 +159,7 @@ internal sealed class TempFileDebugLoggerProvider : ILoggerProvider, IDisposable
     /// last-write time (newest first); because the file name carries the launch timestamp, the
     /// theoretical equal-timestamp tie is the nondeterministic file order rather than a reliable
     /// content sort.</para>
-    ///<para>#643: Called from <see cref="Enable"/> after claiming the logger active so new log entries
+    ///<para>Called from <see cref="Enable"/> after claiming the logger active so new log entries
     /// don't accumulate past the retention cap. Best-effort cleanup: individual-file delete errors are
     /// swallowed so one stuck log doesn't sink creation of the next.</para>
     /// </summary>
@@ -197,7 +197,7 @@ internal sealed class TempFileDebugLoggerProvider : ILoggerProvider, IDisposable
     }
 
     /// <summary>
-    /// #643: Write a single log entry to the current file, creating it and its
+    /// Write a single log entry to the current file, creating it and its
     /// directory if needed. No-op when inactive. The file stays open across writes until
     /// <see cref="Disable"/> disposes the writer.
     /// </summary>

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace Garneno.App.Logging;
 
 /// <summary>
-/// Privacy-aware sibling of <see cref="FileLoggerProvider"/> (#110).
+/// Privacy-aware sibling of <see cref="FileLoggerProvider"/>.
 /// Runs every formatted log line through
 /// <see cref="Garneno.Privacy.ITokenizationService.Tokenize(string, TokenizationPolicy, TokenMap, CancellationToken)"/>
 /// BEFORE writing, so host names, IPs, SIDs, emails, AWS access-key IDs, and
@@ -20,7 +20,7 @@ namespace Garneno.App.Logging;
 /// remain unredacted on disk: the upstream <see cref="PrivilegeLogImporter"/>
 /// and <see cref="TsfImporter"/> only read those file bytes. This provider
 /// only rewrites log lines emitted to the application's log directory after
-/// the scrub seam lands (#110).
+/// the scrub seam lands.
 /// </para>
 /// </summary>
 sealed class ScrubbingFileLoggerProvider : ILoggerProvider, IFlushableLoggerProvider
@@ -83,8 +83,8 @@ sealed class ScrubbingFileLoggerProvider : ILoggerProvider, IFlushableLoggerProv
         => new ScrubbingFileLogger(categoryName, _writer, _writeLock, _tokens, _policy, SharedMap);
 
     /// <summary>
-    /// Forces any buffered log lines to disk without disposing the writer
-    /// (#111). Caller (e.g. <see cref="Garneno.App.Commands.AppCommandBus.RestartAsync"/>)
+    /// Forces any buffered log lines to disk without disposing the writer.
+    /// Caller (e.g. <see cref="Garneno.App.Commands.AppCommandBus.RestartAsync"/>)
     /// can flush before tearing down the host so the next session's fresh
     /// provider sees a consistent log layout.
     /// </summary>
@@ -152,7 +152,7 @@ sealed class ScrubbingFileLoggerProvider : ILoggerProvider, IFlushableLoggerProv
 
             // Scrub message + exception independently. The exception's
             // ToString() frequently echoes file paths (including TempPath
-            // extraction trees — see #109 RCE) and operator workspace paths.
+            // extraction trees) and operator workspace paths.
             var message = ScrubSafelyImpl(_tokens, _policy, _sharedMap, rawMessage);
             // Both texts go through the same map, so a value seen in the message and in the stack
             // trace gets the same placeholder.

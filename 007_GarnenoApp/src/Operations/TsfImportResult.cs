@@ -3,12 +3,12 @@ namespace Garneno.App.Operations;
 /// <summary>
 /// Outcome of importing a Veeam TSF support-case ZIP. Extends the plain-log
 /// <c>LogImportResult</c> shape with dump + config awareness and skipped-file
-/// visibility per #10 (every non-text member must remain visible even if the
+/// visibility (every non-text member must remain visible even if the
 /// skip reason is generic at run time).
 ///
 /// <para>
 /// Mirrors <see cref="ArchiveImportResult"/> for clean-swap symmetry with the
-/// #95 archive importer. <see cref="LogFilePaths"/> carries selected log text
+/// archive importer. <see cref="LogFilePaths"/> carries selected log text
 /// and canonical component logs; <see cref="DumpFilePaths"/> carries every
 /// <c>*.dmp</c> kept from the support bundle; <see cref="ConfigFilePaths"/>
 /// carries the safe-listed configuration XML files.
@@ -19,7 +19,7 @@ namespace Garneno.App.Operations;
 /// non-supported member that was skipped and carries the
 /// per-file reason. <see cref="SkippedFilePaths"/> is kept as a backward-
 /// compat convenience derived from <see cref="SkippedFiles"/> relative paths.
-/// Pre-#10 the run logged a generic "Skipped N non-text file(s)." line and
+/// Previously the run logged a generic "Skipped N non-text file(s)." line and
 /// dropped the path list — extraction failures on dumps and binary config
 /// blobs became un-triageable.
 /// </para>
@@ -82,7 +82,7 @@ public sealed record TsfImportResult
     /// Per-file accounting of ZIP members skipped during TSF import. Each entry
     /// carries its extension, size, and one of the canonical reasons
     /// (or a detail message for entry-read failures). Mirrors the shape
-    /// introduced for <see cref="ArchiveImportResult.SkippedFiles"/> in #117.
+    /// introduced for <see cref="ArchiveImportResult.SkippedFiles"/>.
     /// </summary>
     public IReadOnlyList<SkippedFile> SkippedFiles { get; init; } = [];
 

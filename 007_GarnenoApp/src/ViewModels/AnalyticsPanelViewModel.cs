@@ -22,7 +22,7 @@ namespace Garneno.App.ViewModels;
 /// <summary>
 /// Bindable state for the Analytics panel (UI.md §3.6). Sits over
 /// <see cref="IAnalyticsService"/> and pre-loads cards + histogram whenever
-/// the open session's line set changes. The Phase 3 polish set rewires the
+/// the open session's line set changes. The polish set rewires the
 /// stacked-severity histogram, per-severity ranking breakdown, source/entity
 /// rankings with view-as-search affordances, the source × template pivot
 /// heatmap, and the raw SQL runner. Ad-hoc filtering moved to the centered

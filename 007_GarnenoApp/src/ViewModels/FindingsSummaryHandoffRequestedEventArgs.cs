@@ -4,7 +4,7 @@ using Garneno.Core.Analysis;
 namespace Garneno.App.ViewModels;
 
 /// <summary>
-/// V1.53.1 - Event args carrying a frozen <see cref="FindingsSummary"/> and
+/// Event args carrying a frozen <see cref="FindingsSummary"/> and
 /// its digest/caveat lines.
 /// </summary>
 public sealed class FindingsSummaryHandoffRequestedEventArgs : EventArgs

@@ -160,7 +160,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
     /// <summary>The accumulated cards after a completed analysis.</summary>
     public IReadOnlyList<FindingCard> ResultCards { get; private set; } = Array.Empty<FindingCard>();
 
-    /// <summary>Eval #191: the deterministic issue-alignment snapshot for the completed analysis.</summary>
+    /// <summary>The deterministic issue-alignment snapshot for the completed analysis.</summary>
     public IssueAlignment? ResultAlignment { get; private set; }
 
     /// <summary>Warnings collected while reading the sources and during analysis.</summary>
@@ -177,7 +177,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
     public string ElevationHint { get; }
 
     /// <summary>
-    /// Why AI findings are unavailable when analysis completed without a model (issue #178).
+    /// Why AI findings are unavailable when analysis completed without a model.
     /// </summary>
     public string? AiSkipReason { get; private set; }
 
@@ -185,7 +185,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
         ResultContext?.Sources ?? Array.Empty<LogSource>();
 
     /// <summary>
-    /// The completed-analysis session context (#191 discovery-scope conformance) — the read
+    /// The completed-analysis session context (discovery-scope conformance) — the read
     /// wizard's post-display handlers enumerate sources and facets from this directly.
     /// </summary>
     public SessionContext? ResultContext { get; private set; }
@@ -338,7 +338,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
     public int TotalSourceCount => OsChannelRows.Count + AppLogRows.Count + ExportedFileRows.Count;
 
     /// <summary>
-    /// Conservative, pre-read event estimate for the checked sources (#185): the sum of the
+    /// Conservative, pre-read event estimate for the checked sources: the sum of the
     /// known per-source log record counts. App logs and rotated archives are not counted, so
     /// this is a floor — see <see cref="SelectedUncountedSources"/>.
     /// </summary>
@@ -987,7 +987,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
                     return;
                 }
 
-                // ── Phase 1b: Scope to wizard-ingested sources only (#191.X) ─────────
+                // ── Phase 1b: Scope to wizard-ingested sources only ─────────
                 // ResultContext (the unscoped session) stays set for the wizard's own
                 // post-display handlers; analysis targets the scoped copy.
                 ResultContext = accumulated;
@@ -995,7 +995,7 @@ public sealed partial class OsEventLogsWizardViewModel : ObservableObject
                 // session for the host's handlers.
                 SessionContext scopedContext = SessionContextScoper.ScopeTo(accumulated, wizardSources);
 
-                // Eval #327: record the analysis scope — requested vs session-wide vs scoped vs
+                // Record the analysis scope — requested vs session-wide vs scoped vs
                 // read sources — so a user (or joint-test) can verify the discovery-scope invariant.
                 await AuditLogForGuards.AppendAsync(new AuditEntry(
                     TimestampUtc: _clock.GetUtcNow(),

@@ -10,7 +10,7 @@ namespace Garneno.App.ViewModels;
 /// Read-only list of PCAP flows rendered into the job detail view when a job
 /// is selected. Re-loaded each time the user picks a different job — the row
 /// set is bounded by job size and we don't yet need cross-job aggregation in
-/// the UI (that's Phase 3b material).
+/// the UI.
 /// </summary>
 public sealed partial class PcapFlowsPanelViewModel : ObservableObject
 {

@@ -12,13 +12,13 @@ namespace Garneno.App.ViewModels;
 
 /// <summary>
 /// One uploaded file waiting in the chat composer, surfaced as a chip above
-/// the message box before it is sent (MEDINV-109's pre-send preview). The
+/// the message box before it is sent (the pre-send preview). The
 /// chip shows the file's name, type and size plus a remove control. An
 /// image chip additionally carries the actual decoded bytes — the
 /// <c>preview</c> handoff's square thumbnail (a deliberate choice over the
 /// mockup's giant miniature screenshot of the whole image) — its
 /// declared pixel dimensions, its estimated visual-token cost (via the
-/// MEDINV-108 <see cref="IImageAttachmentNormaliser"/>), and the standing
+/// <see cref="IImageAttachmentNormaliser"/>), and the standing
 /// privacy-boundary notice: images are not asset-scanned (Argus), not
 /// redacted by PII masking, and not dump-correlated (Veeam).
 /// </summary>
@@ -26,7 +26,7 @@ public sealed partial class PendingAttachmentItem : ObservableObject
 {
     /// <summary>
     /// The standing notice a small secondary line under an image-chip
-    /// preview — spec §2.4.5, point 1. Raised verbatim by MEDINV-153: the
+    /// preview — spec §2.4.5, point 1. Raised verbatim because the
     /// GA-readiness review found the chat surface asserting "Images never
     /// leave the device" right beside a "Redact image" control (the
     /// contradiction the GA-readiness review surfaced: "the UI also says "Images never leave the device" while exposing "Redact image" affordances").
@@ -140,7 +140,7 @@ public sealed partial class PendingAttachmentItem : ObservableObject
     };
 
     /// <summary>
-    /// The honest estimated input spend for this image turn — the MEDINV-108
+    /// The honest estimated input spend for this image turn — the
     /// per-tokenizer rule: resolve the selected model's rate via the SAME
     /// <see cref="IModelPricingResolver"/> the rest of this chat uses,
     /// multiply by the estimated visual-token cost, and express it with the

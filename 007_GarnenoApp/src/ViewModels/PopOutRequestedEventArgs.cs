@@ -6,7 +6,7 @@ namespace Garneno.App.ViewModels;
 /// <summary>
 /// Carries a <see cref="ChatConversationViewModel.TranscriptPopOutRequested"/>
 /// event's payload — the handoff the view-model chose — so the view needs no
-/// out-of-band "which button was it?" lookup (MEDINV-109 review, point 5:
+/// out-of-band "which button was it?" lookup (in review,
 /// reading the last-pressed accent through <c>ButtonClickState</c>'s statics
 /// left a stale window after a failed retry).
 /// </summary>

@@ -6,7 +6,7 @@ namespace Garneno.App.ViewModels;
 
 /// <summary>
 /// One named section of <see cref="CaseExportViewModel"/>'s section-toggle
-/// preview (MEDINV-128 follow-up) — a <c>checkrow</c>-style row with a
+/// preview — a <c>checkrow</c>-style row with a
 /// checkbox and, for an itemised section, a muted item count. Pairs a
 /// <see cref="PreviewSection"/> (title + count, resolved once when the preview
 /// is built — <see cref="ExportPreview.Sections"/>) with the mutable

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Logging;
 namespace Garneno.App.ViewModels;
 
 /// <summary>
-/// Phase 14 project lifecycle owner: the File-menu project commands (New /
+/// Project lifecycle owner: the File-menu project commands (New /
 /// Open / Recent / Clear Recent / Save / Save As), the project↔session wiring
 /// (capture the live sessions into a project on save, restore one on open),
 /// and the bounded recent-projects list persisted in settings.
@@ -23,10 +23,10 @@ public sealed partial class ProjectCoordinator : ObservableObject
     private readonly IProjectManager _projectManager;
     private readonly ISettingsStore _settingsStore;
     // Re-loads an opened project's sources. Content stays a transient side car
-    // (D7/Q3) — opening a project loads the original sources, not their extracted
+    // — opening a project loads the original sources, not their extracted
     // content.
     private readonly Func<IReadOnlyList<string>, CancellationToken, Task> _loadPaths;
-    // Open-with-unsaved-work guard (Phase 14e): the dirty signal and the discard
+    // Open-with-unsaved-work guard: the dirty signal and the discard
     // confirmation live in the composition root (App.axaml.cs), which owns every
     // session coordinator the snapshot spans.
     private readonly Func<SessionProjectSnapshot> _sessionSnapshot;
@@ -43,7 +43,7 @@ public sealed partial class ProjectCoordinator : ObservableObject
     // always-visible footer toast, because a restored project can produce
     // success while the welcome-state Alert remains visible.
     private readonly FileOperationToastViewModel _successToast;
-    // Session persistence (Phase 15c): captures the current session into
+    // Session persistence: captures the current session into
     // ProjectDocument.Session at save time and hands loaded session state to
     // the restore callback. Null-safe — without them nothing is restored and
     // an empty session is saved.
@@ -51,7 +51,7 @@ public sealed partial class ProjectCoordinator : ObservableObject
     private readonly Func<ProjectDocument, CancellationToken, Task<ProjectSessionRestoreResult>>? _restoreSessionState;
     private ProjectDocument? _currentProject;
     // Whether the current project was opened/saved with embedded sources — carried
-    // across Save so the new save keeps the same form (A2).
+    // across Save so the new save keeps the same form.
     private bool _currentProjectEmbedsLogs;
 
     private readonly Func<bool>? _refuseIfLoadInFlight;
@@ -431,7 +431,7 @@ public sealed partial class ProjectCoordinator : ObservableObject
                 "but this window cannot restore them — the sources were re-loaded without their saved context.");
         }
 
-        // Restore-time notes (D18: a project that could not restore fully says so).
+        // Restore-time notes (a project that could not restore fully says so).
         foreach (var note in _currentProject.SessionRestore.Notes.Concat(restored.Notes))
             SurfaceWarning(note);
 

@@ -230,7 +230,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
     }
 
     /// <summary>
-    /// Issue #293: chunked first pass. Dispatches the already-gathered single pass
+    /// Chunked first pass. Dispatches the already-gathered single pass
     /// per hypothesis-grouped chunk (bounded concurrency), prewarming on the first
     /// chunk so the cache is hot before the rest. Cards are surfaced as each group
     /// completes — after the first completes the panel routes to Findings on its
@@ -242,7 +242,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         IReadOnlyList<FirstPassChunk> groups,
         SessionContext context,
         AppSettings settings,
-        // Issue #293 (hypothesis-first / objective follow-up): leading priority
+        // Hypothesis-first / objective follow-up: leading priority
         // lanes are objective-term hit-bearing groups.
         int objectiveHitGroupCount,
         CancellationToken ct)
@@ -278,7 +278,7 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         // panel routes to Findings on the first batch with cards and left-joins
         // new batches into the evidence-table group. Cards carry Sources (absolute
         // path + SecurityScope), so resolved evidence deep-link regardless of
-        // whether they arrive through the chunked relay (#293).
+        // whether they arrive through the chunked relay.
         var firstPassResult = await ChunkedFirstPassRunner.RunAsync(
                 analyzer,
                 groups,

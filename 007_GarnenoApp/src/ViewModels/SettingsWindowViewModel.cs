@@ -176,7 +176,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         SyslogTcpPort = s.SyslogTcpPort;
         SyslogSpoolEnabled = s.SyslogSpoolEnabled;
         SyslogSpoolCapMib = Math.Max(0, s.SyslogSpoolCapMib);
-        // AI detectors v4 — RAM-buffer cap. Clamped to the same
+        // RAM-buffer cap. Clamped to the same
         // 8 MiB floor the receiver enforces so a hand-edited
         // settings.json carrying a smaller value doesn't make the
         // listener reject every incoming datagram.
@@ -185,7 +185,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         OsEventMaxOutputTokens = s.OsEventMaxOutputTokens;
         OsEventWebSearchEnabledByDefault = s.OsEventWebSearchEnabledByDefault;
         OsEventMaxWebSearches = s.OsEventMaxWebSearches;
-        // v1.46.2 — chat-mode web_search defaults (Anthropic's own).
+        // Chat-mode web_search defaults (Anthropic's own).
         ChatWebSearchEnabled = s.ChatWebSearchEnabled;
         ChatMaxWebSearches = s.ChatMaxWebSearches;
         DumpSymbolsUseMicrosoftServer = s.DumpSymbolsUseMicrosoftServer;
@@ -246,7 +246,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
         AppSettings s,
         IReadOnlyList<ModelEntry> mergedActiveProviderModels)
     {
-        // v1.38.0 — one picker row per LlmPurpose, populated from the
+        // One picker row per LlmPurpose, populated from the
         // model_catalog.json's default for that purpose.
         PurposePickers.Clear();
         // Cleared up front so a catalog failure below leaves no warning from an earlier
@@ -365,7 +365,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
 
     private void PopulateFallbackChains(AppSettings s)
     {
-        // Issue 77c — catalog defaults are not user chain pins; see
+        // Catalog defaults are not user chain pins; see
         // ModelOwnership.FallbackChainsFor.
         FallbackChains.Clear();
         // The catalog is loaded only for free-form providers. First-class providers pass null.
@@ -445,7 +445,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// v1.39.51 — refreshes per-row <see cref="PurposePickerItem.AvailableModels"/>
+    /// Refreshes per-row <see cref="PurposePickerItem.AvailableModels"/>
     /// using the merged catalog + cache list for the active provider.
     /// </summary>
     private async Task RefreshPurposePickerModelsAsync(CancellationToken ct)

@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace Garneno.App.ViewModels;
 
 /// <summary>
-/// v1.53.1 — a selectable source-filter chip.
+/// A selectable source-filter chip.
 /// </summary>
 public sealed partial class SourceFilterChip : ObservableObject
 {

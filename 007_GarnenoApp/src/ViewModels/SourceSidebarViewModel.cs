@@ -19,7 +19,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Garneno.App.ViewModels;
 
 /// <summary>
-/// Ref: FR-001.6, FR-004.6-.7 (v0.8) — sidebar lists opened sources; filter by source.
+/// Ref: FR-001.6, FR-004.6-.7 — sidebar lists opened sources; filter by source.
 /// Displays UTC overlap banner when 2+ sources are loaded.
 /// </summary>
 public sealed partial class SourceSidebarViewModel : ObservableObject
@@ -38,7 +38,7 @@ public sealed partial class SourceSidebarViewModel : ObservableObject
     public ObservableCollection<SourceDisplayItem> FilteredOpenSources { get; } = new();
 
     /// <summary>
-    /// v1.14 — config sources loaded in the session, one row per source with a distinct
+    /// Config sources loaded in the session, one row per source with a distinct
     /// display label.
     /// </summary>
     public ObservableCollection<ConfigSourceRow> ConfigSources { get; } = new();
@@ -343,7 +343,7 @@ public sealed partial class SourceSidebarViewModel : ObservableObject
         return segments.Length >= count ? string.Join('/', segments[^count..]) : null;
     }
 
-    /// <summary>Empties both the rebuilt collection and the picker's selection. (v1.14)</summary>
+    /// <summary>Empties both the rebuilt collection and the picker's selection.</summary>
     public void ClearConfigSources()
     {
         // The selection is cleared before the rows so the picker never holds a row that is no

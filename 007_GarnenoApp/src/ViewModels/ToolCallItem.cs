@@ -5,7 +5,7 @@ using Garneno.Agent;
 namespace Garneno.App.ViewModels;
 
 /// <summary>
-/// Feature 025, T027 — VM wrapper for a single entry in <see cref="ToolCallTrace"/>.
+/// VM wrapper for a single entry in <see cref="ToolCallTrace"/>.
 /// Holds the original <see cref="ToolCallEntry"/> plus toggleable expansion state;
 /// the <see cref="Summary"/> and <see cref="Glyph"/> strings are pre-computed off
 /// the input JSON via <see cref="ToolCallSummarizer"/> so the template's DataBind

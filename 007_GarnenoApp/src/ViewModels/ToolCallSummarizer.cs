@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Garneno.App.ViewModels;
 
 /// <summary>
-/// Feature 025, T033 — converts a tool name + raw input JSON into a one-line
+/// Converts a tool name + raw input JSON into a one-line
 /// user-facing summary and a leading glyph for the collapsed view of a tool-call
 /// entry. Unknown tools fall through to a generic display; malformed input still
 /// renders (never throws).

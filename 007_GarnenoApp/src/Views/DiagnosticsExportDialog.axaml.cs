@@ -4,7 +4,7 @@ using Garneno.App.ViewModels;
 namespace Garneno.App.Views;
 
 /// <summary>
-/// The scrubbed-diagnostics export surface (v1.53). Output side only — the user chooses a redaction
+/// The scrubbed-diagnostics export surface. Output side only — the user chooses a redaction
 /// tier and what verbose content to include, then exports. Nothing here collects or transmits anything.
 /// </summary>
 public partial class DiagnosticsExportDialog : Window

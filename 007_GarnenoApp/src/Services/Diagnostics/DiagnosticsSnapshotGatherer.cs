@@ -18,7 +18,7 @@ using Microsoft.Extensions.Logging;
 namespace Garneno.App.Services.Diagnostics;
 
 /// <summary>
-/// v1.42 — the only app-side component that reads the LIVE state (the
+/// The only app-side component that reads the LIVE state (the
 /// <see cref="IAuditLog"/> mirror, the settings store, logs/ from disk)
 /// and assembles a complete <see cref="DiagnosticsBundleRequest"/>.
 /// Every consumer wiring triggers this gatherer (§5 ONE GATHER RULE).
@@ -108,7 +108,7 @@ public sealed partial class DiagnosticsSnapshotGatherer
     }
 
     /// <summary>
-    /// v1.43, spec D3/D10, §6.1: the fixed allowlist of settings
+    /// Spec D3/D10, §6.1: the fixed allowlist of settings
     /// values, as display strings. Explicit per-field mapping — the
     /// settings file itself is never included.
     /// </summary>

@@ -19,7 +19,7 @@ namespace Garneno.App.ViewModels.Settings;
 /// the parent screen owns the collection.
 /// </summary>
 /// <remarks>
-/// LLM-SETTINGS item 11. The card carries everything the view needs to
+/// The card carries everything the view needs to
 /// render the small card chrome (API key input, base URL, model dropdown,
 /// status dot, Test + Refresh buttons): callers seed the properties and call
 /// <see cref="InitializeStatusFromKey" /> at construction.
@@ -58,7 +58,7 @@ public sealed partial class ProviderConfigViewModel : ObservableObject
 
     /// <summary>
     /// Raised after the card's live test has enumerated the models a user-configured
-    /// endpoint serves (LLM-SETTINGS item 12).
+    /// endpoint serves.
     /// </summary>
     public event EventHandler<EndpointModelsListedEventArgs>? EndpointModelsListed;
 
@@ -68,7 +68,7 @@ public sealed partial class ProviderConfigViewModel : ObservableObject
     /// <summary>
     /// Hint shown under the base URL when it isn't a full http(s) address, or
     /// <see langword="null"/> when no warning applies — a non-endpoint card, an
-    /// empty address, or a well-formed address (LLM-SETTINGS item 16).
+    /// empty address, or a well-formed address.
     /// </summary>
     internal string? EndpointAddressProblem
     {
@@ -215,7 +215,7 @@ public sealed partial class ProviderConfigViewModel : ObservableObject
             Status = LlmProviderStatus.Configured;
             return;
         }
-        // LLM-SETTINGS item 16: answer a visibly wrong base URL before any
+        // Answer a visibly wrong base URL before any
         // network round-trip — probing it first stalls a click for seconds
         // before the wrongness surfaces. Treated as Unreachable: it IS an
         // unreachable address.
@@ -245,8 +245,7 @@ public sealed partial class ProviderConfigViewModel : ObservableObject
             // leaves the cache, the last-tested stamp and the dropdown untouched.
             case ApiKeyValidationOutcome.Validated when result.RateLimited:
                 // The key authenticated yet was rate-limited, so the card goes
-                // green with an advisory instead of a false "key was rejected"
-                // (LLM-SETTINGS item 5b).
+                // green with an advisory instead of a false "key was rejected".
                 Status = LlmProviderStatus.Connected;
                 StatusMessage = "Key verified — the provider is rate-limiting right now; refresh models shortly.";
                 LogTestConnectionRateLimited(_logger, Descriptor.ProviderType);
@@ -288,8 +287,7 @@ public sealed partial class ProviderConfigViewModel : ObservableObject
                 // example, a 150-character detail shows as its first 120 characters plus "…" on
                 // the card, and in full in the log.
                 StatusMessage = $"Network unreachable — {Truncate(result.Detail, 120)}";
-                // Bounded single-line detail, no URL, no key (LLM-SETTINGS
-                // item 5).
+                // Bounded single-line detail, no URL, no key.
                 LogTestConnectionUnreachable(_logger, Descriptor.ProviderType, Truncate(result.Detail, 200));
                 break;
             // This covers every outcome not handled above, which the card cannot judge as pass or
@@ -303,7 +301,7 @@ public sealed partial class ProviderConfigViewModel : ObservableObject
 
     /// <summary>
     /// Non-interactive twin of <see cref="TestConnectionAsync"/> for the advanced
-    /// endpoint card's open-time refresh (LLM-SETTINGS amendment): any failure —
+    /// endpoint card's open-time refresh: any failure —
     /// offline, dead endpoint, protected provider, timeout — leaves the cached
     /// list untouched and is logged at Debug level only. A success announces the
     /// refreshed models the way the live test does, so the open list follows the
@@ -387,7 +385,7 @@ public sealed partial class ProviderConfigViewModel : ObservableObject
         Status = LlmProviderStatus.Configured;
         StatusMessage = "Key saved. Click Test to verify and load models.";
 
-        // LLM-SETTINGS item 5: when the app has recently seen this
+        // When the app has recently seen this
         // endpoint fail, say so instead of the value-free hint.
         if (_reachability is { IsReachable: false } && _reachability.LastFailureReason is { Length: > 0 } failure)
         {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Garneno.App.Viewer.Search;
 
 /// <summary>
-/// Phase 7.6 — outcome of a Show All operation. <see cref="Lines"/> lists every line that
+/// Outcome of a Show All operation. <see cref="Lines"/> lists every line that
 /// matched (and the matches on it), in document order. <see cref="TotalHits"/> is the
 /// aggregate hit count across those lines. <see cref="Stopped"/> is true when the walker
 /// paused at the configured page-offset progress interval / safety cap before reaching the

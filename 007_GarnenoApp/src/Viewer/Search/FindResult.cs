@@ -1,7 +1,7 @@
 namespace Garneno.App.Viewer.Search;
 
 /// <summary>
-/// Phase 7.5 — outcome of a single Ctrl+F… The single hit lives in <see cref="Hit"/>;
+/// Outcome of a single Ctrl+F… The single hit lives in <see cref="Hit"/>;
 /// <see cref="Wrapped"/> is true when the scan hit the top or bottom of the document and
 /// continued from the other end. <see cref="Error"/> is non-null when validation or a
 /// match-limit trip prevented a hit from being returned — the caller surfaces it but the
