@@ -5,11 +5,11 @@ namespace Garneno.Config;
 /// </summary>
 /// <remarks>
 /// <para>
-/// PAN-CONFIGMODEL-001 (Round 52): the on-disk footprint PAN-CONFIG-001 caps at 8 MiB is not
+/// PAN-CONFIGMODEL-001: the on-disk footprint PAN-CONFIG-001 caps at 8 MiB is not
 /// a usable proxy for the retained model. The retained model carries the full nested IR
 /// (every element node plus its path) plus per-node string backing; an 8 MiB
 /// worst-case-structure config (tens of thousands of tiny nodes) can retain several times
-/// its byte size (xmlcore.md §15.1). Round 51 measured the real PA-440 merged config at
+/// its byte size (xmlcore.md §15.1). The real PA-440 merged config measured at
 /// ~8 MiB and ~157k elements; production parsing must budget the tree as parsed, not the
 /// serialised input. "Counted, not enforced" — gate callers choose how to act on the byte
 /// count (mcp-server.md §23, §29.7).

@@ -1,8 +1,8 @@
 namespace Garneno.Config;
 
 /// <summary>
-/// Derives the Round-51 <see cref="ConfigProvenance"/> of a parsed document from the cheap
-/// deploy-side signals PAN-CONFIGMODEL-001 named (Round 52): the discriminated kind that
+/// Derives the <see cref="ConfigProvenance"/> of a parsed document from the cheap
+/// deploy-side signals PAN-CONFIGMODEL-001 named: the discriminated kind that
 /// drives the capability matrix, and the operator's file name. The root element and document
 /// shape already steer the capability matrix (a pushed <c>config.get</c> "physically cannot"
 /// return a local <c>&lt;config&gt;</c>, xmlcore.md §18), so the kind is the primary signal;

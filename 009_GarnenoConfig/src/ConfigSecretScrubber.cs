@@ -9,9 +9,9 @@ namespace Garneno.Config;
 /// </summary>
 /// <remarks>
 /// <para>
-/// This is the Phase 2 scrub seam the Round 56 synthesis reserved in
-/// <c>PanConfigSensitivitySchema</c>: <c>ConfigNodeSensitivity.Secret</c> is "the Phase 2
-/// scrub seam — no Phase 1 element is classified Secret" and
+/// This is the scrub seam reserved in
+/// <c>PanConfigSensitivitySchema</c>: <c>ConfigNodeSensitivity.Secret</c> marks what it
+/// scrubs, and
 /// <c>enable_password</c> / <c>authkey</c> / private key material become Secret there.
 /// </para>
 /// <para>

@@ -52,6 +52,6 @@ public sealed record TsfExtractOptions(
     /// <summary>Switch-wide shared byte budget (standard orchestration); null = unshared.</summary>
     public long? ByteBudget { get; init; }
 
-    /// <summary>Handle-local cumulative written-byte meter, owned by the batch caller (#168).</summary>
+    /// <summary>Handle-local cumulative written-byte meter, owned by the batch caller.</summary>
     public ArchiveWriteMeter? WriteMeter { get; init; }
 }
