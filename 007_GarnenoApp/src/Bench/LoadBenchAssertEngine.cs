@@ -29,7 +29,7 @@ internal static partial class LoadBenchAssertEngine
             new("root-load-node-harvested", evidence.RootHarvested, evidence.RootHarvested
                 ? "root 'load' phase node present in the audit sink"
                 : "root 'load' phase node NEVER appeared — a missing node is a failure, not a silent green"),
-            // Bug 2 = teardown: the UI runner's top-level exceptions must be SEEN (they
+            // Teardown: the UI runner's top-level exceptions must be SEEN (they
             // previously replaced the window content silently and `tools\bench.ps1`
             // reused results/garneno-bench-ui.json from an earlier run). A recorded
             // teardown fault fails the bench; it still surfaces on stderr regardless.
@@ -185,7 +185,7 @@ internal static partial class LoadBenchAssertEngine
             fakeHit,
             $"transport factory create calls={evidence.TransportCreateCalls}, fake calls served={evidence.TotalFakeCalls}"));
 
-        // CHECK 1 (Bug 2): one detection call per unique shape (canned confidence
+        // CHECK 1: one detection call per unique shape (canned confidence
         // disables the low-confidence retry, so the floor is exact), with the
         // fan-out OBSERVED (the recorder is completion-ordered and wall-clock-blind).
         if (evidence.ExpectedDetectionCalls is { } expectedDetection)
@@ -236,9 +236,9 @@ internal static partial class LoadBenchAssertEngine
                     : $"uniqueShapes={DetailInt(detectionSpan.Detail, "uniqueShapes")} (expected {expectedUnique}), cacheHits={DetailInt(detectionSpan.Detail, "cacheHits")} (expected {evidence.ExpectedDetectionCacheHits}), persistentHits={DetailInt(detectionSpan.Detail, "persistentHits")} (expected {evidence.ExpectedPersistentHits}), failedShapes={DetailInt(detectionSpan.Detail, "failedShapes")} (expected 0), llmCalls={DetailInt(detectionSpan.Detail, "llmCalls")} (must equal fake detection calls {evidence.DetectionCalls})"));
         }
 
-        // CHECK 2 (Bug 3): same-family co-clustering — the planner groups by the
+        // CHECK 2: same-family co-clustering — the planner groups by the
         // DETECTED FAMILY, so the wire call count is exactly one per shape
-        // family. (The session-1074 form `full-fuel == ceil(files/12)` was a
+        // family. (The earlier form `full-fuel == ceil(files/12)` was a
         // mirage: only 4 families detect, so that formula would read 1, not 8.)
         if (evidence.ExpectedFirstPassGroups is { } expectedGroups)
         {
@@ -260,7 +260,7 @@ internal static partial class LoadBenchAssertEngine
                 $"synthesis calls={evidence.SynthesisCalls}, expected={expectedSynth} (one per unique detected label on a cold run)"));
         }
 
-        // CHECK 4 (Bug 4): the warm synthesis node must hold child
+        // CHECK 4: the warm synthesis node must hold child
         // synthesize-type scopes.
         var synthesisWarm = evidence.Phases.FirstOrDefault(r =>
             string.Equals(r.Name, "synthesis-warm", StringComparison.Ordinal));

@@ -155,13 +155,13 @@ public sealed partial class ReadPanelViewModel : ObservableObject, IDisposable
     private bool _isFileMode = true;
 
     /// <summary>"Log explorer" — the filterable, column-configurable table over the selected file
-    /// or source (iter-90: the mockup's *Table* tab of the Read surface).</summary>
+    /// or source (the mockup's *Table* tab of the Read surface).</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsExplorerMode))]
     private bool _isTableMode;
 
     /// <summary>"Merged timeline" — the same explorer table in interleaved mode, ordered by
-    /// normalized timestamp across every selected file or source (iter-90, the mockup's *Merged*
+    /// normalized timestamp across every selected file or source (the mockup's *Merged*
     /// tab).</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsExplorerMode))]
