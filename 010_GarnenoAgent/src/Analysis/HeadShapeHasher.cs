@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace Garneno.Agent.Analysis;
 
 /// <summary>
-/// Computes the Phase-0 head-shape key: a stable content
+/// Computes the head-shape key: a stable content
 /// hash over the masked head lines of a log source. Two sources that differ
 /// only in volatile tokens (IPs, counters, hex ids, month names) collapse to the same
 /// key, so <see cref="LogTypeDetectionDeduper"/> calls the detector once per
@@ -39,7 +39,7 @@ public static partial class HeadShapeHasher
 
 	/// <summary>
 	/// Computes the cache key for one source's head lines under the
-	/// Phase-0 contract:
+	/// this contract:
 	/// <code>key = SHA256("v" MaskVersion "\n" baseFormat "\n" for-each head line: Mask(line)"\n")</code>
 	/// — lower-case hex (64 chars), always full-length SHA-256.
 	/// <para>WHITEBOX INTERFACE: the newline framing is part of the key

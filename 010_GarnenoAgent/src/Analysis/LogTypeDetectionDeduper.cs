@@ -5,7 +5,7 @@ using Garneno.Core.Analysis;
 namespace Garneno.Agent.Analysis;
 
 /// <summary>
-/// Phase-0 call-site dedupe: collapses the bundle's
+/// Call-site dedupe: collapses the bundle's
 /// per-file <see cref="ILogTypeDetector.DetectAsync"/> calls to one call per
 /// distinct head shape.
 ///

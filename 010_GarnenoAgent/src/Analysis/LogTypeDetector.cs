@@ -112,7 +112,7 @@ public sealed class LogTypeDetector : ILogTypeDetector
 
     /// <summary>
     /// True when <paramref name="baseFormat"/> indicates a native container whose subtype label is
-    /// resolved deterministically and thus cannot fall through the under-review workflow (BM-MIER.20.1).
+    /// resolved deterministically and thus cannot fall through the under-review workflow.
     /// </summary>
     public static bool HasDeterministicLabel(string baseFormat) =>
         string.Equals(baseFormat, "evtx", StringComparison.Ordinal)
@@ -155,7 +155,7 @@ public sealed class LogTypeDetector : ILogTypeDetector
         // value goes on to the model path.
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
 
-        // Deterministic native-container detection (BM-MIER.20.1) — runs before any
+        // Deterministic native-container detection — runs before any
         // LLM query so native inputs always get a stable subtype label without under-review.
         if (string.Equals(baseFormat, "evtx", StringComparison.Ordinal))
         {
@@ -322,7 +322,7 @@ public sealed class LogTypeDetector : ILogTypeDetector
         LlmCreditsExhaustedException => "LLM credits exhausted",
         LlmServerException      => "LLM server error",
         LlmContextOverflowException => "Sample too large for model context",
-        // BM-MIER.25.2: provider refusal — surface the category when the provider taxonomy gave one.
+        // Provider refusal — surface the category when the provider taxonomy gave one.
         LlmContentPolicyException cp when !string.IsNullOrEmpty(cp.RefusalCategory)
             => string.Create(CultureInfo.InvariantCulture, $"Provider refused (content policy — {cp.RefusalCategory})"),
         LlmContentPolicyException => "Provider refused (content policy)",

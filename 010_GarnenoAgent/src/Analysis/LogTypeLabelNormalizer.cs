@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Garneno.Agent.Analysis;
 
 /// <summary>
-/// Shared normalization for LLM-authored log type labels (BM-MIER.20.3).
+/// Shared normalization for LLM-authored log type labels.
 /// Applied at cache lookup and dictionary append so equivalent labels map to one
 /// <c>Type#</c> across runs and against an imported seed dictionary.
 /// </summary>

@@ -5,7 +5,7 @@ namespace Garneno.Agent.Analysis;
 
 /// <summary>
 /// Extracts literal terms from a reviewer skill's OBJECTIVE and reorders First Pass chunks to surface those
-/// terms first — an ordering-only pre-filter (task-0025, F2). Not a gate: <see cref="Reorder"/> returns the
+/// terms first — an ordering-only pre-filter. Not a gate: <see cref="Reorder"/> returns the
 /// input plan unchanged when the objective has no extractable terms or when no chunk in the plan matches any
 /// term, so the existing zero-confidence / competing-reading gate behavior is preserved.
 /// </summary>
@@ -216,7 +216,7 @@ public static class ObjectiveTermScan
 
         // Stable, deterministic: hit-bearing chunks first (most matched terms, then most total hits, then original
         // order); non-hit chunks after, in their original relative order. Never sorts on anything time- or
-        // identity-derived (W3.1's natural-sort fix must stay intact).
+        // identity-derived (the natural-sort fix must stay intact).
         var reordered = scanned
             .OrderBy(s => s.DistinctTermsMatched > 0 ? 0 : 1)
             .ThenByDescending(s => s.DistinctTermsMatched)
