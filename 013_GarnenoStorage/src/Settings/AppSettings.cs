@@ -32,10 +32,10 @@ public sealed record AppSettings(
     /// </summary>
     public const int CurrentSchemaVersion = 26;
 
-    /// <summary>iter-120. Image attachments + OCR pass on/off.</summary>
+    /// <summary>Image attachments + OCR pass on/off.</summary>
     public bool ImageAttachmentsEnabled { get; init; } = true;
 
-    /// <summary>iter-238a. Redaction actions.</summary>
+    /// <summary>Redaction actions.</summary>
     public string Ipv4Action { get; init; } = "Tokenize";
     /// <summary>
     /// Same vocabulary as Ipv4Action. Ipv6ReportMask falls back to this value when it is "Inherit".
@@ -47,7 +47,7 @@ public sealed record AppSettings(
     public string FqdnAction { get; init; } = "Tokenize";
 
     /// <summary>
-    /// v23 BYO flexibility (#308 + #313). UI scale multiplier. 1.0 = normal,
+    /// UI scale multiplier. 1.0 = normal,
     /// 2.0 = double size. Applied to MainWindow.RootScale and to
     /// LogViewerWindow. Persisted; loaded at startup before MainWindow renders.
     /// </summary>
@@ -69,36 +69,36 @@ public sealed record AppSettings(
     public string UsernameAction { get; init; } = "Tokenize";
 
     /// <summary>
-    /// Memory-budget dropdown value (iter-190). "auto" or one of the labelled
+    /// Memory-budget dropdown value. "auto" or one of the labelled
     /// sizes (Small/Medium/Large/Huge). Drives ColumnStoreBuilder's staging-
     /// flush cap instead of the tier's MemoryMiB.
     /// </summary>
     public string MemoryBudget { get; init; } = "auto";
 
     /// <summary>
-    /// v24a (#338). Four-mode memory budget: "auto", "percentage", "gb",
+    /// Four-mode memory budget: "auto", "percentage", "gb",
     /// "low-memory". The "gb" value replaces "absolute"; existing absolute
     /// values are auto-migrated by the coercion table in AppSettingsStore.
-    /// Drives IMemoryBudget (#339) -> MemoryBudgetResolver.Resolve at every
-    /// consume site (#340).
+    /// Drives IMemoryBudget -> MemoryBudgetResolver.Resolve at every
+    /// consume site.
     /// </summary>
     public string MemoryBudgetMode { get; init; } = "auto";
 
     /// <summary>Used when Mode = "percentage". Range 50-95 inclusive.</summary>
     public int MemoryBudgetPercent { get; init; } = 70;
 
-    /// <summary>Used when Mode = "gb". Range 1-512 GiB inclusive (v23 / #429 ceiling raise).</summary>
+    /// <summary>Used when Mode = "gb". Range 1-512 GiB inclusive.</summary>
     public double MemoryBudgetAbsoluteGb { get; init; }
 
     /// <summary>
-    /// v24a. OS reserve floor in GiB. v26 (#507) raises the global default
+    /// OS reserve floor in GiB. v26 raises the global default
     /// from 2 GiB to 4 GiB after user-reported 5-GiB hang on a 16-GiB box.
     /// User-override above the new floor is preserved on updated installs
     /// via the schema 25 -> 26 conditional migration in AppSettingsStore.
     /// </summary>
     public double MemoryReserveFloorGib { get; init; } = 4.0;
 
-    /// <summary>iter-196. LLM log-type detection sample sizes and acceptance threshold.</summary>
+    /// <summary>LLM log-type detection sample sizes and acceptance threshold.</summary>
     public int LogTypeInitialSampleCount { get; init; } = 10;
     /// <summary>
     /// The extended sample is ten times the initial sample of 10. Keep it larger than the initial
@@ -110,30 +110,30 @@ public sealed record AppSettings(
     /// </summary>
     public double LogTypeConfidenceThreshold { get; init; } = 0.8;
 
-    /// <summary>iter-210. Diagnostics buffer profile: Off / Low / Standard / High / Extreme / Auto.</summary>
+    /// <summary>Diagnostics buffer profile: Off / Low / Standard / High / Extreme / Auto.</summary>
     public bool DiagnosticsCaptureEnabled { get; init; } = true;
     /// <summary>
     /// Pairs with DiagnosticsCaptureEnabled above. The profile is stored even while capture is off.
     /// </summary>
     public string DiagnosticsBufferProfile { get; init; } = "Auto";
 
-    /// <summary>iter-210. Session retention: 0, 10, 100, or 1000 sessions to keep on disk.</summary>
+    /// <summary>Session retention: 0, 10, 100, or 1000 sessions to keep on disk.</summary>
     public int AuditRetentionSessions { get; init; } = 10;
 
     /// <summary>
-    /// v24a (#351). Operator override: write the log-viewer Library to a
+    /// Operator override: write the log-viewer Library to a
     /// <see cref="System.IO.Path.GetTempPath"/> file instead of the default
     /// <c>MEMORY</c> in-process storage. Off by default. Diagnostics-only;
     /// the production analysis path does not consume the file. Off-suppression
-    /// (banner text + connection-string annotation) layers on top of #352.
+    /// (banner text + connection-string annotation) layers on top.
     /// </summary>
     public bool DiagnosticsTempFileLoggingEnabled { get; init; } = false;
 
-    /// <summary>iter-224. Default report-export format ("docx" | "pdf").</summary>
+    /// <summary>Default report-export format ("docx" | "pdf").</summary>
     public string DefaultExportFormat { get; init; } = "docx";
 
     /// <summary>
-    /// v23 / #249. v23 product-level identity for memos and reports. Persists
+    /// Product-level identity for memos and reports. Persists
     /// as a nested JSON object under the <c>reportIdentity</c> key; see
     /// <c>ReportIdentitySettings.cs</c> for the field schema and validation.
     /// Defaults to <see cref="ReportIdentitySettings.CreateDefault"/> for
@@ -142,7 +142,7 @@ public sealed record AppSettings(
     public ReportIdentitySettings ReportIdentity { get; init; }
         = ReportIdentitySettings.CreateDefault();
 
-    // ---- #417 settings UI restructure: tab-list AppSettings ---------------
+    // ---- Settings UI restructure: tab-list AppSettings ---------------
 
     /// <summary>
     /// Reversible-mode for IPv4 address redaction in support reports modal.
@@ -164,7 +164,7 @@ public sealed record AppSettings(
     /// <summary>Per-type report mode for email redaction.</summary>
     public string EmailReportMask { get; init; } = "Inherit";
 
-    /// <summary>Vendor-tab pref (#417 Veeam). Empty string means "use vendor default".</summary>
+    /// <summary>Vendor-tab pref (Veeam). Empty string means "use vendor default".</summary>
     public string VeeamDefaultHostname { get; init; } = string.Empty;
 
     /// <summary>-1 = latest, -2 = previous-day-end, etc. Default 1 (yesterday).</summary>
@@ -187,7 +187,7 @@ public sealed record AppSettings(
     public bool VeeamSshExperimentalEnabled { get; init; } = false;
 
     /// <summary>
-    /// Adaptive extended thinking (v21.8 sustainment). When true, foreground
+    /// Adaptive extended thinking. When true, foreground
     /// cards (<c>SessionOrchestrator.CallSynthesis</c>, Agentic analysis)
     /// attach a thinking parameter. Budget is chosen by
     /// <c>ThinkingBudget.Choose</c> as a function of synthesis pattern,
@@ -196,14 +196,14 @@ public sealed record AppSettings(
     public bool ExtendedThinkingEnabled { get; init; } = false;
 
     /// <summary>
-    /// v23 (#308). Reasoning-effort level for models that expose one;
+    /// Reasoning-effort level for models that expose one;
     /// emitted as the foreground request's <c>effort</c> field.
     /// <see cref="CreateDefault"/> sets it to <see cref="DefaultLlmReasoningEffort"/>.
     /// </summary>
     public string LlmReasoningEffort { get; init; }
 
     /// <summary>
-    /// v21.7 sustainment. Per-foreground-request <c>max_tokens</c> override.
+    /// Per-foreground-request <c>max_tokens</c> override.
     /// Default = 4096.
     /// </summary>
     public int MaxOutputTokens { get; init; } = 4096;
@@ -215,7 +215,7 @@ public sealed record AppSettings(
     public int LlmLoadParallelism { get; init; } = 4;
 
     /// <summary>
-    /// v23 / #335. When true (default), prepend the Microsoft public symbol
+    /// When true (default), prepend the Microsoft public symbol
     /// server (<c>https://msdl.microsoft.com/download/symbols</c>) plus a
     /// local cache (<c>%USERPROFILE%\.garneno\symbol-cache</c>) so
     /// taxonomy-referenced Microsoft drivers resolve cleanly across shipped
@@ -225,7 +225,7 @@ public sealed record AppSettings(
 
     /// <summary>
     /// WinDbg-style symbol search path for dump analysis.
-    /// v23 / #335. Order = order the paths appear as WinDbg-style
+    /// Order = order the paths appear as WinDbg-style
     /// semicolon-delimited segments inside _NT_SYMBOL_PATH. The Microsoft
     /// public server is prepended when DumpSymbolsUseMicrosoftServer is true.
     /// </summary>
@@ -246,19 +246,19 @@ public sealed record AppSettings(
     public string WebSearchCustomTemplate { get; init; } = string.Empty;
 
     /// <summary>
-    /// v23 / #325. Master switch for the embedded RFC 5424/3164 syslog
+    /// Master switch for the embedded RFC 5424/3164 syslog
     /// receivers. Default OFF.
     /// </summary>
     public bool SyslogEnabled { get; init; } = false;
 
-    /// <summary>UDP listen port. Legacy RFC 3164 standard (#418).</summary>
+    /// <summary>UDP listen port. Legacy RFC 3164 standard.</summary>
     public int SyslogUdpPort { get; init; } = 514;
 
-    /// <summary>TCP listen port. Legacy RFC 3164 standard (#418).</summary>
+    /// <summary>TCP listen port. Legacy RFC 3164 standard.</summary>
     public int SyslogTcpPort { get; init; } = 514;
 
     /// <summary>
-    /// v24a (#352). When <c>true</c>, oversized syslog records (above
+    /// When <c>true</c>, oversized syslog records (above
     /// <see cref="SyslogRamCapMib"/>) are spilled to a disk-backed
     /// <c>SpooledSyslogSeq</c> channel and re-emitted to the log-viewer
     /// <c>Library</c> as plain text after the session ends. Off = oversized
@@ -267,32 +267,32 @@ public sealed record AppSettings(
     public bool SyslogSpoolEnabled { get; init; } = true;
 
     /// <summary>
-    /// v24a (#352). Disk-spool cap in MiB. Combined with
+    /// Disk-spool cap in MiB. Combined with
     /// <see cref="SyslogRamCapMib"/>, this is the upper bound for total syslog
     /// retention per session. Default 2048 MiB.
     /// </summary>
     public int SyslogSpoolCapMib { get; init; } = 2048;
 
     /// <summary>
-    /// v24a (#352). In-RAM byte cap before <c>SyslogReceiver.Run</c> starts
+    /// In-RAM byte cap before <c>SyslogReceiver.Run</c> starts
     /// spilling new records to disk. Default 64 MiB; smaller than the spool
     /// cap so small-payload bursts still sit in fast RAM until the cap is hit.
     /// </summary>
     public int SyslogRamCapMib { get; init; } = 64;
 
     /// <summary>
-    /// v24a (#350). Per-advisory-emission minimum on filtered OS-event signal
+    /// Per-advisory-emission minimum on filtered OS-event signal
     /// findings. Default 2.
     /// </summary>
     public int OsEventMinFindings { get; init; } = 2;
 
     /// <summary>
-    /// v24a (#350). Per-evidence-pass output-token budget. Default 8192.
+    /// Per-evidence-pass output-token budget. Default 8192.
     /// </summary>
     public int OsEventMaxOutputTokens { get; init; } = 8192;
 
     /// <summary>
-    /// v24a (#350). Master gate for the <c>web_advisory_search</c> custom tool
+    /// Master gate for the <c>web_advisory_search</c> custom tool
     /// in the OSEVENTS investigation chat. Distinct from the existing
     /// <see cref="ChatWebSearchEnabled"/> chat-tool gate: the advisory tool can
     /// be disabled without disabling general chat web search (or vice
@@ -301,13 +301,13 @@ public sealed record AppSettings(
     public bool OsEventWebSearchEnabledByDefault { get; init; } = false;
 
     /// <summary>
-    /// v24a (#350). Per-advisory-query web-search budget for <c>web_advisory_search</c>.
+    /// Per-advisory-query web-search budget for <c>web_advisory_search</c>.
     /// Default 5 (matches the foreground investigation chat per-turn cap).
     /// </summary>
     public int OsEventMaxWebSearches { get; init; } = 5;
 
     /// <summary>
-    /// v23 / #305. Master toggle for the investigation chat sub-pane's
+    /// Master toggle for the investigation chat sub-pane's
     /// web_search tool. When false the request is sent without the tool and
     /// Claude works without lookups.
     ///
@@ -316,14 +316,14 @@ public sealed record AppSettings(
     public bool ChatWebSearchEnabled { get; init; } = false;
 
     /// <summary>
-    /// v23 / #305. Per-turn cap on web lookups the chat can make. Server-side
+    /// Per-turn cap on web lookups the chat can make. Server-side
     /// enforcement via Anthropic's <c>max_uses</c> on the web_search tool.
     /// Default 5.
     /// </summary>
     public int ChatMaxWebSearches { get; init; } = 5;
 
     /// <summary>
-    /// v22 UX. When true, MainWindow analyzes immediately after attaching
+    /// When true, MainWindow analyzes immediately after attaching
     /// and showing the session-ready card instead of waiting for a separate
     /// "Analyze now" click.
     /// </summary>
@@ -342,8 +342,8 @@ public sealed record AppSettings(
     public int SessionRecoveryKeepCount { get; init; } = 5;
 
     /// <summary>
-    /// v24a (#366). Exhaustive-analysis toggle. Off by default — the v24
-    /// focused-sample pass (#350) is the standard analysis path. When
+    /// Exhaustive-analysis toggle. Off by default — the v24
+    /// focused-sample pass is the standard analysis path. When
     /// explicitly opted in, the session orchestrator runs the deterministic
     /// signal-tier scan over EVERY table/log at MEDIUM+ depth and fans out an
     /// LLM card per batch of findings for full coverage. Pairs with cost
@@ -352,14 +352,14 @@ public sealed record AppSettings(
     public bool ExhaustiveAnalysisEnabled { get; init; } = false;
 
     /// <summary>
-    /// v24a (#366). Estimated-cost ceiling that triggers the explicit
+    /// Estimated-cost ceiling that triggers the explicit
     /// confirm-cost dialog when Exhaustive analysis runs against API-tier
     /// pricing. Default $5.00.
     /// </summary>
     public decimal ExhaustiveCostCeilingUsd { get; init; } = 5.00m;
 
     /// <summary>
-    /// v24a (#366). Findings per LLM card on the exhaustive path. Default
+    /// Findings per LLM card on the exhaustive path. Default
     /// 75: big enough that the per-batch fixed costs (system
     /// prompt, prompt-cache prefix hits) amortise well, small enough that a
     /// transient stream drop loses one bounded batch instead of the whole
@@ -368,13 +368,13 @@ public sealed record AppSettings(
     public int ExhaustiveBatchSize { get; init; } = 75;
 
     /// <summary>
-    /// v24a (#370). Master flag for the type-aware analysis stack
+    /// Master flag for the type-aware analysis stack
     /// ((V1+V2+V3) Adaptive Interpreter). True = InvestigationChatSession
     /// runs the dedup pass, resolves the per-type taxonomy, and emits the
     /// hybrid coverage ring + DUMP TROUBLESHOOT trigger. False = v21-style
     /// per-file cards via SessionOrchestrator.should_use_v21_path.
     ///
-    /// Distinct from <see cref="ExhaustiveAnalysisEnabled"/> (#366, depth
+    /// Distinct from <see cref="ExhaustiveAnalysisEnabled"/> (depth
     /// knob): exhaustive controls HOW MANY LLM cards; this flag controls
     /// WHETHER v24a content stacks on the investigation chat at all.
     /// Default true.
@@ -382,14 +382,14 @@ public sealed record AppSettings(
     public bool TypeAwareAnalysisEnabled { get; init; } = true;
 
     /// <summary>
-    /// v24a (#372). When true, the deterministic <c>Cr1LogTypeDedup</c> pass
+    /// When true, the deterministic <c>Cr1LogTypeDedup</c> pass
     /// runs before the LLM detector fan-out and dedupes sibling logs that
     /// share (filename pattern + parse-output column-set hash). Default true.
     /// </summary>
     public bool LogTypeDetectionDedupeEnabled { get; init; } = true;
 
     /// <summary>
-    /// v24a (#386). Confidence threshold the LogTypeDetector tallies
+    /// Confidence threshold the LogTypeDetector tallies
     /// per-(source_type, sub_type) against to decide whether a Codex playbook
     /// seed proposal is ready. Default 0.80.
     /// </summary>
@@ -399,14 +399,14 @@ public sealed record AppSettings(
     public bool PlaybookSynthesisEnabled { get; init; } = true;
 
     /// <summary>
-    /// v24a (#384). When true, the foreground synthesis pass is instructed to
+    /// When true, the foreground synthesis pass is instructed to
     /// emit per-source analysis for Dump-kind and SCOM-kind cards on top of
     /// the legacy Dump Triage / SCOM Bundle per-aggregator cards. Default ON.
     /// </summary>
     public bool CrossSourceCorrelationGuidanceEnabled { get; init; } = true;
 
     /// <summary>
-    /// v24a (#386). Master flag for Codex-proposed playbook seeds. When true,
+    /// Master flag for Codex-proposed playbook seeds. When true,
     /// the loader reads each <c>.json</c> file under
     /// <c>%USERPROFILE%\.garneno\synced-playbooks\</c>, validates against
     /// <c>playbook-proposal@1</c>, and emits a session_guidance_build
@@ -416,20 +416,20 @@ public sealed record AppSettings(
     public bool SyncedPlaybooksEnabled { get; init; } = false;
 
     /// <summary>
-    /// v25a+ (#399 / #415). LLM provider connection type literal value.
+    /// LLM provider connection type literal value.
     /// <c>"Anthropic"</c> = default (existing direct-Anthropic path);
     /// <c>"Openai"</c> = BYO OpenAI-compatible endpoint.
     /// </summary>
     public string LlmProviderType { get; init; } = "Anthropic";
 
     /// <summary>
-    /// v25a+ (#399 / #415). Base URL for BYO OpenAI-compatible connections.
+    /// Base URL for BYO OpenAI-compatible connections.
     /// Empty for the default Anthropic connection.
     /// </summary>
     public string LlmBaseUrl { get; init; } = "";
 
     /// <summary>
-    /// v25a. Per-purpose model override map, keyed by
+    /// Per-purpose model override map, keyed by
     /// <c>LlmPurpose.ToString()</c>. Empty = no override (Garneno uses the
     /// global <see cref="LlmModel"/> for every purpose). Backed by
     /// <c>PurposeModelOverridesCodec</c> in Storage.Estimation.
@@ -438,20 +438,20 @@ public sealed record AppSettings(
         = new Dictionary<string, string>(StringComparer.Ordinal);
 
     /// <summary>
-    /// v25a. Per-purpose Extended Thinking budget override, keyed by
+    /// Per-purpose Extended Thinking budget override, keyed by
     /// <c>LlmPurpose.ToString()</c>. Empty = resolver picks per purpose.
     /// </summary>
     public IReadOnlyDictionary<string, int> PurposeThinkingBudgetOverrides { get; init; }
         = new Dictionary<string, int>(StringComparer.Ordinal);
 
     /// <summary>
-    /// v25a. Per-purpose <c>effort</c> knob override. Empty = no override.
+    /// Per-purpose <c>effort</c> knob override. Empty = no override.
     /// </summary>
     public IReadOnlyDictionary<string, string> PurposeReasoningEffortOverrides { get; init; }
         = new Dictionary<string, string>(StringComparer.Ordinal);
 
     /// <summary>
-    /// v25a+ (#399). Per-purpose cheaper-first model fallback chain.
+    /// Per-purpose cheaper-first model fallback chain.
     /// Purpose key (string form of <c>LlmPurpose</c>).
     /// Each list is an ordered preference: index 0 is tried first; the
     /// resolver walks down the chain when a quota / unavailability error
@@ -462,7 +462,7 @@ public sealed record AppSettings(
     public IReadOnlyDictionary<string, IReadOnlyList<string>> PurposeModelFallbackChain { get; init; }
         = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal)
         {
-            // v25a default chains (#399 + §3 #1).
+            // Default chains.
             ["FirstPassAnalysis"] = new[] { "claude-opus-5", "claude-sonnet-5" },
             ["ChatAgent"] = new[] { "claude-opus-5", "claude-sonnet-5", "claude-haiku-4-5-20251001" },
             ["LogTypeDetection"] = new[] { "claude-haiku-4-5-20251001", "claude-sonnet-5" },
@@ -473,7 +473,7 @@ public sealed record AppSettings(
         };
 
     /// <summary>
-    /// v25a. Per-model advanced knob overrides, keyed by model slug
+    /// Per-model advanced knob overrides, keyed by model slug
     /// (<c>ModelInfo.Value</c>). The Settings UI's collapsed "Advanced
     /// per-model knobs" GroupBox lets the user override the resolver's
     /// cataloged declaration per slug. Sparse: only explicitly set entries
@@ -483,11 +483,11 @@ public sealed record AppSettings(
         = new Dictionary<string, KnobOverrides>(StringComparer.Ordinal);
 
     /// <summary>
-    /// v25a+. Per-provider custom headers for OpenAI-compatible hosts
+    /// Per-provider custom headers for OpenAI-compatible hosts
     /// (Azure AI Foundry, LiteLLM, vLLM, OpenRouter).
     /// Provider-key shape: <c>"azure"</c> / <c>"anthropic-via-litellm"</c> /
     /// <c>"vllm"</c> / <c>"ollama"</c> / <c>"openrouter"</c> / <c>"custom"</c>
-    /// (#404). Only explicitly saved entries appear.
+    /// Only explicitly saved entries appear.
     ///
     /// Persisted under the nested <c>customFields[name]</c> object via
     /// <c>CustomHeadersByProviderCodec</c>.
@@ -496,14 +496,14 @@ public sealed record AppSettings(
         = new Dictionary<string, IReadOnlyList<CustomHeader>>(StringComparer.Ordinal);
 
     /// <summary>
-    /// UI state that v24a (#355 lite) consumes for the <c>Open folder</c>
+    /// UI state consumed for the <c>Open folder</c>
     /// arrow-split menu. Newest-first, deduped, capped at 10 entries. Each
     /// value is an absolute directory path.
     /// </summary>
     public IReadOnlyList<string> RecentProjects { get; init; } = [];
 
     /// <summary>
-    /// v24a (#357). Tracks whether the once-per-install informational toast
+    /// Tracks whether the once-per-install informational toast
     /// about TSF auto-extraction has been seen. The setting name is retained
     /// for v24 settings compatibility.
     /// </summary>
@@ -516,7 +516,7 @@ public sealed record AppSettings(
     public int BestEffortTextAdmissionCapMib { get; init; } = 200;
 
     /// <summary>
-    /// v24a (#474). When true, every Add-files entry and folder/archive
+    /// When true, every Add-files entry and folder/archive
     /// expansion that exceeds the thresholds below opens a
     /// confirm porcelain with a file + byte tally. Below threshold the
     /// add proceeds without any prompt. Default ON. Durable preference.
@@ -524,21 +524,21 @@ public sealed record AppSettings(
     public bool ConfirmLargeLoads { get; init; } = true;
 
     /// <summary>
-    /// v24a (#474). File-count threshold that triggers the confirm.
+    /// File-count threshold that triggers the confirm.
     /// Inclusive — a request for exactly N files fires the prompt.
     /// Defaults to 30 files.
     /// </summary>
     public int LargeLoadFileCountThreshold { get; init; } = 30;
 
     /// <summary>
-    /// v24a (#474). Byte threshold that OR-triggers the confirm.
+    /// Byte threshold that OR-triggers the confirm.
     /// Inclusive. Evaluated against the captured (stat-rehydrated)
     /// estimate. Defaults to 500 MiB (524,288,000 bytes).
     /// </summary>
     public long LargeLoadTotalBytesThreshold { get; init; } = 500L * 1024 * 1024;
 
     /// <summary>
-    /// v24a (#476). When true, closing Garneno mid-analysis surfaces a
+    /// When true, closing Garneno mid-analysis surfaces a
     /// 3-way confirm porcelain offering to end the session and exit, keep
     /// analysing and exit, or stay open. Default ON. Durable preference;
     /// surfaces in Settings as a "Confirm before exiting if analysis is in
@@ -547,7 +547,7 @@ public sealed record AppSettings(
     public bool ConfirmOnExit { get; init; } = true;
 
     /// <summary>
-    /// v25a+ (#434 Cluster 4). Update-check preferences. Persists under the
+    /// Update-check preferences. Persists under the
     /// nested <c>updateCheck</c> JSON object;
     /// <see cref="UpdateCheckSettings.CreateDefault"/> runs for
     /// fresh installs and pre-v25a upgrade paths.
@@ -559,7 +559,7 @@ public sealed record AppSettings(
     /// head, deduped (case-insensitive on Windows / macOS, ordinal on
     /// Linux), capped at 10 entries. Called by SessionSetupWindow's
     /// "Open folder" handler after a successful Browse so the next
-    /// arrow-split menu shows it. v24a (#355).</summary>
+    /// arrow-split menu shows it.</summary>
     public AppSettings WithAddedRecentProject(string path)
     {
         // Blank or whitespace paths throw before the list is touched, so a failed Browse can never

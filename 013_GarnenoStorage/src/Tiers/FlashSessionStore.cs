@@ -17,7 +17,7 @@ public sealed class FlashSessionStore : ISessionStore, IAsyncDisposable
     /// <summary>
     /// Default in-RAM ceiling for the flash tier: 500 MB of estimated byte cost
     /// across stored line objects. Match/Cross-Fire callers override when forcing
-    /// a large paste until Latent (Scenario B / v0.6.0) lands.
+    /// a large paste until Latent (Scenario B) lands.
     /// </summary>
     public const long DefaultInRamCeilingBytes = 500L * 1024 * 1024;
 
@@ -70,7 +70,7 @@ public sealed class FlashSessionStore : ISessionStore, IAsyncDisposable
     /// Computes a pre-flight RAM projection from raw paste/source size, without
     /// constructing a store. Callers use this to decide whether to expose the
     /// "Force in RAM" override in the Files panel (Scenario A escape hatch) or
-    /// to surface "Continue in RAM / Wait for Latent Vault" once v0.6.0 lands.
+    /// to surface "Continue in RAM / Wait for Latent Vault" once Latent lands.
     /// Returns required bytes = totalBytes * Utf16 (the *2 covers UTF-16 char cost)
     /// plus estimatedLines * <see cref="PerLineOverheadBytes"/> (object/ref/nullable/etc).
     /// </summary>
@@ -87,7 +87,7 @@ public sealed class FlashSessionStore : ISessionStore, IAsyncDisposable
     /// <summary>Latent counterpart exposed only for tests. Returns the internal
     /// line storage as a non-null reference; used by tests to force a fake-Latent
     /// session via reflection so the InRamCeilingExceededException path can be
-    /// exercised without a real LatentSessionStore (arrives in v0.6.0).</summary>
+    /// exercised without a real LatentSessionStore (not built yet).</summary>
     internal object LineStorageForTests => _lines;
 
     /// <summary>
