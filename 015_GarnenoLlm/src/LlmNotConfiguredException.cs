@@ -31,7 +31,7 @@ public sealed class LlmNotConfiguredException : LlmException
     /// exception, while the message processor's sync-over-async bridge may unwrap an
     /// <see cref="AggregateException"/> to the inner cause, so neither the outer nor the inner type is
     /// guaranteed at every catch site — this walks the chain so the operator's "configure an endpoint"
-    /// alert reaches the catcher either way. tc#603.
+    /// alert reaches the catcher either way.
     /// </summary>
     public static bool AppearsIn(Exception exception)
     {

@@ -14,7 +14,7 @@ namespace Garneno.Llm;
 /// default for any unrecognised type), Gemini, OpenAi-compatible (the local-model provider),
 /// HuggingFace (a hosted OpenAi-speaking endpoint), and NoApiKey (a transport that fails every
 /// request — what the factory resolves to when no API key is configured, so an unconfigured key never
-/// opens a connection that cannot succeed. tc#597).
+/// opens a connection that cannot succeed).
 /// </summary>
 public static class LlmProviderFactory
 {
@@ -25,7 +25,7 @@ public static class LlmProviderFactory
     /// Why an endpoint-configured provider cannot serve a request — a non-null result means the factory
     /// resolves to <see cref="UnusableEndpointProvider"/> instead of a real provider, because a thrown
     /// construction exception would bypass the health dashboard's <c>IsConfigured</c> gate and land as
-    /// a 400 carrying a mapper diagnostic (tc#612). Null when the type has no endpoint requirement or
+    /// a 400 carrying a mapper diagnostic. Null when the type has no endpoint requirement or
     /// the settings would build a working provider.
     /// </summary>
     public static string? DescribeUnusableEndpoint(string providerType, string model, string baseUrl)
@@ -70,7 +70,7 @@ public static class LlmProviderFactory
     /// Whether a provider type authenticates with a hosted API key. The OpenAi-compatible type does not —
     /// a local Ollama server needs none — so when no key is configured the task runner keeps the selected
     /// provider instead of falling back to Anthropic, whose missing key would then shadow a working local
-    /// endpoint. Every other type, including anything unrecognised, is treated as a keyed provider. tc#700.
+    /// endpoint. Every other type, including anything unrecognised, is treated as a keyed provider.
     /// </summary>
     public static bool RequiresApiKey(string providerType)
     {
@@ -113,14 +113,14 @@ public static class LlmProviderFactory
 
         // A keyed provider with no key cannot succeed, so it resolves to NoApiKeyProvider rather than
         // opening a connection that is refused with a 401. The OpenAi-compatible type is exempt: a
-        // local server may legitimately be open. tc#597.
+        // local server may legitimately be open.
         if (string.IsNullOrWhiteSpace(apiKey) && RequiresApiKey(providerType))
         {
             return new NoApiKeyProvider();
         }
 
         // An endpoint-configured provider whose settings cannot serve a request — see
-        // DescribeUnusableEndpoint. tc#612.
+        // DescribeUnusableEndpoint.
         var unusable = DescribeUnusableEndpoint(providerType, model, baseUrl);
         if (unusable is not null)
         {
