@@ -607,7 +607,7 @@ internal static partial class Program
         // At "Max" only purposes with an explicit override are pinned; otherwise every
         // LlmPurpose is resolved.
         var budgets = new Dictionary<string, int>(StringComparer.Ordinal);
-        var ultras = new Dictionary<string, LlmEffort>(StringComparer.Ordinal);
+        var thinkingEfforts = new Dictionary<string, LlmEffort>(StringComparer.Ordinal);
         foreach (var purpose in Enum.GetValues<LlmPurpose>())
         {
             // Overrides are looked up by enum member name, which is also the key for budgets and
@@ -619,8 +619,8 @@ internal static partial class Program
                 budgets[purpose.ToString()] = resolved is { } concrete
                     ? LlmEffortResolver.ToBudgetTokens(concrete)
                     : 0;
-                if (resolved is { } ultra)
-                    ultras[purpose.ToString()] = ultra;
+                if (resolved is { } resolvedEffort)
+                    thinkingEfforts[purpose.ToString()] = resolvedEffort;
             }
         }
 
@@ -647,6 +647,6 @@ internal static partial class Program
             }
             purposeModels = kept;
         }
-        return new PurposeOverrides(purposeModels, budgets) { ThinkingEfforts = ultras };
+        return new PurposeOverrides(purposeModels, budgets) { ThinkingEfforts = thinkingEfforts };
     }
 }

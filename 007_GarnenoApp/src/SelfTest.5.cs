@@ -42,29 +42,29 @@ public static partial class SelfTest
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
 
         // syslog through the production path.
-        var m0 = sessions.Lines.Count;
+        var linesBeforeMessages = sessions.Lines.Count;
         // Line counts are taken as deltas around each load because sessions.Lines accumulates
         // across loads on the same manager.
         var ctx = await sessions.LoadFileAsync(messages, cancellationToken: cts.Token).ConfigureAwait(false);
-        var messagesLines = sessions.Lines.Count - m0;
+        var messagesLines = sessions.Lines.Count - linesBeforeMessages;
         if (messagesLines <= 0)
             throw new InvalidOperationException($"Production load of '{Path.GetFileName(messages)}' parsed {messagesLines} lines — the load path is dead (the #601 'app did nothing' signature).");
         if (ctx.Templates.Count == 0)
             throw new InvalidOperationException($"Production load of '{Path.GetFileName(messages)}' produced 0 templates from {messagesLines} lines — Drain mining is not running on the real graph.");
 
         // Second file, the other half of the check.
-        var m1 = sessions.Lines.Count;
+        var linesBeforeNginx = sessions.Lines.Count;
         // The template count is captured before the second load; nginx lines must add new
         // templates on top of the syslog ones, not merely keep the count.
         var templatesBefore = ctx.Templates.Count;
-        var ctx2 = await sessions.LoadFileAsync(nginx, cancellationToken: cts.Token).ConfigureAwait(false);
-        var nginxLines = sessions.Lines.Count - m1;
+        var nginxContext = await sessions.LoadFileAsync(nginx, cancellationToken: cts.Token).ConfigureAwait(false);
+        var nginxLines = sessions.Lines.Count - linesBeforeNginx;
         if (nginxLines <= 0)
             throw new InvalidOperationException($"Production load of '{Path.GetFileName(nginx)}' parsed {nginxLines} lines — second-file load is dead.");
         // Equal counts fail too, so a second load that reuses only existing templates is treated
         // as mining nothing.
-        if (ctx2.Templates.Count <= templatesBefore)
-            throw new InvalidOperationException($"Loading '{Path.GetFileName(nginx)}' did not grow the template set ({templatesBefore} → {ctx2.Templates.Count}) — its {nginxLines} lines mined nothing.");
+        if (nginxContext.Templates.Count <= templatesBefore)
+            throw new InvalidOperationException($"Loading '{Path.GetFileName(nginx)}' did not grow the template set ({templatesBefore} → {nginxContext.Templates.Count}) — its {nginxLines} lines mined nothing.");
 
         // Each file load writes one `file/loaded` audit entry; a short count
         // warns instead of failing.
@@ -81,7 +81,7 @@ public static partial class SelfTest
             : $"audit file/loaded × {fileLoadedCount}";
         // Invariant culture keeps the numbers in the result free of locale separators.
         return string.Create(System.Globalization.CultureInfo.InvariantCulture,
-            $"production graph loaded 2 files: messages={messagesLines} lines, nginx-access={nginxLines} lines; templates {ctx2.Templates.Count}, entities {ctx2.Entities.Count}; {auditNote}");
+            $"production graph loaded 2 files: messages={messagesLines} lines, nginx-access={nginxLines} lines; templates {nginxContext.Templates.Count}, entities {nginxContext.Entities.Count}; {auditNote}");
     }
 
     static async Task<string> TestStampedVersion()
@@ -162,21 +162,21 @@ public static partial class SelfTest
                     ?? throw new InvalidOperationException("SessionManager._auditLog field not found via reflection. If the field was renamed, update Phase 14 AND the matching reflection-key test (SelfTest_Phase14_AuditLogTests) so they stay in lockstep.");
         var stored = field.GetValue(sm);
 
-        if (stored is not Garneno.Core.Audit.IAuditLog stored2)
+        if (stored is not Garneno.Core.Audit.IAuditLog storedAuditLog)
             throw new InvalidOperationException($"SessionManager._auditLog held '{stored?.GetType().FullName ?? "null"}', expected IAuditLog.");
 
         // NoOpAuditLog is checked separately from the reference test so the message points at
         // constructor selection rather than at a generic mismatch.
-        if (stored2 is Garneno.Core.Audit.NoOpAuditLog)
+        if (storedAuditLog is Garneno.Core.Audit.NoOpAuditLog)
             throw new InvalidOperationException("SessionManager is bound to NoOpAuditLog — see PR #440. The container chose the parameterless SessionManager ctor instead of the rich one; either a required dependency (IFormatDetector / IParserRegistry / ITimelineBuilder / IAuditLog / ISourceTimezoneInferer) is unregistered, or the [ActivatorUtilitiesConstructor] attribute was removed.");
 
         var singleton = host.Services.GetRequiredService<Garneno.Core.Audit.IAuditLog>();
         // Reference identity, not type, is the invariant: a second IAuditLog of the same type
         // would still split writes from reads.
-        if (!ReferenceEquals(stored2, singleton))
-            throw new InvalidOperationException($"Audit log singleton invariant violated: SessionManager holds '{stored2.GetType().FullName ?? "(null)"}' but Services resolves '{singleton.GetType().FullName ?? "(null)"}'. They must be ReferenceEquals — otherwise writes go one place and reads come from another.");
+        if (!ReferenceEquals(storedAuditLog, singleton))
+            throw new InvalidOperationException($"Audit log singleton invariant violated: SessionManager holds '{storedAuditLog.GetType().FullName ?? "(null)"}' but Services resolves '{singleton.GetType().FullName ?? "(null)"}'. They must be ReferenceEquals — otherwise writes go one place and reads come from another.");
 
         return string.Create(System.Globalization.CultureInfo.InvariantCulture,
-            $"SessionManager.AuditLog is {stored2.GetType().Name} (not NoOpAuditLog), singleton invariant holds");
+            $"SessionManager.AuditLog is {storedAuditLog.GetType().Name} (not NoOpAuditLog), singleton invariant holds");
     }
 }

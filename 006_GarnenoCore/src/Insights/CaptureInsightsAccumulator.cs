@@ -34,8 +34,8 @@ public sealed class CaptureInsightsAccumulator
     private readonly List<long> _macKeyByIndex = [];
     private readonly Dictionary<long, PairStat> _pairs = [];
     private readonly Dictionary<long, Dictionary<uint, long>> _srcIpsByDstMac = [];
-    private readonly Dictionary<string, long> _l3 = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, long> _l4 = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, long> _l3ProtocolFrames = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, long> _l4ProtocolFrames = new(StringComparer.Ordinal);
     private readonly Dictionary<int, long> _rstWindows = [];
     private readonly Dictionary<(ulong Low, ulong High, byte Protocol), FlowStat> _flows = [];
     private readonly Dictionary<int, long> _ports = [];
@@ -257,8 +257,8 @@ public sealed class CaptureInsightsAccumulator
             new ThroughputTimeline(_bucketSeconds, timelineBuckets, _timelineAttributionComplete),
             PercentileMbps(timelineBuckets, _bucketSeconds, bucket => bucket.TotalBytes),
             PercentileMbps(timelineBuckets, _bucketSeconds, bucket => bucket.ForeignBytes),
-            _l3,
-            _l4,
+            _l3ProtocolFrames,
+            _l4ProtocolFrames,
             _macs.Count,
             _untrackedMacFrames,
             _wrappedNspr,
@@ -574,7 +574,7 @@ public sealed class CaptureInsightsAccumulator
             0x0806 => "ARP",
             _ => "other",
         };
-        _l3[l3] = _l3.GetValueOrDefault(l3) + 1;
+        _l3ProtocolFrames[l3] = _l3ProtocolFrames.GetValueOrDefault(l3) + 1;
 
         if (etherType == 0x0800 && frame.Length >= l3Offset + 10)
         {
@@ -586,7 +586,7 @@ public sealed class CaptureInsightsAccumulator
                 1 => "ICMP",
                 _ => string.Create(CultureInfo.InvariantCulture, $"proto{proto}"),
             };
-            _l4[l4] = _l4.GetValueOrDefault(l4) + 1;
+            _l4ProtocolFrames[l4] = _l4ProtocolFrames.GetValueOrDefault(l4) + 1;
         }
     }
 

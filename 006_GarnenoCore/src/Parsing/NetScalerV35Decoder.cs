@@ -210,8 +210,8 @@ internal static class NetScalerV35Decoder
 			// records count; skipped control records do not.
 			packets++;
 
-			ulong ns2 = BinaryPrimitives.ReadUInt64LittleEndian(body.AsSpan(TimestampOffset));
-			var (arrivalTime, timestampError) = NetScalerTraceParser.ConvertNsprTimestamp(0, TicksPerSecond, ns2, packets);
+			ulong relativeTicks = BinaryPrimitives.ReadUInt64LittleEndian(body.AsSpan(TimestampOffset));
+			var (arrivalTime, timestampError) = NetScalerTraceParser.ConvertNsprTimestamp(0, TicksPerSecond, relativeTicks, packets);
 
 			if (timestampError is not null)
 			{
@@ -237,7 +237,7 @@ internal static class NetScalerV35Decoder
 			yield return new NetScalerRawPacket(
 				new PcapRawPacket(
 					arrivalTime,
-					FormatRawTimestamp(ns2),
+					FormatRawTimestamp(relativeTicks),
 					LinkLayers.Ethernet,
 					body.AsSpan(hdrLen, length - hdrLen).ToArray(),
 					(uint)wireLen,
