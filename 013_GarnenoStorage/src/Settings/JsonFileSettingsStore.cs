@@ -422,7 +422,7 @@ public sealed partial class JsonFileSettingsStore : ISettingsStore
     private static AppSettings Migrate(AppSettings loaded)
     {
         // Current files skip migration entirely.
-        if (loaded.SchemaVersion == 26)
+        if (loaded.SchemaVersion == AppSettings.CurrentSchemaVersion)
         {
             return loaded;
         }
@@ -447,7 +447,7 @@ public sealed partial class JsonFileSettingsStore : ISettingsStore
             loaded = MigrateV15ToV16(loaded);
         }
 
-        return loaded with { SchemaVersion = 26 };
+        return loaded with { SchemaVersion = AppSettings.CurrentSchemaVersion };
     }
 
     /// <summary>
