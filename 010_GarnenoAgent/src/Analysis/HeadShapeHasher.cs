@@ -39,7 +39,7 @@ public static partial class HeadShapeHasher
 
 	/// <summary>
 	/// Computes the cache key for one source's head lines under the
-	/// this contract:
+	/// contract:
 	/// <code>key = SHA256("v" MaskVersion "\n" baseFormat "\n" for-each head line: Mask(line)"\n")</code>
 	/// — lower-case hex (64 chars), always full-length SHA-256.
 	/// <para>WHITEBOX INTERFACE: the newline framing is part of the key
