@@ -38,7 +38,7 @@ public sealed class PanTsfDaemonLogParser : ILogParser
 
     /// <summary>
     /// Constructs a single <see cref="LogLine"/> from a raw log line, filling
-    /// in <see cref="LogLine.Timestamp"/> and <see cref="LogLine.ParsedMessage"/>
+    /// in <see cref="LogLine.TimestampUtc"/> and <see cref="LogLine.TimestampRaw"/>
     /// from the leading timestamp where present.
     /// </summary>
     /// <remarks>
@@ -49,19 +49,19 @@ public sealed class PanTsfDaemonLogParser : ILogParser
     {
         ArgumentNullException.ThrowIfNull(raw);
 
-        var (timestamp, message) = TryExtractTimestamp(raw);
+        var (timestamp, timestampRaw) = TryExtractTimestamp(raw);
         return new LogLine(
             Ref: new LineRef(sourceId, lineNumber),
             Text: raw,
             TimestampUtc: timestamp,
-            TimestampRaw: message);
+            TimestampRaw: timestampRaw);
     }
 
     /// <summary>
     /// Attempts to extract the leading timestamp from a TSF line. Exposed for
     /// testing.
     /// </summary>
-    public static (DateTimeOffset? Timestamp, string? ParsedMessage) TryExtractTimestamp(string raw)
+    public static (DateTimeOffset? Timestamp, string? TimestampRaw) TryExtractTimestamp(string raw)
     {
         if (!HasTimestampPrefix(raw))
         {
@@ -86,7 +86,7 @@ public sealed class PanTsfDaemonLogParser : ILogParser
                 out var parsed))
         {
             // The prefix has the right shape but is not a real date or time, such as month 13 or
-            // hour 25. The prefix text is still returned as the message, with no timestamp.
+            // hour 25. The prefix text is still returned as the raw timestamp, with no parsed value.
             return (null, prefix);
         }
 
