@@ -80,8 +80,8 @@ internal static class DiagnoseLoadCommand
             long lastDetectMs = 0, lastParseStartMs = 0, lastDoneMs = 0, lastLinesParsed = 0;
             string detectedFormat = "?";
             var seenPhases = new HashSet<string>(StringComparer.Ordinal);
-            // Reports are handled synchronously on the reporting thread, one at a time, so every
-            // report has been applied before the await resumes.
+            // Reports are handled synchronously on the reporting thread, in the order the load
+            // makes them, so every report has been applied before the await resumes.
             var progress = new SyncProgress<LoadProgress>(p =>
             {
                 // First occurrence of each phase = moment that stage began.
@@ -202,16 +202,8 @@ internal static class DiagnoseLoadCommand
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { return 0; }
     }
 
-    private sealed class SyncProgress<T> : IProgress<T>
+    private sealed class SyncProgress<T>(Action<T> handler) : IProgress<T>
     {
-        private readonly object _gate = new();
-        private readonly Action<T> _handler;
-
-        public SyncProgress(Action<T> handler) => _handler = handler;
-
-        public void Report(T value)
-        {
-            lock (_gate) _handler(value);
-        }
+        public void Report(T value) => handler(value);
     }
 }
