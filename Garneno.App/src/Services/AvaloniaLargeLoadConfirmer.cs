@@ -55,11 +55,7 @@ internal sealed class AvaloniaLargeLoadConfirmer : ILargeLoadConfirmer
         var vm = new LargeLoadConfirmDialogViewModel(fileCount, totalBytes, _budgetProvider.Current);
         // The dialog is created and shown through the UI dispatcher, so the confirmer can be
         // called from a background thread.
-        await Dispatcher.UIThread.InvokeAsync(() =>
-        {
-            var dialog = new LargeLoadConfirmDialog(vm);
-            return dialog.ShowDialog(window);
-        }).ConfigureAwait(true);
+        await Dispatcher.UIThread.InvokeAsync(() => new LargeLoadConfirmDialog(vm).ShowDialog(window)).ConfigureAwait(true);
 
         var result = vm.Result == true;
         // "Don't ask again" is saved only when the user approves. A declined load keeps prompting
