@@ -29,6 +29,7 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
     private readonly TimeProvider _time;
     private DateTimeOffset? _lastCheckUtc;
     private bool _manualBypassPending;
+    private string _lastFoundVersion = string.Empty;
 
     public UpgradeViewModel Upgrade { get; }
 
@@ -306,7 +307,7 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
             StatusMessage = BuildOutcomeStatusMessage(
                 outcome,
                 AppVersionInfo.Display,
-                _updateCheckService.CurrentVersion,
+                _lastFoundVersion,
                 AreUpdateChecksEnabled);
             // StatusMessage is the screen-reader / toast announcement for
             // the result, so for a failure it reads the same specific
@@ -515,6 +516,7 @@ public sealed partial class UpdateNotificationsViewModel : ObservableObject
     {
         AppcastLatest latest = args.Latest;
         var newVersion = latest.Version;
+        _lastFoundVersion = newVersion;
 
         // Only a manual check sets this flag, and only until its finally block runs. An
         // UpdateAvailable that arrives in that window skips the dismissed-version gate. Any other
