@@ -78,7 +78,8 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         if (context is not null)
         {
             AppSettings settings = await _settingsStore.LoadAsync(ct).ConfigureAwait(true);
-            await ShowEventStreamSessionAsync(context, cards, settings, generation, "os-event-merge", ct).ConfigureAwait(true);
+            if (!await ShowEventStreamSessionAsync(context, cards, settings, generation, "os-event-merge", ct).ConfigureAwait(true))
+                return;
         }
 
         _findingsPanel.AddWarnings(warnings.Select(w => (AnalysisWarning)w));
@@ -99,6 +100,11 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         string trigger,
         CancellationToken ct)
     {
+        // The caller's settings and stream loads can let another session load start; if the
+        // generation moved on, the status bar, sidebar and timeline below would show this stale one.
+        if (Volatile.Read(ref _sessionGeneration) != generation)
+            return false;
+
         _statusBar.ConfiguredModel = settings.LlmModel;
         _aiStatus.UpdateProviderType(settings.LlmProviderType);
         _statusBar.MemoryBudget = settings.MemoryBudget;
@@ -110,8 +116,8 @@ public sealed partial class SessionLoadCoordinator : ObservableObject
         (TemplatePanelViewModel.ComputedTemplates templates, LogLineRow[] rows) = await Task.Run(
             () => ComputeTemplateAndExplorerRows(context, explorerInputs), ct).ConfigureAwait(true);
 
-        // The panel awaits above can let another session load start; if the generation moved on,
-        // binding these results would overwrite the newer session's panels.
+        // The template compute above can let another session load start too; if the generation moved
+        // on, binding these results would overwrite the newer session's panels.
         if (Volatile.Read(ref _sessionGeneration) != generation)
             return false;
 

@@ -38,7 +38,8 @@ public class SessionLoadTests
 
     /// <summary>The coordinator over the services the program gives it (AI off: no key).</summary>
     private static async Task<(SessionLoadCoordinator Coordinator, ISessionManager Session, SourceSidebarViewModel Sidebar, FindingsPanelViewModel Findings, ChatPanelViewModel Chat)> CreateAsync(
-        ScriptedLlm? model = null, ISessionRecoveryService? recovery = null, DumpAnalysisDialogViewModel? dumps = null)
+        ScriptedLlm? model = null, ISessionRecoveryService? recovery = null, DumpAnalysisDialogViewModel? dumps = null,
+        Task? settingsHeld = null)
     {
         var dir = Directory.CreateTempSubdirectory("garneno-load-");
         var settings = new JsonFileSettingsStore(Path.Combine(dir.FullName, "settings.json"));
@@ -59,7 +60,7 @@ public class SessionLoadTests
         var chat = new ChatPanelViewModel(new ChatAgent(llm, null, null, 4096, null, new AppSettingsAgentSnapshotProvider(settings)), availability,
             NullLogger<ChatPanelViewModel>.Instance, recovery: recovery);
         var coordinator = new SessionLoadCoordinator(
-            session, settings, audit, TimeProvider.System, NullLogger<SessionLoadCoordinator>.Instance,
+            session, settingsHeld is null ? settings : new HeldSettingsStore(settings, settingsHeld), audit, TimeProvider.System, NullLogger<SessionLoadCoordinator>.Instance,
             findings,
             chat,
             new TimelinePanelViewModel(), new TemplatePanelViewModel(), new AnalyticsPanelViewModel(new InMemoryAnalyticsService()),
@@ -274,6 +275,40 @@ public class SessionLoadTests
 
         var (_, _, emptyFindings, _) = await RunAsync(emptyWindow: true);
         Assert.Contains(emptyFindings.Warnings, w => w.Display.Contains("no events fall inside the selected time window", StringComparison.Ordinal));
+    }
+
+    /// <summary>The settings store whose loads wait until <paramref name="held"/> completes.</summary>
+    private sealed class HeldSettingsStore(ISettingsStore inner, Task held) : ISettingsStore
+    {
+        public string FilePath => inner.FilePath;
+
+        public async Task<AppSettings> LoadAsync(CancellationToken cancellationToken = default)
+        {
+            await held;
+            return await inner.LoadAsync(cancellationToken);
+        }
+
+        public Task SaveAsync(AppSettings settings, CancellationToken cancellationToken = default) => inner.SaveAsync(settings, cancellationToken);
+    }
+
+    [Fact]
+    public async Task AnOsEventResultWhoseSessionIsClosedWhileItWaitsOnTheSettingsLeavesTheClosedSessionEmpty()
+    {
+        var held = new TaskCompletionSource();
+        var (coordinator, session, sidebar, findings, _) = await CreateAsync(settingsHeld: held.Task);
+        var log = Path.Combine(Directory.CreateTempSubdirectory("garneno-os-closed-").FullName, "Svc.VeeamBackup.log");
+        await File.WriteAllTextAsync(log, VeeamLines);
+        var context = await session.LoadFileAsync(log);
+
+        // The user closes the session while the wizard's result waits on the settings.
+        var populate = coordinator.PopulateOsEventSessionAsync(context, [], ["some events could not be read"], null, null);
+        coordinator.CloseSession();
+        held.SetResult();
+        await populate;
+
+        Assert.Empty(sidebar.OpenSources);
+        Assert.False(coordinator.HasSession);
+        Assert.Empty(findings.Warnings);
     }
 
     [Fact]
