@@ -187,11 +187,14 @@ public sealed partial class ReadPanelViewModel : ObservableObject, IDisposable
     private string _nothingReadableText = string.Empty;
 
     /// <summary>Rebuild <see cref="Files"/> from the source rows — carries over the current
-    /// selection where the path survived, clears <see cref="SelectedFile"/> when it didn't.</summary>
+    /// selection (or, past a readable one, the open reader) where the path survived, clears
+    /// <see cref="SelectedFile"/> when it didn't.</summary>
     public void RebuildFiles(System.Collections.Generic.IReadOnlyList<SourceDisplayItem> sources)
     {
         ArgumentNullException.ThrowIfNull(sources);
-        var previousPath = SelectedFile?.AbsolutePath;
+        // A readable selection stands for the open reader, except after a stand-alone ReadFile
+        // opened another path, so the reader's path is the one carried over.
+        var previousPath = SelectedFile is { IsReadable: true } && Reader is { } open ? open.FilePath : SelectedFile?.AbsolutePath;
 
         Files.Clear();
         var binaryCount = 0;
@@ -244,7 +247,8 @@ public sealed partial class ReadPanelViewModel : ObservableObject, IDisposable
 
         // Selection is matched by path, case-insensitively, because every rebuild replaces the row
         // objects, so the old item is never reference-equal to a new one. A surviving path
-        // re-selects its new row, and that reopens the reader only if the reader's path differs.
+        // re-selects its new row: an equal row raises no change, and the reader's own path keeps
+        // its reader.
         if (!string.IsNullOrEmpty(previousPath)
             && Files.FirstOrDefault(f => string.Equals(f.AbsolutePath, previousPath, StringComparison.OrdinalIgnoreCase)) is { } survivor)
         {
@@ -252,9 +256,9 @@ public sealed partial class ReadPanelViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // Because Files was cleared above, a non-null selection is always a stale object here once
-        // no path survived. Setting it to null keeps the reader that is open rather than disposing
-        // it.
+        // Once no path survived, a non-null selection is stale unless a row equal to it came back
+        // (a stand-alone ReadFile carried the reader's path instead). Setting a stale one to null
+        // keeps the reader that is open rather than disposing it.
         if (SelectedFile is not null && !Files.Contains(SelectedFile))
         {
             SelectedFile = null;

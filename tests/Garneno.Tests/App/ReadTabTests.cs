@@ -59,6 +59,17 @@ public class ReadTabTests
             Assert.Equal(ReadDockTab.FindInFiles, panel.Reader.SelectedDockTab);
             panel.Reader.ToggleBookmarkCommand.Execute(null);
             Assert.Equal(1L, Assert.Single(panel.Reader.BookmarkLines).SegmentIndex);
+
+            // A file that no row lists opens on its own; rebuilding the list while the selected
+            // file is off disk, and again once it is back, keeps that file open.
+            var loose = Path.Combine(root, "loose.log");
+            await File.WriteAllTextAsync(loose, "one\n");
+            panel.ReadFile(loose, "loose.log");
+            File.Move(otherFile, otherFile + ".away");
+            panel.RebuildFiles(vm.SourceSidebar.OpenSources);
+            File.Move(otherFile + ".away", otherFile);
+            panel.RebuildFiles(vm.SourceSidebar.OpenSources);
+            Assert.Equal(loose, panel.Reader!.FilePath);
             vm.ReadPanel.Dispose();
         }
         finally
